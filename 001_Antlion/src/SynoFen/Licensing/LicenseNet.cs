@@ -102,13 +102,14 @@ namespace SynoFen.Licensing
         using var c = new X509Chain();
         // Revocation is not checked against the supplied roots.
         c.ChainPolicy.RevocationMode = System.Security.Cryptography.X509Certificates.X509RevocationMode.NoCheck;
-        c.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+        c.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
         var extra = new X509Certificate2Collection();
-        extra.ImportFromPemFile(bundle);
-        c.ChainPolicy.CustomTrustStore.AddRange(extra);
-        // Build with CustomRootTrust succeeds only when the chain ends at a root from the bundle.
+        foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(bundle), "-----BEGIN CERTIFICATE-----(.*?)-----END CERTIFICATE-----", System.Text.RegularExpressions.RegexOptions.Singleline))
+          extra.Add(new X509Certificate2(Convert.FromBase64String(m.Groups[1].Value)));
+        c.ChainPolicy.ExtraStore.AddRange(extra);
+        // Build succeeds only when the chain ends at a root from the bundle.
         // Import or parse errors fall to the catch and reject the certificate.
-        return c.Build(cert);
+        return c.Build(cert) && extra.Contains(c.ChainElements[c.ChainElements.Count - 1].Certificate);
       }
       catch { return false; }
     }
@@ -240,7 +241,7 @@ namespace SynoFen.Licensing
       try
       {
         addrs = System.Net.Dns.GetHostAddresses(host);
-        sb.AppendLine($"1. DNS      OK   {string.Join(", ", addrs)}");
+        sb.AppendLine($"1. DNS      OK   {string.Join(", ", (object[])addrs)}");
       }
       catch (Exception e) { sb.AppendLine($"1. DNS      FAIL {e.Message}"); }
 

@@ -1,0 +1,16 @@
+// Written from its callers (the original file is missing): the pages read from a workbook.
+using System.Collections.Generic;
+
+namespace Antlion.Contract
+{
+    /// <summary>
+    /// The pages read from one workbook, keyed by exact page name.
+    /// </summary>
+    public class SheetBook
+    {
+        public SheetSource source;
+        public string project_id = "";
+        public string schema_version = "";
+        public Dictionary<string, SheetPage> pages = new Dictionary<string, SheetPage>();
+    }
+}

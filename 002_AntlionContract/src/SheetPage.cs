@@ -1,0 +1,15 @@
+// Written from its callers (the original file is missing): one page read from a workbook.
+using System.Collections.Generic;
+
+namespace Antlion.Contract
+{
+    /// <summary>
+    /// One page of a workbook: its header row and one dictionary per data row, keyed by header.
+    /// </summary>
+    public class SheetPage
+    {
+        public string name;
+        public List<string> headers = new List<string>();
+        public List<Dictionary<string, string>> rows = new List<Dictionary<string, string>>();
+    }
+}
