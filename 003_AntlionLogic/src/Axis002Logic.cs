@@ -853,9 +853,9 @@ public class Axis002Logic
             double dist = Math.Sqrt(ddx * ddx + ddy * ddy);
             // Normals point away from the given arc centre and are not tested against the
             // centroid. A point on the centre gets +X.
-            Vector3d n = dist > 1e-12 ? new Vector3d(ddx / dist, ddy / dist, 0) : new Vector3d(1, 0, 0);
+            Vector3d nv = dist > 1e-12 ? new Vector3d(ddx / dist, ddy / dist, 0) : new Vector3d(1, 0, 0);
             int? ptSeg = si == 0 ? sI : si == nSeg ? endSeg : (int?)null;
-            outList.Add((new Point3d(ptX, ptY, ptZ), n, ptSeg));
+            outList.Add((new Point3d(ptX, ptY, ptZ), nv, ptSeg));
         }
         return outList;
     }

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text;
@@ -19,8 +20,18 @@ namespace Antlion.Logic;
 public static class GoogleAuth
 {
     public const string Scope = "https://www.googleapis.com/auth/drive.file"; // only spreadsheets this installation creates/opens
-    private const string AuthUri = "https://accounts.google.com/o/oauth2/v2/auth";
-    private const string TokenUri = "https://oauth2.googleapis.com/token";
+    private static string AuthUri => At("https://accounts.google.com/o/oauth2/v2/auth");
+    private static string TokenUri => At("https://oauth2.googleapis.com/token");
+
+    /// <summary>
+    /// The setting ANTLION_GOOGLE_HOST (e.g. http://127.0.0.1:8085), when set, takes the place of
+    /// Google's hosts for the consent page, the token endpoint and the Sheets API; the path stays.
+    /// </summary>
+    internal static string At(string url)
+    {
+        var host = Environment.GetEnvironmentVariable("ANTLION_GOOGLE_HOST");
+        return string.IsNullOrEmpty(host) ? url : host.TrimEnd('/') + new Uri(url).AbsolutePath;
+    }
 
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
 
@@ -117,12 +128,12 @@ public static class GoogleAuth
         {
             // The PKCE verifier is 32 random bytes, which base64url-encode to 43 characters; the
             // challenge is the SHA-256 of its ASCII bytes, sent with method S256.
-            var verifier = B64Url(RandomNumberGenerator.GetBytes(32));
+            var verifier = B64Url(RandomBytes(32));
             string challenge;
             using (var sha = SHA256.Create()) challenge = B64Url(sha.ComputeHash(Encoding.ASCII.GetBytes(verifier)));
             // state is checked against the callback so that a reply not started by this call is
             // refused.
-            var state = B64Url(RandomNumberGenerator.GetBytes(16));
+            var state = B64Url(RandomBytes(16));
             // The redirect must match the listener prefix exactly, and it is sent again in the
             // token exchange below.
             string redirect = $"http://127.0.0.1:{port}/";
@@ -232,7 +243,7 @@ public static class GoogleAuth
         try
         {
             using var res = await Http.PostAsync(url, new FormUrlEncodedContent(form), ct).ConfigureAwait(false);
-            string body = await res.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+            string body = await res.Content.ReadAsStringAsync().ConfigureAwait(false);
             if (!res.IsSuccessStatusCode)
             {
                 // Every non-success status is thrown with the trimmed body in its message; callers
@@ -262,6 +273,15 @@ public static class GoogleAuth
     /// </summary>
     internal static string B64Url(byte[] b) =>
         Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+    // net48 has neither RandomNumberGenerator.GetBytes(int) nor Task.WaitAsync(TimeSpan, CancellationToken).
+    static byte[] RandomBytes(int n) { var b = new byte[n]; using (var r = RandomNumberGenerator.Create()) r.GetBytes(b); return b; }
+    static async Task<T> WaitAsync<T>(this Task<T> t, TimeSpan limit, CancellationToken ct)
+    {
+        var first = await Task.WhenAny(t, Task.Delay(limit, ct)).ConfigureAwait(false);
+        ct.ThrowIfCancellationRequested();
+        return first == t ? await t.ConfigureAwait(false) : throw new TimeoutException();
+    }
 
     internal static string Str(JsonElement e, string name) =>
         e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";

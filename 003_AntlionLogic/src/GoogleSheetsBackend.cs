@@ -18,7 +18,7 @@ namespace Antlion.Logic;
 /// surfaces on the first attempt. Values-write ranges are rewritten wholesale each attempt.</summary>
 public class GoogleSheetsBackend : ISheetBackend
 {
-    private const string Root = "https://sheets.googleapis.com/v4/spreadsheets";
+    private static string Root => GoogleAuth.At("https://sheets.googleapis.com/v4/spreadsheets");
     private readonly string _clientId, _clientSecret;
 
     public GoogleSheetsBackend(string clientId, string clientSecret)
@@ -282,7 +282,7 @@ public class GoogleSheetsBackend : ISheetBackend
             // If the locale cannot be read or pinned, null is returned and seeding continues under
             // the workbook's own locale.
             using var d = JsonDocument.Parse(await SendAsync(HttpMethod.Get,
-                "https://sheets.googleapis.com/v4/spreadsheets/" + id + "?fields=properties.locale",
+                Root + "/" + id + "?fields=properties.locale",
                 access, null, ct).ConfigureAwait(false));
             locale = d.RootElement.TryGetProperty("properties", out var p)
                 ? GoogleAuth.Str(p, "locale") : "";
@@ -312,7 +312,7 @@ public class GoogleSheetsBackend : ISheetBackend
     }
 
     private static Task SetLocaleAsync(string id, string access, string locale, CancellationToken ct)
-        => SendAsync(HttpMethod.Post, "https://sheets.googleapis.com/v4/spreadsheets/" + id + ":batchUpdate",
+        => SendAsync(HttpMethod.Post, Root + "/" + id + ":batchUpdate",
             access,
             "{\"requests\":[{\"updateSpreadsheetProperties\":{\"properties\":{\"locale\":" + J(locale) +
             "},\"fields\":\"locale\"}}]}", ct);
@@ -537,7 +537,7 @@ public class GoogleSheetsBackend : ISheetBackend
         CancellationToken ct)
     {
         var body = await SendAsync(HttpMethod.Get,
-            "https://sheets.googleapis.com/v4/spreadsheets/" + id +
+            Root + "/" + id +
             "?fields=sheets(properties(title,sheetId,gridProperties.frozenRowCount),protectedRanges(protectedRangeId),conditionalFormats(booleanRule(condition(type,values))))",
             access, null, ct).ConfigureAwait(false);
         var result = new Dictionary<string, PageState>(StringComparer.Ordinal);
@@ -636,7 +636,7 @@ public class GoogleSheetsBackend : ISheetBackend
     private async Task<List<string>> PageTitlesAsync(string id, string access, CancellationToken ct)
     {
         var body = await SendAsync(HttpMethod.Get,
-            "https://sheets.googleapis.com/v4/spreadsheets/" + id + "?fields=sheets.properties.title",
+            Root + "/" + id + "?fields=sheets.properties.title",
             access, null, ct, retry: true).ConfigureAwait(false);
         var titles = new List<string>();
         using var j = JsonDocument.Parse(body);
@@ -674,7 +674,7 @@ public class GoogleSheetsBackend : ISheetBackend
                 // Requests with no body, the GETs here, carry no content or content type.
                 if (body != null) req.Content = new StringContent(body, Encoding.UTF8, "application/json");
                 using var res = await Http.SendAsync(req, ct).ConfigureAwait(false);
-                var text = await res.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+                var text = await res.Content.ReadAsStringAsync().ConfigureAwait(false);
                 if (!res.IsSuccessStatusCode)
                 {
                     int status = (int)res.StatusCode;

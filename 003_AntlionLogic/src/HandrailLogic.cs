@@ -392,7 +392,7 @@ namespace Antlion.Logic
             List<GeometryBase>,
             List<Curve>,
             List<string>,
-            ValueTuple<List<Warning>>
+            List<Warning>
         ) RunHandrail001(
             List<StandSection> standSections,
             List<double> solidHeight,
@@ -431,7 +431,7 @@ namespace Antlion.Logic
                     code = "H001",
                     message = "No Stand Sections provided. At least one tier is required."
                 });
-                return (new List<StandSection>(), new List<Curve>(), new List<Curve>(), new List<Curve>(), new List<GeometryBase>(), new List<Curve>(), diag, new ValueTuple<List<Warning>>(warnings));
+                return (new List<StandSection>(), new List<Curve>(), new List<Curve>(), new List<Curve>(), new List<GeometryBase>(), new List<Curve>(), diag, warnings);
             }
 
             // Wheelchair eye edits are made before the shift, so the shift moves the raised eye
@@ -450,7 +450,7 @@ namespace Antlion.Logic
             catch (BroadcastException e)
             {
                 warnings.Add(new Warning { level = "ERROR", code = "H002", message = e.Message });
-                return (new List<StandSection>(), new List<Curve>(), new List<Curve>(), new List<Curve>(), new List<GeometryBase>(), new List<Curve>(), diag, new ValueTuple<List<Warning>>(warnings));
+                return (new List<StandSection>(), new List<Curve>(), new List<Curve>(), new List<Curve>(), new List<GeometryBase>(), new List<Curve>(), diag, warnings);
             }
 
             // Every tier's treads are pulled back by the first tier's thickness, while each
@@ -779,7 +779,7 @@ namespace Antlion.Logic
             info.Add($"wc_profile: {wcCurves.Count} tier(s) — platform-level section line " +
                      $"(section geometry itself is unchanged; the deck is built by {"Seat"}/{"Stand 3D Plus"})");
 
-            return (outStandSections, outCurves, outClosed, sectionCurves, guideGeo, wcCurves, info, new ValueTuple<List<Warning>>(warnings));
+            return (outStandSections, outCurves, outClosed, sectionCurves, guideGeo, wcCurves, info, warnings);
         }
 
         private class BroadcastException : Exception

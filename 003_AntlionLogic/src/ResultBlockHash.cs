@@ -67,6 +67,6 @@ public static class ResultBlockHash
         }
         using var sha = SHA256.Create();
         // 16 hex characters make 64 bits of the digest.
-        return Convert.ToHexString(sha.ComputeHash(Encoding.UTF8.GetBytes(sb.ToString()))).Substring(0, 16);
+        return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(sb.ToString()))).Replace("-", "").Substring(0, 16);
     }
 }

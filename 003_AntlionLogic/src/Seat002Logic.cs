@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Antlion.Contract;
-using static Antlion.Logic.StandLogic;
 using Rhino.Geometry;
 
 namespace Antlion.Logic;

@@ -219,8 +219,9 @@ namespace Antlion.Logic
             if (iA != iB || !(clipStart && clipEnd)) return false;
             var g = SegGeom(ringPts, iA);
             if (g is null) return false;
-            double? vs = AlongOf(wpStart, iA, g, ringPts, vomPts);
-            double? ve = AlongOf(wpEnd, iA, g, ringPts, vomPts);
+            var vs0 = new VomitoryState { vomPts = vomPts, iA = iA, g = g };
+            double? vs = VomMidArc(wpStart, ref vs0);
+            double? ve = VomMidArc(wpEnd, ref vs0);
             return vs.HasValue && ve.HasValue && vs.Value > ve.Value + Tol;
         }
 
@@ -353,7 +354,7 @@ namespace Antlion.Logic
         /// point, unit tangent, distance t from its start and length. t is not bounded to 0..L.
         /// Null for a degenerate segment or a line parallel to it.
         /// </summary>
-        private static (double, double, double, double, double, double)? ProjectOntoSeg(
+        private static (double ox, double oy, double ux, double uy, double coCur, double len)? ProjectOntoSeg(
             double cx, double cy, double onx, double ony, List<Point3d> ringPts, int segI)
         {
             var a = ringPts[segI]; var b = ringPts[segI + 1];
@@ -450,13 +451,14 @@ namespace Antlion.Logic
                     pFirst.Add(g0.Item1 + (ax - g0.Item2) * g0.Item4 + (ay - g0.Item3) * g0.Item5);
             }
 
+            var fs = new SeatSegmentState { segsUp = segsUp, ccx = ccx, ccy = ccy, halfW = halfW, ring = ring, nSeg = nSeg, isClosed = isClosed, iA = iA, iB = iB,
+                clipStart = clipStart, clipEnd = clipEnd, sideRef = sideRef, sideAhead = sideAhead, seatDepth = seatDepth, satCnt = satCnt, rects = rects, z = z };
             // With no inherited anchors, the row is filled evenly from the stretch start.
             if (pFirst.Count == 0)
             {
                 List<(double, double)>? pr = null;
                 for (double c = halfW; c <= totalUp - Tol; c += seatW)
-                    pr = PlaceOneSeat(segsUp, c, "tail", pr, ccx, ccy, z, halfW, seatDepth,
-                        ring, nSeg, isClosed, iA, iB, clipStart, clipEnd, satCnt, sideRef, sideAhead, rects);
+                    pr = FillSeat(c, "tail", pr, ref fs);
             }
             else
             {
@@ -465,8 +467,7 @@ namespace Antlion.Logic
                 // Fills ahead of the first anchor, stepping back by seat width while a half seat
                 // still fits.
                 for (double first = pFirst[0] - seatW; first >= halfW - Tol; first -= seatW)
-                    prH = PlaceOneSeat(segsUp, first, "head", prH, ccx, ccy, z, halfW, seatDepth,
-                        ring, nSeg, isClosed, iA, iB, clipStart, clipEnd, satCnt, sideRef, sideAhead, rects);
+                    prH = FillSeat(first, "head", prH, ref fs);
                 for (int k = 1; k < pFirst.Count; ++k)
                 {
                     double aL = pFirst[k - 1], aR = pFirst[k];
@@ -482,20 +483,17 @@ namespace Antlion.Logic
                         int fromRight = fitLoc - fromLeft;
                         List<(double, double)>? prM = null;
                         for (int m = 1; m <= fromLeft; ++m)
-                            prM = PlaceOneSeat(segsUp, aL + m * seatW, "tail", prM, ccx, ccy, z, halfW, seatDepth,
-                                ring, nSeg, isClosed, iA, iB, clipStart, clipEnd, satCnt, sideRef, sideAhead, rects);
+                            prM = FillSeat(aL + m * seatW, "tail", prM, ref fs);
                         // Overlap tracking restarts for the right-hand run, which is placed in
                         // reverse order.
                         prM = null;
                         for (int m = 1; m <= fromRight; ++m)
-                            prM = PlaceOneSeat(segsUp, aR - m * seatW, "tail", prM, ccx, ccy, z, halfW, seatDepth,
-                                ring, nSeg, isClosed, iA, iB, clipStart, clipEnd, satCnt, sideRef, sideAhead, rects);
+                            prM = FillSeat(aR - m * seatW, "tail", prM, ref fs);
                     }
                 }
                 List<(double, double)>? prT = null;
                 for (double last = pFirst[pFirst.Count - 1] + seatW; last <= totalUp - Tol; last += seatW)
-                    prT = PlaceOneSeat(segsUp, last, "tail", prT, ccx, ccy, z, halfW, seatDepth,
-                        ring, nSeg, isClosed, iA, iB, clipStart, clipEnd, satCnt, sideRef, sideAhead, rects);
+                    prT = FillSeat(last, "tail", prT, ref fs);
             }
             if (miss > 0 && missCnt is not null) missCnt[0] += miss;
             return rects;

@@ -523,7 +523,7 @@ namespace Antlion.Logic
             // Half the seat width offsets the seat plane and outline from the stored origin,
             // toward the side given by each seat's side value.
             double halfWo0 = seatW * 0.5;
-            var seatBasePlanes = pendingRects.Select(po => PlaneFromOrigin(po.ox, po.oy, po.oz, po.dx, po.dy, po.dz, po.side, halfWo0)).ToList();
+            var seatBasePlanes = pendingRects.Select(new SeatSide { aisleSideList = aisleSideList, seatW = seatW, halfWo0 = halfWo0 }.SeatPlane).ToList();
             var curves = new List<Curve>(); var unplaced = new List<Curve>(); var poorSeat = new List<Curve>();
             for (int i = 0; i < pendingRects.Count; i++)
             {

@@ -18,7 +18,7 @@ namespace Antlion.Logic
     {
     internal static int PlaceTierCore(SeatTierCtx c)
     {
-        var L = new TierScope();
+        var L = new SeatGridScope();
         int ti = c.ti;
         L.front = c.front; var ring1 = c.ring1; var ringDec = c.ringDec; L.ringsAll = c.ringsAll; L.nRef = c.nRef; int nSeg = c.nSeg; int nTreadsAll = c.nTreadsAll; bool isClosed = c.isClosed; bool decVom = c.decVom; var tmap = c.tmap; double vomW = c.vomW; L.seatW = c.seatW; L.seatD = c.seatD; double aisleW = c.aisleW; double maxRiserStep = c.maxRiserStep; var vomPts = c.vomPts; var vomDirs = c.vomDirs; var isVomJ = c.isVomJ; int? startTread = c.startTread; int? endTread = c.endTread; var finalRegions = c.finalRegions; var rows = c.rows; int maxBoth = c.maxBoth; int sMin = c.sMin; int aisleS = c.aisleS; var pendingRects = c.pendingRects; var seatTier = c.seatTier; var seatPoor = c.seatPoor; var warnings = c.warnings; var seatDebug = c.seatDebug; bool dbg = c.dbg; var aisleStepRects = c.aisleStepRects;
         int nTreadsSeen = 0;
@@ -32,7 +32,7 @@ namespace Antlion.Logic
             // Each entry carries its kind index k (0 wc, 1 bar, 2 entry, 3 aisle, 4 vom), which
             // the block filter uses to split removals into per-kind counters.
             L.wcBB = new List<(double minX, double minY, double maxX, double maxY, List<(double, double)> poly, int k)>();
-            L.AddBlocks(c.wcBlockQuads, 0); L.AddBlocks(c.barBlockQuads, 1); L.AddBlocks(c.entryBlockQuads, 2); L.AddBlocks(c.aisleBlockQuads, 3); L.AddBlocks(c.vomBlockQuads, 4);
+            L.AddBoxes(c.wcBlockQuads, 0); L.AddBoxes(c.barBlockQuads, 1); L.AddBoxes(c.entryBlockQuads, 2); L.AddBoxes(c.aisleBlockQuads, 3); L.AddBoxes(c.vomBlockQuads, 4);
         }
         // Spatial index over obstacle AABBs (cell just larger than a seat). Query
         // is the candidate seat expanded by ext (= hw+d) then matched against the
@@ -85,7 +85,7 @@ namespace Antlion.Logic
         var subList = new List<(int segFrom, int segTo, bool clipS, bool clipE, bool curved, (double x, double y, double tx, double ty)? aS, (double x, double y, double tx, double ty)? aE, (int regionIdx, int regionJStart, int regionJEnd, bool ea, bool eb, AisleAxis axS, AisleAxis axE) rc)>();
         for (int ri = 0; ri < finalRegions.Count; ri++)
         {
-            var (jStart, jEnd, asg, aeg, isSC, isEC, rowStart, rowEnd, axS0, axE0) = finalRegions[ri];
+            var (jStart, jEnd, asg, aeg, isSC, isEC, rowStart, (rowEnd, axS0, axE0)) = finalRegions[ri];
             bool egS = c.endAisle && !isSC, egE = c.endAisle && !isEC;
             int nReflevel = nTreadsAll - 1;
             // bt-count pre-check: over seats-limit / under min-run — top tread as estimate.
@@ -146,7 +146,7 @@ namespace Antlion.Logic
                 VomTreadAt(c, segFrom, useJ, isVomJ(useJ)), clipS, clipE,
                 wpA.HasValue ? wpA.Value.Item1 : aS, wpB.HasValue ? wpB.Value.Item1 : aE, nBlocked, nDropTight, ea, eb,
                 aS != null && (axSa?.IsPoly ?? false), aE != null && (axEa?.IsPoly ?? false),
-                wpA.HasValue && wpA.Value.Item2, wpB.HasValue && wpB.Value.Item2, L.NarrowAt(useJ), true, VomTreadAt(c, segTo, useJ, isVomJ(useJ)));
+                wpA.HasValue && wpA.Value.Item2, wpB.HasValue && wpB.Value.Item2, L.RefRowFor(useJ), true, VomTreadAt(c, segTo, useJ, isVomJ(useJ)));
             // proj holds the seed's projections that later treads inherit from; seed is the seed
             // tread's own seat list, reused unchanged when the main loop reaches that tread.
             markCounter[_key] = proj;
@@ -245,7 +245,7 @@ namespace Antlion.Logic
                 if (curved)
                 {
                     path = "direct";
-                    pts = PlaceRegionDirect(ring, isClosed, segFrom, segTo, nSeg, vomW, VomPtsOnRing(vomPts, vomDirs, ring), L.seatW, L.seatD, aisleW, aisleS, vomS, clipS, clipE, limA, limB, nBlocked, nDropTight, ea, eb, polyA, polyB, fillA, fillB, L.NarrowAt(j), true, vomE).Item1;
+                    pts = PlaceRegionDirect(ring, isClosed, segFrom, segTo, nSeg, vomW, VomPtsOnRing(vomPts, vomDirs, ring), L.seatW, L.seatD, aisleW, aisleS, vomS, clipS, clipE, limA, limB, nBlocked, nDropTight, ea, eb, polyA, polyB, fillA, fillB, L.RefRowFor(j), true, vomE).Item1;
                 }
                 else if (regRun1.TryGetValue(_key, out var seedJ) && seedJ == j && cacheCounter.TryGetValue(_key, out var seedPts))
                 {
@@ -256,20 +256,20 @@ namespace Antlion.Logic
                 {
                     path = "inherit";
                     var prevPts = markCounter.TryGetValue(_key, out var prev) ? prev : new List<(double nx, double ny, int n, double pCx, double pCy)>();
-                    pts = InheritRegion(ring, isClosed, prevPts, segFrom, segTo, nSeg, vomW, VomPtsOnRing(vomPts, vomDirs, ring), L.seatW, L.seatD, aisleW, aisleS, vomS, clipS, clipE, limA, limB, nBlocked, nMissFetch, ea, eb, fillA, fillB, L.NarrowAt(j), true, vomE);
+                    pts = InheritRegion(ring, isClosed, prevPts, segFrom, segTo, nSeg, vomW, VomPtsOnRing(vomPts, vomDirs, ring), L.seatW, L.seatD, aisleW, aisleS, vomS, clipS, clipE, limA, limB, nBlocked, nMissFetch, ea, eb, fillA, fillB, L.RefRowFor(j), true, vomE);
                 }
                 bool watch = dbg && c.watchRegs != null && c.watchRegs.Contains(rc.regionIdx);
                 int nRaw = pts.Count, nBar = 0, nEntry = 0, nAisleC = 0, nVomB = 0, nWC = 0, nClamp = 0, nEndCell = 0;
                 if (L.wcBB != null && L.wcBB.Count > 0 && pts.Count > 0)
                 {
-                    var blocks = new BlockScope();
-                    blocks.Parent = L;
+                    var blocks = new ClearanceCounter();
+                    blocks.scope = L;
                     int orig = pts.Count;
                     blocks.nBar = 0; blocks.nEntry = 0; blocks.nAisleC = 0; blocks.nVomB = 0;
-                    blocks.ext = blocks.Parent.seatW * 0.5 + blocks.Parent.seatD;
-                    // blocks.Drop both tests and counts by kind, so the kind counters are valid
+                    blocks.ext = blocks.scope.seatW * 0.5 + blocks.scope.seatD;
+                    // blocks.HitsClearance both tests and counts by kind, so the kind counters are valid
                     // only after RemoveAll has run.
-                    pts.RemoveAll(blocks.Drop);
+                    pts.RemoveAll(blocks.HitsClearance);
                     int removed = orig - pts.Count;
                     if (removed > 0)
                     {
@@ -296,11 +296,11 @@ namespace Antlion.Logic
                 }
                 if (obsQ != null && pts.Count > 0)
                 {
-                    var cellScope = new EndCellScope();
-                    cellScope.Parent = L;
+                    var cellScope = new QuadHitTest();
+                    cellScope.scope = L;
                     int before = pts.Count;
                     cellScope.quads = obsQ;
-                    pts.RemoveAll(cellScope.Drop);
+                    pts.RemoveAll(cellScope.HitsQuad);
                     nEndRemoved += before - pts.Count;
                     nEndCell = before - pts.Count;
                 }
@@ -332,7 +332,7 @@ namespace Antlion.Logic
         int over = 0, under = 0, maxRun = 0, gGroups = 0, nUnderLogged = 0;
         // Groups are built over tier-local indices, so pendingStart is added back to reach the
         // shared lists.
-        foreach (var grp in Enumerable.Range(0, L.tierSeatMeta.Count).GroupBy(L.SeatGroup))
+        foreach (var grp in Enumerable.Range(0, L.tierSeatMeta.Count).GroupBy(L.MetaAt))
         {
             int cnt = grp.Count();
             gGroups++;

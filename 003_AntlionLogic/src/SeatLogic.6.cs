@@ -138,10 +138,11 @@ namespace Antlion.Logic
             if (isClosed || aisleW <= 0 || nTreadsAll <= 0 || nSeg < 1)
                 return result;
             var ringGeo = new Dictionary<int, (double[] cum, double prod, double prodN)>();
+            var rs = new RingGeoState { front = front, ringsAll = ringsAll, ringGeo = ringGeo, nRef = nRef, nSeg = nSeg };
             for (int i = 0; i < nTreadsAll; i++)
             {
-                var ring = RingAny(i, ringsAll, nRef);
-                var geo = RingGeo(i, ringsAll, nRef, nSeg, ringGeo);
+                var ring = RingAt(i, ref rs);
+                var geo = RingGeoAt(i, ref rs);
                 if (ring == null || geo == null) continue;
                 var (cum, prod, prodN) = geo.Value;
                 var arcLen = cum[nSeg];
@@ -157,12 +158,12 @@ namespace Antlion.Logic
                 foreach (var arc in new[] { aisleW * 0.5, arcLen - aisleW * 0.5 })
                 {
                     var pt = RingPointAt(ring, cum, nSeg, isClosed, prod, prodN, arc,
-                        SameVerts(RingAny(i + 1, ringsAll, nRef), nRef));
+                        SameVerts(RingAt(i + 1, ref rs), nRef));
                     if (pt == null) continue;
                     var (xA, yA, fx, fy, nx, ny) = pt.Value;
                     var segAt = SegIndexAtArc(cum, nSeg, arc); // the boundary's own segment
                     var avail = depth;
-                    var nextRing = RingAny(i + 1, ringsAll, nRef);
+                    var nextRing = RingAt(i + 1, ref rs);
                     if (nextRing != null && nextRing.Count == nRef)
                     {
                         var foot = ProjectOntoSeg(xA, yA, nx, ny, nextRing, segAt);
@@ -268,6 +269,7 @@ namespace Antlion.Logic
             var step = 2 * Math.Sqrt(halfW * halfW + seatD * seatD); // no two same-tier seats can cross that distance
             var reach = seatW + seatD;                               // max distance between two rects that touch
             var tieTol = Units.L(1.0) * Units.L(1.0); // within this the two reaches count as a tie
+            var sz = new SeatSizeState { c = c, halfW = halfW, seatD = seatD, reach = reach, seatW = seatW };
             var grid = new Dictionary<long, List<int>>();
             var corners = new List<(double x, double y)>[count];
             var dropped = new bool[count];
@@ -278,8 +280,8 @@ namespace Antlion.Logic
                 var r = c.pendingRects[idx];
                 var gx = (int)Math.Floor(r.Item1 / step);
                 var gy = (int)Math.Floor(r.Item2 / step);
-                corners[j] = SeatRectCorners(idx, 0);
-                var near = SeatRectCorners(idx, TouchTol); // corner walk is epsilon-shifted: touching is not overlapping
+                corners[j] = ShrunkRect(idx, 0, ref sz);
+                var near = ShrunkRect(idx, TouchTol, ref sz); // corner walk is epsilon-shifted: touching is not overlapping
                 for (int ox = -1; ox <= 1 && !dropped[j]; ox++)
                     for (int oy = -1; oy <= 1 && !dropped[j]; oy++)
                     {
@@ -293,17 +295,17 @@ namespace Antlion.Logic
                                 continue;
                             hits++;
                             if (c.seatRow[seat0 + o] != c.seatRow[idx]) crossRow++;
-                            var (ax, ay) = CornerMaxCentroid(corners[o]);
-                            var (bx, by) = CornerMaxCentroid(corners[j]);
-                            var shifts = SeatAxisShifts(0.5 * (ax + bx), 0.5 * (ay + by));
+                            var (ax, ay) = QuadCentroid(corners[o]);
+                            var (bx, by) = QuadCentroid(corners[j]);
+                            var shifts = NearestRingDir(0.5 * (ax + bx), 0.5 * (ay + by), ref sz);
                             bool twinWins = false;
                             if (shifts != null)
                             {
                                 axisCount++;
-                                var da = SeatCenterDist(corners[o], shifts.Value);
-                                var db = SeatCenterDist(corners[j], shifts.Value);
+                                var da = SplitArea(corners[o], shifts.Value, ref sz);
+                                var db = SplitArea(corners[j], shifts.Value, ref sz);
                                 // tieTol is a squared unit length, so it is meant for squared
-                                // distances as returned by SeatCenterDist.
+                                // distances as returned by SplitArea.
                                 if (Math.Abs(da - db) <= tieTol) tieCount++;
                                 else twinWins = da > db; // the greater reach is the one dropped
                             }
@@ -361,15 +363,8 @@ namespace Antlion.Logic
             // they cannot be paired, so nothing is done.
             if (rings == null || c.aisleStepRow.Count != c.aisleStepRects.Count)
                 return;
-            var rc = new Dictionary<int, (List<Point3d> ring, double[] cum, double prod)>();
-            (List<Point3d>, double[], double prod)? Cum(int row)
-            {
-                if (rc.TryGetValue(row, out var v))
-                    return v;
-                var ring = RingAny(row, rings, c.nRef);
-                var geo = ring != null && c.nSeg > 0 ? RingGeo(row, rings, c.nRef, c.nSeg) : null;
-                return geo == null ? null : rc[row] = (ring, geo.Value.cum, geo.Value.prod);
-            }
+            var rc = new RingCache { rc = new(), rings = rings, c = c, hw = seatW * 0.5 };
+            (List<Point3d>, double[], double prod)? Cum(int row) => rc.GetRing(row);
             // footprint arc spans per (step row, lower tread) of every aisle cell not removed by another rule
             var campaigns = new Dictionary<(int stepRow, int tread), List<(double L, double R)>>();
             for (int n = cell0; n < c.aisleStepRects.Count; n++)
@@ -390,7 +385,7 @@ namespace Antlion.Logic
                     double minArc = double.MaxValue, maxArc = double.MinValue;
                     foreach (var v in poly)
                     {
-                        var a = ArcAtXY(seg.Value, v.X, v.Y);
+                        var a = ArcParamAt(seg.Value, v.X, v.Y);
                         if (a < minArc) minArc = a;
                         if (a > maxArc) maxArc = a;
                     }
@@ -403,7 +398,7 @@ namespace Antlion.Logic
                         minArc = double.MaxValue; maxArc = double.MinValue;
                         foreach (var v in poly)
                         {
-                            var a = ArcAtXY(seg.Value, v.X, v.Y);
+                            var a = ArcParamAt(seg.Value, v.X, v.Y);
                             if (a < pa * 0.5) a += pa;
                             if (a < minArc) minArc = a;
                             if (a > maxArc) maxArc = a;
@@ -425,8 +420,8 @@ namespace Antlion.Logic
                 // the same ring, so both spans share one arc parameter.
                 if (t != row || !campaigns.TryGetValue((row + 1, row), out var cs))
                     continue; // cells of a row on its own ring, paired with the next row's cells on the same ring
-                var A = MergeArcHaloes(kv.Value);
-                var B = MergeArcHaloes(cs);
+                var A = MergeIntervals(kv.Value);
+                var B = MergeIntervals(cs);
                 var totJ = Cum(row)?.prod ?? 0.0;
                 foreach (var h in A)
                 {
@@ -479,7 +474,7 @@ namespace Antlion.Logic
                 if (below == null)
                     continue;
                 var rect = c.pendingRects[r];
-                var a0 = ArcAtXY(below.Value, rect.Item1, rect.Item2);
+                var a0 = ArcParamAt(below.Value, rect.Item1, rect.Item2);
                 var hi = holes.FindIndex(q =>
                 {
                     var x = NearArc(a0, 0.5 * (q.lo + q.hi), below.Value.prod, c.isClosed);
@@ -500,7 +495,7 @@ namespace Antlion.Logic
                 moved.Add((stepRow, hi, arc));
                 dropped++;
             }
-            var aligned = AlignJogRuns(c, seat0, seatW, har, moved, Cum, ArcAtXY);
+            var aligned = AlignJogRuns(c, seat0, seatW, har, moved, Cum, ArcParamAt);
             if (c.jogClearCnt != null)
             {
                 c.jogClearCnt[0] += dropped;

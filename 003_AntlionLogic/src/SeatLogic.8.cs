@@ -29,6 +29,8 @@ namespace Antlion.Logic
             var ringGeo = new Dictionary<int, (double[] arcs, double rad, double rs)>(); // deferred arcs per row
             var userIv = new Dictionary<int, List<(double, double)>>(); // user cell intervals per row
 
+            var rb = new RowBuildState { nTreadsAll = nTreadsAll, rows = rows, maxRiserStep = maxRiserStep, front = front, ringsAll = ringsAll, nRef = nRef, nSeg = nSeg, tierAisleAxes = tierAisleAxes, isClosed = isClosed };
+            var rs = new RiserState { riserMissJ = riserMissJ, ringGeo = ringGeo, userIv = userIv };
             int autosYielded = 0, autoCellsOff = 0;
 
             if (hasAisleAxes)
@@ -38,15 +40,15 @@ namespace Antlion.Logic
                     int axF = ax.jFrom, axT = ax.jTo; bool axCon = ax.cont;
                     var rowSeg = new int[nTreadsAll];
                     for (int jj = axF; jj <= axT && jj < nTreadsAll; jj++)
-                        rowSeg[jj] = RowAisleSteps(jj, ref c);
+                        rowSeg[jj] = StepNeedAt(jj, ref rb, ref rs);
                     for (int jj = axF; jj <= axT && jj < nTreadsAll; jj++)
                     {
                         int si = ax.SegAtJ(jj);
-                        var ring = RowGeom(jj, ref c);
-                        var ag = RowArcGeom(jj, ref c);
+                        var ring = TierRingAt(jj, ref rb);
+                        var ag = TierRingGeoAt(jj, ref rb, ref rs);
                         if (ring == null || ag == null) continue;
                         var arcsC = ag.Value.arcs; double radC = ag.Value.rad, rsC = ag.Value.rs;
-                        var sg = SegGeom(ring, si); if (sg == null) continue;
+                        (double ux, double uy, double nx, double ny, double L)? sg = SegGeom(ring, si); if (sg == null) continue;
                         double topZ = ring[si].Z;
                         int depthRow = Math.Min(jj, nTreadsAll - 1);
                         // Tread depth comes from the clamped row index; a missing, null or
@@ -59,7 +61,7 @@ namespace Antlion.Logic
                         var vb = ax.BoundsAt(jj);
                         if (vb != null)
                         {
-                            var ab = VomArcBounds(vb.Value, sg.Value.ux, sg.Value.uy, sg.Value.nx, sg.Value.ny);
+                            (double loS, double hiS) ab = VomArcBounds(vb.Value, sg.Value.ux, sg.Value.uy, sg.Value.nx, sg.Value.ny);
                             if (ab.hiS - ab.loS > Degen) fallW = (ab.hiS - ab.loS) * 0.5;
                             // Defensive guard: a width far wider than the aisle width means
                             // several overlapping custom cells were merged into one bound.
@@ -80,7 +82,7 @@ namespace Antlion.Logic
                             // only the right, and 3 none.
                             if (aisleS != 3 && vomPts.TryGetValue(si, out var wp))
                             {
-                                var arc = VomArcBounds(WpOnRing(wp, vomDirs, si, ring), sg.Value.ux, sg.Value.uy, sg.Value.nx, sg.Value.ny);
+                                (double loS, double hiS) arc = VomArcBounds(WpOnRing(wp, vomDirs, si, ring), sg.Value.ux, sg.Value.uy, sg.Value.nx, sg.Value.ny);
                                 // Entries are arc-length positions: the segment's start arc plus
                                 // the offset along the segment. For example, arcsC[si] = 1000, loS
                                 // = -600 and aisleW = 1200 give 1000 - 600 - 600 = -200.
@@ -92,10 +94,10 @@ namespace Antlion.Logic
                         {
                             var pp = ax.PosAt(jj); double pcx = pp.cx, pcy = pp.cy;
                             // Continuous runs re-centre onto this ring along the vomitory direction.
-                            if (axCon && ax.at == null && vomDirs.TryGetValue(si, out var rc))
+                            if (axCon && ax.at == null && vomDirs.TryGetValue(si, out (double nx, double ny) rc))
                             {
                                 var hp = LineRingHit(pcx, pcy, rc.nx, rc.ny, ring);
-                                if (hp != null) { pcx = hp.Value.cx; pcy = hp.Value.cy; }
+                                if (hp != null) { pcx = hp.Value.x; pcy = hp.Value.y; }
                             }
                             var thit = ProjectOntoSeg(pcx, pcy, -sg.Value.ny, sg.Value.nx, ring, si);
                             if (thit != null) entries.Add(arcsC[si] + thit.Value.coCur);
@@ -114,10 +116,10 @@ namespace Antlion.Logic
                                     // count keeps rising beyond that.
                                     if (c.autoOffWhere != null && c.autoOffWhere.Count < 12)
                                     {
-                                        // RowGeom(jj + 1) may return null; SameVerts decides
+                                        // TierRingAt(jj + 1) may return null; SameVerts decides
                                         // whether the next ring can be used when the point is
                                         // resolved.
-                                        var cp = RingPointAt(ring, arcsC, nSeg, isClosed, radC, rsC, entryS, SameVerts(RowGeom(jj + 1, ref c), nRef));
+                                        var cp = RingPointAt(ring, arcsC, nSeg, isClosed, radC, rsC, entryS, SameVerts(TierRingAt(jj + 1, ref rb), nRef));
                                         if (cp != null) c.autoOffWhere.Add($"row {jj + 1} @ ({F(cp.Value.px, "0")}, {F(cp.Value.py, "0")})");
                                     }
                                     continue;
@@ -130,15 +132,15 @@ namespace Antlion.Logic
                                 // so cells that only touch edge to edge do not make an auto entry
                                 // yield.
                                 double lo0 = entryS - fallW, hi0 = entryS + fallW;
-                                bool occupied = rowUserIv(jj).Any(iv => Math.Min(hi0, iv.hi) - Math.Max(lo0, iv.lo) > Units.L(1));
+                                bool occupied = UserIntervals(jj, ref rb, ref rs).Any(iv => Math.Min(hi0, iv.hi) - Math.Max(lo0, iv.lo) > Units.L(1));
                                 if (occupied) { autosYielded++; continue; }
                             }
-                            var p = RingPointAt(ring, arcsC, nSeg, isClosed, radC, rsC, entryS, SameVerts(RowGeom(jj + 1, ref c), nRef));
+                            var p = RingPointAt(ring, arcsC, nSeg, isClosed, radC, rsC, entryS, SameVerts(TierRingAt(jj + 1, ref rb), nRef));
                             if (p == null) continue;
                             // Depth: reach out along the normal to the next ring, unless that
                             // distance is degenerate or more than three tread depths.
                             double dep = segDepth;
-                            var ringNext = RowGeom(jj + 1, ref c);
+                            var ringNext = TierRingAt(jj + 1, ref rb);
                             if (ringNext != null && ringNext.Count == nRef)
                             {
                                 var oh = ProjectOntoSeg(p.Value.px, p.Value.py, p.Value.nx, p.Value.ny, ringNext, si);
@@ -185,17 +187,18 @@ namespace Antlion.Logic
                 // The band sits on the tread just in front of the wheelchair row, which is why
                 // wcRow must be at least 1.
                 int jBand = c.wcRow.Value - 1;
-                var ringBand = RowGeom(jBand, ref c);
-                var rr2 = RowGeom(c.wcRow.Value, ref c);
-                var agBand = RowArcGeom(jBand, ref c);
-                var agRear = RowArcGeom(c.wcRow.Value, ref c);
+                var ringBand = TierRingAt(jBand, ref rb);
+                var rr2 = TierRingAt(c.wcRow.Value, ref rb);
+                var agBand = TierRingGeoAt(jBand, ref rb, ref rs);
+                var agRear = TierRingGeoAt(c.wcRow.Value, ref rb, ref rs);
                 if (ringBand != null && rr2 != null && agBand != null && agRear != null)
                 {
                     var arcsR2 = agRear.Value.arcs;
+                    var rp = new RingScratch { rr2 = rr2 }; var ra = new ArcScratch { arcsR2 = arcsR2 };
                     double perimR2 = arcsR2[nSeg];
                     int pieces = 0, dropped = 0;
                     bool vomJ = c.isVomJ != null && c.isVomJ(jBand);
-                    foreach (var (segFrom, segTo, wpLo, wpHi, flagLo, flagHi, jLo, jHi, axLo, axHi) in c.finalRegions)
+                    foreach (var (segFrom, segTo, wpLo, wpHi, flagLo, flagHi, jLo, (jHi, axLo, axHi)) in c.finalRegions)
                     {
                         if (jLo > jBand || jHi < jBand) continue;
                         var wL = wpLo.HasValue ? AxWpAt(axLo, jBand) : null;
@@ -216,15 +219,15 @@ namespace Antlion.Logic
                         // point plus its direction times its length.
                         outline.Add(new Point3d(last.Item6 + last.Item3 * last.Item2, last.Item7 + last.Item4 * last.Item2, zBand));
                         var first = segs[0];
-                        var hitA = RearRingHit(first.Item6, first.Item7, first.Item3, first.Item4, first.Item5, rr2, arcsR2, ref c);
+                        var hitA = ProjectAcross(first.Item6, first.Item7, first.Item3, first.Item4, first.Item5, ref rb, ref rp, ref ra);
                         var endPt = outline[outline.Count - 1];
-                        var hitB = RearRingHit(endPt.X, endPt.Y, last.Item3, last.Item4, last.Item5, rr2, arcsR2, ref c);
+                        var hitB = ProjectAcross(endPt.X, endPt.Y, last.Item3, last.Item4, last.Item5, ref rb, ref rp, ref ra);
                         if (hitA == null || hitB == null) { dropped++; continue; }
                         double sA = hitA.Value.Item3, sB = hitB.Value.Item3;
                         // On closed rings the rear slice may wrap past the seam, so its end is
                         // moved forward by one perimeter to keep sB above sA.
                         if (isClosed && sB < sA) sB += perimR2;
-                        var rear = RingSlice(rr2, arcsR2, perimR2, sA, sB, ref c);
+                        var rear = ArcSlice(rr2, arcsR2, perimR2, sA, sB, ref rb);
                         if (rear.Count >= 2)
                         {
                             // The slice ends are snapped to the exact projected hits so the band
@@ -265,7 +268,7 @@ namespace Antlion.Logic
                 // With a platform, units stand on the band tread in front of the wheelchair row;
                 // without one, they stand on the row itself.
                 int jAnchor = c.wcPlatform ? c.wcRow.Value - 1 : c.wcRow.Value;
-                var ringA = jAnchor >= 0 ? RowGeom(jAnchor, ref c) : null;
+                var ringA = jAnchor >= 0 ? TierRingAt(jAnchor, ref rb) : null;
                 if (ringA != null && ringA.Count == nRef)
                 {
                     double seatW = c.seatW;
@@ -275,14 +278,14 @@ namespace Antlion.Logic
                     double zA = ringA[0].Z;
                     int unitCount = 0;
                     bool vomJ = c.isVomJ != null && c.isVomJ(jAnchor);
-                    var ringOut = RowGeom(jAnchor + 1, ref c);
+                    var ringOut = TierRingAt(jAnchor + 1, ref rb);
                     if (ringOut != null && ringOut.Count != nRef) ringOut = null;
                     double rowDepth = jAnchor < rows.Count && rows[jAnchor].tread_depth is double tdA && tdA > 0 ? tdA : c.seatD;
                     // The reference ring is the tread in front of the anchor, or the one behind it
                     // when the anchor is the first tread.
-                    var ringRef = jAnchor >= 1 ? RowGeom(jAnchor - 1, ref c) : RowGeom(jAnchor + 1, ref c);
+                    var ringRef = jAnchor >= 1 ? TierRingAt(jAnchor - 1, ref rb) : TierRingAt(jAnchor + 1, ref rb);
                     if (ringRef != null && ringRef.Count != nRef) ringRef = null;
-                    foreach (var (segFrom, segTo, wpLo, wpHi, flagLo, flagHi, jLo, jHi, axLo, axHi) in c.finalRegions)
+                    foreach (var (segFrom, segTo, wpLo, wpHi, flagLo, flagHi, jLo, (jHi, axLo, axHi)) in c.finalRegions)
                     {
                         if (jLo > jAnchor || jHi < jAnchor) continue;
                         var wL = wpLo.HasValue ? AxWpAt(axLo, jAnchor) : null;
@@ -360,7 +363,7 @@ namespace Antlion.Logic
                 {
                     // The step count is discarded; the call is kept only for its effect through
                     // ref c.
-                    RowAisleSteps(jj, ref c);
+                    StepNeedAt(jj, ref rb, ref rs);
                     foreach (var (crv, pos, cnt) in cellMap[jj])
                     {
                         aisleStepRects.Add(crv);
@@ -369,6 +372,7 @@ namespace Antlion.Logic
                 }
             }
 
+            capped = rs.capped;
             if (capped > 0) warnings.Add($"[HINT] tier {ti + 1}: aisle steps capped at 2 on {capped} tread-aisle(s) — rise per step exceeds the Max Riser Step ({Units.Fmt(maxRiserStep)}) advisory value.");
             if (tierAutoWarn.Count > 0)
                 warnings.Add($"[HINT] tier {ti + 1}: {tierAutoWarn.Count} aisle cell(s) much wider than the aisle width — overlapping custom cells were merged on one tread ({string.Join(", ", tierAutoWarn.Take(6))}{(tierAutoWarn.Count > 6 ? ", …" : "")}). Check the drawn cells there.");

@@ -9,7 +9,7 @@ namespace Antlion.Logic;
 public partial class SeatLogic
 {
     private static double? VomMidArc(
-        (double, double, double, double)? wp, ref VomScope a
+        (double, double, double, double)? wp, ref VomitoryState a
     )
     {
         (double, double, double, double)? ww = wp ?? (a.vomPts.TryGetValue(a.iA, out var c) ? c : ((double, double, double, double)?)null);
@@ -27,7 +27,7 @@ public partial class SeatLogic
         double pos,
         string kind,
         List<(double, double)> prevF,
-        ref FillScope a
+        ref SeatSegmentState a
     )
     {
         var anchor = AnchorAt(a.segsUp, pos, a.ccx, a.ccy);
@@ -41,7 +41,7 @@ public partial class SeatLogic
             return prevF;
         }
 
-        var (x, y, seg, tx, ty, _, _, loc, segLen) = p;
+        var (x, y, seg, tx, ty, _, _, (loc, segLen)) = p;
         // The seat sticks out past its segment's start or end. It is kept only if the clip filter
         // allows crossing on that side, otherwise the previous footprint is returned unchanged.
         if (loc - a.halfW < -Tol || loc + a.halfW > segLen + Tol)
@@ -78,7 +78,7 @@ public partial class SeatLogic
         return rect;
     }
 
-    private static List<Point3d> RingAt(int k, ref RingScope s)
+    private static List<Point3d> RingAt(int k, ref RingGeoState s)
     {
         if (k == 0)
         {
@@ -95,7 +95,7 @@ public partial class SeatLogic
         return s.ringsAll[k - 1];
     }
 
-    private static (double[], double, double)? RingGeoAt(int k, ref RingScope s)
+    private static (double[], double, double)? RingGeoAt(int k, ref RingGeoState s)
     {
         if (s.ringGeo.TryGetValue(k, out var cached))
         {
@@ -126,7 +126,7 @@ public partial class SeatLogic
         return geo;
     }
 
-    private static List<(double, double)> ShrunkRect(int k, double shrink, ref RectScope s)
+    private static List<(double, double)> ShrunkRect(int k, double shrink, ref SeatSizeState s)
     {
         var r = s.c.pendingRects[k];
         return SeatRect(
@@ -144,7 +144,7 @@ public partial class SeatLogic
         return (q.Average(p => p.Item1), q.Average(p => p.Item2));
     }
 
-    private static (double, double, double, double)? NearestRingDir(double x, double y, ref RectScope s)
+    private static (double, double, double, double)? NearestRingDir(double x, double y, ref SeatSizeState s)
     {
         var rings = s.c.ringsAll;
         if (rings == null)
@@ -246,7 +246,7 @@ public partial class SeatLogic
         return Math.Abs(area) * 0.5;
     }
 
-    private static double SplitArea(List<(double, double)> q, (double, double, double, double) ax, ref RectScope s)
+    private static double SplitArea(List<(double, double)> q, (double, double, double, double) ax, ref SeatSizeState s)
     {
         double area = ClippedArea(q, ax.Item1, ax.Item2, ax.Item3, ax.Item4);
         // Returns the smaller of the two pieces on either side of the axis, assuming the full seat
@@ -309,7 +309,7 @@ public partial class SeatLogic
         return merged;
     }
 
-    private static int StepNeedAt(int j, ref TierScope a, ref TierState b)
+    private static int StepNeedAt(int j, ref RowBuildState a, ref RiserState b)
     {
         // Tread indices beyond the last one reuse the last tread's riser data.
         int jc = Math.Min(j, a.nTreadsAll - 1);
@@ -330,7 +330,7 @@ public partial class SeatLogic
         return need;
     }
 
-    private static List<Point3d> TierRingAt(int k, ref TierScope s)
+    private static List<Point3d> TierRingAt(int k, ref RowBuildState s)
     {
         if (k == 0)
         {
@@ -345,7 +345,7 @@ public partial class SeatLogic
         return s.ringsAll[k - 1];
     }
 
-    private static (double[], double, double)? TierRingGeoAt(int k, ref TierScope s, ref TierState st)
+    private static (double[] arcs, double rad, double rs)? TierRingGeoAt(int k, ref RowBuildState s, ref RiserState st)
     {
         if (st.ringGeo.TryGetValue(k, out var cached))
         {
@@ -371,7 +371,7 @@ public partial class SeatLogic
         return geo;
     }
 
-    private static List<(double, double)> UserIntervals(int j, ref TierScope a, ref TierState b)
+    private static List<(double lo, double hi)> UserIntervals(int j, ref RowBuildState a, ref RiserState b)
     {
         if (b.userIv.TryGetValue(j, out var cached))
         {
@@ -417,7 +417,7 @@ public partial class SeatLogic
         return ivs;
     }
 
-    private static List<Point3d> ArcSlice(List<Point3d> ring, double[] va, double tot, double a, double b, ref TierScope c)
+    private static List<Point3d> ArcSlice(List<Point3d> ring, double[] va, double tot, double a, double b, ref RowBuildState c)
     {
         var pts = new List<Point3d>();
         // Closed rings wrap the start arc into [0, tot), so a negative or overlong value still
@@ -458,9 +458,9 @@ public partial class SeatLogic
         double dx0,
         double dy0,
         int jSeg,
-        ref TierScope a,
-        ref ProjScope b,
-        ref ArcScope c
+        ref RowBuildState a,
+        ref RingScratch b,
+        ref ArcScratch c
     )
     {
         // Tries both normal directions first. Within each direction it tries the nearest
@@ -548,7 +548,7 @@ public partial class SeatLogic
             return segI == s || segAt != null && segAt.ContainsValue(s);
         }
 
-        public (double, double) PosAt(int j)
+        public (double cx, double cy) PosAt(int j)
         {
             if (at == null || !at.TryGetValue(j, out var b))
             {
@@ -776,12 +776,12 @@ public partial class SeatLogic
         }
     }
 
-    private sealed partial class WcGrid
+    private sealed partial class SeatGridScope
     {
         public List<Point3d> front;
         public List<List<Point3d>> ringsAll;
         public int nRef;
-        public List<(double, double, double, double, List<(double, double)>, int)> wcBB;
+        public List<(double minX, double minY, double maxX, double maxY, List<(double, double)> poly, int k)> wcBB;
         public double wcCell;
         public Dictionary<long, List<int>> wcGrid;
         public double seatW;

@@ -45,10 +45,11 @@ public partial class SeatLogic {
 			ringsAll = new() };
 		for (int u = 0; u < nRings; u++)
 			bt.ringsAll.Add(PolylinePts(seatCurves[u + 1]));
-		bt.isVomJ = IsVomJ;
+		var tw = new TreadWindow { aisleOnly = aisleOnly, startTread = startTread, endTread = endTread, bt = bt, ringDec = ringDec };
+		bt.isVomJ = tw.InTreads;
 		bt.vArc = new double[nSeg + 1];
 		for (int i = 0; i < nSeg; i++) {
-			var g = SegGeom(bt.ring, i);
+			(double ax, double ay, double ux, double uy, double L)? g = SegGeom(bt.ring, i);
 			// vArc is cumulative arc length: vArc[i] is where segment i starts, vArc[nSeg] the
 			// total; a null segment adds zero.
 			bt.vArc[i + 1] = bt.vArc[i] + (g?.L ?? 0);
@@ -65,10 +66,10 @@ public partial class SeatLogic {
 			// does.
 			for (int k = 0; k < li.Count && k < rects.Count; k++)
 				if (li[k] == seg) { bt.rectOf[v] = rects[k]; break; }
-			var g = SegGeom(bt.ring, seg); // zero-length source segment: not movable
+			(double ax, double ay, double ux, double uy, double L)? g = SegGeom(bt.ring, seg); // zero-length source segment: not movable
 			if (g == null) { bt.movable[v] = false; bt.curveAdj[v] = true; continue; }
 			bt.sdx[v] = g.Value.ux; bt.sdy[v] = g.Value.uy;
-			if (!bt.vomPtsIn.TryGetValue(seg, out var wp)) {
+			if (!bt.vomPtsIn.TryGetValue(seg, out (double sx, double sy, double ex, double ey) wp)) {
 				// No resolvable vomitory rectangle: the seat keeps its original arc position and is not movable.
 				double mid = bt.vArc[seg] + g.Value.L * 0.5;
 				// All four bounds collapse to the midpoint, so EvalCandidate accepts only d = 0
@@ -80,7 +81,7 @@ public partial class SeatLogic {
 			}
 			bt.hasWp[v] = true; bt.wpCur[v] = wp;
 			var ab = VomArcBounds(wp, g.Value.ax, g.Value.ay, g.Value.ux, g.Value.uy);
-			double alo0 = ab.lo, ahi0 = ab.hi;
+			double alo0 = ab.loD, ahi0 = ab.hiD;
 			// Rect coverage on the source segment: bt.lo0/hi0 are the rect's arc bounds; bt.aLo/aHi the free range.
 			bt.lo0[v] = bt.vArc[seg] + alo0; bt.hi0[v] = bt.vArc[seg] + ahi0;
 			bt.mx[v] = (wp.sx + wp.ex) * 0.5; bt.my[v] = (wp.sy + wp.ey) * 0.5; // the rect's own drawn span midpoint
@@ -101,15 +102,15 @@ public partial class SeatLogic {
 				// On an open ring the last segment has no successor; on a closed ring it wraps to
 				// segment 0.
 				int nx = s + 1; if (nx >= nSeg) { if (!isClosed) break; nx = 0; }
-				if (SegBreak(s, nx)) { if (!BIsRad(bt, nx)) break; bt.curveAdj[v] = true; break; }
-				var nt = SegGeom(bt.ring, nx); if (nt == null) break;
+				if (tw.IsBreak(s, nx)) { if (!BIsRad(bt, nx)) break; bt.curveAdj[v] = true; break; }
+				(double ax, double ay, double ux, double uy, double L)? nt = SegGeom(bt.ring, nx); if (nt == null) break;
 				bt.aHi[v] += nt.Value.L; s = nx;
 			}
 			s = seg;
 			for (int sL = 0; sL < nSeg - 1 && bt.lo0[v] - bt.aLo[v] < ModeBMoveMax + seatW; sL++) {
 				int nx = s - 1; if (nx < 0) { if (!isClosed) break; nx = nSeg - 1; }
-				if (SegBreak(nx, s)) { if (!BIsRad(bt, nx)) break; bt.curveAdj[v] = true; break; }
-				var nt = SegGeom(bt.ring, nx); if (nt == null) break;
+				if (tw.IsBreak(nx, s)) { if (!BIsRad(bt, nx)) break; bt.curveAdj[v] = true; break; }
+				(double ax, double ay, double ux, double uy, double L)? nt = SegGeom(bt.ring, nx); if (nt == null) break;
 				bt.aLo[v] -= nt.Value.L; s = nx;
 			}
 		}
@@ -366,7 +367,7 @@ public partial class SeatLogic {
 
 	// Point on a ring at an arc position (wrapped on a closed ring, clamped on an open one): position, tangent and the
 	// negated field-side direction. Null for a degenerate ring or segment.
-	private static (double, double, double, double, double, double)? RingPointAt(List<Point3d> ring, double[] vArcR, int nSeg, bool closed, double ccx, double ccy, double arcPos, List<Point3d> upRef = null) {
+	private static (double px, double py, double ux, double uy, double nx, double ny)? RingPointAt(List<Point3d> ring, double[] vArcR, int nSeg, bool closed, double ccx, double ccy, double arcPos, List<Point3d> upRef = null) {
 		double total = vArcR[nSeg];
 		if (total < 1e-9)
 			return null;
@@ -375,7 +376,7 @@ public partial class SeatLogic {
 		else
 			arcPos = Math.Max(0, Math.Min(total, arcPos));
 		int seg = SegIndexAtArc(vArcR, nSeg, arcPos);
-		var g = SegGeom(ring, seg);
+		(double ax, double ay, double ux, double uy, double L)? g = SegGeom(ring, seg);
 		if (g == null)
 			return null;
 		double off = arcPos - vArcR[seg];

@@ -311,8 +311,8 @@ namespace Antlion.Logic
                 var sec002 = new Section002Logic();
                 var chain = sec002.RunSection002(
                     res.tread_lines, fieldInfo, focalWorld, outlinePolyline,
-                    eyeHLocal: eyeH, eyeVLocal: eyeV, eyeDistLocal: null,
-                    slabThicknessLocal: slabT, autoMinEye: true);
+                    eyeH: eyeH, eyeV: eyeV, firstTreadHeight: null,
+                    slabTIn: slabT, positionsFinal: true);
                 perfSecTicks += perfSec2.ElapsedTicks;
                 warnings.AddRange(chain.Item7);
                 isoLines.AddRange(chain.Item3);         // A,B point pairs for section 003

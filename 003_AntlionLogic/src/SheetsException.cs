@@ -1,6 +1,7 @@
 namespace Antlion.Logic;
 
 // Sheets errors are tagged, not string-matched - the wording is allowed to change.
+#if false // the enum is built from SheetsFailure.cs, the set its callers use
 public enum SheetsFailure
 {
     /// <summary>
@@ -10,6 +11,7 @@ public enum SheetsFailure
     Unknown = 0, NeedsSignIn = 1, Dns = 2, Unauthorized, Forbidden, NotFound, RateLimited,
     Timeout, ServerError, BadRequest, Tls, Proxy, Local, Precondition,
 }
+#endif
 
 public class SheetsException : Exception
 {

@@ -218,7 +218,7 @@ namespace Antlion.Logic
             SheetGrid.RowRole[] roles = SheetGrid.RowRolesOf(page, grid);
             for (int row = 0; row < roles.Length; row++)
             {
-                if (roles[row] == SheetGrid.RowRole.None)
+                if (roles[row] == SheetGrid.RowRole.Body)
                 {
                     continue;
                 }

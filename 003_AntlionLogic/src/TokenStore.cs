@@ -1,4 +1,4 @@
-using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 
 namespace Antlion.Logic;
 
@@ -42,47 +42,11 @@ public static class TokenStore
         try { if (File.Exists(Path)) File.Delete(Path); } catch { }
     }
 
-    [DllImport("crypt32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-    private static extern bool CryptProtectData(ref DataBlob pDataIn, string szDataDescr,
-        IntPtr pOptionalEntropy, IntPtr pvReserved, IntPtr pPromptStruct, int dwFlags, out DataBlob pDataOut);
-
-    [DllImport("crypt32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-    private static extern bool CryptUnprotectData(ref DataBlob pDataIn, IntPtr ppszDataDescr,
-        IntPtr pOptionalEntropy, IntPtr pvReserved, IntPtr pPromptStruct, int dwFlags, out DataBlob pDataOut);
-
-    [DllImport("kernel32.dll")]
-    private static extern IntPtr LocalFree(IntPtr hMem);
-
-    private const int CRYPTPROTECT_UI_FORBIDDEN = 0x1;   // a headless run must never block on a prompt
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct DataBlob { public int cbData; public IntPtr pbData; }
-
     /// <summary>
     /// protect true encrypts and false decrypts, both scoped to the current user with no extra
-    /// entropy.
+    /// entropy. ProtectedData is DPAPI on Windows; Mono serves it on Linux, where crypt32.dll is absent.
     /// </summary>
-    private static byte[] Dpapi(byte[] input, bool protect)
-    {
-        var @in = new DataBlob { cbData = input.Length, pbData = Marshal.AllocHGlobal(input.Length) };
-        var @out = new DataBlob();
-        try
-        {
-            Marshal.Copy(input, 0, @in.pbData, input.Length);
-            var ok = protect
-                ? CryptProtectData(ref @in, "Antlion Google refresh token", IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, CRYPTPROTECT_UI_FORBIDDEN, out @out)
-                : CryptUnprotectData(ref @in, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, CRYPTPROTECT_UI_FORBIDDEN, out @out);
-            if (!ok) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
-            // The output buffer is allocated by DPAPI and is freed with LocalFree, not
-            // FreeHGlobal.
-            var result = new byte[@out.cbData];
-            Marshal.Copy(@out.pbData, result, 0, @out.cbData);
-            return result;
-        }
-        finally
-        {
-            Marshal.FreeHGlobal(@in.pbData);
-            if (@out.pbData != IntPtr.Zero) LocalFree(@out.pbData);
-        }
-    }
+    private static byte[] Dpapi(byte[] input, bool protect) => protect
+        ? ProtectedData.Protect(input, null, DataProtectionScope.CurrentUser)
+        : ProtectedData.Unprotect(input, null, DataProtectionScope.CurrentUser);
 }

@@ -116,7 +116,7 @@ internal static class XlsxComWriter
     // A non-zero HRESULT from either call means no running Excel is reachable. Write turns the
     // null into a user-facing error.
     if (CLSIDFromProgID("Excel.Application", out clsid) != 0) return null;
-    if (GetActiveObject(ref clsid, nint.Zero, out object obj) != 0) return null;
+    if (GetActiveObject(ref clsid, IntPtr.Zero, out object obj) != 0) return null;
     return obj;
   }
 

@@ -370,7 +370,15 @@ namespace Rhino.Geometry
         }
         public PointContainment Contains(Point3d p) => TryGetPlane(out var pl) ? Contains(p, pl, RhinoMath.SqrtEpsilon) : PointContainment.Unset;
 
-        public Curve[] DuplicateSegments() => Segs.Count <= 1 ? new[] { DuplicateCurve() } : Segs.Select(s => Piece(new[] { s })).ToArray();
+        /// <summary>One curve per piece; a NURBS curve of degree 2 breaks only at its kinks.</summary>
+        public Curve[] DuplicateSegments()
+        {
+            if (Segs.Count <= 1) return new[] { DuplicateCurve() };
+            if (!(this is NurbsCurve) || Degree < 2) return Segs.Select(s => Piece(new[] { s })).ToArray();
+            var ks = new List<double> { Domain.T0 };
+            while (GetNextDiscontinuity(Continuity.G1_continuous, ks[ks.Count - 1], Domain.T1, out var k)) ks.Add(k);
+            ks.Add(Domain.T1); return ks.Zip(ks.Skip(1), (a, b) => Trim(a, b)).ToArray();
+        }
         internal static Curve Piece(IList<Seg> segs)
         {
             if (segs.Count == 1 && !segs[0].IsArc) return new LineCurve(segs[0].Line, segs[0].T0, segs[0].T1);

@@ -168,12 +168,13 @@ namespace Rhino.Geometry
     {
         public Plane Plane; public double Radius1, Radius2;
         public Ellipse(Plane plane, double radius1, double radius2) { Plane = plane; Radius1 = radius1; Radius2 = radius2; }
-        /// <summary>Plain: the ellipse as a closed chain of 256 straight pieces over the angle domain [0, 2π] (no NURBS fitting).</summary>
+        /// <summary>Plain: the ellipse as a closed chain of 256 arcs, each through three of its points, over the angle domain [0, 2π]
+        /// (no NURBS fitting), so its curvature follows the ellipse's.</summary>
         public NurbsCurve ToNurbsCurve()
         {
             const int n = 256; var c = new NurbsCurve(); var pl = Plane; double r1 = Radius1, r2 = Radius2;
-            Point3d P(int i) => i % n == 0 ? pl.PointAt(r1, 0) : pl.PointAt(r1 * Math.Cos(2 * Math.PI * i / n), r2 * Math.Sin(2 * Math.PI * i / n));
-            for (int i = 0; i < n; i++) c.Segs.Add(Seg.Of(new Line(P(i), P(i + 1)), 2 * Math.PI * i / n, 2 * Math.PI * (i + 1) / n));
+            Point3d P(double i) => i % n == 0 ? pl.PointAt(r1, 0) : pl.PointAt(r1 * Math.Cos(2 * Math.PI * i / n), r2 * Math.Sin(2 * Math.PI * i / n));
+            for (int i = 0; i < n; i++) c.Segs.Add(Seg.Of(new Arc(P(i), P(i + 0.5), P(i + 1)), 2 * Math.PI * i / n, 2 * Math.PI * (i + 1) / n));
             return c;
         }
     }

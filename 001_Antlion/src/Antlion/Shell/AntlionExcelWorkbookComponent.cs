@@ -105,7 +105,7 @@ public class AntlionExcelWorkbookComponent : AntlionComponent
     void StartRun(string folder, string fileName, FieldInfo? field, Point3d? focal, Curve? outline)
     {
         // Cleared per run, so the messages shown describe only the latest press.
-        _warnings.Clear();
+        while (_warnings.TryDequeue(out _)) { }
         if (folder.Length == 0) { _warnings.Enqueue(Warn("ERROR", "EW001", "Give the project folder, e.g. C:\\project. The workbook is made inside it.")); return; }
         if (!Path.IsPathRooted(folder)) { _warnings.Enqueue(Warn("ERROR", "EW002", "That is not a full path. Include the drive letter, e.g. C:\\project.")); return; }
         // The folder must already exist - it is not created for you (EW004). The
@@ -117,9 +117,9 @@ public class AntlionExcelWorkbookComponent : AntlionComponent
         // "stadium.xlsx" becomes "stadium", so the extension is never doubled; a name of just
         // ".xlsx" becomes empty and falls back to the folder name.
         if (ws.EndsWith(".xlsx", StringComparison.OrdinalIgnoreCase)) ws = ws[..^5].Trim();
-        // TrimEndingDirectorySeparator turns "C:\project\" into "C:\project" so GetFileName gives
+        // Trimming the ending separator turns "C:\project\" into "C:\project" so GetFileName gives
         // "project" instead of an empty string. For "C:\" it stays empty, which EW020 catches.
-        if (ws.Length == 0) ws = Path.GetFileName(Path.TrimEndingDirectorySeparator(folder));
+        if (ws.Length == 0) ws = Path.GetFileName(folder.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
         if (ws.Length == 0) { _warnings.Enqueue(Warn("ERROR", "EW020", "That is a drive root, so there is no folder name to use. Give a File Name or use a project folder.")); return; }
         // Checked after the fallback, so a folder-derived name is validated too.
         if (ws.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) { _warnings.Enqueue(Warn("ERROR", "EW022", $"That file name has characters Windows does not allow in file names: {ws}")); return; }
@@ -304,7 +304,7 @@ public class AntlionExcelWorkbookComponent : AntlionComponent
         // migrated.
         var book = _book; var backend = book is null ? null : SheetBackends.For(book);
         if (book is null || backend is null) return;
-        _busy = true; _phase = "migrating"; _warnings.Clear();
+        _busy = true; _phase = "migrating"; while (_warnings.TryDequeue(out _)) { }
         _ = Task.Run(async () =>
         {
             try

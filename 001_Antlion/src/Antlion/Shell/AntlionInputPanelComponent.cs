@@ -124,7 +124,7 @@ public class AntlionInputPanelComponent : AntlionComponent
     /// <summary>
     /// The panel follows the ports' own order. Only ports with a widget are drawn.
     /// </summary>
-    internal static IEnumerable<PortDesc> Drawn(CompDesc c) => c.Inputs.Where(p => p.Widget != PortWidget.None).OrderBy(p => p.Index);
+    internal static IEnumerable<PortDesc> Drawn(CompDesc c) => c.Inputs.Where(p => p.Widget != PortWidget.Wire).OrderBy(p => p.Index);
 
     internal static string Key(PortDesc p, int tier) => p.Name + "#" + tier;
 
@@ -222,7 +222,7 @@ public class AntlionInputPanelComponent : AntlionComponent
     internal static bool UsesTiers(CompDesc c)
     {
         foreach (var p in c.Inputs)
-            if (p.IsList && p.Widget != PortWidget.None && (p.Card == PortCard.Lockstep || p.Card == PortCard.Gap)) return true;
+            if (p.IsList && p.Widget != PortWidget.Wire && (p.Card == PortCard.Tier || p.Card == PortCard.Gap)) return true;
         return false;
     }
 
@@ -589,7 +589,7 @@ public class AntlionInputPanelComponent : AntlionComponent
             float dx = e.CanvasLocation.X - _dragX;
             // Under 3 units of movement the press still counts as a click. The undo event is
             // recorded once, at the first real move, so a whole drag undoes in one step.
-            if (!_dragMoved && MathF.Abs(dx) < DragSlop) return GH_ObjectResponse.Handled;
+            if (!_dragMoved && Math.Abs(dx) < DragSlop) return GH_ObjectResponse.Handled;
             if (!_dragMoved) Owner.RecordUndoEvent("Antlion panel value");
             _dragMoved = true;
             double span = _dragHi - _dragLo;
@@ -812,7 +812,7 @@ public class AntlionInputPanelComponent : AntlionComponent
             {
                 var cap = c;
                 GH_DocumentObject.Menu_AppendItem(sub.DropDown, c.Display, (_, _) => PickTarget(cap),
-                    enabled: true, @checked: c.Guid == _targetGuid).ToolTipText = $"{c.Inputs.Count(p => p.Widget != PortWidget.None)} values";
+                    enabled: true, @checked: c.Guid == _targetGuid).ToolTipText = $"{c.Inputs.Count(p => p.Widget != PortWidget.Wire)} values";
             }
         }
 

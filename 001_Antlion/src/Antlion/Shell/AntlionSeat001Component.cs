@@ -207,11 +207,11 @@ namespace Antlion.Shell
 
                 // The axis is attached to the run's result before the open-end offset is applied,
                 // so both the offset step and the Seat Result output carry it.
-                run.Rest.Rest.Item4.axis = axisVal;
+                run.wc.output.Item4.axis = axisVal;
 
                 var offsetWarnings = new List<string>();
                 var offsetDbg = new List<string>();
-                var grace = CutGraceLogic.ApplyOpenEndOffset(run.Rest.Rest.Item4, openEndOffsetMm, endAisle, offsetWarnings, offsetDbg);
+                var grace = CutGraceLogic.ApplyOpenEndOffset(run.wc.output.Item4, openEndOffsetMm, endAisle, offsetWarnings, offsetDbg);
                 SeatResult sr = grace.Item1;
                 string offsetLine = grace.Item2;
                 bool hasOffset = offsetLine.Length > 0; // an empty line means nothing was moved.
@@ -238,7 +238,7 @@ namespace Antlion.Shell
                 else
                 {
                     SetOut("Seat Rects", TierTree.Curves(run.Item2, run.Item3, tierCount));
-                    var poorFlags0 = run.Rest.Rest.Item4.seat_poor;
+                    var poorFlags0 = run.wc.output.Item4.seat_poor;
                     var goodSeatIds = new List<int>();
                     var poorSeatIds = new List<int>();
                     // Only indices present in both the rect list and the tier list are split, so a
@@ -255,12 +255,12 @@ namespace Antlion.Shell
                     // ids come from the split above. The two stay paired only if the run orders
                     // those lists the same way as the flags.
                     SetOut("Good Seat Rects", TierTree.Curves(run.Item7, goodSeatIds, tierCount));
-                    SetOut("Poor Seat Rects", TierTree.Curves(run.Rest.Item1, poorSeatIds, tierCount));
-                    SetOut("Vom Rects", TierTree.Curves(run.Rest.Item2, run.Rest.Item3, tierCount));
-                    SetOut("Vom Shifts", TierTree.Numbers(run.Rest.Item4, run.Rest.Item3, tierCount));
-                    SetOut("Aisles", TierTree.Curves(run.Rest.Item5, run.Rest.Item6, tierCount));
-                    SetOut("Wheelchair Platforms", TierTree.Curves(run.Rest.Item7, run.Rest.Rest.Item1, tierCount));
-                    SetOut("Wheelchair Units", TierTree.Curves(run.Rest.Rest.Item2, run.Rest.Rest.Item3, tierCount));
+                    SetOut("Poor Seat Rects", TierTree.Curves(run.wc.Item1, poorSeatIds, tierCount));
+                    SetOut("Vom Rects", TierTree.Curves(run.wc.Item2, run.wc.Item3, tierCount));
+                    SetOut("Vom Shifts", TierTree.Numbers(run.wc.Item4, run.wc.Item3, tierCount));
+                    SetOut("Aisles", TierTree.Curves(run.wc.Item5, run.wc.Item6, tierCount));
+                    SetOut("Wheelchair Platforms", TierTree.Curves(run.wc.Item7, run.wc.output.Item1, tierCount));
+                    SetOut("Wheelchair Units", TierTree.Curves(run.wc.output.Item2, run.wc.output.Item3, tierCount));
                 }
 
                 // Warnings are surfaced in this order: the logic's warnings, the offset warnings,
@@ -280,7 +280,7 @@ namespace Antlion.Shell
                 // The seat count comes from the result after the offset, with the offset summary
                 // added when something moved.
                 autoCheckW = sr.seat_planes.Count + (hasOffset ? " | " + offsetLine : "");
-                perf = run.Rest.Rest.Item5 + " wrap=" + (((System.Diagnostics.Stopwatch.GetTimestamp() - pwT0) * 1000.0) / System.Diagnostics.Stopwatch.Frequency).ToString("F0");
+                perf = run.wc.output.Item5 + " wrap=" + (((System.Diagnostics.Stopwatch.GetTimestamp() - pwT0) * 1000.0) / System.Diagnostics.Stopwatch.Frequency).ToString("F0");
             }
             catch (Exception ex)
             {

@@ -162,7 +162,7 @@ namespace Antlion.Shell
         try
         {
           (gh_sections, gh_railSections, gh_profileCurves, gh_closedProfiles, gh_eyes, gh_guides, gh_wheelchairProfiles,
-           gh_pipeLog, gh_warnings) =
+           (gh_pipeLog, gh_warnings)) =
             Section003Logic.RunSection003(gh_book, gh_field, gh_focal, gh_baseline, gh_st);
         }
         catch (Exception ex) { excType = ex.GetType().Name + ": " + ex.Message;

@@ -124,7 +124,7 @@ public class AntlionTableInComponent : AntlionComponent
     {
         // Clearing happens on the press, before validation, so an early return leaves only its own
         // error in the queue.
-        _warnings.Clear();
+        while (_warnings.TryDequeue(out _)) { }
         if (book == null || string.IsNullOrEmpty(book.id))
         {
             _warnings.Enqueue(Warn("ERROR", "TI001", "No workbook. Wire Book from Excel Workbook or Google Workbook."));

@@ -144,7 +144,7 @@ namespace Antlion.Shell {
         private void StartWrite(SheetSource book, List<object> results) {
             // Each press starts a fresh list of messages, so warnings from an earlier write do not
             // show up with this one.
-            _warnings.Clear();
+            while (_warnings.TryDequeue(out _)) { }
             _skipped = false;
 
             if (book == null || string.IsNullOrEmpty(book.id)) {
@@ -316,7 +316,7 @@ namespace Antlion.Shell {
                     // writes. This resets the check only and does not send anything.
                     _sentHash = "";
                     _sentBook = "";
-                    _warnings.Clear();
+                    while (_warnings.TryDequeue(out var _)) { }
                     _warnings.Enqueue(Warn("HINT", "TO013",
                         "The unchanged check was cleared. Press run to write again."));
                     ExpireSolution(true);

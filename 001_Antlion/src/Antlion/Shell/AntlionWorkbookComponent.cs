@@ -189,7 +189,7 @@ public class AntlionWorkbookComponent : AntlionComponent
     {
         // Each press starts from an empty warning list, so the output only shows messages from
         // this attempt.
-        _warnings.Clear();
+        while (_warnings.TryDequeue(out _)) { }
 
         // Unknown modes never touch the network.
         if (action != ActionConnect && action != ActionSignIn && action != ActionNewWorkbook)
@@ -341,7 +341,7 @@ public class AntlionWorkbookComponent : AntlionComponent
                     SheetBook attached;
                     try
                     {
-                        attached = await backend.ReadPagesAsync(handle, new[] { "_SCHEMA" })
+                        attached = await backend.ReadPagesAsync(handle, new[] { "_SCHEMA" }, CancellationToken.None)
                             .ConfigureAwait(false);
                     }
                     catch (Exception e)
@@ -387,7 +387,7 @@ public class AntlionWorkbookComponent : AntlionComponent
                     {
                         try
                         {
-                            await backend.WriteBlocksAsync(_book, new[] { geoBlock }).ConfigureAwait(false);
+                            await backend.WriteBlocksAsync(_book, new[] { geoBlock }, CancellationToken.None).ConfigureAwait(false);
                             _geoState = "refreshed";
                             _warnings.Enqueue(Warn("INFO", "TW015", "Refreshed the focal-to-start-line reference (_GEO)."));
                         }
@@ -406,7 +406,7 @@ public class AntlionWorkbookComponent : AntlionComponent
                             // written at creation.
                             var seedProject = string.IsNullOrEmpty(_book.project_id) ? projectId : _book.project_id;
                             var filled = await backend.FillEmptySeedPagesAsync(
-                                    _book, SheetTemplate.Seed(seedProject, version))
+                                    _book, SheetTemplate.Seed(seedProject, version), CancellationToken.None)
                                 .ConfigureAwait(false);
                             if (filled.Count > 0)
                             {
@@ -435,12 +435,12 @@ public class AntlionWorkbookComponent : AntlionComponent
                     // A failure here goes to the outer catch and leaves _book unchanged. Later
                     // steps each catch their own errors, so once the book exists it is always
                     // adopted.
-                    SheetSource source = await backend.CreateWorkbookAsync(title, SheetTemplate.Pages, projectId)
+                    SheetSource source = await backend.CreateWorkbookAsync(title, SheetTemplate.Pages, projectId, CancellationToken.None)
                         .ConfigureAwait(false);
                     try
                     {
                         // Fill the template's input pages with their seed rows.
-                        var seed = await backend.SeedInputPagesAsync(source, SheetTemplate.Seed(projectId, version)).ConfigureAwait(false);
+                        var seed = await backend.SeedInputPagesAsync(source, SheetTemplate.Seed(projectId, version), CancellationToken.None).ConfigureAwait(false);
                         _warnings.Enqueue(Warn("INFO", "TW010", $"Seeded {seed.RowsWritten} template rows."));
                     }
                     catch (Exception e)
@@ -451,7 +451,7 @@ public class AntlionWorkbookComponent : AntlionComponent
                     }
 
                     // Non-fatal: the workbook and the seed stay good even if formatting fails.
-                    try { await backend.ApplyFormatAsync(source).ConfigureAwait(false); }
+                    try { await backend.ApplyFormatAsync(source, CancellationToken.None).ConfigureAwait(false); }
                     catch (Exception e)
                     {
                         _warnings.Enqueue(Warn("HINT", "TW013", $"The workbook was created but could not be color-coded: {SheetMessages.Explain(e)}"));
@@ -462,7 +462,7 @@ public class AntlionWorkbookComponent : AntlionComponent
                     {
                         try
                         {
-                            await backend.WriteBlocksAsync(source, new[] { geoBlock }).ConfigureAwait(false);
+                            await backend.WriteBlocksAsync(source, new[] { geoBlock }, CancellationToken.None).ConfigureAwait(false);
                             _geoState = "seeded";
                             _warnings.Enqueue(Warn("INFO", "TW033", "Seeded the focal-to-start-line reference (_GEO)."));
                         }
@@ -578,7 +578,7 @@ public class AntlionWorkbookComponent : AntlionComponent
             delegate
             {
                 GoogleAuth.SignOut();
-                _warnings.Clear();
+                while (_warnings.TryDequeue(out _)) { }
                 _warnings.Enqueue(Warn("HINT", "TW012", "Signed out. To sign in again, set Action Mode to SIGN_IN and press Run - you can choose a different Google account."));
                 ExpireSolution(true);
             },
@@ -604,12 +604,12 @@ public class AntlionWorkbookComponent : AntlionComponent
         _busy = true;
         _phase = "migrating";
         _busyNote = "Bringing the workbook up to date…";
-        _warnings.Clear();
+        while (_warnings.TryDequeue(out _)) { }
         _ = Task.Run(async () =>
         {
             try
             {
-                var r = await backend.MigrateAsync(book).ConfigureAwait(false);
+                var r = await backend.MigrateAsync(book, CancellationToken.None).ConfigureAwait(false);
                 // Only a changed migration bumps the stored version. The saved file then records
                 // the new schema on the next Write.
                 if (r.Changed) book.schema_version = r.ToVersion;

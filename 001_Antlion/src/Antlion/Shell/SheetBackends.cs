@@ -113,6 +113,6 @@ namespace Antlion.Shell
         // Expired, revoked, or no remembered grant: the caller SHOULD sign in again and retry.
         // Everything else is not fixable by re-signing.
         internal static bool NeedsSignIn(System.Exception e) => e is SheetsException se
-            && (se.Kind == SheetsFailure.Unauthorised || se.Kind == SheetsFailure.AuthFailed);
+            && (se.Kind == SheetsFailure.Unauthorized || se.Kind == SheetsFailure.NeedsSignIn);
     }
 }

@@ -5,7 +5,9 @@ namespace SynoFen.Licensing
   internal static class Ids
   {
     public const string Env = "live";
-    public const string ApiBase = "https://api.polar.sh";
+    // The service's one setting: ANTLION_LICENSE_API (no trailing slash) points it elsewhere,
+    // e.g. the licence-service stand-in on 127.0.0.1; LicenseConfig.ApiHost reads it too.
+    public static string ApiBase => Environment.GetEnvironmentVariable("ANTLION_LICENSE_API") ?? "https://api.polar.sh";
     public const string OrganizationId = "YOUR_POLAR_ORGANIZATION_ID";
     public const string PortalUrl = "https://polar.sh/synofen/portal";
 

@@ -51,7 +51,7 @@ namespace SynoFen.Licensing
         /// <summary>Full path of the cache file.</summary>
         public static string CachePath => Path.Combine(CacheDirectory, CacheFileName);
 
-        /// <summary>The license service (Polar Customer Portal endpoints).</summary>
-        public static Uri ApiHost => new Uri("https://api.polar.sh");
+        /// <summary>The license service (Polar Customer Portal endpoints), as set in <see cref="Ids.ApiBase"/>.</summary>
+        public static Uri ApiHost => new Uri(Ids.ApiBase);
     }
 }
