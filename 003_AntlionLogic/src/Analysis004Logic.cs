@@ -1915,7 +1915,7 @@ namespace Antlion.Logic
             private bool Window(int i, in CmapCommon.Sight s, Point3d eye, double latTol, out double tau)
             {
                 tau = 0.0;
-                var ea = _a[i] - eye, eb = _b[i] - eye;
+                Vector3d ea = _a[i] - eye, eb = _b[i] - eye;
                 double dA = ea * s.dir, dB = eb * s.dir, uA = ea * s.lat, uB = eb * s.lat;
                 double t0 = 0.0, t1 = 1.0, du = dB - dA;
                 double lo = CmapCommon.GeomTol, hi = s.D - CmapCommon.GeomTol;

@@ -2402,7 +2402,7 @@ namespace Antlion.Logic
                     nBoolExc = splitStats.nExc;
                     // The cache keeps this same pieces dictionary. Later steps and later runs must
                     // only read it.
-                    _splitCache.AddOrUpdate(brd, new SplitCache
+                    _splitCache.Remove(brd); _splitCache.Add(brd, new SplitCache
                     {
                         key = key,
                         pieces = pieces,

@@ -34,10 +34,10 @@ namespace Antlion.Logic
             {
                 // No crossing at all: all on one side, unless out of domain.
                 int step = Math.Max(1, (ring.Count - 1) / 16);
-                for (int i = 0; i < ring.Count; i += step) { var sd = SideOf(c, ring[i].X, ring[i].Y); if (!sd.domain) r.missOutside++; else if (sd.rem != keepSide) r.missRemoved++; else r.missKeep++; }
+                for (int i = 0; i < ring.Count; i += step) { var sd = SideOf(c, ring[i].X, ring[i].Y); if (!sd.ok) r.missOutside++; else if (sd.left != keepSide) r.missRemoved++; else r.missKeep++; }
                 return r;
             }
-            r.segFrom = hits.Min(h => h.i); r.segTo = hits.Max(h => h.i);
+            r.segFrom = hits.Min(h => h.seg); r.segTo = hits.Max(h => h.seg);
 
             // A closed ring crossed only once (a tangent touch) is kept as it is:
             // a real split needs two or more crossings.
@@ -57,14 +57,14 @@ namespace Antlion.Logic
                 double s = 0;
                 // Arcs no longer than Tol between close crossings are skipped, but the start still
                 // moves to the crossing.
-                foreach (var h in hits) { if (h.p - s > Antlion.Logic.SeatLogic.Tol) iv.Add((s, h.p)); s = h.p; }
+                foreach (var h in hits) { if (h.arc - s > Antlion.Logic.SeatLogic.Tol) iv.Add((s, h.arc)); s = h.arc; }
                 if (total - s > Antlion.Logic.SeatLogic.Tol) iv.Add((s, total));
             }
             else
             {
                 for (int i = 0; i < hits.Count; i++)
                 {
-                    double a0 = hits[i].p; double a1 = hits[(i + 1) % hits.Count].p;
+                    double a0 = hits[i].arc; double a1 = hits[(i + 1) % hits.Count].arc;
                     // The last arc wraps from the last crossing back to the first, so its end is
                     // shifted by total to stay above its start, e.g. hits at 8 and 2 on a ring of
                     // 10 give (8,12).
@@ -78,7 +78,7 @@ namespace Antlion.Logic
                 var sd = SideOf(c, mid.X, mid.Y);
                 // Midpoints closer than CornerTouchTol to the curve count as kept, so an arc that
                 // only grazes the curve at a corner is not removed.
-                remPiece[i] = sd.domain && sd.rem != keepSide && sd.rt > CornerTouchTol;
+                remPiece[i] = sd.ok && sd.left != keepSide && sd.dist > CornerTouchTol;
                 if (remPiece[i]) { anyRemPiece = true; r.nRmv++; }
             }
             r.nPieces = iv.Count;
@@ -140,13 +140,13 @@ namespace Antlion.Logic
             { double rot=0; if (closed) { bool ok=false; foreach (var (r0,r1) in norm) { var e=(r1 % total + Antlion.Logic.SeatLogic.Tol*2)%total; if (!norm.Any(c=>c.p0<=e && c.p1>e)) { rot=e; ok=true; break; } }
                 // If every arc end falls inside another interval, the intervals cover the whole
                 // ring with no gap, so the result is full.
-                if (!ok) { full = true; return new List<(double,double)> { (0,total) }; } norm = norm.Select(c => (SeatLogic.Mod(c.p0-rot,total), SeatLogic.Mod(c.p1-rot,total))).ToList(); }
+                if (!ok) { full = true; return new List<(double,double)> { (0,total) }; } norm = norm.Select(c => (Mod(c.p0-rot,total), Mod(c.p1-rot,total))).ToList(); }
             norm.Sort((a,b)=>a.p0.CompareTo(b.p0));
             var merged=new List<(double p0,double p1)>();
             foreach (var (p0,p1) in norm) if (merged.Count>0 && p0<=merged[merged.Count-1].p1+Tol) merged[merged.Count-1]=(merged[merged.Count-1].p0, Math.Max(merged[merged.Count-1].p1,p1)); else merged.Add((p0,p1));
             // Rotating back can leave an end below its start when an arc straddles 0; callers get
             // arcs in ring positions, not sorted unwrapped spans.
-            if (closed && rot!=0) merged = merged.Select(c=>(SeatLogic.Mod(c.p0+rot,total), SeatLogic.Mod(c.p1+rot,total))).ToList();
+            if (closed && rot!=0) merged = merged.Select(c=>(Mod(c.p0+rot,total), Mod(c.p1+rot,total))).ToList();
             return merged; }
         }
 
@@ -246,12 +246,12 @@ namespace Antlion.Logic
                 var all = sr.aisle_axes.Where(a => a.tier_index == axisTierUsed).ToList();
                 // With a front ring for that tier, axes are ordered along it; otherwise by
                 // seg_index.
-                if (frontOf.TryGetValue(axisTierUsed, out var fA)) all = all.OrderBy(a => ArcPos(fA.fp, fA.cum, a.ax, a.ay).ap).ToList(); else all = all.OrderBy(a => a.seg_index).ToList();
+                if (frontOf.TryGetValue(axisTierUsed, out var fA)) all = all.OrderBy(a => ArcPos(fA.fp, fA.cum, a.ax, a.ay).Arc).ToList(); else all = all.OrderBy(a => a.seg_index).ToList();
                 for (int i = 0; i < all.Count; i++)
                 {
                     // Height comes from the front ring at the axis position; without a front ring
                     // it is 0.
-                    var a = all[i]; double z = frontOf.TryGetValue(axisTierUsed, out var fz) ? RingAt(fz.fp, fz.cum, ArcPos(fz.fp, fz.cum, a.ax, a.ay).ap).Z : 0;
+                    var a = all[i]; double z = frontOf.TryGetValue(axisTierUsed, out var fz) ? RingAt(fz.fp, fz.cum, ArcPos(fz.fp, fz.cum, a.ax, a.ay).Arc).Z : 0;
                     axisPts.Add(new Point3d(a.ax, a.ay, z)); sc.Add((a.ax, a.ay)); sdir.Add(null);
                     axisDbg.Add($"{i}: tier={a.tier_index} seg={a.seg_index} {(a.continuous?"vom":"split")} (fallback)");
                 }

@@ -12,7 +12,7 @@ namespace Antlion.Logic {
     private sealed class CutChain { public List<Point3d> pts; public double[] cum; public double total; public ChainNode root; public bool closed; }
     internal sealed class ChainNode { public double minX, minY, maxX, maxY; public int i0, i1; public ChainNode left, right; }
     private sealed class RingClip { public List<Point3d> kept; public List<List<Point3d>> keptAll = new List<List<Point3d>>(); public int segFrom = -1, segTo = -1; public int nPiecesDropped; public int missRemoved, missKeep, missOutside; public int nHits, nPieces, nRmv; }
-    internal sealed class RingTreeCache { private readonly Dictionary<List<Point3d>, ChainNode> _m = new Dictionary<List<Point3d>, ChainNode>(ReferenceEqualityComparer.Instance); public ChainNode Get(List<Point3d> pts) { if (pts == null || pts.Count < 2) return null; if (!_m.TryGetValue(pts, out var t)) { t = BuildChainTree(pts, 0, pts.Count - 2); _m[pts] = t; } return t; } }
+    internal sealed class RingTreeCache { private readonly Dictionary<List<Point3d>, ChainNode> _m = new Dictionary<List<Point3d>, ChainNode>(); public ChainNode Get(List<Point3d> pts) { if (pts == null || pts.Count < 2) return null; if (!_m.TryGetValue(pts, out var t)) { t = BuildChainTree(pts, 0, pts.Count - 2); _m[pts] = t; } return t; } }
     internal static (bool[] newlyRemoved, int nSplit) JudgeSeatRuns(SeatResult sr, bool[] removed, double[] seatArc,
         Dictionary<int, (List<Point3d> pts, double[] cum, double total, bool closed)> frontOf,
         double seatW, double seatD, int seatMin, List<string> warnings, List<string> dbg) {
@@ -45,7 +45,7 @@ namespace Antlion.Logic {
           // origin, is projected, not the corner origin.
           double ox = pl.Origin.X + pl.XAxis.X * SeatLogic.SeatW(sr, i, seatW) * 0.5 + pl.YAxis.X * SeatLogic.SeatD(sr, i, seatD) * 0.5;
           double oy = pl.Origin.Y + pl.XAxis.Y * SeatLogic.SeatW(sr, i, seatW) * 0.5 + pl.YAxis.Y * SeatLogic.SeatD(sr, i, seatD) * 0.5;
-          seatArc[i] = ArcPosTree(fr.pts, fr.cum, sTree, ox, oy).t;
+          seatArc[i] = ArcPosTree(fr.pts, fr.cum, sTree, ox, oy).Arc;
         }
         var order = kv.Value.OrderBy(i => seatArc[i]).ToList();
         var groups = new List<(List<int> group, bool enclosed)>(); var cur = new List<int>(); bool curEnc = false; int removedSeen = -1;
@@ -343,7 +343,7 @@ namespace Antlion.Logic {
         this.fromOffL = fromOffL; this.toOffL = toOffL; this.endMode = endMode;
         this.ownFpFrom = ownFpFrom;
       }
-      public (SeatResult sr, List<Curve> removedRects, List<Point3d> cutLines, List<string> warnings, List<string> dbg, List<Curve> railNew, List<string> recordsText, (string axisSrc, List<string> axisInfo, List<Curve> fpNew, List<Curve> vomGone, List<Curve> newCells, string s2OutJson)) Run() {
+      public (SeatResult sr, List<Curve> dbgCrv, List<Point3d> dbgPts, List<string> dbg, List<string> dbgW, List<Curve> mirCrv, List<string> dbgR, string mode, List<string> warns, List<Curve> axisCrv, List<Curve> ptCrv, List<Curve> drawCrv, string aired) Run() {
         { var pre = Prepare(); if (pre.HasValue) return pre.Value; }
         Spans();
         Footprints();

@@ -17,8 +17,8 @@ public partial class Cut001Logic
 		/// </summary>
 		private (SeatResult sr, List<Curve> crossLines, List<Point3d> axisPt, List<string> axisInfo,
 			List<string> recordsText, List<Curve> removedRects, List<string> warnings,
-			(string diag, List<string> debug, List<Curve> cutTrace, List<Curve> allCuts,
-				List<Curve> axisDummies, string perf))? Prepare()
+			string diag, List<string> debug, List<Curve> cutTrace, List<Curve> allCuts,
+				List<Curve> axisDummies, string perf)? Prepare()
 		{
 			if (srIn == null)
 			{
@@ -26,8 +26,8 @@ public partial class Cut001Logic
 				// Early exit with an empty SeatResult and the collected lists, so downstream
 				// outputs stay wired even with no input.
 				return (new SeatResult(), cutLines, axisPts, axisInfo, recordsText, removedRects, warnings,
-					("CUT-001: no input", dbg, new List<Curve>(), new List<Curve>(), new List<Curve>(),
-					 "perf_ms: n/a"));
+					"CUT-001: no input", dbg, new List<Curve>(), new List<Curve>(), new List<Curve>(),
+					 "perf_ms: n/a");
 			}
 			sr = srIn;
 

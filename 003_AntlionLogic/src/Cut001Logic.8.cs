@@ -12,7 +12,7 @@ namespace Antlion.Logic
         private sealed partial class CutRun
         {
             private (Contract.SeatResult, List<Curve>, List<Point3d>, List<string>, List<string>, List<Curve>, List<string>,
-                (string, List<string>, List<Curve>, List<Curve>, List<Curve>, string)) Emit()
+                string, List<string>, List<Curve>, List<Curve>, List<Curve>, string) Emit()
             {
                 Curve SeatRect(Contract.SeatResult res, int idx)
                 {
@@ -576,7 +576,7 @@ namespace Antlion.Logic
                 string info = string.Concat(summary);
 
                 return (result, cutLines, axisPts, axisInfo, recordsText, removedRects, warnings,
-                    (info, dbg, seatCurves, vomCurves, stepCurves, perf));
+                    info, dbg, seatCurves, vomCurves, stepCurves, perf);
             }
         }
     }

@@ -26,7 +26,7 @@ namespace Antlion.Logic
         // Grasshopper-free core entry. Takes SeatResult + the cut curve directly
         // (no GH DataAccess) and fills in defaults for the optional inputs.
         // ---------------------------------------------------------------
-        public static (SeatResult SeatResult, List<Curve> LiftedCurves, List<Point3d> TableStartPt, List<string> LiftedInfo, List<string> LiftApplied, List<Curve> LiftBoundaries, List<string> BoundaryWarnings, (string Info, List<string> Debug, List<Curve> TrimRegions, List<Curve> TrimmedRegions, List<Curve> TrimSourceCurves, string CombinedCutLine) Rest) RunCut001(
+        public static (SeatResult SeatResult, List<Curve> LiftedCurves, List<Point3d> TableStartPt, List<string> LiftedInfo, List<string> LiftApplied, List<Curve> LiftBoundaries, List<string> BoundaryWarnings, string Info, List<string> Debug, List<Curve> TrimRegions, List<Curve> TrimmedRegions, List<Curve> TrimSourceCurves, string CombinedCutLine) RunCut001(
             SeatResult sr,
             Curve cutCurve,
             List<int> axisFromIn,
@@ -55,7 +55,7 @@ namespace Antlion.Logic
         /// Apply the cut to EVERY input curve, in turn: curve 0 against the input
         /// SeatResult, then each later curve against the SeatResult the one before produced.
         /// The CombinedCutLine text is the per-curve reports joined.
-        public static (SeatResult SeatResult, List<Curve> LiftedCurves, List<Point3d> TableStartPt, List<string> LiftedInfo, List<string> LiftApplied, List<Curve> LiftBoundaries, List<string> BoundaryWarnings, (string Info, List<string> Debug, List<Curve> TrimRegions, List<Curve> TrimmedRegions, List<Curve> TrimSourceCurves, string CombinedCutLine) Rest) RunCut001Multi(
+        public static (SeatResult SeatResult, List<Curve> LiftedCurves, List<Point3d> TableStartPt, List<string> LiftedInfo, List<string> LiftApplied, List<Curve> LiftBoundaries, List<string> BoundaryWarnings, string Info, List<string> Debug, List<Curve> TrimRegions, List<Curve> TrimmedRegions, List<Curve> TrimSourceCurves, string CombinedCutLine) RunCut001Multi(
             SeatResult sr,
             List<Curve> cutCurves,
             List<int> axisFromIn,
@@ -171,7 +171,7 @@ namespace Antlion.Logic
             string multiCutDebugLine = string.Join(" ", multiCutDebug);
             return (curSr, blendedCurves, blendedTableStart, blendedLiftedInfo, liftApplied,
                 liftBoundaries, boundaryWarnings,
-                (multiCutLine, infoParts, trimRegions, trimmedRegions, trimSourceCurves, multiCutDebugLine));
+                multiCutLine, infoParts, trimRegions, trimmedRegions, trimSourceCurves, multiCutDebugLine);
         }
 
         // Input-time JOIN: when two curves each cross the stand field once (exactly one
@@ -292,7 +292,7 @@ namespace Antlion.Logic
             catch { }
             return 0;
         }
-        internal static (double[] Cum, double Total) BuildCum(List<Point3d> ring)
+        internal static (double[] cum, double total) BuildCum(List<Point3d> ring)
         {
             var cum = new double[ring.Count];
             for (int i = 0; i < ring.Count - 1; i++)

@@ -119,7 +119,7 @@ public partial class Rail001Logic
     // Inserts wedge vertices at the interior bends of an open rail so the offset side follows a miter.
     private static int BendWedges(RailPath rp, string tag)
     {
-        BendState st = default;
+        PathState st = default;
         st.rp = rp;
         int n = st.rp.path.Count;
         // Only open rails with at least 3 vertices and matching path, off, zb and zt lengths are
@@ -133,7 +133,7 @@ public partial class Rail001Logic
         int wedges = 0;
         double th = st.rp.th;
         double[] cutAtStart = new double[n - 1];
-        PushVertex(st.rp.path[0], st.rp.off[0], st.rp.zb[0], st.rp.zt[0], ref st);
+        AddNode(st.rp.path[0], st.rp.off[0], st.rp.zb[0], st.rp.zt[0], ref st);
         for (int k = 1; k < n - 1; k++)
         {
             (double, double, double) d0 = SegDir(k - 1, ref st);
@@ -142,7 +142,7 @@ public partial class Rail001Logic
             double zb = st.rp.zb[k], zt = st.rp.zt[k];
             // A zero-length neighbour segment, or a vertex between two fan segments, is copied
             // unchanged instead of wedged.
-            bool plain = d0.Item3 == 0.0 || d1.Item3 == 0.0 || (IsFanSegment(k - 1, ref st) && IsFanSegment(k, ref st));
+            bool plain = d0.Item3 == 0.0 || d1.Item3 == 0.0 || (SegFlatZ(k - 1, ref st) && SegFlatZ(k, ref st));
             double turn = 0.0;
             if (!plain)
             {
@@ -157,11 +157,11 @@ public partial class Rail001Logic
             }
             if (plain)
             {
-                PushVertex(v, st.rp.off[k], zb, zt, ref st);
+                AddNode(v, st.rp.off[k], zb, zt, ref st);
                 continue;
             }
-            (double, double) n0 = SegNormal(k - 1, d0, k - 1, ref st);
-            (double, double) n1 = SegNormal(k, d1, k + 1, ref st);
+            (double, double) n0 = SegOutward(k - 1, d0, k - 1, ref st);
+            (double, double) n1 = SegOutward(k, d1, k + 1, ref st);
             var q0 = new Point3d(v.X + n0.Item1 * th, v.Y + n0.Item2 * th, 0.0);
             var q1 = new Point3d(v.X + n1.Item1 * th, v.Y + n1.Item2 * th, 0.0);
             Point3d miter = MiterPt(v, n0, n1, th);
@@ -171,12 +171,12 @@ public partial class Rail001Logic
             if ((q1.X - q0.X) * d0.Item1 + (q1.Y - q0.Y) * d0.Item2 > 0.0)
             {
                 // convex side: fan the offset around the vertex through the miter point
-                PushVertex(v, q0, zb, zt, ref st);
+                AddNode(v, q0, zb, zt, ref st);
                 // The miter point is added only when it is distinct from both offset points, so a
                 // straight or near-degenerate bend gives no zero-length offset edge.
                 if (Dist2(q0, miter) > Degen * Degen && Dist2(miter, q1) > Degen * Degen)
-                    PushVertex(v, miter, zb, zt, ref st);
-                PushVertex(v, q1, zb, zt, ref st);
+                    AddNode(v, miter, zb, zt, ref st);
+                AddNode(v, q1, zb, zt, ref st);
                 wedges++;
                 S.nBendConvex++;
             }
@@ -191,7 +191,7 @@ public partial class Rail001Logic
                 if (back < -Degen || fwd < -Degen || back + cutAtStart[k - 1] >= d0.Item3 - Degen || fwd >= d1.Item3 - Degen)
                 {
                     S.nBendSkip++;
-                    PushVertex(v, st.rp.off[k], zb, zt, ref st);
+                    AddNode(v, st.rp.off[k], zb, zt, ref st);
                     continue;
                 }
                 var vBack = new Point3d(v.X - d0.Item1 * back, v.Y - d0.Item2 * back, 0.0);
@@ -199,15 +199,15 @@ public partial class Rail001Logic
                 // Records how much of segment k this bend used at its start, for the next bend's
                 // overlap check.
                 cutAtStart[k] = fwd;
-                if (back > Degen) PushVertex(vBack, miter, zb, zt, ref st);
-                PushVertex(v, miter, zb, zt, ref st);
-                if (fwd > Degen) PushVertex(vFwd, miter, zb, zt, ref st);
+                if (back > Degen) AddNode(vBack, miter, zb, zt, ref st);
+                AddNode(v, miter, zb, zt, ref st);
+                if (fwd > Degen) AddNode(vFwd, miter, zb, zt, ref st);
                 wedges++;
                 S.nBendConcave++;
             }
             if (S.bendWhere == "-") S.bendWhere = $"{tag}/v{k}:{turn:F1}deg";
         }
-        PushVertex(st.rp.path[n - 1], st.rp.off[n - 1], st.rp.zb[n - 1], st.rp.zt[n - 1], ref st);
+        AddNode(st.rp.path[n - 1], st.rp.off[n - 1], st.rp.zb[n - 1], st.rp.zt[n - 1], ref st);
         // When no wedge was made the rail keeps its original lists, even though plain vertices
         // were copied into the new ones.
         if (wedges == 0) return 0;

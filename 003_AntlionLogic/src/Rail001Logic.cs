@@ -181,16 +181,17 @@ namespace Antlion.Logic
             var inn = new List<Point3d>(n + 8);
             var outr = new List<Point3d>(n + 8);
             var src = new List<int>(n + 8);
+            var st = new OffsetState { core = core, t = t };
             for (int i = 0; i < n; i++)
             {
                 // Only open ends lack a neighbouring segment; those points are placed by
-                // BoundaryCorners from the one normal they have, and every inner point gets a
+                // OffsetAt from the one normal they have, and every inner point gets a
                 // mitre.
                 bool have_a = closed || i > 0, have_b = closed || i < n - 1;
                 ValueTuple<double, double> nA = nrm[closed ? (i - 1 + nn) % nn : Math.Max(0, Math.Min(i - 1, nn - 1))],
                       nB = nrm[closed ? i % nn : Math.Max(0, Math.Min(i, nn - 1))];
-                if (!have_a) { AppendStep(i, BoundaryCorners(i, nB)); }
-                else if (!have_b) { AppendStep(i, BoundaryCorners(i, nA)); }
+                if (!have_a) { AppendStep(i, OffsetAt(i, nB, ref st)); }
+                else if (!have_b) { AppendStep(i, OffsetAt(i, nA, ref st)); }
                 else AppendStep(i, MiterPt(core[i], nA, nB, t));
             }
             // 바깥 선분이 안쪽 선분과 반대로 접히면 앞 점에 맞춘다.

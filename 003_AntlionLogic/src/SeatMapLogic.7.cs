@@ -80,14 +80,15 @@ namespace Antlion.Logic {
         double far = Antlion.Contract.Units.L(1000.0);
         double pad = Antlion.Contract.Units.L(10.0);
         var xy = new Dictionary<int, Polyline>();
+        var scan = new RingScan { st = st, xy = xy, seatsByRing = seatsByRing, wcPts = wcPts, side = 0.25 * seatW, tol = tol };
 
         // First and last rows that have a ring.
         int first = 0;
         // first and last are trimmed inward past rows with no ring; if none have a ring they meet
         // and no extension loop runs.
         int last = st.seat_curves.Count - 1;
-        while (first < last && RowXY(first, st, xy, tol) == null) first++;
-        while (last > first && RowXY(last, st, xy, tol) == null) last--;
+        while (first < last && RingXY(first, ref scan) == null) first++;
+        while (last > first && RingXY(last, ref scan) == null) last--;
 
         var seen = new HashSet<(int, long, long, long, long)>();
         var cells = new List<(int Row, Point3d C, Vector3d Across, Vector3d Along, double Lo, double Hi, double D0, double D1)>();
@@ -97,8 +98,8 @@ namespace Antlion.Logic {
           step.Transform(flatten);
           if (!step.IsClosed) continue;
           int row = hasRows ? sr.aisle_step_row[k] : -1;
-          Polyline ring0 = row >= 0 ? RowXY(row, st, xy, tol) : null;
-          Polyline ring1 = row >= 0 ? RowXY(row + 1, st, xy, tol) : null;
+          Polyline ring0 = row >= 0 ? RingXY(row, ref scan) : null;
+          Polyline ring1 = row >= 0 ? RingXY(row + 1, ref scan) : null;
           if (ring0 == null || ring1 == null || !step.TryGetPolyline(out Polyline pl) || pl.Count < 4) {
             areas.Add(SimplifyForBool(step, tol));
             nRaw++;
@@ -165,8 +166,8 @@ namespace Antlion.Logic {
           // a neighbour cell covers that gap already.
           if (!HasCellOnRow(ci, row + 1, cells, byRow, side)) {
             int up = row + 1;
-            while (up < last && !RowStops(up, c, across, along, lo, hi, st, xy, seatsByRing, wcPts, side, tol)) up++;
-            double dUp = RowDistance(up, c, along, st, xy, tol);
+            while (up < last && !BridgeTarget(up, c, across, along, lo, hi, ref scan)) up++;
+            double dUp = RingDepth(up, c, along, ref scan);
             if (up >= last) {
               // Past the last ring the area is pushed a further far beyond it, so it reaches past
               // the outer edge of the tier.
@@ -179,12 +180,12 @@ namespace Antlion.Logic {
           }
           if (!HasCellOnRow(ci, row - 1, cells, byRow, side)) {
             int down = row - 1;
-            while (down >= first && !RowStops(down, c, across, along, lo, hi, st, xy, seatsByRing, wcPts, side, tol)) down--;
+            while (down >= first && !BridgeTarget(down, c, across, along, lo, hi, ref scan)) down--;
             // The down distance is taken at the ring above the stopping row, which is the lower
             // edge of the rows passed over.
-            double dDown = RowDistance(down + 1, c, along, st, xy, tol);
+            double dDown = RingDepth(down + 1, c, along, ref scan);
             if (down < first) {
-              double dFirst = RowDistance(first, c, along, st, xy, tol);
+              double dFirst = RingDepth(first, c, along, ref scan);
               // Below the first ring the area is pushed far past the first row, mirroring the
               // upward case.
               d0 = Math.Min(d0, double.IsNaN(dFirst) ? d0 : dFirst) - far;
@@ -206,6 +207,17 @@ namespace Antlion.Logic {
         if (union != null && union.Length != 0 && union.All(x => x != null && x.IsClosed))
           return union.ToList();
         return areas;
+      }
+
+      // True when another cell on the given row overlaps this cell across the row, widened by side.
+      private static bool HasCellOnRow(int ci, int row, List<(int Row, Point3d C, Vector3d Across, Vector3d Along, double Lo, double Hi, double D0, double D1)> cells, Dictionary<int, List<int>> byRow, double side) {
+        if (!byRow.TryGetValue(row, out List<int> idx)) return false;
+        var a = cells[ci];
+        foreach (int j in idx) {
+          double m = (cells[j].C - a.C) * a.Across;
+          if (j != ci && m + cells[j].Hi > a.Lo - side && m + cells[j].Lo < a.Hi + side) return true;
+        }
+        return false;
       }
 
       // True when the plan chain crosses any ring of the tier.

@@ -402,6 +402,17 @@ namespace Antlion.Logic
                 return bi;
             }
 
+            // One tier's ring lookups: its rings, their plan polylines (cached per ring, nulls too),
+            // and the seats and wheelchair places that stop an aisle run.
+            internal struct RingScan
+            {
+                public Stand2DTier st;
+                public Dictionary<int, Polyline> xy;
+                public Dictionary<int, List<Point3d>> seatsByRing;
+                public List<Point3d> wcPts;
+                public double side, tol;
+            }
+
             internal static string RunTag(Run x) => $"r{x.row}/{x.seats.Count}s u[{x.uMin:F2},{x.uMax:F2}]" + (x.fullCircle ? "FC" : x.wraps ? "W" : "");
 
             internal static Polyline RingXY(int r, ref RingScan a)

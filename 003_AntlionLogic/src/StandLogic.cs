@@ -127,8 +127,8 @@ namespace Antlion.Logic
             // t1 to t2, and diagnostics from t2 to t3.
             double tt = Ms(t3 - t0), tcore = Ms(t1 - t0), tclean = Ms(t2 - t1), tdiag = Ms(t3 - t2);
             var (cacheN, cacheFaces, cacheVerts) = StandCleanLogic.CacheStats();
-            var (span, kink, grp, rb, j1, cap, j2, pieces, groups, nonplanar, faces, plain, splitU, splitV,
-                 gridMax, grpMax, grp1, grp2, grpBig, grpN) = StandCleanLogic.StageStats();
+            var (span, kink, grp, rb, j1, cap, j2, (pieces, groups, nonplanar, faces, plain, splitU, splitV,
+                 (gridMax, grpMax, grp1, grp2, grpBig, grpN))) = StandCleanLogic.StageStats();
             // Stage profiling: core = prof(section rebuild) + place + loft + rail + verify;
             // clean = span finder + kink repair + group rebuild + caps + joins; diag = solid checks.
             string perfLine =

@@ -36,6 +36,36 @@ namespace Rhino.Geometry
             for (int i = 0; i + 1 < pts.Count; i++) s.Polys.Add(new List<List<Point3d>> { new List<Point3d> { pts[i], pts[i + 1], pts[i + 1] + direction, pts[i] + direction } });
             return s;
         }
+        /// <summary>The plane of the first polygon; its (u, v) parameters are the surface parameters (degree 1 both ways).</summary>
+        internal Plane Plane
+        {
+            get
+            {
+                var o = Polys[0][0]; var n = Vector3d.Zero; var c = Point3d.Origin;
+                for (int i = 0; i < o.Count; i++) { n += Vector3d.CrossProduct((Vector3d)o[i], (Vector3d)o[(i + 1) % o.Count]); c += o[i]; }
+                var pl = new Plane(c / o.Count, n);
+                var x = o.Count > 1 ? o[1] - o[0] : Vector3d.XAxis; x -= pl.ZAxis * (x * pl.ZAxis);
+                return x.Length > 1e-12 ? new Plane(pl.Origin, x, Vector3d.CrossProduct(pl.ZAxis, x)) : pl;
+            }
+        }
+        public Interval Domain(int direction)
+        {
+            var pl = Plane; var v = Polys[0][0].Select(p => { pl.ClosestParameter(p, out var u, out var w); return direction == 0 ? u : w; }).ToList();
+            return new Interval(v.Min(), v.Max());
+        }
+        public Point3d PointAt(double u, double v) => Plane.PointAt(u, v);
+        public int Degree(int direction) => 1;
+        public bool Evaluate(double u, double v, int numberDerivatives, out Point3d point, out Vector3d[] derivatives)
+        {
+            var pl = Plane; point = pl.PointAt(u, v); derivatives = new[] { pl.XAxis, pl.YAxis }; return true;
+        }
+        /// <summary>The parameter rectangle u × v on the plane.</summary>
+        public Surface Trim(Interval u, Interval v)
+        {
+            var pl = Plane; var s = new Surface();
+            s.Polys.Add(new List<List<Point3d>> { new List<Point3d> { pl.PointAt(u.T0, v.T0), pl.PointAt(u.T1, v.T0), pl.PointAt(u.T1, v.T1), pl.PointAt(u.T0, v.T1) } });
+            return s;
+        }
         public Brep ToBrep() => Brep.CreateFromSurface(this);
         public NurbsSurface ToNurbsSurface() { var n = new NurbsSurface(); n.Polys.AddRange(Polys); return n; }
     }
@@ -44,6 +74,8 @@ namespace Rhino.Geometry
     public class NurbsSurface : Surface
     {
         public List<ControlPoint> Points => Polys.SelectMany(p => p.SelectMany(l => l)).Select(p => new ControlPoint(p, 1)).ToList();
+        public Collections.NurbsSurfaceKnotList KnotsU => new Collections.NurbsSurfaceKnotList { Domain(0).T0, Domain(0).T1 };
+        public Collections.NurbsSurfaceKnotList KnotsV => new Collections.NurbsSurfaceKnotList { Domain(1).T0, Domain(1).T1 };
     }
 
     /// <summary>Plain extrusion of a profile curve along the normal of its plane.</summary>
@@ -90,17 +122,6 @@ namespace Rhino.Geometry
         internal Brep Owner;
         internal List<List<Point3d>> Loops0 => Polys[0];
         internal BrepFace(List<List<Point3d>> loops) { Polys.Add(loops); }
-        internal Plane Plane
-        {
-            get
-            {
-                var o = Loops0[0]; var n = Vector3d.Zero; var c = Point3d.Origin;
-                for (int i = 0; i < o.Count; i++) { n += Vector3d.CrossProduct((Vector3d)o[i], (Vector3d)o[(i + 1) % o.Count]); c += o[i]; }
-                var pl = new Plane(c / o.Count, n);
-                var x = o.Count > 1 ? o[1] - o[0] : Vector3d.XAxis; x -= pl.ZAxis * (x * pl.ZAxis);
-                return x.Length > 1e-12 ? new Plane(pl.Origin, x, Vector3d.CrossProduct(pl.ZAxis, x)) : pl;
-            }
-        }
         public List<BrepLoop> Loops => Loops0.Select((l, i) => new BrepLoop { Pts = l, LoopType = i == 0 ? BrepLoopType.Outer : BrepLoopType.Inner }).ToList();
         public BrepLoop OuterLoop => Loops[0];
         public bool OrientationIsReversed => false;
@@ -120,12 +141,8 @@ namespace Rhino.Geometry
         public bool IsPlanar(double tol) { var pl = Plane; return Loops0.All(l => l.All(p => Math.Abs(pl.DistanceTo(p)) <= tol)); }
         public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, RhinoMath.SqrtEpsilon);
         public bool TryGetPlane(out Plane plane, double tol) { plane = Plane; return IsPlanar(tol); }
-        public Interval Domain(int direction)
-        {
-            var pl = Plane; var v = Loops0[0].Select(p => { pl.ClosestParameter(p, out var u, out var w); return direction == 0 ? u : w; }).ToList();
-            return new Interval(v.Min(), v.Max());
-        }
-        public Point3d PointAt(double u, double v) => Plane.PointAt(u, v);
+        /// <summary>True when the face is its whole surface: one loop covering the parameter rectangle.</summary>
+        public bool IsSurface => Loops0.Count == 1 && Math.Abs(AreaCentroid().area - Domain(0).Length * Domain(1).Length) <= 1e-9 * Math.Max(1, AreaCentroid().area);
         public Vector3d NormalAt(double u, double v) => Plane.ZAxis;
         public bool ClosestPoint(Point3d p, out double u, out double v) => Plane.ClosestParameter(p, out u, out v);
         public Brep DuplicateFace(bool duplicateMeshes) { var b = new Brep(); b.AddFace(Loops0); return b; }
@@ -419,6 +436,10 @@ namespace Rhino.Geometry
 
 namespace Rhino.Geometry.Collections
 {
+    public class NurbsSurfaceKnotList : List<double>
+    {
+        public int KnotMultiplicity(int index) => this.Count(k => k == this[index]);
+    }
     public class BrepFaceList : IEnumerable<BrepFace>
     {
         readonly Brep brep;

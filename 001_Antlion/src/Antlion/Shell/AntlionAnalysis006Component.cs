@@ -280,7 +280,7 @@ namespace Antlion.Shell
                 (curveOut, treadCurves, treadHiddenCurves, sightCurves, sightHiddenCurves, fieldCurves, partCurves, partHiddenCurves, labels, sheetLabels, reportOut, rep, status) =
                     Analysis006Logic.RunAnalysis006(
                         cing, origin, size, columns, scaleStep, margin, gap, th, offset, labelMode, dimStyle, filter,
-                        ref perfVal);
+                        out perfVal);
                 // The flag is set only after every result has been assigned, so a partial tuple is
                 // never published.
                 ran = true;

@@ -7,7 +7,6 @@ using Rhino.Geometry;
 using Grasshopper.Kernel;
 using Antlion.Contract;
 using Antlion.Logic;
-using Antlion.Shell.Sheet;
 
 namespace Antlion.Shell
 {
@@ -148,7 +147,7 @@ namespace Antlion.Shell
                 // The tuple order is fixed by the logic. Item6 holds the sheet names and Item7 the
                 // report, so the two are swapped relative to the port order.
                 var result = Analysis007Logic.RunAnalysis007(maps, origin,
-                    size, columns, scaleStep, margin, gap, dim, hatchPattern, ref perfLog);
+                    size, columns, scaleStep, margin, gap, dim, hatchPattern, out perfLog);
                 outSheets = result.Item1;
                 outHatches = result.Item2;
                 outMapOuter = result.Item3;
@@ -156,8 +155,8 @@ namespace Antlion.Shell
                 outLabels = result.Item5;
                 outSheetTier = result.Item6;
                 outTable = result.Item7;
-                warnings = result.Item8;
-                runStatus = result.Item9;
+                warnings = result.Item8.warnings;
+                runStatus = result.Item8.Item2;
                 computeOk = true;
             }
             catch (Exception ex)
