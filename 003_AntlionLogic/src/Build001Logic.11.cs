@@ -265,7 +265,7 @@ namespace Antlion.Logic
                     // Tiers without a front cut entry are treated as cut from row 0.
                     int dfi = frontCutOf.TryGetValue(dti, out var _dfi) ? _dfi : 0;
                     var cutPe = ApplyWcDeckCuts(sr, dti, prismsRaw, zOf, ringsOf, warnings,
-                        dbg, dfi, slab, exactRim: true);
+                        dbg, dfi, slab, skipPiercing: true);
                     if (cutPe.Count == 0) { dbg.Add($"WCDECK[{dti}] all pieces cut away — skipped"); return; }
                     // wcDecks and wcDeckTier are parallel lists and must stay the same length.
                     foreach (var c in cutPe) { wcDecks.Add(c); wcDeckTier.Add(dti); }
@@ -320,7 +320,7 @@ namespace Antlion.Logic
                 private List<double> zs;
                 private int M;
                 private Brep baseB;
-                private readonly List<Brep> cutters = new List<Brep>();
+                private List<Brep> cutters = new List<Brep>();
                 private readonly Dictionary<Brep, string> cutterKindOf = new Dictionary<Brep, string>();
                 private List<Brep> interSpanPrisms = new List<Brep>();
                 private List<Brep> interCurvePrisms = new List<Brep>();

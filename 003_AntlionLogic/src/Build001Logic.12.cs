@@ -142,7 +142,7 @@ namespace Antlion.Logic
                     bool cuts = parentOpenOf.TryGetValue(ti, out var cutsV) && cutsV;
                     bool cutsM = parentOpenMultiOf.TryGetValue(ti, out var multV) && multV;
                     var rowsRem = removedRingsOf.TryGetValue(ti, out var rr) ? rr
-                        : (new List<List<List<Point3d>>>(), new List<List<List<Point3d>>>());
+                        : (new List<List<Point3d>>(), new List<List<Point3d>>());
                     bool rowsCut = rowsRem.Item1.Count > 0 || rowsRem.Item2.Count > 0;
                     if (rowsCut) dLoc.Add($"SBD[{ti}] rows removed front={rowsRem.Item1.Count} back={rowsRem.Item2.Count} → ring-wall split");
                     // When global footprints exist and are complete they have already shaped the

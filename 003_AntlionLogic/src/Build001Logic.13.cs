@@ -118,7 +118,7 @@ namespace Antlion.Logic
 									if (r != null && r.Length != 0) seq = r.ToList();
 									else
 									{
-										var pp = PerPieceDiff(seq, c);
+										var pp = SubtractCutter(seq, c);
 										if (pp.Item2 > 0 || pp.Item3 > 0) { seq = pp.Item1; seqSwallow += pp.Item2; }
 										if (pp.Item4) { seqOk = false; break; }
 									}
@@ -163,7 +163,7 @@ namespace Antlion.Logic
 									dLoc.Add($"SBD[{ti}] 부분 절단 감지 — 커터별 순차 재절단 복구");
 									warn.Add($"[INFO] tier {ti + 1} partial boolean cut detected — sequential per-cutter recovery applied.");
 									// Recovery applies every cutter again to the current body.
-									// PerPieceDiff failures are not counted here, so this path
+									// SubtractCutter failures are not counted here, so this path
 									// never raises the cut-fail warning.
 									foreach (var c in cutters)
 									{
@@ -172,7 +172,7 @@ namespace Antlion.Logic
 										if (r != null && r.Length != 0) cur = r.ToList();
 										else
 										{
-											var pp = PerPieceDiff(cur, c);
+											var pp = SubtractCutter(cur, c);
 											if (pp.Item2 > 0 || pp.Item3 > 0)
 											{
 												cur = pp.Item1;
@@ -201,7 +201,7 @@ namespace Antlion.Logic
 								if (r != null && r.Length != 0) cur = r.ToList();
 								else
 								{
-									var pp = PerPieceDiff(cur, c);
+									var pp = SubtractCutter(cur, c);
 									if (pp.Item2 > 0 || pp.Item3 > 0)
 									{
 										cur = pp.Item1;
@@ -237,7 +237,7 @@ namespace Antlion.Logic
 										if (r != null && r.Length != 0) retry = r.ToList();
 										else
 										{
-											var pp = PerPieceDiff(retry, c);
+											var pp = SubtractCutter(retry, c);
 											if (pp.Item2 > 0 || pp.Item3 > 0) { retry = pp.Item1; retrySwallow += pp.Item2; }
 											// The retry stops at the first cutter that fails. It
 											// is used only if no cutter failed and every resulting
@@ -408,7 +408,7 @@ namespace Antlion.Logic
 								if (r != null && r.Length != 0) cur = r.ToList();
 								else
 								{
-									var pp = PerPieceDiff(cur, rcB);
+									var pp = SubtractCutter(cur, rcB);
 									if (pp.Item2 > 0 || pp.Item3 > 0)
 									{
 										cur = pp.Item1;

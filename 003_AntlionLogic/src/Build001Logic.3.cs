@@ -260,7 +260,7 @@ namespace Antlion.Logic
         // Split a closed polygon into runs of edges by class: 'R' near the front ring, 'S' near the
         // rear ring (edge midpoint within 5 mm), 'W' elsewhere. Each run carries the points before and
         // after it (null when the whole polygon is one class).
-        private static List<(List<Point3d> chain, char cls, Point3d? prev, Point3d? next)> WcPolyChains(
+        private static List<(List<Point3d> pts, char inner, Point3d? a, Point3d? b)> WcPolyChains(
             List<Point3d> pg, List<Point3d> frontRing, List<Point3d> rearRing)
         {
             var res = new List<(List<Point3d>, char, Point3d?, Point3d?)>();

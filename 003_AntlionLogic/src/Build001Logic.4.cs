@@ -15,7 +15,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Antlion.Contract;
-using Antlion.Logic.Server;
 using Rhino;
 using Rhino.Geometry;
 
@@ -139,7 +138,7 @@ namespace Antlion.Logic
                 if (spanCut.Count > 0) {
                     // A piece that touches no GLOBAL span cannot survive the keep-inside step, so
                     // it is dropped without running a boolean.
-                    if (!AnyOverlaps(d, spanCut)) { drop++; continue; }
+                    if (!BoxOverlapsAny(d, spanCut)) { drop++; continue; }
                     Brep[] cs = null;
                     try { cs = Brep.CreateBooleanIntersection(dPieces, spanCut, JoinTol); } catch { }
                     // A null result or an exception counts as a failed cut; the whole original
@@ -149,7 +148,7 @@ namespace Antlion.Logic
                         // An empty intersection is ambiguous: the piece may lie wholly inside the
                         // span, in which case it is kept, or wholly outside it, in which case it
                         // is dropped.
-                        if (!ContainsAny(d, spanCut)) { drop++; continue; }
+                        if (!DeckInsidePrism(d, spanCut)) { drop++; continue; }
                         inside++;
                     } else dPieces = cs.ToList();
                 }
@@ -160,7 +159,7 @@ namespace Antlion.Logic
                         if (cs == null) { spanFail = true; break; }
                         if (cs.Length == 0) {
                             var one = new List<Brep> { cutter };
-                            var inter = dPieces.Where(c => ContainsAny(c, one)).ToList();
+                            var inter = dPieces.Where(c => DeckInsidePrism(c, one)).ToList();
                             // The same ambiguity is handled per curve cutter: only the pieces the
                             // cutter contains survive, and if none do the deck piece vanishes.
                             if (inter.Count > 0) { inside++; dPieces = inter; continue; }
@@ -174,7 +173,7 @@ namespace Antlion.Logic
                     // Cutters are filtered against the original piece d, not the narrowed pieces,
                     // so a cutter that overlaps only material already removed still takes part in
                     // the difference.
-                    var hit = cutters.Where(ct => AnyOverlaps(d, new List<Brep> { ct })).ToList();
+                    var hit = cutters.Where(ct => BoxOverlapsAny(d, new List<Brep> { ct })).ToList();
                     if (hit.Count > 0) {
                         Brep[] boolOut = null;
                         try { boolOut = Brep.CreateBooleanDifference(dPieces, hit, JoinTol); } catch { }
@@ -186,7 +185,7 @@ namespace Antlion.Logic
                                 Brep[] bi = null;
                                 try { bi = Brep.CreateBooleanIntersection(dPieces, hit, JoinTol); } catch { }
                                 if (bi != null && bi.Length == 0) {
-                                    var inter = dPieces.Where(c => !ContainsAny(c, hit)).ToList();
+                                    var inter = dPieces.Where(c => !DeckInsidePrism(c, hit)).ToList();
                                     cutInside += dPieces.Count - inter.Count;
                                     // These pieces go straight into the result and skip the
                                     // fail/drop checks at the end of the loop.

@@ -123,7 +123,7 @@ public partial class Build001Logic
         private List<int> wcDeckTier = new();
         private object sync = new();
 
-        private Dictionary<int, List<List<(double, double)>>> vomQuadsOf = new();
+        private Dictionary<int, List<List<(double X, double Y)>>> vomQuadsOf = new();
         private Dictionary<int, List<(int, int)?>> vomRangeOf = new();
         private Dictionary<int, List<double?>> vomCutZ0Of = new();
         private Dictionary<int, List<RingW>> ringsOf = new();
@@ -139,7 +139,7 @@ public partial class Build001Logic
         private List<(int, int, string)> ovCands = new();
         private int[] graceStat = new int[5];
         private List<string> graceNotes = new();
-        private List<(int, List<(double, double)>, double, double)> vomProbes = new();
+        private List<(int, List<(double X, double Y)>, double, double)> vomProbes = new();
         private List<string> bodyNotes = new();
         private string vomProbePre = "";
         private Dictionary<int, List<Brep>> railPlatesOf = new();

@@ -10,6 +10,7 @@ using Rhino.Geometry.Intersect;
 using Rhino.Runtime;
 using Antlion.Contract;
 using static Antlion.Contract.Util;
+using SL = Antlion.Logic.SeatLogic;
 
 namespace Antlion.Logic
 {
@@ -426,6 +427,7 @@ namespace Antlion.Logic
                         // between.
                         do { cur = jsrdMin; } while (jr < cur && System.Threading.Interlocked.CompareExchange(ref jsrdMin, jr, cur) != cur);
                         do { cur = jsrdMax; } while (jr > cur && System.Threading.Interlocked.CompareExchange(ref jsrdMax, jr, cur) != cur);
+                        lock (jsrdByTier) jsrdByTier[tIdx] = Math.Max(jsrdByTier.TryGetValue(tIdx, out var jm) ? jm : 0, jr);
                     }
                     var np = pl;
                     np.Origin = new Point3d(pl.Origin.X, pl.Origin.Y, Z[ri]);

@@ -256,6 +256,19 @@ namespace Antlion.Logic
 						var pl = vr != null ? SeatLogic.PolylinePts(vr) : null;
 						if (pl != null && pl.Count >= 3) vomPolys.Add(pl);
 					}
+					// Probe points with no solid around them, how many of those lie under a vomitory, and
+					// the tiers they belong to.
+					(int noBody, int noBodyVom, string note) ProbeBodies(List<(Point3d Q, int Tier, BoundingBox Bb)> qs)
+					{
+						int nb = 0, nbv = 0; var tiers = new SortedSet<int>();
+						foreach (var (q, t, _) in qs)
+						{
+							if (solids.Any(s => s.Bbp.Contains(q) && s.Sp.IsPointInside(q, Tol, false))) continue;
+							nb++; tiers.Add(t);
+							if (vomPolys.Any(p => Cut001Logic.PointInPolyXy(p, q.X, q.Y))) nbv++;
+						}
+						return (nb, nbv, nb > 0 ? $" no_body_tiers=[{string.Join(",", tiers)}]" : "");
+					}
 					var stepB = new List<(Point3d Q, int Tier, BoundingBox Bb)>();
 					for (int si = 0; si < outSteps.Count; si++)
 					{

@@ -282,6 +282,7 @@ public partial class Build001Logic {
         if (closed) outPts.Add(outPts[0]);
         return outPts;
     }
+    internal static Brep ExtrudeSolid(List<Point3d> poly, double zBase, double h) => Rail001Logic.ExtrudeSolid(poly, zBase, h);
     static Brep KeepPrism(List<RingW> rings, int M, double z0, double z1, List<Brep> avoid = null, List<List<Point3d>> cutPolys = null) {
         var poly = KeepPoly(rings, M, avoid, cutPolys); if (poly == null) return null;
         return ExtrudeSolid(poly, z0, z1 - z0);
@@ -371,16 +372,16 @@ public partial class Build001Logic {
             var (cum, _) = BuildCum(poly);
             var pa = ArcPos(poly, cum, from.X, from.Y);
             var pb = ArcPos(poly, cum, to.X, to.Y);
-            var fp = RingAt(poly, cum, pa.s); var tpt = RingAt(poly, cum, pb.s);
+            var fp = RingAt(poly, cum, pa.Arc); var tpt = RingAt(poly, cum, pb.Arc);
             if (Dist2(new Point3d(fp.X, fp.Y, 0), new Point3d(from.X, from.Y, 0)) > tol * tol
                 || Dist2(new Point3d(tpt.X, tpt.Y, 0), new Point3d(to.X, to.Y, 0)) > tol * tol) continue;
             var seq = new List<Point3d> { new Point3d(from.X, from.Y, 0) };
             // The points are walked in the direction of the arc parameter from from to to; points
             // within tol of either end are skipped so that they do not duplicate the end points.
-            if (pa.s <= pb.s) {
-                for (int j = 0; j < poly.Count; j++) if (cum[j] > pa.s + tol && cum[j] < pb.s - tol) seq.Add(new Point3d(poly[j].X, poly[j].Y, 0));
+            if (pa.Arc <= pb.Arc) {
+                for (int j = 0; j < poly.Count; j++) if (cum[j] > pa.Arc + tol && cum[j] < pb.Arc - tol) seq.Add(new Point3d(poly[j].X, poly[j].Y, 0));
             } else {
-                for (int j = poly.Count - 1; j >= 0; j--) if (cum[j] < pa.s - tol && cum[j] > pb.s + tol) seq.Add(new Point3d(poly[j].X, poly[j].Y, 0));
+                for (int j = poly.Count - 1; j >= 0; j--) if (cum[j] < pa.Arc - tol && cum[j] > pb.Arc + tol) seq.Add(new Point3d(poly[j].X, poly[j].Y, 0));
             }
             seq.Add(new Point3d(to.X, to.Y, 0));
             return seq;

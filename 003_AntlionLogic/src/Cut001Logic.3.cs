@@ -206,8 +206,8 @@ namespace Antlion.Logic
                    $"{"Assemble Bowl"}, or use one axis system for every branch.";
         }
 
-        internal static (bool canonical, List<(double,double)> sc, List<(double,double)?> sdir, List<Point3d> axisPts,
-                         List<string> axisDbg, string availLabel) ResolveAxes(
+        internal static (bool canonical, List<(double,double)> anchors, List<(double,double)?> dirs, List<Point3d> markers,
+                         List<string> info, string src) ResolveAxes(
             Antlion.Contract.SeatResult sr, Dictionary<int, (List<Point3d> fp,double[] cum,double tot,bool cls)> frontOf, List<string> dbg)
         {
             var sc = new List<(double,double)>(); var sdir = new List<(double,double)?>(); var axisPts = new List<Point3d>(); var axisDbg = new List<string>();

@@ -249,7 +249,7 @@ namespace Antlion.Logic {
       private bool bowlBbDone;
       private double nCutLineTrim;
       private List<(int fromT, int toT)> axisSpecs;
-      private List<(double fp, double tp)> axisOffs;
+      private List<(double f, double t)> axisOffs;
       private bool closedAx, anyOff;
       private List<((double x, double y) fr, (double x, double y) @to, (double x, double y)? Db, (double x, double y)? De)> specGeo;
       private List<(double fp, double tp)> specExt;
@@ -313,7 +313,7 @@ namespace Antlion.Logic {
       private bool hasStepMeta;
       private List<SeatAisleAxis> axesKept;
       private int nAxisRemoved;
-      private List<(int tier, double startS, double endS, Curve band)> vomGone;
+      private List<(int ti, double cx, double cy, Curve rect)> vomGone;
       private List<Plane> fillPlanes;
       private List<int> fillTier, fillRow;
       private List<Curve> newCells;

@@ -213,7 +213,7 @@ namespace Antlion.Logic
                                         vomGroupKept.Add(SeatLogic.VomGroup(sr, pi));
                                         vomStKept.Add(pi < sr.vom_st_row.Count ? sr.vom_st_row[pi] : -1);
                                         vomEndKept.Add(pi < sr.vom_end_row.Count ? sr.vom_end_row[pi] : -1);
-                                        vomKindKept.Add(pc.ks);
+                                        vomKindKept.Add(pc.kinds);
                                         vomDescKept.Add(SeatLogic.VomDescentOf(sr, pi));
                                     }
                                 }
@@ -496,8 +496,8 @@ namespace Antlion.Logic
                     var arcs = RingArcs(ring);
                     bool closed = SeatLogic.IsClosedPts(ring);
                     var cen = SeatLogic.Centroid(ring);
-                    double cx = cen.x;
-                    double cy = cen.y;
+                    double cx = cen.Item1;
+                    double cy = cen.Item2;
                     // arcs holds cumulative arc lengths, so the last entry is the ring length. A
                     // near-zero length is skipped.
                     double ringLen = arcs[ring.Count - 1];
@@ -524,7 +524,7 @@ namespace Antlion.Logic
                     }
 
                     // 링 방향으로 잰 vom 폭
-                    double wVom = ExtentAlong(vomGone[q].rect, at.Value.vx, at.Value.vy);
+                    double wVom = ExtentAlong(vomGone[q].rect, at.Value.ux, at.Value.uy);
                     if (wVom <= 1e-9)
                     {
                         nFillNoRing++;
@@ -620,7 +620,7 @@ namespace Antlion.Logic
                             // half ends up as the half width of the last cell actually moved. The
                             // seat spans below stop that far from the vom centre. If no cell
                             // moved, half stays at aisleW / 2.
-                            half = cf.Value.halfW;
+                            half = cf.Value.hw;
                             nFillCells++;
                             refilled.Add(q);
                             // A row counts as emptied once any flank cell has been moved into the
@@ -763,8 +763,8 @@ namespace Antlion.Logic
                 int placed = 0;
                 double z = ring[0].Z;
                 var cen = SeatLogic.Centroid(ring);
-                double cx = cen.x;
-                double cy = cen.y;
+                double cx = cen.Item1;
+                double cy = cen.Item2;
                 for (int j = 0; j < n; j++)
                 {
                     // Seat centres sit at half-seat offsets from the flush end. For example, with
@@ -778,9 +778,9 @@ namespace Antlion.Logic
                     }
 
                     // 법선은 앞줄 쪽을 본다
-                    var nf = FieldNormal(at.Value.px, at.Value.py, at.Value.vx, at.Value.vy, ahead, aheadArcs, aheadClosed, at.Value.Item5, at.Value.Item6);
+                    var nf = FieldNormal(at.Value.x, at.Value.y, at.Value.ux, at.Value.uy, ahead, aheadArcs, aheadClosed, at.Value.Item5, at.Value.Item6);
                     double nx = nf.nx, ny = nf.ny;
-                    var corner = SeatLogic.SeatCurve(at.Value.px, at.Value.py, z, at.Value.vx, at.Value.vy, nx, ny, halfSeat, seatD);
+                    var corner = SeatLogic.SeatCurve(at.Value.x, at.Value.y, z, at.Value.ux, at.Value.uy, nx, ny, halfSeat, seatD);
                     // 절제선에 걸리는 좌석은 놓지 않는다
                     if (RemovedRect2(ti, corner))
                     {
@@ -791,8 +791,8 @@ namespace Antlion.Logic
                     // The plane origin is the seat's start corner, half a seat back along the ring
                     // tangent. The Y axis is the normal that faces the reference ring.
                     fillPlanes.Add(new Plane(
-                        new Point3d(at.Value.px - at.Value.vx * halfSeat, at.Value.py - at.Value.vy * halfSeat, z),
-                        new Vector3d(at.Value.vx, at.Value.vy, 0),
+                        new Point3d(at.Value.x - at.Value.ux * halfSeat, at.Value.y - at.Value.uy * halfSeat, z),
+                        new Vector3d(at.Value.ux, at.Value.uy, 0),
                         new Vector3d(nx, ny, 0)));
                     fillTier.Add(ti);
                     fillRow.Add(row);

@@ -11,7 +11,7 @@ public static partial class Rail001Logic
 {
     private sealed partial class RailRun
     {
-        private (List<Point3d> pts, int[] ringOf, double sign)? OpeningBoundaryPath(List<Point3d> fpPts, int K)
+        private (List<Point3d> path, int[] nRing, double sg)? OpeningBoundaryPath(List<Point3d> fpPts, int K)
         {
             if (fpPts == null || fpPts.Count < 3) return null;
             // The footprint in the deck plane, closed when its first and
@@ -105,7 +105,7 @@ public static partial class Rail001Logic
             // The same path walked backwards must give the same top heights.
             var rev = new List<Point3d>(pts);
             rev.Reverse();
-            var ringRev = ringOf.Reverse().ToArray();
+            var ringRev = Enumerable.Reverse(ringOf).ToArray();
             var zBack = OpeningZProfile(rev, ringRev, openSameFront, hOpen).zTop;
             nZSymPath++;
             double worst = 0;

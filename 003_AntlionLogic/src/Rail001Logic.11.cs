@@ -23,6 +23,12 @@ public partial class Rail001Logic
             bool openSameFront = hOpen0 < 0;    // OPEN_H.md "前面に連なった場合" — deck surface top
             double hOpen = openSameFront ? hrH ?? 0 : hOpen0;
             bool hOpenInferred = openSameFront && hrH is null;  // OPENING_EDGE seen, no barrier above
+            // Ring of a point, capped to K, and the rail top over level z of ring r (a ring-0 end
+            // keeps the handrail height, as OpeningZProfile ramps from it).
+            int cym(Point3d p) => RowBandAt(rings, zs.Count, p, out _, false);
+            int cyn(Point3d p, int k) => Math.Min(cym(p), k);
+            int cys(Point3d p) => cym(p);
+            double cyo(int r, double z) => z + (r == 0 && !openSameFront && hrH.HasValue ? hrH.Value : hOpen);
         // fused is false when the tier has no footprint list or an empty one. Every line then
         // fails below, and the footprint fallback is skipped too.
         bool fused = fpOf.TryGetValue(ti, out var fp0) && fp0.Count > 0;
@@ -173,7 +179,7 @@ public partial class Rail001Logic
                     var rPcs = new List<List<Point3d>>();
                     // Only the part of the ring one step past K that lies inside the footprint is
                     // used as the rear piece(s).
-                    if (n2 < rings.Count) rPcs = Cut002Logic.SplitByFootprint(rings[n2], (x, y) => FpContainsPt(fc.fp, x, y), true);
+                    if (n2 < rings.Count) rPcs = Cut002Logic.SplitByFootprint(rings[n2], (x, y) => InPoly(fc.fp, x, y), true);
 
                     // rear arc rail(s) — one per island piece that holds no chain end
                     if (skipFp.Add(d.fpRow)) foreach (var ap in rPcs)
@@ -198,6 +204,8 @@ public partial class Rail001Logic
                     {
                         var e = inner[^1];
                         int rStart = nChainResume;
+                        // Plan distance to ring K, which the walk must shrink.
+                        double cyr(Point3d p) => Math.Sqrt(Dist2(p, NearestOnRing(rings[Math.Min(K, rings.Count - 1)], p)));
                         // Walks one ring at a time toward K, taking the nearest open-ring endpoint
                         // each step.
                         for (int rr = cyn(e, K) + 1; rr <= K && rr < rings.Count; rr++)

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using Antlion.Contract;
 using Rhino.Geometry;
 
 namespace Antlion.Logic
@@ -83,6 +85,94 @@ namespace Antlion.Logic
             public int nSplice, nPiece, nCross, bandMax, nKnot, nEnvClamp, nStubLift, behindN, midSample;
             public double behindMax, pathLen, liftMax, slopeMax, rakePct, planDev, segMax;
             public string ends = "";
+        }
+
+        // Arc length to each vertex over the non-flat segments, as a share of the length run0 up
+        // to the vertex rV nearest `end`; rz0 and rz1 are the first level and the level of ring nRing-1.
+        static (double[] s, int rV, double rz0, double rz1, double run0) RakeAnchors(List<Point3d> path, int nRing,
+            Point3d end, List<double> zs, bool[] flat)
+        {
+            int n = path.Count, rV = 0;
+            var c = new double[n];
+            double bd = double.MaxValue;
+            for (int i = 0; i < n; i++)
+            {
+                if (i > 0) c[i] = c[i - 1] + (flat != null && i - 1 < flat.Length && flat[i - 1] ? 0 : Math.Sqrt(Dist2(path[i - 1], path[i])));
+                double d = Dist2(path[i], end);
+                if (d < bd) { bd = d; rV = i; }
+            }
+            double run0 = c[rV];
+            return (c.Select(x => run0 > 1e-9 ? x / run0 : 0).ToArray(), rV, zs[0], zs[Math.Max(0, Math.Min(nRing - 1, zs.Count - 1))], run0);
+        }
+
+        // Nose line z along a side chain: rises from the first level to the target's level at the
+        // rake vertex, then stays there.
+        static double[] RakeZ(List<Point3d> path, int nRing, Point3d tgt, List<double> zs, bool[] flat)
+        {
+            var (s, rV, z0, z1, _) = RakeAnchors(path, nRing, tgt, zs, flat);
+            return s.Select((v, i) => z0 + (z1 - z0) * (s[rV] > 1e-9 ? Math.Min(1, v / s[rV]) : i >= rV ? 1 : 0)).ToArray();
+        }
+
+        // Rake target of a side chain: its vertex on ring nRing-1, or rakeEnd when it reaches the last ring.
+        static Point3d NoseEnd(List<Point3d> chain, int nRing, Point3d rakeEnd, List<double> zs)
+            => nRing > zs.Count || chain.Count == 0 ? rakeEnd : chain[Math.Max(0, Math.Min(nRing, chain.Count) - 1)];
+
+        // Ring nearest to q in plan (its z in z), capped to the nz bands unless rearInclusive.
+        static int RowBandAt(List<List<List<Point3d>>> rings, int nz, Point3d q, out double z, bool rearInclusive)
+        {
+            int best = 0; double bd = double.MaxValue; z = q.Z;
+            for (int r = 0; r < rings.Count; r++)
+                foreach (var g in rings[r])
+                    for (int k = 0; k + 1 < g.Count; k++)
+                    {
+                        double d = DistToSeg(q, g[k], g[k + 1]);
+                        if (d < bd) { bd = d; best = r; z = g[k].Z; }
+                    }
+            return rearInclusive ? best : Math.Min(best, Math.Max(0, nz - 1));
+        }
+
+        // FRONT or REAR band along one ring piece, offset away from the neighbour ring, flat from zBot to zTop.
+        static RailPath MakeRingRail(List<Point3d> raw, List<List<Point3d>> adj, double th, double zBot, double zTop,
+            string type, int ti, List<Curve> cvs, List<GraceStrip> strips, ref int nIns, ref double sagMax,
+            ref int nConcave, RowFollow f = null)
+        {
+            if (raw == null || raw.Count < 2 || th < Tol || zTop - zBot < Tol) return null;
+            bool closed = SeatLogic.IsClosedPts(raw);
+            var core0 = raw.Select(p => new Point3d(p.X, p.Y, 0)).ToList();
+            if (closed) core0.RemoveAt(core0.Count - 1);
+            var core = DensifyByCurve(DedupIdx(core0, closed).Select(i => core0[i]).ToList(), cvs, strips, ti, ref nIns, ref sagMax, $"{type}/t{ti}");
+            if (core.Count < (closed ? 3 : 2)) return null;
+            S.bandTag = $"{type}/t{ti}";
+            var nrm = SegNormals(core, closed, OutwardSign(core, closed, adj));
+            var (inner, outer, _) = BandOffset(core, nrm, closed, th, ref nConcave);
+            if (f != null) for (int i = 0; i + 1 < core.Count; i++) f.pathLen += Math.Sqrt(Dist2(core[i], core[i + 1]));
+            return new RailPath { type = type, tier = ti, path = inner, off = outer, closed = closed, th = th, nrm = nrm,
+                zb = Enumerable.Repeat(zBot, inner.Count).ToArray(), zt = Enumerable.Repeat(zTop, inner.Count).ToArray() };
+        }
+
+        private sealed partial class RailRun
+        {
+            // Joins this tier's rail ends, then builds each rail solid and its top curve.
+            void MiterAndEmit()
+            {
+                var extra = new List<Brep>();
+                nMiter += MiterJoints(tierPaths, dbg, ref zStepBot, ref zStepTop, extra);
+                foreach (var b in extra) Emit(b, ti, "REAR");
+                foreach (var rp in tierPaths)
+                {
+                    outCurves.Add(TopCurve(rp)); outCurveTier.Add(ti);
+                    var b = BuildRail(rp, dbg, $"{rp.type}/t{ti}");
+                    bool ok = b != null;
+                    switch (rp.type)
+                    {
+                        case "FRONT": if (ok) nFront++; else nFrontFail++; break;
+                        case "REAR": if (ok) nRear++; else nRearFail++; break;
+                        case "CUT_SIDE": if (ok) nSide++; else nSideFail++; break;
+                        default: if (ok) nWall++; else nWallFail++; break;
+                    }
+                    if (ok) Emit(b, ti, rp.type);
+                }
+            }
         }
     }
 }

@@ -160,7 +160,7 @@ namespace Antlion.Logic
                 double mx = (core0[i].X + core0[i1].X) * 0.5, my = (core0[i].Y + core0[i1].Y) * 0.5;
                 // Each segment votes on whether its normal points toward `toward`. Near-zero dot
                 // products abstain, and a tie (v == 0) picks +1.
-                double s = nr[i].X * (toward.X - mx) + nr[i].Y * (toward.Y - my);
+                double s = nr[i].nx * (toward.X - mx) + nr[i].ny * (toward.Y - my);
                 if (Math.Abs(s) > 1e-6) { v += s > 0 ? 1 : -1; cnt++; }
             }
             VoteSeen(v, cnt, $"openz/t{ti}");
@@ -209,7 +209,7 @@ namespace Antlion.Logic
             {
                 int i1 = Math.Min(n - 1, i + 1);
                 double mx = (core[i].X + core[i1].X) * 0.5, my = (core[i].Y + core[i1].Y) * 0.5;
-                double s = nr[i].X * (toward.X - mx) + nr[i].Y * (toward.Y - my);
+                double s = nr[i].nx * (toward.X - mx) + nr[i].ny * (toward.Y - my);
                 if (Math.Abs(s) > 1e-6) { v += s > 0 ? 1 : -1; cnt++; }
             }
             VoteSeen(v, cnt, $"open/t{ti}");
@@ -307,7 +307,7 @@ namespace Antlion.Logic
             {
                 double mx = (chain[i].X + chain[i + 1].X) * 0.5, my = (chain[i].Y + chain[i + 1].Y) * 0.5;
                 double px = (kept[i].X + kept[i + 1].X) * 0.5, py = (kept[i].Y + kept[i + 1].Y) * 0.5;
-                double s = nr[i].X * (px - mx) + nr[i].Y * (py - my);
+                double s = nr[i].nx * (px - mx) + nr[i].ny * (py - my);
                 // The vote is inverted relative to the opening rails, so ap picks normals pointing
                 // away from the kept side.
                 if (Math.Abs(s) > 1e-6) { v += s > 0 ? -1 : 1; cnt++; }

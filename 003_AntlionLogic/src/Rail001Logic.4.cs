@@ -480,7 +480,7 @@ namespace Antlion.Logic
             return dx * dx + dy * dy;
         }
 
-        private static Brep ExtrudeSolid(List<Point3d> poly, double zBase, double h)
+        internal static Brep ExtrudeSolid(List<Point3d> poly, double zBase, double h)
         {
             if (h <= Tol || poly.Count < 3) return null;
             var pts = poly.Select(p => new Point3d(p.X, p.Y, zBase)).ToList();

@@ -222,7 +222,7 @@ namespace Antlion.Logic
             SortedSet<string> topUnknown = new SortedSet<string>();
             long[] tkStage = new long[7];
             Dictionary<int,List<List<(double x,double y)>>> vomQuadsOf = new Dictionary<int,List<List<(double x,double y)>>>();
-            Dictionary<int,List<(List<Rhino.Geometry.Point3d>,int)>> fpOf = new Dictionary<int,List<(List<Rhino.Geometry.Point3d>,int)>>();
+            Dictionary<int,List<(List<Rhino.Geometry.Point3d> fp,int row)>> fpOf = new Dictionary<int,List<(List<Rhino.Geometry.Point3d>,int)>>();
             Dictionary<int,int> firstOfSrc = new Dictionary<int,int>();
             Dictionary<int,List<(Rhino.Geometry.Point3d,Rhino.Geometry.Point3d)>> seamEnds = new Dictionary<int,List<(Rhino.Geometry.Point3d,Rhino.Geometry.Point3d)>>();
             Dictionary<int,(double,double)> tierZ = new Dictionary<int,(double,double)>();
@@ -232,8 +232,8 @@ namespace Antlion.Logic
             List<Rhino.Geometry.Curve> cvEdges = new List<Rhino.Geometry.Curve>();
             string topMode = "";
             List<RailPath> tierPaths = new List<RailPath>();
-            List<(List<Rhino.Geometry.Point3d>,List<Rhino.Geometry.Point3d>,int,Rhino.Geometry.Point3d)> sideChains = new List<(List<Rhino.Geometry.Point3d>,List<Rhino.Geometry.Point3d>,int,Rhino.Geometry.Point3d)>();
-            List<(List<Rhino.Geometry.Point3d>,List<Rhino.Geometry.Point3d>,int)> openChains = new List<(List<Rhino.Geometry.Point3d>,List<Rhino.Geometry.Point3d>,int)>();
+            List<(List<Rhino.Geometry.Point3d> chain,List<Rhino.Geometry.Point3d> finished,int nRing,Rhino.Geometry.Point3d rearCtrl)> sideChains = new List<(List<Rhino.Geometry.Point3d>,List<Rhino.Geometry.Point3d>,int,Rhino.Geometry.Point3d)>();
+            List<(List<Rhino.Geometry.Point3d> inLine,List<Rhino.Geometry.Point3d> kept,int fpRow)> openChains = new List<(List<Rhino.Geometry.Point3d>,List<Rhino.Geometry.Point3d>,int)>();
             /// <summary>
             /// Keys are compared by reference, so two footprints with equal points are still
             /// separate entries.

@@ -330,6 +330,6 @@ namespace Antlion.Logic{public partial class Rail001Logic{
         /// A rear rail needs at least two rings, a tier height, and a rear rail height of at least
         /// Tol, besides the rOn flag for this panel.
         /// </summary>
-        bool RearWillRun() => Bb(rOn, pti) && nRings >= 2 && zs.Count >= 1 && hRear >= Tol;
+        bool RearWillRun() => Bb(rOn, pti, true) && nRings >= 2 && zs.Count >= 1 && hRear >= Tol;
     }
 }}

@@ -19,7 +19,7 @@ namespace Antlion.Logic {
                     // Base height for the rail: the level of the second-to-last ring, clamped to
                     // the last level when zs is shorter than nRings - 1.
                     double q = zs[Math.Min(zs.Count - 1, nRings - 2)];
-                    List<List<List<Point3d>>> rps =
+                    List<List<Point3d>> rps =
                         hasVom ? Cut002Logic.SplitByFootprint(rings[nRings - 1], InsideVom, false) : rings[nRings - 1];
                     // One flag per side tail, set when AttachTails joins it to a piece; tails
                     // still unset after all pieces get a diagnostic below.

@@ -69,9 +69,9 @@ namespace Antlion.Logic
         public static (
             List<Plane> prismPlanes, List<Curve> prismRects, List<int> prismSteps, List<string> prismIDs,
             string commonRingsText, List<string> vomGroupTexts, List<Curve> lowerCrossRects,
-            (List<Curve> vomUnitRects, List<Curve> aisleRects, List<int> aisleShapes, List<Curve> seatRects,
-             List<int> seatShapes, List<Curve> wcRects, List<int> wcShapes,
-             (List<Curve> vomitoryRects, List<int> vomitoryShapes, Antlion.Contract.SeatResult result, string vomitoryCore) vom6)
+            List<Curve> vomUnitRects, List<Curve> aisleRects, List<int> aisleShapes, List<Curve> seatRects,
+            List<int> seatShapes, List<Curve> wcRects, List<int> wcShapes,
+            List<Curve> vomitoryRects, List<int> vomitoryShapes, Antlion.Contract.SeatResult result, string vomitoryCore
         ) RunSeat002(
             List<StandSection> standSections, Axis axis,
             Stand2DResult stand2d,

@@ -29,7 +29,7 @@ public partial class Seat002Logic
         bool dbgOn, stepsGivenT;
         List<int> seatTier, seatRow, judgedRow;
         List<bool> seatPoor;
-        List<(double r, double t, double cx, double cy, double dir, double w, double d)> pendingRects;
+        List<(double originX, double originY, double length, double zCenter, double lx, double ly, double riser)> pendingRects;
         List<Curve> aisleStepRects;
         List<int> aisleStepTier, aisleStepRow, aisleStepSub, aisleStepN;
         List<Curve> vomApplied;
@@ -81,7 +81,7 @@ public partial class Seat002Logic
         int nAcVomT, nRectParse, nRectMiss, nRectPick, nRectVomClash;
         double rectMissLo, rectMissHi;
         int nVomYield;
-        List<(List<(double, double)>, double, double, int, int, double, double, double, int)> cells;
+        List<(List<(double x, double y)> pts, double ax, double ay, int jFrom, int jTo, double arcA, double seatLen, (double e, int j) top)> cells;
         int nWcAccepted;
         List<List<(double, double)>> wcBlockQuadsT;
         bool hasCustomWc;
@@ -134,7 +134,7 @@ public partial class Seat002Logic
             this.aisleWidth = aisleWidth; this.aisleSide = aisleSide; this.maxRiserStep = maxRiserStep;
             this.aisleSplit = aisleSplit; this.wcRatioTarget = wcRatioTarget; this.wcWidth = wcWidth; this.wcDepth = wcDepth;
         }
-        public (List<Plane> planes, List<Curve> rects, List<int> seatTier, List<string> warnings, string resultMsg, List<string> seatDebug, List<Curve> aisleStepRects, (List<Curve> rects, List<Curve> applied, List<int> appliedTier, List<Curve> wcPlatformRects, List<int> wcPlatformTier, List<Curve> wcUnitRects, List<int> wcUnitTier, (List<Curve> vomRects, List<int> group, SeatResult seatResult, string perfMsg) tail) tail) Run()
+        public (List<Plane>, List<Curve>, List<int>, List<string>, string, List<string>, List<Curve>, List<Curve>, List<Curve>, List<int>, List<Curve>, List<int>, List<Curve>, List<int>, List<Curve>, List<int>, SeatResult, string) Run()
         {
             // Prepare resets every run-level counter and list, so it must run before any tier is
             // processed.
@@ -148,8 +148,8 @@ public partial class Seat002Logic
             return Finish();
         }
 
-        private (List<Plane> planes, List<Curve> rects, List<int> seatTier, List<string> warnings, string resultMsg, List<string> seatDebug, List<Curve> aisleStepRects, (List<Curve> rects, List<Curve> applied, List<int> appliedTier, List<Curve> wcPlatformRects, List<int> wcPlatformTier, List<Curve> wcUnitRects, List<int> wcUnitTier, (List<Curve> vomRects, List<int> group, SeatResult seatResult, string perfMsg) tail) tail) Empty()
-            => (new List<Plane>(), new List<Curve>(), seatTier, warnings, "SEAT2: input missing -> 0 seats", seatDebug, new List<Curve>(), (new List<Curve>(), vomApplied, vomAppliedTier, new List<Curve>(), new List<int>(), new List<Curve>(), new List<int>(), (new List<Curve>(), new List<int>(), new SeatResult(), "perf_ms: n/a")));
+        private (List<Plane>, List<Curve>, List<int>, List<string>, string, List<string>, List<Curve>, List<Curve>, List<Curve>, List<int>, List<Curve>, List<int>, List<Curve>, List<int>, List<Curve>, List<int>, SeatResult, string) Empty()
+            => (new List<Plane>(), new List<Curve>(), seatTier, warnings, "SEAT2: input missing -> 0 seats", seatDebug, new List<Curve>(), new List<Curve>(), vomApplied, vomAppliedTier, new List<Curve>(), new List<int>(), new List<Curve>(), new List<int>(), new List<Curve>(), new List<int>(), new SeatResult(), "perf_ms: n/a");
 
         /// <summary>
         /// The tier steps run in a fixed order, with each step reading state the step before it
@@ -196,7 +196,7 @@ public partial class Seat002Logic
             dbgOn = SeatLogic.DbgDumpOn();
             seatTier = new List<int>(); seatRow = new List<int>(); judgedRow = new List<int>();
             seatPoor = new List<bool>();
-            pendingRects = new List<(double r, double t, double cx, double cy, double dir, double w, double d)>();
+            pendingRects = new List<(double originX, double originY, double length, double zCenter, double lx, double ly, double riser)>();
             aisleStepRects = new List<Curve>();
             aisleStepTier = new List<int>(); aisleStepRow = new List<int>(); aisleStepSub = new List<int>(); aisleStepN = new List<int>();
             vomApplied = new List<Curve>(); vomAppliedTier = new List<int>();

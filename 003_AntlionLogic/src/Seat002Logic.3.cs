@@ -26,7 +26,7 @@ namespace Antlion.Logic {
                     // Find this tier's racing-line segment nearest to the band end's
                     // centre on the tier line.
                     double acx = pad.Average(p => p.Item1), acy = pad.Average(p => p.Item2);
-                    var seg1 = geo1.Closest(acx, acy);
+                    (double cx, double cy, int si, double dist)? seg1 = geo1.Closest(acx, acy);
                     if (seg1 == null) continue;
                     int seg = seg1.Value.si;
                     var aAxis = new SL.AisleAxis { ax = seg1.Value.cx, ay = seg1.Value.cy,
@@ -41,9 +41,9 @@ namespace Antlion.Logic {
                         // Treads whose ring point count differs from nRef cannot be matched
                         // segment by segment, so the first ring's geometry stands in.
                         if (gk == null || gk.pts.Count != nRef) gk = geo1;   // shared-ring fallback
-                        var cSeg = gk.Closest(acx, acy);
+                        (double cx, double cy, int si, double dist)? cSeg = gk.Closest(acx, acy);
                         if (cSeg == null) continue;
-                        var cSd = gk.Seg(cSeg.Value.si);
+                        (double ax, double ay, double ux, double uy, double L)? cSd = gk.Seg(cSeg.Value.si);
                         if (cSd == null) continue;
                         double lo = double.MaxValue, hi = double.MinValue;
                         (double, double) ptLo = default, ptHi = default;
@@ -134,7 +134,7 @@ namespace Antlion.Logic {
                 var gEnt = ent - 1 >= 0 ? geoAll[ent - 1] : null;
                 if (gEnt != null && gEnt.pts.Count == nRef)
                 {
-                    var cEnt = gEnt.Closest(cQ.X, cQ.Y);
+                    (double cx, double cy, int si, double dist)? cEnt = gEnt.Closest(cQ.X, cQ.Y);
                     if (cEnt != null && cEnt.Value.dist > 1e-9) depth = cEnt.Value.dist;
                 }
                 // LO-END SIDE from the entry edge's direction against the entry
@@ -143,10 +143,10 @@ namespace Antlion.Logic {
                 var gq = ent >= 0 && ent < geoAll.Length ? geoAll[ent] : null;
                 if (gq != null && gq.pts.Count == nRef)
                 {
-                    var cq = gq.Closest(cQ.X, cQ.Y);
+                    (double cx, double cy, int si, double dist)? cq = gq.Closest(cQ.X, cQ.Y);
                     if (cq != null)
                     {
-                        var sq = gq.Seg(cq.Value.si);
+                        (double ax, double ay, double ux, double uy, double L)? sq = gq.Seg(cq.Value.si);
                         if (sq != null)
                         {
                             double cu = ux * sq.Value.ux + uy * sq.Value.uy;
@@ -200,8 +200,8 @@ namespace Antlion.Logic {
                         // An extension that is switched off by aisleS is still kept when it
                         // overlaps one of the user's zero-curve quads. Its width is set to zero
                         // only when it does not.
-                        if (!(loEnd ? extLo : extHi) && !bel(extQa, userQ)) { eA = 0; nExtOff++; }
-                        if (!(loEnd ? extHi : extLo) && !bel(extQb, userQ)) { eB = 0; nExtOff++; }
+                        if (!(loEnd ? extLo : extHi) && !CutsUserCell(extQa, userQ)) { eA = 0; nExtOff++; }
+                        if (!(loEnd ? extHi : extLo) && !CutsUserCell(extQb, userQ)) { eB = 0; nExtOff++; }
                     }
                     quads.Add(EntryBandQuad(A, B, bux, buy, bvx, bvy, depth, eA, eB));
                 }
@@ -300,7 +300,10 @@ namespace Antlion.Logic {
                         // are passed on unordered.
                         bool sidedb = isect.Count == 2 && blo >= 0 && blo != bhi && isect.Contains(blo) && isect.Contains(bhi);
                         if (!sidedb) seatDebug.Add($"VBANDSIDE tier={ti} band={bndI} unsided ends={isect.Count} lo_k={blo} hi_k={bhi}");
-                        BandSidesAll(bndI, sidedb ? new List<int> { blo, bhi } : isect, sidedb);
+                        // The band's flank members (its two ends when sided) give the pads for the
+                        // side aisles, from the cap ring up to the deep ring.
+                        foreach (int m in sidedb ? new List<int> { blo, bhi } : isect)
+                            bandSideT.Add((parsed[m].q.Select(p => (p.X, p.Y)).ToList(), ent, deep));
                     }
                 }
                 return (kinds, rings, rj, dj, nDrop, dropMax);
@@ -314,13 +317,13 @@ namespace Antlion.Logic {
                 if (ag == null || ag.pts.Count != nRef || pts.Count < 2) return (-1, -1);
                 // cumulative L per seg for arc ordering
                 double[] cum = new double[ag.nSeg + 1];
-                for (int s = 0; s < ag.nSeg; s++) cum[s + 1] = cum[s] + (ag.Seg(s)?.L ?? 0);
+                for (int s = 0; s < ag.nSeg; s++) cum[s + 1] = cum[s] + (ag.Seg(s)?.len ?? 0);
                 double Lr = cum[ag.nSeg];
                 var arc = new List<(int k, double a)>();
                 foreach (var t in pts)
                 {
-                    var cl = ag.Closest(t.x, t.y);
-                    var sg = cl == null ? null : ag.Seg(cl.Value.si);
+                    (double cx, double cy, int si, double dist)? cl = ag.Closest(t.x, t.y);
+                    (double ax, double ay, double ux, double uy, double L)? sg = cl == null ? null : ag.Seg(cl.Value.si);
                     if (cl == null || sg == null) return (-1, -1);   // NOT in this band's ring
                     double tAlong = (cl.Value.cx - sg.Value.ax) * sg.Value.ux + (cl.Value.cy - sg.Value.ay) * sg.Value.uy;
                     arc.Add((t.k, cum[cl.Value.si] + Math.Max(0, Math.Min(sg.Value.L, tAlong))));
@@ -378,7 +381,7 @@ namespace Antlion.Logic {
                 cum1 = new double[nSeg + 1];
                 for (int s = 0; s < nSeg; s++)
                 {
-                    var sg = geo1.Seg(s);
+                    (double ax, double ay, double ux, double uy, double L)? sg = geo1.Seg(s);
                     cum1[s + 1] = cum1[s] + (sg != null ? sg.Value.L : 0);
                 }
                 foreach (Curve crv in tAisles)
@@ -389,7 +392,7 @@ namespace Antlion.Logic {
                     (double bx, double by, int bi, double bd)? bestSeg = null;
                     foreach (var pp in sfit)
                     {
-                        var cl = geo1.Closest(pp.X, pp.Y);
+                        (double cx, double cy, int si, double dist)? cl = geo1.Closest(pp.X, pp.Y);
                         if (cl == null) continue;
                         if (bestSeg == null || cl.Value.dist < bestSeg.Value.bd)
                             bestSeg = (cl.Value.cx, cl.Value.cy, cl.Value.si, cl.Value.dist);

@@ -26,7 +26,7 @@ public partial class Seat002Logic
             cells = new List<(List<(double x, double y)> pts, double ax, double ay, int jFrom, int jTo, double arcA, double seatLen, (double e, int j) top)>();
             foreach (var z in tZeros)
             {
-                var q = RectQuad(z, StepBendMergeDeg);
+                (List<(double x, double y)> pts, double cx, double cy)? q = RectQuad(z, StepBendMergeDeg);
                 if (q == null) { nRectParse++; continue; }
                 var treads = new List<int>();
                 int cj = -1;
@@ -37,7 +37,7 @@ public partial class Seat002Logic
                 {
                     var gj = AnchorGeo(jj);
                     if (gj == null || gj.pts.Count != nRef) continue;
-                    var dfq = gj.Closest(q.Value.cx, q.Value.cy);
+                    (double x, double y, int seg, double D)? dfq = gj.Closest(q.Value.cx, q.Value.cy);
                     if (dfq == null) continue;
                     // Nearest ring overall, kept for the center-band fallback and for the miss
                     // distance.
@@ -50,7 +50,7 @@ public partial class Seat002Logic
                 // A cell that crosses no ring and has no center band is rejected; its nearest
                 // distance widens the reported miss range.
                 if (treads.Count == 0 && cc < 0) { RectMiss(bestD); continue; }
-                var fq = geo1.Closest(q.Value.cx, q.Value.cy);
+                (double x, double y, int seg, double D)? fq = geo1.Closest(q.Value.cx, q.Value.cy);
                 if (fq == null) { nRectPick++; continue; }
                 int segj = fq.Value.seg;
                 // a step cell on a vomitory segment is kept as drawn
@@ -157,10 +157,10 @@ public partial class Seat002Logic
                     // densified ring at this tread when available (cell
                     // PROJECTION), else the pass-1 ring
                     var ga = (j >= 0 && j < geoAll.Length && geoAll[j] != null && geoAll[j].pts.Count == nRef) ? geoAll[j] : geo1;
-                    var fa = ga.Closest(c.ax, c.ay);
+                    (double x, double y, int seg, double D)? fa = ga.Closest(c.ax, c.ay);
                     if (fa == null) continue;
                     int svi = fa.Value.seg;
-                    var gsg = ga.Seg(svi);
+                    (double x, double y, double ux, double uy, double hl)? gsg = ga.Seg(svi);
                     if (gsg == null) continue;
                     // P0 projects onto the tangent of the matched segment; both the new cell and
                     // an earlier extent are compared on this same axis.
@@ -178,12 +178,12 @@ public partial class Seat002Logic
                     if (hi - lo <= 1e-9) continue;       // degenerate projection
                     ka.at ??= new Dictionary<int, (double, double, double, double)>();
                     ka.segAt ??= new Dictionary<int, int>();
-                    if (ka.at.TryGetValue(j, out var ext))
+                    if (ka.at.TryGetValue(j, out (double lox, double loy, double hix, double hiy) ext))
                     {
                         // merge: keep the larger projected extent so both
                         // overlapping cells are covered on this tread
-                        var mlo = P0(loPt.x, loPt.y) < P0(ext.lox, ext.loy) ? loPt : (ext.lox, ext.loy);
-                        var mhi = P0(hiPt.x, hiPt.y) > P0(ext.hix, ext.hiy) ? hiPt : (ext.hix, ext.hiy);
+                        (double x, double y) mlo = P0(loPt.x, loPt.y) < P0(ext.lox, ext.loy) ? loPt : (ext.lox, ext.loy);
+                        (double x, double y) mhi = P0(hiPt.x, hiPt.y) > P0(ext.hix, ext.hiy) ? hiPt : (ext.hix, ext.hiy);
                         ka.at[j] = (mlo.x, mlo.y, mhi.x, mhi.y);
                     }
                     else { ka.at[j] = (loPt.x, loPt.y, hiPt.x, hiPt.y); ka.segAt[j] = svi; }
@@ -268,14 +268,14 @@ public partial class Seat002Logic
             var prepWc = new List<(Curve cur, List<(double x, double y)> q, double cx, double cy, double area)>();
             foreach (var z in tWcs)
             {
-                var q = RectQuad(z, CollinearDeg);
+                (List<(double x, double y)> pts, double cx, double cy)? q = RectQuad(z, CollinearDeg);
                 if (q == null) { nWcBad++; continue; }
                 double dmin = double.MaxValue;
                 for (int j = 0; j < geoAll.Length; j++)
                 {
                     var rj = geoAll[j];
                     if (rj == null || rj.pts.Count != nRef) continue;
-                    var dfq = rj.Closest(q.Value.cx, q.Value.cy);
+                    (double x, double y, int seg, double D)? dfq = rj.Closest(q.Value.cx, q.Value.cy);
                     if (dfq != null && dfq.Value.D < dmin) dmin = dfq.Value.D;
                 }
                 // Spaces farther than four seat depths from every ring are dropped before the area
@@ -421,7 +421,7 @@ public partial class Seat002Logic
                     {
                         if (i == vomIdx[0]) continue;
                         if (tmap.TryGetValue(i, out var ssm) && ssm == "RADIAL") continue;
-                        var gg = geo1.Seg(i);
+                        (double x, double y, double ux, double uy, double hl)? gg = geo1.Seg(i);
                         if (gg == null || gg.Value.hl < seatW) continue;
                         double arcLo = cum1[i], arcHi = cum1[i + 1];
                         if (pass == 0 && (aOpp < arcLo || aOpp > arcHi)) continue;

@@ -36,7 +36,7 @@ public partial class Seat002Logic
             }
             seatDebug.Add($"WCMETA tier={ti} wc_row={(wcRow.HasValue ? wcRow.ToString() : "none")} platform={wcPlatform} custom_wc={nWcAccepted}");
             var ctx = TierCtx(secNow);
-            ctx.finalRegions = finalRegions;
+            ctx.finalRegions = finalRegions.Select(r => (r.Item1, r.Item2, r.Item3, r.Item4, r.Item5, r.Item6, r.Item7, (r.Item8, r.Item9, r.Item10))).ToList();
             ctx.pendingRects = pendingRects;
             ctx.seatTier = seatTier;
             ctx.seatRow = seatRow;

@@ -35,8 +35,7 @@ namespace Antlion.Logic
                     warnings.Add($"{nTierNull} tier(s) from Stand 2D are empty — skipped, no seats there. Recompute Stand 2D upstream.");
 
                 double halfWo = seatW * 0.5;
-                var planes = pendingRects.Select(r => SeatLogic.SeatPlane(
-                    r.originX, r.originY, r.length, r.zCenter, r.lx, r.ly, r.riser)).ToList();
+                var planes = pendingRects.Select(new SeatLogic.SeatSide { seatW = seatW, halfWo0 = halfWo }.SeatPlane).ToList();
                 var rects = new List<Curve>();
                 var goodRects = new List<Curve>();
                 var poorRects = new List<Curve>();
@@ -93,6 +92,12 @@ namespace Antlion.Logic
                 {
                     void AddWhere(Dictionary<int, List<string>> by, int ch, string ci)
                     { if (!by.TryGetValue(ch, out var cl)) { cl = new List<string>(); by[ch] = cl; } cl.Add(ci); }
+                    bool InAny(Dictionary<int, List<List<(double, double)>>> all, int ch, double x, double y) =>
+                        all.TryGetValue(ch, out var l) && l.Any(q => PointInConvexQuad(q, x, y));
+                    bool OnBarCorridor(int ch, double x, double y) => InAny(barQuadsAll, ch, x, y);
+                    bool OnEntryCore(int ch, double x, double y) => InAny(entryCoreAll, ch, x, y);
+                    bool OnVomCell(int ch, double x, double y) => InAny(vomQuadsAll, ch, x, y);
+                    string ColInfo(int i, double x, double y) => $"#{i} ({F(x, "0")}, {F(y, "0")})";
                     string WhereText(List<string> cl) =>
                         string.Join(", ", cl.Take(6)) + (cl.Count > 6 ? $", … ({cl.Count} total)" : "");
                     var kc = new List<Curve>();

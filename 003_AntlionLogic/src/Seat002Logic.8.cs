@@ -78,9 +78,9 @@ namespace Antlion.Logic
             // Arc along ring 1 up to the closest point to (px, py). -1 if off-ring.
             double ArcOn1(double px, double py)
             {
-                var c = geo1.Closest(px, py);
+                (double px, double py, int k, double d)? c = geo1.Closest(px, py);
                 if (!c.HasValue) return -1;
-                var sg = geo1.Seg(c.Value.k);
+                (double px, double py, double tx, double ty, double len)? sg = geo1.Seg(c.Value.k);
                 if (!sg.HasValue) return -1;
                 // Project the closest point onto segment k's direction and clamp to 0..len, so the
                 // arc never leaves that segment; cum1[k] is the arc at the segment's start. With
@@ -91,7 +91,7 @@ namespace Antlion.Logic
 
             (double lo, double hi)? ExtentOn1(AisleAxis ua, int j)
             {
-                var b = ua.BoundsAt(j);
+                (double x1, double y1, double x2, double y2)? b = ua.BoundsAt(j);
                 if (b.HasValue)
                 {
                     double a1 = ArcOn1(b.Value.x1, b.Value.y1), a2 = ArcOn1(b.Value.x2, b.Value.y2);

@@ -372,7 +372,7 @@ public static class Seat3dLogic
             // X is rebuilt as Y cross the base Z, so the chair stays level across the row even
             // when the seat plane is tilted sideways. If Y is parallel to base Z, the cross
             // product vanishes and the seat's own X is used instead.
-            var yP = sp.YAxis, xP = Vector3d.CrossProduct(yP, baseZ);
+            Vector3d yP = sp.YAxis, xP = Vector3d.CrossProduct(yP, baseZ);
             if (xP.Length < 1e-9) xP = sp.XAxis;
             var z = new Plane(ctr, xP, yP);   // def (World XY) -> this seat
             var xf = Transform.PlaneToPlane(Plane.WorldXY, z);

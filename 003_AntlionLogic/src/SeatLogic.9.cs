@@ -687,7 +687,7 @@ public partial class SeatLogic
         }
     }
 
-    private sealed class SeatSide
+    internal sealed class SeatSide
     {
         public List<int> aisleSideList;
         public double seatW;

@@ -48,7 +48,7 @@ namespace Antlion.Logic
         private static readonly StringBuilder _trSb;
         private static string _trCtx;
         private static bool _trDetail;
-        private static readonly List<int> EmptyKinds;
+        private static readonly List<int> EmptyKinds = new List<int>();
 
         /// <summary>표준좌석 폭 기본값 (500 mm). 폭·깊이 통합 max_both의 공급원.</summary>
         internal static double SeatWidthDefault => Units.Norm(500d, 20d);

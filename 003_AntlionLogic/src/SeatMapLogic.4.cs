@@ -511,11 +511,11 @@ public partial class SeatMapLogic
                         }
                         _orphanPlan = nb.ToString();
                         }
-                        _orphanNote = $"t{t} grp{groups.Count} min={smallest2.Sum(r2 => r2.seats.Count)}s runs={smallest2.Count} at[{string.Join("", at)}] gapThr={gapThreshold:F0} sameRowNearest={nearest:F0}@{nearSeat} belowNearest={nearestB:F0}@{nearSeatB} [{string.Join(" ", smallest2.Select(bky))}]" + $" P={tierClosedU:F2} eps={sMed:F3} closed={tierClosed} | below={Neigh(specimen.row - 1)} | above={Neigh(specimen.row + 1)} | rows={string.Join(",", occ3)}";
+                        _orphanNote = $"t{t} grp{groups.Count} min={smallest2.Sum(r2 => r2.seats.Count)}s runs={smallest2.Count} at[{string.Join("", at)}] gapThr={gapThreshold:F0} sameRowNearest={nearest:F0}@{nearSeat} belowNearest={nearestB:F0}@{nearSeatB} [{string.Join(" ", smallest2.Select(RunTag))}]" + $" P={tierClosedU:F2} eps={sMed:F3} closed={tierClosed} | below={Neigh(specimen.row - 1)} | above={Neigh(specimen.row + 1)} | rows={string.Join(",", occ3)}";
                     string Neigh(int rowN)
                     {
                         if (!runsByRow.TryGetValue(rowN, out var b2)) return "(none)";
-                        return string.Join(" ", b2.Select(e => bky(e.run)));
+                        return string.Join(" ", b2.Select(e => RunTag(e.run)));
                     }
                     }
                 }

@@ -148,7 +148,7 @@ namespace Antlion.Logic
                 // all tiers share one start angle th0; otherwise positions are measured by angle
                 // about a common centre.
                 if (AxisFrame(tiers) && tiers.All(t => tierFrame.ContainsKey(t))
-                    && tiers.Select(t => tierFrame[t].th0).Distinct().Count() == 1)
+                    && tiers.Select(t => tierFrame[t].ac).Distinct().Count() == 1)
                 {
                     var (th0, aligned, sgn) = tierFrame[tiers[0]];
                     startU = SeatMapLogic.ZoneStartU(runs, th0, aligned, sgn);

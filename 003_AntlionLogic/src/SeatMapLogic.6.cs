@@ -212,6 +212,7 @@ namespace Antlion.Logic
             }
             private void BuildOutputs()
             {
+                int dla(int t) => CmapCommon.LayerOfTier(layerOf, t);
                 // ③ sheets
                 long _ts0 = Stopwatch.GetTimestamp();
                 sheetsOut = BuildSheets(smd, brd, sr, zones, origin, sheetSize, sheetColumns, scaleStep, margin, gap, dimStyle, hatchPatternIndex, seatW, seatD, w, out double scaleN, out string sizeStr);

@@ -5,7 +5,7 @@ using Rhino.Geometry;
 namespace Antlion.Logic;
 
 /// <summary>STD-STAND-CLEAN-001 — 잘게 분할된 Brep 면을 평면별로 병합해 깨끗한 솔리드 Brep으로 정리.</summary>
-public class StandCleanLogic
+public partial class StandCleanLogic
 {
     /// <summary>
     /// One degree in radians. Both the span-split kink test and SplitKinkyFaces treat a tangent

@@ -102,6 +102,12 @@ namespace Rhino.Geometry
         public Vector3d TangentAtEnd => TangentAt(Domain.T1);
         public virtual bool IsClosed => Segs.Count > 0 && PointAtStart.DistanceTo(PointAtEnd) <= RhinoMath.ZeroTolerance * Math.Max(1, GetLength());
         public int SpanCount => Segs.Count;
+        public Interval SpanDomain(int spanIndex) => new Interval(Segs[spanIndex].T0, Segs[spanIndex].T1);
+        public bool SetStartPoint(Point3d point)
+        {
+            if (Segs.Count == 0) return false;
+            var s = Segs[0]; Segs[0] = Seg.Of(new Line(point, s.End), s.T0, s.T1, s.Part); Renumbered(); return true;
+        }
         public virtual int Degree => Segs.Any(s => s.IsArc) ? 2 : 1;
 
         internal int SegIndex(double t)
@@ -480,6 +486,7 @@ namespace Rhino.Geometry
         }
 
         public static RegionContainment PlanarClosedCurveRelationship(Curve a, Curve b, Plane plane, double tolerance) => Regions.Relationship(a, b, plane, tolerance);
+        public static CurveBooleanRegions CreateBooleanRegions(IEnumerable<Curve> curves, Plane plane, bool combineRegions, double tolerance) => Regions.Split(curves, plane, tolerance);
         public static Curve[] CreateBooleanUnion(IEnumerable<Curve> curves, double tolerance) => Regions.Boolean(curves, null, Clipper2Lib.ClipType.Union, tolerance);
         public static Curve[] CreateBooleanIntersection(Curve a, Curve b, double tolerance) => Regions.Boolean(new[] { a }, new[] { b }, Clipper2Lib.ClipType.Intersection, tolerance);
         public static Curve[] CreateBooleanDifference(Curve a, Curve b, double tolerance) => Regions.Boolean(new[] { a }, new[] { b }, Clipper2Lib.ClipType.Difference, tolerance);

@@ -1,4 +1,4 @@
-// Stand-in for RhinoCommon (not the real library): planar region relations and booleans (handed on to Clipper2),
+// Stand-in for RhinoCommon (not the real library): planar region relations, splits and booleans (handed on to Clipper2),
 // curve offsets, and area/volume properties, written from the plug-in's calls.
 using Clipper2Lib;
 using Rhino.Geometry.Intersect;
@@ -16,6 +16,66 @@ namespace Rhino.Geometry
             if (b.Contains(a.PointAtStart, plane, tol) == PointContainment.Inside) return RegionContainment.AInsideB;
             if (a.Contains(b.PointAtStart, plane, tol) == PointContainment.Inside) return RegionContainment.BInsideA;
             return RegionContainment.Disjoint;
+        }
+
+        /// <summary>Closed curves split along every piece of an open curve that runs across them (plane coordinates).</summary>
+        internal static CurveBooleanRegions Split(IEnumerable<Curve> curves, Plane plane, double tol)
+        {
+            List<Point3d> Flat(Curve c) => c.Samples(Math.PI / 90).Select(p => { plane.ClosestParameter(p, out var u, out var v); return new Point3d(u, v, 0); }).ToList();
+            var faces = curves.Where(c => c != null && c.IsClosed).Select(c => { var f = Flat(c); f.RemoveAt(f.Count - 1); return f; }).ToList();
+            foreach (var l in curves.Where(c => c != null && !c.IsClosed).Select(Flat))
+                foreach (var ch in faces.SelectMany(f => Chords(f, l, tol)).ToList())
+                {
+                    var m = ch[0] + (ch[1] - ch[0]) * 0.5; int k = faces.FindIndex(f => Inside(f, m));
+                    if (k < 0) continue;
+                    var f0 = faces[k]; var (ea, sa) = OnEdge(f0, ch[0]); var (eb, sb) = OnEdge(f0, ch[ch.Count - 1]);
+                    var back = Enumerable.Reverse(ch).ToList();
+                    faces[k] = ch.Concat(Walk(f0, eb, sb, ea, sa)).ToList();
+                    faces.Add(back.Concat(Walk(f0, ea, sa, eb, sb)).ToList());
+                }
+            return new CurveBooleanRegions(faces.Where(f => f.Count > 2).Select(f => (Curve)new PolylineCurve(f.Append(f[0]).Select(q => plane.PointAt(q.X, q.Y)))).ToList());
+        }
+        // Pieces of the open polyline between two crossings of the face's boundary that lie inside the face.
+        static IEnumerable<List<Point3d>> Chords(List<Point3d> f, List<Point3d> l, double tol)
+        {
+            var xs = new List<(double t, Point3d p)>();
+            for (int i = 0; i + 1 < l.Count; i++)
+                for (int e = 0; e < f.Count; e++)
+                    if (SegX(l[i], l[i + 1], f[e], f[(e + 1) % f.Count], out double s, out _) && !xs.Any(x => x.p.DistanceTo(l[i] + (l[i + 1] - l[i]) * s) <= tol))
+                        xs.Add((i + s, l[i] + (l[i + 1] - l[i]) * s));
+            xs.Sort((a, b) => a.t.CompareTo(b.t));
+            for (int j = 0; j + 1 < xs.Count; j++)
+            {
+                var ch = new List<Point3d> { xs[j].p };
+                for (int i = (int)Math.Floor(xs[j].t) + 1; i <= xs[j + 1].t; i++) if (l[i].DistanceTo(ch[ch.Count - 1]) > tol) ch.Add(l[i]);
+                if (xs[j + 1].p.DistanceTo(ch[ch.Count - 1]) > tol) ch.Add(xs[j + 1].p); else ch[ch.Count - 1] = xs[j + 1].p;
+                if (ch.Count > 1 && Inside(f, ch[0] + (ch[1] - ch[0]) * 0.5)) yield return ch;
+            }
+        }
+        static bool SegX(Point3d a, Point3d b, Point3d c, Point3d d, out double s, out double t)
+        {
+            double den = (b.X - a.X) * (d.Y - c.Y) - (b.Y - a.Y) * (d.X - c.X); s = t = 0;
+            if (Math.Abs(den) < 1e-15) return false;
+            s = ((c.X - a.X) * (d.Y - c.Y) - (c.Y - a.Y) * (d.X - c.X)) / den;
+            t = ((c.X - a.X) * (b.Y - a.Y) - (c.Y - a.Y) * (b.X - a.X)) / den;
+            return s >= 0 && s <= 1 && t >= 0 && t < 1;
+        }
+        static bool Inside(List<Point3d> f, Point3d p)
+        {
+            bool inside = false;
+            for (int i = 0, j = f.Count - 1; i < f.Count; j = i++)
+                if ((f[i].Y > p.Y) != (f[j].Y > p.Y) && p.X < (f[j].X - f[i].X) * (p.Y - f[i].Y) / (f[j].Y - f[i].Y) + f[i].X) inside = !inside;
+            return inside;
+        }
+        // The boundary edge nearest a point and the point's parameter along it.
+        static (int e, double s) OnEdge(List<Point3d> f, Point3d p) => Enumerable.Range(0, f.Count)
+            .Select(e => { var ln = new Line(f[e], f[(e + 1) % f.Count]); double s = ln.ClosestParameter(p); s = Math.Max(0, Math.Min(1, s)); return (e, s, d: ln.PointAt(s).DistanceTo(p)); })
+            .OrderBy(x => x.d).Select(x => (x.e, x.s)).First();
+        // The boundary vertices met going forward from (e1, s1) to (e2, s2).
+        static IEnumerable<Point3d> Walk(List<Point3d> f, int e1, double s1, int e2, double s2)
+        {
+            int n = e1 == e2 && s1 <= s2 ? 0 : (e2 - e1 + f.Count) % f.Count + (e1 == e2 ? f.Count : 0);
+            for (int i = 1; i <= n; i++) yield return f[(e1 + i) % f.Count];
         }
 
         static PathsD ToPaths(IEnumerable<Curve> curves, Plane plane)
@@ -46,6 +106,15 @@ namespace Rhino.Geometry
                 return (Curve)new PolylineCurve(pts);
             }).ToArray();
         }
+    }
+
+    /// <summary>The regions a set of planar curves bounds: each closed curve cut along the chords of the open ones.</summary>
+    public class CurveBooleanRegions
+    {
+        readonly List<Curve> regions;
+        internal CurveBooleanRegions(List<Curve> r) { regions = r; }
+        public int RegionCount => regions.Count;
+        public Curve[] RegionCurves(int i) => new[] { regions[i] };
     }
 
     /// <summary>Offset of a planar curve piece by piece: lines shift, arcs change radius, corners are cut, extended or rounded.</summary>

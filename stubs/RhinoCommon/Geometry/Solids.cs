@@ -223,15 +223,21 @@ namespace Rhino.Geometry
             foreach (var p in FaceList.SelectMany(f => f.Loops0.SelectMany(l => l))) if (!r.Any(q => q.DistanceTo(p) <= Tol)) r.Add(p);
             return r;
         }
+        /// <summary>An edge's key either way round: its end points snapped to the tolerance grid.</summary>
+        static (long, long, long, long, long, long) EdgeKey(Point3d a, Point3d b, double tol)
+        {
+            (long, long, long) Q(Point3d p) => ((long)Math.Round(p.X / tol), (long)Math.Round(p.Y / tol), (long)Math.Round(p.Z / tol));
+            var (p, q) = (Q(a), Q(b)); if (p.CompareTo(q) > 0) (p, q) = (q, p);
+            return (p.Item1, p.Item2, p.Item3, q.Item1, q.Item2, q.Item3);
+        }
         List<BrepEdge> BuildEdges()
         {
-            var r = new List<BrepEdge>();
+            var r = new List<BrepEdge>(); var byKey = new Dictionary<(long, long, long, long, long, long), BrepEdge>();
             foreach (var l in FaceList.SelectMany(f => f.Loops0))
                 for (int i = 0; i < l.Count; i++)
                 {
-                    Point3d a = l[i], b = l[(i + 1) % l.Count];
-                    var e = r.FirstOrDefault(x => x.PointAtStart.DistanceTo(a) <= Tol && x.PointAtEnd.DistanceTo(b) <= Tol || x.PointAtStart.DistanceTo(b) <= Tol && x.PointAtEnd.DistanceTo(a) <= Tol);
-                    if (e == null) r.Add(e = new BrepEdge(a, b));
+                    Point3d a = l[i], b = l[(i + 1) % l.Count]; var k = EdgeKey(a, b, Tol);
+                    if (!byKey.TryGetValue(k, out var e)) r.Add(byKey[k] = e = new BrepEdge(a, b));
                     e.valence++;
                 }
             return r;
@@ -350,20 +356,17 @@ namespace Rhino.Geometry
         /// <summary>Joins breps that share edges into one brep each.</summary>
         public static Brep[] JoinBreps(IEnumerable<Brep> breps, double tol)
         {
-            var left = breps.Where(b => b != null).Select(b => b.DuplicateBrep()).ToList(); var r = new List<Brep>();
-            while (left.Count > 0)
-            {
-                var cur = left[0]; left.RemoveAt(0); bool grown = true;
-                while (grown)
-                {
-                    grown = false; var ce = cur.BuildEdges();
-                    for (int i = left.Count - 1; i >= 0; i--)
-                        if (left[i].BuildEdges().Any(e => ce.Any(x => x.PointAtStart.DistanceTo(e.PointAtEnd) <= tol && x.PointAtEnd.DistanceTo(e.PointAtStart) <= tol || x.PointAtStart.DistanceTo(e.PointAtStart) <= tol && x.PointAtEnd.DistanceTo(e.PointAtEnd) <= tol)))
-                        { cur.Append(left[i]); left.RemoveAt(i); grown = true; }
-                }
-                r.Add(cur);
-            }
-            return r.ToArray();
+            var left = breps.Where(b => b != null).ToList(); var root = Enumerable.Range(0, left.Count).ToArray();
+            int Find(int i) => root[i] == i ? i : root[i] = Find(root[i]);
+            var seen = new Dictionary<(long, long, long, long, long, long), int>();
+            for (int i = 0; i < left.Count; i++)
+                foreach (var l in left[i].FaceList.SelectMany(f => f.Loops0))
+                    for (int k = 0; k < l.Count; k++)
+                    {
+                        var key = EdgeKey(l[k], l[(k + 1) % l.Count], tol);
+                        if (seen.TryGetValue(key, out var j)) root[Find(i)] = Find(j); else seen[key] = i;
+                    }
+            return left.Select((b, i) => (b, i)).GroupBy(x => Find(x.i)).Select(g => { var cur = new Brep(); foreach (var x in g) cur.Append(x.b); return cur; }).ToArray();
         }
         public static Brep[] CreateSolid(IEnumerable<Brep> breps, double tol) => JoinBreps(breps, tol).Where(b => b.IsSolid).ToArray();
 

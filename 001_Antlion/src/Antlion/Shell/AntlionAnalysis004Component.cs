@@ -338,7 +338,7 @@ namespace Antlion.Shell
             try
             {
                 (hatches, outlines, mapData, cValues, statuses, eyes, focals,
-                 effFocAll, effFocTier, sightlines, reportLines, warnings, surfInfo, dbg, perfMsg) = Analysis004Logic.RunAnalysis004(
+                 (effFocAll, effFocTier, sightlines, reportLines, warnings, surfInfo, dbg, perfMsg)) = Analysis004Logic.RunAnalysis004(
                     buildResult, railResult, givenMinC, optimalCValue, focalAimMode,
                     tierEnabledList, showSightlines, focCurve, patternModeIdx, scheme, railCheck);
                 // Taken only after compute returns, so wrap= counts just the output-writing below

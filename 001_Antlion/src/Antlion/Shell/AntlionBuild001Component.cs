@@ -183,7 +183,7 @@ namespace Antlion.Shell
             {
                 (result, standBreps, _, _,
                     aisleBreps, aisleTierIds, wheelchairBreps,
-                    wcTierIds, warnings, debugInfo, debugLines) =
+                    (wcTierIds, warnings, debugInfo, debugLines)) =
                     Build001Logic.RunBuild001(
                         seatResult,
                         enabled,

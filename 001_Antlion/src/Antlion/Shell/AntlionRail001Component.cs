@@ -155,7 +155,7 @@ public class AntlionRail001Component : AntlionComponent
         // the compute phase and bury the debug report.
         try
         {
-            (cResult, cBreps, cTiers, cTypes, cCurves, cCrvTier, cWarnings, cRailSurfBrep, cDbgLines) =
+            (cResult, cBreps, cTiers, cTypes, cCurves, cCrvTier, cWarnings, (cRailSurfBrep, cDbgLines)) =
                 Rail001Logic.RunRail001(
                     cBr, cfSkirt, cfSideH, cfSideSk, cfRear,
                     cfRearH, cfRearSk, cfOpenH, cfSideRunRow, cfSideTopMode);

@@ -98,7 +98,7 @@ public class AntlionSeatMapComponent : AntlionComponent
         // goes into the debug line.
         int contractCount = AppDomain.CurrentDomain.GetAssemblies()
             .Count(a => string.Equals(a.GetName().Name, contractAsm, StringComparison.Ordinal));
-        var (BRD, _, intakeInfo) = BowlIntake.Read(this, DA);
+        var (BRD, _, intakeInfo) = BowlIntake.Read(this, DA, 0, -1);
         string prefix = "T";
         // Prefix is read by fixed index 3, so it must stay the fourth input; if no data arrives
         // the default "T" stands.
@@ -163,7 +163,7 @@ public class AntlionSeatMapComponent : AntlionComponent
             DrawingCurves = __r.Item5;
             Labels = __r.Item6;
             ShLabels = __r.Item7;
-            (ZoneTable, SeatTable, ReportLines, Warnings, Narrative) = (__r.Rest.Item1, __r.Rest.Item2, __r.Rest.Item3, __r.Rest.Item4, __r.Rest.Item5);
+            (ZoneTable, SeatTable, ReportLines, Warnings, Narrative) = __r.Item8;
             ok = true;
         }
         catch (Exception ex)

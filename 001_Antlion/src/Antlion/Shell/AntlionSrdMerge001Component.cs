@@ -115,7 +115,7 @@ namespace Antlion.Shell
             var sw = Stopwatch.StartNew();
             try
             {
-                (mergedSeat, mergedStand, warnings, dbgSrd, fp, seatRings, seatTier, seatRects, perfLine) = SrdMergeLogic.RunSrdMerge(layouts, stands, drawThese);
+                (mergedSeat, mergedStand, warnings, dbgSrd, fp, seatRings, seatTier, (seatRects, perfLine)) = SrdMergeLogic.RunSrdMerge(layouts, stands, drawThese);
                 computeOk = true;
             }
             catch (Exception ex)

@@ -141,7 +141,7 @@ namespace Antlion.Shell
             var sw = System.Diagnostics.Stopwatch.StartNew();
             try
             {
-                (vwLimitCurves, vwLimitLabels, vwSeatsInside, vwSeatsOutside, vwBeyondPoints, warnings, vwReport) = ViewLimit001Logic.RunViewLimit001(field, sportMode, showReference, optimumOverrides, maximumOverrides, seatResult, ref debugMsg);
+                (vwLimitCurves, vwLimitLabels, vwSeatsInside, vwSeatsOutside, vwBeyondPoints, warnings, vwReport) = ViewLimit001Logic.RunViewLimit001(field, sportMode, showReference, optimumOverrides, maximumOverrides, seatResult, out debugMsg);
                 didCompute = true;
             }
             catch (Exception exParse1)

@@ -154,10 +154,10 @@ public class AntlionVom3d001Component : AntlionComponent
                 List<Curve> outCurves,
                 List<int> outSectionPath,
                 SeatResult outSeatResult,
-                List<string> w,
+                (List<string> w,
                 string vomitoryInterpDbgOut,
                 List<string> dbgOut,
-                string stageDbgOut
+                string stageDbgOut)
             ) = Vom3d001Logic.RunVom3d001(
                 seatRD,
                 wallThickness,

@@ -1,0 +1,161 @@
+using Antlion.Contract;
+using Antlion.Logic;
+using Rhino.Geometry;
+using Xunit;
+
+namespace Antlion.Tests
+{
+    // Cut and Opening Cut behind the gate, on the Seat chain of SeatTests (52 axes of 8 m, tiers of
+    // 15 and 12 rows, 19450 seats) with the axis wired into the Seat Result as Seat sets it.
+    public class CutTests
+    {
+        private static readonly Lazy<SeatResult> Seats = new(() =>
+        {
+            var field = new FieldLogic().RunField001("SOCCER", null, Plane.WorldXY, 0, false, "HALF_S", null, "VERTICAL").info;
+            var sl = new StartlineLogic().RunStartline001(field, null, 5000, 5000, "NONE", 2000);
+            var ax = Axis002Logic.RunAxis002(sl.log, sl.curve, 8000, "FILL_BOTH_ENDS", false, 4, 0, 5000);
+            var sec = Section001Logic.RunSection001(field, null, ax.pc, new() { 1200, 1200 }, new() { 800, 850 }, new() { 15, 12 },
+                new() { 1500 }, new() { 3000 }, new(), 150, 540, 150, 1200, null, null, 150, false, 10);
+            var stand = Stand2d002Logic.RunStand2d002(sec.stands, ax.axis).result;
+            var vd = VomitoryLogic.RunVomitory001(sec.stands, ax.axis, stand, new(), new(), 0, new(), new(), 2400, true, new(), 2100, new(), new(), 12, new(), 0).result;
+            var run = SeatLogic.RunSeat001(vd, stand, sec.stands, 500, 500, 28, 4, 1000, new(), true, true, 0, 180, false, 0, 900, 1400);
+            run.wc.output.result.axis = ax.axis;
+            return run.wc.output.result;
+        });
+
+        private static Point3d Centre(SeatResult sr, int i) =>
+            sr.seat_planes[i].Origin + sr.seat_planes[i].XAxis * (sr.seat_w[i] * 0.5) + sr.seat_planes[i].YAxis * (sr.seat_d[i] * 0.5);
+
+        // Inputs as the Cut component hands them on: Keep Side [true], the rest at its defaults.
+        private static (SeatResult SeatResult, List<Curve> LiftedCurves, List<Point3d> TableStartPt, List<string> LiftedInfo, List<string> LiftApplied,
+            List<Curve> LiftBoundaries, List<string> BoundaryWarnings, string Info, List<string> Debug, List<Curve> TrimRegions, List<Curve> TrimmedRegions,
+            List<Curve> TrimSourceCurves, string CombinedCutLine) Cut(List<Curve> curves, List<int> from, List<int> to, bool keepSpan = true) =>
+            Cut001Logic.RunCut001Multi(Seats.Value, curves, from, to, new() { true }, false, keepSpan, new(), "AND", new(), new(), "EXTEND");
+
+        private static (SeatResult SeatResult, List<Curve> RailingLines, List<Curve> OpeningRects, List<Point3d> AxisPts, List<string> AxisInfo,
+            List<string> Records, List<Curve> RemovedRects, List<string> Warnings, string Info, List<string> Debug, List<Curve> SeatRects,
+            List<Curve> VomRects, List<Curve> Aisles, string Perf) Opening(List<Curve> curves, List<int> from, List<int> to, List<int> rows) =>
+            Cut002Logic.RunCut002Multi(Seats.Value, curves, from, to, rows, new(), new() { "SPAN" }, new(), "BOTH", 0, new(), "EXTEND");
+
+        private static Curve Rect(double x0, double y0, double x1, double y1) =>
+            new PolylineCurve(new[] { new Point3d(x0, y0, 0), new Point3d(x1, y0, 0), new Point3d(x1, y1, 0), new Point3d(x0, y1, 0), new Point3d(x0, y0, 0) });
+
+        [Fact]
+        public void CutKeepsTheSpanBetweenTwoAxes()
+        {
+            var r = Cut(new(), new() { 0 }, new() { 12 });
+            // 12 of the 52 axis segments are kept: a quarter of the bowl, less what the runs lose.
+            Assert.Equal((4532, 14918), (r.SeatResult.seat_planes.Count, r.LiftBoundaries.Count));
+            Assert.Equal(new[] { "CUT_EDGE" }, r.SeatResult.railing_kind.Distinct());
+            Assert.Equal(4, r.SeatResult.railing_lines.Count);
+            Assert.Equal(new[] { true, true }, r.SeatResult.cut_fp_invert);
+            Assert.Equal(new[] { "CutRecord(tier=0, seg=0..11, row=0..14, GLOBAL)", "CutRecord(tier=1, seg=0..11, row=0..11, GLOBAL)" }, r.LiftApplied);
+            // Keep Span off removes that span instead.
+            var off = Cut(new(), new() { 0 }, new() { 12 }, false);
+            Assert.InRange(off.SeatResult.seat_planes.Count + r.SeatResult.seat_planes.Count, 19450 - 200, 19450);
+        }
+
+        [Fact]
+        public void CutWithACurveRemovesTheSeatsOnItsRemovedSide()
+        {
+            var sr = Seats.Value;
+            // Looking along +Y, Keep Side true keeps the left (x < 0).
+            int right = Enumerable.Range(0, sr.seat_planes.Count).Count(i => Centre(sr, i).X > 0);
+            var r = Cut(new() { new LineCurve(new Point3d(0, -150000, 0), new Point3d(0, 150000, 0)) }, new(), new());
+            Assert.Equal(9725, right);
+            Assert.Equal(right, r.LiftBoundaries.Count);
+            var res = r.SeatResult;
+            Assert.DoesNotContain(Enumerable.Range(0, res.seat_planes.Count), i => Centre(res, i).X > 1);
+            // The seats laid where four cut vomitories were: the kept count is the rest plus these.
+            Assert.Equal(sr.seat_planes.Count - right + 166, res.seat_planes.Count);
+            Assert.Equal(new[] { "CURVE_EDGE", "CURVE_EDGE" }, res.railing_kind);
+            Assert.Equal(new[] { 0, 1 }, res.railing_tier);
+        }
+
+        [Fact]
+        public void CutCurveOffTheBowlAndAxesOutOfRangeAreIgnored()
+        {
+            var r = Cut(new() { new LineCurve(new Point3d(200000, 0, 0), new Point3d(200000, 1000, 0)) }, new() { 0 }, new() { 60 });
+            Assert.Equal((19450, 0), (r.SeatResult.seat_planes.Count, r.LiftBoundaries.Count));
+            Assert.Contains(r.BoundaryWarnings, w => w.StartsWith("Cut Curve does not cross any tread ring"));
+            Assert.Contains("span[0] axis index out of range 0..51 (from=0 to=60) — skipped.", r.BoundaryWarnings);
+        }
+
+        [Fact]
+        public void OpeningUnderACurveAcrossTwoTiersRemovesWhatItCovers()
+        {
+            var sr = Seats.Value;
+            var inside = Enumerable.Range(0, sr.seat_planes.Count).Where(i => Centre(sr, i) is var c && c.X > 65010 && c.X < 77990 && Math.Abs(c.Y) < 2900).ToList();
+            var r = Opening(new() { Rect(65010, -2900, 77990, 2900) }, new(), new(), new());
+            Assert.Equal(inside.Count, r.RemovedRects.Count);
+            Assert.Equal((143, "0,1"), (inside.Count, string.Join(",", inside.Select(i => sr.seat_tier[i]).Distinct().OrderBy(t => t))));
+            Assert.Equal(sr.seat_planes.Count - inside.Count, r.SeatResult.seat_planes.Count);
+            Assert.Equal(new[] { "OPENING_EDGE", "OPENING_EDGE" }, r.SeatResult.railing_kind);
+            Assert.Equal(new[] { 0, 1 }, r.SeatResult.railing_tier);
+            Assert.Equal(new[] { "OPENING", "OPENING" }, r.SeatResult.cut_fp_kind);
+            Assert.Equal(new[] { -1, -1 }, r.SeatResult.cut_fp_row_to);
+            // Every tread ring the footprint crosses is split around it.
+            var t0 = r.SeatResult.stand2d.tiers[0];
+            var crossed = Enumerable.Range(0, t0.seat_curves.Count).Where(k => t0.seat_curves[k].GetBoundingBox(false).Max.X is var x && x > 65010 && x < 77990);
+            Assert.Equal(crossed, Enumerable.Range(0, t0.seat_curves.Count).Where(k => t0.seat_curve_pieces[k].Count == 1 && !t0.seat_curve_pieces[k][0].IsClosed));
+            Assert.Equal(7, crossed.Count());
+        }
+
+        [Fact]
+        public void AxisOpeningRemovesTheFirstRowsBetweenItsAxes()
+        {
+            var r = Opening(new(), new() { 4 }, new() { 3 }, new() { 5 });
+            var sr = Seats.Value;
+            Assert.Equal(150, r.RemovedRects.Count);
+            Assert.Equal(sr.seat_planes.Count - 150, r.SeatResult.seat_planes.Count);
+            // Rows 5 and up keep all their seats.
+            Assert.Equal(Enumerable.Range(0, sr.seat_planes.Count).Count(i => sr.seat_row[i] >= 5), r.SeatResult.seat_row.Count(x => x >= 5));
+            Assert.Equal(new[] { "CutRecord(tier=0, seg=2..3, row=0..4, OPENING)", "CutRecord(tier=1, seg=2..3, row=0..4, OPENING)" }, r.Records);
+            // Two side lines and the back edge per tier, the footprints reaching row 4.
+            Assert.Equal(6, r.RailingLines.Count);
+            Assert.Equal(new[] { 4, 4 }, r.SeatResult.cut_fp_row_to);
+        }
+
+        [Fact]
+        public void OpeningChecksItsInputs()
+        {
+            var open = new PolylineCurve(new[] { new Point3d(65000, 0, 0), new Point3d(78000, 0, 0) });
+            var r = Opening(new() { open, Rect(200000, 0, 201000, 1000) }, new() { 3 }, new() { 99 }, new() { 5 });
+            Assert.Empty(r.RemovedRects);
+            Assert.Equal(new[] { "opening[0] axis index out of range 0..51 (from=3 to=99) — skipped.", "Cut Curve 0 is not a closed curve - ignored.",
+                "Cut Curve 1 does not cover any tread of an enabled tier - it may be off the bowl. The curve was ignored; nothing was removed by it." }, r.Warnings);
+            Assert.Equal("Seat Result missing — no output.", Cut002Logic.RunCut002Multi(null, new(), new(), new(), new(), new(), new(), new(), "BOTH", 0, new(), "EXTEND").Warnings.Single());
+        }
+
+        [Fact]
+        public void SplitByFootprintCutsSegmentsCrossingBetweenVertices()
+        {
+            var ring = new List<Point3d> { new(0, 0, 0), new(10000, 0, 0), new(10000, 5000, 0), new(0, 5000, 0), new(0, 0, 0) };
+            bool In(double x, double y) => x > 4000 && x < 6000 && y < 1000;
+            var outside = Cut002Logic.SplitByFootprint(new() { ring }, In, false);
+            // The closed ring opens at the footprint: one run from x 6000 round to x 4000.
+            Assert.Equal(new Point3d(6000, 0, 0), outside.Single()[0], new PointTol());
+            Assert.Equal(new Point3d(4000, 0, 0), outside.Single()[outside.Single().Count - 1], new PointTol());
+            var inside = Cut002Logic.SplitByFootprint(new() { ring }, In, true).Single();
+            Assert.Equal(2000, inside[0].DistanceTo(inside[inside.Count - 1]), 3);
+            var far = new List<Point3d> { new(0, 2000, 0), new(10000, 2000, 0) };
+            Assert.Same(far, Cut002Logic.SplitByFootprint(new() { far }, In, false).Single());
+        }
+
+        [Fact]
+        public void RemovedRowsAreDroppedAtTheEndsAndRestoredInTheMiddle()
+        {
+            var zs = new List<double> { 0, 1, 2, 3, 4 };
+            var rings = RemovedRings.Trim(new List<string> { null, "a", null, "c", null, null }, zs, true, out int front, out int back, out var mid, i => "r" + i);
+            Assert.Equal(new[] { "a", "r2", "c" }, rings);
+            Assert.Equal((1, 2, 2), (front, back, mid.Single()));
+            Assert.Equal(new double[] { 1, 2 }, zs);
+        }
+
+        private sealed class PointTol : IEqualityComparer<Point3d>
+        {
+            public bool Equals(Point3d a, Point3d b) => a.DistanceTo(b) < 0.01;
+            public int GetHashCode(Point3d p) => 0;
+        }
+    }
+}

@@ -1,0 +1,108 @@
+using Antlion.Contract;
+using Antlion.Logic;
+using Rhino.Geometry;
+using Xunit;
+
+namespace Antlion.Tests
+{
+    // Stand 3D and Assemble Bowl behind the gate, on the chain of CutTests (52 axes of 8 m around a
+    // 115 x 78 m start line, tiers of 15 and 12 rows, 19450 seats).
+    public class Stand3dTests
+    {
+        private static readonly Lazy<(Axis axis, List<StandSection> sections, SeatResult seats)> Chain = new(() =>
+        {
+            var field = new FieldLogic().RunField001("SOCCER", null, Plane.WorldXY, 0, false, "HALF_S", null, "VERTICAL").info;
+            var sl = new StartlineLogic().RunStartline001(field, null, 5000, 5000, "NONE", 2000);
+            var ax = Axis002Logic.RunAxis002(sl.log, sl.curve, 8000, "FILL_BOTH_ENDS", false, 4, 0, 5000);
+            var sec = Section001Logic.RunSection001(field, null, ax.pc, new() { 1200, 1200 }, new() { 800, 850 }, new() { 15, 12 },
+                new() { 1500 }, new() { 3000 }, new(), 150, 540, 150, 1200, null, null, 150, false, 10);
+            var stand = Stand2d002Logic.RunStand2d002(sec.stands, ax.axis).result;
+            var vd = VomitoryLogic.RunVomitory001(sec.stands, ax.axis, stand, new(), new(), 0, new(), new(), 2400, true, new(), 2100, new(), new(), 12, new(), 0).result;
+            var run = SeatLogic.RunSeat001(vd, stand, sec.stands, 500, 500, 28, 4, 1000, new(), true, true, 0, 180, false, 0, 900, 1400);
+            run.wc.output.result.axis = ax.axis;
+            return (ax.axis, sec.stands, run.wc.output.result);
+        });
+
+        // Inputs as the Stand 3D component hands them on: Generate Brep on, no barrier sections.
+        private static readonly Lazy<(List<Brep> breps, List<Curve> profiles, List<Warning> warnings, StandResult result)> Stand = new(() =>
+        {
+            var r = StandLogic.RunStand001(Chain.Value.sections, Chain.Value.axis, true, new(), false);
+            return (r.breps, r.sectionProfiles, r.warnings, r.result);
+        });
+
+        // The seat layout kept between two axis numbers, as Cut leaves it.
+        private static SeatResult Span(int from, int to) =>
+            Cut001Logic.RunCut001Multi(Chain.Value.seats, new(), new() { from }, new() { to }, new() { true }, false, true, new(), "AND", new(), new(), "EXTEND").SeatResult;
+
+        [Fact]
+        public void Stand3dSweepsOneClosedSolidPerTierUnderItsTreads()
+        {
+            var (breps, profiles, warnings, result) = Stand.Value;
+            Assert.Equal(2, breps.Count);
+            Assert.All(breps, b => Assert.True(b.IsSolid));
+            Assert.Equal(104, profiles.Count);
+            Assert.All(profiles, c => Assert.True(c.IsClosed));
+            // Tier 0 runs from its slab under the front tread (z -150) to the back tread (4480);
+            // tier 1 starts 1500 behind and 3000 above it.
+            var b0 = breps[0].GetBoundingBox(true); var b1 = breps[1].GetBoundingBox(true);
+            Assert.Equal(new[] { -69900, -51400, -150, 69900, 51400, 4480.0 }, new[] { b0.Min.X, b0.Min.Y, b0.Min.Z, b0.Max.X, b0.Max.Y, b0.Max.Z }.Select(v => Math.Round(v)));
+            Assert.Equal(new[] { -81950, -63450, 7330, 81950, 63450, 12830.0 }, new[] { b1.Min.X, b1.Min.Y, b1.Min.Z, b1.Max.X, b1.Max.Y, b1.Max.Z }.Select(v => Math.Round(v)));
+            Assert.Equal(new[] { 0, 7480.0 }, (List<double>)result.metadata["tier_front_z"]);
+            Assert.Same(breps, result.stand_breps);
+            Assert.Contains(warnings, w => w.code == "ST090" && w.message.StartsWith("solid=2/2 naked_max=0"));
+            Assert.DoesNotContain(warnings, w => w.code == "ST033");
+        }
+
+        [Fact]
+        public void Stand3dStopsWithoutAxisOrSectionsAndWarnsOfMissingBarriers()
+        {
+            var noAxis = StandLogic.RunStand001(Chain.Value.sections, null, true, new(), false);
+            Assert.Empty(noAxis.breps);
+            Assert.Equal("ST001", Assert.Single(noAxis.warnings).code);
+            var noTiers = StandLogic.RunStand001(new(), Chain.Value.axis, true, new(), false);
+            Assert.Empty(noTiers.breps);
+            Assert.Equal("ST002", Assert.Single(noTiers.warnings).code);
+            var rails = StandLogic.RunStand001(Chain.Value.sections, Chain.Value.axis, true, new() { null }, true);
+            Assert.Equal(2, rails.breps.Count);
+            Assert.Empty(rails.handrailBreps);
+            Assert.Contains(rails.warnings, w => w.code == "ST012");
+            Assert.Contains(rails.warnings, w => w.code == "ST013" && w.message.StartsWith("Handrail Sections item(s) 0 "));
+        }
+
+        [Fact]
+        public void AssembleBowlRenumbersTheTiersOfTwoLayoutsAndStacksTheirStands()
+        {
+            var a = Span(0, 12); var b = Span(12, 0);
+            var body = Stand.Value.result;
+            var (seat, stand, warnings, _, _, rings, ringTier, (rects, _)) = SrdMergeLogic.RunSrdMerge(new() { a, b }, new() { body, body }, true);
+            Assert.Empty(warnings);
+            Assert.Equal(4, seat.sections.Count);
+            Assert.Equal(a.seat_planes.Count + b.seat_planes.Count, seat.seat_planes.Count);
+            Assert.Equal(a.seat_tier.Concat(b.seat_tier.Select(t => t + 2)), seat.seat_tier);
+            Assert.Equal(seat.seat_planes.Count, rects.Count);
+            Assert.Equal(new[] { 16, 13, 16, 13 }, ringTier.GroupBy(t => t).OrderBy(g => g.Key).Select(g => g.Count()));
+            Assert.Equal(4, stand.stand_breps.Count);
+            Assert.Equal(new[] { 0, 7480, 0, 7480.0 }, (List<double>)stand.metadata["tier_front_z"]);
+        }
+
+        [Fact]
+        public void AssembleBowlFlagsUnpairedStandsAndPassesOneLayoutThrough()
+        {
+            var a = Span(0, 12); var b = Span(12, 0);
+            var body = Stand.Value.result;
+            var none = SrdMergeLogic.RunSrdMerge(new(), new(), false);
+            Assert.Null(none.Item1);
+            Assert.StartsWith("[MISMATCH] nothing is wired", Assert.Single(none.Item3));
+            var one = SrdMergeLogic.RunSrdMerge(new() { a }, new() { body, body }, false);
+            Assert.Same(a, one.Item1);
+            Assert.StartsWith("[HINT] Stand Bodies has 2 item(s) but Seat Results has 1", Assert.Single(one.Item3));
+            var half = SrdMergeLogic.RunSrdMerge(new() { a, b }, new() { body }, false);
+            Assert.Equal(2, half.Item2.stand_breps.Count);
+            Assert.StartsWith("input 1 has no Stand Bodies while an earlier input did", Assert.Single(half.Item3));
+            var oneTier = new StandResult { stand_breps = new() { body.stand_breps[0] } };
+            var other = SrdMergeLogic.RunSrdMerge(new() { a, b }, new() { body, oneTier }, false);
+            Assert.StartsWith("input 1 of Stand Bodies has 1 solid(s) but 2 tier(s)", Assert.Single(other.Item3));
+            Assert.Equal(new[] { 0, 7480, double.NaN }, (List<double>)other.Item2.metadata["tier_front_z"]);
+        }
+    }
+}
