@@ -34,13 +34,15 @@ internal static partial class Jobs
         foreach (var w in r.warningList.Where(w => w.level != "INFO")) Print(w.level + " " + w.code, w.message);
     }
 
+    // Stand 3D -> Stand 3D Plus with their defaults on a Seat Result.
+    internal static BuildResult Stand3dPlusOf(SeatResult sr) =>
+        Build001Logic.RunBuild001(sr, new List<bool>(), StandLogic.RunStand001(sr.sections, sr.axis, true, new List<Curve>(), false).result, 0).result;
+
     // Seat (Jobs.Cut.cs SeatOf) -> Stand 3D -> Stand 3D Plus with their defaults, and Field's focal
     // curve unless No Focal Curve=true.
     internal static (BuildResult brd, Curve focal) BowlOf(Args a)
     {
-        var sr = SeatOf(a);
-        var body = StandLogic.RunStand001(sr.sections, sr.axis, true, new List<Curve>(), false).result;
-        var brd = Build001Logic.RunBuild001(sr, new List<bool>(), body, 0).result;
+        var brd = Stand3dPlusOf(SeatOf(a));
         Console.WriteLine($"stand 3D plus: seats 3D={brd.seat_planes3d.Count}");
         return (brd, a.Bool("No Focal Curve", false) ? null : FieldOf(a).focalCurve);
     }

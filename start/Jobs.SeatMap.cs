@@ -48,9 +48,7 @@ internal static partial class Jobs
     // Setup defaults and the solid hatch the component resolves; Origin as the component's.
     internal static SeatMapData SeatMapOf(Args a, bool print)
     {
-        var sr = SeatOf(a);
-        var body = StandLogic.RunStand001(sr.sections, sr.axis, true, new List<Curve>(), false).result;
-        var brd = Build001Logic.RunBuild001(sr, new List<bool>(), body, 0).result;
+        var brd = Stand3dPlusOf(SeatOf(a));
         var setup = new SheetSetup();
         var hatchArgs = new object[] { null };
         int hatch = (int)typeof(Antlion.Shell.AntlionViewSeatComponent).Assembly.GetType("Antlion.Shell.SolidHatch")

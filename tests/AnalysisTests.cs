@@ -158,20 +158,13 @@ namespace Antlion.Tests
 
         // The bowl up to Stand 3D Plus: one tier of 10 rows (1200 then 800 treads) round Field's
         // start line, Seat at its defaults, Stand 3D, Stand 3D Plus; Field's focal curve.
-        private static readonly Lazy<(BuildResult brd, Curve focal, StandSection sec)> Bowl = new(() =>
+        private static readonly Lazy<(BuildResult brd, Curve focal, StandSection sec)> Built = new(() =>
         {
-            var f = new FieldLogic().RunField001("SOCCER", null, Plane.WorldXY, 0, false, "HALF_S", null, "VERTICAL");
-            var sl = new StartlineLogic().RunStartline001(f.info, null, 5000, 5000, "NONE", 2000);
-            var ax = Axis002Logic.RunAxis002(sl.log, sl.curve, 8000, "FILL_BOTH_ENDS", false, 4, 0, 5000);
-            var secs = Section001Logic.RunSection001(f.info, null, ax.pc, new() { 1200 }, new() { 800 }, new() { 10 }, new(), new(), new(),
-                150, 540, 150, 1200, null, null, 150, false, 10).stands;
-            var stand = Stand2d002Logic.RunStand2d002(secs, ax.axis).result;
-            var vd = VomitoryLogic.RunVomitory001(secs, ax.axis, stand, new(), new(), 0, new(), new(), 2400, true, new(), 2100, new(), new(), 12, new(), 0).result;
-            var run = SeatLogic.RunSeat001(vd, stand, secs, 500, 500, 28, 4, 1000, new(), true, true, 0, 180, false, 0, 900, 1400);
-            run.wc.output.result.axis = ax.axis;
-            var sr = CutGraceLogic.ApplyOpenEndOffset(run.wc.output.result, 0, false, run.Item4, run.Item6).Item1;
-            var body = StandLogic.RunStand001(secs, ax.axis, true, new(), false).result;
-            return (Build001Logic.RunBuild001(sr, new(), body, 0).result, f.focalCurve, secs[0]);
+            var secs = Bowl.Section(new() { 1200 }, new() { 800 }, new() { 10 }, new(), new());
+            var run = Bowl.Seat(secs, new());
+            var sr = CutGraceLogic.ApplyOpenEndOffset(run.seats, 0, false, run.debug, run.seatDebug).Item1;
+            var body = StandLogic.RunStand001(secs, Bowl.Plan.Value.axis, true, new(), false).result;
+            return (Build001Logic.RunBuild001(sr, new(), body, 0).result, Bowl.Plan.Value.focal, secs[0]);
         });
 
         // C over the eye in front from an eye E and its focal point F: D and R from E to F, N the
@@ -185,7 +178,7 @@ namespace Antlion.Tests
         [Fact]
         public void CValueSeatGivesEachSeatItsCOverTheSeatInFront()
         {
-            var (brd, focal, sec) = Bowl.Value;
+            var (brd, focal, sec) = Built.Value;
             var r = Analysis004Logic.RunAnalysis004(brd, null, 95, 120, "THROUGH_CORNER", new(), false, focal, 0, null, true);
             // Seats facing the straight south touchline, away from its ends.
             var mid = Enumerable.Range(0, r.cmd.items.Count).Where(k => r.cmd.items[k].row >= 1 && r.cmd.items[k].obstacle == "SEAT"
@@ -206,7 +199,7 @@ namespace Antlion.Tests
         [Fact]
         public void CValueTreadGivesEachBandItsRowsCAndASectionPerAxis()
         {
-            var (brd, focal, sec) = Bowl.Value;
+            var (brd, focal, sec) = Built.Value;
             var r = Analysis005Logic.RunAnalysis005(brd, null, true, null, 120, new(), 1, focal, 0, null, "THROUGH_CORNER");
             var items = r.Item5.items;
             var mid = Enumerable.Range(0, items.Count).Where(k => items[k].row >= 1 && !double.IsNaN(items[k].c)
@@ -222,7 +215,7 @@ namespace Antlion.Tests
         [Fact]
         public void CValueSeatAndTreadReportWhatTheyCannotMeasure()
         {
-            var (brd, focal, _) = Bowl.Value;
+            var (brd, focal, _) = Built.Value;
             Assert.Contains(Analysis004Logic.RunAnalysis004(null, null, null, 120, "THROUGH_CORNER", new(), false, focal, 0).viz.warnings,
                 w => w.level == "ERROR" && w.code == "M101");
             Assert.Contains(Analysis004Logic.RunAnalysis004(brd, null, null, 120, "THROUGH_CORNER", new() { false }, false, focal, 0).viz.warnings,

@@ -9,31 +9,19 @@ namespace Antlion.Tests
     // a 115 x 78 m start line, 8 m module (52 axis planes), tiers of 15 and 12 rows.
     public class Bowl2dTests
     {
-        private static readonly Lazy<(Axis axis, List<StandSection> sections)> Chain = new(() =>
-        {
-            var field = new FieldLogic().RunField001("SOCCER", null, Plane.WorldXY, 0, false, "HALF_S", null, "VERTICAL").info;
-            var sl = new StartlineLogic().RunStartline001(field, null, 5000, 5000, "NONE", 2000);
-            var ax = Axis002Logic.RunAxis002(sl.log, sl.curve, 8000, "FILL_BOTH_ENDS", false, 4, 0, 5000);
-            var sec = Section001Logic.RunSection001(field, null, ax.pc, new() { 1200, 1200 }, new() { 800, 850 }, new() { 15, 12 },
-                new() { 1500 }, new() { 3000 }, new(), 150, 540, 150, 1200, null, null, 150, false, 10);
-            return (ax.axis, sec.stands);
-        });
-
-        private static readonly Lazy<Stand2DResult> Stand = new(() => Stand2d002Logic.RunStand2d002(Chain.Value.sections, Chain.Value.axis).result);
-
         // Inputs as the component hands them on: unwired lists empty, numbers at their defaults.
         private static (VomitoryResult vd, List<string> warnings) Vom(List<int> strides, List<int> startTreads, int startIndex = 0,
             List<int> types = null, List<double> drops = null, List<bool> enabled = null, bool wired = true)
         {
-            var r = VomitoryLogic.RunVomitory001(Chain.Value.sections, Chain.Value.axis, wired ? Stand.Value : null, enabled ?? new(), strides, startIndex,
-                new(), startTreads, 2400, true, types ?? new(), 2100, drops ?? new(), new(), 12, new(), 0);
+            var r = VomitoryLogic.RunVomitory001(Bowl.Sections.Value, Bowl.Plan.Value.axis, wired ? Bowl.Seated.Value.stand : null, enabled ?? new(),
+                strides, startIndex, new(), startTreads, 2400, true, types ?? new(), 2100, drops ?? new(), new(), 12, new(), 0);
             return (r.result, r.warnings);
         }
 
         [Fact]
         public void Stand2dLaysOneClosedRingPerTreadEdgeAtItsWorldDepth()
         {
-            var (stand, rings, _, warnings, _) = Stand2d002Logic.RunStand2d002(Chain.Value.sections, Chain.Value.axis);
+            var (stand, rings, _, warnings, _) = Stand2d002Logic.RunStand2d002(Bowl.Sections.Value, Bowl.Plan.Value.axis);
             Assert.Equal(2, stand.tier_count);
             Assert.Equal(29, rings.Count);
             Assert.Empty(warnings);
@@ -97,9 +85,9 @@ namespace Antlion.Tests
         [Fact]
         public void Stand2dAndVomitoryNameWhatIsMissing()
         {
-            var none = Stand2d002Logic.RunStand2d002(new List<StandSection>(), Chain.Value.axis);
+            var none = Stand2d002Logic.RunStand2d002(new List<StandSection>(), Bowl.Plan.Value.axis);
             Assert.Equal((0, "Stand Sections input missing (empty list) — no output."), (none.result.tier_count, none.warnings.Single()));
-            var flat = Stand2d002Logic.RunStand2d002(Chain.Value.sections, new Axis());
+            var flat = Stand2d002Logic.RunStand2d002(Bowl.Sections.Value, new Axis());
             Assert.Contains("fewer than 2 placement planes", flat.warnings.Single());
             // Without Stand 2D the picks come from the 48 segments between non-corner axis planes,
             // tier 2 keeps tier 1's positions, and says so.

@@ -5,30 +5,18 @@ using Xunit;
 
 namespace Antlion.Tests
 {
-    // Custom Seat behind the gate, on the chain of SeatTests (tier 0: front edge x = 57500 and tread
+    // Custom Seat behind the gate, on the Bowl chain (tier 0: front edge x = 57500 and tread
     // rings every 800 from x = 58700 on the straight +x side, vertices every 8000 in y).
     public class CustomSeatTests
     {
-        private static readonly Lazy<(Axis axis, List<StandSection> sections, Stand2DResult stand, VomitoryResult vd)> Chain = new(() =>
-        {
-            var field = new FieldLogic().RunField001("SOCCER", null, Plane.WorldXY, 0, false, "HALF_S", null, "VERTICAL").info;
-            var sl = new StartlineLogic().RunStartline001(field, null, 5000, 5000, "NONE", 2000);
-            var ax = Axis002Logic.RunAxis002(sl.log, sl.curve, 8000, "FILL_BOTH_ENDS", false, 4, 0, 5000);
-            var sec = Section001Logic.RunSection001(field, null, ax.pc, new() { 1200, 1200 }, new() { 800, 850 }, new() { 15, 12 },
-                new() { 1500 }, new() { 3000 }, new(), 150, 540, 150, 1200, null, null, 150, false, 10);
-            var stand = Stand2d002Logic.RunStand2d002(sec.stands, ax.axis).result;
-            var vd = VomitoryLogic.RunVomitory001(sec.stands, ax.axis, stand, new(), new(), 0, new(), new(), 2400, true, new(), 2100, new(), new(), 12, new(), 0).result;
-            return (ax.axis, sec.stands, stand, vd);
-        });
-
         private static Curve Rect(double x0, double y0, double x1, double y1) =>
             new PolylineCurve(new[] { new Point3d(x0, y0, 0), new Point3d(x1, y0, 0), new Point3d(x1, y1, 0), new Point3d(x0, y1, 0), new Point3d(x0, y0, 0) });
 
         // Inputs as the component hands them on (one tree branch per tier), split off unless asked.
         private static (SeatResult sr, List<string> warnings) Run(List<List<Curve>> voms, List<List<Curve>> wcs = null, List<List<Curve>> seats = null, bool split = false)
         {
-            var c = Chain.Value;
-            var r = Seat002Logic.RunSeat002(c.sections, c.axis, c.stand, voms, new(), seats ?? new(), wcs ?? new(), 500, 500, 28, 4, 1000,
+            var c = Bowl.Seated.Value;
+            var r = Seat002Logic.RunSeat002(Bowl.Sections.Value, Bowl.Plan.Value.axis, c.stand, voms, new(), seats ?? new(), wcs ?? new(), 500, 500, 28, 4, 1000,
                 new(), split, 180, 0, 900, 1400, c.vd);
             var (sr, _) = CutGraceLogic.ApplyOpenEndOffset(r.result, 0, false, r.prismIDs, new List<string>());
             return (sr, r.prismIDs);
@@ -70,8 +58,8 @@ namespace Antlion.Tests
             Assert.Empty(sr.seat_planes);
             Assert.Contains(warnings, w => w.StartsWith("no custom input matched any tier (2 tier(s) skipped)"));
             Assert.Contains(warnings, w => w.Contains("1 custom input branch(es) sit beyond the last tier (1)"));
-            var c = Chain.Value;
-            var r = Seat002Logic.RunSeat002(c.sections, c.axis, new Stand2DResult(), new(), new(), new(), new(), 500, 500, 28, 4, 1000, new(), true, 180);
+            var r = Seat002Logic.RunSeat002(Bowl.Sections.Value, Bowl.Plan.Value.axis, new Stand2DResult(), new(), new(), new(), new(), 500, 500, 28, 4, 1000,
+                new(), true, 180);
             Assert.Equal("SEAT2: input missing -> 0 seats", r.commonRingsText);
             Assert.Contains("the tread-ring tiers are missing", r.prismIDs[0]);
         }

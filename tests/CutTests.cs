@@ -5,24 +5,10 @@ using Xunit;
 
 namespace Antlion.Tests
 {
-    // Cut and Opening Cut behind the gate, on the Seat chain of SeatTests (52 axes of 8 m, tiers of
+    // Cut and Opening Cut behind the gate, on the Bowl chain (52 axes of 8 m, tiers of
     // 15 and 12 rows, 19450 seats) with the axis wired into the Seat Result as Seat sets it.
     public class CutTests
     {
-        private static readonly Lazy<SeatResult> Seats = new(() =>
-        {
-            var field = new FieldLogic().RunField001("SOCCER", null, Plane.WorldXY, 0, false, "HALF_S", null, "VERTICAL").info;
-            var sl = new StartlineLogic().RunStartline001(field, null, 5000, 5000, "NONE", 2000);
-            var ax = Axis002Logic.RunAxis002(sl.log, sl.curve, 8000, "FILL_BOTH_ENDS", false, 4, 0, 5000);
-            var sec = Section001Logic.RunSection001(field, null, ax.pc, new() { 1200, 1200 }, new() { 800, 850 }, new() { 15, 12 },
-                new() { 1500 }, new() { 3000 }, new(), 150, 540, 150, 1200, null, null, 150, false, 10);
-            var stand = Stand2d002Logic.RunStand2d002(sec.stands, ax.axis).result;
-            var vd = VomitoryLogic.RunVomitory001(sec.stands, ax.axis, stand, new(), new(), 0, new(), new(), 2400, true, new(), 2100, new(), new(), 12, new(), 0).result;
-            var run = SeatLogic.RunSeat001(vd, stand, sec.stands, 500, 500, 28, 4, 1000, new(), true, true, 0, 180, false, 0, 900, 1400);
-            run.wc.output.result.axis = ax.axis;
-            return run.wc.output.result;
-        });
-
         private static Point3d Centre(SeatResult sr, int i) =>
             sr.seat_planes[i].Origin + sr.seat_planes[i].XAxis * (sr.seat_w[i] * 0.5) + sr.seat_planes[i].YAxis * (sr.seat_d[i] * 0.5);
 
@@ -30,12 +16,12 @@ namespace Antlion.Tests
         private static (SeatResult SeatResult, List<Curve> LiftedCurves, List<Point3d> TableStartPt, List<string> LiftedInfo, List<string> LiftApplied,
             List<Curve> LiftBoundaries, List<string> BoundaryWarnings, string Info, List<string> Debug, List<Curve> TrimRegions, List<Curve> TrimmedRegions,
             List<Curve> TrimSourceCurves, string CombinedCutLine) Cut(List<Curve> curves, List<int> from, List<int> to, bool keepSpan = true) =>
-            Cut001Logic.RunCut001Multi(Seats.Value, curves, from, to, new() { true }, false, keepSpan, new(), "AND", new(), new(), "EXTEND");
+            Cut001Logic.RunCut001Multi(Bowl.Seated.Value.seats, curves, from, to, new() { true }, false, keepSpan, new(), "AND", new(), new(), "EXTEND");
 
         private static (SeatResult SeatResult, List<Curve> RailingLines, List<Curve> OpeningRects, List<Point3d> AxisPts, List<string> AxisInfo,
             List<string> Records, List<Curve> RemovedRects, List<string> Warnings, string Info, List<string> Debug, List<Curve> SeatRects,
             List<Curve> VomRects, List<Curve> Aisles, string Perf) Opening(List<Curve> curves, List<int> from, List<int> to, List<int> rows) =>
-            Cut002Logic.RunCut002Multi(Seats.Value, curves, from, to, rows, new(), new() { "SPAN" }, new(), "BOTH", 0, new(), "EXTEND");
+            Cut002Logic.RunCut002Multi(Bowl.Seated.Value.seats, curves, from, to, rows, new(), new() { "SPAN" }, new(), "BOTH", 0, new(), "EXTEND");
 
         private static Curve Rect(double x0, double y0, double x1, double y1) =>
             new PolylineCurve(new[] { new Point3d(x0, y0, 0), new Point3d(x1, y0, 0), new Point3d(x1, y1, 0), new Point3d(x0, y1, 0), new Point3d(x0, y0, 0) });
@@ -58,7 +44,7 @@ namespace Antlion.Tests
         [Fact]
         public void CutWithACurveRemovesTheSeatsOnItsRemovedSide()
         {
-            var sr = Seats.Value;
+            var sr = Bowl.Seated.Value.seats;
             // Looking along +Y, Keep Side true keeps the left (x < 0).
             int right = Enumerable.Range(0, sr.seat_planes.Count).Count(i => Centre(sr, i).X > 0);
             var r = Cut(new() { new LineCurve(new Point3d(0, -150000, 0), new Point3d(0, 150000, 0)) }, new(), new());
@@ -84,7 +70,7 @@ namespace Antlion.Tests
         [Fact]
         public void OpeningUnderACurveAcrossTwoTiersRemovesWhatItCovers()
         {
-            var sr = Seats.Value;
+            var sr = Bowl.Seated.Value.seats;
             var inside = Enumerable.Range(0, sr.seat_planes.Count).Where(i => Centre(sr, i) is var c && c.X > 65010 && c.X < 77990 && Math.Abs(c.Y) < 2900).ToList();
             var r = Opening(new() { Rect(65010, -2900, 77990, 2900) }, new(), new(), new());
             Assert.Equal(inside.Count, r.RemovedRects.Count);
@@ -105,7 +91,7 @@ namespace Antlion.Tests
         public void AxisOpeningRemovesTheFirstRowsBetweenItsAxes()
         {
             var r = Opening(new(), new() { 4 }, new() { 3 }, new() { 5 });
-            var sr = Seats.Value;
+            var sr = Bowl.Seated.Value.seats;
             Assert.Equal(150, r.RemovedRects.Count);
             Assert.Equal(sr.seat_planes.Count - 150, r.SeatResult.seat_planes.Count);
             // Rows 5 and up keep all their seats.

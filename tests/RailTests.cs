@@ -5,25 +5,13 @@ using Xunit;
 
 namespace Antlion.Tests
 {
-    // Vom 3D, Rail 3D and Seat 3D behind the gate, on the Seat chain of SeatTests (52 axes of 8 m,
+    // Vom 3D, Rail 3D and Seat 3D behind the gate, on the Bowl chain (52 axes of 8 m,
     // tiers of 15 and 12 rows, a vomitory on every second ring segment).
     public class RailTests
     {
         // Seat Result of the chain; Tier Step Up and the Vomitory's Vom Type Mode as given.
-        private static SeatResult Seats(double stepUp, int vomType)
-        {
-            var field = new FieldLogic().RunField001("SOCCER", null, Plane.WorldXY, 0, false, "HALF_S", null, "VERTICAL").info;
-            var sl = new StartlineLogic().RunStartline001(field, null, 5000, 5000, "NONE", 2000);
-            var ax = Axis002Logic.RunAxis002(sl.log, sl.curve, 8000, "FILL_BOTH_ENDS", false, 4, 0, 5000);
-            var sec = Section001Logic.RunSection001(field, null, ax.pc, new() { 1200, 1200 }, new() { 800, 850 }, new() { 15, 12 },
-                new() { 1500 }, new() { stepUp }, new(), 150, 540, 150, 1200, null, null, 150, false, 10);
-            var stand = Stand2d002Logic.RunStand2d002(sec.stands, ax.axis).result;
-            var vd = VomitoryLogic.RunVomitory001(sec.stands, ax.axis, stand, new(), new(), 0, new(), new(), 2400, true, new() { vomType }, 2100,
-                new(), new(), 12, new(), 0).result;
-            var run = SeatLogic.RunSeat001(vd, stand, sec.stands, 500, 500, 28, 4, 1000, new(), true, true, 0, 180, false, 0, 900, 1400);
-            run.wc.output.result.axis = ax.axis;
-            return run.wc.output.result;
-        }
+        private static SeatResult Seats(double stepUp, int vomType) =>
+            Bowl.Seat(Bowl.Section(new() { 1200, 1200 }, new() { 800, 850 }, new() { 15, 12 }, new() { 1500 }, new() { stepUp }), new() { vomType }).seats;
 
         private static readonly Lazy<SeatResult> Basic = new(() => Seats(3000, 1));
 
@@ -89,26 +77,17 @@ namespace Antlion.Tests
         // 3 over 5 rows (as the Cut and Opening Cut jobs) -> Stand 3D -> Stand 3D Plus.
         private static BuildResult Build(bool open)
         {
-            var field = new FieldLogic().RunField001("SOCCER", null, Plane.WorldXY, 0, false, "HALF_S", null, "VERTICAL").info;
-            var sl = new StartlineLogic().RunStartline001(field, null, 5000, 5000, "NONE", 2000);
-            var ax = Axis002Logic.RunAxis002(sl.log, sl.curve, 8000, "FILL_BOTH_ENDS", false, 4, 0, 5000);
-            var auto = Section001Logic.RunSection001(field, null, ax.pc, new() { 1200, 1200 }, new() { 800, 850 }, new() { 15, 12 },
-                new() { 1500 }, new() { 3000 }, new(), 150, 540, 150, 1200, null, null, 150, false, 10);
-            var sec = HandrailLogic.RunHandrail001(auto.stands, new() { 600 }, new(), new(), null, new(), false, HandrailLogic.WcEyeVerticalDefault, -1).Item1;
-            var stand = Stand2d002Logic.RunStand2d002(sec, ax.axis).result;
-            var vd = VomitoryLogic.RunVomitory001(sec, ax.axis, stand, new(), new(), 0, new(), new(), 2400, true, new(), 2100, new(), new(), 12, new(), 0).result;
-            var run = SeatLogic.RunSeat001(vd, stand, sec, 500, 500, 28, 4, 1000, new(), true, true, 0, 180, false, 0, 900, 1400);
-            run.wc.output.result.axis = ax.axis;
-            var sr = run.wc.output.result;
+            var sec = HandrailLogic.RunHandrail001(Bowl.Sections.Value, new() { 600 }, new(), new(), null, new(), false, HandrailLogic.WcEyeVerticalDefault, -1).Item1;
+            var sr = Bowl.Seat(sec, new()).seats;
             if (open)
             {
                 sr = Cut001Logic.RunCut001Multi(sr, new(), new() { 0 }, new() { 12 }, new() { true }, false, true, new(), "AND", new(), new(), "EXTEND").SeatResult;
                 sr = Cut002Logic.RunCut002Multi(sr, new(), new() { 4 }, new() { 3 }, new() { 5 }, new(), new() { "SPAN" }, new(), "BOTH", 0, new(), "EXTEND").SeatResult;
             }
-            return Build001Logic.RunBuild001(sr, new(), StandLogic.RunStand001(sec, ax.axis, true, new(), false).result, 0).result;
+            return Build001Logic.RunBuild001(sr, new(), StandLogic.RunStand001(sec, Bowl.Plan.Value.axis, true, new(), false).result, 0).result;
         }
 
-        private static readonly Lazy<BuildResult> Bowl = new(() => Build(false)), OpenBowl = new(() => Build(true));
+        private static readonly Lazy<BuildResult> ClosedBowl = new(() => Build(false)), OpenBowl = new(() => Build(true));
 
         // Inputs as Rail 3D hands them on: its defaults unless given.
         private static (RailResult, List<Brep> breps, List<int> tiers, List<string> types, List<Curve> curves, List<int>, List<string> warnings,
@@ -122,7 +101,7 @@ namespace Antlion.Tests
         [Fact]
         public void Rail3dRingsEachTierWithAFrontAndARearParapet()
         {
-            var r = Rail(Bowl.Value);
+            var r = Rail(ClosedBowl.Value);
             Assert.All(r.breps, b => Assert.True(b.IsSolid));
             // A 150 band outside the first ring (x 57500) up to the 600 barrier, and one outside
             // the last ring from its tread (4480) up 1200.
@@ -166,7 +145,7 @@ namespace Antlion.Tests
         [Fact]
         public void Seat3dPutsAChairOnEverySeatAndRebakingReplacesTheBlocks()
         {
-            var brd = Bowl.Value;
+            var brd = ClosedBowl.Value;
             var (chairs, humans, _, plan, _, _, _) = Seat3dLogic.RunSeat3d(brd, true, false, null, null, null, true, false, 60, 60);
             Assert.Equal((brd.seat_planes3d.Count, 0), (chairs.Count, humans.Count));
             Assert.Equal("C|500x500|g60,60|r15|v1", Assert.Single(plan.defs).key);

@@ -5,37 +5,20 @@ using Xunit;
 
 namespace Antlion.Tests
 {
-    // View Axis, View Limit, Seat Map and Seat View behind the gate, on the chain of SeatTests
+    // View Axis, View Limit, Seat Map and Seat View behind the gate, on the Bowl chain
     // (SOCCER field 105 x 68 m, 52 axis planes of 8 m, tiers of 15 and 12 rows, Seat defaults).
     public class SeatMapTests
     {
-        private static readonly Lazy<(FieldInfo field, Axis axis)> Plan = new(() =>
-        {
-            var field = new FieldLogic().RunField001("SOCCER", null, Plane.WorldXY, 0, false, "HALF_S", null, "VERTICAL").info;
-            var sl = new StartlineLogic().RunStartline001(field, null, 5000, 5000, "NONE", 2000);
-            return (field, Axis002Logic.RunAxis002(sl.log, sl.curve, 8000, "FILL_BOTH_ENDS", false, 4, 0, 5000).axis);
-        });
-
         private static readonly Lazy<SeatResult> Seats = new(() =>
         {
-            var (field, axis) = Plan.Value;
-            var sl = new StartlineLogic().RunStartline001(field, null, 5000, 5000, "NONE", 2000);
-            var ax = Axis002Logic.RunAxis002(sl.log, sl.curve, 8000, "FILL_BOTH_ENDS", false, 4, 0, 5000);
-            var sec = Section001Logic.RunSection001(field, null, ax.pc, new() { 1200, 1200 }, new() { 800, 850 }, new() { 15, 12 },
-                new() { 1500 }, new() { 3000 }, new(), 150, 540, 150, 1200, null, null, 150, false, 10);
-            var stand = Stand2d002Logic.RunStand2d002(sec.stands, ax.axis).result;
-            var vd = VomitoryLogic.RunVomitory001(sec.stands, ax.axis, stand, new(), new(), 0, new(), new(), 2400, true, new(), 2100, new(), new(), 12, new(), 0).result;
-            var run = SeatLogic.RunSeat001(vd, stand, sec.stands, 500, 500, 28, 4, 1000, new(), true, true, 0, 180, false, 0, 900, 1400);
-            run.wc.output.result.axis = ax.axis;
-            return CutGraceLogic.ApplyOpenEndOffset(run.wc.output.result, 0, false, run.Item4, run.Item6).Item1;
+            var run = Bowl.Seated.Value;
+            return CutGraceLogic.ApplyOpenEndOffset(run.seats, 0, false, run.debug, run.seatDebug).Item1;
         });
 
         // Seat -> Stand 3D -> Stand 3D Plus -> Seat Map with the Sheet Setup defaults and both tables.
         private static readonly Lazy<(SeatMapData smd, List<string> zoneTable, List<string> seatTable, List<string> report)> Map = new(() =>
         {
-            var sr = Seats.Value;
-            var body = StandLogic.RunStand001(sr.sections, sr.axis, true, new List<Curve>(), false).result;
-            var brd = Build001Logic.RunBuild001(sr, new List<bool>(), body, 0).result;
+            var brd = Build001Logic.RunBuild001(Seats.Value, new List<bool>(), Bowl.Body.Value.result, 0).result;
             var r = SeatMapLogic.RunSeatMap(brd, "T", new Point3d(0, 300000, 0), "A3", 4, 100, 10, 10, null, 0, true, null);
             return (r.Item1, r.Item8.Item1, r.Item8.Item2, r.Item8.Item3);
         });
@@ -43,7 +26,7 @@ namespace Antlion.Tests
         [Fact]
         public void ViewAxisTagsEachAxisWithItsNumberBeyondItsGuide()
         {
-            var axis = Plan.Value.axis;
+            var axis = Bowl.Plan.Value.axis;
             var (guides, circles, texts, names, warnings, _) = ViewAxis001Logic.RunViewAxis001(axis, 5000, 800, 1500);
             Assert.Equal(Enumerable.Range(0, 52).Select(i => "A" + i), names);
             Assert.Equal(52, texts.Count);
@@ -77,7 +60,7 @@ namespace Antlion.Tests
         public void ViewLimitCountsTheSeatsBeyondEachDistance()
         {
             var sr = Seats.Value;
-            var r = ViewLimit001Logic.RunViewLimit001(Plan.Value.field, new(), false, new() { 130000 }, new() { 150000 }, sr, out _);
+            var r = ViewLimit001Logic.RunViewLimit001(Bowl.Plan.Value.field, new(), false, new() { 130000 }, new() { 150000 }, sr, out _);
             // Optimum and maximum overridden, the fixed 90 m quality circle about the centre.
             Assert.Equal(3, r.curves.Count);
             Assert.StartsWith("SOCCER OPTIMUM R=130 m | far-corner arcs", r.labels[0]);
@@ -95,7 +78,7 @@ namespace Antlion.Tests
         [Fact]
         public void ViewLimitSourcedSoccerLimitsAndTheirFallbacks()
         {
-            var field = Plan.Value.field;
+            var field = Bowl.Plan.Value.field;
             // 0 m, 130 m and 170 m from the centre line: 172 m and 211 m from the far corners.
             var seats = At(0, 130000, 170000);
             var r = ViewLimit001Logic.RunViewLimit001(field, new(), false, new(), new(), seats, out _);
@@ -126,7 +109,7 @@ namespace Antlion.Tests
         {
             var r = ViewLimit001Logic.RunViewLimit001(null, new(), false, new(), new(), At(0), out string perf);
             Assert.Equal(("V001", -1, "perf_ms: n/a"), (r.warnings.Single().code, r.inside, perf));
-            r = ViewLimit001Logic.RunViewLimit001(Plan.Value.field, new(), false, new(), new(), new SeatResult(), out _);
+            r = ViewLimit001Logic.RunViewLimit001(Bowl.Plan.Value.field, new(), false, new(), new(), new SeatResult(), out _);
             Assert.Equal((3, -1), (r.curves.Count, r.outside));
             Assert.Contains("seats not judged (seat layout carries no seats)", r.summary);
         }

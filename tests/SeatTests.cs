@@ -5,27 +5,15 @@ using Xunit;
 
 namespace Antlion.Tests
 {
-    // Seat behind the gate, on the chain of Bowl2dTests (52 axis planes of 8 m, tiers of 15 and 12
+    // Seat behind the gate, on the Bowl chain (52 axis planes of 8 m, tiers of 15 and 12
     // rows) with Vomitory at its defaults: a vomitory on every second ring segment.
     public class SeatTests
     {
-        private static readonly Lazy<(List<StandSection> sections, Stand2DResult stand, VomitoryResult vd)> Chain = new(() =>
-        {
-            var field = new FieldLogic().RunField001("SOCCER", null, Plane.WorldXY, 0, false, "HALF_S", null, "VERTICAL").info;
-            var sl = new StartlineLogic().RunStartline001(field, null, 5000, 5000, "NONE", 2000);
-            var ax = Axis002Logic.RunAxis002(sl.log, sl.curve, 8000, "FILL_BOTH_ENDS", false, 4, 0, 5000);
-            var sec = Section001Logic.RunSection001(field, null, ax.pc, new() { 1200, 1200 }, new() { 800, 850 }, new() { 15, 12 },
-                new() { 1500 }, new() { 3000 }, new(), 150, 540, 150, 1200, null, null, 150, false, 10);
-            var stand = Stand2d002Logic.RunStand2d002(sec.stands, ax.axis).result;
-            var vd = VomitoryLogic.RunVomitory001(sec.stands, ax.axis, stand, new(), new(), 0, new(), new(), 2400, true, new(), 2100, new(), new(), 12, new(), 0).result;
-            return (sec.stands, stand, vd);
-        });
-
         // Inputs as the component hands them on: Aisle Side Mode unwired, the rest at its defaults.
         private static (SeatResult sr, List<string> warnings) Seat(int maxRun = 28, int minRun = 4, double aisleW = 1000,
             List<StandSection> sections = null, VomitoryResult vd = null)
         {
-            var run = SeatLogic.RunSeat001(vd ?? Chain.Value.vd, Chain.Value.stand, sections ?? Chain.Value.sections, 500, 500, maxRun, minRun,
+            var run = SeatLogic.RunSeat001(vd ?? Bowl.Seated.Value.vd, Bowl.Seated.Value.stand, sections ?? Bowl.Sections.Value, 500, 500, maxRun, minRun,
                 aisleW, new(), true, true, 0, 180, false, 0, 900, 1400);
             var (sr, _) = CutGraceLogic.ApplyOpenEndOffset(run.wc.output.result, 0, false, run.Item4, run.Item6);
             return (sr, run.Item4);
@@ -66,8 +54,8 @@ namespace Antlion.Tests
         public void AWheelchairRowTakesUnitsOfSpaceAndCompanionSeat()
         {
             // Section Plus marks the top row of a wheelchair tier.
-            var sections = Chain.Value.sections.Select(s => new StandSection { rows = s.rows, metadata = new(s.metadata) { ["wc_row"] = "14", ["wc_platform"] = "false" } }).ToList();
-            sections[1] = Chain.Value.sections[1];
+            var sections = Bowl.Sections.Value.Select(s => new StandSection { rows = s.rows, metadata = new(s.metadata) { ["wc_row"] = "14", ["wc_platform"] = "false" } }).ToList();
+            sections[1] = Bowl.Sections.Value[1];
             var (sr, warnings) = Seat(sections: sections);
             Assert.Equal(544, sr.wc_unit_tier.Count(t => t == 0));
             Assert.DoesNotContain(Enumerable.Range(0, sr.seat_planes.Count), i => sr.seat_tier[i] == 0 && sr.seat_row[i] == 14);

@@ -5,39 +5,18 @@ using Xunit;
 
 namespace Antlion.Tests
 {
-    // Stand 3D and Assemble Bowl behind the gate, on the chain of CutTests (52 axes of 8 m around a
+    // Stand 3D and Assemble Bowl behind the gate, on the Bowl chain (52 axes of 8 m around a
     // 115 x 78 m start line, tiers of 15 and 12 rows, 19450 seats).
     public class Stand3dTests
     {
-        private static readonly Lazy<(Axis axis, List<StandSection> sections, SeatResult seats)> Chain = new(() =>
-        {
-            var field = new FieldLogic().RunField001("SOCCER", null, Plane.WorldXY, 0, false, "HALF_S", null, "VERTICAL").info;
-            var sl = new StartlineLogic().RunStartline001(field, null, 5000, 5000, "NONE", 2000);
-            var ax = Axis002Logic.RunAxis002(sl.log, sl.curve, 8000, "FILL_BOTH_ENDS", false, 4, 0, 5000);
-            var sec = Section001Logic.RunSection001(field, null, ax.pc, new() { 1200, 1200 }, new() { 800, 850 }, new() { 15, 12 },
-                new() { 1500 }, new() { 3000 }, new(), 150, 540, 150, 1200, null, null, 150, false, 10);
-            var stand = Stand2d002Logic.RunStand2d002(sec.stands, ax.axis).result;
-            var vd = VomitoryLogic.RunVomitory001(sec.stands, ax.axis, stand, new(), new(), 0, new(), new(), 2400, true, new(), 2100, new(), new(), 12, new(), 0).result;
-            var run = SeatLogic.RunSeat001(vd, stand, sec.stands, 500, 500, 28, 4, 1000, new(), true, true, 0, 180, false, 0, 900, 1400);
-            run.wc.output.result.axis = ax.axis;
-            return (ax.axis, sec.stands, run.wc.output.result);
-        });
-
-        // Inputs as the Stand 3D component hands them on: Generate Brep on, no barrier sections.
-        private static readonly Lazy<(List<Brep> breps, List<Curve> profiles, List<Warning> warnings, StandResult result)> Stand = new(() =>
-        {
-            var r = StandLogic.RunStand001(Chain.Value.sections, Chain.Value.axis, true, new(), false);
-            return (r.breps, r.sectionProfiles, r.warnings, r.result);
-        });
-
         // The seat layout kept between two axis numbers, as Cut leaves it.
         private static SeatResult Span(int from, int to) =>
-            Cut001Logic.RunCut001Multi(Chain.Value.seats, new(), new() { from }, new() { to }, new() { true }, false, true, new(), "AND", new(), new(), "EXTEND").SeatResult;
+            Cut001Logic.RunCut001Multi(Bowl.Seated.Value.seats, new(), new() { from }, new() { to }, new() { true }, false, true, new(), "AND", new(), new(), "EXTEND").SeatResult;
 
         [Fact]
         public void Stand3dSweepsOneClosedSolidPerTierUnderItsTreads()
         {
-            var (breps, profiles, warnings, result) = Stand.Value;
+            var (breps, profiles, warnings, result) = Bowl.Body.Value;
             Assert.Equal(2, breps.Count);
             Assert.All(breps, b => Assert.True(b.IsSolid));
             Assert.Equal(104, profiles.Count);
@@ -56,13 +35,13 @@ namespace Antlion.Tests
         [Fact]
         public void Stand3dStopsWithoutAxisOrSectionsAndWarnsOfMissingBarriers()
         {
-            var noAxis = StandLogic.RunStand001(Chain.Value.sections, null, true, new(), false);
+            var noAxis = StandLogic.RunStand001(Bowl.Sections.Value, null, true, new(), false);
             Assert.Empty(noAxis.breps);
             Assert.Equal("ST001", Assert.Single(noAxis.warnings).code);
-            var noTiers = StandLogic.RunStand001(new(), Chain.Value.axis, true, new(), false);
+            var noTiers = StandLogic.RunStand001(new(), Bowl.Plan.Value.axis, true, new(), false);
             Assert.Empty(noTiers.breps);
             Assert.Equal("ST002", Assert.Single(noTiers.warnings).code);
-            var rails = StandLogic.RunStand001(Chain.Value.sections, Chain.Value.axis, true, new() { null }, true);
+            var rails = StandLogic.RunStand001(Bowl.Sections.Value, Bowl.Plan.Value.axis, true, new() { null }, true);
             Assert.Equal(2, rails.breps.Count);
             Assert.Empty(rails.handrailBreps);
             Assert.Contains(rails.warnings, w => w.code == "ST012");
@@ -73,7 +52,7 @@ namespace Antlion.Tests
         public void AssembleBowlRenumbersTheTiersOfTwoLayoutsAndStacksTheirStands()
         {
             var a = Span(0, 12); var b = Span(12, 0);
-            var body = Stand.Value.result;
+            var body = Bowl.Body.Value.result;
             var (seat, stand, warnings, _, _, rings, ringTier, (rects, _)) = SrdMergeLogic.RunSrdMerge(new() { a, b }, new() { body, body }, true);
             Assert.Empty(warnings);
             Assert.Equal(4, seat.sections.Count);
@@ -89,7 +68,7 @@ namespace Antlion.Tests
         public void AssembleBowlFlagsUnpairedStandsAndPassesOneLayoutThrough()
         {
             var a = Span(0, 12); var b = Span(12, 0);
-            var body = Stand.Value.result;
+            var body = Bowl.Body.Value.result;
             var none = SrdMergeLogic.RunSrdMerge(new(), new(), false);
             Assert.Null(none.Item1);
             Assert.StartsWith("[MISMATCH] nothing is wired", Assert.Single(none.Item3));
