@@ -1,4 +1,4 @@
-using System.Security.Cryptography;
+using System.Runtime.InteropServices;
 
 namespace Antlion.Logic;
 
@@ -42,11 +42,51 @@ public static class TokenStore
         try { if (File.Exists(Path)) File.Delete(Path); } catch { }
     }
 
+    [DllImport("crypt32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+    private static extern bool CryptProtectData(ref DataBlob pDataIn, string szDataDescr,
+        IntPtr pOptionalEntropy, IntPtr pvReserved, IntPtr pPromptStruct, int dwFlags, out DataBlob pDataOut);
+
+    [DllImport("crypt32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+    private static extern bool CryptUnprotectData(ref DataBlob pDataIn, IntPtr ppszDataDescr,
+        IntPtr pOptionalEntropy, IntPtr pvReserved, IntPtr pPromptStruct, int dwFlags, out DataBlob pDataOut);
+
+    [DllImport("kernel32.dll")]
+    private static extern IntPtr LocalFree(IntPtr hMem);
+
+    private const int CRYPTPROTECT_UI_FORBIDDEN = 0x1;   // a headless run must never block on a prompt
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct DataBlob { public int cbData; public IntPtr pbData; }
+
     /// <summary>
     /// protect true encrypts and false decrypts, both scoped to the current user with no extra
-    /// entropy. ProtectedData is DPAPI on Windows; Mono serves it on Linux, where crypt32.dll is absent.
+    /// entropy.
     /// </summary>
-    private static byte[] Dpapi(byte[] input, bool protect) => protect
-        ? ProtectedData.Protect(input, null, DataProtectionScope.CurrentUser)
-        : ProtectedData.Unprotect(input, null, DataProtectionScope.CurrentUser);
+    private static byte[] Dpapi(byte[] input, bool protect)
+    {
+        // crypt32.dll is Windows-only; elsewhere Mono serves the same user-scoped protection.
+        if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            return protect ? System.Security.Cryptography.ProtectedData.Protect(input, null, System.Security.Cryptography.DataProtectionScope.CurrentUser)
+                : System.Security.Cryptography.ProtectedData.Unprotect(input, null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
+        var @in = new DataBlob { cbData = input.Length, pbData = Marshal.AllocHGlobal(input.Length) };
+        var @out = new DataBlob();
+        try
+        {
+            Marshal.Copy(input, 0, @in.pbData, input.Length);
+            var ok = protect
+                ? CryptProtectData(ref @in, "Antlion Google refresh token", IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, CRYPTPROTECT_UI_FORBIDDEN, out @out)
+                : CryptUnprotectData(ref @in, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, CRYPTPROTECT_UI_FORBIDDEN, out @out);
+            if (!ok) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
+            // The output buffer is allocated by DPAPI and is freed with LocalFree, not
+            // FreeHGlobal.
+            var result = new byte[@out.cbData];
+            Marshal.Copy(@out.pbData, result, 0, @out.cbData);
+            return result;
+        }
+        finally
+        {
+            Marshal.FreeHGlobal(@in.pbData);
+            if (@out.pbData != IntPtr.Zero) LocalFree(@out.pbData);
+        }
+    }
 }
