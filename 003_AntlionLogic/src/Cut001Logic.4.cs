@@ -12,7 +12,7 @@ namespace Antlion.Logic {
     private sealed class CutChain { public List<Point3d> pts; public double[] cum; public double total; public ChainNode root; public bool closed; }
     internal sealed class ChainNode { public double minX, minY, maxX, maxY; public int i0, i1; public ChainNode left, right; }
     private sealed class RingClip { public List<Point3d> kept; public List<List<Point3d>> keptAll = new List<List<Point3d>>(); public int segFrom = -1, segTo = -1; public int nPiecesDropped; public int missRemoved, missKeep, missOutside; public int nHits, nPieces, nRmv; }
-    internal sealed class RingTreeCache { private readonly Dictionary<List<Point3d>, ChainNode> _m = new Dictionary<List<Point3d>, ChainNode>(); public ChainNode Get(List<Point3d> pts) { if (pts == null || pts.Count < 2) return null; if (!_m.TryGetValue(pts, out var t)) { t = BuildChainTree(pts, 0, pts.Count - 2); _m[pts] = t; } return t; } }
+    internal sealed class RingTreeCache { private readonly Dictionary<List<Point3d>, ChainNode> _m = new Dictionary<List<Point3d>, ChainNode>(ReferenceEqualityComparer.Instance); public ChainNode Get(List<Point3d> pts) { if (pts == null || pts.Count < 2) return null; if (!_m.TryGetValue(pts, out var t)) { t = BuildChainTree(pts, 0, pts.Count - 2); _m[pts] = t; } return t; } }
     internal static (bool[] newlyRemoved, int nSplit) JudgeSeatRuns(SeatResult sr, bool[] removed, double[] seatArc,
         Dictionary<int, (List<Point3d> pts, double[] cum, double total, bool closed)> frontOf,
         double seatW, double seatD, int seatMin, List<string> warnings, List<string> dbg) {
