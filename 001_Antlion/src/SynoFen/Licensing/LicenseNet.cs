@@ -107,9 +107,9 @@ namespace SynoFen.Licensing
         foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(bundle), "-----BEGIN CERTIFICATE-----(.*?)-----END CERTIFICATE-----", System.Text.RegularExpressions.RegexOptions.Singleline))
           extra.Add(new X509Certificate2(Convert.FromBase64String(m.Groups[1].Value)));
         c.ChainPolicy.ExtraStore.AddRange(extra);
-        // Build succeeds only when the chain ends at a root from the bundle.
+        // Build succeeds only when the chain ends at a root from the bundle, matched by thumbprint.
         // Import or parse errors fall to the catch and reject the certificate.
-        return c.Build(cert) && extra.Contains(c.ChainElements[c.ChainElements.Count - 1].Certificate);
+        return c.Build(cert) && extra.Find(X509FindType.FindByThumbprint, c.ChainElements[c.ChainElements.Count - 1].Certificate.Thumbprint, false).Count > 0;
       }
       catch { return false; }
     }
