@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Antlion.Contract;
+using static Antlion.Logic.StandLogic;
 using Rhino.Geometry;
 
 namespace Antlion.Logic;

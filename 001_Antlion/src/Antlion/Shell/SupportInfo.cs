@@ -56,7 +56,7 @@ internal static class SupportInfo
             new KeyValuePair<string, string>("product", "antlion"),
             new KeyValuePair<string, string>("plugin_version", AntlionComponent.PluginVersionLabel),
             new KeyValuePair<string, string>("asm_mvid",
-                Safe(() => typeof(SeatLogic).Assembly.ManifestModule.ModuleVersionId.ToString("N").Substring(0, 8))),
+                Safe(() => typeof(Cut001Logic).Assembly.ManifestModule.ModuleVersionId.ToString("N").Substring(0, 8))),
             new KeyValuePair<string, string>("host_version", Safe(HostVersion)),
             new KeyValuePair<string, string>("os", Safe(OsText)),
             new KeyValuePair<string, string>("unit_system",
