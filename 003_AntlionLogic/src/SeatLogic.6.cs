@@ -304,8 +304,8 @@ namespace Antlion.Logic
                                 axisCount++;
                                 var da = SplitArea(corners[o], shifts.Value, ref sz);
                                 var db = SplitArea(corners[j], shifts.Value, ref sz);
-                                // tieTol is a squared unit length, so it is meant for squared
-                                // distances as returned by SplitArea.
+                                // tieTol is a squared unit length, so it is meant for areas as
+                                // returned by SplitArea (the smaller piece of the seat cut by the axis).
                                 if (Math.Abs(da - db) <= tieTol) tieCount++;
                                 else twinWins = da > db; // the greater reach is the one dropped
                             }

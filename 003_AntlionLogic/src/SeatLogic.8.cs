@@ -362,7 +362,7 @@ namespace Antlion.Logic
                 foreach (var jj in cellMap.Keys.OrderBy(k => k))
                 {
                     // The step count is discarded; the call is kept only for its effect through
-                    // ref c.
+                    // ref rs (missing risers and capped steps).
                     StepNeedAt(jj, ref rb, ref rs);
                     foreach (var (crv, pos, cnt) in cellMap[jj])
                     {
