@@ -1,4 +1,3 @@
-// Written from its callers (the original file is missing): C-map visibility flag.
 namespace Antlion.Contract
 {
     /// <summary>

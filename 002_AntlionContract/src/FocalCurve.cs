@@ -1,4 +1,3 @@
-// Written from its callers (the original file is missing): the focal curve of a section.
 using System.Collections.Generic;
 using Rhino.Geometry;
 

@@ -1,4 +1,3 @@
-// Written from its callers (the original file is missing): one block written to a workbook.
 using System.Collections.Generic;
 
 namespace Antlion.Contract

@@ -1,4 +1,3 @@
-// Written from its callers (the original file is missing): one row of a Stand Section.
 using Rhino.Geometry;
 
 namespace Antlion.Contract

@@ -1,4 +1,3 @@
-// Written from its callers (the original file is missing): one block definition of Seat 3D.
 using System.Collections.Generic;
 using Rhino.Geometry;
 

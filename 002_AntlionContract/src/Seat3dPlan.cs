@@ -1,4 +1,3 @@
-// Written from its callers (the original file is missing): the Seat 3D bake plan.
 using System.Collections.Generic;
 using Rhino.Geometry;
 

@@ -1,4 +1,3 @@
-// Written from its callers (the original file is missing): one aisle axis of a seat layout.
 namespace Antlion.Contract
 {
     /// <summary>

@@ -1,4 +1,3 @@
-// Written from its callers (the original file is missing): one zone of the seat map.
 using System.Collections.Generic;
 using Rhino.Geometry;
 

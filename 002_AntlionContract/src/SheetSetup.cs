@@ -1,4 +1,3 @@
-// Written from its callers (the original file is missing): the Sheet Setup model.
 using Rhino.DocObjects;
 
 namespace Antlion.Contract

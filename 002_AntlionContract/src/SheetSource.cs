@@ -1,4 +1,3 @@
-// Written from its callers (the original file is missing): a workbook reference.
 namespace Antlion.Contract
 {
     /// <summary>

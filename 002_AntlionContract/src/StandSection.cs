@@ -1,4 +1,3 @@
-// Written from its callers (the original file is missing): the Stand Section model.
 using System.Collections.Generic;
 using Rhino.Geometry;
 

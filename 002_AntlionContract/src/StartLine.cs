@@ -1,4 +1,3 @@
-// Written from its callers (the original file is missing): the Startline components' output.
 using System.Collections.Generic;
 using Rhino.Geometry;
 

@@ -1,4 +1,3 @@
-// Written from its callers (the original file is missing): model-unit scaling and length text.
 using System;
 using System.Globalization;
 using Rhino;

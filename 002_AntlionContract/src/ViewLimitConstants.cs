@@ -1,4 +1,3 @@
-// Written from its callers (the original file is missing): the View Limit table.
 using System.Collections.Generic;
 
 namespace Antlion.Contract

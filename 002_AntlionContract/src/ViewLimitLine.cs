@@ -1,4 +1,3 @@
-// Written from its callers (the original file is missing): one View Limit line.
 using Rhino.Geometry;
 
 namespace Antlion.Contract
