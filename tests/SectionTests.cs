@@ -83,8 +83,9 @@ namespace Antlion.Tests
         [Fact]
         public void AutoSectionReportsWhatItCannotBuildOrHold()
         {
-            Assert.Contains(Auto(new List<int> { 1 }, 90).warnings, w => w.code == "S105");
-            Assert.Contains(Auto(new List<int> { 1 }, 90).warnings, w => w.code == "S112");
+            var one = Auto(new List<int> { 1 }, 90).warnings;
+            Assert.Contains(one, w => w.code == "S105");
+            Assert.Contains(one, w => w.code == "S112");
             Assert.Contains(Section001Logic.RunSection001(Site.Field, null, Site.BaseLine, L(), L(), new List<int>(),
                 L(), L(), L(), 150, 540, 150, 1200, null, null, 150).warnings, w => w.code == "S101");
             Assert.Contains(Auto(new List<int> { 20 }, 90, field: new FieldInfo()).warnings, w => w.code == "S102");
