@@ -105,7 +105,6 @@ namespace Grasshopper.Kernel
             protected abstract List<IGH_Param> Target { get; }
 
             public IGH_Param this[int index] => Target[index];
-            public int ParamCount => Target.Count;
 
             public int AddParameter(IGH_Param param)
             {

@@ -31,24 +31,6 @@ namespace Grasshopper.Kernel
             return true;
         }
 
-        public bool RemoveObject(IGH_DocumentObject obj, bool update)
-        {
-            if (!_objects.Remove(obj)) return false;
-            if (obj is GH_Component c)
-                foreach (var p in c.Params.Input.Concat(c.Params.Output)) Unwire(p);
-            else if (obj is IGH_Param param) Unwire(param);
-            obj.RemovedFromDocument(this);
-            ((GH_DocumentObject)obj).Document = null;
-            if (update) NewSolution(false);
-            return true;
-        }
-
-        private static void Unwire(IGH_Param p)
-        {
-            p.RemoveAllSources();
-            foreach (var r in p.Recipients.ToList()) r.RemoveSource(p);
-        }
-
         public IGH_DocumentObject FindObject(Guid id, bool topLevelOnly) =>
             _objects.FirstOrDefault(o => o.InstanceGuid == id)
             ?? (topLevelOnly ? null : _objects.OfType<GH_Component>().SelectMany(c => c.Params.Input.Concat(c.Params.Output)).FirstOrDefault(p => p.InstanceGuid == id));
@@ -113,7 +95,6 @@ namespace Grasshopper.Kernel
         private readonly List<GH_Document> _documents = new List<GH_Document>();
         public int DocumentCount => _documents.Count;
         public GH_Document get_Document(int index) => _documents[index];
-        public void AddDocument(GH_Document document) { if (!_documents.Contains(document)) _documents.Add(document); }
     }
 }
 

@@ -48,7 +48,6 @@ namespace Grasshopper.Kernel
         GH_Document OnPingDocument();
         void ExpireSolution(bool recompute);
         void AddedToDocument(GH_Document document);
-        void RemovedFromDocument(GH_Document document);
         bool Write(GH_IWriter writer);
         bool Read(GH_IReader reader);
     }
@@ -90,7 +89,6 @@ namespace Grasshopper.Kernel
 
         public virtual GH_Document OnPingDocument() => Parent != null ? Parent.OnPingDocument() : Document;
         public virtual void AddedToDocument(GH_Document document) { }
-        public virtual void RemovedFromDocument(GH_Document document) { }
 
         public virtual void ExpireSolution(bool recompute)
         {

@@ -46,12 +46,6 @@ namespace Grasshopper.Kernel.Special
             }
         }
 
-        public void SelectItem(int index)
-        {
-            for (int i = 0; i < ListItems.Count; i++) ListItems[i].Selected = i == index;
-            ExpireSolution(false);
-        }
-
         protected override void CollectVolatileData_Custom()
         {
             foreach (var item in SelectedItems) m_data.Append(item.Value, new Data.GH_Path(0));

@@ -13,7 +13,6 @@ namespace Rhino
         public static RhinoDoc ActiveDoc { get; set; } = new RhinoDoc();
         public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Millimeters;
         public double ModelAbsoluteTolerance { get; set; } = 0.001;
-        public double ModelAngleToleranceRadians { get; set; } = Math.PI / 180;
         public ObjectTable Objects { get; }
         public ViewTable Views { get; } = new ViewTable();
         public InstanceDefinitionTable InstanceDefinitions { get; } = new InstanceDefinitionTable();

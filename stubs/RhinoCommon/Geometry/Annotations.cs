@@ -96,7 +96,6 @@ namespace Rhino.Geometry
             return h;
         }
         public void SetGradientFill(ColorGradient gradient) => Gradient = gradient;
-        public Curve[] Get3dCurves(bool outer) => (outer ? Loops.Take(1) : Loops.Skip(1)).Select(c => c.DuplicateCurve()).ToArray();
         public override BoundingBox GetBoundingBox(bool accurate) => Loops.Count == 0 ? BoundingBox.Empty : Loops[0].GetBoundingBox(accurate);
         public override bool Transform(Transform xf) { foreach (var c in Loops) c.Transform(xf); var p = Plane; p.Transform(xf); Plane = p; return true; }
         public override GeometryBase Duplicate()

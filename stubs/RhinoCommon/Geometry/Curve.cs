@@ -177,9 +177,7 @@ namespace Rhino.Geometry
             }
             return false;
         }
-        public bool NormalizedLengthParameter(double s, out double t) => LengthParameter(s * GetLength(), out t);
         public Point3d PointAtLength(double len) => LengthParameter(len, out var t) ? PointAt(t) : PointAt(t);
-        public Point3d PointAtNormalizedLength(double s) => PointAtLength(s * GetLength());
 
         public double[] DivideByCount(int count, bool includeEnds)
         {
@@ -271,12 +269,6 @@ namespace Rhino.Geometry
             for (int i = Segs.Count - 1; i >= 0; i--) { var s = Segs[i]; r.Add(s.Reversed(d.T0 + d.T1 - s.T1, d.T0 + d.T1 - s.T0)); }
             Segs = r; Renumbered(); return true;
         }
-        public bool ChangeClosedCurveSeam(double t)
-        {
-            if (!IsClosed) return false;
-            var w = Wrap(t, t); if (w == null) return false;
-            Segs = w.Segs; Renumbered(); return true;
-        }
 
         internal IEnumerable<Point3d> Samples(double maxAngle = Math.PI / 32)
         {
@@ -318,7 +310,6 @@ namespace Rhino.Geometry
         }
         public bool IsPlanar() => IsPlanar(RhinoMath.ZeroTolerance);
         public bool IsPlanar(double tol) => TryGetPlane(out _, tol) || IsLinear(tol);
-        public bool IsInPlane(Plane plane, double tol) => Samples().All(p => Math.Abs(plane.DistanceTo(p)) <= tol);
         public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, RhinoMath.ZeroTolerance);
         public bool TryGetPlane(out Plane plane, double tol)
         {
@@ -413,15 +404,6 @@ namespace Rhino.Geometry
             double tolerance, double minEdgeLength, double maxEdgeLength, bool keepStartPoint) => ToPolyline(tolerance, maxAngleRadians, minEdgeLength, maxEdgeLength);
         public override BoundingBox GetBoundingBox(bool accurate) { var b = BoundingBox.Empty; foreach (var s in Segs) s.AddToBox(ref b); return b; }
         public override bool Transform(Transform xf) { Segs = Segs.SelectMany(s => s.Transformed(xf)).ToList(); Renumbered(); return true; }
-
-        public bool MakeClosed(double tolerance)
-        {
-            if (IsClosed) return true;
-            if (PointAtStart.DistanceTo(PointAtEnd) > tolerance && tolerance > 0) return false;
-            var d = Domain; var l = new Line(PointAtEnd, PointAtStart);
-            if (l.Length > 0) Segs.Add(Seg.Of(l, d.T1, d.T1 + Math.Max(1e-9, l.Length), Segs[Segs.Count - 1].Part));
-            return true;
-        }
 
         /// <summary>Lengthens an open curve at one or both ends with straight pieces along the end tangents.</summary>
         public Curve Extend(CurveEnd side, double length, CurveExtensionStyle style)

@@ -57,11 +57,6 @@ namespace Rhino.Geometry
         public int PointCount => Segs.Count == 0 ? 0 : Segs.Count + 1;
         public Point3d Point(int i) => i < Segs.Count ? Segs[i].Start : Segs[i - 1].End;
         public double Parameter(int i) => i < Segs.Count ? Segs[i].T0 : Segs[i - 1].T1;
-        public void SetPoint(int i, Point3d p)
-        {
-            if (i < Segs.Count) { var s = Segs[i]; s.Line.From = p; Segs[i] = s; }
-            if (i > 0) { var s = Segs[i - 1]; s.Line.To = p; Segs[i - 1] = s; }
-        }
         public Polyline ToPolyline() { TryGetPolyline(out var pl); return pl ?? new Polyline(); }
     }
 
@@ -74,7 +69,6 @@ namespace Rhino.Geometry
         internal override Curve Blank() => new ArcCurve();
         public Arc Arc { get { TryGetArc(out var a); return a; } }
         public double Radius => Arc.Radius;
-        public double AngleRadians => Arc.Angle;
         public bool IsCompleteCircle => Math.Abs(Arc.Angle - 2 * Math.PI) < 1e-12;
     }
 
@@ -152,8 +146,6 @@ namespace Rhino.Geometry
         internal override Curve Blank() => new PolyCurve();
         public int SegmentCount => Segs.Count == 0 ? 0 : Segs[Segs.Count - 1].Part + 1;
         public Curve SegmentCurve(int i) { var s = Segs.Where(x => x.Part == i).ToList(); return s.Count == 0 ? null : Piece(s); }
-        public Interval SegmentDomain(int i) { var s = Segs.Where(x => x.Part == i).ToList(); return new Interval(s[0].T0, s[s.Count - 1].T1); }
-        public Curve[] Explode() => Enumerable.Range(0, SegmentCount).Select(SegmentCurve).ToArray();
         public bool Append(Line line) => Append(new LineCurve(line));
         public bool Append(Arc arc) => Append(new ArcCurve(arc));
         public bool Append(Curve curve)
@@ -174,7 +166,6 @@ namespace Rhino.Geometry
             if (s.IsArc) { if (s.End.DistanceTo(PointAtStart) > 0) Segs.Add(Seg.Of(new Line(s.End, PointAtStart), s.T1, s.T1 + 1e-9, s.Part)); return; }
             s.Line.To = PointAtStart; Segs[Segs.Count - 1] = s;
         }
-        public bool RemoveNesting() => true;
         internal override void Renumbered()
         {
             int part = -1, last = int.MinValue;

@@ -40,7 +40,6 @@ namespace Rhino.Geometry
         }
         public bool Rotate(double angle, Vector3d axis) => Transform(Geometry.Transform.Rotation(angle, axis, Origin));
         public bool Translate(Vector3d d) { Origin += d; return true; }
-        public double[] GetPlaneEquation() => new[] { ZAxis.X, ZAxis.Y, ZAxis.Z, -(ZAxis * (Vector3d)Origin) };
         public static PlaneFitResult FitPlaneToPoints(IEnumerable<Point3d> points, out Plane plane)
         {
             var pts = points.ToList(); plane = Unset;
@@ -150,13 +149,9 @@ namespace Rhino.Geometry
         public double Max => Math.Max(T0, T1);
         public double Mid => 0.5 * (T0 + T1);
         public double Length => T1 - T0;
-        public bool IsIncreasing => T1 > T0;
         public bool IsValid => RhinoMath.IsValidDouble(T0) && RhinoMath.IsValidDouble(T1);
         public double ParameterAt(double normalized) => T0 + normalized * (T1 - T0);
         public double NormalizedParameterAt(double t) => T1 == T0 ? 0 : (t - T0) / (T1 - T0);
-        public bool IncludesParameter(double t) => t >= Min && t <= Max;
-        public void MakeIncreasing() { if (T0 > T1) Swap(); }
-        public void Swap() { var t = T0; T0 = T1; T1 = t; }
         public static Interval Unset => new Interval(RhinoMath.UnsetValue, RhinoMath.UnsetValue);
         public static bool operator ==(Interval a, Interval b) => a.T0 == b.T0 && a.T1 == b.T1;
         public static bool operator !=(Interval a, Interval b) => !(a == b);

@@ -37,7 +37,6 @@ namespace Rhino.Geometry
         public Point3d First => this[0];
         public Point3d Last => this[Count - 1];
         public Line SegmentAt(int i) => new Line(this[i], this[i + 1]);
-        public Line[] GetSegments() => Enumerable.Range(0, SegmentCount).Select(SegmentAt).ToArray();
         public Point3d PointAt(double t)
         {
             int i = Math.Max(0, Math.Min(SegmentCount - 1, (int)Math.Floor(t)));
@@ -56,27 +55,6 @@ namespace Rhino.Geometry
         public Point3d ClosestPoint(Point3d p) => PointAt(ClosestParameter(p));
         public void Transform(Transform xf) { for (int i = 0; i < Count; i++) this[i] = xf * this[i]; }
         public BoundingBox BoundingBox => new BoundingBox(this);
-        public Point3d CenterPoint()
-        {
-            if (Count == 0) return Point3d.Unset;
-            var c = Point3d.Origin; int n = IsClosed ? Count - 1 : Count; for (int i = 0; i < n; i++) c += this[i]; return c / n;
-        }
-        public int DeleteShortSegments(double tol)
-        {
-            int n = Count;
-            for (int i = Count - 1; i > 0 && Count > 2; i--) if (this[i].DistanceTo(this[i - 1]) <= tol) RemoveAt(i == Count - 1 ? i - 1 : i);
-            return n - Count;
-        }
-        public int MergeColinearSegments(double angleTol, bool includeSeam)
-        {
-            int n = Count;
-            for (int i = Count - 2; i > 0; i--)
-            {
-                var a = this[i] - this[i - 1]; var b = this[i + 1] - this[i];
-                if (a.Length > 0 && b.Length > 0 && Vector3d.VectorAngle(a, b) <= angleTol) RemoveAt(i);
-            }
-            return n - Count;
-        }
         public PolylineCurve ToPolylineCurve() => new PolylineCurve(this);
         public NurbsCurve ToNurbsCurve() => NurbsCurve.FromCurve(new PolylineCurve(this));
         public Polyline Duplicate() => new Polyline(this);
@@ -90,8 +68,6 @@ namespace Rhino.Geometry
         public Circle(Plane plane, Point3d center, double radius) : this(new Plane(center, plane.XAxis, plane.YAxis), radius) { }
         public Point3d Center => Plane.Origin;
         public Vector3d Normal => Plane.ZAxis;
-        public double Circumference => 2 * Math.PI * Radius;
-        public double Diameter => 2 * Radius;
         public bool IsValid => Radius > 0 && Plane.IsValid;
         public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
         public Vector3d TangentAt(double t) { var v = Plane.XAxis * -Math.Sin(t) + Plane.YAxis * Math.Cos(t); v.Unitize(); return v; }
@@ -134,15 +110,12 @@ namespace Rhino.Geometry
             angles = new Interval(0, ang);
         }
         public Interval AngleDomain { get => angles; set => angles = value; }
-        public double StartAngle => angles.T0;
-        public double EndAngle => angles.T1;
         public double Angle => angles.Length;
         public Point3d Center => Plane.Origin;
         public double Length => Math.Abs(Angle) * Radius;
         public bool IsValid => Radius > 0 && Plane.IsValid && Angle > 0;
         public bool IsCircle => Math.Abs(Angle - 2 * Math.PI) < 1e-12;
         public Point3d StartPoint => PointAt(angles.T0);
-        public Point3d MidPoint => PointAt(angles.Mid);
         public Point3d EndPoint => PointAt(angles.T1);
         public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
         public Vector3d TangentAt(double t) { var v = Plane.XAxis * -Math.Sin(t) + Plane.YAxis * Math.Cos(t); v.Unitize(); return v; }

@@ -143,7 +143,6 @@ namespace Rhino.Geometry
         public bool TryGetPlane(out Plane plane, double tol) { plane = Plane; return IsPlanar(tol); }
         /// <summary>True when the face is its whole surface: one loop covering the parameter rectangle.</summary>
         public bool IsSurface => Loops0.Count == 1 && Math.Abs(AreaCentroid().area - Domain(0).Length * Domain(1).Length) <= 1e-9 * Math.Max(1, AreaCentroid().area);
-        public Vector3d NormalAt(double u, double v) => Plane.ZAxis;
         public bool ClosestPoint(Point3d p, out double u, out double v) => Plane.ClosestParameter(p, out u, out v);
         public Brep DuplicateFace(bool duplicateMeshes) { var b = new Brep(); b.AddFace(Loops0); return b; }
         public Curve[] DuplicateEdgeCurves() => Loops.Select(l => l.To3dCurve()).ToArray();
@@ -269,7 +268,6 @@ namespace Rhino.Geometry
         }
         public double GetVolume() => Math.Abs(VolumeCentroid().volume);
         public double GetVolume(double relativeTolerance, double absoluteTolerance) => GetVolume();
-        public double GetArea() => FaceList.Sum(f => f.AreaCentroid().area);
         public bool IsPointInside(Point3d p, double tolerance, bool strictlyIn)
         {
             if (!IsSolid) return false;
@@ -433,7 +431,6 @@ namespace Rhino.Geometry
         public MeshFace(int a, int b, int c) : this(a, b, c, c) { }
         public MeshFace(int a, int b, int c, int d) { A = a; B = b; C = c; D = d; }
         public bool IsQuad => C != D;
-        public bool IsTriangle => C == D;
     }
 }
 
