@@ -20,7 +20,7 @@ internal static partial class Jobs
 
     private static List<int> Ints(Args a, string name) => a.Nums(name).Select(v => (int)v).ToList();
     private static List<bool> Bools(Args a, string name, params bool[] dflt) =>
-        a.Has(name) ? a.Text(name, "").Split(',').Select(bool.Parse).ToList() : dflt.ToList();
+        a.Has(name) ? a.Texts(name).SelectMany(v => v.Split(',')).Select(bool.Parse).ToList() : dflt.ToList();
 
     // What the cut outputs carry: seats, rings, voms and aisles per tier, records and lines.
     internal static void PrintCut(SeatResult sr, SeatResult cut, List<Curve> lines, string linesLabel, List<string> records, List<Curve> removed,

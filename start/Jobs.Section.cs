@@ -6,13 +6,14 @@ using Rhino.Geometry;
 
 internal static partial class Jobs
 {
-    // Field (SOCCER) -> Startline Rect -> Axis, as the components run them with their defaults.
-    internal static (FieldInfo Field, Curve BaseLine) SectionSite()
+    // Field -> Startline (Rect unless Startline= says otherwise) -> Axis, as Stand 2D's chain reads
+    // Sport Mode, Startline and Module; the components' defaults elsewhere.
+    internal static (FieldInfo Field, Curve BaseLine) SectionSite(Args a = null)
     {
-        var field = new FieldLogic().RunField001("SOCCER", null, Plane.WorldXY, 0, false, "HALF_S", null, "VERTICAL");
-        var start = new StartlineLogic().RunStartline001(field.info, null, 5000, 5000, "NONE", 2000);
-        var axis = Axis002Logic.RunAxis002(start.log, start.curve, 8000, "FILL_BOTH_ENDS", false, 4, 0, 5000);
-        return (field.info, axis.pc);
+        a ??= new Args(new string[0]);
+        var start = StartlineOf(a);
+        var axis = Axis002Logic.RunAxis002(start.sl, start.curve, a.Num("Module", Units.Norm(8000, 312)), "FILL_BOTH_ENDS", false, 4, 0, Units.Norm(5000, 200));
+        return (FieldOf(a).info, axis.pc);
     }
 
     // Rows, risers, treads and eye points of each section, and each row's C-value as Section
@@ -33,17 +34,25 @@ internal static partial class Jobs
         foreach (var w in warnings.Where(w => w.level != "INFO")) Print(w.level + " " + w.code, w.message);
     }
 
-    [Job("Auto Section")]
-    private static void AutoSection(Args a)
+    // Auto Section's tiers: Rows Per Tier, Front Treads, Other Treads (one per tier), Tier Step
+    // Back and Tier Step Up (one per tier gap).
+    private static (List<StandSection> stands, List<AutoTierResult> results, List<Curve> isopticLines, List<Curve> sightLines,
+        List<Point3d> points, List<string> log, List<Warning> warnings, string perfMsg) AutoSectionOf(Args a)
     {
-        var (field, baseLine) = SectionSite();
-        var r = Section001Logic.RunSection001(field, a.Point("Focal Point"), baseLine,
+        var (field, baseLine) = SectionSite(a);
+        return Section001Logic.RunSection001(field, a.Point("Focal Point"), baseLine,
             a.Has("Front Treads") ? a.Nums("Front Treads") : new List<double> { 1200 },
             a.Has("Other Treads") ? a.Nums("Other Treads") : new List<double> { 800 },
             a.Has("Rows Per Tier") ? a.Nums("Rows Per Tier").Select(x => (int)x).ToList() : new List<int> { 20 },
             a.Nums("Tier Step Back"), a.Nums("Tier Step Up"), a.Nums("Minimum C-Values"),
             a.Num("Minimum Riser", 150), a.Num("Maximum Riser", 540), a.Num("Eye Horizontal Offset", 150),
             a.Num("Eye Vertical Offset", 1200), null, null, a.Num("Slab Thickness", 150), false, a.Num("Riser Step", 10));
+    }
+
+    [Job("Auto Section")]
+    private static void AutoSection(Args a)
+    {
+        var r = AutoSectionOf(a);
         Console.WriteLine("Auto Section");
         foreach (var t in r.results)
         {
@@ -57,25 +66,24 @@ internal static partial class Jobs
     [Job("Section")]
     private static void Section(Args a)
     {
-        var (field, baseLine) = SectionSite();
+        var (field, baseLine) = SectionSite(a);
         var treads = a.Has("Tread Lines") ? a.Curves("Tread Lines") : Enumerable.Range(0, 2)
             .Select(i => (Curve)new PolylineCurve(new[] { new Point3d(0, -39000 - 800 * i, 400 * i), new Point3d(0, -39800 - 800 * i, 400 * i) })).ToList();
         var r = new Section002Logic().RunSection002(treads, field, a.Point("Focal Point"), baseLine,
-            a.Num("Eye Horizontal Offset", 150), a.Num("Eye Vertical Offset", 1200), null, a.Num("Slab Thickness", 150));
+            a.Num("Eye Horizontal Offset", 150), a.Num("Eye Vertical Offset", 1200),
+            a.Has("First Tread Height") ? a.Num("First Tread Height", 0) : (double?)null, a.Num("Slab Thickness", 150));
         Console.WriteLine("Section");
         PrintSections(r.Tiers, r.Warnings);
     }
 
-    // Auto Section's result (20 rows, 1200/800) through Section Plus with the component's defaults.
+    // Auto Section's result (its job's inputs and defaults) through Section Plus with the component's defaults.
     [Job("Section Plus")]
     private static void SectionPlus(Args a)
     {
-        var (field, baseLine) = SectionSite();
-        var auto = Section001Logic.RunSection001(field, null, baseLine, new List<double> { 1200 }, new List<double> { 800 },
-            new List<int> { 20 }, new List<double>(), new List<double>(), new List<double>(), 150, 540, 150, 1200, null, null, 150);
+        var auto = AutoSectionOf(a);
         var r = HandrailLogic.RunHandrail001(auto.stands, a.Has("Solid Heights") ? a.Nums("Solid Heights") : new List<double> { 600 },
             a.Nums("Solid Thicknesses"), a.Nums("Solid Skirts"), a.Has("Min C Over Rail") ? a.Num("Min C Over Rail", 0) : (double?)null,
-            a.Has("Wheelchair Tiers") ? new List<bool> { a.Bool("Wheelchair Tiers", false) } : new List<bool>(),
+            Bools(a, "Wheelchair Tiers"),
             a.Bool("Wheelchair Merge", false), a.Num("Wheelchair Eye Vertical Offset", HandrailLogic.WcEyeVerticalDefault),
             a.Num("Wheelchair Eye Horizontal Offset", -1));
         Console.WriteLine("Section Plus");
@@ -83,10 +91,15 @@ internal static partial class Jobs
         PrintSections(r.Item1, r.Item8);
     }
 
-    // The input pages Table In hands on, built in memory: 20 rows of 800/400 labelled LOW, one tier
-    // on the start line and the settings page with its seeded defaults.
-    internal static SheetBook SectionBook(int rows, string solidHeight)
+    // The input pages Table In hands on, built in memory: rows of 800/400 per tier (Rows, once per
+    // tier, default 20; the first tier labelled LOW, then T2, T3...), each tier with its Solid Height,
+    // the first on the start line, the next from the tier below by Tier Step Back/Up (one per gap,
+    // default 0), and the settings page with its seeded defaults.
+    internal static SheetBook SectionBook(Args a)
     {
+        var rows = a.Has("Rows") ? Ints(a, "Rows") : new List<int> { 20 };
+        string Label(int t) => t == 0 ? "LOW" : "T" + (t + 1);
+        string Nth(string name, int i, string dflt) => a.Texts(name).ElementAtOrDefault(i) ?? dflt;
         static SheetPage Page(string name, string[] headers, IEnumerable<string[]> rows) => new SheetPage
         {
             name = name, headers = headers.ToList(),
@@ -94,9 +107,10 @@ internal static partial class Jobs
         };
         var book = new SheetBook();
         book.pages["10_INPUT_SECTION"] = Page("10_INPUT_SECTION", new[] { "tread_depth", "riser_height", "tier_label" },
-            Enumerable.Repeat(new[] { "800", "400", "LOW" }, rows));
+            rows.SelectMany((n, t) => Enumerable.Repeat(new[] { "800", "400", Label(t) }, n)));
         book.pages["12_INPUT_TIER"] = Page("12_INPUT_TIER", SheetTemplate.TierColumns,
-            new[] { new[] { "0", "LOW", "START_LINE", "0", "0", solidHeight, "", "", "" } });
+            rows.Select((_, t) => new[] { $"{t}", Label(t), t == 0 ? "START_LINE" : "PREV_TIER",
+                t == 0 ? "0" : Nth("Tier Step Back", t - 1, "0"), t == 0 ? "0" : Nth("Tier Step Up", t - 1, "0"), Nth("Solid Height", t, ""), "", "", "" }));
         book.pages["11_INPUT_SETTINGS"] = Page("11_INPUT_SETTINGS", new[] { "key", "value", "unit" },
             SheetTemplate.Settings.Select(k => new[] { k.Key, k.Value, k.Unit }));
         return book;
@@ -105,8 +119,8 @@ internal static partial class Jobs
     [Job("Table Section")]
     private static void TableSection(Args a)
     {
-        var (field, baseLine) = SectionSite();
-        var r = Section003Logic.RunSection003(SectionBook(a.Int("Rows", 20), a.Text("Solid Height", "")), field,
+        var (field, baseLine) = SectionSite(a);
+        var r = Section003Logic.RunSection003(SectionBook(a), field,
             a.Point("Focal Point"), baseLine, a.Num("Slab Thickness", 0));
         Console.WriteLine("Table Section");
         Print("handrail sections", r.Item2);

@@ -47,10 +47,12 @@ internal static partial class Jobs
     // The panel as a saved document holds it: Field picked, each typed value under "Name#tier"
     // with its type (b, i, d or text). A value the port cannot take is left to the port's default.
     [Job("Input Panel")]
-    private static void InputPanel(Args a)
+    private static int InputPanel(Args a)
     {
         var state = new GH_Chunk("Input Panel");
         var field = new AntlionFieldComponent();
+        var unknown = a.Names.FirstOrDefault(n => !field.Params.Input.Any(p => string.Equals(p.Name, n, StringComparison.OrdinalIgnoreCase)));
+        if (unknown != null) { Console.Error.WriteLine("No input named " + unknown); return 2; }
         state.SetString("antlion_panel_target", field.ComponentGuid.ToString());
         var typed = field.Params.Input.Select(p => p.Name).Where(a.Has).Select(n => (Name: n, Raw: a.Text(n, ""))).ToList();
         if (typed.Count == 0) typed = new() { ("Sport Mode", "RUGBY"), ("Focal Offset", "1200"), ("Rotate 90", "true") };
@@ -76,6 +78,7 @@ internal static partial class Jobs
         Print("Panel Values", Carried(panel).Single());
         Print("Field", field.RuntimeMessages(GH_RuntimeMessageLevel.Error));
         Print("Field past the gate reads", past.Seen);
+        return 0;
     }
 
     // Slider Merge and Toggle Merge each feed a Data Gate; a Gate Switch sits beside them.

@@ -25,6 +25,8 @@ internal sealed class Args
     public int Int(string name, int dflt) => Has(name) ? int.Parse(Text(name, ""), CultureInfo.InvariantCulture) : dflt;
     public bool Bool(string name, bool dflt) => Has(name) ? bool.Parse(Text(name, "")) : dflt;
     public List<double> Nums(string name) => _values[name].Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToList();
+    public List<string> Texts(string name) => _values[name].ToList();
+    public IEnumerable<string> Names => _values.Select(g => g.Key);
     public Point3d? Point(string name) => Has(name) ? ParsePoint(Text(name, "")) : (Point3d?)null;
     public Curve Curve(string name) => Has(name) ? new PolylineCurve(Text(name, "").Split(';').Select(ParsePoint)) : null;
     public List<Curve> Curves(string name) => _values[name].Select(v => (Curve)new PolylineCurve(v.Split(';').Select(ParsePoint))).ToList();
@@ -47,8 +49,7 @@ internal static partial class Jobs
     {
         var job = All().FirstOrDefault(j => string.Equals(j.Name, name, StringComparison.OrdinalIgnoreCase));
         if (job.Method == null) { Console.Error.WriteLine("No job named " + name); return 2; }
-        job.Method.Invoke(null, new object[] { args });
-        return 0;
+        return job.Method.Invoke(null, new object[] { args }) is int rc ? rc : 0;
     }
 
     // One output line: a label and its value(s).
