@@ -40,9 +40,9 @@ internal static partial class Jobs
 
     // Seat (Jobs.Cut.cs SeatOf) -> Stand 3D -> Stand 3D Plus with their defaults, and Field's focal
     // curve unless No Focal Curve=true.
-    internal static (BuildResult brd, Curve focal) BowlOf(Args a)
+    internal static (BuildResult brd, Curve focal) BowlOf(Args a, List<StandSection> given = null)
     {
-        var brd = Stand3dPlusOf(SeatOf(a));
+        var brd = Stand3dPlusOf(SeatOf(a, given));
         Console.WriteLine($"stand 3D plus: seats 3D={brd.seat_planes3d.Count}");
         return (brd, a.Bool("No Focal Curve", false) ? null : FieldOf(a).focalCurve);
     }
@@ -103,9 +103,9 @@ internal static partial class Jobs
         PrintMap(r.cmd, r.hatch.Select(HatchColor), r.viz.report, r.viz.warnings);
     }
 
-    private static (CmapSectionData csd, CmapPlanData cmd) Tread(Args a)
+    private static (CmapSectionData csd, CmapPlanData cmd) Tread(Args a, List<StandSection> given = null)
     {
-        var (brd, focal) = BowlOf(a);
+        var (brd, focal) = BowlOf(a, given);
         var r = Analysis005Logic.RunAnalysis005(brd, null, true, MinCOf(a), a.Num("Optimal C-Value", CmapConstants.OptimalCValueDefault),
             new List<bool>(), 1, focal, SolidHatchIndex(), LegendOf(a), PortValueLists.Canon(a.Text("Focal Aim Mode", "THROUGH_CORNER")));
         Console.WriteLine("C-value Tread");

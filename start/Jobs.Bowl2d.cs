@@ -8,18 +8,19 @@ using Rhino.Geometry;
 internal static partial class Jobs
 {
     // Auto Section tiers: Rows, Front Treads, Other Treads, Step Back, Step Up (one per tier gap).
-    internal static (Axis axis, List<StandSection> sections) Bowl2dChain(Args a)
+    internal static (Axis axis, List<StandSection> sections) Bowl2dChain(Args a, List<StandSection> given = null)
     {
         var field = FieldOf(a).info;
         var sl = StartlineOf(a);
         var ax = Axis002Logic.RunAxis002(sl.sl, sl.curve, a.Num("Module", Units.Norm(8000, 312)), PortValueLists.Canon("FILL_BOTH_ENDS"),
             false, 4, 0.0, Units.Norm(5000, 200));
         List<double> Or(string name, params double[] d) => a.Has(name) ? a.Nums(name) : d.ToList();
-        var sec = Section001Logic.RunSection001(field, null, ax.pc, Or("Front Treads", 1200, 1200), Or("Other Treads", 800, 850),
+        // Given sections (Table Section's) stand on the same axis in place of Auto Section's.
+        var stands = given ?? Section001Logic.RunSection001(field, null, ax.pc, Or("Front Treads", 1200, 1200), Or("Other Treads", 800, 850),
             Or("Rows Per Tier", 15, 12).Select(v => (int)v).ToList(), Or("Tier Step Back", 1500), Or("Tier Step Up", 3000), new List<double>(),
-            Units.Norm(150, 6), Units.Norm(540, 21), Units.Norm(150, 6), Units.Norm(1200, 48), null, null, Units.Norm(150, 6), false, Units.Norm(10, 0.5));
-        Console.WriteLine($"chain: axis planes={ax.axis.planes.Count} closed={ax.axis.is_closed} sections={sec.stands.Count} rows=[{string.Join(",", sec.stands.Select(s => s.rows.Count))}]");
-        return (ax.axis, sec.stands);
+            Units.Norm(150, 6), Units.Norm(540, 21), Units.Norm(150, 6), Units.Norm(1200, 48), null, null, Units.Norm(150, 6), false, Units.Norm(10, 0.5)).stands;
+        Console.WriteLine($"chain: axis planes={ax.axis.planes.Count} closed={ax.axis.is_closed} sections={stands.Count} rows=[{string.Join(",", stands.Select(s => s.rows.Count))}]");
+        return (ax.axis, stands);
     }
 
     [Job("Stand 2D")]

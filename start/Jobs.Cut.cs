@@ -7,9 +7,9 @@ using Rhino.Geometry;
 internal static partial class Jobs
 {
     // The Seat Result of the Seat job's chain, with Seat's defaults.
-    internal static SeatResult SeatOf(Args a)
+    internal static SeatResult SeatOf(Args a, List<StandSection> given = null)
     {
-        var (axis, sections, stand, vd) = SeatChain(a);
+        var (axis, sections, stand, vd) = SeatChain(a, given);
         var run = SeatLogic.RunSeat001(vd, stand, sections, Units.Norm(500, 20), Units.Norm(500, 20), 28, 4, Units.Norm(1000, 48), new List<int>(),
             true, true, 0, Units.Norm(180, 7), false, 0, Units.Norm(900, 36), Units.Norm(1400, 48));
         run.wc.output.result.axis = axis;

@@ -34,8 +34,9 @@ internal static partial class Jobs
         .GetProperty(name, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
     private static GoogleSheetsBackend Google() => new GoogleSheetsBackend(Cred("ClientId"), Cred("ClientSecret"));
 
-    // The Book a workbook id names, as Google Workbook hands it on.
-    private static SheetSource GoogleBook(Args a) => new SheetSource { backend = "GSHEET", id = a.Text("Book", "") };
+    // The Book Google Workbook hands on when it connects to the workbook id given (none without Book).
+    private static SheetSource GoogleBook(Args a) => !a.Has("Book") ? null
+        : (SheetSource)Inner(Worker(new AntlionWorkbookComponent(), "StartCreate", "CONNECT", "", a.Text("Book", ""), null, null, null), "_book");
 
     private static SheetBook ReadGoogle(SheetSource book) => (SheetBook)Inner(Worker(new AntlionTableInComponent(), "StartRead", book), "_book");
 
@@ -84,34 +85,31 @@ internal static partial class Jobs
     private static void GoogleTableIn(Args a)
     {
         var book = GoogleBook(a);
-        if (a.Has("Rows")) Type(book.id, "10_INPUT_SECTION!A2", a.Text("Rows", ""));
-        if (a.Has("Tier")) Type(book.id, "12_INPUT_TIER!A2", a.Text("Tier", ""));
+        if (a.Has("Rows") && book != null) Type(book.id, "10_INPUT_SECTION!A2", a.Text("Rows", ""));
+        if (a.Has("Tier") && book != null) Type(book.id, "12_INPUT_TIER!A2", a.Text("Tier", ""));
         Console.WriteLine("Google Table In");
         var read = ReadGoogle(book);
         var warnings = new List<Warning>();
         var inputs = SheetReader.Read(read, warnings);
-        Print("Book", $"{read.pages.Count} pages, project {read.project_id}, schema {read.schema_version}");
+        Print("Book", read == null ? "none" : $"{read.pages.Count} pages, project {read.project_id}, schema {read.schema_version}");
         Print("Inputs", inputs.summary);
         Print("rows (tread/riser/tier)", inputs.rows.Select(r => $"{r.tread_depth}/{r.riser_height}/{r.tier_label}"));
         Print("tiers", inputs.tiers.Select(t => $"{t.tier_index} {t.tier_label} {t.start_mode}"));
         foreach (var w in warnings) Print(w.level + " " + w.code, w.message);
     }
 
-    // The workbook's inputs read as Table In reads them, through Table Section and Section analysis,
-    // then written by Table Out.
+    // The workbook's inputs read as Table In reads them, through Table Section, Section analysis and
+    // C-value Tread (Jobs.Table.cs TableResults), then written by Table Out.
     [Job("Google Table Out")]
     private static void GoogleTableOut(Args a)
     {
         var book = GoogleBook(a);
-        var (field, baseLine) = SectionSite();
-        var sections = Section003Logic.RunSection003(ReadGoogle(book), field, null, baseLine, 0).Item1;
-        var reports = Analysis001Logic.RunAnalysis001(sections, null, "STANDARD", false, 100, 50, null).analysisReportList;
+        var results = TableResults(a, ReadGoogle(book));
         Console.WriteLine("Google Table Out");
-        var c = Worker(new AntlionTableOutComponent(), "StartWrite", book, sections.Cast<object>().Concat(reports).ToList());
+        var c = Worker(new AntlionTableOutComponent(), "StartWrite", book, results);
         Print("Written", ((string)Inner(c, "_written")).Split('\n'));
         Print("blocks / rows", $"{Inner(c, "_blocks")} / {Inner(c, "_rows")}");
-        var back = Google().ReadPagesAsync(book, new[] { "80_RESULT_ROWS", "81_RESULT_SUMMARY", "_RUN" }, CancellationToken.None).GetAwaiter().GetResult();
-        foreach (var p in back.pages.Values) Print("page " + p.name, $"{p.rows.Count} rows; headers {string.Join(", ", p.headers.Where(h => h.Length > 0).Take(6))}");
+        if (book != null) PrintResultPages(page => GoogleGrid(book.id, page));
     }
 
     [Job("Google Sign Out")]
@@ -121,6 +119,15 @@ internal static partial class Jobs
         Print("token stored before", TokenStore.Exists);
         GoogleAuth.SignOut();
         Print("token stored after", TokenStore.Exists);
+    }
+
+    // A page's cells as values.get answers them.
+    private static List<List<string>> GoogleGrid(string id, string page)
+    {
+        using var web = new WebClient();
+        web.Headers[HttpRequestHeader.Authorization] = "Bearer " + GoogleAuth.AcquireAsync(Cred("ClientId"), Cred("ClientSecret"), CancellationToken.None).GetAwaiter().GetResult();
+        var json = System.Text.Json.JsonDocument.Parse(web.DownloadString($"{Environment.GetEnvironmentVariable("ANTLION_GOOGLE_HOST")}/v4/spreadsheets/{id}/values/{Uri.EscapeDataString(page)}"));
+        return json.RootElement.TryGetProperty("values", out var v) ? v.EnumerateArray().Select(r => r.EnumerateArray().Select(x => x.ToString()).ToList()).ToList() : new List<List<string>>();
     }
 
     // values.update with USER_ENTERED, as the browser sends a user's edit; rows a,b,c;d,e,f.

@@ -6,9 +6,9 @@ using Rhino.Geometry;
 
 internal static partial class Jobs
 {
-    internal static (Axis axis, List<StandSection> sections, Stand2DResult stand, VomitoryResult vd) SeatChain(Args a)
+    internal static (Axis axis, List<StandSection> sections, Stand2DResult stand, VomitoryResult vd) SeatChain(Args a, List<StandSection> given = null)
     {
-        var (axis, sections) = Bowl2dChain(a);
+        var (axis, sections) = Bowl2dChain(a, given);
         var stand = Stand2d002Logic.RunStand2d002(sections, axis).result;
         List<int> Ints(string name) => a.Nums(name).Select(v => (int)v).ToList();
         var vd = VomitoryLogic.RunVomitory001(sections, axis, stand, new List<bool>(), Ints("Vom Strides"), a.Int("Vom Start Index", 0),

@@ -109,40 +109,90 @@ internal static partial class Jobs
         foreach (var w in warnings) Print(w.level + " " + w.code, w.message);
     }
 
-    // Result objects as the section, analysis and C-value seat components hand them out, built here.
-    internal static List<object> TableResults()
+    // The ⊞ outputs of the chain on a workbook as Table In read it: Table Section's sections and
+    // Section analysis' reports, and C-value Tread's section data on the bowl built from those
+    // sections (Stand 2D -> ... -> Stand 3D Plus on the same axis). Table Section waits for a Book.
+    internal static List<object> TableResults(Args a, SheetBook read)
     {
-        var s = new StandSection { min_c_value = 90 };
-        s.metadata["producer_component"] = "STD-SECTION-001";
-        double[] c = { 96.5, 91.2, 84.0 };
-        for (int i = 0; i < 4; i++)
-            s.rows.Add(new Antlion.Contract.Row { index = i, tread_depth = 800, riser_height = 400 + 20 * i, tier_label = "Lower", c_value = i < 3 ? c[i] : null });
-        var report = new AnalysisReport { section = s, tier = 0, rows = 4, evaluable = 3, ok_count = 2, poor_count = 1, pass_rate = 2 / 3.0,
-            min_c = 84, max_c = 96.5, min_c_value = 90, row_statuses = { "OK", "OK", "POOR", "NA" } };
-        report.warnings.Add(new Warning { level = "WARNING", code = "A010", message = "Row 3 is below the minimum C-value." });
-        var map = new CmapPlanData { producer = "ANALYSIS-004", map_kind = "SEAT", min_c = 90, optimal_c = 120 };
-        map.items.Add(new CmapPlanItem { kind = "SEAT", tier = 0, row = 0, id = "T1 S0", c = 96.5, status = "OK" });
-        map.items.Add(new CmapPlanItem { kind = "SEAT", tier = 0, row = 2, id = "T1 S1", c = 84, status = "POOR" });
-        map.items.Add(new CmapPlanItem { kind = "WC", tier = 0, row = 3, id = "T1 WHEELCHAIR 1", c = 125, status = "OK" });
-        return new List<object> { s, report, map };
+        if (read == null) return new List<object>();
+        var (field, baseLine) = SectionSite();
+        var r = Section003Logic.RunSection003(read, field, null, baseLine, 0);
+        var sections = r.Item1;
+        Console.WriteLine("Table Section");
+        PrintSections(sections, r.Item8.Item2);
+        var results = sections.Cast<object>().ToList();
+        if (sections.Count == 0) return results;
+        results.AddRange(Analysis001Logic.RunAnalysis001(sections, null, "STANDARD", false, 100, 50, null).analysisReportList);
+        results.Add(Tread(a, sections).csd);
+        return results;
     }
 
-    // Presses Table Out's Run twice with the same results: the second press sends nothing.
+    // The Book as Excel Workbook hands it on (none with No Book=true), through Table In and the
+    // chain; Table Out's Run pressed twice with the same results: the second press sends nothing.
     [Job("Table Out")]
     private static void TableOut(Args a)
     {
-        var path = TablePath(a);
-        var book = new SheetSource { backend = "XLSX", id = path, url = path };
+        var book = a.Bool("No Book", false) ? null : (SheetSource)State(Press(new AntlionExcelWorkbookComponent(), "StartRun",
+            TableFolder(a), a.Text("File Name", "stadium"), null, null, null), "_book");
+        var tableIn = Press(new AntlionTableInComponent(), "StartRead", book);
+        Console.WriteLine("Table In");
+        PrintQueue(tableIn);
+        var results = TableResults(a, (SheetBook)State(tableIn, "_book"));
         var comp = new AntlionTableOutComponent();
         for (int press = 1; press <= 2; press++)
         {
-            Press(comp, "StartWrite", book, TableResults());
+            Press(comp, "StartWrite", book, results);
             Console.WriteLine($"Table Out (press {press})");
             Print("Success", State(comp, "_success"));
             Print("Written", ((string)State(comp, "_written")).Split('\n'));
             Print("hash", State(comp, "_sentHash"));
             PrintQueue(comp);
         }
+        if (book != null) PrintResultPages(page => XlsxGrid(book.id, page));
+    }
+
+    // A page's cells as a second reader sees them in the package (a blank cell is not stored).
+    static List<List<string>> XlsxGrid(string path, string page)
+    {
+        using var doc = SpreadsheetDocument.Open(path, false);
+        var sheet = doc.WorkbookPart.Workbook.Sheets.Elements<Sheet>().FirstOrDefault(s => s.Name == page);
+        if (sheet == null) return new List<List<string>>();
+        return ((WorksheetPart)doc.WorkbookPart.GetPartById(sheet.Id)).Worksheet.GetFirstChild<SheetData>().Elements<Row>().Select(r =>
+        {
+            var cells = new List<string>();
+            foreach (var c in r.Elements<Cell>())
+            {
+                int col = c.CellReference.Value.TakeWhile(char.IsLetter).Aggregate(0, (n, ch) => n * 26 + ch - 'A' + 1) - 1;
+                while (cells.Count < col) cells.Add("");
+                cells.Add(c.InnerText);
+            }
+            return cells;
+        }).ToList();
+    }
+
+    // What landed on 80 (each row's c_value and status), 85 and 86 (a block per section), and _RUN.
+    internal static void PrintResultPages(Func<string, List<List<string>>> grid)
+    {
+        string At(List<string> r, int i) => i < r.Count ? r[i] : "";
+        foreach (var block in Blocks(grid("80_RESULT_ROWS")))
+            Print("80 " + block[0][0] + " c_value/status", block.Skip(2).Select(r => $"{At(r, 4)}/{At(r, 5)}"));
+        foreach (var page in new[] { "85_RESULT_SECTION", "86_RESULT_SECTION_CALC" })
+        {
+            var blocks = Blocks(grid(page));
+            Print(page, $"{blocks.Count} blocks, {blocks.Sum(b => b.Count)} rows");
+            foreach (var r in blocks.FirstOrDefault() ?? new List<List<string>>()) Print("  ", string.Join("|", r));
+        }
+        Print("_RUN", grid("_RUN").Select(r => string.Join("=", r)));
+    }
+
+    // A result page cut at its anchor rows (▸).
+    static List<List<List<string>>> Blocks(List<List<string>> grid)
+    {
+        var blocks = new List<List<List<string>>>();
+        foreach (var r in grid.Where(r => r.Any(c => c.Length > 0)))
+            if (r[0].StartsWith("▸")) blocks.Add(new List<List<string>> { r });
+            else blocks.LastOrDefault()?.Add(r);
+        return blocks;
     }
 
     // "Bring this workbook up to date" from Excel Workbook's menu, on the connected workbook.
@@ -174,6 +224,6 @@ internal static partial class Jobs
         Print("schema after", ((SheetSource)State(comp, "_book")).schema_version);
         PrintQueue(comp);
         var settings = new XlsxBackend().ReadPagesAsync((SheetSource)State(comp, "_book"), new[] { "11_INPUT_SETTINGS" }, CancellationToken.None).Result.pages["11_INPUT_SETTINGS"];
-        Print("settings keys", settings.rows.Select(r => r["key"] + "=" + r["value"]));
+        Print("settings keys", settings.headers.Contains("key") ? settings.rows.Select(r => r["key"] + "=" + r["value"]) : new[] { "(no key / value header row)" });
     }
 }

@@ -8,8 +8,8 @@ namespace Antlion.Logic;
 /// SheetTemplate lays out. Stand sections fill 80_RESULT_ROWS, with the verdicts of the analysis
 /// report made from the same section; analysis reports fill 81_RESULT_SUMMARY and their warnings
 /// 89_RESULT_WARNINGS; seat maps fill 82_RESULT_SEAT and 83_RESULT_ZONE; C-value maps fill
-/// 87_RESULT_SEAT_CVALUE and 88_RESULT_SEAT_SUMMARY (seats) or 84_RESULT_TREAD (treads).
-/// Anything else is skipped with a hint.
+/// 87_RESULT_SEAT_CVALUE and 88_RESULT_SEAT_SUMMARY (seats) or 84_RESULT_TREAD (treads);
+/// C-value Tread's section data fills 85_RESULT_SECTION and 86_RESULT_SECTION_CALC. Anything else is skipped with a hint.
 /// </summary>
 public static class ResultBlockRegistry
 {
@@ -25,6 +25,7 @@ public static class ResultBlockRegistry
                 case StandSection s: blocks.Add(Rows(s, ++section, reports.Find(r => r.section == s))); break;
                 case SeatMapData m: blocks.Add(Seats(m)); blocks.Add(Zones(m)); break;
                 case CmapPlanData d: blocks.AddRange(CValues(d)); break;
+                case CmapSectionData d: blocks.AddRange(Sections(d)); break;
                 default:
                     warnings.Add(new Warning { level = "HINT", code = "RB001", message = $"{o.GetType().Name} is not written to the workbook - it was skipped." });
                     break;
@@ -45,7 +46,7 @@ public static class ResultBlockRegistry
     }
 
     // The first three columns go back into 10_INPUT_SECTION as they are; c_value on a row is the
-    // clearance over its heads as seen from the row behind, so the last row has none.
+    // clearance over its heads as seen from the row behind (the report's), so the last row has none.
     static ResultBlock Rows(StandSection s, int n, AnalysisReport? report)
     {
         var b = Block("80_RESULT_ROWS", "STAND_SECTION " + n, s.metadata.TryGetValue("producer_component", out var p) ? p : "",
@@ -53,7 +54,8 @@ public static class ResultBlockRegistry
         for (int i = 0; i < s.rows.Count; i++)
         {
             var row = s.rows[i];
-            b.rows.Add(new List<string> { F(row.tread_depth), F(row.riser_height), row.tier_label ?? "", I(row.index), F(row.c_value),
+            b.rows.Add(new List<string> { F(row.tread_depth), F(row.riser_height), row.tier_label ?? "", I(row.index),
+                F(report != null && i < report.row_cvalues.Count ? report.row_cvalues[i] : row.c_value),
                 report != null && i < report.row_statuses.Count ? report.row_statuses[i] : "", F(s.min_c_value ?? report?.min_c_value), I(n) });
         }
         return b;
@@ -102,6 +104,33 @@ public static class ResultBlockRegistry
         foreach (var g in d.items.GroupBy(x => x.tier).OrderBy(g => g.Key)) sum.rows.Add(Line(I(g.Key + 1), g.ToList()));
         sum.rows.Add(Line("TOTAL", d.items));
         yield return sum;
+    }
+
+    // One block per section on each page: 85 its rows, 86 the points each row's C-value is taken
+    // from, in the section's frame (x away from the field, y up from the first tread), under a
+    // banner row that names each pair of columns.
+    static IEnumerable<ResultBlock> Sections(CmapSectionData d)
+    {
+        string X(Rhino.Geometry.Point3d p) => p.IsValid ? F(p.X) : "";
+        string Y(Rhino.Geometry.Point3d p) => p.IsValid ? F(p.Y) : "";
+        foreach (var s in d.sections)
+        {
+            var rows = Block("85_RESULT_SECTION", "SECTION " + s.label, Producer(d.metadata),
+                "axis_from", "axis_to", "tier", "row", "tread_depth", "riser", "c_value", "status", "obstacle", "min_c_value");
+            var calc = Block("86_RESULT_SECTION_CALC", "SECTION " + s.label, Producer(d.metadata),
+                "", "", "NOSING", "", "EYE", "", "RAIL", "", "FOCAL", "", "C-VALUE", "");
+            calc.rows.Add(new List<string> { "tier", "row", "nosing_x", "nosing_y", "eye_x", "eye_y", "rail_x", "rail_y", "focal_x", "focal_y", "c_value", "status" });
+            foreach (var r in s.rows)
+            {
+                rows.rows.Add(new List<string> { I(s.axis_from), I(s.axis_to), I(r.tier), I(r.row), F(r.tread_depth), F(r.riser),
+                    F(r.c), r.status, r.obstacle, F(CmapCommon.MinCOf(d, r.tier)) });
+                var focal = r.sightline?.PointAtEnd ?? Rhino.Geometry.Point3d.Unset;
+                calc.rows.Add(new List<string> { I(r.tier), I(r.row), X(r.nosing), Y(r.nosing), X(r.eye), Y(r.eye),
+                    X(r.rail_pt), Y(r.rail_pt), X(focal), Y(focal), F(r.c), r.status });
+            }
+            yield return rows;
+            yield return calc;
+        }
     }
 
     static ResultBlock Block(string page, string anchor, string producer, params string[] headers) =>
