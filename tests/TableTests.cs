@@ -59,18 +59,22 @@ namespace Antlion.Tests
         static SheetData Data(WorkbookPart wb, string page) =>
             ((WorksheetPart)wb.GetPartById(wb.Workbook.Sheets.Elements<Sheet>().First(s => s.Name == page).Id)).Worksheet.GetFirstChild<SheetData>();
 
-        static List<object> Results()
+        // Excel Workbook with two tiers of four rows typed in -> Table In -> Table Section -> Section
+        // analysis, and Stand 2D ... Stand 3D Plus on those sections -> C-value Tread: the ⊞ outputs.
+        static readonly Lazy<(List<StandSection> secs, List<AnalysisReport> reports, CmapSectionData csd)> Chain = new(() =>
         {
-            var s = new StandSection { min_c_value = 90 };
-            for (int i = 0; i < 3; i++)
-                s.rows.Add(new Antlion.Contract.Row { index = i, tread_depth = 800, riser_height = 400 + 20 * i, tier_label = "Lower", c_value = i < 2 ? 95 - 10 * i : null });
-            var report = new AnalysisReport { section = s, rows = 3, ok_count = 1, poor_count = 1, pass_rate = 0.5, row_statuses = { "OK", "POOR", "NA" } };
-            var map = new CmapPlanData { producer = "ANALYSIS-004", map_kind = "SEAT", min_c = 90, optimal_c = 120 };
-            map.items.Add(new CmapPlanItem { kind = "SEAT", tier = 0, row = 0, id = "T1 S0", c = 125, status = "OK" });
-            map.items.Add(new CmapPlanItem { kind = "SEAT", tier = 1, row = 0, id = "T2 S1", c = 80, status = "POOR" });
-            map.items.Add(new CmapPlanItem { kind = "WC", tier = 1, row = 2, id = "T2 WHEELCHAIR 1", status = "BLOCKED" });
-            return new List<object> { s, report, map };
-        }
+            using var t = new TableTests();
+            var book = t.Created();
+            Type(t.Xlsx, "10_INPUT_SECTION", new[] { "1200", "400", "Lower" }, new[] { "800", "420", "Lower" }, new[] { "800", "440", "Lower" }, new[] { "800", "460", "Lower" },
+                new[] { "1200", "450", "Upper" }, new[] { "850", "480", "Upper" }, new[] { "850", "500", "Upper" }, new[] { "850", "520", "Upper" });
+            Type(t.Xlsx, "12_INPUT_TIER", new[] { "0", "Lower", "START_LINE", "0", "-600" }, new[] { "1", "Upper", "PREV_TIER", "1500", "3000" });
+            var read = (SheetBook)State(Press(new AntlionTableInComponent(), "StartRead", book), "_book");
+            var (field, focal, axis, pc) = Bowl.Plan.Value;
+            var secs = Section003Logic.RunSection003(read, field, null, pc, 0).Item1;
+            var reports = Analysis001Logic.RunAnalysis001(secs, null, "STANDARD", false, 100, 50, null).analysisReportList;
+            var brd = Build001Logic.RunBuild001(Bowl.Seat(secs, new()).seats, new(), StandLogic.RunStand001(secs, axis, true, new(), false).result, 0).result;
+            return (secs, reports, Analysis005Logic.RunAnalysis005(brd, null, true, null, 120, new(), 1, focal, 0).Item4);
+        });
 
         [Fact]
         public void ExcelWorkbookCreatesTheInputPagesThenConnects()
@@ -114,22 +118,48 @@ namespace Antlion.Tests
         }
 
         [Fact]
-        public void TableOutWritesTheResultPagesOnceForTheSameResults()
+        public void TableOutWritesEachRowsCValueFromSectionAnalysisOnceForTheSameResults()
         {
+            var (secs, reports, _) = Chain.Value;
             var book = Created();
-            var comp = Press(new AntlionTableOutComponent(), "StartWrite", book, Results());
+            var results = secs.Cast<object>().Concat(reports).ToList();
+            var comp = Press(new AntlionTableOutComponent(), "StartWrite", book, results);
             Assert.True((bool)State(comp, "_success"));
-            Assert.Equal(new[] { "▸ STAND_SECTION 1", "tread_depth|riser_height|tier_label|row_index|c_value|status|min_c_value|stand_section",
-                "800|400|Lower|0|95|OK|90|1", "800|420|Lower|1|85|POOR|90|1", "800|440|Lower|2|NA|90|1" }, Cells(Xlsx, "80_RESULT_ROWS"));
-            Assert.Equal(new[] { "1|1|0|0|0|1|1", "2|1|1|1|1|0|0", "TOTAL|2|1|1|1|1|1" }, Cells(Xlsx, "88_RESULT_SEAT_SUMMARY").Skip(2));
+            Assert.Equal(new[] { 283.212, 271.503, 263.905, 73.875, 97.004, 109.745 }, reports.SelectMany(r => r.row_cvalues).Where(c => c != null).Select(c => Math.Round(c.Value, 3)));
+            Assert.Equal(new[] { "▸ STAND_SECTION 1|STD-SECTION-003", "tread_depth|riser_height|tier_label|row_index|c_value|status|min_c_value|stand_section",
+                "1200|400|Lower|0|283.212|OK|90|1", "800|420|Lower|1|271.503|OK|90|1", "800|440|Lower|2|263.905|OK|90|1", "800|Lower|3|N/A|90|1",
+                "▸ STAND_SECTION 2|STD-SECTION-003", "tread_depth|riser_height|tier_label|row_index|c_value|status|min_c_value|stand_section",
+                "1200|450|Upper|0|73.875|POOR|90|2", "850|480|Upper|1|97.004|OK|90|2", "850|500|Upper|2|109.745|OK|90|2", "850|Upper|3|N/A|90|2" }, Cells(Xlsx, "80_RESULT_ROWS"));
             var run = Read(book, "_RUN").pages["_RUN"];
-            Assert.Equal((string)State(comp, "_sentHash"), SheetReader.Lookup(run, "payload_hash"));
+            Assert.Equal(((string)State(comp, "_sentHash"), book.project_id, "1.5"),
+                (SheetReader.Lookup(run, "payload_hash"), SheetReader.Lookup(run, "project_id"), SheetReader.Lookup(run, "schema_version")));
 
             var stamp = File.GetLastWriteTimeUtc(Xlsx);
             Thread.Sleep(1100);
-            Press(comp, "StartWrite", book, Results());
+            Press(comp, "StartWrite", book, results);
             Assert.Contains("TO010", Codes(comp));
             Assert.Equal(stamp, File.GetLastWriteTimeUtc(Xlsx));
+        }
+
+        // One block per check section on 85 and 86; c_value on 85 is what the row sees, so on a
+        // straight stretch row n + 1 there carries what 80 gives row n (283.212 above).
+        [Fact]
+        public void TableOutWritesCValueTreadsSectionsOnPages85And86()
+        {
+            var csd = Chain.Value.csd;
+            var comp = Press(new AntlionTableOutComponent(), "StartWrite", Created(), new List<object> { csd, "text" });
+            Assert.Contains("RB001", Codes(comp));
+            var s85 = Cells(Xlsx, "85_RESULT_SECTION");
+            var s86 = Cells(Xlsx, "86_RESULT_SECTION_CALC");
+            Assert.Equal(csd.sections.Select(x => "▸ SECTION " + x.label + "|STD-ANALYSIS-005"), s85.Where(r => r.StartsWith("▸")));
+            Assert.Equal(csd.sections.Select(x => "▸ SECTION " + x.label + "|STD-ANALYSIS-005"), s86.Where(r => r.StartsWith("▸")));
+            Assert.Equal(new[] { "axis_from|axis_to|tier|row|tread_depth|riser|c_value|status|obstacle|min_c_value",
+                "0|1|0|0|1200|0|FRONT|90", "0|1|0|1|800|400|283.212|OK|SEAT|90", "0|1|0|2|800|420|271.503|OK|SEAT|90" }, s85.Skip(1).Take(4));
+            // 86: a banner over the column pairs, then the column names; the points in the section's frame.
+            Assert.Equal(new[] { "NOSING|EYE|RAIL|FOCAL|C-VALUE", "tier|row|nosing_x|nosing_y|eye_x|eye_y|rail_x|rail_y|focal_x|focal_y|c_value|status",
+                "0|0|1200|0|1050|1200|-5000|600|FRONT", "0|1|2000|400|1850|1600|-5000|600|283.212|OK" }, s86.Skip(1).Take(4));
+            using var doc = SpreadsheetDocument.Open(Xlsx, false);
+            Assert.Equal(new[] { "C2", "E2", "G2", "I2", "K2" }, Data(doc.WorkbookPart, "86_RESULT_SECTION_CALC").Elements<Row>().ElementAt(1).Elements<Cell>().Select(c => c.CellReference.Value));
         }
 
         // A page as a second reader sees it in the package: each row's cells joined with |.
@@ -195,23 +225,6 @@ namespace Antlion.Tests
             Assert.Equal(bytes, File.ReadAllBytes(Xlsx));
             Assert.Equal(SheetsFailure.Local, Assert.IsType<SheetsException>(Record.Exception(() =>
                 x.ReadPagesAsync(new SheetSource { id = Path.Combine(_dir, "gone.xlsx") }, new[] { "_RUN" }, CancellationToken.None).Wait()).InnerException).Kind);
-        }
-
-        [Fact]
-        public void TheRegistryFillsStatusFromTheSectionsOwnReportAndSkipsTheRest()
-        {
-            var results = Results();
-            var other = new StandSection();
-            other.rows.Add(new Antlion.Contract.Row { tread_depth = 900, c_value = double.NaN });
-            results.Add(other);
-            results.Add("text");
-            var warnings = new List<Warning>();
-            var blocks = ResultBlockRegistry.Convert(results, warnings);
-            Assert.Equal(new[] { "80_RESULT_ROWS", "87_RESULT_SEAT_CVALUE", "88_RESULT_SEAT_SUMMARY", "80_RESULT_ROWS", "81_RESULT_SUMMARY" }, blocks.Select(b => b.page));
-            Assert.Equal(new[] { "OK", "POOR", "NA" }, blocks[0].rows.Select(r => r[5]));
-            Assert.Equal(new List<string> { "900", "", "", "0", "", "", "", "2" }, blocks[3].rows[0]);
-            Assert.Equal("WHEELCHAIR", blocks[1].rows[2][0]);
-            Assert.Equal("RB001", warnings.Single().code);
         }
 
         [Fact]
