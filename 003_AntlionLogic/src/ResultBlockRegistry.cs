@@ -9,7 +9,8 @@ namespace Antlion.Logic;
 /// report made from the same section; analysis reports fill 81_RESULT_SUMMARY and their warnings
 /// 89_RESULT_WARNINGS; seat maps fill 82_RESULT_SEAT and 83_RESULT_ZONE; C-value maps fill
 /// 87_RESULT_SEAT_CVALUE and 88_RESULT_SEAT_SUMMARY (seats) or 84_RESULT_TREAD (treads);
-/// C-value Tread's section data fills 85_RESULT_SECTION and 86_RESULT_SECTION_CALC. Anything else is skipped with a hint.
+/// C-value Tread's section data fills 85_RESULT_SECTION and 86_RESULT_SECTION_CALC. Anything
+/// else is skipped with a hint.
 /// </summary>
 public static class ResultBlockRegistry
 {
