@@ -113,6 +113,14 @@ namespace Antlion.Tests
             Assert.Equal(SheetTemplate.Settings.Length, pages["11_INPUT_SETTINGS"].rows.Count);
             Assert.Equal("0123456789ab", SheetReader.Lookup(pages["_SCHEMA"], "project_id"));
             Assert.Empty(pages["80_RESULT_ROWS"].rows);
+            // The format the stand-in keeps: frozen header rows, protected pages, the OK/POOR rules.
+            using var web = new WebClient();
+            web.Headers[HttpRequestHeader.Authorization] = "Bearer " + Access();
+            var sheets = System.Text.Json.JsonDocument.Parse(web.DownloadString($"{_google.BaseUrl}/v4/spreadsheets/{book.id}")).RootElement
+                .GetProperty("sheets").EnumerateArray().ToDictionary(p => p.GetProperty("properties").GetProperty("title").GetString());
+            Assert.Equal(3, sheets["86_RESULT_SECTION_CALC"].GetProperty("properties").GetProperty("gridProperties").GetProperty("frozenRowCount").GetInt32());
+            Assert.Equal(1, sheets["00_README"].GetProperty("protectedRanges").GetArrayLength());
+            Assert.Equal(2, sheets["80_RESULT_ROWS"].GetProperty("conditionalFormats").GetArrayLength());
         }
 
         [Fact]

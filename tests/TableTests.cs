@@ -191,10 +191,38 @@ namespace Antlion.Tests
             // to the open Excel window, which this machine does not have.
             File.WriteAllText(Path.Combine(_dir, "~$stadium.xlsx"), "");
             var bytes = File.ReadAllBytes(Xlsx);
-            Assert.NotNull(Record.Exception(() => x.WriteBlocksAsync(book, new[] { B("81_RESULT_SUMMARY") }, CancellationToken.None).Wait()));
+            Assert.Contains("ole32", Record.Exception(() => x.WriteBlocksAsync(book, new[] { B("81_RESULT_SUMMARY") }, CancellationToken.None).Wait()).InnerException.Message);
             Assert.Equal(bytes, File.ReadAllBytes(Xlsx));
             Assert.Equal(SheetsFailure.Local, Assert.IsType<SheetsException>(Record.Exception(() =>
                 x.ReadPagesAsync(new SheetSource { id = Path.Combine(_dir, "gone.xlsx") }, new[] { "_RUN" }, CancellationToken.None).Wait()).InnerException).Kind);
+        }
+
+        [Fact]
+        public void TheWorkbookCarriesTheFormatOfSheetsFormat()
+        {
+            var x = new XlsxBackend();
+            var book = x.CreateWorkbookAsync(Xlsx, SheetTemplate.Pages, "p1", CancellationToken.None).Result;
+            x.SeedInputPagesAsync(book, SheetTemplate.Seed("p1", "1.0.0"), CancellationToken.None).Wait();
+            // Page 86: the marker row, a banner row over the column names, then the column names.
+            var calc = new ResultBlock { page = "86_RESULT_SECTION_CALC", anchor = "S1", producer = "T", headers = { "", "", "eye", "", "c" },
+                rows = { new List<string> { "page", "anchor", "d_eye", "r_eye", "c_value" } } };
+            x.WriteBlocksAsync(book, new[] { calc }, CancellationToken.None).Wait();
+            using var doc = SpreadsheetDocument.Open(Xlsx, false);
+            var wb = doc.WorkbookPart;
+            var styles = wb.WorkbookStylesPart.Stylesheet;
+            Worksheet Page(string name) => (Worksheet)Data(wb, name).Parent;
+            string FillOf(Cell c) => ((Fill)styles.Fills.ElementAt((int)((CellFormat)styles.CellFormats.ElementAt((int)c.StyleIndex.Value)).FillId.Value))
+                .PatternFill.ForegroundColor.Rgb.Value;
+            Assert.Equal(new[] { "FFFFE082", "FFFFE082", "FFFFE082", "FFAECBFA" }, Page("10_INPUT_SECTION").Descendants<Cell>().Take(4).Select(FillOf));
+            var dropdowns = Page("11_INPUT_SETTINGS").Descendants<DataValidation>().ToDictionary(v => v.SequenceOfReferences.InnerText, v => v.Formula1.Text);
+            Assert.Equal("c_value_mode", Data(wb, "11_INPUT_SETTINGS").Elements<Row>().ElementAt(5).Elements<Cell>().First().InnerText);
+            Assert.Equal("\"STANDARD,VARIABLE_CORNER\"", dropdowns["B6"]);
+            var rules = Page("80_RESULT_ROWS").Descendants<ConditionalFormattingRule>().Select(r => r.GetFirstChild<Formula>().Text + " " +
+                ((DifferentialFormat)styles.DifferentialFormats.ElementAt((int)r.FormatId.Value)).Font.Color.Rgb.Value);
+            Assert.Equal(new[] { "\"OK\" FF188038", "\"POOR\" FFC5221F" }, rules);
+            Assert.NotNull(Page("80_RESULT_ROWS").GetFirstChild<SheetProtection>());
+            Assert.Equal(new[] { "C2:D2" }, Page("86_RESULT_SECTION_CALC").Descendants<MergeCell>().Select(m => m.Reference.Value));
+            Assert.Equal(3, (int)Page("86_RESULT_SECTION_CALC").Descendants<Pane>().Single().VerticalSplit.Value);
         }
 
         [Fact]

@@ -95,13 +95,17 @@ public class XlsxBackend : ISheetBackend
         Edit(src.id, wb =>
         {
             rep.PagesAdded = Ensure(wb, grids.Keys);
-            foreach (var kv in grids) Fill(DataOf(wb, kv.Key), kv.Value, false);
+            foreach (var kv in grids)
+            {
+                Fill(DataOf(wb, kv.Key), kv.Value, false);
+                if (kv.Key.StartsWith("8", StringComparison.Ordinal)) Stamp(wb, kv.Key, kv.Value);
+            }
             return true;
         });
         return rep;
     }, ct);
 
-    /// <summary>The layout is the one part of the format an .xlsx keeps from here: frozen header rows.</summary>
+    /// <summary>Every save formats the pages (Done), so this saves the file again.</summary>
     public Task ApplyFormatAsync(SheetSource src, CancellationToken ct) => Task.Run(() => Edit(src.id, _ => true), ct);
 
     public Task<SheetMigrateReport> MigrateAsync(SheetSource src, CancellationToken ct) => Task.Run(() =>
@@ -179,21 +183,182 @@ public class XlsxBackend : ISheetBackend
     });
 
     // Before saving: Excel rebuilds its formula chain and recalculates on open (the previews read
-    // _GEO), and the header rows are frozen as SheetsFormat.FrozenRowsOf gives them.
+    // _GEO), the pages are formatted, and the header rows are frozen as SheetsFormat.FrozenRowsOf
+    // gives them.
     static void Done(WorkbookPart wb)
     {
         if (wb.CalculationChainPart is { } chain) wb.DeletePart(chain);
         (wb.Workbook.CalculationProperties ??= new CalculationProperties()).FullCalculationOnLoad = true;
         foreach (var sheet in wb.Workbook.Sheets!.Elements<Sheet>())
         {
+            var ws = ((WorksheetPart)wb.GetPartById(sheet.Id!)).Worksheet;
+            Format(wb, ws, sheet.Name!.Value!);
             int n = SheetsFormat.FrozenRowsOf(sheet.Name!.Value!);
             if (n == 0) continue;
-            var ws = ((WorksheetPart)wb.GetPartById(sheet.Id!)).Worksheet;
             var view = ws.SheetViews?.GetFirstChild<SheetView>();
             if (view == null) ws.SheetViews = new SheetViews(view = new SheetView { WorkbookViewId = 0 });
             view.Pane = new Pane { VerticalSplit = n, TopLeftCell = "A" + (n + 1), ActivePane = PaneValues.BottomLeft, State = PaneStateValues.Frozen };
         }
         wb.Workbook.Save();
+    }
+
+    // The format SheetsFormat.BuildRequests gives a page, kept in the file: the colour bands of
+    // columns A-Z from row 2 to row 1000 (the README's from row 1) with the header row above them,
+    // column widths, the dropdowns of 12_INPUT_TIER and of the setting rows, the OK/POOR colouring,
+    // and the protected README and result pages. A cell takes its band's colour when it has no style
+    // yet, and the widths, dropdowns, rules and protection are added where the page lacks them, so
+    // what a person changed in Excel stays. Excel's protection has no warning-only form: a page is
+    // protected without a password.
+    static void Format(WorkbookPart wb, Worksheet ws, string page)
+    {
+        var body = new string?[26];
+        var head = new string?[26];
+        var px = new int[26];
+        void Set<T>(T[] a, int c0, int c1, T v) { for (int c = c0; c < c1; c++) a[c] = v; }
+        int top = 1;
+        if (page == "10_INPUT_SECTION")
+        {
+            Set(body, 0, 3, SheetsFormat.HexInputBg); Set(body, 4, 8, SheetsFormat.HexRefBg);
+            Set(head, 0, 3, SheetsFormat.HexInputHead); Set(head, 4, 8, SheetsFormat.HexRefHead);
+            Set(px, 0, 3, 100); Set(px, 3, 4, 30); Set(px, 4, 8, 105);
+        }
+        else if (page == "12_INPUT_TIER")
+        {
+            Set(body, 0, 26, SheetsFormat.HexInputBg); Set(head, 0, 26, SheetsFormat.HexInputHead); Set(px, 0, 9, 118);
+            List(ws, "C2:C1000", "START_LINE", "FOCAL", "PREV_TIER");
+            List(ws, "I2:I1000", "TRUE", "FALSE");
+        }
+        else if (page == "11_INPUT_SETTINGS")
+        {
+            // The value column B is the input colour over the reference band.
+            Set(body, 0, 26, SheetsFormat.HexRefBg); Set(body, 1, 2, SheetsFormat.HexInputBg); Set(head, 0, 26, SheetsFormat.HexRefHead);
+            Set(px, 0, 1, 190); Set(px, 1, 6, 90); Set(px, 6, 7, 470);
+            int cv = SheetsFormat.SettingRowOf("c_value_mode"), wc = SheetsFormat.SettingRowOf("wheelchair_merge");
+            if (cv > 0) List(ws, "B" + (cv + 1), PortValueLists.AnalysisCValueModes.Select(PortValueLists.Canon).ToArray());
+            if (wc > 0) List(ws, "B" + (wc + 1), "TRUE", "FALSE");
+        }
+        else if (page == "00_README")
+        {
+            top = 0; Set(body, 0, 26, SheetsFormat.HexCodeBg);
+        }
+        if (page == "00_README" || page.StartsWith("8", StringComparison.Ordinal))
+            if (ws.GetFirstChild<SheetProtection>() == null) ws.AddChild(new SheetProtection { Sheet = true });
+        if (page == "10_INPUT_SECTION" || page.StartsWith("8", StringComparison.Ordinal))
+            Verdicts(wb, ws);
+        var bodyStyle = body.Select(b => b == null ? (uint?)null : Style(wb, b)).ToArray();
+        var headStyle = head.Select(h => h == null ? (uint?)null : Style(wb, h, true)).ToArray();
+        if (ws.GetFirstChild<Columns>() == null && Enumerable.Range(0, 26).Any(c => body[c] != null || px[c] > 0))
+        {
+            // Excel's column width counts characters of 7 pixels plus 5 pixels of margin; a column
+            // without a width of its own keeps Excel's 64 pixels.
+            var cols = new Columns();
+            for (int c = 0; c < 26; c++)
+                if (body[c] != null || px[c] > 0)
+                    cols.Append(new Column { Min = (uint)c + 1, Max = (uint)c + 1, Width = Math.Round(((px[c] > 0 ? px[c] : 64) - 5) / 7.0, 2),
+                        CustomWidth = px[c] > 0 ? true : null, Style = bodyStyle[c] });
+            ws.AddChild(cols);
+        }
+        foreach (var row in ws.GetFirstChild<SheetData>()!.Elements<Row>())
+        {
+            int r = (int)row.RowIndex!.Value - 1;
+            var band = r == 0 && top == 1 ? headStyle : r >= top && r < 1000 ? bodyStyle : null;
+            if (band == null) continue;
+            // A header band that reaches column Z colours the whole row, its empty cells too.
+            if (band == headStyle && band[25] is uint whole && row.StyleIndex == null) { row.StyleIndex = whole; row.CustomFormat = true; }
+            foreach (var cell in row.Elements<Cell>())
+            {
+                int c = ColOf(cell.CellReference!.Value!);
+                if (cell.StyleIndex == null && c < 26 && band[c] is uint style) cell.StyleIndex = style;
+            }
+        }
+    }
+
+    // A dropdown of the options on the cells, unless those cells have one.
+    static void List(Worksheet ws, string cells, params string[] options)
+    {
+        if (ws.GetFirstChild<DataValidations>() is not { } all) ws.AddChild(all = new DataValidations());
+        if (all.Elements<DataValidation>().Any(v => v.SequenceOfReferences?.InnerText == cells)) return;
+        all.Append(new DataValidation(new Formula1("\"" + string.Join(",", options) + "\""))
+            { Type = DataValidationValues.List, AllowBlank = true, SequenceOfReferences = new ListValue<StringValue> { InnerText = cells } });
+        all.Count = (uint)all.ChildElements.Count;
+    }
+
+    // The whole page shows a cell that reads OK or POOR in bold, in its colour, unless it has those rules.
+    static void Verdicts(WorkbookPart wb, Worksheet ws)
+    {
+        var rules = ws.Elements<ConditionalFormatting>().SelectMany(f => f.Elements<ConditionalFormattingRule>()).ToList();
+        if (rules.Any(x => x.GetFirstChild<Formula>()?.Text == "\"OK\"")) return;
+        var dxfs = Styles(wb).DifferentialFormats ??= new DifferentialFormats();
+        var all = new ConditionalFormatting { SequenceOfReferences = new ListValue<StringValue> { InnerText = "A1:XFD1048576" } };
+        int priority = rules.Select(x => x.Priority?.Value ?? 0).DefaultIfEmpty(0).Max();
+        foreach (var (word, argb) in new[] { ("OK", SheetsFormat.HexOkText), ("POOR", SheetsFormat.HexPoorText) })
+            all.Append(new ConditionalFormattingRule(new Formula("\"" + word + "\""))
+            {
+                Type = ConditionalFormatValues.CellIs, Operator = ConditionalFormattingOperatorValues.Equal, Priority = ++priority,
+                FormatId = Index(dxfs, new DifferentialFormat(new Font(new Bold(), new Color { Rgb = argb }))),
+            });
+        // A page may hold more than one conditionalFormatting, which AddChild would replace.
+        if (ws.Elements<ConditionalFormatting>().LastOrDefault() is { } last) ws.InsertAfter(all, last);
+        else ws.AddChild(all);
+    }
+
+    // What SheetsFormat.ResultPageWriteRequests gives a result page after a write: its styles and
+    // merges cleared, each marker, banner and column-name row in the header colour and bold (as a
+    // row style, so its empty cells show it too), a banner row centred and merged over each label's
+    // run of blank cells.
+    static void Stamp(WorkbookPart wb, string page, List<List<string>> grid)
+    {
+        var data = DataOf(wb, page);
+        var ws = (Worksheet)data.Parent!;
+        foreach (var cell in data.Descendants<Cell>()) cell.StyleIndex = null;
+        ws.RemoveAllChildren<MergeCells>();
+        var merges = new MergeCells();
+        var roles = SheetGrid.RowRolesOf(page, grid);
+        for (int r = 0; r < roles.Length; r++)
+        {
+            if (roles[r] == SheetGrid.RowRole.Body) continue;
+            bool banner = roles[r] == SheetGrid.RowRole.Banner;
+            uint style = Style(wb, SheetsFormat.HexCodeHead, true, banner);
+            if (data.Elements<Row>().FirstOrDefault(x => x.RowIndex!.Value == r + 1) is not { } row) continue;
+            row.StyleIndex = style; row.CustomFormat = true;
+            foreach (var cell in row.Elements<Cell>()) cell.StyleIndex = style;
+            if (banner)
+                foreach (var (c0, c1) in SheetGrid.BannerMerges(grid[r]))
+                    merges.Append(new MergeCell { Reference = SheetReader.ColName(c0) + (r + 1) + ":" + SheetReader.ColName(c1) + (r + 1) });
+        }
+        if (merges.HasChildren) { merges.Count = (uint)merges.ChildElements.Count; ws.AddChild(merges); }
+    }
+
+    // The styles part, made with Excel's defaults where the file has none.
+    static Stylesheet Styles(WorkbookPart wb)
+    {
+        var part = wb.WorkbookStylesPart ?? wb.AddNewPart<WorkbookStylesPart>();
+        return part.Stylesheet ??= new Stylesheet(
+            new Fonts(new Font(new FontSize { Val = 11 }, new FontName { Val = "Calibri" })),
+            new Fills(new Fill(new PatternFill { PatternType = PatternValues.None }), new Fill(new PatternFill { PatternType = PatternValues.Gray125 })),
+            new Borders(new Border(new LeftBorder(), new RightBorder(), new TopBorder(), new BottomBorder(), new DiagonalBorder())),
+            new CellFormats(new CellFormat()));
+    }
+
+    // The cell style of a fill colour, bold and centred as asked.
+    static uint Style(WorkbookPart wb, string argb, bool bold = false, bool centre = false)
+    {
+        var ss = Styles(wb);
+        uint fill = Index(ss.Fills!, new Fill(new PatternFill(new ForegroundColor { Rgb = argb }) { PatternType = PatternValues.Solid }));
+        uint font = bold ? Index(ss.Fonts!, new Font(new Bold(), new FontSize { Val = 11 }, new FontName { Val = "Calibri" })) : 0;
+        var xf = new CellFormat { FontId = font, FillId = fill, BorderId = 0, ApplyFill = true, ApplyFont = bold ? true : null };
+        if (centre) { xf.Append(new Alignment { Horizontal = HorizontalAlignmentValues.Center }); xf.ApplyAlignment = true; }
+        return Index(ss.CellFormats!, xf);
+    }
+
+    // The place of an entry in a styles list, added at the end where the list has none like it.
+    static uint Index(OpenXmlCompositeElement list, OpenXmlElement entry)
+    {
+        int i = list.ChildElements.ToList().FindIndex(e => e.OuterXml == entry.OuterXml);
+        if (i >= 0) return (uint)i;
+        list.Append(entry);
+        list.SetAttribute(new OpenXmlAttribute("count", "", list.ChildElements.Count.ToString()));
+        return (uint)list.ChildElements.Count - 1;
     }
 
     static Sheet? SheetOf(WorkbookPart wb, string page) =>
@@ -255,16 +420,20 @@ public class XlsxBackend : ISheetBackend
         return c - 1;
     }
 
-    // Replaces the page's cells with the grid.
+    // Replaces the page's cells with the grid; a cell written where the page had one keeps its style.
     static void Fill(SheetData data, List<List<string>> grid, bool entered)
     {
+        var styles = data.Descendants<Cell>().Where(x => x.StyleIndex != null).ToDictionary(x => x.CellReference!.Value!, x => x.StyleIndex!.Value);
         data.RemoveAllChildren();
         for (int r = 0; r < grid.Count; r++)
         {
             var row = new Row { RowIndex = (uint)(r + 1) };
             for (int c = 0; c < grid[r].Count; c++)
                 if (!string.IsNullOrEmpty(grid[r][c]))
-                    row.Append(Put(new Cell { CellReference = SheetReader.ColName(c) + (r + 1) }, grid[r][c], entered));
+                {
+                    string a = SheetReader.ColName(c) + (r + 1);
+                    row.Append(Put(new Cell { CellReference = a, StyleIndex = styles.TryGetValue(a, out uint s) ? s : null }, grid[r][c], entered));
+                }
             if (row.HasChildren) data.Append(row);
         }
     }

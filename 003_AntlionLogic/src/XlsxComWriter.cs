@@ -176,6 +176,7 @@ internal static class XlsxComWriter
   {
     object wsCollection = ((dynamic)wbObj).Worksheets;
     object sheet = null;
+    bool wasProtected = false;
     try
     {
       int n = (int)((dynamic)wsCollection).Count;
@@ -191,6 +192,10 @@ internal static class XlsxComWriter
           $"'{page}' does not exist in this workbook yet, and Antlion cannot format a new page while Excel has the file open. " +
           $"Close the workbook in Excel and press Run once - after that you can keep it open and the values will keep updating.");
 
+      // A result page is protected (without a password) when it is formatted: it is unprotected
+      // for the write and protected again afterwards.
+      wasProtected = (bool)((dynamic)sheet).ProtectContents;
+      if (wasProtected) ((dynamic)sheet).Unprotect();
       object sheetCells = ((dynamic)sheet).Cells;
       try
       {
@@ -223,6 +228,7 @@ internal static class XlsxComWriter
     }
     finally
     {
+      if (wasProtected) ((dynamic)sheet).Protect();
       if (sheet != null) Marshal.ReleaseComObject(sheet);
       Marshal.ReleaseComObject(wsCollection);
     }
