@@ -255,6 +255,7 @@ namespace Antlion.Tests
             Assert.Equal(3, (int)Page("86_RESULT_SECTION_CALC").Descendants<Pane>().Single().VerticalSplit.Value);
         }
 
+        [Fact]
         public void TheHashSeparatesCellsAndIgnoresTheGeoTimestamp()
         {
             ResultBlock B(string page, params string[] cells) => new ResultBlock { page = page, rows = { cells.ToList() } };
