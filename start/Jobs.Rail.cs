@@ -31,8 +31,8 @@ internal static partial class Jobs
     }
 
     // The chain through Section Plus (Solid Heights 600, the rest at its defaults) so the sections
-    // carry a barrier -> Stand 2D -> Vomitory -> Seat, then Cut when Axis From/To are given and
-    // Opening Cut when Opening From/To/Rows are (as in Jobs.Cut.cs) -> Stand 3D -> Stand 3D Plus.
+    // carry a barrier -> Stand 2D -> Vomitory -> Seat, then Cut with the Cut job's inputs when Axis From/To or
+    // a Cut Curve are given and Opening Cut when Opening From/To/Rows are (as in Jobs.Cut.cs) -> Stand 3D -> Stand 3D Plus.
     internal static BuildResult BuildOf(Args a)
     {
         var (axis, auto) = Bowl2dChain(a);
@@ -45,9 +45,10 @@ internal static partial class Jobs
             true, true, 0, Units.Norm(180, 7), false, 0, Units.Norm(900, 36), Units.Norm(1400, 48));
         run.wc.output.result.axis = axis;
         var sr = run.wc.output.result;
-        if (a.Has("Axis From"))
-            sr = Cut001Logic.RunCut001Multi(sr, new List<Curve>(), Ints(a, "Axis From"), Ints(a, "Axis To"), new List<bool> { true }, false, true,
-                new List<bool>(), "AND", new List<double>(), new List<double>(), "EXTEND").SeatResult;
+        if (a.Has("Axis From") || a.Has("Cut Curve"))
+            sr = Cut001Logic.RunCut001Multi(sr, a.Curves("Cut Curve"), Ints(a, "Axis From"), Ints(a, "Axis To"), Bools(a, "Keep Side", true),
+                a.Bool("End Aisle", false), a.Bool("Keep Span", true), Bools(a, "Tier Enabled"), PortValueLists.Canon(a.Text("Cut Combine Mode", "AND")),
+                a.Nums("From Offsets"), a.Nums("To Offsets"), PortValueLists.Canon(a.Text("Cut End Mode", "EXTEND"))).SeatResult;
         if (a.Has("Opening From"))
             sr = Cut002Logic.RunCut002Multi(sr, new List<Curve>(), Ints(a, "Opening From"), Ints(a, "Opening To"), Ints(a, "Rows"), new List<bool>(),
                 new List<string> { "SPAN" }, new List<double>(), "BOTH", 0, new List<double>(), "EXTEND").SeatResult;
@@ -75,9 +76,9 @@ internal static partial class Jobs
             }
         Print("Rail Curves", curves.Count);
         Print("Rail Result", $"breps {rr.railing_breps.Count} front {rr.metadata["count_front"]} side {rr.metadata["count_cut_side"]} opening {rr.metadata["count_opening_wall"]} rear {rr.metadata["count_rear"]}");
-        Print("summary", summary.Split('|').Take(3));
+        Print("summary", summary.Split('|').Where((s, i) => i < 3 || s.Contains("rearfollow")));
         foreach (var w in warnings) Print("warning", w);
-        foreach (var d in dbg.Where(d => d.Contains("height 0"))) Print("debug", d);
+        foreach (var d in dbg.Where(d => d.Contains("height 0") || d.Contains("follows rows"))) Print("debug", d);
     }
 
     // Bake Blocks is pressed twice, as two solves with the button held would: the second bake

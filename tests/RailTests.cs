@@ -74,11 +74,14 @@ namespace Antlion.Tests
 
         // The chain through Section Plus (the sections then carry a 600 barrier) -> Stand 2D ->
         // Vomitory -> Seat, with open set: cut between axes 0 and 12 and an opening from axis 4 to
-        // 3 over 5 rows (as the Cut and Opening Cut jobs) -> Stand 3D -> Stand 3D Plus.
-        private static BuildResult Build(bool open)
+        // 3 over 5 rows (as the Cut and Opening Cut jobs); with a cut line: cut between axes 0 and 4
+        // and along the line -> Stand 3D -> Stand 3D Plus.
+        private static BuildResult Build(bool open, Curve cutLine = null)
         {
             var sec = HandrailLogic.RunHandrail001(Bowl.Sections.Value, new() { 600 }, new(), new(), null, new(), false, HandrailLogic.WcEyeVerticalDefault, -1).Item1;
             var sr = Bowl.Seat(sec, new()).seats;
+            if (cutLine != null)
+                sr = Cut001Logic.RunCut001Multi(sr, new() { cutLine }, new() { 0 }, new() { 4 }, new() { true }, false, true, new(), "AND", new(), new(), "EXTEND").SeatResult;
             if (open)
             {
                 sr = Cut001Logic.RunCut001Multi(sr, new(), new() { 0 }, new() { 12 }, new() { true }, false, true, new(), "AND", new(), new(), "EXTEND").SeatResult;
@@ -88,6 +91,11 @@ namespace Antlion.Tests
         }
 
         private static readonly Lazy<BuildResult> ClosedBowl = new(() => Build(false)), OpenBowl = new(() => Build(true));
+
+        // A V-shaped cut line whose tip (70000,20000) lies between rings 14 and 15 of tier 0: the
+        // back ring is cut away whole and ring 14 keeps only the piece between the line's two legs.
+        private static readonly Lazy<BuildResult> VCutBowl = new(() =>
+            Build(false, new PolylineCurve(new[] { new Point3d(23500, -150000, 0), new Point3d(70000, 20000, 0), new Point3d(23500, 190000, 0) })));
 
         // Inputs as Rail 3D hands them on: its defaults unless given.
         private static (RailResult, List<Brep> breps, List<int> tiers, List<string> types, List<Curve> curves, List<int>, List<string> warnings,
@@ -126,6 +134,32 @@ namespace Antlion.Tests
             // its back is level.
             Assert.Equal(new[] { "OPENING_WALL t0 57650,28000,0..61900,28150,2050", "OPENING_WALL t0 57650,35850,0..61900,36000,2050",
                 "OPENING_WALL t0 61900,28000,0..62050,36000,2050" }, k.Where(x => x.StartsWith("OPENING_WALL t0")));
+        }
+
+        [Fact]
+        public void Rail3dRearFollowsTheRowsUpAlongACutLine()
+        {
+            var r = Rail(VCutBowl.Value);
+            // Mode B: ring 14's piece, both ends on the line, is cut down to its ends, which the
+            // line's tip joins again; with the tails along both legs the rail climbs from row 9
+            // (2740) to the extra level above the last row (4470) and down again.
+            Assert.Contains("rearfollow[piece=1 cross=10 band=5 lift=350", r.Item8.summary);
+            Assert.Contains("modeB[t0:knots=10 splice=1 envclamp=0 stub=0 zext=4470 behind=1/750", r.Item8.summary);
+            Assert.Contains("ends=t0[r9→r9 z2740→2740 max 4470]", r.Item8.summary);
+            Assert.Contains("REAR t0 65250,3932,2740..70156,36068,5670", Kinds(r.types, r.tiers, r.breps));
+            Assert.All(r.breps, b => Assert.True(b.IsSolid));
+        }
+
+        [Fact]
+        public void Rail3dRearStepsUpWhereTheRowChanges()
+        {
+            var r = Rail(VCutBowl.Value);
+            // Along the first leg the top stays 1200 over row 9 up to a knot one thickness (150)
+            // short of ring 10, and steps up to row 10 (3080) there.
+            var top = r.curves.Select(c => c.TryGetPolyline(out var pl) ? pl.ToList() : new List<Point3d>())
+                .Single(pl => pl.Any(p => p.DistanceTo(new Point3d(70000, 20000, 5670)) < 1));
+            Assert.Equal(new[] { "65250,4000,3940", "65982,5426,3940", "66050,5559,4280" }, top.Take(3).Select(p => $"{p.X:0},{p.Y:0},{p.Z:0}"));
+            Assert.Equal(150, top[1].DistanceTo(new Point3d(top[2].X, top[2].Y, top[1].Z)), 0);
         }
 
         [Fact]

@@ -131,7 +131,8 @@ namespace Antlion.Logic
             return rearInclusive ? best : Math.Min(best, Math.Max(0, nz - 1));
         }
 
-        // FRONT or REAR band along one ring piece, offset away from the neighbour ring, flat from zBot to zTop.
+        // FRONT or REAR band along one ring piece, offset away from the neighbour ring, flat from zBot to zTop;
+        // with a row follower f the bottom and top follow the row under each vertex instead.
         static RailPath MakeRingRail(List<Point3d> raw, List<List<Point3d>> adj, double th, double zBot, double zTop,
             string type, int ti, List<Curve> cvs, List<GraceStrip> strips, ref int nIns, ref double sagMax,
             ref int nConcave, RowFollow f = null)
@@ -142,12 +143,66 @@ namespace Antlion.Logic
             if (closed) core0.RemoveAt(core0.Count - 1);
             var core = DensifyByCurve(DedupIdx(core0, closed).Select(i => core0[i]).ToList(), cvs, strips, ti, ref nIns, ref sagMax, $"{type}/t{ti}");
             if (core.Count < (closed ? 3 : 2)) return null;
+            var lv = f == null ? null : FollowRows(f, core, raw, zBot + f.down);
             S.bandTag = $"{type}/t{ti}";
             var nrm = SegNormals(core, closed, OutwardSign(core, closed, adj));
-            var (inner, outer, _) = BandOffset(core, nrm, closed, th, ref nConcave);
-            if (f != null) for (int i = 0; i + 1 < core.Count; i++) f.pathLen += Math.Sqrt(Dist2(core[i], core[i + 1]));
+            var (inner, outer, keep) = BandOffset(core, nrm, closed, th, ref nConcave);
             return new RailPath { type = type, tier = ti, path = inner, off = outer, closed = closed, th = th, nrm = nrm,
-                zb = Enumerable.Repeat(zBot, inner.Count).ToArray(), zt = Enumerable.Repeat(zTop, inner.Count).ToArray() };
+                zb = keep.Select(k => lv == null ? zBot : lv[k] - f.down).ToArray(), zt = keep.Select(k => lv == null ? zTop : lv[k] + f.up).ToArray() };
+        }
+
+        // Level of the row under each core vertex: a side tail's point takes its own row, any other
+        // point the ring nearest in plan (the last ring included). Where the row changes the rail
+        // keeps the lower level up to a knot one thickness short of the higher vertex and steps up
+        // there (a segment too short for that is a stub and rises along its length). Inserts the
+        // knots into core and adds to the follower's results; zBase is the flat band's level.
+        static List<double> FollowRows(RowFollow f, List<Point3d> core, List<Point3d> raw, double zBase)
+        {
+            var row = new List<int>();
+            foreach (var p in core)
+            {
+                int r = -1;
+                foreach (var h in f.hints) if (Dist2(h.Item1, p) <= Degen * Degen) { r = h.Item2; break; }
+                if (r < 0) r = RowBandAt(f.rings, f.zs.Count, p, out _, true);
+                if (r > f.zs.Count - 1) { r = f.zs.Count - 1; if (f.modeB) f.nEnvClamp++; }
+                row.Add(r);
+                // A vertex off the last ring with that ring nearest stands behind the last row.
+                double back = r == f.rings.Count - 1 ? Math.Sqrt(Dist2(p, NearestOnRing(f.rings[r], p))) : 0;
+                if (back > OnRingTol) { f.behindN++; f.behindMax = Math.Max(f.behindMax, back); }
+                f.planDev = Math.Max(f.planDev, Enumerable.Range(0, raw.Count - 1).Min(k => DistToSeg(p, raw[k], raw[k + 1])));
+            }
+            var lv = row.Select(r => f.zs[r]).ToList();
+            int nStep = 0;
+            for (int i = core.Count - 2; i >= 0; i--)
+            {
+                double len = Math.Sqrt(Dist2(core[i], core[i + 1]));
+                if (row[i] == row[i + 1] || len < Degen) continue;
+                nStep++;
+                // The stand's rake there: the rise over the plan distance to the other row's ring.
+                double run = Math.Sqrt(Dist2(core[i], NearestOnRing(f.rings[Math.Min(row[i + 1], f.rings.Count - 1)], core[i])));
+                if (run > Degen) f.rakePct = Math.Max(f.rakePct, Math.Abs(lv[i + 1] - lv[i]) / run * 100);
+                if (len <= 2 * f.th) { f.nStubLift++; continue; }
+                bool up = lv[i + 1] > lv[i];
+                double t = up ? 1 - f.th / len : f.th / len;
+                core.Insert(i + 1, new Point3d(core[i].X + (core[i + 1].X - core[i].X) * t, core[i].Y + (core[i + 1].Y - core[i].Y) * t, 0));
+                lv.Insert(i + 1, Math.Min(lv[i], lv[i + 1]));
+                f.nKnot++;
+            }
+            for (int i = 0; i + 1 < core.Count; i++)
+            {
+                double len = Math.Sqrt(Dist2(core[i], core[i + 1]));
+                f.pathLen += len;
+                f.segMax = Math.Max(f.segMax, len);
+                if (len > Degen) f.slopeMax = Math.Max(f.slopeMax, Math.Abs(lv[i + 1] - lv[i]) / len * 100);
+            }
+            if (nStep == 0) return lv;
+            f.nPiece++;
+            f.nCross += nStep;
+            f.liftMax = Math.Max(f.liftMax, lv.Max() - zBase);
+            f.bandMax = Math.Max(f.bandMax, row.Max() - row.Min());
+            f.midSample = row[row.Count / 2];
+            f.ends += $"[r{row[0]}→r{row[row.Count - 1]} z{lv[0]:F0}→{lv[lv.Count - 1]:F0} max {lv.Max():F0}]";
+            return lv;
         }
 
         private sealed partial class RailRun
