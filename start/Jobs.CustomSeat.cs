@@ -30,6 +30,9 @@ internal static partial class Jobs
         Print("info", r.commonRingsText);
         if (line.Length > 0) Print("info", line);
         Print("Seat Rects", SeatLogic.SeatRectsOf(sr, seatW, seatD).Item1.Count);
+        Print("vom edge kinds", sr.vom_edge_kind.Select(k => string.Join("", k)));
+        if (sr.metadata.TryGetValue("band_ends", out var be))
+            Print("band_ends", ((List<BandEndInfo>)be).Select(b => $"band {b.band} tier {b.tier_index} sided {b.sided} ends {string.Join(",", b.ends)}"));
         PrintSeats(sr, warnings);
     }
 }

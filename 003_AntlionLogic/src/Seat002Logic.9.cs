@@ -51,8 +51,11 @@ public partial class Seat002Logic
         }
 
         /// <summary>
-        /// Custom vomitory rects of the tier: each one's ring-1 segment, the treads it covers and
-        /// its width points. Band-shaped curves (kind 2) are counted in nBandSkip, not placed.
+        /// Custom vomitories of the tier. Each outline gives its rects (a U outline arm, bar and
+        /// arm, a band one rect per bend); each rect gets its ring-1 segment, the treads it covers
+        /// and the rings it reaches, and LabelVomEdges labels the edges run by run (touching
+        /// rects). Plain rects and rects with a deep edge (the arms, and the doors at both ends of
+        /// a band) are vomitories; the other rects are corridor rects.
         /// </summary>
         private void ExtractVoms()
         {
@@ -61,12 +64,19 @@ public partial class Seat002Logic
             barRectsT = new List<Curve>(); barGroupT = new List<int>(); barQuadsT = new List<List<(double, double)>>(); barKindT = new List<int[]>();
             barStRowT = new List<int>(); barEndRowT = new List<int>(); aisleQuadsT = new List<List<(double x, double y)>>();
             entryCoreT = new List<List<(double, double)>>(); entryBandsT = new List<((double, double), (double, double), double, double, double, double, double, int)>();
-            bandSideT = new List<(List<(double, double)>, int, int)>();
+            bandSideT = new List<(List<(double, double)>, int, int)>(); vomRectGroup = new List<int>();
+            var parsed = new List<(Curve yms, List<(double X, double Y)> q, int j, double xth, List<int> ent, bool[] body)>();
+            var rows = new List<(int st, int end, int shape)>();
+            var bandOf = new List<int>();
+            int nBandT = 0;
             foreach (var (parts, kind) in ti < vomExp.Length ? vomExp[ti] : new List<(List<(Curve, bool[])>, int)>())
             {
                 if (parts == null) continue;
-                if (kind == 2) { nBandSkip++; continue; }
-                foreach (var (c, _) in parts)
+                if (kind == 1) nUTotal++;
+                if (kind == 2) nStripTotal++;
+                // Bands are numbered across the tiers in branch order (bandBase).
+                int band = kind == 2 ? bandBase[ti] + nBandT++ : -1;
+                foreach (var (c, body) in parts)
                 {
                     var q = RectQuad(c, CollinearDeg);
                     var fq = q == null ? null : geo1.Closest(q.Value.cx, q.Value.cy);
@@ -77,15 +87,50 @@ public partial class Seat002Logic
                     {
                         var g = AnchorGeo(a);
                         var h = g == null || g.pts.Count != nRef ? null : g.Closest(q.Value.cx, q.Value.cy);
-                        return h != null && PointInQuad(q.Value.quad, h.Value.x, h.Value.y);
+                        return h != null && PointInConvexQuad(q.Value.quad, h.Value.x, h.Value.y);
                     }).ToList();
                     int st = crossed.Count > 0 ? Math.Min(crossed.Min(), nTreadsAll - 1) : Math.Max(0, CenterBand(q.Value.cx, q.Value.cy, geoFront, geoAll, nRef, out _) - 1);
-                    vomRects.Add(c); segIndices.Add(fq.Value.k); vomQuadsT.Add(q.Value.quad);
-                    stRowsT.Add(st); endRowsT.Add(crossed.Count > 1 ? Math.Max(st, Math.Min(crossed.Max() - 1, nTreadsAll - 1)) : st);
+                    int end = crossed.Count > 1 ? Math.Max(st, Math.Min(crossed.Max() - 1, nTreadsAll - 1)) : st;
+                    // The rings the rect reaches (anchor a is ring a-1 of geoAll); a rect inside one
+                    // tread reaches the ring of its start tread.
+                    var ent = crossed.Where(a => a > 0).Select(a => a - 1).ToList();
+                    parsed.Add((c, q.Value.quad, fq.Value.k, fq.Value.d, ent.Count > 0 ? ent : new List<int> { st }, body));
+                    rows.Add((st, end, kind)); bandOf.Add(band);
                 }
             }
+            var gid = GroupTouching(parsed.Select(p => p.q).ToList());
+            var bandSides = new List<(int root, int mode)>();
+            var (kinds, rings, capOf, deepOf, _, _) = LabelVomEdges(parsed, gid, bandOf, bandSides);
+            for (int k = 0; k < parsed.Count; k++)
+            {
+                var (c, q, seg, _, _, _) = parsed[k];
+                if (rows[k].shape == 0 || rows[k].shape == 1 && Array.IndexOf(kinds[k], 3) >= 0)
+                {
+                    vomRects.Add(c); segIndices.Add(seg); vomQuadsT.Add(q); vomKindT.Add(kinds[k]); vomRectGroup.Add(gid[k]);
+                    stRowsT.Add(rows[k].st); endRowsT.Add(rows[k].end);
+                }
+                else
+                {
+                    barRectsT.Add(c); barGroupT.Add(gid[k]); barQuadsT.Add(q); barKindT.Add(kinds[k]);
+                    barStRowT.Add(rows[k].st); barEndRowT.Add(rows[k].end); stackRowsT.Add((seg, rows[k].st, rows[k].end));
+                }
+                // The entry-level tread in front of the run's cap ring; a plain rect without an
+                // edge there is counted by AddEntryBand.
+                if (rows[k].shape == 0 || Array.IndexOf(rings[k], capOf[gid[k]]) >= 0) AddEntryBand(q, rings[k], capOf[gid[k]]);
+            }
+            nGroupTotal += gid.GroupBy(g => g).Count(g => g.Count() > 1);
+            nBarTotal += barRectsT.Count;
+            // Each band's two ends along its deep ring, with the rect at each end.
+            foreach (var (root, mode) in bandSides)
+            {
+                var mem = Enumerable.Range(0, parsed.Count).Where(k => bandOf[k] == root).ToList();
+                var (lo, hi) = BandEnds(mem.Select(k => (k, parsed[k].q.Average(p => p.X), parsed[k].q.Average(p => p.Y))).ToList(), deepOf[gid[mem[0]]]);
+                var endK = lo >= 0 && lo != hi ? new[] { lo, hi } : new int[0];
+                bandEnds.Add(new BandEndInfo { tier_index = ti, band = root, mode = mode, sided = endK.Length == 2,
+                    ends = endK.SelectMany(k => new[] { parsed[k].q.Average(p => p.X), parsed[k].q.Average(p => p.Y) }).ToArray(),
+                    endQuads = endK.Select(k => parsed[k].q.ToArray()).ToArray() });
+            }
             vomIdx = segIndices.Distinct().ToList();
-            vomRectGroup = GroupTouching(vomQuadsT).ToList();
             startTread = stRowsT.Count > 0 ? stRowsT.Min() : (int?)null;
             endTread = endRowsT.Count > 0 ? endRowsT.Max() : (int?)null;
             vomW = SeatLogic.VomWidth(vomRects);
