@@ -50,6 +50,40 @@ namespace Antlion.Tests
             Assert.Contains(7000d, row6); Assert.Contains(8500d, row6); Assert.DoesNotContain(7500d, row6); Assert.DoesNotContain(8000d, row6);
         }
 
+        private static Curve Outline(params double[] xy) =>
+            new PolylineCurve(Enumerable.Range(0, xy.Length / 2 + 1).Select(i => new Point3d(xy[2 * i % xy.Length], xy[(2 * i + 1) % xy.Length], 0)));
+
+        // A band bent along rings 2..4 round the +x/+y corner, beside the two rects: its two legs
+        // are corridor rects of one group, seats under them and on the tread in front are removed,
+        // and each leg keeps its door (kind 3) on the deep ring, the band's ends ordered along it.
+        [Fact]
+        public void BandAlongTheRingsIsPlacedWithDoorsAtBothEnds()
+        {
+            var band = Outline(59500, 30000, 61100, 30000, 61100, 42600, 50000, 42600, 50000, 41000, 59500, 41000);
+            var (sr, warnings) = Run(new List<List<Curve>> { new() { band, Rect(57500, 6800, 61900, 9200), Rect(57500, -9200, 61900, -6800) } });
+            Assert.Equal(new[] { "4341", "4341", "3014", "3410" }, sr.vom_edge_kind.Select(k => string.Join("", k)));
+            Assert.Equal(new[] { 1, 2, 0, 0 }, sr.vom_group);
+            var ends = Assert.Single((List<BandEndInfo>)sr.metadata["band_ends"]);
+            Assert.Equal((0, 0, true), (ends.tier_index, ends.band, ends.sided));
+            Assert.Equal(new[] { 60300d, 35900, 55150, 41800 }, ends.ends);
+            Assert.Contains("[INFO] 90 seat(s) and 0 aisle cell(s) removed under the corridor rects of grouped vomitories.", warnings);
+            Assert.Contains(warnings, w => w.StartsWith("[INFO] 45 seat(s) and 0 aisle step(s) removed on the entry-level tread"));
+            Assert.DoesNotContain(warnings, w => w.Contains("[MISMATCH]"));
+        }
+
+        // A U outline (bar on rings 2..4, arms back to ring 7): the arms are vomitories with their
+        // door on the deep ring and rakers at the sides; the bar is open to the front (cap) and
+        // walled behind (flank), cut where the arms join (body).
+        [Fact]
+        public void UOutlineEdgesAreLabelledArmBarArm()
+        {
+            var u = Outline(59500, -9200, 63500, -9200, 63500, -6800, 61100, -6800, 61100, 6800, 63500, 6800, 63500, 9200, 59500, 9200);
+            var (sr, _) = Run(new List<List<Curve>> { new() { u } });
+            Assert.Equal(new[] { "4340", "4340", "4241" }, sr.vom_edge_kind.Select(k => string.Join("", k)));
+            Assert.Equal(new[] { 0, 0, 0 }, sr.vom_group);
+            Assert.Equal(new[] { true, true, false }, Enumerable.Range(0, 3).Select(i => SeatLogic.VomIsArm(sr, i)));
+        }
+
         // No branch matches a tier: nothing is placed, and a branch past the last tier is named.
         [Fact]
         public void UnmatchedOrMissingInputPlacesNoSeats()
