@@ -54,8 +54,9 @@ public partial class Seat002Logic
         /// Custom vomitories of the tier. Each outline gives its rects (a U outline arm, bar and
         /// arm, a band one rect per bend); each rect gets its ring-1 segment, the treads it covers
         /// and the rings it reaches, and LabelVomEdges labels the edges run by run (touching
-        /// rects). Plain rects and rects with a deep edge (the arms, and the doors at both ends of
-        /// a band) are vomitories; the other rects are corridor rects.
+        /// rects). Plain rects and a U outline's arms (the rects with a deep edge) are vomitories;
+        /// its bar and a band's rects are corridor rects, the band's end rects keeping their deep
+        /// edges as its doors.
         /// </summary>
         private void ExtractVoms()
         {
