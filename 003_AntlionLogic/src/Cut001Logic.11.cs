@@ -57,13 +57,19 @@ public partial class Cut001Logic
                     bool loFrom = fr.closed ? sd : a0 <= a1;
                     double b0 = loFrom ? a0 : a1, len = fr.closed ? Mod(loFrom ? a1 - a0 : a0 - a1, fr.total) : Math.Abs(a1 - a0);
                     if (len < SeatLogic.Tol) { spans.Add(null); bnds.Add(null); continue; }
-                    // The side of each boundary line the span's middle lies on is the inside.
-                    var mid = RingAt(fr.pts, fr.cum, b0 + len * 0.5);
-                    int Side((double x, double y) p, (double x, double y)? d) =>
-                        d == null ? 0 : Math.Sign(d.Value.x * (mid.Y - p.y) - d.Value.y * (mid.X - p.x));
+                    // The side of each boundary line the span runs on just inside that end is the
+                    // inside, and the line judges only within its own length across the tier of
+                    // that end: a span wrapping round the field is not judged where the line
+                    // crosses its far side.
+                    double step = Math.Min(len * 0.5, Units.L(1000));
+                    int Side((double x, double y) p, (double x, double y)? d, Point3d q) =>
+                        d == null ? 0 : Math.Sign(d.Value.x * (q.Y - p.y) - d.Value.y * (q.X - p.x));
+                    double Width(double arc, (double x, double y) p, (double x, double y)? d) =>
+                        topOf.TryGetValue(kv.Key, out var top) ? RingAt(fr.pts, fr.cum, arc).DistanceTo(RingAt(top.pts, top.cum, BndArc(top, p, d))) : len * 0.5;
                     var b = new AxisBnd { b0 = b0, span = len, loP = loFrom ? g.fr : g.to, hiP = loFrom ? g.to : g.fr,
-                        loD = loFrom ? g.Db : g.De, hiD = loFrom ? g.De : g.Db, wLo = len * 0.5, wHi = len * 0.5 };
-                    b.sLo = Side(b.loP, b.loD); b.sHi = Side(b.hiP, b.hiD);
+                        loD = loFrom ? g.Db : g.De, hiD = loFrom ? g.De : g.Db };
+                    b.wLo = Width(b0, b.loP, b.loD); b.wHi = Width(b0 + len, b.hiP, b.hiD);
+                    b.sLo = Side(b.loP, b.loD, RingAt(fr.pts, fr.cum, b0 + step)); b.sHi = Side(b.hiP, b.hiD, RingAt(fr.pts, fr.cum, b0 + len - step));
                     if (b.sLo == 0) b.loD = null;
                     if (b.sHi == 0) b.hiD = null;
                     spans.Add((b0, len)); bnds.Add(b);
