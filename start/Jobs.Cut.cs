@@ -35,7 +35,7 @@ internal static partial class Jobs
                 + $" rows removed {gone}/{rows} tread ring pieces {pieces} vom rects {cut.vom_tier.Count(x => x == t.tier_index)}"
                 + $" aisle cells {sr.aisle_step_tier.Count(x => x == t.tier_index)} -> {cut.aisle_step_tier.Count(x => x == t.tier_index)}");
         }
-        Print("Seat Result", $"seats {sr.seat_planes.Count} -> {cut.seat_planes.Count} (poor {cut.seat_poor.Count(p => p)}) footprints {cut.cut_footprints.Count} railing lines {cut.railing_lines.Count} [{string.Join(",", cut.railing_kind.Distinct())}]");
+        Print("Seat Result", $"seats {sr.seat_planes.Count} -> {cut.seat_planes.Count} (poor {cut.seat_poor.Count(p => p)}) footprints {cut.cut_footprints.Count} grace strips {(cut.metadata.TryGetValue("grace_strips", out var g) && g is List<GraceStrip> gs ? gs.Count : 0)} railing lines {cut.railing_lines.Count} [{string.Join(",", cut.railing_kind.Distinct())}]");
         Print("Seat Rects", seatRects.Count);
         Print("Removed Seat Rects", removed.Count);
         Print(linesLabel, lines);

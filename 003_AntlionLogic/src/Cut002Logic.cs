@@ -118,7 +118,8 @@ namespace Antlion.Logic
                     if (f > t) (f, t) = (t, f);
                     string type = At(typesIn, i, "SPAN")?.Trim().ToUpperInvariant() ?? "SPAN";
                     double w = At(widthsIn, i, Units.Norm(1200, 48)), off = type == "SPAN" ? At(offsetsIn, i, 0.0) : 0;
-                    int rowsN = At(rowsIn, i, int.MaxValue);
+                    // Rows 0, the default, opens every tread.
+                    int rowsN = At(rowsIn, i, 0) is var rn && rn != 0 ? rn : int.MaxValue;
                     foreach (var tier in tiers.Where(x => TierOn(x.tier_index) && frontOf.ContainsKey(x.tier_index)))
                     {
                         var rings = ringsOf[tier.tier_index];
@@ -156,11 +157,13 @@ namespace Antlion.Logic
                         if (ha == null || hb == null || ka == null || kb == null) { warnings.Add($"tier {tier.tier_index + 1}: opening[{i}] side lines miss the rows - skipped there."); continue; }
                         Point3d fa = Cut001Logic.RingAt(rings[0], fCum, ha.Value.Arc), fb = Cut001Logic.RingAt(rings[0], fCum, hb.Value.Arc);
                         Point3d ba = Cut001Logic.RingAt(back, bCum, ka.Value.Arc), bb = Cut001Logic.RingAt(back, bCum, kb.Value.Arc);
-                        // The back edge runs the short way between the side lines.
+                        // The back edge runs from side f to side t past the axes between them, never
+                        // past axis 0 (a VOM rectangle: the short way between its sides).
                         double bTot = bCum[back.Count - 1], a0 = ka.Value.Arc, a1 = kb.Value.Arc;
                         bool closed = SeatLogic.IsClosedPts(back);
                         double len = closed ? ((a1 - a0) % bTot + bTot) % bTot : a1 - a0;
-                        bool rev = closed ? len > bTot * 0.5 : len < 0;
+                        bool rev = closed ? type == "VOM" ? len > bTot * 0.5
+                            : !Cut001Logic.SameDir(ax.anchors.Select(q => Cut001Logic.ArcPos(back, bCum, q.Item1, q.Item2).Arc).ToList(), bTot, true) : len < 0;
                         var bk = rev ? Cut001Logic.BuildArcPiece(back, bCum, bTot, closed, a1, a1 + (closed ? bTot - len : -len))
                                      : Cut001Logic.BuildArcPiece(back, bCum, bTot, closed, a0, a0 + len);
                         if (rev) bk.Reverse();
@@ -179,13 +182,15 @@ namespace Antlion.Logic
                         if (carry)
                             foreach (var (p, d, n, k) in new[] { (pa, da, nA, f), (pb, db, nB, t) })
                             {
-                                var e = new CutEndInfo { tier_index = tier.tier_index, axis_index = k, kind = "OPENING", ax = p.X, ay = p.Y, dx = d.X, dy = d.Y, rx = n.X, ry = n.Y };
+                                var e = new CutEndInfo { tier_index = tier.tier_index, axis_index = k, kind = "OPENING", ax = p.X, ay = p.Y, dx = d.X, dy = d.Y };
                                 for (int r = 0; r < (through ? rings.Count : rowsN); r++)
                                 {
                                     var (rc, _) = Cut001Logic.BuildCum(rings[r]);
                                     var hr = Cut001Logic.LineRingHit(rings[r], rc, p.X, p.Y, d.X, d.Y, ext);
                                     if (hr != null) { e.ring_index.Add(r); e.end_points.Add(Cut001Logic.RingAt(rings[r], rc, hr.Value.Arc)); }
                                 }
+                                // rx, ry: a point just past the first ring's end, into the opening.
+                                if (e.end_points.Count > 0) (e.rx, e.ry) = (e.end_points[0].X + n.X, e.end_points[0].Y + n.Y);
                                 ends.Add(e); endOff[e] = off;
                             }
                     }
@@ -203,11 +208,14 @@ namespace Antlion.Logic
                     int hit = 0;
                     foreach (var tier in tiers.Where(x => TierOn(x.tier_index)))
                     {
-                        var r0 = ringsOf[tier.tier_index].Where(r => r != null).ToList();
-                        var split = SplitByFootprint(r0, (x, y) => Cut001Logic.PointInPolyXy(pts, x, y), false);
-                        if (split.Count == r0.Count && split.Zip(r0, ReferenceEquals).All(b => b)) continue;
+                        // The rows it opens: those whose tread ring it splits (the back ring counts for
+                        // the last row).
+                        var r0 = ringsOf[tier.tier_index];
+                        var open = Enumerable.Range(0, r0.Count).Where(r => r0[r] != null
+                            && SplitByFootprint(new List<List<Point3d>> { r0[r] }, (x, y) => Cut001Logic.PointInPolyXy(pts, x, y), false) is var sp && !(sp.Count == 1 && ReferenceEquals(sp[0], r0[r]))).ToList();
+                        if (open.Count == 0) continue;
                         fps.Add((tier.tier_index, pts, -1, new List<Curve> { new PolylineCurve(pts) }));
-                        records.Add(new CutRecord { tier_index = tier.tier_index, kind = "OPENING", seg_from = -1, seg_to = -1, row_from = 0, row_to = ringsOf[tier.tier_index].Count - 2 }.ToString());
+                        records.Add(new CutRecord { tier_index = tier.tier_index, kind = "OPENING", seg_from = -1, seg_to = -1, row_from = Math.Min(open.Min(), r0.Count - 2), row_to = Math.Min(open.Max(), r0.Count - 2) }.ToString());
                         hit++;
                     }
                     if (hit == 0) warnings.Add($"Cut Curve {i} does not cover any tread of an enabled tier - it may be off the bowl. The curve was ignored; nothing was removed by it.");
