@@ -15,13 +15,14 @@ namespace Antlion.Tests
         // Inputs as the Cut component hands them on: Keep Side [true], the rest at its defaults.
         private static (SeatResult SeatResult, List<Curve> LiftedCurves, List<Point3d> TableStartPt, List<string> LiftedInfo, List<string> LiftApplied,
             List<Curve> LiftBoundaries, List<string> BoundaryWarnings, string Info, List<string> Debug, List<Curve> TrimRegions, List<Curve> TrimmedRegions,
-            List<Curve> TrimSourceCurves, string CombinedCutLine) Cut(List<Curve> curves, List<int> from, List<int> to, bool keepSpan = true) =>
-            Cut001Logic.RunCut001Multi(Bowl.Seated.Value.seats, curves, from, to, new() { true }, false, keepSpan, new(), "AND", new(), new(), "EXTEND");
+            List<Curve> TrimSourceCurves, string CombinedCutLine) Cut(List<Curve> curves, List<int> from, List<int> to, bool keepSpan = true,
+            List<double> fromOffsets = null, List<bool> keepSides = null) =>
+            Cut001Logic.RunCut001Multi(Bowl.Seated.Value.seats, curves, from, to, keepSides ?? new() { true }, false, keepSpan, new(), "AND", fromOffsets ?? new(), new(), "EXTEND");
 
         private static (SeatResult SeatResult, List<Curve> RailingLines, List<Curve> OpeningRects, List<Point3d> AxisPts, List<string> AxisInfo,
             List<string> Records, List<Curve> RemovedRects, List<string> Warnings, string Info, List<string> Debug, List<Curve> SeatRects,
-            List<Curve> VomRects, List<Curve> Aisles, string Perf) Opening(List<Curve> curves, List<int> from, List<int> to, List<int> rows) =>
-            Cut002Logic.RunCut002Multi(Bowl.Seated.Value.seats, curves, from, to, rows, new(), new() { "SPAN" }, new(), "BOTH", 0, new(), "EXTEND");
+            List<Curve> VomRects, List<Curve> Aisles, string Perf) Opening(List<Curve> curves, List<int> from, List<int> to, List<int> rows, List<double> offsets = null) =>
+            Cut002Logic.RunCut002Multi(Bowl.Seated.Value.seats, curves, from, to, rows, new(), new() { "SPAN" }, new(), "BOTH", 0, offsets ?? new(), "EXTEND");
 
         private static Curve Rect(double x0, double y0, double x1, double y1) =>
             new PolylineCurve(new[] { new Point3d(x0, y0, 0), new Point3d(x1, y0, 0), new Point3d(x1, y1, 0), new Point3d(x0, y1, 0), new Point3d(x0, y0, 0) });
@@ -39,6 +40,52 @@ namespace Antlion.Tests
             // Keep Span off removes that span instead.
             var off = Cut(new(), new() { 0 }, new() { 12 }, false);
             Assert.InRange(off.SeatResult.seat_planes.Count + r.SeatResult.seat_planes.Count, 19450 - 200, 19450);
+        }
+
+        [Fact]
+        public void CutEndExtendReLaysSeatsAlongTheStraightRun()
+        {
+            var r0 = Cut(new(), new() { 0 }, new() { 12 });
+            var r = Cut(new(), new() { 0 }, new() { 12 }, fromOffsets: new() { 2000 });
+            var res = r.SeatResult;
+            // Axis 0 (57500, 4000) is cut on its axis and each of the 27 rows runs on down its
+            // tread to the offset line 2000 beyond it, with four seats of 500.
+            var added = Enumerable.Range(r0.SeatResult.seat_planes.Count, res.seat_planes.Count - r0.SeatResult.seat_planes.Count).ToList();
+            Assert.Equal(108, added.Count);
+            Assert.All(added, i => Assert.True(Centre(res, i) is var c && c.X > 57500 && c.Y > 2000 && c.Y < 4000));
+            Assert.All((List<GraceStrip>)res.metadata["grace_strips"], g => Assert.Equal((0, -1), (Math.Round(g.sx, 6), Math.Round(g.sy, 6))));
+            // An opening side carried on by 1000 gets two seats back on each of its 5 rows.
+            Assert.Equal(Opening(new(), new() { 3 }, new() { 4 }, new() { 5 }).SeatResult.seat_planes.Count + 40,
+                Opening(new(), new() { 3 }, new() { 4 }, new() { 5 }, new() { 1000 }).SeatResult.seat_planes.Count);
+        }
+
+        [Fact]
+        public void SpansBothWaysPastAxisZeroShareNoSeat()
+        {
+            HashSet<(double, double)> Removed(int f, int t) => new(Cut(new(), new() { f }, new() { t }).LiftBoundaries
+                .Select(c => Cut001Logic.RectCenter(c)).Select(p => (Math.Round(p.x), Math.Round(p.y))));
+            var a = Removed(6, 30);
+            var b = Removed(30, 6);
+            // No seat is kept by both; both remove only the corner seats on axes 6 and 30.
+            Assert.Equal(Bowl.Seated.Value.seats.seat_planes.Count, a.Union(b).Count());
+            Assert.Equal(39, a.Intersect(b).Count());
+        }
+
+        [Fact]
+        public void ASecondCutCurveRebasesTheExtendStrips()
+        {
+            LineCurve Line(double x0, double y0, double x1, double y1) => new(new Point3d(x0, y0, 0), new Point3d(x1, y1, 0));
+            List<GraceStrip> Strips(Curve second, bool keep) => (List<GraceStrip>)Cut(new() { Line(0, -150000, 0, 150000), second }, new() { 0 }, new() { 12 },
+                fromOffsets: new() { 2000 }, keepSides: new() { false, keep }).SeatResult.metadata["grace_strips"];
+            // A curve 37 m off the strips at axis 0 leaves them whole.
+            var far = Strips(Line(20000, -150000, 20000, 150000), false);
+            Assert.Equal(new[] { 16, 13 }, far.Select(g => g.stations.Count));
+            Assert.All(far, g => Assert.Equal(2000, Math.Sqrt(g.tx.Max(x => x * x) + g.ty.Max(y => y * y)), 3));
+            // A curve across them drops the ring ends on its removed side and trims the runs it crosses.
+            var cross = Strips(Line(-100000, -66200, 100000, 20800), true).Single();
+            Assert.Equal(0, cross.tier_index);
+            Assert.InRange(cross.stations.Count, 2, 15);
+            Assert.Contains(cross.ty, y => y > -2000 && y < -1);
         }
 
         [Fact]
@@ -80,6 +127,8 @@ namespace Antlion.Tests
             Assert.Equal(new[] { 0, 1 }, r.SeatResult.railing_tier);
             Assert.Equal(new[] { "OPENING", "OPENING" }, r.SeatResult.cut_fp_kind);
             Assert.Equal(new[] { -1, -1 }, r.SeatResult.cut_fp_row_to);
+            // Its records name the rows whose tread rings it splits.
+            Assert.Equal(new[] { "CutRecord(tier=0, seg=-1..-1, row=9..14, OPENING)", "CutRecord(tier=1, seg=-1..-1, row=0..7, OPENING)" }, r.Records);
             // Every tread ring the footprint crosses is split around it.
             var t0 = r.SeatResult.stand2d.tiers[0];
             var crossed = Enumerable.Range(0, t0.seat_curves.Count).Where(k => t0.seat_curves[k].GetBoundingBox(false).Max.X is var x && x > 65010 && x < 77990);
@@ -100,6 +149,22 @@ namespace Antlion.Tests
             // Two side lines and the back edge per tier, the footprints reaching row 4.
             Assert.Equal(6, r.RailingLines.Count);
             Assert.Equal(new[] { 4, 4 }, r.SeatResult.cut_fp_row_to);
+        }
+
+        [Fact]
+        public void OpeningRecordsTheRowsAndSegmentsItRemoves()
+        {
+            var sr = Bowl.Seated.Value.seats;
+            // Rows 0 (the default) opens every tread; From 0 To 40 opens axis 0 round to axis 40,
+            // never past axis 0.
+            var r = Opening(new(), new() { 0 }, new() { 40 }, new() { 0 });
+            Assert.Equal(new[] { "CutRecord(tier=0, seg=0..39, row=0..14, OPENING)", "CutRecord(tier=1, seg=0..39, row=0..11, OPENING)" }, r.Records);
+            var kept = new HashSet<(double, double, double)>(r.SeatResult.seat_planes.Select(p => (p.Origin.X, p.Origin.Y, p.Origin.Z)));
+            var gone = Enumerable.Range(0, sr.seat_planes.Count).Where(i => !kept.Contains((sr.seat_planes[i].Origin.X, sr.seat_planes[i].Origin.Y, sr.seat_planes[i].Origin.Z))).ToList();
+            Assert.Equal(r.RemovedRects.Count, gone.Count);
+            Assert.Equal(new[] { (0, 0, 14), (1, 0, 11) }, gone.GroupBy(i => sr.seat_tier[i]).OrderBy(g => g.Key).Select(g => (g.Key, g.Min(i => sr.seat_row[i]), g.Max(i => sr.seat_row[i]))));
+            // The seats between axes 41 and 0 stay: the bottom side right of axis 41, the right side below axis 0.
+            Assert.DoesNotContain(gone, i => Centre(sr, i) is var c && (c.X > 12100 && c.Y < -39000 || c.X > 57500 && c.Y < 4000));
         }
 
         [Fact]
