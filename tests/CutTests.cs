@@ -62,13 +62,19 @@ namespace Antlion.Tests
         [Fact]
         public void SpansBothWaysPastAxisZeroShareNoSeat()
         {
-            HashSet<(double, double)> Removed(int f, int t) => new(Cut(new(), new() { f }, new() { t }).LiftBoundaries
-                .Select(c => Cut001Logic.RectCenter(c)).Select(p => (Math.Round(p.x), Math.Round(p.y))));
-            var a = Removed(6, 30);
-            var b = Removed(30, 6);
-            // No seat is kept by both; both remove only the corner seats on axes 6 and 30.
-            Assert.Equal(Bowl.Seated.Value.seats.seat_planes.Count, a.Union(b).Count());
-            Assert.Equal(39, a.Intersect(b).Count());
+            (HashSet<(double, double)> kept, HashSet<(double, double)> removed) Run(int f, int t)
+            {
+                var r = Cut(new(), new() { f }, new() { t });
+                return (new(Enumerable.Range(0, r.SeatResult.seat_planes.Count).Select(i => Centre(r.SeatResult, i)).Select(p => (Math.Round(p.X), Math.Round(p.Y)))),
+                    new(r.LiftBoundaries.Select(c => Cut001Logic.RectCenter(c)).Select(p => (Math.Round(p.x), Math.Round(p.y)))));
+            }
+            var a = Run(6, 30);
+            var b = Run(30, 6);
+            // No seat is kept by both, not even one laid again beside the vomitory cut at axis 30;
+            // both remove only the corner seats on axes 6 and 30.
+            Assert.Empty(a.kept.Intersect(b.kept));
+            Assert.Equal(Bowl.Seated.Value.seats.seat_planes.Count, a.removed.Union(b.removed).Count());
+            Assert.Equal(39, a.removed.Intersect(b.removed).Count());
         }
 
         [Fact]

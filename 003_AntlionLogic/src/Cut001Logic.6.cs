@@ -781,8 +781,8 @@ namespace Antlion.Logic
                     var nf = FieldNormal(at.Value.x, at.Value.y, at.Value.ux, at.Value.uy, ahead, aheadArcs, aheadClosed, at.Value.Item5, at.Value.Item6);
                     double nx = nf.nx, ny = nf.ny;
                     var corner = SeatLogic.SeatCurve(at.Value.x, at.Value.y, z, at.Value.ux, at.Value.uy, nx, ny, halfSeat, seatD);
-                    // 절제선에 걸리는 좌석은 놓지 않는다
-                    if (RemovedRect2(ti, corner))
+                    // 절제선에 걸리는 좌석은 놓지 않는다; near a span end its corners are judged too, as FilterSeats judges kept seats
+                    if (RemovedRect2(ti, corner) || RemovedRectCorners(ti, corner))
                     {
                         nFillCut++;
                         continue;
