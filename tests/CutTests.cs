@@ -57,6 +57,18 @@ namespace Antlion.Tests
             // An opening side carried on by 1000 gets two seats back on each of its 5 rows.
             Assert.Equal(Opening(new(), new() { 3 }, new() { 4 }, new() { 5 }).SeatResult.seat_planes.Count + 40,
                 Opening(new(), new() { 3 }, new() { 4 }, new() { 5 }, new() { 1000 }).SeatResult.seat_planes.Count);
+            // On a tier whose seats were drawn in Custom Seat (here Seat's own on the +x side) they
+            // come back instead: on the straight run, the very seats FOLLOW keeps.
+            var c = Bowl.Seated.Value;
+            var drawn = c.seats.seat_planes.Where((p, i) => c.seats.seat_tier[i] == 0 && p.Origin.X > 57000 && Math.Abs(p.Origin.Y) < 20000)
+                .Select(p => SeatLogic.SeatCurve(p.Origin.X + p.XAxis.X * 250, p.Origin.Y + p.XAxis.Y * 250, p.Origin.Z, p.XAxis.X, p.XAxis.Y, p.YAxis.X, p.YAxis.Y, 250, 500)).ToList();
+            var custom = Seat002Logic.RunSeat002(Bowl.Sections.Value, Bowl.Plan.Value.axis, c.stand, new(), new(), new() { drawn }, new(), 500, 500, 28, 4, 1000,
+                new(), false, 180, 0, 900, 1400, c.vd).result;
+            List<(double, double)> Kept(string mode) => Cut001Logic.RunCut001Multi(custom, new(), new() { 0 }, new() { 12 }, new() { true }, false, true, new(), "AND",
+                new() { 2000 }, new(), mode).SeatResult.seat_planes.Select(p => (Math.Round(p.Origin.X), Math.Round(p.Origin.Y))).OrderBy(p => p).ToList();
+            var follow = Kept("FOLLOW");
+            Assert.Equal(368, follow.Count);
+            Assert.Equal(follow, Kept("EXTEND"));
         }
 
         [Fact]

@@ -177,18 +177,22 @@ public static class CutGraceLogic
         return n;
     }
 
-    // Brings back the seats and aisle cells of source whose centre lies in the strip: the ring
-    // ends and the same points carried on by run.
+    // Brings back the seats and aisle cells of source in the strip (the ring ends and the same
+    // points carried on by run): a cell by its centre, a seat by its far end along the run less
+    // the cut's touch tolerance, so a seat across the cut end comes back and one across the
+    // offset line does not.
     static int Restore(SeatResult res, SeatResult source, CutEndInfo e, Vector3d run)
     {
         var band = new List<Point3d>(e.end_points);
         band.AddRange(e.end_points.AsEnumerable().Reverse().Select(p => p + run));
+        var u = run; u.Unitize();
         int n = 0;
         for (int i = 0; i < source.seat_planes.Count; i++)
         {
             var pl = source.seat_planes[i];
             double w = SeatLogic.SeatW(source, i, SeatLogic.SeatWidthDefault), d = SeatLogic.SeatD(source, i, SeatLogic.SeatDepthDefault);
-            var c = pl.Origin + pl.XAxis * (w * 0.5) + pl.YAxis * (d * 0.5);
+            var c = pl.Origin + pl.XAxis * (w * 0.5) + pl.YAxis * (d * 0.5)
+                + u * (0.5 * (Math.Abs(pl.XAxis * u) * w + Math.Abs(pl.YAxis * u) * d) - Cut001Logic.CornerTouchTol);
             if (source.seat_tier[i] != e.tier_index || !Cut001Logic.PointInPolyXy(band, c.X, c.Y)) continue;
             res.seat_planes.Add(pl); res.seat_tier.Add(source.seat_tier[i]); res.seat_row.Add(source.seat_row[i]);
             res.seat_poor.Add(source.seat_poor.ElementAtOrDefault(i)); res.seat_w.Add(w); res.seat_d.Add(d);
