@@ -2034,7 +2034,9 @@ namespace Antlion.Logic
                     if ((long)(ix1 - ix0 + 1) * (iy1 - iy0 + 1) > _all.Count)
                     {
                         foreach (int q in _all) Take(q);
-                        break;
+                        if (best >= 0 || h >= _extent + dRow) break;
+                        h *= 2;
+                        continue;
                     }
                     for (int gx = ix0; gx <= ix1; gx++)
                         for (int gy = iy0; gy <= iy1; gy++)
