@@ -211,8 +211,8 @@ public class Axis002Logic
         {
             int lastSeg = segId[n - 1];
             // After this merge the run spanning the seam holds indices at both ends of the ring.
-            // Its segment therefore gets start_idx 0, end_idx nTotal-1 and an n_pts smaller than
-            // that span. Later code spots such runs by span != n_pts.
+            // Its index list is rotated below, so the segment starts after the gap and wraps
+            // through index 0, with end_idx below start_idx.
             for (int k = 0; k < n; k++) if (segId[k] == lastSeg) segId[k] = segId[0];
         }
 
@@ -226,6 +226,9 @@ public class Axis002Logic
         {
             var idxs = new List<int>();
             for (int i = 0; i < n; i++) if (segId[i] == sid) idxs.Add(i);
+            // a seam-merged run begins after its gap and continues through index 0
+            for (int g = 1; g < idxs.Count; g++)
+                if (idxs[g] != idxs[g - 1] + 1) { idxs = idxs.Skip(g).Concat(idxs.Take(g)).ToList(); break; }
             string type = cls[idxs[0]] == 0 ? "LINE" : "ARC";
             double meanK = idxs.Sum(i => kappa[i]) / idxs.Count;
             double meanR = meanK > 1e-12 ? 1.0 / meanK : double.PositiveInfinity;
