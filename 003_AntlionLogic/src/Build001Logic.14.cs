@@ -29,6 +29,7 @@ namespace Antlion.Logic {
                         foreach (Brep bb in cur) Build001Logic.SigBrep(sigG, bb);
                         foreach (GraceStrip gs in graceStrips) {
                             sigG.Append('|').Append(Q(gs.ax)).Append(',').Append(Q(gs.ay)).Append(',').Append(Q(gs.offset)).Append(',').Append(Q(gs.dist)).Append(',').Append(gs.mode);
+                            sigG.Append(',').Append(Q(gs.dx)).Append(',').Append(Q(gs.dy)).Append(',').Append(Q(gs.sx)).Append(',').Append(Q(gs.sy)).Append(',').Append(gs.kind);
                             long h2 = 17;
                             int m2 = Math.Min(gs.stations.Count, Math.Min(gs.tx.Count, gs.ty.Count));
                             // Station and tangent lists are folded into one rolling hash (seed 17,
