@@ -137,7 +137,7 @@ namespace Antlion.Logic
                 if (!closed) { var a = Math.Max(0.0, p0); var b = Math.Min(total,p1); if (b-a > Tol) norm.Add((a,b)); }
                 else { if (l >= total - Tol) { full = true; return new List<(double,double)> { (0,total) }; } var s0 = (p0 % total + total) % total; norm.Add((s0, s0 + l)); } }
             if (norm.Count==0) return norm;
-            { double rot=0; if (closed) { bool ok=false; foreach (var (r0,r1) in norm) { var e=(r1 % total + Antlion.Logic.SeatLogic.Tol*2)%total; if (!norm.Any(c=>c.p0<=e && c.p1>e)) { rot=e; ok=true; break; } }
+            { double rot=0; if (closed) { bool ok=false; foreach (var (r0,r1) in norm) { var e=(r1 % total + Antlion.Logic.SeatLogic.Tol*2)%total; if (!norm.Any(c=>(c.p0<=e && c.p1>e) || (c.p0<=e+total && c.p1>e+total))) { rot=e; ok=true; break; } }
                 // If every arc end falls inside another interval, the intervals cover the whole
                 // ring with no gap, so the result is full.
                 if (!ok) { full = true; return new List<(double,double)> { (0,total) }; } norm = norm.Select(c => (Mod(c.p0-rot,total), Mod(c.p1-rot,total))).ToList(); }
@@ -162,7 +162,7 @@ namespace Antlion.Logic
             // gap.
             if (!closed) { var outp = new List<(double,double)>(); double q=0; foreach (var (a,e) in merged.OrderBy(iv=>iv.p0)) { if (a-q>Tol) outp.Add((q,a)); q=Math.Max(q,e); } if (total-q>Tol) outp.Add((q,total)); return outp; }
             // closed: the gaps between successive arcs, the last one wrapping round to the first.
-            var b = merged.Select(iv=>(p0: ((iv.p0 % total)+total)%total, len: iv.p1 - iv.p0)).OrderBy(x=>x.p0).ToList();
+            var b = merged.Select(iv=>(p0: ((iv.p0 % total)+total)%total, len: iv.p1 >= iv.p0 ? iv.p1 - iv.p0 : iv.p1 - iv.p0 + total)).OrderBy(x=>x.p0).ToList();
             var outp2 = new List<(double,double)>();
             for (int i=0;i<b.Count;i++) { double ga=b[i].p0 + b[i].len; double gb=(i+1<b.Count)?b[i+1].p0:b[0].p0+total; if (gb-ga>Tol) outp2.Add((ga,gb)); }
             return outp2;
