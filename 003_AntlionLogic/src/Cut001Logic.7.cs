@@ -326,7 +326,7 @@ public partial class Cut001Logic
                         {
                             // An emptied row still keeps its original curve. The null piece entry
                             // is what marks it removed.
-                            nt.seat_curves.Add(crv.DuplicateCurve());    // 원본 곡선(무변경)
+                            nt.seat_curves.Add(crv?.DuplicateCurve());    // 원본 곡선(무변경)
                             newPieces.Add(null);
                             anyRemoved = true;
                             nRowAllRemoved++;
@@ -335,7 +335,7 @@ public partial class Cut001Logic
                         }
                         else
                         {
-                            nt.seat_curves.Add(crv.DuplicateCurve());       // 원본 곡선(ResTree 참조용으로도 보존)
+                            nt.seat_curves.Add(crv?.DuplicateCurve());       // 원본 곡선(ResTree 참조용으로도 보존)
                             // A single untouched piece is stored as an empty list, which means
                             // "use the seat curve". Only changed or multi-piece rows carry
                             // explicit curves.
@@ -353,6 +353,7 @@ public partial class Cut001Logic
                     if (tKept > 0)
                     {
                         nRingClipped += tKept; nTierClipped++;
+                        if (tMin <= tMax && tOMin <= tOMax)
                         newRecords.Add(new CutRecord
                         {
                             tier_index = t.tier_index,
