@@ -419,9 +419,9 @@ namespace Antlion.Logic
                     if (!LineLine2d(pts[a0], pts[a1], pts[b0], pts[b1], out X) || X.DistanceTo((pts[a1] + pts[b0]) * 0.5) > 5 * bl + ClipTol)
                         X = (pts[a1] + pts[b0]) * 0.5;
                     pts[a1] = new Point3d(X.X, X.Y, pts[a1].Z);
-                    // Removing kinds[bi] keeps kinds aligned: the merged vertex a1 keeps its
+                    // Copying kinds[b0] into a1 and removing b0 keeps kinds aligned: the merged vertex a1 keeps its
                     // incoming kind, and its outgoing edge takes the kind of the old b0→b1 edge.
-                    pts.RemoveAt(b0); kinds.RemoveAt(bi);
+                    kinds[a1] = kinds[b0]; pts.RemoveAt(b0); kinds.RemoveAt(b0);
                     nVomClipApprox++; vomClipApproxMax = Math.Max(vomClipApproxMax, bl);
                 }
                 if (pts.Count == 4) outList.Add((pts, kinds));
