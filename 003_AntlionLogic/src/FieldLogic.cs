@@ -420,7 +420,7 @@ namespace Antlion.Logic
                 }
                 else
                 {
-                    var v = fieldPlane.YAxis; v.Unitize();
+                    var v = basePlane.ZAxis; v.Unitize();
                     focalPoint = new Point3d(base0.X + v.X * focalHeight,
                                              base0.Y + v.Y * focalHeight,
                                              base0.Z + v.Z * focalHeight);
