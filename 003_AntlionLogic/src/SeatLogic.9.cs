@@ -431,11 +431,16 @@ public partial class SeatLogic
         {
             int j = (first + i) % c.nSeg;
             double k = va[j + 1];
-            // Lifts each vertex's cumulative arc above a, so a slice that crosses the ring's seam
-            // still collects the vertices after the wrap.
+            // Moves each vertex's cumulative arc to its first wrap above a, so a slice that crosses
+            // the ring's seam still collects the vertices after the wrap.
             while (k < a)
             {
                 k += tot;
+            }
+
+            while (c.isClosed && k - tot > a)
+            {
+                k -= tot;
             }
 
             if (k >= b)
