@@ -303,7 +303,7 @@ namespace Antlion.Logic
                     for (int ti = 0; ti < gseq.Count; ti++)
                         if (next[ti] < gseq[ti].Count && (pick < 0 || ang[gseq[ti][next[ti]]] < ang[gseq[pick][next[pick]]])) pick = ti;
                     if (pick < 0) break;
-                    merged.Add(gseq[pick][next[pick]]); next[pick]++;
+                    if (!merged.Contains(gseq[pick][next[pick]])) merged.Add(gseq[pick][next[pick]]); next[pick]++;
                 }
                 return merged;
             }
