@@ -169,12 +169,24 @@ namespace Antlion.Logic
                                     {
                             if (!tiersByZone[z].Contains(tierIdx)) continue;
                             bool inside = false; double d = double.MaxValue;
+                            var zHoles = zoneRegions[z] != null && regionHoles.TryGetValue(zoneRegions[z], out var hl) ? hl : null;
                             foreach (var crv in zones[z].boundary)
                             {
                                 if (crv == null || !crv.IsClosed) continue;
+                                if (zHoles != null && zHoles.Contains(crv)) continue;
                                 if (InsideXY(crv, pt, Units.L(1.0))) { inside = true; d = 0; break; }
                                 if (crv.ClosestPoint(pt, out double t)) d = Math.Min(d, crv.PointAt(t).DistanceTo(pt));
                             }
+                            // A point inside one of the region's holes lies outside the zone; its
+                            // distance is then measured to that hole's outline.
+                            if (inside && zHoles != null)
+                                foreach (var h in zHoles)
+                                    if (h != null && h.IsClosed && InsideXY(h, pt, Units.L(1.0)))
+                                    {
+                                        inside = false;
+                                        d = h.ClosestPoint(pt, out double th) ? h.PointAt(th).DistanceTo(pt) : double.MaxValue;
+                                        break;
+                                    }
                             // With no closed outline to measure, the distance to the zone's
                             // nearest seat is used instead, so the zone still competes.
                             if (d == double.MaxValue) { NearestSeatU(zoneRuns[z], brd, pt, out d, out _); }   // outline missing or unreadable
