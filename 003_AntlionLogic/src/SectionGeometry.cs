@@ -134,7 +134,7 @@ public static class SheetGeo
                     + refPt.DistanceTo(fieldInfo.base_plane.Origin)
                     + Units.L(1000);
                 var zMid = bb.Center.Z;
-                var rayStart = new Point3d(refPt.X, refPt.Y, zMid);
+                var rayStart = new Point3d(f.X, f.Y, zMid);
                 var ray = new LineCurve(rayStart,
                     new Point3d(rayStart.X + axis.X * reach, rayStart.Y + axis.Y * reach, zMid));
                 var tolRay = Units.TolFor(0.001);
