@@ -226,7 +226,8 @@ public partial class StandCleanLogic
             // Flips the normal into canonical direction so that coplanar faces facing opposite
             // ways land in the same group. The offset d below is computed after the flip, so it
             // flips sign consistently.
-            if (NegTuple(n.X, n.Y, n.Z)) n = new Vector3d(-n.X, -n.Y, -n.Z);
+            if (NegTuple(Math.Round(n.X, Dec), Math.Round(n.Y, Dec), Math.Round(n.Z, Dec)))
+                n = new Vector3d(-n.X, -n.Y, -n.Z);
             var o = pl.Origin;
             double d = n.X * o.X + n.Y * o.Y + n.Z * o.Z;
             // The normal is rounded to 4 decimals, and the offset is measured in tolerance steps.
