@@ -266,6 +266,17 @@ public class Startline002Logic
             curve = r.Curve;
             centers = r.Centers;
             radii = r.Radii;
+            if (rx < ry)
+            {
+                var rot = Transform.Rotation(Math.PI / 2.0, plane.ZAxis, StartlineGeom.Pt(plane, lx, ly));
+                curve.Transform(rot);
+                for (var ci = 0; ci < centers.Count; ci++)
+                {
+                    var cp = centers[ci];
+                    cp.Transform(rot);
+                    centers[ci] = cp;
+                }
+            }
         }
 
         // Intrusion is checked against the field outline, falling back to the source outline.
