@@ -13,7 +13,7 @@ namespace Antlion.Logic
     {
         /// <summary>Resolve the picked seat, build the eyepoint and sight line; returns the eye, the focal
         /// point, the end of the swivelled gaze and the sight line, with warnings and a status text.</summary>
-        public static (Point3d eye, Point3d eye_snap, Point3d focal, Line sight, System.Collections.Generic.List<Antlion.Contract.Warning> warnings, string status) RunViewSeat(
+        public static (Point3d eye, Point3d focal, Point3d gaze_end, Line sight, System.Collections.Generic.List<Antlion.Contract.Warning> warnings, string status) RunViewSeat(
             Antlion.Contract.SeatMapData smd, int tier, int row, int seat, double yawDeg, double pitchDeg, string address)
         {
             var w = new System.Collections.Generic.List<Antlion.Contract.Warning>();
