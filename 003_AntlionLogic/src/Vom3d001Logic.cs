@@ -697,7 +697,7 @@ namespace Antlion.Logic
                 string key = LabelPrep(cls, focal, farLen, opW, opWDrawn, out bool farTrimmed, out bool cutOpening, out bool noWall);
                 // Drop and landing depth enter the key so rectangles with different descents never
                 // replay each other's solids.
-                if (hasDrop) key += $"|d{delta:F1}|l{landTop:F1}";
+                if (hasDrop) key += $"|d{delta:F1}|l{landTop:F1}|{MetaRS("descent_kind", "STAIR").ToUpperInvariant()}|s{MetaR("ramp_slope", 12):F4}|ml{(MetaR("mid_land_count", 0) > 0.5 ? 1 : 0)},{MetaR("mid_land_depth", 0):F1}";
                 long t0 = Stopwatch.GetTimestamp();
                 // Replay reuses a congruent rectangle's solids with the same key; in that case
                 // nothing below is built.
@@ -706,6 +706,7 @@ namespace Antlion.Logic
                 if (replayed)
                 {
                     nReplayRect++;
+                    if (hasDrop && rMeta != null) zLowOfRect[i] = zLow;
                     dbg.Add($"VOM[{i}] t{ti}: 프로토타입 오리엔트 복제 breps={nb}");
                     return;
                 }
@@ -902,7 +903,7 @@ namespace Antlion.Logic
 
                 // Everything that shapes the geometry goes into the key. Two rectangles with equal
                 // keys and congruent quads produce identical solids.
-                string key = side + (FrameFlipped(cls) ? "|L" : "|R");
+                string key = side + (FrameFlipped(cls) ? "|L" : "|R") + $"|t{st},{end}";
                 if (edgeKinds.Count == 4)
                     key += $"|k{edgeKinds[cls.nearE]}{sideKindA}{edgeKinds[cls.farE]}{sideKindB}|r{st},{end}|w{Spans(";")}|z{sideTopA:F0},{(sideWallA ? "w" : $"{sideFarTopA:F0}")},{sideTopB:F0},{(sideWallB ? "w" : $"{sideFarTopB:F0}")}|j{JoinTag(sideJoinA, sideNearA, cls.sideA0)},{JoinTag(sideJoinB, sideNearB, cls.sideB0)}|m{miterA:F1},{miterB:F1}";
                 return key;
