@@ -32,6 +32,10 @@ namespace Antlion.Tests
             Assert.Equal(new Point3d(0, -34000, 0), basePoint);
             Assert.Equal((105000.0, 68000.0), (info.dimensions["length"], info.dimensions["width"]));
             Assert.Empty(warnings);
+            // A vertical focal offset lifts the focal point, as it lifts the focal curve.
+            var lifted = new FieldLogic().RunField001("SOCCER", null, Plane.WorldXY, 1200, false, "HALF_S", null, "VERTICAL");
+            Assert.Equal(new Point3d(0, -34000, 1200), lifted.Item3);
+            Assert.Equal(0, Gap(lifted.Item2, lifted.Item3.Value), 6);
         }
 
         [Fact]
@@ -134,6 +138,10 @@ namespace Antlion.Tests
             var ellipse = new Startline002Logic().RunStartline002(Soccer(), null, 25000, 25000, "TRUE_ELLIPSE", false, 100);
             Assert.Equal(0, Gap(ellipse.Preview, new Point3d(a, 0, 0)) + Gap(ellipse.Preview, new Point3d(0, -b, 0)), 6);
             Assert.Empty(ellipse.ArcCenters);
+            // Add Long and Add Short that make the short half the larger lay the oval taller than wide.
+            var tall = new Startline002Logic().RunStartline002(Soccer(), null, -20000, 10000, "ARC_4CENTER", false, 100);
+            Assert.Equal(0, Gap(tall.Preview, new Point3d(32500, 0, 0)) + Gap(tall.Preview, new Point3d(0, -44000, 0)), 6);
+            Assert.Contains(tall.Warnings, w => w.code == "SL205");
         }
 
         [Fact]
