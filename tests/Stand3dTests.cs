@@ -30,6 +30,18 @@ namespace Antlion.Tests
             Assert.Same(breps, result.stand_breps);
             Assert.Contains(warnings, w => w.code == "ST090" && w.message.StartsWith("solid=2/2 naked_max=0"));
             Assert.DoesNotContain(warnings, w => w.code == "ST033");
+            // Coplanar neighbours facing one way are merged: no two faces that share an edge lie
+            // on one plane, whatever float noise their normals carry.
+            foreach (var b in breps)
+            {
+                var faces = b.Faces.Select(f => { f.TryGetPlane(out var pl); f.OuterLoop.To3dCurve().TryGetPolyline(out var loop); return (pl, loop); }).ToList();
+                string Key(Point3d p, Point3d q) => string.Join("|", new[] { $"{p.X:F0},{p.Y:F0},{p.Z:F0}", $"{q.X:F0},{q.Y:F0},{q.Z:F0}" }.OrderBy(k => k, StringComparer.Ordinal));
+                foreach (var shared in faces.SelectMany((f, i) => Enumerable.Range(1, f.loop.Count - 1).Select(k => (key: Key(f.loop[k - 1], f.loop[k]), i))).GroupBy(e => e.key).Where(g => g.Count() == 2))
+                {
+                    var (f0, f1) = (faces[shared.First().i].pl, faces[shared.Last().i].pl);
+                    Assert.False(f0.Normal * f1.Normal > 1 - 1e-6 && Math.Abs(f1.DistanceTo(f0.Origin)) < 1, shared.Key);
+                }
+            }
         }
 
         [Fact]
