@@ -130,8 +130,8 @@ namespace Antlion.Shell
 
             // Unset defaults let an unresolved seat be detected later with IsValid.
             Point3d vsEye = Point3d.Unset;
-            Point3d vsTarget = Point3d.Unset;
-            Point3d vsSeat = Point3d.Unset;
+            Point3d vsFocal = Point3d.Unset;
+            Point3d vsGazeEnd = Point3d.Unset;
             Line vsSight = Line.Unset;
             System.Collections.Generic.List<Warning> vsWarnings = new System.Collections.Generic.List<Warning>();
             string vsReport = "";
@@ -142,17 +142,17 @@ namespace Antlion.Shell
             var sw = System.Diagnostics.Stopwatch.StartNew();
             try
             {
-                (vsEye, vsTarget, vsSeat, vsSight, vsWarnings, vsReport) =
+                (vsEye, vsFocal, vsGazeEnd, vsSight, vsWarnings, vsReport) =
                     ViewSeatLogic.RunViewSeat(vsSmd, viewTier, viewZone, viewSeatNumber, viewYaw, viewPitch, vsAddress);
                 didCompute = true;
 
                 // Either a one-shot Apply or Live moves the camera. Both points must be valid, so
                 // an unresolved seat never moves the view.
-                if ((viewApply || viewLive) && vsEye.IsValid && vsSeat.IsValid)
+                if ((viewApply || viewLive) && vsEye.IsValid && vsGazeEnd.IsValid)
                 {
                     // "no viewport" covers the case where there is no active document or view. The
                     // points are still output.
-                    vsApplied = ApplyCamera(vsEye, vsSeat, viewLens) ? "yes" : "no viewport";
+                    vsApplied = ApplyCamera(vsEye, vsGazeEnd, viewLens) ? "yes" : "no viewport";
                 }
             }
             catch (Exception ex)
@@ -169,7 +169,7 @@ namespace Antlion.Shell
                 // Only valid values are written. An invalid point or line leaves its output empty
                 // rather than carrying an Unset value.
                 if (vsEye.IsValid) SetOut("Eye Point", vsEye);
-                if (vsTarget.IsValid) SetOut("Focal Point", vsTarget);
+                if (vsFocal.IsValid) SetOut("Focal Point", vsFocal);
                 if (vsSight.IsValid) SetOut("Sight Line", vsSight);
 
                 warningsSummary = Antlion.Shell.Diag.SurfaceInfo(this, vsWarnings);
