@@ -43,7 +43,7 @@ namespace Antlion.Logic
 
         /// <summary>Runs with per-stage timing (Ticks → ms), stored in <see cref="LastPerf"/>.</summary>
         public (List<StandSection> Tiers,
-                List<Point3d> NosingPoints, List<Point3d> TreadFrontPoints,
+                List<Point3d> NosingPoints, List<Point3d> EyePoints,
                 List<RhinoCurve> ProfileCurves, List<RhinoCurve> ClosedProfiles,
                 List<string> Info, List<Warning> Warnings) RunSection002(
             List<RhinoCurve> treadLines,
@@ -60,7 +60,7 @@ namespace Antlion.Logic
             long tickTotal = Stopwatch.GetTimestamp();
             var core = RunSection002Core(treadLines, focalPoint, eyeH, eyeV,
                 fieldInfo, outlinePolyline, firstTreadHeight, positionsFinal);
-            var tiers = core.Tiers; var nosing = core.NosingPts; var tf = core.TreadFrontPts;
+            var tiers = core.Tiers; var nosing = core.NosingPts; var eyes = core.EyePts;
             var info = core.Info; var warnings = core.Warnings;
 
             // Stamp slab thickness on every section + derive closed profiles.
@@ -121,7 +121,7 @@ namespace Antlion.Logic
             // "other" is the total minus the named stages, floored at 0 so that timer overlap
             // cannot show a negative value.
             LastPerf = $"perf_ms: rot={rot:F0} split={split:F0} align={align:F0} tiers={tiersMs:F0} valid={valid:F0} prof={sk:F0} other={Math.Max(0, total - rot - split - align - tiersMs - valid - sk):F0} total={total:F0} [tiers={tiers.Count} rows={tiers.Sum(s => s.rows?.Count ?? 0)} amp={_nAmp}/{Ms(_tkAmp):F1} cp={_nCp}/{Ms(_tkCp):F1}]";
-            return (tiers, nosing, tf, profileCurves, closedProfiles, info, warnings);
+            return (tiers, nosing, eyes, profileCurves, closedProfiles, info, warnings);
         }
 
         private static Point3d Midpoint(RhinoCurve crv)
@@ -565,7 +565,7 @@ namespace Antlion.Logic
             return best.Value.pt;
         }
 
-        private (StandSection Tier, List<Point3d> NosingPoints, List<Point3d> TreadFrontPoints) ProcessTier(
+        private (StandSection Tier, List<Point3d> NosingPoints, List<Point3d> EyePoints) ProcessTier(
             List<RhinoCurve> tierLines, Point3d focalPoint, string tierId,
             double eyeH, double eyeV, List<string> info, List<Warning> warnings,
             Vector3d? tAlign, RhinoCurve outlinePolyline, Vector3d? majorAxis,
@@ -844,7 +844,7 @@ namespace Antlion.Logic
             return total;
         }
 
-        private (List<StandSection> Tiers, List<Point3d> NosingPts, List<Point3d> TreadFrontPts,
+        private (List<StandSection> Tiers, List<Point3d> NosingPts, List<Point3d> EyePts,
                  List<string> Info, List<Warning> Warnings) RunSection002Core(
             List<RhinoCurve> treadLines,
             Point3d? focalPointIn,
@@ -1030,12 +1030,12 @@ namespace Antlion.Logic
 
             var sections = new List<StandSection>();
             var allNosing = new List<Point3d>();
-            var allFront = new List<Point3d>();
+            var allEyes = new List<Point3d>();
             for (int tierI = 0; tierI < tierGroups.Count; tierI++)
             {
                 string tierId = $"tier_{tierI}";
                 t0 = Stopwatch.GetTimestamp();
-                var (tier, nosingPts, frontPts) = ProcessTier(tierGroups[tierI], fp, tierId, eyeH, eyeV, info, warnings, sharedTAlign, outlinePolyline, majorAxis,
+                var (tier, nosingPts, eyePts) = ProcessTier(tierGroups[tierI], fp, tierId, eyeH, eyeV, info, warnings, sharedTAlign, outlinePolyline, majorAxis,
                     positionsFinal);
                 _tkTiers += Stopwatch.GetTimestamp() - t0;
                 if (tier == null)
@@ -1048,8 +1048,8 @@ namespace Antlion.Logic
                     warnings.AddRange(tierWarnings);
                     var errors = tierWarnings.Where(w => w.level == "ERROR").ToList();
                     // Tiers with any validation ERROR are dropped. Their points are also kept out
-                    // of the combined nosing and front lists.
-                    if (errors.Count == 0) { sections.Add(tier); allNosing.AddRange(nosingPts); allFront.AddRange(frontPts); }
+                    // of the combined nosing and eye lists.
+                    if (errors.Count == 0) { sections.Add(tier); allNosing.AddRange(nosingPts); allEyes.AddRange(eyePts); }
                     else info.Add("[ERROR] " + tierId + " suppressed — validation errors: " + string.Join(", ", errors.Select(w => w.code)));
                 }
             }
@@ -1094,7 +1094,7 @@ namespace Antlion.Logic
             info.Add($"Warnings: {totalWarnings}  Errors: {totalErrors}");
             info.Add(totalErrors == 0 && sections.Count > 0 ? "Status: OK" : "Status: ERROR");
 
-            return (sections, allNosing, allFront, info, warnings);
+            return (sections, allNosing, allEyes, info, warnings);
         }
     }
 }
