@@ -251,16 +251,16 @@ public partial class SeatLogic
     // Each pick is the segment's midpoint as a degenerate point-pair.
     internal static (List<(int i1, (double ax, double ay, double bx, double by) wp)> picks,
                      int dSum, int bestStride, bool fenceOk) StrideSplitPicks(
-        List<(double dbl, double len, double cx, double cy, int i1, double c1, double maxD)> segsDec, double totDec,
-        List<(double dbl, double len, double cx, double cy, int i, double maxD, double len1)> segs1,
+        List<(double dbl, double len, double dx, double dy, int i1, double sx, double sy)> segsDec, double totDec,
+        List<(double dbl, double len, double dx, double dy, int i, double sx, double sy)> segs1,
         double seatW, double aisleW, int maxBoth,
         Func<double, double, int> seatsBetween, Func<int, bool> exclude)
     {
-        var bySeg = new Dictionary<int, (double len, double cx, double cy, double maxD, double len1)>();
+        var bySeg = new Dictionary<int, (double len, double dx, double dy, double sx, double sy)>();
         // Only the first entry per segment index is kept, so later duplicates in segs1 are
         // ignored.
         foreach (var s in segs1)
-            if (!bySeg.ContainsKey(s.i)) bySeg[s.i] = (s.len, s.cx, s.cy, s.maxD, s.len1);
+            if (!bySeg.ContainsKey(s.i)) bySeg[s.i] = (s.len, s.dx, s.dy, s.sx, s.sy);
         // candidate aisle segments with their centre position along the ring
         var cand = new List<(int i1, double along)>();
         foreach (var s in segsDec)
@@ -299,10 +299,10 @@ public partial class SeatLogic
         }
         for (int k = off; k < D; k += stride)
         {
-            var (len, cx, cy, maxD, len1) = bySeg[cand[k].i1];
-            // The centre and length fields are combined as maxD + cx*len/2 and len1 + cy*len/2;
+            var (len, dx, dy, sx, sy) = bySeg[cand[k].i1];
+            // The pick is the segment's start moved half its length along its direction;
             // the pair is degenerate (a == b) like the points from BuildAxisPts.
-            double ax = maxD + cx * len * 0.5, ay = len1 + cy * len * 0.5;
+            double ax = sx + dx * len * 0.5, ay = sy + dy * len * 0.5;
             picks.Add((cand[k].i1, (ax, ay, ax, ay)));
         }
         return (picks, D, stride, fenceOk);
@@ -321,7 +321,7 @@ public partial class SeatLogic
     // Splits the ordered segments into straight pieces at corners, checking every ring step
     // between consecutive segments; each piece is (start, end) in arc position.
     internal static List<(double start, double end)> StraightPieces(
-        List<(double dbl, double len, double cx, double cy, int i, double c1, double maxD)> segs,
+        List<(double dbl, double len, double dx, double dy, int i, double sx, double sy)> segs,
         List<Point3d> ring1, Dictionary<int, string> tmap, int nSeg)
     {
         var bounds = new List<(double start, double end)>();
