@@ -17,7 +17,7 @@ public partial class SeatLogic
     /// Returns the total relocated-seat count.</summary>
     static int AlignJogRuns(SeatTierCtx c, int seat0, double seatW,
         Dictionary<int, List<(double Item1, double Item2, double Item3, int Item4)>> clear,
-        List<(int ti, int row, double along)> removed,
+        List<(int row, int hole, double along)> removed,
         Func<int, (List<Point3d>, double[], double)?> ringOf,
         Func<(List<Point3d>, double[], double), double, double, double> arc)
     {
@@ -25,11 +25,11 @@ public partial class SeatLogic
         var half = seatW * 0.5;
         var collinearMin = Math.Cos(1.0 * Math.PI / 180.0);
         int moved = 0;
-        var groups = removed.GroupBy(x => (x.ti, x.row)).ToList();
+        var groups = removed.GroupBy(x => (x.row, x.hole)).ToList();
         foreach (var g in groups)
         {
-            var (row, slot) = g.Key;
-            var cl = clear[row][slot];
+            var (row, hole) = g.Key;
+            var cl = clear[row][hole];
             var ring = ringOf(row - 1);
             if (ring is null) continue;
             double dcol = cl.Item4 < 0
@@ -60,7 +60,7 @@ public partial class SeatLogic
                 // and less than one seat width, within the touch tolerance.
                 if (fb < -TouchTol || fb >= seatW - TouchTol) continue;
                 // The first qualifying seat always replaces the edge limit; after that, only a
-                // seat lying further out on the dropped side (lower arc for side -1, higher for
+                // seat lying further out on the dropped side (higher arc for side -1, lower for
                 // +1) wins.
                 if (limitFrom == "edge" ? false : cl.Item4 < 0 ? fa <= limitA : fa >= limitA) continue;
                 limitA = fa;
