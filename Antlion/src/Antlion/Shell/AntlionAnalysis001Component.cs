@@ -27,7 +27,7 @@ namespace Antlion.Shell
             : base(
                 "Section analysis",
                 "Section analysis",
-                Desc.Wrap("Checks the sightline over the row in front, row by row, and reports the C-value. Draws the sightlines and dimensions so you can see where the view fails.", 78),
+                Desc.Wrap("Checks the sightline over the row in front, row by row, and reports the C-value. Draws the sightlines and dimensions so you can see where the view fails."),
                 "Antlion",
                 "Bowl Analysis")
         {
@@ -127,11 +127,11 @@ namespace Antlion.Shell
             int referencedContractAssemblyCount = AppDomain.CurrentDomain.GetAssemblies().Count(a => string.Equals(a.GetName().Name, contractAsm, StringComparison.Ordinal));
 
             var sectionsIn = new List<Antlion.Contract.StandSection>();
-            var _diagIn = new List<IGH_Goo>();
-            int _pt_SSD2 = ResolveParamIndex("Stand Sections");
-            if (_pt_SSD2 >= 0 && DA.GetDataList(_pt_SSD2, _diagIn))
+            var sectionGoos = new List<IGH_Goo>();
+            int sectionsIdx = ResolveParamIndex("Stand Sections");
+            if (sectionsIdx >= 0 && DA.GetDataList(sectionsIdx, sectionGoos))
             {
-                foreach (var g in _diagIn)
+                foreach (var g in sectionGoos)
                 {
                     // Inputs that are not StandSection values are kept as null rather than
                     // dropped, so the list positions still line up with the input items;
@@ -142,39 +142,39 @@ namespace Antlion.Shell
             int notSectionCount = sectionsIn.Count(s => s == null);
             double? minCValue = null;
             {
-            int _pt_MinC2 = ResolveParamIndex("Minimum C-Value");
+            int minCIdx = ResolveParamIndex("Minimum C-Value");
             // minCValue stays null unless a value is actually supplied, directly or through the
             // panel under its legacy key. Null is what lets each section be judged by its own
             // designed minimum.
-            if (_pt_MinC2 >= 0 && global::Antlion.Shell.Panel.PanelIntake.TryGiven(this, DA, _pt_MinC2, global::Antlion.Shell.Panel.PanelIntake.LegacyMinC, out double mc)) minCValue = mc;
+            if (minCIdx >= 0 && global::Antlion.Shell.Panel.PanelIntake.TryGiven(this, DA, minCIdx, global::Antlion.Shell.Panel.PanelIntake.LegacyMinC, out double mc)) minCValue = mc;
             }
             string cValueMode = "STANDARD";
-            int _pt_Mode = ResolveParamIndex("C-Value Mode");
-            if (_pt_Mode >= 0)
-                DA.GetData(_pt_Mode, ref cValueMode);
+            int modeIdx = ResolveParamIndex("C-Value Mode");
+            if (modeIdx >= 0)
+                DA.GetData(modeIdx, ref cValueMode);
             // The mode is canonicalised before use, so spellings the list did not produce still
             // reach the logic in one form.
             cValueMode = PortValueLists.Canon(cValueMode);
             bool showDimensions = true;
-            int _pt_ShowDim = ResolveParamIndex("Show Dimensions");
-            if (_pt_ShowDim >= 0)
-                DA.GetData(_pt_ShowDim, ref showDimensions);
+            int showDimIdx = ResolveParamIndex("Show Dimensions");
+            if (showDimIdx >= 0)
+                DA.GetData(showDimIdx, ref showDimensions);
 
             double textOffset = Units.Norm(100, 4);
-            int _pt_TextOff = ResolveParamIndex("Text Offset");
-            if (_pt_TextOff >= 0)
-                DA.GetData(_pt_TextOff, ref textOffset);
+            int textOffsetIdx = ResolveParamIndex("Text Offset");
+            if (textOffsetIdx >= 0)
+                DA.GetData(textOffsetIdx, ref textOffset);
             double textHeight = Units.Norm(50, 2);
-            int _pt_TextH = ResolveParamIndex("Text Height");
-            if (_pt_TextH >= 0)
-                DA.GetData(_pt_TextH, ref textHeight);
+            int textHeightIdx = ResolveParamIndex("Text Height");
+            if (textHeightIdx >= 0)
+                DA.GetData(textHeightIdx, ref textHeight);
 
             DimensionStyle dimensionStyle = null;
             IGH_Goo dimStyleGoo = null;
-            int _pt_DimStyle = ResolveParamIndex("Dimension Style");
+            int dimStyleIdx = ResolveParamIndex("Dimension Style");
             // A wired value that is not a DimensionStyle gives null here, which falls back to the
             // default style the same way an unwired input does.
-            if (_pt_DimStyle >= 0 && DA.GetData(_pt_DimStyle, ref dimStyleGoo) && dimStyleGoo != null)
+            if (dimStyleIdx >= 0 && DA.GetData(dimStyleIdx, ref dimStyleGoo) && dimStyleGoo != null)
                 dimensionStyle = dimStyleGoo.ScriptVariable() as DimensionStyle;
 
             var reports = new List<Antlion.Contract.AnalysisReport>();
@@ -187,37 +187,37 @@ namespace Antlion.Shell
             var warnings = new List<Antlion.Contract.Warning>();
             // Section analysis: SSD -> C-value verdict + dims + report.
             {
-            bool okAn3 = false;
-            string exAn3 = "none";
-            string methodAn3 = "";
-            var swAn3 = System.Diagnostics.Stopwatch.StartNew();
+            bool computed = false;
+            string exceptionSummary = "none";
+            string method = "";
+            var computeWatch = System.Diagnostics.Stopwatch.StartNew();
             try
             {
                 // The result is a tuple with more than seven items. The barrier dimensions and the
                 // method text come from Rest, so the order of the items here must match the order
                 // the logic returns them in.
-                var _rAn3 = Antlion.Logic.Analysis001Logic.RunAnalysis001(sectionsIn, minCValue, cValueMode, showDimensions, textOffset, textHeight, dimensionStyle);
-                reports = _rAn3.Item1;
-                okDimensions = _rAn3.Item2;
-                poorDimensions = _rAn3.Item3;
-                riserDimensions = _rAn3.Item4;
-                okCurves = _rAn3.Item5;
-                poorCurves = _rAn3.Item6;
-                warnings = _rAn3.Item7;
-                barrierDimensions = _rAn3.Rest.Item4;
-                methodAn3 = _rAn3.Rest.Item5;
-                okAn3 = true;
+                var result = Antlion.Logic.Analysis001Logic.RunAnalysis001(sectionsIn, minCValue, cValueMode, showDimensions, textOffset, textHeight, dimensionStyle);
+                reports = result.Item1;
+                okDimensions = result.Item2;
+                poorDimensions = result.Item3;
+                riserDimensions = result.Item4;
+                okCurves = result.Item5;
+                poorCurves = result.Item6;
+                warnings = result.Item7;
+                barrierDimensions = result.Rest.Item4;
+                method = result.Rest.Item5;
+                computed = true;
             }
-            catch (Exception an3)
+            catch (Exception ex)
             {
-                exAn3 = an3.GetType().Name + ": " + an3.Message;
-                this.AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, Antlion.Shell.Diag.Wrap("Compute exception: " + exAn3));
+                exceptionSummary = ex.GetType().Name + ": " + ex.Message;
+                this.AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, Antlion.Shell.Diag.Wrap("Compute exception: " + exceptionSummary));
             }
-            swAn3.Stop();
-            double computeMsAn3 = swAn3.Elapsed.TotalMilliseconds;
-            string spineInfoAn3;
-            string warnInfoAn3;
-            if (okAn3)
+            computeWatch.Stop();
+            double computeMs = computeWatch.Elapsed.TotalMilliseconds;
+            string reportsInfo;
+            string warningsInfo;
+            if (computed)
             {
                 SetDataListPort("Analysis Reports", Wrap(reports));
                 SetDataListPort("OK Dimensions", okDimensions);
@@ -229,17 +229,17 @@ namespace Antlion.Shell
                 // The summary gets the raw minCValue, null included, so it can report per-section
                 // minimums when none was given.
                 SetDataListPort("Report", Antlion.Logic.Analysis001Logic.BuildReport(reports, minCValue));
-                spineInfoAn3 = reports.Count.ToString() + " | " + Antlion.Logic.Analysis001Logic.CountsLine(reports, okDimensions.Count, poorDimensions.Count, riserDimensions.Count, barrierDimensions.Count, okCurves.Count + poorCurves.Count);
-                warnInfoAn3 = Antlion.Shell.Diag.SurfaceInfo(this, warnings);
+                reportsInfo = reports.Count.ToString() + " | " + Antlion.Logic.Analysis001Logic.CountsLine(reports, okDimensions.Count, poorDimensions.Count, riserDimensions.Count, barrierDimensions.Count, okCurves.Count + poorCurves.Count);
+                warningsInfo = Antlion.Shell.Diag.SurfaceInfo(this, warnings);
             }
             else
             {
-                spineInfoAn3 = "0";
-                warnInfoAn3 = "SKIP(exception)";
+                reportsInfo = "0";
+                warningsInfo = "SKIP(exception)";
             }
             // Debug is always written, even after an exception, so a failed solve can still be
             // diagnosed from its timing and exception text.
-            SetPort("Debug", BuildInfra(referencedContractAssemblyCount) + " | reports=" + spineInfoAn3 + " [inputs=" + _diagIn.Count.ToString() + " not_section=" + notSectionCount.ToString() + "]" + (methodAn3.Length > 0 ? " | " + methodAn3 : "") + " | warnings=" + warnInfoAn3 + " | compute_ms=" + computeMsAn3.ToString("F1") + " | exception=" + exAn3);
+            SetPort("Debug", BuildInfra(referencedContractAssemblyCount) + " | reports=" + reportsInfo + " [inputs=" + sectionGoos.Count.ToString() + " not_section=" + notSectionCount.ToString() + "]" + (method.Length > 0 ? " | " + method : "") + " | warnings=" + warningsInfo + " | compute_ms=" + computeMs.ToString("F1") + " | exception=" + exceptionSummary);
             }
         }
 
@@ -259,12 +259,12 @@ namespace Antlion.Shell
         {
             // The first 8 hex digits of the logic module's version id identify which build of the
             // logic was loaded, for example when comparing Debug output copied from two sessions.
-            string logicAsm = typeof(Antlion.Logic.Analysis001Logic).Assembly.ManifestModule.ModuleVersionId.ToString("N").Substring(0, 8);
+            string logicMvid = typeof(Antlion.Logic.Analysis001Logic).Assembly.ManifestModule.ModuleVersionId.ToString("N").Substring(0, 8);
             return "[" + Antlion.Shell.Diag.CompId(this) + " (ANTLION-ANALYSIS-001)]" +
                    " mode=static" +
                    " | contract=" + contractCount.ToString() +
                    " | logic=Analysis001Logic" +
-                   " | asm_mvid=" + logicAsm +
+                   " | asm_mvid=" + logicMvid +
                    " | vl_populate=" + _lastVlPopulate;
         }
 

@@ -41,8 +41,7 @@ namespace Antlion.Shell
                     "Paints every seat with its own C-value, measured in 3D from that seat's eye "
                     + "to its own focus. Wire the Stand 3D Plus BRD output. A railing or "
                     + "vomitory wall in front of a seat counts as the obstruction too; add Rail "
-                    + "3D RLD for the railings' exact built tops.",
-                    78),
+                    + "3D RLD for the railings' exact built tops."),
                 "Antlion",
                 "Bowl Analysis"
         )
@@ -91,8 +90,7 @@ namespace Antlion.Shell
                     + "right on a closed bowl. PERPENDICULAR takes the point straight ahead of "
                     + "the seat, at the focal line's real height - use it on open stands and on a "
                     + "focal line that rises and falls, like a ballpark's infield to outfield "
-                    + "(default THROUGH_CORNER)",
-                    78),
+                    + "(default THROUGH_CORNER)"),
                 GH_ParamAccess.item,
                 "THROUGH_CORNER");
             pManager.AddNumberParameter(
@@ -267,7 +265,7 @@ namespace Antlion.Shell
             // This stays null when neither a wire nor the panel supplies a value. That null is
             // what tells the logic to use each section's own minimum.
             double? givenMinC = PanelIntake.TryGiven(this, DA, 5, PanelIntake.LegacyMinC, out double givenMinCValue)
-                ? (double?)givenMinCValue
+                ? givenMinCValue
                 : null;
             DA.GetData(6, ref optimalCValue);
 
@@ -334,7 +332,7 @@ namespace Antlion.Shell
 
             // The stopwatch also covers a compute that throws, so compute_ms is reported on both
             // paths.
-            var __perf = System.Diagnostics.Stopwatch.StartNew();
+            var computeWatch = System.Diagnostics.Stopwatch.StartNew();
             try
             {
                 (hatches, outlines, mapData, cValues, statuses, eyes, focals,
@@ -346,15 +344,15 @@ namespace Antlion.Shell
                 tWrapStart = System.Diagnostics.Stopwatch.GetTimestamp();
                 computed = true;
             }
-            catch (Exception __ex)
+            catch (Exception ex)
             {
                 // The exception is caught here so the component still reaches the Debug output and
                 // can report what happened.
-                lastCompExMsg = $"{__ex.GetType().Name}: {__ex.Message}";
+                lastCompExMsg = $"{ex.GetType().Name}: {ex.Message}";
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, Diag.Wrap($"Compute exception: {lastCompExMsg}"));
             }
-            __perf.Stop();
-            double computeMs = __perf.Elapsed.TotalMilliseconds;
+            computeWatch.Stop();
+            double computeMs = computeWatch.Elapsed.TotalMilliseconds;
 
             // The time spent writing the outputs is appended to the perf line as wrap=
             if (computed)
@@ -363,27 +361,27 @@ namespace Antlion.Shell
                 // eye and focal all go into the branch of items[n].tier, so the lists must keep
                 // the same length and order.
                 var tiers = new List<int>(mapData.items.Count);
-                foreach (var __it in mapData.items) tiers.Add(__it.tier);
-                int __tc = mapData.tier_count;
+                foreach (var item in mapData.items) tiers.Add(item.tier);
+                int tierCount = mapData.tier_count;
                 SetItem("C-value Map Data", mapData);
-                SetTree("Map Hatches", TierTree.Hatches(hatches, tiers, __tc));
-                SetTree("Seat Outlines", TierTree.Curves(outlines, tiers, __tc));
-                SetTree("Seat C-Values", TierTree.Numbers(cValues, tiers, __tc));
-                SetTree("Seat Statuses", TierTree.Strings(statuses, tiers, __tc));
-                SetTree("Seat Eyes", TierTree.Points(eyes, tiers, __tc));
-                SetTree("Seat Focals", TierTree.Points(focals, tiers, __tc));
+                SetTree("Map Hatches", TierTree.Hatches(hatches, tiers, tierCount));
+                SetTree("Seat Outlines", TierTree.Curves(outlines, tiers, tierCount));
+                SetTree("Seat C-Values", TierTree.Numbers(cValues, tiers, tierCount));
+                SetTree("Seat Statuses", TierTree.Strings(statuses, tiers, tierCount));
+                SetTree("Seat Eyes", TierTree.Points(eyes, tiers, tierCount));
+                SetTree("Seat Focals", TierTree.Points(focals, tiers, tierCount));
                 // Effective focal curves are one per tier, not one per seat, so they carry their
                 // own tier list instead of the seat list.
-                SetTree("Effective Focal Curves", TierTree.Curves(effFocAll, effFocTier, __tc));
+                SetTree("Effective Focal Curves", TierTree.Curves(effFocAll, effFocTier, tierCount));
                 // Sightlines use the seat tier list through a separate builder, since only some
                 // seats produce one when Show Sightlines is on.
-                SetTree("Sightlines", TierTree.CurvesN(sightlines, tiers, __tc));
+                SetTree("Sightlines", TierTree.CurvesN(sightlines, tiers, tierCount));
                 SetList("Report", reportLines);
                 warningInfo = Diag.SurfaceInfo(this, warnings);
                 Diag.DumpDbg(this, dbg, surfInfo);
                 // Converts Stopwatch ticks to milliseconds. For example, 2,000,000 ticks at a
                 // frequency of 10,000,000 gives wrap=200.
-                perfMsg = $"{perfMsg} wrap={(double)(System.Diagnostics.Stopwatch.GetTimestamp() - tWrapStart) * 1000.0 / System.Diagnostics.Stopwatch.Frequency:F0}";
+                perfMsg = $"{perfMsg} wrap={(System.Diagnostics.Stopwatch.GetTimestamp() - tWrapStart) * 1000.0 / System.Diagnostics.Stopwatch.Frequency:F0}";
             }
             else
             {

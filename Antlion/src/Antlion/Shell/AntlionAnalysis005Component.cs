@@ -17,7 +17,7 @@ using Antlion.Shell.Panel;
 namespace Antlion.Shell
 {
     /// <summary>
-    /// antlion.analysis.005.component — static per-band C-value on the treads.
+    /// Static per-band C-value on the treads.
     /// One representative section per axis gap is measured and painted as a
     /// tread hatch; statuses are OK / POOR / BLOCKED / FRONT / EMPTY / NA, and
     /// the sections, eyes, focals and sightlines behind each value come out on
@@ -33,7 +33,7 @@ namespace Antlion.Shell
             : base(
               "\u200AC-value Tread",
               "C-value Tread",
-              Desc.Wrap("Paints each tread band with the C-value of one representative section taken between two axes. One value per axis gap, so it is light enough to leave on while you tune the section. C-value Seat measures every seat instead - the two differ most on curves, where one section cannot stand for the whole band.", 78),
+              Desc.Wrap("Paints each tread band with the C-value of one representative section taken between two axes. One value per axis gap, so it is light enough to leave on while you tune the section. C-value Seat measures every seat instead - the two differ most on curves, where one section cannot stand for the whole band."),
               "Antlion", "Bowl Analysis") { }
 
         // Its outputs feed the C-value Map / Section Check, which sit
@@ -51,7 +51,7 @@ namespace Antlion.Shell
             pManager[3].Optional = true;
             // The default string must be one of the PortValueLists.CmapFocalModes entries, which
             // Canon normalises to.
-            pManager.AddTextParameter("Focal Aim Mode", "▾ Aim", Desc.Wrap("Which point on the pitch each band is measured against. THROUGH_CORNER walks the boundary to the first point the row in front hides, so corners come out right on a closed bowl. PERPENDICULAR takes the point straight ahead of the band's section, at the focal line's real height - use it on open stands and on a focal line that rises and falls, like a ballpark's infield to outfield (default THROUGH_CORNER)", 78), GH_ParamAccess.item, "THROUGH_CORNER");
+            pManager.AddTextParameter("Focal Aim Mode", "▾ Aim", Desc.Wrap("Which point on the pitch each band is measured against. THROUGH_CORNER walks the boundary to the first point the row in front hides, so corners come out right on a closed bowl. PERPENDICULAR takes the point straight ahead of the band's section, at the focal line's real height - use it on open stands and on a focal line that rises and falls, like a ballpark's infield to outfield (default THROUGH_CORNER)"), GH_ParamAccess.item, "THROUGH_CORNER");
             // This port has no default on purpose. An empty port is what lets each tier fall back
             // to its designed minimum.
             pManager.AddNumberParameter("Minimum C-Value", "Min C", $"Bands below this are POOR. Leave it empty to judge each tier by the value its section was designed for (Table Section min_c_value, Auto Section Minimum C-Values; {Antlion.Contract.Units.NormText(90, 3.5)} if the section has none). {Antlion.Contract.Units.NormText(60, 2.25)} tolerable, {Antlion.Contract.Units.NormText(90, 3.5)} good, {Antlion.Contract.Units.NormText(120, 4.75)} excellent", GH_ParamAccess.item);
@@ -124,14 +124,14 @@ namespace Antlion.Shell
             int contractCount = System.Linq.Enumerable.Count(AppDomain.CurrentDomain.GetAssemblies(), a => string.Equals(a.GetName().Name, contractAsm, StringComparison.Ordinal));
 
             var (build, rail, src) = BowlIntake.Read(this, DA, 0, 1);
-            double defaultOptC = CmapConstants.OptimalCValueDefault;
+            double optimalCValue = CmapConstants.OptimalCValueDefault;
             // Read as double? so an empty port - no Input Panel behind it - reads as
             // "not given" and the component falls back to each tier's designed
             // threshold, instead of silently judging every band by 90°.
-            double? optThreshold = PanelIntake.TryGiven(this, DA, 5, PanelIntake.LegacyMinC, out double given) ? (double?)given : null;
+            double? givenMinC = PanelIntake.TryGiven(this, DA, 5, PanelIntake.LegacyMinC, out double givenMinCValue) ? givenMinCValue : null;
             // The optimal value keeps its default when the port yields nothing, because GetData
             // leaves the ref untouched on failure.
-            DA.GetData(6, ref defaultOptC);
+            DA.GetData(6, ref optimalCValue);
             var tierEnabled = new List<bool>();
             // An empty list means every tier is enabled, as the port description says.
             DA.GetDataList(7, tierEnabled);
@@ -193,7 +193,7 @@ namespace Antlion.Shell
             var computeSw = System.Diagnostics.Stopwatch.StartNew();
             try
             {
-                (hatches, colors, outlines, cmapData, planData, cVals, statuses, bandSection, bandSecTier, bandEye, bandFocal, bandEffFocal, bandEffTier, bandSightline, reportLines, componentWarnings, logicInfo) = Analysis005Logic.RunAnalysis005(build, rail, includeRailings, optThreshold, defaultOptC, tierEnabled, 1, focalCurve, hatchPat, colorScheme, focalAimMode);
+                (hatches, colors, outlines, cmapData, planData, cVals, statuses, bandSection, bandSecTier, bandEye, bandFocal, bandEffFocal, bandEffTier, bandSightline, reportLines, componentWarnings, logicInfo) = Analysis005Logic.RunAnalysis005(build, rail, includeRailings, givenMinC, optimalCValue, tierEnabled, 1, focalCurve, hatchPat, colorScheme, focalAimMode);
                 computeOk = true;
             }
             catch (Exception ex)
@@ -218,9 +218,7 @@ namespace Antlion.Shell
                 // name.
                 SetDataRaw("C-value Map Data", planData);
                 SetDataRaw("C-value Section Data", cmapData);
-                var hatchList = new List<Hatch>(hatches.Count);
-                foreach (var h in hatches) hatchList.Add(h);
-                SetDataTree("Map Hatches", TierTree.Hatches(hatchList, gTier, gTierCount));
+                SetDataTree("Map Hatches", TierTree.Hatches(hatches, gTier, gTierCount));
                 SetDataTree("Cell Colors", TierTree.Colors(colors, gTier, gTierCount));
                 SetDataTree("Cell Outlines", TierTree.Curves(outlines, gTier, gTierCount));
                 SetDataTree("Band C-Values", TierTree.Numbers(cVals, gTier, gTierCount));
@@ -246,8 +244,7 @@ namespace Antlion.Shell
 
             // The Debug line is written on both the success and the exception path, so a failed
             // solve still reports timing, source, hatch pattern and the exception text.
-            string _infra = BuildInfra(contractCount) + " | " + src + " | hatch_pattern=" + hatchPat + "(" + hatchName + ") | " + logicInfo + " | warnings=" + surfInfo + " | compute_ms=" + solveMs.ToString("F1") + " | exception=" + exceptionInfo;
-            SetDataRaw("Debug", _infra);
+            SetDataRaw("Debug", BuildInfra(contractCount) + " | " + src + " | hatch_pattern=" + hatchPat + "(" + hatchName + ") | " + logicInfo + " | warnings=" + surfInfo + " | compute_ms=" + solveMs.ToString("F1") + " | exception=" + exceptionInfo);
 
             // Outputs are addressed by port name; a missing port is skipped.
             int OutputIndex(string name)
@@ -286,8 +283,8 @@ namespace Antlion.Shell
         {
             // The first eight hex digits of the logic assembly's module version id tell builds
             // apart in the Debug output without a version string.
-            string logicVer = typeof(Analysis005Logic).Assembly.ManifestModule.ModuleVersionId.ToString("N").Substring(0, 8);
-            return "[" + Diag.CompId(this) + " (ANTLION-CMAP-TREAD)] mode=static | contract=" + contractCount + " | logic=Analysis005Logic | asm_mvid=" + logicVer
+            string logicMvid = typeof(Analysis005Logic).Assembly.ManifestModule.ModuleVersionId.ToString("N").Substring(0, 8);
+            return "[" + Diag.CompId(this) + " (ANTLION-CMAP-TREAD)] mode=static | contract=" + contractCount + " | logic=Analysis005Logic | asm_mvid=" + logicMvid
                 + " | vl_populate=" + _lastVlPopulate;
         }
 

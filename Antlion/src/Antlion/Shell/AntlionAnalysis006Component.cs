@@ -205,21 +205,21 @@ namespace Antlion.Shell
                 if (i >= 0) DA.SetData(i, Diag.PortValue(nm, v));
             }
 
-            object cingObj = null;
+            object sectionDataObj = null;
             {
                 int i = Idx("C-value Section Data");
-                if (i >= 0) DA.GetData(i, ref cingObj);
+                if (i >= 0) DA.GetData(i, ref sectionDataObj);
             }
             // The bundle may arrive wrapped in a GH_ObjectWrapper. Anything that is not a
             // CmapSectionData after unwrapping becomes null and is passed on as null.
-            var cing = Unwrap(cingObj) as CmapSectionData;
+            var sectionData = Unwrap(sectionDataObj) as CmapSectionData;
 
             // These defaults mirror the registered port defaults. They only matter when the port
             // cannot be found by name.
             double offset = Antlion.Contract.Units.Norm(100.0, 4.0);
             { int i = Idx("Text Offset"); if (i >= 0) DA.GetData(i, ref offset); }
-            double th = Antlion.Contract.Units.Norm(50.0, 2.0);
-            { int i = Idx("Text Height"); if (i >= 0) DA.GetData(i, ref th); }
+            double textHeight = Antlion.Contract.Units.Norm(50.0, 2.0);
+            { int i = Idx("Text Height"); if (i >= 0) DA.GetData(i, ref textHeight); }
             string labelMode = "C_ONLY";
             { int i = Idx("Label Mode"); if (i >= 0) DA.GetData(i, ref labelMode); }
             // The free-text mode is normalised through PortValueLists before use, so the logic
@@ -267,7 +267,7 @@ namespace Antlion.Shell
             var labels = new List<GeometryBase>();
             var sheetLabels = new List<string>();
             var reportOut = new List<string>();
-            var rep = new List<Warning>();
+            var warningList = new List<Warning>();
             string status = "";
             bool ran = false;
             string exc = "none";
@@ -277,9 +277,9 @@ namespace Antlion.Shell
             // and only the Debug line is written.
             try
             {
-                (curveOut, treadCurves, treadHiddenCurves, sightCurves, sightHiddenCurves, fieldCurves, partCurves, partHiddenCurves, labels, sheetLabels, reportOut, rep, status) =
+                (curveOut, treadCurves, treadHiddenCurves, sightCurves, sightHiddenCurves, fieldCurves, partCurves, partHiddenCurves, labels, sheetLabels, reportOut, warningList, status) =
                     Analysis006Logic.RunAnalysis006(
-                        cing, origin, size, columns, scaleStep, margin, gap, th, offset, labelMode, dimStyle, filter,
+                        sectionData, origin, size, columns, scaleStep, margin, gap, textHeight, offset, labelMode, dimStyle, filter,
                         out perfVal);
                 // The flag is set only after every result has been assigned, so a partial tuple is
                 // never published.
@@ -330,17 +330,16 @@ namespace Antlion.Shell
 
                 SetList("Report", reportOut);
                 swSheetLabels.Stop();
-                var swF = System.Diagnostics.Stopwatch.Frequency;
                 // Stopwatch ticks are converted with the timer frequency, not with TimeSpan ticks.
                 // For example, at a frequency of 10,000,000 one tick is 0.0001 ms.
-                double msPerTick2 = 1000.0 / swF;
-                wrapVal = " [wrap: curves=" + ((swCurves.ElapsedTicks) * msPerTick2).ToString("F0") +
-                          " labels=" + ((swLabels.ElapsedTicks) * msPerTick2).ToString("F0") +
+                double msPerTick = 1000.0 / System.Diagnostics.Stopwatch.Frequency;
+                wrapVal = " [wrap: curves=" + ((swCurves.ElapsedTicks) * msPerTick).ToString("F0") +
+                          " labels=" + ((swLabels.ElapsedTicks) * msPerTick).ToString("F0") +
                           "(dim=" + nDim + " text=" + nText + " other=" + nOther + ")" +
-                          " text=" + ((swSheetLabels.ElapsedTicks) * msPerTick2).ToString("F0") + "]";
+                          " text=" + ((swSheetLabels.ElapsedTicks) * msPerTick).ToString("F0") + "]";
                 // Diag.SurfaceInfo is fed the warnings from the logic and returns the text shown
                 // after "warnings=" in Debug.
-                warnings = Diag.SurfaceInfo(this, rep);
+                warnings = Diag.SurfaceInfo(this, warningList);
             }
             else
             {
@@ -413,12 +412,9 @@ namespace Antlion.Shell
                 changed++;
                 if (scheduleExpire)
                 {
-                    // The list is copied into a local so the scheduled callback holds that exact
-                    // list.
-                    var scheduledVl = vl;
                     // Scheduling 10 ms later lets the current solution finish before the list is
                     // expired. With no document, nothing is scheduled.
-                    OnPingDocument()?.ScheduleSolution(10, _ => scheduledVl.ExpireSolution(true));
+                    OnPingDocument()?.ScheduleSolution(10, _ => vl.ExpireSolution(true));
                 }
                 else
                     vl.ExpireSolution(true);

@@ -29,7 +29,7 @@ namespace Antlion.Shell
 
         public AntlionAnalysis007Component()
             : base("C-value Map", "C-value Map",
-                   Antlion.Contract.Desc.Wrap("Lays the C-value map out flat - one sheet per tier, named TIER 1, TIER 2 and so on, with the seat layout drawing, the colored map and the tier's minimum, average and pass rate written top-left. In a bowl merged from several stands, tiers with the same tier label share one sheet named after it - by default that is the same tier number in each stand, or give Table Section tier_label values such as LOW. Wire the CMD output of C-value Seat for a seat map, or of C-value Tread for a tread map - one at a time.", 78),
+                   Antlion.Contract.Desc.Wrap("Lays the C-value map out flat - one sheet per tier, named TIER 1, TIER 2 and so on, with the seat layout drawing, the colored map and the tier's minimum, average and pass rate written top-left. In a bowl merged from several stands, tiers with the same tier label share one sheet named after it - by default that is the same tier number in each stand, or give Table Section tier_label values such as LOW. Wire the CMD output of C-value Seat for a seat map, or of C-value Tread for a tread map - one at a time."),
                    "Antlion", "Bowl Analysis")
         { }
 
@@ -87,7 +87,7 @@ namespace Antlion.Shell
             // the other copy, because type identity includes the assembly.
             int contractCount = AppDomain.CurrentDomain.GetAssemblies().Count(a => string.Equals(a.GetName().Name, contractAsm, StringComparison.Ordinal));
 
-            int iCmd = PInt("C-value Map Data");
+            int iCmd = InputIndex("C-value Map Data");
             var cmdGoo = new List<Grasshopper.Kernel.Types.IGH_Goo>();
             if (iCmd >= 0) DA.GetDataList(iCmd, cmdGoo);
             // Items that are not CmapPlanData become null entries rather than being dropped. The
@@ -97,7 +97,7 @@ namespace Antlion.Shell
                 .ToList();
 
             Point3d origin = Point3d.Origin;
-            int iOrg = PInt("Origin");
+            int iOrg = InputIndex("Origin");
             if (iOrg >= 0) DA.GetData(iOrg, ref origin);
             // Falls back to the world origin, so a bad point never reaches the sheet layout.
             if (!origin.IsValid)
@@ -110,7 +110,7 @@ namespace Antlion.Shell
             // A default SheetSetup stands in when SHD is unwired, empty, or holds something other
             // than a SheetSetup.
             var setup = new Antlion.Contract.SheetSetup();
-            int iSheet = PInt("Sheet Data");
+            int iSheet = InputIndex("Sheet Data");
             Grasshopper.Kernel.Types.IGH_Goo sheetGoo = null;
             if (iSheet >= 0 && DA.GetData(iSheet, ref sheetGoo) && sheetGoo != null)
             {
@@ -132,12 +132,12 @@ namespace Antlion.Shell
             var outMapOuter = new List<Curve>();
             var outDraw = new List<Curve>();
             var outLabels = new List<GeometryBase>();
-            var outTable = new List<string>();
-            var outSheetTier = new List<string>();
+            var outReport = new List<string>();
+            var outSheetLabels = new List<string>();
             var warnings = new List<Warning>();
             string runStatus = "";
             bool computeOk = false;
-            string exType = "none";
+            string exceptionSummary = "none";
             string perfLog = "perf_ms: n/a";
             var swTotal = System.Diagnostics.Stopwatch.StartNew();
             // Outputs are set only after the logic returns normally. On an exception every data
@@ -153,16 +153,16 @@ namespace Antlion.Shell
                 outMapOuter = result.Item3;
                 outDraw = result.Item4;
                 outLabels = result.Item5;
-                outSheetTier = result.Item6;
-                outTable = result.Item7;
+                outSheetLabels = result.Item6;
+                outReport = result.Item7;
                 warnings = result.Item8.warnings;
                 runStatus = result.Item8.Item2;
                 computeOk = true;
             }
             catch (Exception ex)
             {
-                exType = ex.GetType().Name + ": " + ex.Message;
-                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, Diag.Wrap("Compute exception: " + exType));
+                exceptionSummary = ex.GetType().Name + ": " + ex.Message;
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, Diag.Wrap("Compute exception: " + exceptionSummary));
             }
             swTotal.Stop();
             double computeMs = swTotal.Elapsed.TotalMilliseconds;
@@ -173,7 +173,7 @@ namespace Antlion.Shell
             // hatch, curve and label steps for the Debug line.
             if (computeOk)
             {
-                double usPerTick = 1000.0 / System.Diagnostics.Stopwatch.Frequency;
+                double msPerTick = 1000.0 / System.Diagnostics.Stopwatch.Frequency;
                 long t0 = System.Diagnostics.Stopwatch.GetTimestamp();
                 SetVals("Sheets", outSheets);
 
@@ -205,10 +205,10 @@ namespace Antlion.Shell
                     else { var goo = Grasshopper.Kernel.GH_Convert.ToGoo(g); if (goo != null) f3.Add(goo); }
                 }
                 SetVals("Labels", f3);
-                SetVals("Sheet Labels", outSheetTier);
-                SetVals("Report", outTable);
+                SetVals("Sheet Labels", outSheetLabels);
+                SetVals("Report", outReport);
                 long t3 = System.Diagnostics.Stopwatch.GetTimestamp();
-                wrapLog = $" [wrap: hatch={(t1 - t0) * usPerTick:F0} curves={(t2 - t1) * usPerTick:F0} labels={(t3 - t2) * usPerTick:F0}]";
+                wrapLog = $" [wrap: hatch={(t1 - t0) * msPerTick:F0} curves={(t2 - t1) * msPerTick:F0} labels={(t3 - t2) * msPerTick:F0}]";
             }
             else
             {
@@ -229,18 +229,18 @@ namespace Antlion.Shell
                 + " | warnings=" + surfaceInfo
                 + " | compute_ms=" + computeMs.ToString("F1")
                 + " | " + perfLog
-                + " | exception=" + exType);
+                + " | exception=" + exceptionSummary);
 
             // Ports are found by name, not position, so a changed port order still resolves. An
             // unknown name gives -1, and the read or write is then skipped.
-            int PInt(string nm)
+            int InputIndex(string nm)
             {
                 for (int idx = 0; idx < Params.Input.Count; idx++)
                     if (Params.Input[idx].Name == nm) return idx;
                 return -1;
             }
 
-            int POut(string nm)
+            int OutputIndex(string nm)
             {
                 for (int idx = 0; idx < Params.Output.Count; idx++)
                     if (Params.Output[idx].Name == nm) return idx;
@@ -249,7 +249,7 @@ namespace Antlion.Shell
 
             void SetVals(string nm, System.Collections.IEnumerable v)
             {
-                int idx = POut(nm);
+                int idx = OutputIndex(nm);
                 if (idx >= 0) DA.SetDataList(idx, v);
             }
 
@@ -257,7 +257,7 @@ namespace Antlion.Shell
             // the port unchanged.
             void SetVal(string nm, object v)
             {
-                int idx = POut(nm);
+                int idx = OutputIndex(nm);
                 if (idx >= 0) DA.SetData(idx, Diag.PortValue(nm, v));
             }
         }

@@ -22,7 +22,7 @@ namespace Antlion.Shell
             : base(
                 "\u200A\u200AStand 3D Plus",
                 "Stand 3D Plus",
-                Desc.Wrap("Builds the 3D bowl: cuts the stand solids with everything the 2D chain decided — shape cuts, entrance openings, vomitories — and lifts the seats and aisle steps to their real tread heights.", 78),
+                Desc.Wrap("Builds the 3D bowl: cuts the stand solids with everything the 2D chain decided — shape cuts, entrance openings, vomitories — and lifts the seats and aisle steps to their real tread heights."),
                 "Antlion",
                 "Bowl")
         {
@@ -40,7 +40,7 @@ namespace Antlion.Shell
 
         private string _lastVlPopulate = "n/a";
         private readonly List<Mesh> _pvMeshes = new List<Mesh>();
-        private string _pvMp = "doc"; // "doc"|"fallback"|"fallback(exception)"
+        private string _pvMeshParamSource = "doc"; // "doc"|"fallback"|"fallback(exception)"
         private readonly List<Mesh> _pvDraw = new List<Mesh>(); // merged for drawing
         private bool _pvDirty = true;
         private BoundingBox _pvBox = BoundingBox.Unset;
@@ -131,29 +131,29 @@ namespace Antlion.Shell
 
         // Inputs are read as goo and unwrapped via ScriptVariable, then cast to the
         // Contract types; a wire carrying some other type leaves the result null.
-        StandResult sr = null;
-        IGH_Goo _goo_0 = null;
-        if (DA.GetData(0, ref _goo_0) && _goo_0 != null)
-            sr = _goo_0.ScriptVariable() as StandResult;
+        StandResult standBody = null;
+        IGH_Goo standBodyGoo = null;
+        if (DA.GetData(0, ref standBodyGoo) && standBodyGoo != null)
+            standBody = standBodyGoo.ScriptVariable() as StandResult;
         SeatResult seatResult = null;
-        IGH_Goo _goo_1 = null;
-        if (DA.GetData(1, ref _goo_1) && _goo_1 != null)
-            seatResult = _goo_1.ScriptVariable() as SeatResult;
+        IGH_Goo seatResultGoo = null;
+        if (DA.GetData(1, ref seatResultGoo) && seatResultGoo != null)
+            seatResult = seatResultGoo.ScriptVariable() as SeatResult;
         // Diag for the input gate: which non-null wire failed the cast.
-        var srTypeName = _goo_0 != null && sr == null ? _goo_0.TypeName : null;
-        var seatTypeName = _goo_1 != null && seatResult == null ? _goo_1.TypeName : null;
+        var standBodyTypeName = standBodyGoo != null && standBody == null ? standBodyGoo.TypeName : null;
+        var seatTypeName = seatResultGoo != null && seatResult == null ? seatResultGoo.TypeName : null;
 
         List<bool> enabled = new List<bool>();
         {
-            var __ix = InputIndex("Tier Enabled");
-            if (__ix >= 0)
-                DA.GetDataList(__ix, enabled);
+            var tierEnabledIdx = InputIndex("Tier Enabled");
+            if (tierEnabledIdx >= 0)
+                DA.GetDataList(tierEnabledIdx, enabled);
         }
         int wcDeckMode = 0;
         {
-            var __ix = InputIndex("Wheelchair Deck Mode");
-            if (__ix >= 0)
-                DA.GetData(__ix, ref wcDeckMode);
+            var deckModeIdx = InputIndex("Wheelchair Deck Mode");
+            if (deckModeIdx >= 0)
+                DA.GetData(deckModeIdx, ref wcDeckMode);
         }
 
         BuildResult result = null;
@@ -176,7 +176,7 @@ namespace Antlion.Shell
             // rings.
             if (seatTypeName != null)
             {
-                warnings = new List<string> { $"[MISMATCH] Seat Result received {seatTypeName} - no output. Wire the Seat Result output of {"Seat"}, {"Cut"} or {"Opening Cut"}." };
+                warnings = new List<string> { $"[MISMATCH] Seat Result received {seatTypeName} - no output. Wire the Seat Result output of Seat, Cut or Opening Cut." };
                 debugInfo = "wrong input type";
             }
             else
@@ -187,14 +187,14 @@ namespace Antlion.Shell
                     Build001Logic.RunBuild001(
                         seatResult,
                         enabled,
-                        sr,
+                        standBody,
                         wcDeckMode);
             }
             // This warning is inserted at index 0 so it comes ahead of the logic's own warnings.
-            if (srTypeName != null)
+            if (standBodyTypeName != null)
                 warnings.Insert(0,
-                    $"Stand Body received {srTypeName} - it was ignored and the body is rebuilt from the rings (open, not closed solids). " +
-                    $"Wire the Stand Body output of {"Stand 3D"} (or {"Assemble Bowl"}).");
+                    $"Stand Body received {standBodyTypeName} - it was ignored and the body is rebuilt from the rings (open, not closed solids). " +
+                    $"Wire the Stand Body output of Stand 3D (or Assemble Bowl).");
             built = true;
         }
         catch (Exception ex)
@@ -227,7 +227,7 @@ namespace Antlion.Shell
             RebuildPreviewMeshes(standBreps, aisleBreps, wheelchairBreps);
             CollectPreviewBreps(standBreps, aisleBreps, wheelchairBreps);
             var pvFaces = 0; foreach (var pm in _pvMeshes) pvFaces += pm?.Faces.Count ?? 0;
-            debugInfo += " | preview=" + _pvMp + " parts=" + _pvMeshes.Count
+            debugInfo += " | preview=" + _pvMeshParamSource + " parts=" + _pvMeshes.Count
                        + " cache_mb=" + (_pvBytes >> 20) + " draws=" + _pvDraw.Count + " faces=" + pvFaces + " wires=" + _pvWires.Count + " merge_ms=" + _pvMergeMs.ToString("F0") + " mesh_ms=" + _pvMeshMs
                        + " remesh=" + _pvMiss + "/" + _pvTotal
                        + (_pvFail > 0 ? " mesh_fail=" + _pvFail + "/" + _pvTotal : "");
@@ -241,15 +241,13 @@ namespace Antlion.Shell
             _pvMeshes.Clear(); _pvBreps.Clear(); _pvDirty = true;
         }
 
-        int wireDebugIdx = OutputIndex("Debug");
-        if (wireDebugIdx >= 0)
-            Diag.SetDebug(DA, wireDebugIdx,
+        int debugIdx = OutputIndex("Debug");
+        if (debugIdx >= 0)
+            Diag.SetDebug(DA, debugIdx,
                 $"{BuildInfra(contractCount)} | {debugInfo} | compute_ms={computeMs:F1} | {surfaceInfo} | exception={exMsg}");
     }
 
-        // ---- VALUELIST-PROVENANCE belt ----
-        // Value-list combos must be populated from the Contract's PortValueLists;
-        // never a hardcoded literal (silent drift guard).
+        // Value-list options come from Contract.PortValueLists, never from literals here.
         private void PopulateValueLists(bool scheduleExpire)
         {
             try
@@ -306,7 +304,7 @@ namespace Antlion.Shell
         {
             long bytes = 0L;
             foreach (var m in ms)
-                if (m != null) { bytes += (long)m.Vertices.Count * 12L; bytes += (long)m.Faces.Count * 16L; }
+                if (m != null) { bytes += m.Vertices.Count * 12L; bytes += m.Faces.Count * 16L; }
             return bytes;
         }
 
@@ -318,10 +316,10 @@ namespace Antlion.Shell
             _pvMeshes.Clear();
             _pvFail = 0; _pvTotal = 0; _pvMiss = 0;
             MeshingParameters mp = null;
-            _pvMp = "doc";
+            _pvMeshParamSource = "doc";
             try { mp = OnPingDocument()?.PreviewCurrentMeshParameters(); }
-            catch { _pvMp = "fallback(exception)"; }
-            if (mp == null) _pvMp = "fallback";
+            catch { _pvMeshParamSource = "fallback(exception)"; }
+            if (mp == null) _pvMeshParamSource = "fallback";
             if (mp == null) mp = MeshingParameters.FastRenderMesh;
             // The cache key starts with the meshing settings, so a change of document mesh quality
             // never reuses meshes built at the old settings. Values are rounded so float noise
@@ -436,20 +434,20 @@ namespace Antlion.Shell
         private void RebuildPreviewWires()
         {
             _pvWires.Clear();
-            var pts = new List<Line>();
+            var edgeLines = new List<Line>();
             foreach (var brep in _pvBreps)
             {
                 var wk = Build001Logic.BrepSig(brep);
                 Line[] c; lock (PvLock) PvWireCache.TryGetValue(wk, out c);
                 if (c == null)
                 {
-                    pts.Clear();
+                    edgeLines.Clear();
                     foreach (var e in brep.Edges)
                     {
                         // A degree-1 edge with a single span is a straight segment, so one line
                         // from its start to its end is exact.
                         if (e.Degree == 1 && e.SpanCount == 1)
-                            pts.Add(new Line(e.PointAtStart, e.PointAtEnd));
+                            edgeLines.Add(new Line(e.PointAtStart, e.PointAtEnd));
                         else
                         {
                             // The edge is polylined with a 2° angle limit and the unit-scaled
@@ -458,15 +456,15 @@ namespace Antlion.Shell
                             var pl = e.ToPolyline(WireTol, 2.0 * Math.PI / 180.0, WireMinSeg, 0.0);
                             if (pl != null && pl.TryGetPolyline(out var poly) && poly.Count >= 2)
                                 for (int i = 0; i + 1 < poly.Count; i++)
-                                    pts.Add(new Line(poly[i], poly[i + 1]));
+                                    edgeLines.Add(new Line(poly[i], poly[i + 1]));
                             else
-                                pts.Add(new Line(e.PointAtStart, e.PointAtEnd));
+                                edgeLines.Add(new Line(e.PointAtStart, e.PointAtEnd));
                         }
                     }
-                    c = pts.ToArray();
+                    c = edgeLines.ToArray();
                     // The 48 bytes per line come from two Point3d values of three doubles each.
                     // For example, 500 lines count as 24,000 bytes toward PvByteCap.
-                    var wb = (long)c.Length * 48L; // Point3d x2 = 48 bytes
+                    var wb = c.Length * 48L; // Point3d x2 = 48 bytes
                     lock (PvLock)
                     {
                         // The wire cache shares PvCap and PvByteCap with the mesh cache but keeps
@@ -515,8 +513,7 @@ namespace Antlion.Shell
 
         private string BuildInfra(int contractCount)
         {
-            var bodyScope = "static";
-            return $"[{Diag.CompId(this)} (ANTLION-BUILD-001)] mode={bodyScope} " +
+            return $"[{Diag.CompId(this)} (ANTLION-BUILD-001)] mode=static " +
                    $"| contract={contractCount} | logic={LogicTypeNameConst} " +
                    $"| asm_mvid={LogicMvid} | vl_populate={_lastVlPopulate}";
         }

@@ -12,7 +12,7 @@ namespace Antlion.Shell
     public class AntlionHandrail001Component : AntlionComponent
     {
         public AntlionHandrail001Component()
-            : base("Section Plus", "Section Plus", Contract.Desc.Wrap("Adds the things a bare section does not have: the front barrier or handrail, accessible (wheelchair) rows, and the sightline check over the barrier. Sits between Section and Stand 2D — pure section geometry stays in Section.", 78), "Antlion", "Bowl") { }
+            : base("Section Plus", "Section Plus", Contract.Desc.Wrap("Adds the things a bare section does not have: the front barrier or handrail, accessible (wheelchair) rows, and the sightline check over the barrier. Sits between Section and Stand 2D — pure section geometry stays in Section."), "Antlion", "Bowl") { }
 
         public override GH_Exposure Exposure => GH_Exposure.secondary;
 
@@ -24,13 +24,13 @@ namespace Antlion.Shell
             pManager.AddNumberParameter("Solid Heights", "Solid H", "Height of the solid barrier above the front tread - one per tier (default " + Contract.Units.NormText(600.0, 24.0) + ")", GH_ParamAccess.list, Contract.Units.Norm(600.0, 24.0)); pManager[1].Optional = true;
             pManager.AddNumberParameter("Solid Thicknesses", "Solid T", "Thickness of the solid barrier - one per tier (default " + Contract.Units.NormText(150.0, 6.0) + ")", GH_ParamAccess.list); pManager[2].Optional = true;
             pManager.AddNumberParameter("Solid Skirts", "Skirt", "How far the barrier drops below the front tread, hiding the slab edge - one per tier. 0 = none (default 0)", GH_ParamAccess.list); pManager[3].Optional = true;
-            pManager.AddNumberParameter("Min C Over Rail", "Min C Ovr", Desc.Wrap($"Smallest C-value over the barrier top. Below this the front row cannot see past it. Leave it empty to use the value each tier was designed for (Auto Section Minimum C-Values; {Units.NormText(90.0, 3.5)} if the section has none)", 78), GH_ParamAccess.item); pManager[4].Optional = true;
+            pManager.AddNumberParameter("Min C Over Rail", "Min C Ovr", Desc.Wrap($"Smallest C-value over the barrier top. Below this the front row cannot see past it. Leave it empty to use the value each tier was designed for (Auto Section Minimum C-Values; {Units.NormText(90.0, 3.5)} if the section has none)"), GH_ParamAccess.item); pManager[4].Optional = true;
             pManager.AddBooleanParameter("Wheelchair Tiers", "♿ Tiers", "Per-tier toggle marking the top row as the accessible (wheelchair) row. Empty = all off (default false)", GH_ParamAccess.list); pManager[5].Optional = true;
             // Not marked optional, but the default of false means an unwired input still supplies
             // a value.
             pManager.AddBooleanParameter("Wheelchair Merge", "♿ Merge", "Level the top 2 rows of every wheelchair tier. The section does not change - see Wheelchair Section Profiles (default false)", GH_ParamAccess.item, false);
-            pManager.AddNumberParameter("Wheelchair Eye Vertical Offset", "♿ Eye V", Desc.Wrap($"Eye height above the platform for a wheelchair user. {Units.NormText(1150.0, 45.0)} follows EN 13200-1, measured from the floor - a seated spectator's {Units.NormText(1200.0, 48.0)} is measured the same way but includes the seat. Set your own if your code says otherwise", 78), GH_ParamAccess.item, Antlion.Logic.HandrailLogic.WcEyeVerticalDefault);
-            pManager.AddNumberParameter("Wheelchair Eye Horizontal Offset", "♿ Eye H", Desc.Wrap("How far back from the nosing a wheelchair user's eye sits. Leave it at -1 to use the same value as a seated spectator, which is what Section already applied", 78), GH_ParamAccess.item, -1.0);
+            pManager.AddNumberParameter("Wheelchair Eye Vertical Offset", "♿ Eye V", Desc.Wrap($"Eye height above the platform for a wheelchair user. {Units.NormText(1150.0, 45.0)} follows EN 13200-1, measured from the floor - a seated spectator's {Units.NormText(1200.0, 48.0)} is measured the same way but includes the seat. Set your own if your code says otherwise"), GH_ParamAccess.item, Antlion.Logic.HandrailLogic.WcEyeVerticalDefault);
+            pManager.AddNumberParameter("Wheelchair Eye Horizontal Offset", "♿ Eye H", Desc.Wrap("How far back from the nosing a wheelchair user's eye sits. Leave it at -1 to use the same value as a seated spectator, which is what Section already applied"), GH_ParamAccess.item, -1.0);
             pManager.AddGenericParameter("Panel Values", "Panel", "Every value from Input Panel, as one bundle. Anything you wire in yourself wins over it", GH_ParamAccess.item); pManager[9].Optional = true;
         }
 
@@ -59,74 +59,74 @@ namespace Antlion.Shell
             // the debug text.
             int contractCount = System.Linq.Enumerable.Count(System.AppDomain.CurrentDomain.GetAssemblies(), asm => string.Equals(asm.GetName().Name, contractAsm, StringComparison.Ordinal));
 
-            var SSD = new List<Contract.StandSection>();
+            var standSections = new List<Contract.StandSection>();
             {
-                var __in = new List<Grasshopper.Kernel.Types.IGH_Goo>();
+                var sectionGoos = new List<Grasshopper.Kernel.Types.IGH_Goo>();
                 int rawCount = 0, emptySlots = 0;
                 var rawTypes = new List<string>();
-                // If GetDataList fails, SSD stays empty and the logic runs with no sections.
-                if (DA.GetDataList(0, __in))
+                // If GetDataList fails, standSections stays empty and the logic runs with no
+                // sections.
+                if (DA.GetDataList(0, sectionGoos))
                 {
-                foreach (var entry in __in)
+                foreach (var entry in sectionGoos)
                 {
                     rawCount++;
                     // A null entry and an entry whose ScriptVariable is null both count as empty
                     // slots.
                     object obj = entry?.ScriptVariable();
-                    if (obj is Contract.StandSection c0) SSD.Add(c0);
+                    if (obj is Contract.StandSection c0) standSections.Add(c0);
                     else if (obj == null) emptySlots++;
                     else rawTypes.Add(entry.TypeName);
                 }
                 }
 
-                var SolidHeights = new List<double>();
-                { int __i = IndexOfInput("Solid Heights"); if (__i >= 0) DA.GetDataList(__i, SolidHeights); }
-                var Solids = new List<double>();
-                { int __i = IndexOfInput("Solid Thicknesses"); if (__i >= 0) DA.GetDataList(__i, Solids); }
-                var Skirt = new List<double>();
-                { int __i = IndexOfInput("Solid Skirts"); if (__i >= 0) DA.GetDataList(__i, Skirt); }
+                var solidHeights = new List<double>();
+                { int idx = IndexOfInput("Solid Heights"); if (idx >= 0) DA.GetDataList(idx, solidHeights); }
+                var solidThicknesses = new List<double>();
+                { int idx = IndexOfInput("Solid Thicknesses"); if (idx >= 0) DA.GetDataList(idx, solidThicknesses); }
+                var solidSkirts = new List<double>();
+                { int idx = IndexOfInput("Solid Skirts"); if (idx >= 0) DA.GetDataList(idx, solidSkirts); }
                 // Stays null unless a value was wired or given by the panel. Null tells the logic
                 // to use each tier's designed C-value.
-                double? MinC = null;
-                { int __i = IndexOfInput("Min C Over Rail"); { double __v; if (__i >= 0 && Antlion.Shell.Panel.PanelIntake.TryGiven(this, DA, __i, Antlion.Shell.Panel.PanelIntake.LegacyMinC, out __v)) MinC = __v; } }
-                var Wheelchair = new List<bool>();
-                { int __i = IndexOfInput("Wheelchair Tiers"); if (__i >= 0) DA.GetDataList(__i, Wheelchair); }
-                bool WheelchairMerge = false;
-                { int __i = IndexOfInput("Wheelchair Merge"); if (__i >= 0) DA.GetData(__i, ref WheelchairMerge); }
-                double WheelchairEyeVerticalOffset = Antlion.Logic.HandrailLogic.WcEyeVerticalDefault;
-                { int __i = IndexOfInput("Wheelchair Eye Vertical Offset"); if (__i >= 0) DA.GetData(__i, ref WheelchairEyeVerticalOffset); }
+                double? minC = null;
+                { int idx = IndexOfInput("Min C Over Rail"); { double givenMinC; if (idx >= 0 && Antlion.Shell.Panel.PanelIntake.TryGiven(this, DA, idx, Antlion.Shell.Panel.PanelIntake.LegacyMinC, out givenMinC)) minC = givenMinC; } }
+                var wheelchairTiers = new List<bool>();
+                { int idx = IndexOfInput("Wheelchair Tiers"); if (idx >= 0) DA.GetDataList(idx, wheelchairTiers); }
+                bool wheelchairMerge = false;
+                { int idx = IndexOfInput("Wheelchair Merge"); if (idx >= 0) DA.GetData(idx, ref wheelchairMerge); }
+                double wheelchairEyeVerticalOffset = Antlion.Logic.HandrailLogic.WcEyeVerticalDefault;
+                { int idx = IndexOfInput("Wheelchair Eye Vertical Offset"); if (idx >= 0) DA.GetData(idx, ref wheelchairEyeVerticalOffset); }
                 // -1 means "reuse the seated horizontal offset that Section already applied", so
                 // it must not be replaced by a real distance default.
-                double WheelchairEyeHorizontalOffset = -1.0;
-                { int __i = IndexOfInput("Wheelchair Eye Horizontal Offset"); if (__i >= 0) DA.GetData(__i, ref WheelchairEyeHorizontalOffset); }
+                double wheelchairEyeHorizontalOffset = -1.0;
+                { int idx = IndexOfInput("Wheelchair Eye Horizontal Offset"); if (idx >= 0) DA.GetData(idx, ref wheelchairEyeHorizontalOffset); }
 
-                var SSDOut = new List<Contract.StandSection>();
-                var HandrailSections = new List<Curve>();
-                var SectionProfiles = new List<Curve>();
-                var ClosedProfiles = new List<Curve>();
-                var WheelchairSectionProfiles = new List<Curve>();
-                var Guides = new List<GeometryBase>();
+                var standSectionsOut = new List<Contract.StandSection>();
+                var handrailSections = new List<Curve>();
+                var sectionProfiles = new List<Curve>();
+                var closedProfiles = new List<Curve>();
+                var wheelchairSectionProfiles = new List<Curve>();
+                var guides = new List<GeometryBase>();
                 var warnings = new List<Contract.Warning>();
                 var dbg = new List<string>();
 
                 bool ok = false;
                 string exMsg = "none";
                 string wcSummary = "";
-                var __sw = System.Diagnostics.Stopwatch.StartNew();
+                var computeWatch = System.Diagnostics.Stopwatch.StartNew();
                 try
                 {
-                    (SSDOut, SectionProfiles, ClosedProfiles, HandrailSections, Guides, WheelchairSectionProfiles, dbg, var warnings0) =
+                    (standSectionsOut, sectionProfiles, closedProfiles, handrailSections, guides, wheelchairSectionProfiles, dbg, warnings) =
                         HandrailLogic.RunHandrail001(
-                            SSD,
-                            SolidHeights,
-                            Solids,
-                            Skirt,
-                            MinC,
-                            Wheelchair,
-                            WheelchairMerge,
-                            WheelchairEyeVerticalOffset,
-                            WheelchairEyeHorizontalOffset);
-                    warnings = warnings0;
+                            standSections,
+                            solidHeights,
+                            solidThicknesses,
+                            solidSkirts,
+                            minC,
+                            wheelchairTiers,
+                            wheelchairMerge,
+                            wheelchairEyeVerticalOffset,
+                            wheelchairEyeHorizontalOffset);
                     // The WC lines are pulled from the logic's debug list into one summary. A
                     // failure here is recorded in the summary rather than rethrown, so the run
                     // still counts as ok and the outputs are still set.
@@ -134,8 +134,8 @@ namespace Antlion.Shell
                     ok = true;
                 }
                 catch (Exception ex) { exMsg = ex.GetType().Name + ": " + ex.Message; AddRuntimeMessage(GH_RuntimeMessageLevel.Error, Diag.Wrap("Compute exception: " + exMsg)); }
-                __sw.Stop();
-                double computeMs = __sw.Elapsed.TotalMilliseconds;
+                computeWatch.Stop();
+                double computeMs = computeWatch.Elapsed.TotalMilliseconds;
 
                 // Only null slots and non-section items count as dropped. Items that the wire does
                 // not deliver at all never reach rawCount.
@@ -154,7 +154,7 @@ namespace Antlion.Shell
                         level = "WARNING",
                         code = "H003",
                         message = dropped + " of " + rawCount + " Stand Sections item(s) are not stand sections and were left out (" + string.Join(", ", parts) + "). " +
-                            "Tiers are counted from the " + SSD.Count + " that remain, so per-tier values line up with those."
+                            "Tiers are counted from the " + standSections.Count + " that remain, so per-tier values line up with those."
                     });
                 }
                 string debug;
@@ -163,16 +163,16 @@ namespace Antlion.Shell
                     // Each section is wrapped so the generic output carries the custom
                     // StandSection object downstream.
                     var sectionsOut = new System.Collections.Generic.List<Grasshopper.Kernel.Types.GH_ObjectWrapper>();
-                    foreach (var s in SSDOut) sectionsOut.Add(new Grasshopper.Kernel.Types.GH_ObjectWrapper(s));
+                    foreach (var s in standSectionsOut) sectionsOut.Add(new Grasshopper.Kernel.Types.GH_ObjectWrapper(s));
                     SetOut("Stand Sections", sectionsOut);
-                    SetOut("Handrail Sections", HandrailSections);
-                    SetOut("Section Profiles", SectionProfiles);
-                    SetOut("Closed Profiles", ClosedProfiles);
-                    SetOut("Guide Geometry", Guides);
-                    SetOut("Wheelchair Section Profiles", WheelchairSectionProfiles);
+                    SetOut("Handrail Sections", handrailSections);
+                    SetOut("Section Profiles", sectionProfiles);
+                    SetOut("Closed Profiles", closedProfiles);
+                    SetOut("Guide Geometry", guides);
+                    SetOut("Wheelchair Section Profiles", wheelchairSectionProfiles);
                     // Reads as "<section count> rails=<rail count>". For example, 3 tiers with 3
                     // rails give "3 rails=3".
-                    string runSummary = SSDOut.Count.ToString() + " rails=" + HandrailSections.Count.ToString();
+                    string runSummary = standSectionsOut.Count.ToString() + " rails=" + handrailSections.Count.ToString();
                     var surfaceMsgs = new System.Collections.Generic.List<object>(warnings);
                     // WC lines are left out here because they already go into wcSummary. Keeping
                     // them out stops them appearing twice.
@@ -231,8 +231,8 @@ namespace Antlion.Shell
         {
             // The first 8 hex digits of the logic module's version id show which build of
             // HandrailLogic ran.
-            string logicSig2 = typeof(Antlion.Logic.HandrailLogic).Assembly.ManifestModule.ModuleVersionId.ToString("N").Substring(0, 8);
-            return "[" + Diag.CompId(this) + " (ANTLION-HANDRAIL-001)] mode=static | contract=" + contractCount.ToString() + " | logic=HandrailLogic | asm_mvid=" + logicSig2;
+            string logicMvid = typeof(Antlion.Logic.HandrailLogic).Assembly.ManifestModule.ModuleVersionId.ToString("N").Substring(0, 8);
+            return "[" + Diag.CompId(this) + " (ANTLION-HANDRAIL-001)] mode=static | contract=" + contractCount.ToString() + " | logic=HandrailLogic | asm_mvid=" + logicMvid;
         }
 
         protected override Bitmap Icon => IconLoader.Load("bowl-section-plus");

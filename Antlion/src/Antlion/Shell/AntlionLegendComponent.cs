@@ -129,23 +129,23 @@ namespace Antlion.Shell
                 for (int i = 0; i < n; i++) { double h = n == 1 ? 0 : (double)i / (n - 1); colors.Add(Hsv(h * 230.0, 0.85, 0.92)); }
             }
 
-            var sheet = new LegendScheme { range_min = min, range_max = max, step = step, edges = edges, colors = colors, labels = labels, specials = LegendScheme.DefaultSpecials(), detail = detailMode };
-            sheet.metadata["producer_component"] = "STD-LEGEND-001";
+            var scheme = new LegendScheme { range_min = min, range_max = max, step = step, edges = edges, colors = colors, labels = labels, specials = LegendScheme.DefaultSpecials(), detail = detailMode };
+            scheme.metadata["producer_component"] = "STD-LEGEND-001";
 
             // These copies are what the canvas attributes read. They are filled only after
             // validation, so the drawn legend always matches the scheme that was output.
             _uiColors.AddRange(colors); _uiLabels.AddRange(labels);
-            _uiSpecials.AddRange(sheet.specials);
+            _uiSpecials.AddRange(scheme.specials);
             // The graded extras are shown and reported only in detail mode. The not-graded
             // specials are always listed.
             if (detailMode) _uiExtras.AddRange(LegendScheme.GradedExtras());
 
-            DA.SetData(0, new GH_ObjectWrapper(sheet));
+            DA.SetData(0, new GH_ObjectWrapper(scheme));
             DA.SetDataList(1, colors);
             DA.SetDataList(2, labels);
 
-            var report = new List<string>(sheet.specials.Count + _uiExtras.Count);
-            foreach (var s in sheet.specials) report.Add(ReportHead(s) + ": " + s.note);
+            var report = new List<string>(scheme.specials.Count + _uiExtras.Count);
+            foreach (var s in scheme.specials) report.Add(ReportHead(s) + ": " + s.note);
             foreach (var s in _uiExtras) report.Add(ReportHead(s) + ": " + s.note);
             DA.SetDataList(3, report);
         }

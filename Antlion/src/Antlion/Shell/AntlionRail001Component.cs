@@ -15,7 +15,7 @@ public class AntlionRail001Component : AntlionComponent
 {
     public AntlionRail001Component()
         : base("\u200ARail 3D", "Rail 3D",
-            Desc.Wrap("Builds the railings and parapets as solids — the front barrier, the rear parapet, the edges left by a cut, and the walls around entrance openings. In a bowl assembled from several stands, a per-tier list shorter than the assembled tier count is read per stand: three values set tiers 1, 2 and 3 of every stand. Give one per assembled tier to set each on its own.", 78),
+            Desc.Wrap("Builds the railings and parapets as solids — the front barrier, the rear parapet, the edges left by a cut, and the walls around entrance openings. In a bowl assembled from several stands, a per-tier list shorter than the assembled tier count is read per stand: three values set tiers 1, 2 and 3 of every stand. Give one per assembled tier to set each on its own."),
             "Antlion", "Bowl")
     {
     }
@@ -30,28 +30,28 @@ public class AntlionRail001Component : AntlionComponent
         // comes through.
         pManager[0].Optional = true;
         pManager.AddTextParameter("Side Top Mode", "▾ SideTop",
-            Desc.Wrap("How tall the cut-edge parapet is along its run - one per tier. Hold Side H keeps Side H the whole way, so it meets the rear parapet at a step. Blend to Rear H starts at Side H and eases to Rear H by the back, so the two meet flush (default Hold Side H)", 78),
+            Desc.Wrap("How tall the cut-edge parapet is along its run - one per tier. Hold Side H keeps Side H the whole way, so it meets the rear parapet at a step. Blend to Rear H starts at Side H and eases to Rear H by the back, so the two meet flush (default Hold Side H)"),
             GH_ParamAccess.list, PortValueLists.RailSideTopModes[0]);
         pManager.AddNumberParameter("Front Skirt Depths", "Front Sk",
-            Desc.Wrap("How far the front parapet drops below the first tread - one per tier. Leave it at -1 to use the barrier depth from Section Plus. 0 = no skirt", 78),
+            Desc.Wrap("How far the front parapet drops below the first tread - one per tier. Leave it at -1 to use the barrier depth from Section Plus. 0 = no skirt"),
             GH_ParamAccess.list, -1.0);
         pManager.AddNumberParameter("Side Heights", "Side H",
-            Desc.Wrap($"Height of the parapet along a cut edge, measured above each tread - one per tier. 0 leaves the side railings out (default {Units.NormText(1200.0, 42.0)})", 78),
+            Desc.Wrap($"Height of the parapet along a cut edge, measured above each tread - one per tier. 0 leaves the side railings out (default {Units.NormText(1200.0, 42.0)})"),
             GH_ParamAccess.list, Units.Norm(1200.0, 42.0));
         pManager.AddNumberParameter("Side Skirt Depths", "Side Sk",
-            Desc.Wrap("How far the cut-edge parapet drops below the tread at each end of its run - in between it hangs lower still, covering the cut face and the structure below - one per tier. Leave it at -1 to use the barrier depth from Section Plus. 0 = no skirt", 78),
+            Desc.Wrap("How far the cut-edge parapet drops below the tread at each end of its run - in between it hangs lower still, covering the cut face and the structure below - one per tier. Leave it at -1 to use the barrier depth from Section Plus. 0 = no skirt"),
             GH_ParamAccess.list, -1.0);
         pManager.AddNumberParameter("Rear Heights", "Rear H",
-            Desc.Wrap($"Height of the rear parapet above the last tread - one per tier. 0 leaves it out, the same as switching it off (default {Units.NormText(1200.0, 42.0)})", 78),
+            Desc.Wrap($"Height of the rear parapet above the last tread - one per tier. 0 leaves it out, the same as switching it off (default {Units.NormText(1200.0, 42.0)})"),
             GH_ParamAccess.list, Units.Norm(1200.0, 42.0));
         pManager.AddNumberParameter("Rear Skirt Depths", "Rear Sk",
-            Desc.Wrap("How far the rear parapet drops below the last tread - one per tier. Leave it at -1 to use the barrier depth from Section Plus. 0 = no skirt", 78),
+            Desc.Wrap("How far the rear parapet drops below the last tread - one per tier. Leave it at -1 to use the barrier depth from Section Plus. 0 = no skirt"),
             GH_ParamAccess.list, -1.0);
         pManager.AddNumberParameter("Opening Rail Heights", "Open H",
-            Desc.Wrap("Height of the parapet around an entrance opening, above the tread - one per tier. Leave it at -1 to follow the front parapet height from Section Plus (no front parapet in the section = no opening parapet either). Give a height to use that instead - it still meets the front parapet at its height where the two join. 0 leaves it out", 78),
+            Desc.Wrap("Height of the parapet around an entrance opening, above the tread - one per tier. Leave it at -1 to follow the front parapet height from Section Plus (no front parapet in the section = no opening parapet either). Give a height to use that instead - it still meets the front parapet at its height where the two join. 0 leaves it out"),
             GH_ParamAccess.list, -1.0);
         pManager.AddNumberParameter("Side Base Runs", "Side Run",
-            Desc.Wrap("How far the underside of the cut-edge parapet runs level from the front before it starts to climb, hiding the structure below - one per tier. -1 = the depth of the first row, 0 = climbs right away", 78),
+            Desc.Wrap("How far the underside of the cut-edge parapet runs level from the front before it starts to climb, hiding the structure below - one per tier. -1 = the depth of the first row, 0 = climbs right away"),
             GH_ParamAccess.list, -1.0);
         pManager.AddBooleanParameter("Rear Enabled", "Rear On",
             "Build the rear parapet at the back of each tier (default true)", GH_ParamAccess.list, true);
@@ -115,115 +115,115 @@ public class AntlionRail001Component : AntlionComponent
 
         var contractAsm = typeof(Warning).Assembly.GetName().Name ?? "Contract";
         // This counts how many loaded assemblies share the Contract assembly's name. A count above
-        // 1 means two copies are loaded, which can make the BuildResult cast fail and leave cBr
-        // null.
+        // 1 means two copies are loaded, which can make the BuildResult cast fail and leave
+        // buildResult null.
         int contractCount = AppDomain.CurrentDomain.GetAssemblies().Count(
             a => string.Equals(a.GetName().Name, contractAsm, StringComparison.Ordinal));
 
-        // A missing input or a wrapped object that isn't a BuildResult leaves cBr null. Logic
-        // still runs, and every tree then has zero branches.
-        BuildResult? cBr = null;
-        IGH_Goo? b0 = null;
-        if (DA.GetData(0, ref b0) && b0 != null)
-            cBr = b0.ScriptVariable() as BuildResult;
+        // A missing input or a wrapped object that isn't a BuildResult leaves buildResult null.
+        // Logic still runs, and every tree then has zero branches.
+        BuildResult? buildResult = null;
+        IGH_Goo? buildGoo = null;
+        if (DA.GetData(0, ref buildGoo) && buildGoo != null)
+            buildResult = buildGoo.ScriptVariable() as BuildResult;
         // Port indices here follow the order in RegisterInputParams, not the order of Logic's
         // arguments. Rear Enabled is port 9 even though it is passed fifth.
-        List<double> cfSkirt = new(); DA.GetDataList(2, cfSkirt);
-        List<double> cfSideH = new(); DA.GetDataList(3, cfSideH);
-        List<double> cfSideSk = new(); DA.GetDataList(4, cfSideSk);
-        List<bool>   cfRear  = new(); DA.GetDataList(9, cfRear);
-        List<double> cfRearH = new(); DA.GetDataList(5, cfRearH);
-        List<double> cfRearSk = new(); DA.GetDataList(6, cfRearSk);
-        List<double> cfOpenH = new(); DA.GetDataList(7, cfOpenH);
-        List<double> cfSideRunRow = new(); DA.GetDataList(8, cfSideRunRow);
-        List<string>  cfSideTopMode = new(); DA.GetDataList(1,  cfSideTopMode); // ▾ string dropdown
+        List<double> frontSkirts = new(); DA.GetDataList(2, frontSkirts);
+        List<double> sideHeights = new(); DA.GetDataList(3, sideHeights);
+        List<double> sideSkirts = new(); DA.GetDataList(4, sideSkirts);
+        List<bool> rearEnabled = new(); DA.GetDataList(9, rearEnabled);
+        List<double> rearHeights = new(); DA.GetDataList(5, rearHeights);
+        List<double> rearSkirts = new(); DA.GetDataList(6, rearSkirts);
+        List<double> openingHeights = new(); DA.GetDataList(7, openingHeights);
+        List<double> sideBaseRuns = new(); DA.GetDataList(8, sideBaseRuns);
+        List<string> sideTopModes = new(); DA.GetDataList(1, sideTopModes); // ▾ string dropdown
 
-        RailResult? cResult = null;
-        var cBreps = new List<Rhino.Geometry.Brep>();
-        var cTiers = new List<int>();
-        var cCrvTier = new List<int>();
-        var cTypes = new List<string>();
-        var cWarnings = new List<string>();
-        var cDbgLines = new List<string>();
+        RailResult? railResult = null;
+        var breps = new List<Rhino.Geometry.Brep>();
+        var brepTiers = new List<int>();
+        var curveTiers = new List<int>();
+        var brepTypes = new List<string>();
+        var warnings = new List<string>();
+        var dbgLines = new List<string>();
 
-        var cCurves = new List<Rhino.Geometry.Curve>();
-        string cRailSurfBrep = "";
-        bool cOk = false; string cComputeException = "none";
-        var _swC = Stopwatch.StartNew();
+        var curves = new List<Rhino.Geometry.Curve>();
+        string railSummary = "";
+        bool computed = false; string exceptionSummary = "none";
+        var computeWatch = Stopwatch.StartNew();
         // Wrap the Logic call defensively: any exception (Logic/Contract
         // type mismatch, TypeLoadException, etc.) must NOT bubble out of
         // the compute phase and bury the debug report.
         try
         {
-            (cResult, cBreps, cTiers, cTypes, cCurves, cCrvTier, cWarnings, (cRailSurfBrep, cDbgLines)) =
+            (railResult, breps, brepTiers, brepTypes, curves, curveTiers, warnings, (railSummary, dbgLines)) =
                 Rail001Logic.RunRail001(
-                    cBr, cfSkirt, cfSideH, cfSideSk, cfRear,
-                    cfRearH, cfRearSk, cfOpenH, cfSideRunRow, cfSideTopMode);
-            cOk = true;
+                    buildResult, frontSkirts, sideHeights, sideSkirts, rearEnabled,
+                    rearHeights, rearSkirts, openingHeights, sideBaseRuns, sideTopModes);
+            computed = true;
         }
-        catch (Exception exC) { cComputeException = exC.GetType().Name + ": " + exC.Message; AddRuntimeMessage(GH_RuntimeMessageLevel.Error, Diag.Wrap($"Compute exception: {cComputeException}")); }
-        _swC.Stop();
-        double cComputeMs = _swC.Elapsed.TotalMilliseconds;
+        catch (Exception ex) { exceptionSummary = ex.GetType().Name + ": " + ex.Message; AddRuntimeMessage(GH_RuntimeMessageLevel.Error, Diag.Wrap($"Compute exception: {exceptionSummary}")); }
+        computeWatch.Stop();
+        double computeMs = computeWatch.Elapsed.TotalMilliseconds;
 
         // This keeps its SKIP value unless compute succeeded, so the Debug line always has every
         // field filled.
-        string cSurfSummaryRail = "warnings=SKIP(exception)";
-        if (cOk)
+        string warningsInfo = "warnings=SKIP(exception)";
+        if (computed)
         {
-            if (cResult is not null)
+            if (railResult is not null)
             {
                 // Outputs are looked up by name rather than fixed index, so a renamed or removed
                 // output is skipped instead of receiving the wrong data.
                 int iRes = OutIndex("Rail Result");
-                if (iRes >= 0) DA.SetData(iRes, new GH_ObjectWrapper(cResult));
+                if (iRes >= 0) DA.SetData(iRes, new GH_ObjectWrapper(railResult));
             }
 
             // One branch per tier the bowl is assembled at, even a tier with
             // nothing in it.
-            int cTierCount = cBr?.seat_result?.sections?.Count ?? 0;
+            int tierCount = buildResult?.seat_result?.sections?.Count ?? 0;
 
             // The breps whose structural kind is the given kind, per tier.
             Grasshopper.Kernel.Data.GH_Structure<GH_Brep> KindTree(string kind)
             {
                 var bs = new List<Rhino.Geometry.Brep>();
                 var ts = new List<int>();
-                for (int i = 0; i < cBreps.Count; i++)
+                for (int i = 0; i < breps.Count; i++)
                 {
                     // Types and tiers are matched to breps by index. A brep with no type entry is
                     // never put into any kind tree, and one with no tier entry is filed under tier
                     // 0.
-                    if (i >= cTypes.Count
-                        || !string.Equals(cTypes[i], kind, StringComparison.Ordinal))
+                    if (i >= brepTypes.Count
+                        || !string.Equals(brepTypes[i], kind, StringComparison.Ordinal))
                         continue;
-                    bs.Add(cBreps[i]);
-                    ts.Add(i < cTiers.Count ? cTiers[i] : 0);
+                    bs.Add(breps[i]);
+                    ts.Add(i < brepTiers.Count ? brepTiers[i] : 0);
                 }
-                // All kind trees share cTierCount, so a given branch index points to the same tier
+                // All kind trees share tierCount, so a given branch index points to the same tier
                 // across the Rails, Front, Side, Rear and Opening outputs.
-                return TierTree.Breps(bs, ts, cTierCount);
+                return TierTree.Breps(bs, ts, tierCount);
             }
 
-            void emitKindRail(string nm, Grasshopper.Kernel.Data.IGH_Structure tr)
+            void SetTree(string nm, Grasshopper.Kernel.Data.IGH_Structure tr)
             { int i = OutIndex(nm); if (i >= 0) DA.SetDataTree(i, tr); }
-            emitKindRail("Railing Breps", TierTree.Breps(cBreps, cTiers, cTierCount));
+            SetTree("Railing Breps", TierTree.Breps(breps, brepTiers, tierCount));
             // The kind strings are matched by exact ordinal comparison with the types Logic
             // returns. A spelling or case change on either side leaves that output empty without
             // any error.
-            emitKindRail("Front Rails",  KindTree("FRONT"));
-            emitKindRail("Side Rails",   KindTree("CUT_SIDE"));
-            emitKindRail("Rear Rails",   KindTree("REAR"));
-            emitKindRail("Opening Rails", KindTree("OPENING_WALL"));
-            emitKindRail("Rail Curves",  TierTree.Curves(cCurves, cCrvTier, cTierCount));
+            SetTree("Front Rails",  KindTree("FRONT"));
+            SetTree("Side Rails",   KindTree("CUT_SIDE"));
+            SetTree("Rear Rails",   KindTree("REAR"));
+            SetTree("Opening Rails", KindTree("OPENING_WALL"));
+            SetTree("Rail Curves",  TierTree.Curves(curves, curveTiers, tierCount));
 
-            cSurfSummaryRail = Diag.Surface(this, cWarnings);
-            Diag.DumpDbg(this, cDbgLines, cRailSurfBrep);
+            warningsInfo = Diag.Surface(this, warnings);
+            Diag.DumpDbg(this, dbgLines, railSummary);
         }
-        else { cRailSurfBrep = "rail=SKIP(exception)"; } // fallthrough: Debug still emits
+        else { railSummary = "rail=SKIP(exception)"; } // fallthrough: Debug still emits
 
         // This runs on both success and failure, so Debug still reports when compute threw.
         int iDbg = OutIndex("Debug");
         if (iDbg >= 0)
-            Diag.SetDebug(DA, iDbg, RailInfra(contractCount) + " | " + cRailSurfBrep + " | compute_ms=" + cComputeMs.ToString("F1") + " | " + cSurfSummaryRail + " | exception=" + cComputeException);
+            Diag.SetDebug(DA, iDbg, RailInfra(contractCount) + " | " + railSummary + " | compute_ms=" + computeMs.ToString("F1") + " | " + warningsInfo + " | exception=" + exceptionSummary);
     }
 
     private string RailInfra(int contractCount) =>
@@ -243,8 +243,7 @@ public class AntlionRail001Component : AntlionComponent
     private int PopulateOne(IGH_Param param, string[] options, bool scheduleExpire)
     {
         int changed = 0;
-        var sources = param.Sources;
-        foreach (var src in sources)
+        foreach (var src in param.Sources)
         {
             // A list is rewritten only when its item names differ from options in content or
             // order, so a matching list is left as the user set it and no solution is scheduled.

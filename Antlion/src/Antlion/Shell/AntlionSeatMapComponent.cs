@@ -116,9 +116,9 @@ public class AntlionSeatMapComponent : AntlionComponent
         }
         Antlion.Contract.SheetSetup _sheetSetup = null;
         { int _i = IdxIn("Sheet Data");
-          Grasshopper.Kernel.Types.IGH_Goo __v = null;
-          if (_i >= 0 && DA.GetData(_i, ref __v)
-              && __v != null) _sheetSetup = __v.ScriptVariable() as Antlion.Contract.SheetSetup; }
+          Grasshopper.Kernel.Types.IGH_Goo sheetGoo = null;
+          if (_i >= 0 && DA.GetData(_i, ref sheetGoo)
+              && sheetGoo != null) _sheetSetup = sheetGoo.ScriptVariable() as Antlion.Contract.SheetSetup; }
         var _setup = _sheetSetup ?? new Antlion.Contract.SheetSetup();
         string sheetSize = _setup.size;
         int columns = _setup.columns;
@@ -144,7 +144,7 @@ public class AntlionSeatMapComponent : AntlionComponent
         string Narrative = "";
         string warningsInfo;
         bool ok = false;
-        string debug = "none";
+        string exceptionSummary = "none";
         var sw = Stopwatch.StartNew();
         // Intake reports a failed combine as "combine=fail(reason)"; only the reason is passed on,
         // so the logic can report it instead of running on a partial bowl. Any other intake text
@@ -154,22 +154,22 @@ public class AntlionSeatMapComponent : AntlionComponent
         // then left unset, not filled with partial results.
         try
         {
-            var __r = Logic.SeatMapLogic.RunSeatMap(
+            var result = Logic.SeatMapLogic.RunSeatMap(
                 BRD, prefix, Origin, sheetSize, columns, scaleStep, margin, gap, dimStyle, solidHatch, WantSeatTable, preFail);
-            Smd = __r.Item1;
-            Sheets = __r.Item2;
-            Hatches = __r.Item3;
-            Outlines = __r.Item4;
-            DrawingCurves = __r.Item5;
-            Labels = __r.Item6;
-            ShLabels = __r.Item7;
-            (ZoneTable, SeatTable, ReportLines, Warnings, Narrative) = __r.Item8;
+            Smd = result.Item1;
+            Sheets = result.Item2;
+            Hatches = result.Item3;
+            Outlines = result.Item4;
+            DrawingCurves = result.Item5;
+            Labels = result.Item6;
+            ShLabels = result.Item7;
+            (ZoneTable, SeatTable, ReportLines, Warnings, Narrative) = result.Item8;
             ok = true;
         }
         catch (Exception ex)
         {
-            debug = ex.GetType().Name + ": " + ex.Message;
-            AddRuntimeMessage(GH_RuntimeMessageLevel.Error, Diag.Wrap("Compute exception: " + debug));
+            exceptionSummary = ex.GetType().Name + ": " + ex.Message;
+            AddRuntimeMessage(GH_RuntimeMessageLevel.Error, Diag.Wrap("Compute exception: " + exceptionSummary));
         }
         sw.Stop();
         double computeMs = sw.Elapsed.TotalMilliseconds;
@@ -195,7 +195,7 @@ public class AntlionSeatMapComponent : AntlionComponent
             Narrative = "FAILED (exception)";
             warningsInfo = "SKIP(exception)";
         }
-        { int _i = IdxOut("Debug"); if (_i >= 0) { DA.SetData(_i, Diag.PortValue("Debug", BuildInfra(contractCount) + " | " + intakeInfo + " | hatch_pattern=" + solidHatch.ToString() + "(" + patternDebug + ") | " + Narrative + " | warnings=" + warningsInfo + " | compute_ms=" + computeMs.ToString("F1") + " | exception=" + debug)); } }
+        { int _i = IdxOut("Debug"); if (_i >= 0) { DA.SetData(_i, Diag.PortValue("Debug", BuildInfra(contractCount) + " | " + intakeInfo + " | hatch_pattern=" + solidHatch.ToString() + "(" + patternDebug + ") | " + Narrative + " | warnings=" + warningsInfo + " | compute_ms=" + computeMs.ToString("F1") + " | exception=" + exceptionSummary)); } }
     }
 
     string BuildInfra(int contractCount) => "[" + Diag.CompId(this) + " (ANTLION-SEATMAP)] mode=static | contract=" + contractCount + " | logic=" + LogicTypeNameConst + " | asm_mvid=" + LogicMvid;

@@ -24,7 +24,7 @@ namespace Antlion.Shell
     private readonly Section002Logic _logic = new Section002Logic();
 
     public AntlionSection002Component() 
-      : base("\u200ASection", "Section", Contract.Desc.Wrap("Turns the tread lines you draw into a tier section — rows, nosing and eye points, and the closed profile the stand is swept from. Draw one line per step; the component sorts them and works out the tiers.",78), "Antlion", "Bowl")
+      : base("\u200ASection", "Section", Contract.Desc.Wrap("Turns the tread lines you draw into a tier section — rows, nosing and eye points, and the closed profile the stand is swept from. Draw one line per step; the component sorts them and works out the tiers."), "Antlion", "Bowl")
     {
     }
 
@@ -131,127 +131,113 @@ namespace Antlion.Shell
       // DA is replaced before any read, so each GetData below already sees panel values merged
       // under the wired inputs.
       DA = Antlion.Shell.Panel.PanelIntake.Wrap(this, DA, "Panel Values");
-      // ----------------------
-      // 0. Infra observables
-      // ----------------------
+      // Diagnostics for the Debug output
       string contractAsm = typeof(Antlion.Contract.Warning).Assembly.GetName().Name ?? "Contract";
       // This counts how many loaded assemblies share the contract assembly's name. A count above 1
       // can make the "as FieldInfo" cast fail across copies and leave the field null.
       int contractCount = AppDomain.CurrentDomain.GetAssemblies().Count(a =>
         string.Equals(a.GetName().Name, contractAsm, StringComparison.Ordinal));
 
-      // ----------------------
-      // 1. INPUT
-      // ----------------------
-      var gh_treads = new List<Curve>();
-      { int i = PIn("Tread Lines"); if (i >= 0) DA.GetDataList(i, gh_treads); }
+      // Inputs
+      var treads = new List<Curve>();
+      { int i = PIn("Tread Lines"); if (i >= 0) DA.GetDataList(i, treads); }
 
-      FieldInfo gh_field = null;
-      { int i = PIn("Field Info"); IGH_Goo ig = null;if(i>=0 && DA.GetData(i, ref ig) && ig != null) gh_field = ig.ScriptVariable() as FieldInfo; }
+      FieldInfo fieldInfo = null;
+      { int i = PIn("Field Info"); IGH_Goo ig = null;if(i>=0 && DA.GetData(i, ref ig) && ig != null) fieldInfo = ig.ScriptVariable() as FieldInfo; }
 
-      Point3d? gh_focal = null;
-      { int i = PIn("Focal Point"); Point3d pt = Point3d.Unset; if (i >= 0 && DA.GetData(i, ref pt) && pt.IsValid) gh_focal = pt; }
+      Point3d? focal = null;
+      { int i = PIn("Focal Point"); Point3d pt = Point3d.Unset; if (i >= 0 && DA.GetData(i, ref pt) && pt.IsValid) focal = pt; }
 
-      Curve gh_baseline = null;
-      { int i = PIn("Base Line"); if (i >= 0) DA.GetData(i, ref gh_baseline); }
+      Curve baseline = null;
+      { int i = PIn("Base Line"); if (i >= 0) DA.GetData(i, ref baseline); }
 
       // The default is repeated here because the value is only overwritten when GetData succeeds.
-      double gh_evo = Antlion.Contract.Units.Norm(150, 6);
-      { int i = PIn("Eye Horizontal Offset"); if (i >= 0) DA.GetData(i, ref gh_evo); }
+      double eyeH = Antlion.Contract.Units.Norm(150, 6);
+      { int i = PIn("Eye Horizontal Offset"); if (i >= 0) DA.GetData(i, ref eyeH); }
 
-      double gh_evv = Antlion.Contract.Units.Norm(1200, 48);
-      { int i = PIn("Eye Vertical Offset"); if (i >= 0) DA.GetData(i, ref gh_evv); }
+      double eyeV = Antlion.Contract.Units.Norm(1200, 48);
+      { int i = PIn("Eye Vertical Offset"); if (i >= 0) DA.GetData(i, ref eyeV); }
 
-      double? gh_ft = null;
-      { int i = PIn("First Tread Height"); double tmp = 0; if (i >= 0 && DA.GetData(i, ref tmp)) gh_ft = tmp; }
+      double? firstTreadHeight = null;
+      { int i = PIn("First Tread Height"); double tmp = 0; if (i >= 0 && DA.GetData(i, ref tmp)) firstTreadHeight = tmp; }
 
       // This starts at 0, not at the registered default. It only holds 0 if the input is missing
       // or the read fails.
-      double gh_st = 0.0;
+      double slabThickness = 0.0;
       { int i = PIn("Slab Thickness");
-        if (i >= 0) DA.GetData(i, ref gh_st); }
+        if (i >= 0) DA.GetData(i, ref slabThickness); }
 
-      // ----------------------
-      // 2. COMPUTE — static
-      // ----------------------
-      var gh_sections       = new List<StandSection>();
-      var gh_eyes           = new List<Point3d>();
-      var gh_profileCurves  = new List<Curve>();
-      var gh_closedProfiles = new List<Curve>();
+      // Compute
+      var sections       = new List<StandSection>();
+      var eyes           = new List<Point3d>();
+      var profileCurves  = new List<Curve>();
+      var closedProfiles = new List<Curve>();
 
-      var gh_warnings = new List<Warning>();
-      var gh_pipeLog = new List<string>();
+      var warnings = new List<Warning>();
+      var pipeLog = new List<string>();
       // This flag decides whether any output is written. It is set only after the tuple assignment
       // completes.
-      bool _computed  = false;
-      string excType = "none";
+      bool computed  = false;
+      string exceptionSummary = "none";
 
       var swAlgo = System.Diagnostics.Stopwatch.StartNew();
       try
       {
-        (gh_sections, _, gh_eyes, gh_profileCurves, gh_closedProfiles, gh_pipeLog, gh_warnings) =
-            this._logic.RunSection002(gh_treads, gh_field, gh_focal, gh_baseline,
-                                      gh_evo, gh_evv, gh_ft, gh_st,
+        (sections, _, eyes, profileCurves, closedProfiles, pipeLog, warnings) =
+            this._logic.RunSection002(treads, fieldInfo, focal, baseline,
+                                      eyeH, eyeV, firstTreadHeight, slabThickness,
                                       false);
-        _computed = true;
+        computed = true;
       }
-      catch (Exception ex) { excType = ex.GetType().Name + ": " + ex.Message;
+      catch (Exception ex) { exceptionSummary = ex.GetType().Name + ": " + ex.Message;
         AddRuntimeMessage(GH_RuntimeMessageLevel.Error,
-                Diag.Wrap("Compute exception: " + excType));
+                Diag.Wrap("Compute exception: " + exceptionSummary));
       }
       // compute_ms covers only the logic call, not the input reads or the output wrapping.
       swAlgo.Stop();
       double ms = swAlgo.Elapsed.TotalMilliseconds;
-      #region [perf + wrap]
       string perf = this._logic.LastPerf;
       // A raw timestamp is taken here so the later wrap figure measures output writing separately
       // from compute.
       long swWrap0 = System.Diagnostics.Stopwatch.GetTimestamp();
-      #endregion
 
-      // ----------------------
-      // 3. OUTPUT
-      // ----------------------
-      string _secs;
-      string _warn;
-      if (_computed) {
-      var gh_wrapped = new List<GH_ObjectWrapper>();
+      // Outputs
+      string sectionsInfo;
+      string warningsInfo;
+      if (computed) {
+      var wrapped = new List<GH_ObjectWrapper>();
       // Each section is wrapped so it passes through Grasshopper as an opaque object and is not
       // cast to geometry.
-      foreach (var sec in gh_sections) gh_wrapped.Add(new GH_ObjectWrapper(sec));
-      SetList("Stand Sections",       gh_wrapped);
-      SetList("Eye Points",           gh_eyes);
-      SetList("Section Profiles",     gh_profileCurves);
-      SetList("Closed Profiles",      gh_closedProfiles);
-      #region [_surfInfo]
+      foreach (var sec in sections) wrapped.Add(new GH_ObjectWrapper(sec));
+      SetList("Stand Sections",       wrapped);
+      SetList("Eye Points",           eyes);
+      SetList("Section Profiles",     profileCurves);
+      SetList("Closed Profiles",      closedProfiles);
       // A section with a null rows list counts as zero rows rather than throwing.
-      int rc = 0; foreach (var sec in gh_sections) rc += sec.rows?.Count ?? 0;
-      _secs = gh_sections.Count + " rows=" + rc +
-         " closed=" + gh_closedProfiles.Count ;
-      var _si = new List<object>(gh_warnings);
-      foreach (string lg in gh_pipeLog) _si.Add("[INFO] " + lg);
-      _warn = Diag.SurfaceInfo(this, _si);
-      #endregion
-      } else { _secs = "0"; _warn = "SKIP(exception)"; }   // outputs are left unset on a failed solve
-      #region [perf_wrap]
+      int rc = 0; foreach (var sec in sections) rc += sec.rows?.Count ?? 0;
+      sectionsInfo = sections.Count + " rows=" + rc +
+         " closed=" + closedProfiles.Count ;
+      var surfaced = new List<object>(warnings);
+      foreach (string lg in pipeLog) surfaced.Add("[INFO] " + lg);
+      warningsInfo = Diag.SurfaceInfo(this, surfaced);
+      } else { sectionsInfo = "0"; warningsInfo = "SKIP(exception)"; }   // outputs are left unset on a failed solve
       // Ticks are converted to milliseconds. For example, 30000 ticks at a frequency of 10000000
       // gives 3 ms.
       perf += " wrap=" + ((System.Diagnostics.Stopwatch.GetTimestamp() - swWrap0) * 1000.0 / System.Diagnostics.Stopwatch.Frequency).ToString("F0");
-      int _di = Oi("Debug");
-      if (_di >= 0)
+      int debugIdx = Oi("Debug");
+      if (debugIdx >= 0)
       {
         // A slab value of 0 or less is reported as the default thickness. This only describes the
-        // value; gh_st itself is passed to the logic unchanged.
-        string _stOut = (gh_st > 0) ? gh_st.ToString("F0") : (Units.Norm(150, 6).ToString("F0") + "(default)");   // mm-normalised fallback shown
-        Diag.SetDebug(DA, _di, BuildInfra(contractCount)
-            + " | sections=" + _secs
-            + " | slab_t=" + _stOut
-            + " | warnings=" + _warn
+        // value; slabThickness itself is passed to the logic unchanged.
+        string slabText = (slabThickness > 0) ? slabThickness.ToString("F0") : (Units.Norm(150, 6).ToString("F0") + "(default)");   // mm-normalised fallback shown
+        Diag.SetDebug(DA, debugIdx, BuildInfra(contractCount)
+            + " | sections=" + sectionsInfo
+            + " | slab_t=" + slabText
+            + " | warnings=" + warningsInfo
             + " | compute_ms=" + ms.ToString("F1")
             + " | " + perf
-            + " | exception=" + excType);
+            + " | exception=" + exceptionSummary);
       }
-      #endregion
     }
 
     private string BuildInfra(int contractCount)

@@ -20,7 +20,7 @@ namespace Antlion.Shell
   public class AntlionSection003Component : AntlionComponent
   {
     public AntlionSection003Component()
-      : base("Table Section", "Table Section", Contract.Desc.Wrap("Builds the tier sections from the numbers in your workbook instead of lines you draw. Wire the book from Table In, plus the same field, focal point and Base Line that Section takes. The barrier settings live in the workbook too, so this one component does what Section and Section Plus do together - the outputs are the same.",78), "Antlion", "Bowl")
+      : base("Table Section", "Table Section", Contract.Desc.Wrap("Builds the tier sections from the numbers in your workbook instead of lines you draw. Wire the book from Table In, plus the same field, focal point and Base Line that Section takes. The barrier settings live in the workbook too, so this one component does what Section and Section Plus do together - the outputs are the same."), "Antlion", "Bowl")
     {
     }
 
@@ -107,53 +107,47 @@ namespace Antlion.Shell
       if (GhGate.Blocked(this)) return;
       DA = Antlion.Shell.Panel.PanelIntake.Wrap(this, DA, "Panel Values");
 
-      var swAlgo = System.Diagnostics.Stopwatch.StartNew();
-
-      // ----------------------
-      // 1. INPUT
-      // ----------------------
-      SheetBook gh_book = null;
+      // Inputs
+      SheetBook book = null;
       { int i = PIn("Book");
         // This goes through Unwrap rather than ScriptVariable, so a book wrapped in
         // GH_ObjectWrapper is still recognised.
-        IGH_Goo ig = null; if (i >= 0 && DA.GetData(i, ref ig)) gh_book = Unwrap(ig) as SheetBook; }
+        IGH_Goo ig = null; if (i >= 0 && DA.GetData(i, ref ig)) book = Unwrap(ig) as SheetBook; }
 
-      FieldInfo gh_field = null;
+      FieldInfo fieldInfo = null;
       { int i = PIn("Field Info");
-        IGH_Goo ig = null; if (i >= 0 && DA.GetData(i, ref ig) && ig != null) gh_field = Unwrap(ig) as FieldInfo; }
+        IGH_Goo ig = null; if (i >= 0 && DA.GetData(i, ref ig) && ig != null) fieldInfo = Unwrap(ig) as FieldInfo; }
 
-      Point3d? gh_focal = null;
+      Point3d? focal = null;
       { int i = PIn("Focal Point");
-        Point3d pt = Point3d.Unset; if (i >= 0 && DA.GetData(i, ref pt) && pt.IsValid) gh_focal = pt; }
+        Point3d pt = Point3d.Unset; if (i >= 0 && DA.GetData(i, ref pt) && pt.IsValid) focal = pt; }
 
-      Curve gh_baseline = null;
+      Curve baseline = null;
       { int i = PIn("Base Line");
-        Curve crv = null; if (i >= 0 && DA.GetData(i, ref crv)) gh_baseline = crv; }
+        Curve crv = null; if (i >= 0 && DA.GetData(i, ref crv)) baseline = crv; }
 
-      double gh_st = 0;
+      double slabThickness = 0;
       { int i = PIn("Slab Thickness");
-        if (i >= 0) DA.GetData(i, ref gh_st); }
+        if (i >= 0) DA.GetData(i, ref slabThickness); }
 
-      // ----------------------
-      // 2. COMPUTE
-      // ----------------------
-      string excType = "none";
-      var gh_sections       = new List<StandSection>();
-      var gh_railSections   = new List<Curve>();
-      var gh_profileCurves  = new List<Curve>();
-      var gh_closedProfiles = new List<Curve>();
-      var gh_eyes           = new List<Point3d>();
-      var gh_guides         = new List<GeometryBase>();
-      var gh_pipeLog        = new List<string>();
-      var gh_wheelchairProfiles = new List<Curve>();
-      var gh_warnings       = new List<Warning>();
+      // Compute
+      string exceptionSummary = "none";
+      var sections       = new List<StandSection>();
+      var railSections   = new List<Curve>();
+      var profileCurves  = new List<Curve>();
+      var closedProfiles = new List<Curve>();
+      var eyes           = new List<Point3d>();
+      var guides         = new List<GeometryBase>();
+      var pipeLog        = new List<string>();
+      var wheelchairProfiles = new List<Curve>();
+      var warnings       = new List<Warning>();
       double ms = 0;
 
       // Without a book the logic is never called. All lists stay empty and are still written
       // below, clearing old results.
-      if (gh_book == null)
+      if (book == null)
       {
-        gh_warnings.Add(new Warning { level = "ERROR", code = "S300",
+        warnings.Add(new Warning { level = "ERROR", code = "S300",
           message = "No workbook. Wire book from Table In." });
       }
       else
@@ -161,51 +155,48 @@ namespace Antlion.Shell
         var sw = System.Diagnostics.Stopwatch.StartNew();
         try
         {
-          (gh_sections, gh_railSections, gh_profileCurves, gh_closedProfiles, gh_eyes, gh_guides, gh_wheelchairProfiles,
-           (gh_pipeLog, gh_warnings)) =
-            Section003Logic.RunSection003(gh_book, gh_field, gh_focal, gh_baseline, gh_st);
+          (sections, railSections, profileCurves, closedProfiles, eyes, guides, wheelchairProfiles,
+           (pipeLog, warnings)) =
+            Section003Logic.RunSection003(book, fieldInfo, focal, baseline, slabThickness);
         }
-        catch (Exception ex) { excType = ex.GetType().Name + ": " + ex.Message;
+        catch (Exception ex) { exceptionSummary = ex.GetType().Name + ": " + ex.Message;
           AddRuntimeMessage(GH_RuntimeMessageLevel.Error,
-                Diag.Wrap("Compute exception: " + excType));
+                Diag.Wrap("Compute exception: " + exceptionSummary));
         }
         sw.Stop();
         ms = sw.Elapsed.TotalMilliseconds;
       }
 
-      var _si = new List<object>(gh_warnings);
-      foreach (string lg in gh_pipeLog) _si.Add("[INFO] " + lg);
+      var surfaced = new List<object>(warnings);
+      foreach (string lg in pipeLog) surfaced.Add("[INFO] " + lg);
       // Warnings from a failed compute are not surfaced, because the lists still hold only their
       // initial state.
-      string _warn = (excType == "none") ? Diag.SurfaceInfo(this, _si) : "SKIP(exception)";
+      string warningsInfo = (exceptionSummary == "none") ? Diag.SurfaceInfo(this, surfaced) : "SKIP(exception)";
 
       // Outputs are written after the compute, so a failed solve clears them instead of
       // leaving the previous solve's data on the params.
-      { int o = O("Stand Sections");              if (o >= 0) DA.SetDataList(o, Wrap(gh_sections)); }
-      { int o = O("Handrail Sections");           if (o >= 0) DA.SetDataList(o, gh_railSections); }
-      { int o = O("Section Profiles");            if (o >= 0) DA.SetDataList(o, gh_profileCurves); }
-      { int o = O("Closed Profiles");             if (o >= 0) DA.SetDataList(o, gh_closedProfiles); }
-      { int o = O("Wheelchair Section Profiles"); if (o >= 0) DA.SetDataList(o, gh_wheelchairProfiles); }
-      { int o = O("Eye Points");                  if (o >= 0) DA.SetDataList(o, gh_eyes); }
-      { int o = O("Guide Geometry");              if (o >= 0) DA.SetDataList(o, gh_guides); }
+      { int o = O("Stand Sections");              if (o >= 0) DA.SetDataList(o, Wrap(sections)); }
+      { int o = O("Handrail Sections");           if (o >= 0) DA.SetDataList(o, railSections); }
+      { int o = O("Section Profiles");            if (o >= 0) DA.SetDataList(o, profileCurves); }
+      { int o = O("Closed Profiles");             if (o >= 0) DA.SetDataList(o, closedProfiles); }
+      { int o = O("Wheelchair Section Profiles"); if (o >= 0) DA.SetDataList(o, wheelchairProfiles); }
+      { int o = O("Eye Points");                  if (o >= 0) DA.SetDataList(o, eyes); }
+      { int o = O("Guide Geometry");              if (o >= 0) DA.SetDataList(o, guides); }
 
-      // ----------------------
-      // 3. OUTPUT
-      // ----------------------
-      swAlgo.Stop();
-      // compute_ms reports only the logic call, not the whole solve measured by swAlgo.
+      // Debug output
+      // compute_ms reports only the logic call, not the whole solve.
       var logicAsm = typeof(Section003Logic).Assembly;
       string logicMvid = logicAsm.ManifestModule.ModuleVersionId.ToString("N").Substring(0, 8);
       string buildInfo = Diag.CheckUnits(this) + " | "
         + "[" + Diag.CompId(this) + " (ANTLION-SECTION-003)] mode=static | logic=Section003Logic+Section002Logic+HandrailLogic"
         + " | asm_mvid=" + logicMvid
-        + " | sections=" + gh_sections.Count
-        + " | rails=" + gh_railSections.Count
-        + " | eyes=" + gh_eyes.Count
-        + " | warnings=" + _warn
+        + " | sections=" + sections.Count
+        + " | rails=" + railSections.Count
+        + " | eyes=" + eyes.Count
+        + " | warnings=" + warningsInfo
         + " | compute_ms=" + ms.ToString("F1")
-        + " | exception=" + excType;
-      int _di = O("Debug"); if (_di >= 0) Diag.SetDebug(DA, _di, buildInfo);   // skip on stale output map
+        + " | exception=" + exceptionSummary;
+      int debugIdx = O("Debug"); if (debugIdx >= 0) Diag.SetDebug(DA, debugIdx, buildInfo);   // skip on stale output map
     }
 
     /// <summary>

@@ -24,7 +24,7 @@ namespace Antlion.Shell
             : base(
                 "View Limit",
                 "View Limit",
-                Contract.Desc.Wrap("Draws the optimum and maximum viewing distance circles for a sport and counts how many seats fall outside. Reference only — it never removes a seat; wire Limit Curves into Cut if you want it enforced.", 78),
+                Contract.Desc.Wrap("Draws the optimum and maximum viewing distance circles for a sport and counts how many seats fall outside. Reference only — it never removes a seat; wire Limit Curves into Cut if you want it enforced."),
                 "Antlion",
                 "Bowl Analysis")
         { }
@@ -101,30 +101,30 @@ namespace Antlion.Shell
             int contractCount = AppDomain.CurrentDomain.GetAssemblies()
                 .Count(a => string.Equals(a.GetName().Name, contractAsm, StringComparison.Ordinal));
 
-            object? o0v = null;
+            object? fieldObj = null;
             // Inputs are looked up by name rather than by fixed index. A missing port gives -1,
             // and the variable then keeps its default.
-            int __pi0 = IndexOf("Field Info");
-            if (__pi0 >= 0) DA.GetData(__pi0, ref o0v);
+            int fieldInfoIdx = IndexOf("Field Info");
+            if (fieldInfoIdx >= 0) DA.GetData(fieldInfoIdx, ref fieldObj);
             // A wrong type or an empty wire yields null rather than an exception. The logic
             // receives that null as is.
-            FieldInfo? field = Unwrap(o0v) as FieldInfo;
+            FieldInfo? field = Unwrap(fieldObj) as FieldInfo;
             var sportMode = new List<string>();
-            int __pi1 = IndexOf("Sport Mode");
-            if (__pi1 >= 0) DA.GetDataList(__pi1, sportMode);
+            int sportModeIdx = IndexOf("Sport Mode");
+            if (sportModeIdx >= 0) DA.GetDataList(sportModeIdx, sportMode);
             bool showReference = false;
-            int __pi2 = IndexOf("Show Reference");
-            if (__pi2 >= 0) DA.GetData(__pi2, ref showReference);
+            int showReferenceIdx = IndexOf("Show Reference");
+            if (showReferenceIdx >= 0) DA.GetData(showReferenceIdx, ref showReference);
             var optimumOverrides = new List<double>();
-            int __pi3 = IndexOf("Optimum Overrides");
-            if (__pi3 >= 0) DA.GetDataList(__pi3, optimumOverrides);
+            int optimumOverridesIdx = IndexOf("Optimum Overrides");
+            if (optimumOverridesIdx >= 0) DA.GetDataList(optimumOverridesIdx, optimumOverrides);
             var maximumOverrides = new List<double>();
-            int __pi4 = IndexOf("Maximum Overrides");
-            if (__pi4 >= 0) DA.GetDataList(__pi4, maximumOverrides);
-            object? o5v = null;
-            int __pi5 = IndexOf("Seat Result");
-            if (__pi5 >= 0) DA.GetData(__pi5, ref o5v);
-            SeatResult? seatResult = Unwrap(o5v) as SeatResult;
+            int maximumOverridesIdx = IndexOf("Maximum Overrides");
+            if (maximumOverridesIdx >= 0) DA.GetDataList(maximumOverridesIdx, maximumOverrides);
+            object? seatResultObj = null;
+            int seatResultIdx = IndexOf("Seat Result");
+            if (seatResultIdx >= 0) DA.GetData(seatResultIdx, ref seatResultObj);
+            SeatResult? seatResult = Unwrap(seatResultObj) as SeatResult;
             List<Curve> vwLimitCurves = new List<Curve>();
             List<string> vwLimitLabels = new List<string>();
             // Both counts start at -1 so they stay "not counted" even when the logic is skipped.
@@ -144,14 +144,17 @@ namespace Antlion.Shell
                 (vwLimitCurves, vwLimitLabels, vwSeatsInside, vwSeatsOutside, vwBeyondPoints, warnings, vwReport) = ViewLimit001Logic.RunViewLimit001(field, sportMode, showReference, optimumOverrides, maximumOverrides, seatResult, out debugMsg);
                 didCompute = true;
             }
-            catch (Exception exParse1)
+            catch (Exception ex)
             {
-                exceptionSummary = exParse1.GetType().Name + ": " + exParse1.Message;
+                exceptionSummary = ex.GetType().Name + ": " + ex.Message;
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, Diag.Wrap("Compute exception: " + exceptionSummary));
             }
             sw.Stop();
             double computeMs = sw.Elapsed.TotalMilliseconds;
             var tSetStart = System.Diagnostics.Stopwatch.GetTimestamp();
+            // Converts Stopwatch ticks to milliseconds. For example, at a Frequency of
+            // 10,000,000, a gap of 25,000 ticks gives 2.5 ms.
+            double msPerTick = 1000.0 / System.Diagnostics.Stopwatch.Frequency;
 
             string warningsSummary;
             string wrapTiming = "";
@@ -167,10 +170,7 @@ namespace Antlion.Shell
                 var tAfterInts = System.Diagnostics.Stopwatch.GetTimestamp();
                 SetOut("Seats Beyond Points", vwBeyondPoints);
                 var tAfterPoints = System.Diagnostics.Stopwatch.GetTimestamp();
-                // Converts Stopwatch ticks to milliseconds. For example, at a Frequency of
-                // 10,000,000, a gap of 25,000 ticks gives 2.5 ms.
-                double __freq = 1000.0 / System.Diagnostics.Stopwatch.Frequency;
-                wrapTiming = $" [wrap: curves={(tAfterCurves - tSetStart) * __freq:F1} labels={(tAfterInts - tAfterCurves) * __freq:F1} pts={(tAfterPoints - tAfterInts) * __freq:F1}({vwBeyondPoints.Count})]";
+                wrapTiming = $" [wrap: curves={(tAfterCurves - tSetStart) * msPerTick:F1} labels={(tAfterInts - tAfterCurves) * msPerTick:F1} pts={(tAfterPoints - tAfterInts) * msPerTick:F1}({vwBeyondPoints.Count})]";
                 warningsSummary = Antlion.Shell.Diag.SurfaceInfo(this, warnings);
             }
             else
@@ -184,10 +184,9 @@ namespace Antlion.Shell
             SetOut("Report", vwReport.Split(new[] { " | " }, StringSplitOptions.RemoveEmptyEntries).ToList());
 
             long tSetEnd = System.Diagnostics.Stopwatch.GetTimestamp();
-            double __freq2 = 1000.0 / System.Diagnostics.Stopwatch.Frequency;
             // The wrap time runs from the first SetOut to after the Report output, so it covers
             // every output write.
-            debugMsg = debugMsg + " wrap=" + ((tSetEnd - tSetStart) * __freq2).ToString("F1") + wrapTiming;
+            debugMsg = debugMsg + " wrap=" + ((tSetEnd - tSetStart) * msPerTick).ToString("F1") + wrapTiming;
             SetOutValue(
                 "Debug",
                 BuildInfra(contractCount) + " | " +
@@ -198,7 +197,8 @@ namespace Antlion.Shell
                 "exception=" + exceptionSummary
             );
 
-            // Local functions capture DA, so they use the wrapped accessor from line 72.
+            // Local functions capture DA, so they use the wrapped accessor assigned at the top of
+            // SolveInstance.
             int IndexOf(string name)
             {
                 for (int n = 0; n < Params.Input.Count; n++)
@@ -238,7 +238,7 @@ namespace Antlion.Shell
             // tell builds apart in the Debug text.
             string logicMvid = typeof(ViewLimit001Logic).Assembly.ManifestModule.ModuleVersionId.ToString("N").Substring(0, 8);
             return $"[{Shell.Diag.CompId(this)} (ANTLION-VIEWLIMIT)] mode=static | " +
-                   $"contract={contractCount} | logic={"View Limit001Logic"} | asm_mvid={logicMvid} | " +
+                   $"contract={contractCount} | logic=View Limit001Logic | asm_mvid={logicMvid} | " +
                    $"vl_populate={_lastVlPopulate}";
         }
 

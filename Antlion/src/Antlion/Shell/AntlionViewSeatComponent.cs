@@ -33,7 +33,7 @@ namespace Antlion.Shell
             : base(
                 "Seat View",
                 "Seat View",
-                Contract.Desc.Wrap("Looks through a spectator's eyes. Wire the Seat Map SMD and pick a seat by tier, zone and seat number - or type its address like \"T1 05 S 25\" - press apply, and the perspective viewport jumps to that seat's analysis eye point looking at its own focal point - the same eye and focus the C-value map measures. Turn live on and the yaw and pitch sliders let you look around from the fixed eye point, so you can judge a vomitory rail or a cut-edge railing exactly as the seated spectator would see it.", 78),
+                Contract.Desc.Wrap("Looks through a spectator's eyes. Wire the Seat Map SMD and pick a seat by tier, zone and seat number - or type its address like \"T1 05 S 25\" - press apply, and the perspective viewport jumps to that seat's analysis eye point looking at its own focal point - the same eye and focus the C-value map measures. Turn live on and the yaw and pitch sliders let you look around from the fixed eye point, so you can judge a vomitory rail or a cut-edge railing exactly as the seated spectator would see it."),
                 "Antlion",
                 "Bowl Analysis")
         { }
@@ -81,23 +81,23 @@ namespace Antlion.Shell
                 .Count(a => string.Equals(a.GetName().Name, contractAsm, StringComparison.Ordinal));
 
             int viewTier = 1;
-            int __pi0 = IndexOf("Tier");
-            if (__pi0 >= 0) DA.GetData(__pi0, ref viewTier);
+            int tierIdx = IndexOf("Tier");
+            if (tierIdx >= 0) DA.GetData(tierIdx, ref viewTier);
             int viewZone = 1;
-            int __pi1 = IndexOf("Zone");
-            if (__pi1 >= 0) DA.GetData(__pi1, ref viewZone);
+            int zoneIdx = IndexOf("Zone");
+            if (zoneIdx >= 0) DA.GetData(zoneIdx, ref viewZone);
             int viewSeatNumber = 1;
-            int __pi2 = IndexOf("Seat Number");
-            if (__pi2 >= 0) DA.GetData(__pi2, ref viewSeatNumber);
+            int seatNumberIdx = IndexOf("Seat Number");
+            if (seatNumberIdx >= 0) DA.GetData(seatNumberIdx, ref viewSeatNumber);
             double viewYaw = 0.0;
-            int __pi3 = IndexOf("Yaw");
-            if (__pi3 >= 0) DA.GetData(__pi3, ref viewYaw);
+            int yawIdx = IndexOf("Yaw");
+            if (yawIdx >= 0) DA.GetData(yawIdx, ref viewYaw);
             double viewPitch = 0.0;
-            int __pi4 = IndexOf("Pitch");
-            if (__pi4 >= 0) DA.GetData(__pi4, ref viewPitch);
+            int pitchIdx = IndexOf("Pitch");
+            if (pitchIdx >= 0) DA.GetData(pitchIdx, ref viewPitch);
             double viewLens = 50.0;
-            int __pi5 = IndexOf("Lens");
-            if (__pi5 >= 0) DA.GetData(__pi5, ref viewLens);
+            int lensIdx = IndexOf("Lens");
+            if (lensIdx >= 0) DA.GetData(lensIdx, ref viewLens);
             string lensNote = "";
             // The negated test also catches NaN, which fails every comparison. Zero, negative and
             // NaN lenses all fall back to 50.
@@ -110,23 +110,23 @@ namespace Antlion.Shell
                 viewLens = 50.0;
             }
             bool viewApply = false;
-            int __pi6 = IndexOf("Apply");
-            if (__pi6 >= 0) DA.GetData(__pi6, ref viewApply);
+            int applyIdx = IndexOf("Apply");
+            if (applyIdx >= 0) DA.GetData(applyIdx, ref viewApply);
             bool viewLive = false;
-            int __pi7 = IndexOf("Live");
-            if (__pi7 >= 0) DA.GetData(__pi7, ref viewLive);
+            int liveIdx = IndexOf("Live");
+            if (liveIdx >= 0) DA.GetData(liveIdx, ref viewLive);
             SeatMapData? vsSmd = null;
             string? vsAddress = null;
-            int __pi8 = IndexOf("Seat Map Data");
+            int seatMapDataIdx = IndexOf("Seat Map Data");
             object? vsSmdObj = null;
             // A failed read, or data of another type, leaves vsSmd null, and null is passed to the
             // logic.
-            if (__pi8 >= 0 && DA.GetData(__pi8, ref vsSmdObj)) vsSmd = Unwrap(vsSmdObj) as SeatMapData;
-            int __pi9 = IndexOf("Address");
+            if (seatMapDataIdx >= 0 && DA.GetData(seatMapDataIdx, ref vsSmdObj)) vsSmd = Unwrap(vsSmdObj) as SeatMapData;
+            int addressIdx = IndexOf("Address");
             string vsAddressTmp = "";
             // Address stays null unless a value was actually read. An unwired Address leaves Tier,
             // Zone and Seat Number in charge.
-            if (__pi9 >= 0 && DA.GetData(__pi9, ref vsAddressTmp)) vsAddress = vsAddressTmp;
+            if (addressIdx >= 0 && DA.GetData(addressIdx, ref vsAddressTmp)) vsAddress = vsAddressTmp;
 
             // Unset defaults let an unresolved seat be detected later with IsValid.
             Point3d vsEye = Point3d.Unset;

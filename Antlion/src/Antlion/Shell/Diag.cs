@@ -6,7 +6,7 @@ using Antlion.Contract;
 
 namespace Antlion.Shell
 {
-    // The output surface of the debug contract (SPEC: debug output contract + build info).
+    // The output surface of the debug contract.
     //
     // - The Debug port carries ONE String of "k=v k=v" lines per component.
     // - Antlion errors are surfaced as RED canvas bubbles so a user can tell ours from SDK/engine errors;
@@ -31,10 +31,10 @@ namespace Antlion.Shell
         private const int MaxInfoLabels = 8;
         private const int InfoDataLen = 96;
 
-        // Write a value to the Debug port. A .NET String gets the 38k-char cap ("SPEC: Bounded inputs");
-        // any other object passes through untouched - Rhino data must never be clipped.
+        // Write a value to the Debug port. A .NET String gets the 38k-char cap; any other object
+        // passes through untouched - Rhino data must never be clipped.
         public static object PortValue(string name, object v) =>
-            name == "Debug" && v is string s ? Antlion.Contract.DebugText.Ceil(s, 38_000, 8_000) : v;
+            name == "Debug" && v is string s ? Antlion.Contract.DebugText.Ceil(s) : v;
 
         public static void SetDebug(IGH_DataAccess DA, int index, object v)
         {

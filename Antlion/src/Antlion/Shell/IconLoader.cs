@@ -18,7 +18,7 @@ namespace Antlion.Shell
         private static readonly object _lock = new object();
         private static bool _reported;
 
-        // stem is the file name without the .png extension, eg "Loom3DPlus". Null/empty stem -> null.
+        // stem is the file name without the .png extension, eg "bowl-stand-3d-plus". Null/empty stem -> null.
         internal static Bitmap Load(string stem)
         {
             if (string.IsNullOrWhiteSpace(stem)) return null;
@@ -34,8 +34,8 @@ namespace Antlion.Shell
                     // typeof(...) rather than Assembly.GetExecutingAssembly(): it stays valid if this is
                     // ever inlined elsewhere.
                     var asm = typeof(IconLoader).Assembly;
-                    // A resource name built from stem is case-sensitive. "loom3dplus" misses where
-                    // "Loom3DPlus" hits.
+                    // A resource name built from stem is case-sensitive. "Bowl-Stand-3D-Plus" misses
+                    // where "bowl-stand-3d-plus" hits.
                     using (var s = asm.GetManifestResourceStream(Prefix + stem + ".png"))
                     {
                         if (s != null)
