@@ -6,22 +6,22 @@ using Antlion.Logic;
 
 namespace Antlion.Shell
 {
-    // Grasshopper glue for the additive bowl: read the two Build / Rail items off the Panel box (any number
+    // Grasshopper glue for the additive bowl: read the two Build / Rail items off their inputs (any number
     // of each, in any order - main+endzones, spurs), unwrap whatever Grasshopper put around them, and merge.
     // The merge logic lives in Antlion.Logic so it is covered without a running Grasshopper instance.
     internal static class BowlIntake
     {
         /// <summary>
-        /// Returns the merged body, merged rail and a spur note. A box index below zero means the
-        /// component has no such box, and that box is simply skipped.
+        /// Returns the merged body, merged rail and a spur note. An input index below zero means the
+        /// component has no such input, and that input is simply skipped.
         /// </summary>
         public static (BuildResult body, RailResult rail, string spurNote) Read(
             GH_Component comp, IGH_DataAccess DA, int brdIdx, int rldIdx)
         {
             var bodies = new List<BuildResult>();
             var rails  = new List<RailResult>();
-            // Counts only the Build Result box. The Rail Result box keeps its own tally so each
-            // warning names the right box.
+            // Counts only the Build Result input. The Rail Result input keeps its own tally so each
+            // warning names the right input.
             int stray = 0;
             var strayKinds = new System.Collections.Generic.SortedSet<string>();   // WHICH wrong things were wired
             string Kind(object v)
@@ -32,7 +32,7 @@ namespace Antlion.Shell
                 return v.GetType().Name;
             }
 
-            // --- the Build Result box ----------------------------------------------------------------
+            // --- the Build Result input --------------------------------------------------------------
             if (brdIdx >= 0)
             {
                 var items = new List<IGH_Goo>();
@@ -43,15 +43,15 @@ namespace Antlion.Shell
                     switch (v)
                     {
                         case BuildResult br: bodies.Add(br); break;
-                        // A Rail Result wired into the Build box still counts as a railing, so a
-                        // cross-wired wire is not lost.
+                        // A Rail Result wired into the Build Result input still counts as a
+                        // railing, so a cross-wired wire is not lost.
                         case RailResult rl:  rails.Add(rl);  break;   // cross-wired: accepted
                         // A null after unwrapping, meaning an empty item, is neither kept nor
                         // counted as stray.
                         default: if (v != null) { stray++; strayKinds.Add(Kind(v)); } break;
                     }
                 }
-                // One warning per box, however many stray items, listing each distinct kind once
+                // One warning per input, however many stray items, listing each distinct kind once
                 // in sorted order.
                 if (stray > 0)
                     comp.AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, Diag.Wrap(
@@ -59,7 +59,7 @@ namespace Antlion.Shell
                         $" - the bowl is read without them. Wire the Build Result of {"Stand 3D Plus"} or the Rail Result of {"Rail 3D"}."));
             }
 
-            // --- the Rail Result box -----------------------------------------------------------------
+            // --- the Rail Result input ---------------------------------------------------------------
             if (rldIdx >= 0)
             {
                 var items = new List<IGH_Goo>();

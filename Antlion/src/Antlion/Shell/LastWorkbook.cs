@@ -5,11 +5,11 @@ using System.Text.Json;
 namespace Antlion.Shell
 {
     // The last sign-in target, so re-signing-in comes back to the user's OWN sheet instead of making a
-    // fresh one (SPEC: sign-in control bar). Its own file, not bundled with oauth.json, because that file
-    // is overwritten on every sign-in.
+    // fresh one. Its own file, not bundled with the sign-in token file (google_token.bin), because
+    // that file is overwritten on every sign-in.
     internal static class LastWorkbook
     {
-        private static string Path_
+        private static string FilePath
         {
             get
             {
@@ -26,8 +26,8 @@ namespace Antlion.Shell
             {
                 try
                 {
-                    if (!File.Exists(Path_)) return null;
-                    var e = JsonSerializer.Deserialize<Entry>(File.ReadAllText(Path_));
+                    if (!File.Exists(FilePath)) return null;
+                    var e = JsonSerializer.Deserialize<Entry>(File.ReadAllText(FilePath));
                     var u = e?.url;
                     // An empty url falls back to the id, so an entry holding only an id still
                     // restores.
@@ -42,13 +42,13 @@ namespace Antlion.Shell
         {
             try
             {
-                var dir = System.IO.Path.GetDirectoryName(Path_) ?? "";
+                var dir = System.IO.Path.GetDirectoryName(FilePath) ?? "";
                 if (dir.Length > 0) Directory.CreateDirectory(dir);
                 // Nulls are stored as empty strings, and those read back as nothing remembered.
                 var e = new Entry { url = url ?? "", id = id ?? "",
                                     at = DateTime.Now.ToString("yyyy-MM-dd HH:mm") };
                 // The whole file is replaced each time, so only the last target is kept.
-                File.WriteAllText(Path_, JsonSerializer.Serialize(e));
+                File.WriteAllText(FilePath, JsonSerializer.Serialize(e));
             }
             catch { /* remembering is a convenience, never fatal */ }
         }

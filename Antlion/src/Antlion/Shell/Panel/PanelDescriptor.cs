@@ -8,7 +8,7 @@ namespace Antlion.Shell.Panel
     {
         internal static readonly CompDesc[] All = new CompDesc[]
         {
-            // ===== Axis.cs — divides the start line into axis points and preview lines =====
+            // ===== Axis — divides the start line into axis points and preview lines =====
             new CompDesc("e5f60718-4253-4647-890a-212223242526", "Axis", "Bowl", 1, new PortDesc[]
             {
                 new PortDesc(0, "Start Line", "Start",
@@ -28,7 +28,7 @@ namespace Antlion.Shell.Panel
                 new PortDesc(7, "Center Axis", "Center",
                     () => "Also put a section on the center of each run (default false)", PortWidget.Toggle, 4, false, false, PortCard.Tier, false, () => false, null, null, null),
             }),
-            // ===== Field.cs — the sport field preset =====
+            // ===== Field — the sport field preset =====
             new CompDesc("2e9bd3e1-166f-4a85-a17e-411653ed9795", "Field", "Bowl", 2, new PortDesc[]
             {
                 new PortDesc(0, "Custom Curve", "Curve",
@@ -48,7 +48,7 @@ namespace Antlion.Shell.Panel
                 new PortDesc(7, "Rotate 90", "Rotate",
                     () => "Turn the field a quarter turn so its long side runs the other way (default false)", PortWidget.Toggle, 4, false, false, PortCard.Tier, false, () => false, null, null, null),
             }),
-            // ===== StartlineOval.cs — ring around the field, used for tread arrangement =====
+            // ===== Startline Oval — ring around the field, used for tread arrangement =====
             new CompDesc("c5f8d0b3-2e4a-4b97-8d16-9f3a0c8b4e51", "Startline Oval", "Bowl", 3, new PortDesc[]
             {
                 new PortDesc(0, "Field Info", "Field",
@@ -67,7 +67,7 @@ namespace Antlion.Shell.Panel
                 new PortDesc(6, "Radius Snap", "Snap",
                     () => "Round the arc radii to whole units so they are easier to set out on site (default false)", PortWidget.Toggle, 4, false, false, PortCard.Tier, false, () => false, null, null, null),
             }),
-            // ===== StartlineCapsule.cs — ring around the field, used for tread arrangement =====
+            // ===== Startline Capsule — ring around the field, used for tread arrangement =====
             new CompDesc("d6a9e1c4-3f5b-4ca8-9e27-a04b1d9c5f62", "Startline Capsule", "Bowl", 4, new PortDesc[]
             {
                 new PortDesc(0, "Field Info", "Field",
@@ -79,7 +79,7 @@ namespace Antlion.Shell.Panel
                 new PortDesc(3, "Arc Radius", "Radius",
                     () => "Radius of the two end semicircles (default " + Antlion.Contract.Units.LText(48000d) + ")", PortWidget.Number, 3, false, false, PortCard.Tier, true, () => Antlion.Contract.StartlineConstants.DefaultArcRadius, null, null, null),
             }),
-            // ===== StartlineRect.cs — ring around the field, used for tread arrangement =====
+            // ===== Startline Rect — ring around the field, used for tread arrangement =====
             new CompDesc("b4e7c9a2-1d3f-4a86-9c05-7e2f8b1a6d40", "Startline Rect", "Bowl", 5, new PortDesc[]
             {
                 new PortDesc(0, "Field Info", "Field",
@@ -95,7 +95,7 @@ namespace Antlion.Shell.Panel
                 new PortDesc(5, "Corner Size", "Corner S",
                     () => "Corner arc radius, or chamfer cut-back. Ignored when Corner Mode is NONE (default " + Antlion.Contract.Units.NormText(2000d, 78d) + ")", PortWidget.Number, 3, false, false, PortCard.Tier, true, () => Antlion.Contract.StartlineConstants.DefaultCornerSize, null, null, null),
             }),
-            // ===== SectionPlus.cs — per-tier barrier overlay on Section output =====
+            // ===== Section Plus — per-tier barrier overlay on Section output =====
             new CompDesc("b2c3d4e5-1f20-4314-8607-181920212223", "Section Plus", "Bowl", 6, new PortDesc[]
             {
                 new PortDesc(0, "Stand Sections", "SSD",
@@ -117,7 +117,7 @@ namespace Antlion.Shell.Panel
                 new PortDesc(8, "Wheelchair Eye Horizontal Offset", "♿ Eye H",
                     () => "How far back from the nosing a wheelchair user's eye sits. Leave it at -1 to use the same value as a seated spectator, which is what Section already applied", PortWidget.Number, 3, false, false, PortCard.Tier, false, () => -1d, null, null, null),
             }),
-            // ===== Section.cs — tier auto-stand builder =====
+            // ===== Auto Section — tier auto-stand builder =====
             new CompDesc("002e49b6-0b65-4273-ad6c-f06ca6d2e06b", "Auto Section", "Bowl", 7, new PortDesc[]
             {
                 new PortDesc(0, "Field Info", "Field",
@@ -157,7 +157,7 @@ namespace Antlion.Shell.Panel
                 new PortDesc(17, "Flip X", "Flip X",
                     () => "Fold the section onto the other side of its own line in plan. It lies on the base line facing away from the focal point either way - true just puts it clear of whatever it overlaps (default false)", PortWidget.Toggle, 4, false, false, PortCard.Tier, false, () => false, null, null, null),
             }),
-            // ===== Section2DLoad.cs — wire a stand out of easy-to-draw tread lines =====
+            // ===== Section — wire a stand out of easy-to-draw tread lines =====
             new CompDesc("f6071829-5364-4758-9a0b-232425262728", "Section", "Bowl", 8, new PortDesc[]
             {
                 new PortDesc(0, "Tread Lines", "Treads",
@@ -177,7 +177,7 @@ namespace Antlion.Shell.Panel
                 new PortDesc(7, "Slab Thickness", "Slab T",
                     () => "Thickness of the stand slab. Set it once here - everything downstream reads it (default " + Antlion.Contract.Units.NormText(150d, 6d) + ")", PortWidget.Number, 3, false, false, PortCard.Tier, true, () => Antlion.Contract.Units.Norm(150d, 6d), null, null, null),
             }),
-            // ===== TableSection.cs — build a stand from a wired workbook =====
+            // ===== Table Section — build a stand from a wired workbook =====
             new CompDesc("8d4fc273-ae56-41bb-9249-6f3abd519e74", "Table Section", "Bowl", 9, new PortDesc[]
             {
                 new PortDesc(0, "Book", "Book",
@@ -191,7 +191,7 @@ namespace Antlion.Shell.Panel
                 new PortDesc(4, "Slab Thickness", "Slab T",
                     () => "Thickness of the stand slab. Leave at 0 to use the one in the workbook", PortWidget.Number, 3, false, false, PortCard.Tier, false, () => 0d, null, null, null),
             }),
-            // ===== seat.CutPass — trim the seat layout off a curve or off axis spans =====
+            // ===== Cut — trim the seat layout off a curve or off axis spans =====
             new CompDesc("b4f21c87-6e0d-4a95-8c3e-9d7f5a2b1c60", "Cut", "Bowl", 10, new PortDesc[]
             {
                 new PortDesc(0, "Seat Result", "SRD",
@@ -219,7 +219,7 @@ namespace Antlion.Shell.Panel
                 new PortDesc(11, "Cut End Mode", "▾ End",
                     () => "How a + offset end runs out to its line: FOLLOW cuts on the offset line and keeps the seats there as drawn, EXTEND cuts on the axis and runs each tread straight on to the line, re-laying seats along it - on a tier whose seats you drew in Custom Seat, your own seats and aisle cells there come back instead. A - offset is cut on its line either way. Same choices as Opening Cut (default EXTEND)", PortWidget.Dropdown, 2, false, false, PortCard.Tier, false, () => "EXTEND", Antlion.Contract.PortValueLists.CutEndModes, null, null),
             }),
-            // ===== seat.OpeningCutPass — open rectangles through the stand, by axis numbers =====
+            // ===== Opening Cut — open rectangles through the stand, by axis numbers =====
             new CompDesc("c8a4d2e6-7b3f-4e19-9d5a-2f6b8c0d4a72", "Opening Cut", "Bowl", 11, new PortDesc[]
             {
                 new PortDesc(0, "Seat Result", "SRD",
@@ -247,7 +247,7 @@ namespace Antlion.Shell.Panel
                 new PortDesc(11, "Opening End Mode", "▾ End",
                     () => "How an offset opening side runs out to its line: FOLLOW cuts on the offset line and keeps the seats there as drawn, EXTEND cuts on the axis and runs each tread straight on to the line, re-laying seats along it - on a tier whose seats you drew in Custom Seat, your own seats and aisle cells there come back instead. Same choices as Cut (default EXTEND)", PortWidget.Dropdown, 2, false, false, PortCard.Tier, false, () => "EXTEND", Antlion.Contract.PortValueLists.CutEndModes, null, null),
             }),
-            // ===== seatpass.StandSeat — seats + aisles + riser stepping on each tier =====
+            // ===== Seat — seats + aisles + riser stepping on each tier =====
             new CompDesc("3a4b5c6d-97a8-4b9c-de4f-28293a4b5c6d", "Seat", "Bowl", 12, new PortDesc[]
             {
                 new PortDesc(0, "Vomitory", "VD",
@@ -289,7 +289,7 @@ namespace Antlion.Shell.Panel
                 new PortDesc(18, "End Offset", "End Off",
                     () => "How far each open end of the stand moves past its end axis - one value for both ends. Positive carries the stand on in a straight line and fills it with seats, negative pulls the whole stand back (seats, treads and body). Use + on one stand and - on its neighbor to meet on the same line. 0 = end on the axis. A closed bowl has no open ends (default 0)", PortWidget.Number, 3, false, false, PortCard.Tier, false, () => 0d, null, null, null),
             }),
-            // ===== seatpass.CustomSeat — same seat pass, on custom treads and hand-drawn seats =====
+            // ===== Custom Seat — same seat pass, on custom treads and hand-drawn seats =====
             new CompDesc("b8e4f0a2-6c17-4d5e-9a3b-52c8d1e7f904", "Custom Seat", "Bowl", 13, new PortDesc[]
             {
                 new PortDesc(0, "Stand Sections", "SSD",
@@ -333,7 +333,7 @@ namespace Antlion.Shell.Panel
                 new PortDesc(19, "End Offset", "End Off",
                     () => "How far each open end of the stand moves past its end axis - one value for both ends. Positive carries the stand on in a straight line and fills the new length with standard seats, negative pulls the whole stand back (seats, treads and body). Use + on one stand and - on its neighbor to meet on the same line. 0 = end on the axis. A closed bowl has no open ends (default 0)", PortWidget.Number, 3, false, false, PortCard.Tier, false, () => 0d, null, null, null),
             }),
-            // ===== seatpass.VomitoryPass — vomitories on each tier =====
+            // ===== Vomitory — vomitories on each tier =====
             new CompDesc("293a4b5c-8697-4a8b-cd3e-2728293a4b5c", "Vomitory", "Bowl", 14, new PortDesc[]
             {
                 new PortDesc(0, "Stand Sections", "SSD",
@@ -371,7 +371,7 @@ namespace Antlion.Shell.Panel
                 new PortDesc(16, "Mid Landings", "Mid Land",
                     () => "Break long descents with intermediate landings - one per tier (default true)", PortWidget.Toggle, 4, true, true, PortCard.Tier, false, () => true, null, null, null),
             }),
-            // ===== bowl3d.Stand3DPlus — tier bodies and wheelchair decks from the 2D layout =====
+            // ===== Stand 3D Plus — tier bodies and wheelchair decks from the 2D layout =====
             new CompDesc("f2a8c4e0-5b1d-4c37-9e86-3d7a0b9f6c25", "Stand 3D Plus", "Bowl", 15, new PortDesc[]
             {
                 new PortDesc(0, "Stand Body", "SBD",
@@ -383,7 +383,7 @@ namespace Antlion.Shell.Panel
                 new PortDesc(3, "Tier Enabled", "Tiers",
                     () => "Which tiers to build - one per tier, empty = every tier (default true)", PortWidget.Toggle, 4, true, true, PortCard.Tier, false, () => true, null, null, null),
             }),
-            // ===== bowl3d.Rail3D — exact railing solids from Stand 3D Plus =====
+            // ===== Rail 3D — exact railing solids from Stand 3D Plus =====
             new CompDesc("a3c9e5f1-6d28-4b74-9e07-4f8b2c6d0a83", "Rail 3D", "Bowl", 16, new PortDesc[]
             {
                 new PortDesc(0, "Build Result", "BRD",
@@ -407,7 +407,7 @@ namespace Antlion.Shell.Panel
                 new PortDesc(9, "Rear Enabled", "Rear On",
                     () => "Build the rear parapet at the back of each tier (default true)", PortWidget.Toggle, 4, false, true, PortCard.Tier, false, () => true, null, null, null),
             }),
-            // ===== bowl3d.Seat3D — human and chair models on every seat =====
+            // ===== Seat 3D — human and chair models on every seat =====
             new CompDesc("8f4b2a6e-1d73-4c98-b5e2-0a9d6c317f84", "Seat 3D", "Bowl", 17, new PortDesc[]
             {
                 new PortDesc(0, "Build Result", "BRD",
@@ -435,7 +435,7 @@ namespace Antlion.Shell.Panel
                 new PortDesc(11, "Bake Blocks", "Bake",
                     () => "Wire a Button to plant blocks in the Rhino document - one definition per kind, one instance per seat", PortWidget.Toggle, 4, false, false, PortCard.Tier, false, () => false, null, null, null),
             }),
-            // ===== bowl3d.Stand3D — build stand/barrier from the tier sections =====
+            // ===== Stand 3D — build stand/barrier from the tier sections =====
             new CompDesc("18293a4b-7586-497a-bc2d-262728293a4b", "Stand 3D", "Bowl", 18, new PortDesc[]
             {
                 new PortDesc(0, "Handrail Sections", "Rails",
@@ -469,7 +469,7 @@ namespace Antlion.Shell.Panel
                 new PortDesc(7, "Band Opening Mode", "▾ Band",
                     () => "Which end of each vomitory band bent along the rings (drawn in Custom Voms of Custom Seat) keeps its door: BOTH, LEFT or RIGHT - one per band, numbered in Custom Voms order from tier 1 (the Custom Seat message lists the numbers); the last value fills the rest. LEFT is the end towards higher axis numbers - the left end seen from the field on a closed bowl. With several sections, give each section's Vom 3D the same value for a band they share - Assemble Bowl points out a band left open at an end another section closes (default BOTH)", PortWidget.Dropdown, 2, true, true, PortCard.Tier, false, () => Antlion.Contract.PortValueLists.LabelToInt(Antlion.Contract.PortValueLists.Vom3dBandOpeningLabels, Antlion.Contract.PortValueLists.Vom3dBandOpeningValues, "BOTH"), Antlion.Contract.PortValueLists.Vom3dBandOpeningLabels, Antlion.Contract.PortValueLists.Vom3dBandOpeningValues, null),
             }),
-            // ===== bowl3d.Bowl3DAnalysis — per-section C-value report with dimensions =====
+            // ===== Section analysis — per-section C-value report with dimensions =====
             new CompDesc("0718293a-6475-4869-ab1c-25262728293a", "Section analysis", "Bowl Analysis", 20, new PortDesc[]
             {
                 new PortDesc(0, "Stand Sections", "SSD",
@@ -511,7 +511,7 @@ namespace Antlion.Shell.Panel
                 new PortDesc(9, "Rail Check", "Rail Chk",
                     () => "Count railings and vomitory walls as sightline obstructions - the walls come with the build result, so they count without Rail Result too. Off = ignore them all, as if none were built (default on)", PortWidget.Toggle, 4, false, false, PortCard.Tier, false, () => true, null, null, null),
             }),
-            // ===== BowlTreadCValueBowl.cs — band-by-band C-value check of the built bowl =====
+            // ===== C-value Tread — band-by-band C-value check of the built bowl =====
             new CompDesc("0966c24f-4592-49d9-b573-7949fefb4fa8", "C-value Tread", "Bowl Analysis", 22, new PortDesc[]
             {
                 new PortDesc(0, "Build Result", "BRD",
@@ -533,7 +533,7 @@ namespace Antlion.Shell.Panel
                 new PortDesc(8, "Rail Check", "Rail Chk",
                     () => "Count railings and vomitory walls as sightline obstructions - the walls come with the build result, so they count without Rail Result too. Off = ignore them all, as if none were built (default on)", PortWidget.Toggle, 4, false, false, PortCard.Tier, false, () => true, null, null, null),
             }),
-            // ===== BowlTreadCValue.cs — per-section tread-by-tread C-value sheets =====
+            // ===== C-value Section Check — per-section tread-by-tread C-value sheets =====
             new CompDesc("b4e7d290-5c31-4a86-9f02-6d1e8a3c7b45", "C-value Section Check", "Bowl Analysis", 23, new PortDesc[]
             {
                 new PortDesc(0, "C-value Section Data", "CSD",
@@ -551,7 +551,7 @@ namespace Antlion.Shell.Panel
                 new PortDesc(6, "Label Mode", "▾ Label",
                     () => "C_ONLY, C_AND_TR adds tread and riser, NONE draws none (default C_ONLY)", PortWidget.Dropdown, 2, false, false, PortCard.Tier, false, () => "C_ONLY", Antlion.Contract.PortValueLists.CmapLabelModes, null, null),
             }),
-            // ===== BowlAxisTag.cs — labels axis points =====
+            // ===== View Axis — labels axis points =====
             new CompDesc("c0098d50-fb9b-4bb0-943f-9688c414cbc1", "View Axis", "Bowl Analysis", 24, new PortDesc[]
             {
                 new PortDesc(0, "Axis", "Axis",
@@ -563,7 +563,7 @@ namespace Antlion.Shell.Panel
                 new PortDesc(3, "Text Height", "Text H",
                     () => "Height of the axis name text inside each circle (default " + Antlion.Contract.Units.NormText(800d, 32d) + ")", PortWidget.Number, 4, false, false, PortCard.Tier, true, () => Antlion.Contract.Units.Norm(800d, 32d), null, null, null),
             }),
-            // ===== BowlSightLimit.cs =====
+            // ===== View Limit =====
             new CompDesc("55e40e84-effe-47d5-a7e2-bda2c2a309ee", "View Limit", "Bowl Analysis", 25, new PortDesc[]
             {
                 new PortDesc(0, "Field Info", "Field",
@@ -579,7 +579,7 @@ namespace Antlion.Shell.Panel
                 new PortDesc(5, "Show Reference", "Show Ref",
                     () => "For sports with no published limit, borrow the soccer figures (default false)", PortWidget.Toggle, 4, false, false, PortCard.Tier, false, () => false, null, null, null),
             }),
-            // ===== BowlSeatView.cs — look from a seat map address through a real camera =====
+            // ===== Seat View — look from a seat map address through a real camera =====
             new CompDesc("2c7e94b1-5a3f-4d06-9b8c-e14f70a2d693", "Seat View", "Bowl Analysis", 26, new PortDesc[]
             {
                 new PortDesc(0, "Seat Map Data", "SMD",
