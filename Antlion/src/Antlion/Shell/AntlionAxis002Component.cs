@@ -16,7 +16,7 @@ namespace Antlion.Shell
         private string _lastVlPopulate = "n/a";
         public AntlionAxis002Component()
             : base("Axis", "Axis",
-                   Antlion.Contract.Desc.Wrap("Divides the start line into the planes each stand section is placed on. Straight runs are split by an even module, arcs by a fixed count — so section spacing follows the shape.", 78),
+                   Antlion.Contract.Desc.Wrap("Divides the start line into the planes each stand section is placed on. Straight runs are split by an even module, arcs by a fixed count — so section spacing follows the shape."),
                    "Antlion", "Bowl")
         { }
 
@@ -100,35 +100,35 @@ namespace Antlion.Shell
 
             StartLine axisStart = null;
             Grasshopper.Kernel.Types.IGH_Goo inStart = null;
-            int iStart = PInt("Start Line");
+            int iStart = InputIndex("Start Line");
             if (iStart >= 0 && DA.GetData(iStart, ref inStart) && inStart != null)
                 axisStart = inStart.ScriptVariable() as StartLine;
             Curve inCurve = null;
-            int iCurve = PInt("Start Line Curve");
+            int iCurve = InputIndex("Start Line Curve");
             if (iCurve >= 0) DA.GetData(iCurve, ref inCurve);
             // These defaults repeat the registered port defaults, so a missing port behaves the
             // same as an unwired one.
-            Double axisMod = Antlion.Contract.Units.Norm(8000, 312);
-            int iMod = PInt("Module");
-            if (iMod >= 0) DA.GetData(iMod, ref axisMod);
-            String axisMod2 = "FILL_BOTH_ENDS";
-            int iMod2 = PInt("End Mode");
-            if (iMod2 >= 0) DA.GetData(iMod2, ref axisMod2);
+            Double module = Antlion.Contract.Units.Norm(8000, 312);
+            int moduleIdx = InputIndex("Module");
+            if (moduleIdx >= 0) DA.GetData(moduleIdx, ref module);
+            String endMode = "FILL_BOTH_ENDS";
+            int endModeIdx = InputIndex("End Mode");
+            if (endModeIdx >= 0) DA.GetData(endModeIdx, ref endMode);
             // The end-mode text is normalized before it reaches the logic, which compares against
             // the canonical names.
-            axisMod2 = Antlion.Contract.PortValueLists.Canon(axisMod2);
-            Boolean axisAx = false;
-            int iAx = PInt("Center Axis");
-            if (iAx >= 0) DA.GetData(iAx, ref axisAx);
-            Int32 axis = 4;
-            int iAxis = PInt("Arc Division");
-            if (iAxis >= 0) DA.GetData(iAxis, ref axis);
-            Double cfmod = 0.0;
-            int iCfmod = PInt("Chamfer Module");
-            if (iCfmod >= 0) DA.GetData(iCfmod, ref cfmod);
-            Double axislen = Antlion.Contract.Units.Norm(5000, 200);
-            int iAxislen = PInt("Guide Length");
-            if (iAxislen >= 0) DA.GetData(iAxislen, ref axislen);
+            endMode = Antlion.Contract.PortValueLists.Canon(endMode);
+            Boolean centerAxis = false;
+            int centerAxisIdx = InputIndex("Center Axis");
+            if (centerAxisIdx >= 0) DA.GetData(centerAxisIdx, ref centerAxis);
+            Int32 arcDivision = 4;
+            int arcDivisionIdx = InputIndex("Arc Division");
+            if (arcDivisionIdx >= 0) DA.GetData(arcDivisionIdx, ref arcDivision);
+            Double chamferModule = 0.0;
+            int chamferModuleIdx = InputIndex("Chamfer Module");
+            if (chamferModuleIdx >= 0) DA.GetData(chamferModuleIdx, ref chamferModule);
+            Double guideLength = Antlion.Contract.Units.Norm(5000, 200);
+            int guideLengthIdx = InputIndex("Guide Length");
+            if (guideLengthIdx >= 0) DA.GetData(guideLengthIdx, ref guideLength);
 
             Axis axisOut = null;
             var points = new List<Point3d>();
@@ -137,14 +137,14 @@ namespace Antlion.Shell
             var warnings = new List<Warning>();
             Curve baseLine = null;
             bool computeOk = false;
-            string exType = "none";
+            string exceptionSummary = "none";
             var swTotal = System.Diagnostics.Stopwatch.StartNew();
             try
             {
                 // Item5 of the result is not used here.
                 var result = Axis002Logic.RunAxis002(axisStart, inCurve,
-                    axisMod, axisMod2,
-                    axisAx, axis, cfmod, axislen);
+                    module, endMode,
+                    centerAxis, arcDivision, chamferModule, guideLength);
                 axisOut = result.Item1;
                 points = result.Item2;
                 planes = result.Item3;
@@ -159,8 +159,8 @@ namespace Antlion.Shell
             }
             catch (Exception ex)
             {
-                exType = ex.GetType().Name + ": " + ex.Message;
-                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, Diag.Wrap("Compute exception: " + exType));
+                exceptionSummary = ex.GetType().Name + ": " + ex.Message;
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, Diag.Wrap("Compute exception: " + exceptionSummary));
             }
             swTotal.Stop();
             double computeMs = swTotal.Elapsed.TotalMilliseconds;
@@ -190,16 +190,16 @@ namespace Antlion.Shell
                 + " | pts=" + output
                 + " | warnings=" + surfaceInfo
                 + " | compute_ms=" + computeMs.ToString("F1")
-                + " | exception=" + exType);
+                + " | exception=" + exceptionSummary);
 
-            int PInt(string nm)
+            int InputIndex(string nm)
             {
                 for (int idx = 0; idx < Params.Input.Count; idx++)
                     if (Params.Input[idx].Name == nm) return idx;
                 return -1;
             }
 
-            int POut(string nm)
+            int OutputIndex(string nm)
             {
                 for (int idx = 0; idx < Params.Output.Count; idx++)
                     if (Params.Output[idx].Name == nm) return idx;
@@ -208,13 +208,13 @@ namespace Antlion.Shell
 
             void SetVals(string nm, System.Collections.IEnumerable v)
             {
-                int idx = POut(nm);
+                int idx = OutputIndex(nm);
                 if (idx >= 0) DA.SetDataList(idx, v);
             }
 
             void SetVal(string nm, object v)
             {
-                int idx = POut(nm);
+                int idx = OutputIndex(nm);
                 if (idx >= 0) DA.SetData(idx, Diag.PortValue(nm, v));
             }
         }

@@ -75,13 +75,13 @@ public abstract class AntlionComponent : GH_Component
     {
         // What this copy builds from code - taken BEFORE base.Read() because it is the read that
         // attaches the document's port chunks to our params.
-        var savedIn = Names(Params.Input);
-        var savedInNick = Nicks(Params.Input);
-        var savedOut = Names(Params.Output);
-        var savedOutNick = Nicks(Params.Output);
-        var savedTypes = new Dictionary<string, string>(StringComparer.Ordinal);
-        Collect(savedTypes, Params.Input, savedIn);
-        Collect(savedTypes, Params.Output, savedOut);
+        var registeredIn = Names(Params.Input);
+        var registeredInNick = Nicks(Params.Input);
+        var registeredOut = Names(Params.Output);
+        var registeredOutNick = Nicks(Params.Output);
+        var registeredTypes = new Dictionary<string, string>(StringComparer.Ordinal);
+        Collect(registeredTypes, Params.Input, registeredIn);
+        Collect(registeredTypes, Params.Output, registeredOut);
         // Snapshot each port's state BEFORE the document's state is applied, so a port can be
         // brought back to this copy by being re-read from it.
         var inSnap = Snapshot(Params.Input);
@@ -91,18 +91,18 @@ public abstract class AntlionComponent : GH_Component
         // record of what this copy registered.
         var ok = base.Read(reader);
         // ...then every saved port is found by name, not by chunk position.
-        RealignByName(this, reader, "param_input", Params.Input, savedIn, inSnap);
-        RealignByName(this, reader, "param_output", Params.Output, savedOut, outSnap);
+        RealignByName(this, reader, "param_input", Params.Input, registeredIn, inSnap);
+        RealignByName(this, reader, "param_output", Params.Output, registeredOut, outSnap);
         // A different port count means the document was saved with a different port set.
-        var realigned = savedIn.Length != Params.Input.Count || savedOut.Length != Params.Output.Count;
+        var realigned = registeredIn.Length != Params.Input.Count || registeredOut.Length != Params.Output.Count;
         // When the port set changed, the type drift is taken before the names are re-stamped.
-        var typeDrift = realigned ? (TypeDrift(savedTypes, Params.Input) ?? TypeDrift(savedTypes, Params.Output)) : null;
+        var typeDrift = realigned ? (TypeDrift(registeredTypes, Params.Input) ?? TypeDrift(registeredTypes, Params.Output)) : null;
         // Then re-stamp the names onto the ports by position.
-        Restamp(Params.Input, savedIn, savedInNick, savedIn.Length != Params.Input.Count);
-        Restamp(Params.Output, savedOut, savedOutNick, savedOut.Length != Params.Output.Count);
-        _driftIn = savedIn.Length - Params.Input.Count;
-        _driftOut = savedOut.Length - Params.Output.Count;
-        _typeDrift = realigned ? typeDrift : (TypeDrift(savedTypes, Params.Input) ?? TypeDrift(savedTypes, Params.Output));
+        Restamp(Params.Input, registeredIn, registeredInNick, registeredIn.Length != Params.Input.Count);
+        Restamp(Params.Output, registeredOut, registeredOutNick, registeredOut.Length != Params.Output.Count);
+        _driftIn = registeredIn.Length - Params.Input.Count;
+        _driftOut = registeredOut.Length - Params.Output.Count;
+        _typeDrift = realigned ? typeDrift : (TypeDrift(registeredTypes, Params.Input) ?? TypeDrift(registeredTypes, Params.Output));
         string saved = "";
         // An empty string counts as no recorded version, the same as a missing key.
         _savedVersion = reader.TryGetString(VersionKey, ref saved) && saved.Length > 0 ? saved : null;

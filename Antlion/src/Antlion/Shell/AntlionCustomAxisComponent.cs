@@ -20,7 +20,7 @@ public class AntlionCustomAxisComponent : AntlionComponent
     public AntlionCustomAxisComponent()
         : base("Custom Axis", "Custom Axis",
             Desc.Wrap("Section placement planes from axis curves you draw yourself. Each curve's crossing with the start line "
-                + "becomes an axis, numbered along the start line - those numbers are what Cut refers to.", 78),
+                + "becomes an axis, numbered along the start line - those numbers are what Cut refers to."),
             "Antlion", "Bowl")
     {
     }
@@ -87,14 +87,14 @@ public class AntlionCustomAxisComponent : AntlionComponent
             if (i >= 0) DA.SetData(i, Diag.PortValue(nm, v));
         }
 
-        var iStartLineNative = Idx("Start Line");
+        var startLineIdx = Idx("Start Line");
         StartLine startLine = null;
         IGH_Goo goo = null;
-        if (iStartLineNative >= 0)
+        if (startLineIdx >= 0)
         {
             // Anything that is not a StartLine leaves startLine null, and the goo is kept so the
             // warning below can name what was received.
-            if (DA.GetData(iStartLineNative, ref goo) && goo != null)
+            if (DA.GetData(startLineIdx, ref goo) && goo != null)
                 startLine = goo.ScriptVariable() as StartLine;
         }
         Curve startLineCurve = null;
@@ -122,8 +122,7 @@ public class AntlionCustomAxisComponent : AntlionComponent
 
         try
         {
-            var result0 = CustomAxisLogic.RunCustomAxis(startLine, startLineCurve, axisCurves, guideLength);
-            (axis, pts, planes, guides, _, warnings, baseline) = result0;
+            (axis, pts, planes, guides, _, warnings, baseline) = CustomAxisLogic.RunCustomAxis(startLine, startLineCurve, axisCurves, guideLength);
             ran = true;
             // A value of the wrong type on the Start Line input gets told what to wire instead.
             if (goo != null && startLine == null)
@@ -162,9 +161,9 @@ public class AntlionCustomAxisComponent : AntlionComponent
     {
         // The first eight hex digits of the logic module's version id show which build of the
         // logic assembly is loaded.
-        string logicDll = typeof(CustomAxisLogic).Assembly.ManifestModule.ModuleVersionId.ToString("N").Substring(0, 8);
+        string logicMvid = typeof(CustomAxisLogic).Assembly.ManifestModule.ModuleVersionId.ToString("N").Substring(0, 8);
         return Diag.CheckUnits(this) + " | [" + Diag.CompId(this) + " (ANTLION-AXIS-003)] mode=static | contract=" + contractCount
-            + " | logic=CustomAxisLogic | asm_mvid=" + logicDll;
+            + " | logic=CustomAxisLogic | asm_mvid=" + logicMvid;
     }
 
     protected override Bitmap Icon => IconLoader.Load("bowl-custom-axis");

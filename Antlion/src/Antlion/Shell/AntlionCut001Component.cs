@@ -12,7 +12,7 @@ using SynoFen.Licensing;
 
 namespace Antlion.Shell
 {
-    // ANTLION-CUT-001 — Bowl Cut tool. A Shell over Cut001Logic: this
+    // Cut tool. A Shell over Cut001Logic: this
     // component reads its ports, runs the Logic and writes the results out.
     // Cut → Cut chaining works by wiring one Cut's Seat Result into the next.
     // Outputs: Seat Result, Cut Lines, Cut Records, Removed Seat Rects, then
@@ -29,7 +29,7 @@ namespace Antlion.Shell
         private string _lastVlPopulate = "(none)";
         public AntlionCut001Component()
             : base("Cut", "Cut",
-                   Desc.Wrap("Cuts the bowl to shape — keep or remove a whole span between two axis numbers, or everything on one side of each curve you draw. Seats, aisles, vomitories and rings are all filtered together.", 78),
+                   Desc.Wrap("Cuts the bowl to shape — keep or remove a whole span between two axis numbers, or everything on one side of each curve you draw. Seats, aisles, vomitories and rings are all filtered together."),
                    "Antlion", "Bowl")
         { }
 
@@ -50,7 +50,7 @@ namespace Antlion.Shell
 
             // 1 — Cut Curve: optional list, drawn in plan (XY).
             pManager.AddCurveParameter("Cut Curve", "Curve",
-                Desc.Wrap("Cut along these curves, drawn in plan - as many as you like. Each one cuts what the one before it left. An end that stops inside the stand is extended until it leaves the stand. A closed bowl needs a line that crosses it twice, or two lines in this Cut that each end in the field - they are joined there into one",78),
+                Desc.Wrap("Cut along these curves, drawn in plan - as many as you like. Each one cuts what the one before it left. An end that stops inside the stand is extended until it leaves the stand. A closed bowl needs a line that crosses it twice, or two lines in this Cut that each end in the field - they are joined there into one"),
                 GH_ParamAccess.list);
             // Curves and spans are both optional, and either one alone can drive a cut.
             pManager[1].Optional = true;
@@ -75,7 +75,7 @@ namespace Antlion.Shell
 
             // 5 — Keep Side: per-curve list, parallel to Cut Curve. Default true.
             pManager.AddBooleanParameter("Keep Side", "Keep Sd",
-                Desc.Wrap("Which side of each curve survives, looking along its direction: on = left. Give as many as the curves, item for item - the last one repeats (default true). If the wrong side survived, toggle that item",78),
+                Desc.Wrap("Which side of each curve survives, looking along its direction: on = left. Give as many as the curves, item for item - the last one repeats (default true). If the wrong side survived, toggle that item"),
                 GH_ParamAccess.list, true);
 
             // 6 — End Aisle: off by default.
@@ -98,19 +98,19 @@ namespace Antlion.Shell
 
             // 9 — From Offset: per-span offset list, parallel to Axis From.
             pManager.AddNumberParameter("From Offsets", "From Off",
-                Desc.Wrap("Move each span's start end off its axis, one per span: + keeps more of the stand past the axis, - stops short of it, 0 = cut on the axis. Ignored by the Cut Curve (default 0)",78),
+                Desc.Wrap("Move each span's start end off its axis, one per span: + keeps more of the stand past the axis, - stops short of it, 0 = cut on the axis. Ignored by the Cut Curve (default 0)"),
                 GH_ParamAccess.list);
             pManager[9].Optional = true;
 
             // 10 — To Offset: same, parallel to Axis To.
             pManager.AddNumberParameter("To Offsets", "To Off",
-                Desc.Wrap("Same for each span's end end, matching To item for item. Give the two stands that meet at one axis + on one side and - on the other (default 0)",78),
+                Desc.Wrap("Same for each span's end end, matching To item for item. Give the two stands that meet at one axis + on one side and - on the other (default 0)"),
                 GH_ParamAccess.list);
             pManager[10].Optional = true;
 
             // 11 — Cut End Mode: text, default EXTEND.
             pManager.AddTextParameter("Cut End Mode", "▾ End",
-                Desc.Wrap("How a + offset end runs out to its line: FOLLOW cuts on the offset line and keeps the seats there as drawn, EXTEND cuts on the axis and runs each tread straight on to the line, re-laying seats along it - on a tier whose seats you drew in Custom Seat, your own seats and aisle cells there come back instead. A - offset is cut on its line either way. Same choices as Opening Cut (default EXTEND)",78),
+                Desc.Wrap("How a + offset end runs out to its line: FOLLOW cuts on the offset line and keeps the seats there as drawn, EXTEND cuts on the axis and runs each tread straight on to the line, re-laying seats along it - on a tier whose seats you drew in Custom Seat, your own seats and aisle cells there come back instead. A - offset is cut on its line either way. Same choices as Opening Cut (default EXTEND)"),
                 GH_ParamAccess.item, "EXTEND");
 
             // 12 — Panel Values bundle. Optional; an explicit wire on any port
@@ -218,25 +218,25 @@ namespace Antlion.Shell
             var removedRects = new List<Curve>();
             var warnings = new List<string>();
             string dbg = ""; bool ran = false;
-            // Dump A data (from the unpacked result tuple).
-            string dA = ""; var dbgBullets = new List<string>();
+            // Debug dump from the logic (from the unpacked result tuple).
+            string dumpText = ""; var dbgBullets = new List<string>();
             // Replaced by the Logic's string on return. The wrap time is appended later only on
             // success.
-            string dInfra = "perf_ms: n/a"; // overwritten with values after Logic return
+            string perfMsg = "perf_ms: n/a"; // overwritten with values after Logic return
             var swCompute = System.Diagnostics.Stopwatch.StartNew();
             // Exception carrier:
             // "none" = no throw; "<Type>: <Message>" = caught.
             string exCarrier = "none";
             try
             {
-                var rn = Cut001Logic.RunCut001Multi(cutIn, cutCurves, idxFrom, idxTo,
-                    keepSides, endAisle, keepSpan,
-                    tierEnabled, combineMode, fromOffs, toOffs, cutEndMode);
-                (cutOut, cutLines, _, _, cutRecords, removedRects, warnings, dA, dbgBullets, seatRects, vomRects, aisles, dInfra) = rn;
+                (cutOut, cutLines, _, _, cutRecords, removedRects, warnings, dumpText, dbgBullets, seatRects, vomRects, aisles, perfMsg) =
+                    Cut001Logic.RunCut001Multi(cutIn, cutCurves, idxFrom, idxTo,
+                        keepSides, endAisle, keepSpan,
+                        tierEnabled, combineMode, fromOffs, toOffs, cutEndMode);
                 // Set only after a clean return, so outputs are never written from a half-filled
                 // tuple.
                 ran = true;
-                Diag.DumpDbg(this, dbgBullets, dA);
+                Diag.DumpDbg(this, dbgBullets, dumpText);
             }
             catch (Exception ex)
             {
@@ -272,10 +272,10 @@ namespace Antlion.Shell
                     int nT = cutOut?.stand2d?.tiers?.Count ?? cutOut?.sections?.Count ?? 0;
                     // Tread-ring branches come from each tier's seat curves (cut
                     // pieces where present), skipping rows marked removed.
-                    var swTier = new List<Curve>();
-                    // Runs parallel to swTier, one tier index per curve, so TierTree can place
+                    var treadRings = new List<Curve>();
+                    // Runs parallel to treadRings, one tier index per curve, so TierTree can place
                     // each ring in its branch.
-                    var swTierIdx = new List<int>();
+                    var treadRingTier = new List<int>();
                     if (cutOut?.stand2d?.tiers != null)
                         for (int t = 0; t < cutOut.stand2d.tiers.Count; t++)
                         {
@@ -293,14 +293,14 @@ namespace Antlion.Shell
                                 {
                                     // Null pieces are skipped, and no tier index is added for
                                     // them, so the two lists stay the same length.
-                                    foreach (var p in pieces) if (p != null) { swTier.Add(p); swTierIdx.Add(t); }
+                                    foreach (var p in pieces) if (p != null) { treadRings.Add(p); treadRingTier.Add(t); }
                                 }
                                 else if (tt.seat_curves[i] != null)
-                                { swTier.Add(tt.seat_curves[i]); swTierIdx.Add(t); }
+                                { treadRings.Add(tt.seat_curves[i]); treadRingTier.Add(t); }
                             }
                         }
                     SetTree("Tread Rings",
-                        TierTree.Curves(swTier, swTierIdx, nT));
+                        TierTree.Curves(treadRings, treadRingTier, nT));
                     SetTree("Seat Rects",
                         TierTree.Curves(seatRects, cutOut?.seat_tier, nT));
                     SetTree("Vom Rects",
@@ -310,10 +310,10 @@ namespace Antlion.Shell
                 }
                 // Debug carries the Logic's dump only on success. Otherwise it shows the skip
                 // marker below.
-                dbg = dA;
+                dbg = dumpText;
                 // Converts raw timestamp ticks to milliseconds, using Frequency in ticks per
                 // second. For example, 5,000,000 ticks at a frequency of 10,000,000 gives 500 ms.
-                dInfra += " wrap=" + ((System.Diagnostics.Stopwatch.GetTimestamp() - wrapStart) * 1000.0 / System.Diagnostics.Stopwatch.Frequency).ToString("F0");
+                perfMsg += " wrap=" + ((System.Diagnostics.Stopwatch.GetTimestamp() - wrapStart) * 1000.0 / System.Diagnostics.Stopwatch.Frequency).ToString("F0");
             }
             else
             {
@@ -323,7 +323,7 @@ namespace Antlion.Shell
             int ixDbg = OutIndex("Debug");
             // A single pipe-separated line: infrastructure, dump, compute time, wrap time,
             // warnings, exception.
-            if (ixDbg >= 0) Diag.SetDebug(DA, ixDbg, BuildInfra(contractCount) + " | " + dbg + " | compute_ms=" + dComputeMs.ToString("F1") + " | " + dInfra + " | " + dbgWarn + " | exception=" + exCarrier);
+            if (ixDbg >= 0) Diag.SetDebug(DA, ixDbg, BuildInfra(contractCount) + " | " + dbg + " | compute_ms=" + dComputeMs.ToString("F1") + " | " + perfMsg + " | " + dbgWarn + " | exception=" + exCarrier);
 
             // Output lookup by name.
             int OutIndex(string nm)

@@ -50,8 +50,7 @@ namespace Antlion.Shell
                 "Opening Cut",
                 "Opening Cut",
                 Desc.Wrap(
-                    "Punches local entrance openings through the stand — between two axis numbers, or under a closed curve you draw. Unlike Cut it removes only what the opening covers, and it records the new edges as railing lines.",
-                    78),
+                    "Punches local entrance openings through the stand — between two axis numbers, or under a closed curve you draw. Unlike Cut it removes only what the opening covers, and it records the new edges as railing lines."),
                 "Antlion",
                 "Bowl")
         {
@@ -92,7 +91,7 @@ namespace Antlion.Shell
             pManager.AddIntegerParameter(
                 "Rows",
                 "Rows",
-                Desc.Wrap("How many treads each axis opening removes, counting up from the bottom of the tier - one per opening, so opening 1 can cut 3 rows while opening 2 cuts 10. Cut Curve does not use it - the curve opens everything inside it (default 0)", 78),
+                Desc.Wrap("How many treads each axis opening removes, counting up from the bottom of the tier - one per opening, so opening 1 can cut 3 rows while opening 2 cuts 10. Cut Curve does not use it - the curve opens everything inside it (default 0)"),
                 GH_ParamAccess.list);
             pManager[4].Optional = true;
 
@@ -135,14 +134,14 @@ namespace Antlion.Shell
             pManager.AddNumberParameter(
                 "Opening Offsets",
                 "Open Off",
-                Desc.Wrap("Narrow each SPAN opening on both sides by this much, one per opening: + keeps more seats beside the axis lines, - widens the opening, 0 = cut on the axes. Ignored by VOM openings and the Cut Curve (default 0)", 78),
+                Desc.Wrap("Narrow each SPAN opening on both sides by this much, one per opening: + keeps more seats beside the axis lines, - widens the opening, 0 = cut on the axes. Ignored by VOM openings and the Cut Curve (default 0)"),
                 GH_ParamAccess.list);
             pManager[10].Optional = true;
 
             pManager.AddTextParameter(
                 "Opening End Mode",
                 "▾ End",
-                Desc.Wrap("How an offset opening side runs out to its line: FOLLOW cuts on the offset line and keeps the seats there as drawn, EXTEND cuts on the axis and runs each tread straight on to the line, re-laying seats along it - on a tier whose seats you drew in Custom Seat, your own seats and aisle cells there come back instead. Same choices as Cut (default EXTEND)", 78),
+                Desc.Wrap("How an offset opening side runs out to its line: FOLLOW cuts on the offset line and keeps the seats there as drawn, EXTEND cuts on the axis and runs each tread straight on to the line, re-laying seats along it - on a tier whose seats you drew in Custom Seat, your own seats and aisle cells there come back instead. Same choices as Cut (default EXTEND)"),
                 GH_ParamAccess.item,
                 "EXTEND");
 
@@ -295,7 +294,7 @@ namespace Antlion.Shell
             }
             if (offIdx >= 0) DA.GetDataList(offIdx, openingOffsets);
 
-            // Opening End Mode: EXTEND (default) or FOLLOW. Cut and Cut 002 speak
+            // Opening End Mode: EXTEND (default) or FOLLOW. Cut and Opening Cut speak
             // the same words, so the two stay interchangeable through a Panel.
             string endMode = "EXTEND";
             // The same name lookup applies here. Without the port, endMode keeps "EXTEND" before
@@ -363,7 +362,7 @@ namespace Antlion.Shell
 
             // This placeholder stays in Debug whenever the logic threw, because warnings were
             // never surfaced.
-            string warnFirst = "warnings=SKIP(exception)";
+            string warningsInfo = "warnings=SKIP(exception)";
             if (ran)
             {
                 long wrapStart = Stopwatch.GetTimestamp();
@@ -379,23 +378,22 @@ namespace Antlion.Shell
                 SetList("Opening Rects", openings);
                 SetList("Cut Records", records);
                 SetList("Removed Seat Rects", removed);
-                warnFirst = Diag.Surface(this, warnings);
+                warningsInfo = Diag.Surface(this, warnings);
 
                 // Bucket every per-tier piece by the tier it came from.
-                var anyTier = outSrd?.stand2d?.tiers?.Count
+                var tierCount = outSrd?.stand2d?.tiers?.Count
                               ?? outSrd?.sections?.Count
                               ?? 0;
                 var treads = new List<Curve>();
                 var treadTier = new List<int>();
-                var anyStand2dP = outSrd?.stand2d;
-                if (anyStand2dP != null)
+                var stand2d = outSrd?.stand2d;
+                if (stand2d != null)
                 {
-                    var stand2dP = anyStand2dP;
-                    if (stand2dP.tiers != null)
+                    if (stand2d.tiers != null)
                     {
-                        for (int ti = 0; ti < stand2dP.tiers.Count; ti++)
+                        for (int ti = 0; ti < stand2d.tiers.Count; ti++)
                         {
-                            var t = stand2dP.tiers[ti];
+                            var t = stand2d.tiers[ti];
                             if (t == null || t.seat_curves == null) continue;
                             for (int ri = 0; ri < t.seat_curves.Count; ri++)
                             {
@@ -429,13 +427,13 @@ namespace Antlion.Shell
                         }
                     }
                 }
-                SetTree("Tread Rings", TierTree.Curves(treads, treadTier, anyTier));
+                SetTree("Tread Rings", TierTree.Curves(treads, treadTier, tierCount));
                 // The per-tier tag lists come from outSrd and may be null when outSrd is null.
-                SetTree("Seat Rects", TierTree.Curves(seats, outSrd?.seat_tier, anyTier));
-                SetTree("Vom Rects", TierTree.Curves(voms, outSrd?.vom_tier, anyTier));
-                SetTree("Aisles", TierTree.Curves(aisles, outSrd?.aisle_step_tier, anyTier));
+                SetTree("Seat Rects", TierTree.Curves(seats, outSrd?.seat_tier, tierCount));
+                SetTree("Vom Rects", TierTree.Curves(voms, outSrd?.vom_tier, tierCount));
+                SetTree("Aisles", TierTree.Curves(aisles, outSrd?.aisle_step_tier, tierCount));
                 SetTree("Wheelchair Units",
-                    TierTree.Curves(outSrd?.wc_unit_rects, outSrd?.wc_unit_tier, anyTier));
+                    TierTree.Curves(outSrd?.wc_unit_rects, outSrd?.wc_unit_tier, tierCount));
 
                 // This appends the time spent writing outputs, kept separate from compute_ms,
                 // which covers only the logic call.
@@ -458,7 +456,7 @@ namespace Antlion.Shell
                     BuildInfra(contractCount) + " | " + dbgBase
                     + " | compute_ms=" + innerMs.ToString("F1")
                     + " | " + perfMs
-                    + " | " + warnFirst
+                    + " | " + warningsInfo
                     + " | exception=" + exceptionMsg);
             }
 

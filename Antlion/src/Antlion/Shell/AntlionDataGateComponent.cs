@@ -51,8 +51,7 @@ namespace Antlion.Shell
                 "Data Gate",
                 "Data Gate",
                 Desc.Wrap(
-                    "Holds the wire shut. Whatever changes upstream, nothing downstream recomputes until you press PASS - then the data at D goes through R once and stays there. Put it between the 2D bowl chain and the heavy 3D build or analysis components: edit the bowl lag-free, press to update. The Gate Switch component opens and closes every gate on the canvas at once. Reopening a file behaves like the moment it was saved: a gate that was holding data picks it up again on load (one full compute, like opening any normal file), and a gate that was empty stays shut.",
-                    78),
+                    "Holds the wire shut. Whatever changes upstream, nothing downstream recomputes until you press PASS - then the data at D goes through R once and stays there. Put it between the 2D bowl chain and the heavy 3D build or analysis components: edit the bowl lag-free, press to update. The Gate Switch component opens and closes every gate on the canvas at once. Reopening a file behaves like the moment it was saved: a gate that was holding data picks it up again on load (one full compute, like opening any normal file), and a gate that was empty stays shut."),
                 "Antlion",
                 "Util")
         {
@@ -85,13 +84,13 @@ namespace Antlion.Shell
         // ------------------------------------------------------------------
 
         // True while the downstream side is allowed to hear about D.
-        internal bool WaveOpen => _liveMode || _fire;
+        internal bool PassesExpiry => _liveMode || _fire;
 
         // PASS: exactly one hand-off of D.
         internal void FirePass()
         {
-            // The flag is set before expiring so that GateParam sees WaveOpen and lets the expiry
-            // reach downstream.
+            // The flag is set before expiring so that GateParam sees PassesExpiry and lets the
+            // expiry reach downstream.
             _fire = true;
             ExpireSolution(recompute: true);
         }
@@ -161,11 +160,11 @@ namespace Antlion.Shell
 
             // Only the first Gate Switch in the document is consulted. With none present, the gate
             // keeps its current mode.
-            var sibling = document.Objects
+            var gateSwitch = document.Objects
                 .OfType<AntlionGateSwitchComponent>()
                 .FirstOrDefault();
-            if (sibling != null)
-                _liveMode = sibling._live;
+            if (gateSwitch != null)
+                _liveMode = gateSwitch._live;
         }
 
         // ------------------------------------------------------------------
@@ -223,7 +222,7 @@ namespace Antlion.Shell
             /// </summary>
             public override void ExpireSolution(bool recompute)
             {
-                if (_gate.WaveOpen)
+                if (_gate.PassesExpiry)
                     base.ExpireSolution(recompute);
             }
         }

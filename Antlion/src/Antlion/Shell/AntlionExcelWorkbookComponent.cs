@@ -44,7 +44,7 @@ public class AntlionExcelWorkbookComponent : AntlionComponent
         "made there, and either way it opens in Excel. No internet or sign-in is needed, so this is the " +
         "path that works on closed networks. The reference is saved with the Grasshopper file; because it is " +
         "a file path, moving the workbook or the .gh means picking the file again. The 10-series pages are " +
-        "yours and are written only at creation; the 80-series pages belong to the plugin.", 78),
+        "yours and are written only at creation; the 80-series pages belong to the plugin."),
         "Antlion", "Table") { }
 
     public override GH_Exposure Exposure => GH_Exposure.primary;
@@ -113,17 +113,17 @@ public class AntlionExcelWorkbookComponent : AntlionComponent
         if (!Directory.Exists(folder)) { if (File.Exists(folder) || folder.EndsWith(".xlsx", StringComparison.OrdinalIgnoreCase)) _warnings.Enqueue(Warn("ERROR", "EW021", "Folder Path takes a folder, not a file. Put the folder here and the name in File Name - e.g. Folder Path C:\\project, File Name stadium.")); else _warnings.Enqueue(Warn("ERROR", "EW004", $"That folder does not exist: {folder}. Check the path - the folder is not created for you.")); return; }
 
         // File Name empty: the folder name is the name. Drive roots have no folder name.
-        string ws = fileName;
+        string baseName = fileName;
         // "stadium.xlsx" becomes "stadium", so the extension is never doubled; a name of just
         // ".xlsx" becomes empty and falls back to the folder name.
-        if (ws.EndsWith(".xlsx", StringComparison.OrdinalIgnoreCase)) ws = ws[..^5].Trim();
+        if (baseName.EndsWith(".xlsx", StringComparison.OrdinalIgnoreCase)) baseName = baseName[..^5].Trim();
         // Trimming the ending separator turns "C:\project\" into "C:\project" so GetFileName gives
         // "project" instead of an empty string. For "C:\" it stays empty, which EW020 catches.
-        if (ws.Length == 0) ws = Path.GetFileName(folder.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
-        if (ws.Length == 0) { _warnings.Enqueue(Warn("ERROR", "EW020", "That is a drive root, so there is no folder name to use. Give a File Name or use a project folder.")); return; }
+        if (baseName.Length == 0) baseName = Path.GetFileName(folder.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+        if (baseName.Length == 0) { _warnings.Enqueue(Warn("ERROR", "EW020", "That is a drive root, so there is no folder name to use. Give a File Name or use a project folder.")); return; }
         // Checked after the fallback, so a folder-derived name is validated too.
-        if (ws.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) { _warnings.Enqueue(Warn("ERROR", "EW022", $"That file name has characters Windows does not allow in file names: {ws}")); return; }
-        string path = Path.Combine(folder, ws + ".xlsx");
+        if (baseName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) { _warnings.Enqueue(Warn("ERROR", "EW022", $"That file name has characters Windows does not allow in file names: {baseName}")); return; }
+        string path = Path.Combine(folder, baseName + ".xlsx");
         // Decided once, on the UI thread before the task starts; if the file appears or vanishes
         // meanwhile, the branch chosen here still runs.
         bool creating = !File.Exists(path);
@@ -283,8 +283,8 @@ public class AntlionExcelWorkbookComponent : AntlionComponent
         int iPath = Params.IndexOfOutputParam("Path"); if (iPath >= 0) DA.SetData(iPath, _book?.id ?? "");
         // The first 8 characters of the module's MVID tell builds of the logic assembly apart in
         // bug reports.
-        string asmVersion = typeof(XlsxBackend).Assembly.ManifestModule.ModuleVersionId.ToString("N").Substring(0, 8);
-        string d = $"[{Diag.CompId(this)} (ANTLION-IO-007)] mode=static | logic=XlsxBackend | asm_mvid={asmVersion} | phase={_phase} | backend={_book?.backend ?? "none"} | book={(string.IsNullOrEmpty(_book?.id) ? "none" : Path.GetFileName(_book!.id))} | file={(_book is null ? "none" : missing ? "missing" : "ok")} | locked={(_book is not null && !missing && XlsxLock.IsHeld(_book.id) ? "yes" : "no")} | project={_book?.project_id ?? "none"} | schema={_book?.schema_version ?? "-"} | geo={_geoState} | io_ms={_wallMs} | warnings={warn} | solve_ms={solveMs} | exception={_exception}";
+        string logicMvid = typeof(XlsxBackend).Assembly.ManifestModule.ModuleVersionId.ToString("N").Substring(0, 8);
+        string d = $"[{Diag.CompId(this)} (ANTLION-IO-007)] mode=static | logic=XlsxBackend | asm_mvid={logicMvid} | phase={_phase} | backend={_book?.backend ?? "none"} | book={(string.IsNullOrEmpty(_book?.id) ? "none" : Path.GetFileName(_book!.id))} | file={(_book is null ? "none" : missing ? "missing" : "ok")} | locked={(_book is not null && !missing && XlsxLock.IsHeld(_book.id) ? "yes" : "no")} | project={_book?.project_id ?? "none"} | schema={_book?.schema_version ?? "-"} | geo={_geoState} | io_ms={_wallMs} | warnings={warn} | solve_ms={solveMs} | exception={_exception}";
         int iD = Params.IndexOfOutputParam("Debug"); if (iD >= 0) Diag.SetDebug(DA, iD, d);
     }
 

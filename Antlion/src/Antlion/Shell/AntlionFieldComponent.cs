@@ -21,7 +21,7 @@ namespace Antlion.Shell
         // alphabetically.
         public AntlionFieldComponent() : base(
             "\u200A\u200A\u200A\u200A\u200AField", "Field",
-            Desc.Wrap("Draws the playing field outline for a sport and the focal point every sightline is measured to. Start here \u2014 the rest of the chain hangs off field_info.", 78),
+            Desc.Wrap("Draws the playing field outline for a sport and the focal point every sightline is measured to. Start here \u2014 the rest of the chain hangs off field_info."),
             "Antlion", "Bowl") { }
 
         public override GH_Exposure Exposure => GH_Exposure.primary;
@@ -36,7 +36,7 @@ namespace Antlion.Shell
             pManager.AddTextParameter("Sport Mode", "\u25BE Sport", "Which sport sets the field size and shape (default SOCCER). CUSTOM uses your Custom Curve - wiring the curve does the same", GH_ParamAccess.item, "SOCCER");
             pManager.AddTextParameter("Focal Position Mode", "\u25BE Focal Pos", "Where the focal point sits: HALF_N or HALF_S halfway along a long side, HALF_E or HALF_W at an end, CUSTOM at Custom Focal Point (default HALF_S)", GH_ParamAccess.item, "HALF_S");
             pManager.AddTextParameter("Focal Direction Mode", "\u25BE Focal Dir", "VERTICAL lifts the focal point above the field, HORIZONTAL pulls it inside the outline (default VERTICAL)", GH_ParamAccess.item, "VERTICAL");
-            pManager.AddNumberParameter("Focal Offset", "Focal Off", Desc.Wrap("How far the focal point sits from the field surface or outline - Focal Direction says which way. Ball on the ground is 0 (default 0). Treated as 0 for a Custom Curve that is not a rectangle", 78), GH_ParamAccess.item, 0.0);
+            pManager.AddNumberParameter("Focal Offset", "Focal Off", Desc.Wrap("How far the focal point sits from the field surface or outline - Focal Direction says which way. Ball on the ground is 0 (default 0). Treated as 0 for a Custom Curve that is not a rectangle"), GH_ParamAccess.item, 0.0);
             pManager.AddBooleanParameter("Rotate 90", "Rotate", "Turn the field a quarter turn so its long side runs the other way (default false)", GH_ParamAccess.item, false);
             pManager.AddGenericParameter("Panel Values", "Panel", "Every value from Input Panel, as one bundle. Anything you wire in yourself wins over it", GH_ParamAccess.item);
             pManager[8].Optional = true;

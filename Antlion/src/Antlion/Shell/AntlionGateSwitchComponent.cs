@@ -29,7 +29,7 @@ namespace Antlion.Shell
                 Desc.Wrap("One switch for every Data Gate on the canvas - no wires needed. LIVE holds "
                         + "every gate open, so data flows as if PASS were held down and the whole chain "
                         + "stays current. HOLD closes them all again; each gate keeps the last data that "
-                        + "went through. Keep a single switch per document.", 78),
+                        + "went through. Keep a single switch per document."),
                 "Antlion", "Util")
         { }
 
@@ -166,7 +166,7 @@ namespace Antlion.Shell
                 // One panel, exactly tall enough for the icon and the mode button stacked with Pad top,
                 // bottom and between them - sized from the fixed constants so nothing depends on a
                 // Layout-time snapshot of Bounds.
-                float h = 58f;
+                float h = IconH + BtnH + 3 * Pad;
                 // Rounding keeps the panel edges on whole canvas units, so the capsule lines land
                 // on pixels at zoom 1.
                 Bounds = new RectangleF(

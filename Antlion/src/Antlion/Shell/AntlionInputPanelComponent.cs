@@ -27,7 +27,7 @@ public class AntlionInputPanelComponent : AntlionComponent
 {
     public AntlionInputPanelComponent() : base(
         "Input Panel", "Input Panel",
-        Desc.Wrap("Pick an Antlion component and set every value it takes, with sensible defaults shown. For when you are not sure what to wire in.", 78),
+        Desc.Wrap("Pick an Antlion component and set every value it takes, with sensible defaults shown. For when you are not sure what to wire in."),
         "Antlion", "Util")
     {
     }
@@ -315,8 +315,8 @@ public class AntlionInputPanelComponent : AntlionComponent
         /// Sweep range for a number: half to twice its current value, keeping
         /// its sign; zero gets -1..1.
         /// </summary>
-        internal static (double Lo, double Hi) RangeOf(double def)
-            => def > 0 ? (def * 0.5, def * 2) : def < 0 ? (def * 2, def * 0.5) : (-1.0, 1.0);
+        internal static (double Lo, double Hi) RangeOf(double current)
+            => current > 0 ? (current * 0.5, current * 2) : current < 0 ? (current * 2, current * 0.5) : (-1.0, 1.0);
 
         // ------------------------------------------------------------- layout
 
@@ -332,11 +332,11 @@ public class AntlionInputPanelComponent : AntlionComponent
                 {
                     // Between tiers has one fewer row than there are tiers,
                     // and a row names the two it separates.
-                    bool tiered = IsList(p);
+                    bool isList = IsList(p);
                     int n = C.RepsOf(p);
                     // Free reps are not tiers. Each gets its own index instead
                     // of a tier, and the plus and minus ride on the first row.
-                    bool free = tiered && p.Card == PortCard.Free;
+                    bool free = isList && p.Card == PortCard.Free;
                     // A folded port shows only its first row, so entries that
                     // rarely change do not sit between the ones you set often.
                     bool foldable = n > 1;
@@ -344,8 +344,8 @@ public class AntlionInputPanelComponent : AntlionComponent
                     // still go into the bundle.
                     int show = foldable && C.IsFolded(p) ? 1 : n;
                     for (int i = 0; i < show; i++)
-                        _rows.Add(new PanelRow { Port = p, Tier = i, ShowTier = tiered, ShowFreeCtl = free && i == 0, ShowFold = foldable && i == 0 });
-                    nameW = Math.Max(nameW, p.Name.Length * CharW + (tiered ? TierW : 0) + (free ? FreeCtlW : 0) + (foldable ? FoldW : 0));
+                        _rows.Add(new PanelRow { Port = p, Tier = i, ShowTier = isList, ShowFreeCtl = free && i == 0, ShowFold = foldable && i == 0 });
+                    nameW = Math.Max(nameW, p.Name.Length * CharW + (isList ? TierW : 0) + (free ? FreeCtlW : 0) + (foldable ? FoldW : 0));
                 }
             }
             // Prepending 7 keeps a seven-character minimum, so an empty panel still has a usable
@@ -595,7 +595,7 @@ public class AntlionInputPanelComponent : AntlionComponent
             double span = _dragHi - _dragLo;
             // Moving 200 units covers the full span. Starting at 10, the range is 5..20, and
             // moving 40 right gives 10 + 0.2 × 15 = 13, clamped to that range.
-            double v = Math.Max(_dragLo, Math.Min(_dragHi, _dragStart + (double)dx / 200.0 * span));
+            double v = Math.Max(_dragLo, Math.Min(_dragHi, _dragStart + dx / 200.0 * span));
             C.SetValue(_drag!.Port, _drag.Tier,
                 _drag.Port.Widget == PortWidget.Integer ? (int)Math.Round(v) : v);
             // Only a redraw happens during a drag; the solution expires on mouse up.
@@ -619,7 +619,7 @@ public class AntlionInputPanelComponent : AntlionComponent
         private void TypeValue(GH_Canvas canvas, PanelRow r)
         {
             // A text value or an unset value starts typed entry at 0.
-            double def = C.ValueOf(r.Port, r.Tier) is double dd ? dd : C.ValueOf(r.Port, r.Tier) is int id ? id : 0;
+            double current = C.ValueOf(r.Port, r.Tier) is double dd ? dd : C.ValueOf(r.Port, r.Tier) is int id ? id : 0;
             var inv = CultureInfo.InvariantCulture;
             bool isText = r.Port.Widget == PortWidget.Text;
             var menu = new ContextMenuStrip();
@@ -628,7 +628,7 @@ public class AntlionInputPanelComponent : AntlionComponent
             {
                 Text = isText
                     ? (C.ValueOf(r.Port, r.Tier) as string ?? "")
-                    : def.ToString("0.###", inv),
+                    : current.ToString("0.###", inv),
                 Width = 96
             };
             void Commit()
@@ -671,7 +671,7 @@ public class AntlionInputPanelComponent : AntlionComponent
             {
                 if (!r.Bounds.Contains(point)) continue;
                 e.Title = RowTitle(r);
-                try { e.Text = Desc.Wrap(r.Port.Desc?.Invoke() ?? "", 78); } catch { e.Text = ""; }
+                try { e.Text = Desc.Wrap(r.Port.Desc?.Invoke() ?? ""); } catch { e.Text = ""; }
                 e.Description = r.Port.Widget switch
                 {
                     PortWidget.Integer or PortWidget.Number => "Click to type a value, drag to sweep.",
@@ -699,9 +699,9 @@ public class AntlionInputPanelComponent : AntlionComponent
         /// </summary>
         private void BeginDrag(PanelRow r, PointF at)
         {
-            double def = C.ValueOf(r.Port, r.Tier) is double dd ? dd : C.ValueOf(r.Port, r.Tier) is int id ? id : 0;
-            (_dragLo, _dragHi) = RangeOf(def);
-            _dragStart = def;
+            double current = C.ValueOf(r.Port, r.Tier) is double dd ? dd : C.ValueOf(r.Port, r.Tier) is int id ? id : 0;
+            (_dragLo, _dragHi) = RangeOf(current);
+            _dragStart = current;
             _dragX = at.X;
             _drag = r;
             _dragMoved = false;
@@ -756,10 +756,9 @@ public class AntlionInputPanelComponent : AntlionComponent
                 menu.Items.Add(sub);
                 foreach (var c in grp.OrderBy(x => x.Order))
                 {
-                    var cap = c;
                     GH_DocumentObject.Menu_AppendItem(sub.DropDown, c.Display, (_, _) =>
                     {
-                        C.PickFromCanvas(cap);
+                        C.PickFromCanvas(c);
                     }, enabled: true, @checked: c.Guid == C._targetGuid);
                 }
             }
@@ -810,8 +809,7 @@ public class AntlionInputPanelComponent : AntlionComponent
             var sub = GH_DocumentObject.Menu_AppendItem(menu, grp.Key);
             foreach (var c in grp.OrderBy(x => x.Order))
             {
-                var cap = c;
-                GH_DocumentObject.Menu_AppendItem(sub.DropDown, c.Display, (_, _) => PickTarget(cap),
+                GH_DocumentObject.Menu_AppendItem(sub.DropDown, c.Display, (_, _) => PickTarget(c),
                     enabled: true, @checked: c.Guid == _targetGuid).ToolTipText = $"{c.Inputs.Count(p => p.Widget != PortWidget.Wire)} values";
             }
         }

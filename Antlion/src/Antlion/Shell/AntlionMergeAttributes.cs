@@ -55,9 +55,9 @@ namespace Antlion.Shell
             _labelBounds.Clear(); _trackBounds.Clear(); _valueBounds.Clear();
             _gapPlus.Clear(); _rowMinus.Clear(); _outGapPlus.Clear(); _outRowMinus.Clear();
 
-            // q is the row count and P the output count. Layout divides by both, so each is
-            // assumed to be at least 1; a zero would give infinite spacing.
-            int q = Rows, P = Owner.Params.Output.Count;
+            // Layout divides by both counts, so each is assumed to be at least 1; a zero would give
+            // infinite spacing.
+            int rowCount = Rows, outputCount = Owner.Params.Output.Count;
 
             RectangleF overallBounds = LayoutComponentBox(Owner);
             // Only sliders reserve a value column. Toggles draw their True/False box in the track
@@ -70,7 +70,7 @@ namespace Antlion.Shell
 
             // The height must fit whichever is longer, the rows or the outputs, because both
             // stacks share the same box.
-            float neededH = Math.Max(q, P) * (RowH + RowGap) + Pad + 6.0f;
+            float neededH = Math.Max(rowCount, outputCount) * (RowH + RowGap) + Pad + 6.0f;
             if (overallBounds.Height < neededH) overallBounds.Height = neededH;
 
             // Outputs are laid out against the enlarged box so their grips spread over the full
@@ -81,14 +81,14 @@ namespace Antlion.Shell
             float x0 = overallBounds.X + Pad;
             float trkLeft = x0 + LabelW + Gap;                   // track left edge
             float plusX = trkLeft + trackWidth + Gap + ZuiW * 0.5f;  // row '+'/'−' column
-            float deadX = plusX + ZuiW * 0.5f + Gap;             // icon left edge
-            float iconRight = deadX + IconW + OutPad + OutZuiW * 0.5f; // output '+'/'−' column
+            float iconLeft = plusX + ZuiW * 0.5f + Gap;             // icon left edge
+            float outButtonX = iconLeft + IconW + OutPad + OutZuiW * 0.5f; // output '+'/'−' column
             float topY = overallBounds.Y + Pad;
             float usable = overallBounds.Height - Pad * 2f;
             // Row spacing comes from the final box height, not RowH. With height 60 and Pad 3,
             // usable is 54, so 3 rows get yspace 18 and row centres at 12, 30 and 48 from the top.
-            float yspace = usable / q;
-            for (int i = 0; i < q; i++)
+            float yspace = usable / rowCount;
+            for (int i = 0; i < rowCount; i++)
             {
                 // rowTop is the vertical centre of row i. The minus button sits exactly there, and
                 // cy moves up by half of RowH (7) so the label, track and value rects centre on
@@ -101,25 +101,25 @@ namespace Antlion.Shell
                     _valueBounds.Add(new RectangleF(trkLeft + TrackW + TrackValGap, cy, ValTextW, RowH)); // right of track
                 _rowMinus.Add(new PointF(plusX, rowTop));
             }
-            // The loop uses <= so there are q+1 plus buttons: one above the first row, one between
-            // each pair of rows and one below the last. Index i inserts before row i, and index q
-            // appends.
-            for (int i = 0; i <= q; i++)
+            // The loop uses <= so there are rowCount+1 plus buttons: one above the first row, one
+            // between each pair of rows and one below the last. Index i inserts before row i, and
+            // index rowCount appends.
+            for (int i = 0; i <= rowCount; i++)
                 _gapPlus.Add(new PointF(plusX, topY + yspace * i));
 
             // icon: vertically centred in the component box.
-            _iconBounds = new RectangleF(deadX, overallBounds.Y + (overallBounds.Height - RowH) * 0.5f, IconW, RowH);
+            _iconBounds = new RectangleF(iconLeft, overallBounds.Y + (overallBounds.Height - RowH) * 0.5f, IconW, RowH);
 
             // Output buttons are spaced on their own, from the output count, so they line up with
             // output grips rather than with slider rows.
             float oUsable = overallBounds.Height - Pad * 2f;
-            float oYs = oUsable / P;
-            // P+1 plus buttons surround the P outputs in the same way the row plus buttons
+            float oYs = oUsable / outputCount;
+            // outputCount+1 plus buttons surround the outputs in the same way the row plus buttons
             // surround the rows.
-            for (int i = 0; i <= P; i++)
-                _outGapPlus.Add(new PointF(iconRight, overallBounds.Y + Pad + oYs * i));
-            for (int i = 0; i < P; i++)
-                _outRowMinus.Add(new PointF(iconRight, overallBounds.Y + Pad + oYs * (i + 0.5f)));
+            for (int i = 0; i <= outputCount; i++)
+                _outGapPlus.Add(new PointF(outButtonX, overallBounds.Y + Pad + oYs * i));
+            for (int i = 0; i < outputCount; i++)
+                _outRowMinus.Add(new PointF(outButtonX, overallBounds.Y + Pad + oYs * (i + 0.5f)));
         }
 
         protected override void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel)
@@ -153,7 +153,6 @@ namespace Antlion.Shell
                     RectangleF tr = _trackBounds[i];
                     if (IsSlider)
                     {
-                        float lo = (float)Sl.MinValue, hi = (float)Sl.MaxValue;
                         double v = Sl.ValueAt(i);
                         // centred thin bar
                         GH_Capsule track = GH_Capsule.CreateCapsule(new RectangleF(tr.X, tr.Y + (tr.Height - TrackBarH) * 0.5f, tr.Width, TrackBarH), GH_Palette.Grey);
@@ -162,7 +161,7 @@ namespace Antlion.Shell
 
                         // The span is computed in double. A zero or near-zero range puts the knob
                         // at the left instead of dividing by zero.
-                        double span = (double)Sl.MaxValue - Sl.MinValue;
+                        double span = Sl.MaxValue - Sl.MinValue;
                         double t = span > 1e-12 ? (v - Sl.MinValue) / span : 0.0;
                         // Values outside the range are clamped for drawing only, so the knob never
                         // leaves the track.

@@ -22,7 +22,7 @@ namespace Antlion.Shell
 
         public AntlionSeat001Component()
           : base("\u200a\u200aSeat", "Seat",
-                Desc.Wrap("Fills the tread rings with seats, breaking each row at the vomitories and aisles, and flags rows that break the egress limits. Wheelchair spaces are placed here too.", 78),
+                Desc.Wrap("Fills the tread rings with seats, breaking each row at the vomitories and aisles, and flags rows that break the egress limits. Wheelchair spaces are placed here too."),
                 "Antlion", "Bowl")
         {
         }
@@ -44,7 +44,7 @@ namespace Antlion.Shell
             pManager.AddIntegerParameter("Max Seats Per Run", "Max Run", "Longest run allowed when spectators can leave from both ends (default 28)", GH_ParamAccess.item, 28);
             pManager.AddIntegerParameter("Min Seats Per Run", "Min Run", "Shortest run worth keeping. Anything shorter is flagged POOR (default 4)", GH_ParamAccess.item, 4);
             pManager.AddIntegerParameter("Aisle Side Mode", "▾ Side",
-                Desc.Wrap("Which side of a tier gets a stepped aisle: BOTH, LEFT, RIGHT or NONE - one per tier. This is about walking up and down, not about the open ends - for those see End Aisle Mode (default BOTH)", 78),
+                Desc.Wrap("Which side of a tier gets a stepped aisle: BOTH, LEFT, RIGHT or NONE - one per tier. This is about walking up and down, not about the open ends - for those see End Aisle Mode (default BOTH)"),
                 GH_ParamAccess.list);
             pManager[6].Optional = true;
             pManager.AddIntegerParameter("Vom Shift", "Shift", "1 = let vomitory centerlines slide along straight runs to cut seat stubs (default 0)", GH_ParamAccess.item, 0);
@@ -54,18 +54,18 @@ namespace Antlion.Shell
             pManager.AddNumberParameter("Max Riser Step", "Max Step", "Comfortable rise per aisle step. Taller risers get up to 2 steps (default " + Units.NormText(180, 7) + ")", GH_ParamAccess.item, Units.Norm(180, 7));
             pManager.AddNumberParameter("Wheelchair Ratio Target", "♿ %", "Target share of wheelchair spaces, percent of capacity. Reporting only (default 0)", GH_ParamAccess.item, 0);
             pManager.AddNumberParameter("Wheelchair Space Width", "♿ W",
-                Desc.Wrap("Width of one wheelchair space. 900 mm follows FIFA and EN 13200-1, 36 in follows ADA (default " + Units.NormText(900, 36) + ")", 78),
+                Desc.Wrap("Width of one wheelchair space. 900 mm follows FIFA and EN 13200-1, 36 in follows ADA (default " + Units.NormText(900, 36) + ")"),
                 GH_ParamAccess.item, Units.Norm(900, 36));
             pManager.AddNumberParameter("Wheelchair Space Depth", "♿ D",
-                Desc.Wrap("Depth of one wheelchair space. 1400 mm follows FIFA and EN 13200-1, 48 in follows ADA (default " + Units.NormText(1400, 48) + ")", 78),
+                Desc.Wrap("Depth of one wheelchair space. 1400 mm follows FIFA and EN 13200-1, 48 in follows ADA (default " + Units.NormText(1400, 48) + ")"),
                 GH_ParamAccess.item, Units.Norm(1400, 48));
             pManager.AddBooleanParameter("Aisle Split Mode", "Split", "Add a mid aisle to any run still too long. Off leaves them alone and flagged (default true)", GH_ParamAccess.item, true);
             pManager.AddBooleanParameter("Aisle Full Height", "Full H", "On = the aisle runs the full tier height, off = only from where the row gets too long", GH_ParamAccess.item, true);
             pManager.AddBooleanParameter("End Aisle Mode", "End A",
-                Desc.Wrap("On = leave a walking strip along each open end of a run instead of seats, so spectators can get out sideways. Off = seat right up to the end (default false)", 78),
+                Desc.Wrap("On = leave a walking strip along each open end of a run instead of seats, so spectators can get out sideways. Off = seat right up to the end (default false)"),
                 GH_ParamAccess.item, false);
             pManager.AddNumberParameter("End Offset", "End Off",
-                Desc.Wrap("How far each open end of the stand moves past its end axis - one value for both ends. Positive carries the stand on in a straight line and fills it with seats, negative pulls the whole stand back (seats, treads and body). Use + on one stand and - on its neighbor to meet on the same line. 0 = end on the axis. A closed bowl has no open ends (default 0)", 78),
+                Desc.Wrap("How far each open end of the stand moves past its end axis - one value for both ends. Positive carries the stand on in a straight line and fills it with seats, negative pulls the whole stand back (seats, treads and body). Use + on one stand and - on its neighbor to meet on the same line. 0 = end on the axis. A closed bowl has no open ends (default 0)"),
                 GH_ParamAccess.item, 0d);
             pManager.AddGenericParameter("Panel Values", "Panel", "Every value from Input Panel, as one bundle. Anything you wire in yourself wins over it", GH_ParamAccess.item);
             pManager[19].Optional = true;
@@ -181,25 +181,25 @@ namespace Antlion.Shell
             bool aisleSplitMode = GetOr(DA, "Aisle Split Mode", true);
             bool aisleFullHeight = GetOr(DA, "Aisle Full Height", true);
             int vomShift = GetOr(DA, "Vom Shift", 0);
-            double maxRiserStepMm = GetOr(DA, "Max Riser Step", Units.Norm(180, 7));
+            double maxRiserStep = GetOr(DA, "Max Riser Step", Units.Norm(180, 7));
             bool endAisle = GetOr(DA, "End Aisle Mode", false);
             double wheelchairRatioTarget = GetOr(DA, "Wheelchair Ratio Target", 0d);
             double wheelchairSpaceW = GetOr(DA, "Wheelchair Space Width", Units.Norm(900, 36));
             double wheelchairSpaceD = GetOr(DA, "Wheelchair Space Depth", Units.Norm(1400, 48));
-            double openEndOffsetMm = GetOr(DA, "End Offset", 0d);
+            double openEndOffset = GetOr(DA, "End Offset", 0d);
 
             // ---- Run.
             string computeExc = "none";
             // These hold placeholder text so that the Debug line still has every field when the
             // run throws.
-            string autoCheckW = "SKIP(exception)";
-            string unionW = "warnings=SKIP(exception)";
+            string seatsInfo = "SKIP(exception)";
+            string warningsInfo = "warnings=SKIP(exception)";
             string perf = "perf_ms: n/a";
             var computeSw = System.Diagnostics.Stopwatch.StartNew();
             try
             {
                 var run = SeatLogic.RunSeat001(vomRes, standRes, standSections, seatW, seatD, maxSeatsPerRow, minSeatsPerRow,
-                    aisleW, aisleSideMode, aisleSplitMode, aisleFullHeight, vomShift, maxRiserStepMm, endAisle,
+                    aisleW, aisleSideMode, aisleSplitMode, aisleFullHeight, vomShift, maxRiserStep, endAisle,
                     wheelchairRatioTarget, wheelchairSpaceW, wheelchairSpaceD);
                 // Timing starts after the logic run, so "wrap" covers the offset step, building
                 // the outputs and surfacing warnings.
@@ -211,7 +211,7 @@ namespace Antlion.Shell
 
                 var offsetWarnings = new List<string>();
                 var offsetDbg = new List<string>();
-                var grace = CutGraceLogic.ApplyOpenEndOffset(run.wc.output.Item4, openEndOffsetMm, endAisle, offsetWarnings, offsetDbg);
+                var grace = CutGraceLogic.ApplyOpenEndOffset(run.wc.output.Item4, openEndOffset, endAisle, offsetWarnings, offsetDbg);
                 SeatResult sr = grace.Item1;
                 string offsetLine = grace.Item2;
                 bool hasOffset = offsetLine.Length > 0; // an empty line means nothing was moved.
@@ -272,14 +272,14 @@ namespace Antlion.Shell
                 // Offset diagnostics are added to the logic's debug lines, so both appear in a
                 // single dump.
                 run.Item6.AddRange(offsetDbg);
-                unionW = Diag.Surface(this, warnLines);
+                warningsInfo = Diag.Surface(this, warnLines);
                 Diag.DumpDbg(this, run.Item6, run.Item5);
 
                 int oi = IndexOfOut("Seat Result");
                 if (oi >= 0) DA.SetData(oi, new GH_ObjectWrapper(sr));
                 // The seat count comes from the result after the offset, with the offset summary
                 // added when something moved.
-                autoCheckW = sr.seat_planes.Count + (hasOffset ? " | " + offsetLine : "");
+                seatsInfo = sr.seat_planes.Count + (hasOffset ? " | " + offsetLine : "");
                 perf = run.wc.output.Item5 + " wrap=" + (((System.Diagnostics.Stopwatch.GetTimestamp() - pwT0) * 1000.0) / System.Diagnostics.Stopwatch.Frequency).ToString("F0");
             }
             catch (Exception ex)
@@ -291,11 +291,11 @@ namespace Antlion.Shell
             }
             computeSw.Stop();
             double computeMs = computeSw.Elapsed.TotalMilliseconds;
-            string auto = "seats=" + autoCheckW + " | compute_ms=" + computeMs.ToString("F1") + " | " + perf + " | " + unionW + " | exception=" + computeExc;
+            string debugTail = "seats=" + seatsInfo + " | compute_ms=" + computeMs.ToString("F1") + " | " + perf + " | " + warningsInfo + " | exception=" + computeExc;
             int di = IndexOfOut("Debug");
             // The Debug output is set after the try block, so it is still written when the compute
             // fails.
-            if (di >= 0) Diag.SetDebug(DA, di, BuildInfra(contractCount) + " | " + auto);
+            if (di >= 0) Diag.SetDebug(DA, di, BuildInfra(contractCount) + " | " + debugTail);
         }
 
         /// Fills value lists wired into "Aisle Side Mode" with the shared aisle side labels.

@@ -24,7 +24,7 @@ namespace Antlion.Shell
       : base(
           "\u200ACustom Seat",  // hair-space prefix: sort order trick
           "Custom Seat",
-          Desc.Wrap("Same seat placement as Seat, but the vomitories, aisles and even the seats come from curves you draw instead of being generated. Use it where the automatic layout cannot express what you want.", 78),
+          Desc.Wrap("Same seat placement as Seat, but the vomitories, aisles and even the seats come from curves you draw instead of being generated. Use it where the automatic layout cannot express what you want."),
           "Antlion", "Bowl")
     { }
 
@@ -48,7 +48,7 @@ namespace Antlion.Shell
       pManager[7].Optional = true;
       pManager.AddIntegerParameter("Max Seats Per Run", "Max Run", "Longest run allowed when spectators can leave from both ends (default 28)", GH_ParamAccess.item, 28);
       pManager.AddIntegerParameter("Min Seats Per Run", "Min Run", "Shortest run worth keeping. Anything shorter is flagged POOR (default 4)", GH_ParamAccess.item, 4);
-      pManager.AddIntegerParameter("Aisle Side Mode", "▾ Side", Desc.Wrap("Where the end aisles go: BOTH, LEFT, RIGHT or NONE - one per tier, the last value fills the rest (default BOTH)", 78), GH_ParamAccess.list);
+      pManager.AddIntegerParameter("Aisle Side Mode", "▾ Side", Desc.Wrap("Where the end aisles go: BOTH, LEFT, RIGHT or NONE - one per tier, the last value fills the rest (default BOTH)"), GH_ParamAccess.list);
       pManager[10].Optional = true;
       pManager.AddNumberParameter("Seat Width", "Seat W", "Width of one seat (default " + Units.NormText(500, 20) + ")", GH_ParamAccess.item, Units.Norm(500, 20));
       pManager.AddNumberParameter("Seat Depth", "Seat D", "Depth of one seat (default " + Units.NormText(500, 20) + ")", GH_ParamAccess.item, Units.Norm(500, 20));
@@ -56,9 +56,9 @@ namespace Antlion.Shell
       pManager.AddNumberParameter("Max Riser Step", "Max Step", "Comfortable rise per aisle step. Taller risers get up to 2 steps (default " + Units.NormText(180, 7) + ")", GH_ParamAccess.item, Units.Norm(180, 7));
       pManager.AddBooleanParameter("Aisle Split Mode", "Split", "Add a mid aisle to runs still too long. Tiers with Custom Steps use only your aisles (default true)", GH_ParamAccess.item, true);
       pManager.AddNumberParameter("Wheelchair Ratio Target", "♿ %", "Target share of wheelchair spaces, percent of capacity. Reporting only (default 0)", GH_ParamAccess.item, 0.0);
-      pManager.AddNumberParameter("Wheelchair Space Width", "♿ W", Desc.Wrap("Width of one wheelchair space. 900 mm follows FIFA and EN 13200-1, 36 in follows ADA (default " + Units.NormText(900, 36) + ")", 78), GH_ParamAccess.item, Units.Norm(900, 36));
-      pManager.AddNumberParameter("Wheelchair Space Depth", "♿ D", Desc.Wrap("Depth of one wheelchair space. 1400 mm follows FIFA and EN 13200-1, 48 in follows ADA (default " + Units.NormText(1400, 48) + ")", 78), GH_ParamAccess.item, Units.Norm(1400, 48));
-      pManager.AddNumberParameter("End Offset", "End Off", Desc.Wrap("How far each open end of the stand moves past its end axis - one value for both ends. Positive carries the stand on in a straight line and fills the new length with standard seats, negative pulls the whole stand back (seats, treads and body). Use + on one stand and - on its neighbor to meet on the same line. 0 = end on the axis. A closed bowl has no open ends (default 0)", 78), GH_ParamAccess.item, 0.0);
+      pManager.AddNumberParameter("Wheelchair Space Width", "♿ W", Desc.Wrap("Width of one wheelchair space. 900 mm follows FIFA and EN 13200-1, 36 in follows ADA (default " + Units.NormText(900, 36) + ")"), GH_ParamAccess.item, Units.Norm(900, 36));
+      pManager.AddNumberParameter("Wheelchair Space Depth", "♿ D", Desc.Wrap("Depth of one wheelchair space. 1400 mm follows FIFA and EN 13200-1, 48 in follows ADA (default " + Units.NormText(1400, 48) + ")"), GH_ParamAccess.item, Units.Norm(1400, 48));
+      pManager.AddNumberParameter("End Offset", "End Off", Desc.Wrap("How far each open end of the stand moves past its end axis - one value for both ends. Positive carries the stand on in a straight line and fills the new length with standard seats, negative pulls the whole stand back (seats, treads and body). Use + on one stand and - on its neighbor to meet on the same line. 0 = end on the axis. A closed bowl has no open ends (default 0)"), GH_ParamAccess.item, 0.0);
       pManager.AddGenericParameter("Panel Values", "Panel", "Every value from Input Panel, as one bundle. Anything you wire in yourself wins over it", GH_ParamAccess.item);
       pManager[20].Optional = true;
     }
@@ -152,16 +152,12 @@ namespace Antlion.Shell
           vsd = vsdGoo.ScriptVariable() as VomitoryResult;
       }
 
-      var customVoms = new List<List<Curve>>();
-      var customSteps = new List<List<Curve>>();
-      var customSeats = new List<List<Curve>>();
-      var customWc = new List<List<Curve>>();
       // Every custom tier list comes back non-null, empty when the port is missing, unwired or not
       // a curve tree.
-      customVoms = ReadCustomTiers("Custom Voms");
-      customSteps = ReadCustomTiers("Custom Steps");
-      customSeats = ReadCustomTiers("Custom Seats");
-      customWc = ReadCustomTiers("Custom Wheelchair Spaces");
+      var customVoms = ReadCustomTiers("Custom Voms");
+      var customSteps = ReadCustomTiers("Custom Steps");
+      var customSeats = ReadCustomTiers("Custom Seats");
+      var customWc = ReadCustomTiers("Custom Wheelchair Spaces");
       double seatW = ReadOr("Seat Width", Units.Norm(500.0, 20.0));
       double seatD = ReadOr("Seat Depth", Units.Norm(500.0, 20.0));
       int maxRun = ReadOr("Max Seats Per Run", 28);
@@ -183,22 +179,22 @@ namespace Antlion.Shell
       double wcD = ReadOr("Wheelchair Space Depth", Units.Norm(1400.0, 48.0));
       double endOffset = ReadOr("End Offset", 0.0);
 
-      var infoAnn = "";
+      var offsetLine = "";
 
       var seatFlat = new List<Curve>();
       var seatTiers = new List<int>();
-      var seatLbl = new List<string>();
-      var outInfo = new List<string>();
+      var warnLines = new List<string>();
+      var dbgLines = new List<string>();
       var goodFlat = new List<Curve>();
       var poorFlat = new List<Curve>();
-      var cFlat = new List<Curve>();
-      var cTier = new List<int>();
+      var vomRects = new List<Curve>();
+      var vomTier = new List<int>();
       var aisleFlat = new List<Curve>();
       var aisleTier = new List<int>();
-      var cWcPlat = new List<Curve>();
-      var aWcPlatT = new List<int>();
-      var cWcUnits = new List<Curve>();
-      var aWcUnitsT = new List<int>();
+      var wcPlatformRects = new List<Curve>();
+      var wcPlatformTier = new List<int>();
+      var wcUnitRects = new List<Curve>();
+      var wcUnitTier = new List<int>();
 
       SeatResult res = null;
       bool computed = false;
@@ -209,9 +205,9 @@ namespace Antlion.Shell
       var sw = Stopwatch.StartNew();
       try
       {
-        (_, seatFlat, seatTiers, seatLbl, logicNote, outInfo,
-            goodFlat, poorFlat, cFlat, cTier, aisleFlat, aisleTier,
-            cWcPlat, aWcPlatT, cWcUnits, aWcUnitsT, res, dPerf)
+        (_, seatFlat, seatTiers, warnLines, logicNote, dbgLines,
+            goodFlat, poorFlat, vomRects, vomTier, aisleFlat, aisleTier,
+            wcPlatformRects, wcPlatformTier, wcUnitRects, wcUnitTier, res, dPerf)
           = Seat002Logic.RunSeat002(
               sec, axis, s2, customVoms, customSteps, customSeats, customWc,
               seatW, seatD, maxRun, minRun, aisleW,
@@ -223,22 +219,22 @@ namespace Antlion.Shell
         if (res != null)
         {
           var endNote = new List<string>();
-          (res, infoAnn) = CutGraceLogic.ApplyOpenEndOffset(res, endOffset, false, seatLbl, endNote);
-          outInfo.AddRange(endNote);
+          (res, offsetLine) = CutGraceLogic.ApplyOpenEndOffset(res, endOffset, false, warnLines, endNote);
+          dbgLines.AddRange(endNote);
           // A non-empty note means the offset changed the layout, so every flat output list is
           // rebuilt from the adjusted result rather than kept from the first pass.
-          if (infoAnn.Length > 0)
+          if (offsetLine.Length > 0)
           {
             (seatFlat, seatTiers, goodFlat, _, poorFlat, _) = SeatLogic.SeatRectsOf(res, seatW, seatD);
-            cFlat = res.vom_rects;
-            cTier = res.vom_tier;
+            vomRects = res.vom_rects;
+            vomTier = res.vom_tier;
             aisleFlat = res.aisle_steps;
             aisleTier = res.aisle_step_tier;
-            cWcPlat = res.wc_platform_rects;
-            aWcPlatT = res.wc_platform_tier;
-            cWcUnits = res.wc_unit_rects;
-            aWcUnitsT = res.wc_unit_tier;
-            seatLbl.Add("[INFO] " + infoAnn);
+            wcPlatformRects = res.wc_platform_rects;
+            wcPlatformTier = res.wc_platform_tier;
+            wcUnitRects = res.wc_unit_rects;
+            wcUnitTier = res.wc_unit_tier;
+            warnLines.Add("[INFO] " + offsetLine);
           }
         }
 
@@ -272,29 +268,29 @@ namespace Antlion.Shell
         int nTiers = sec.Count;
         SetTree("Seat Rects", TierTree.Curves(seatFlat, seatTiers, nTiers));
         List<bool> seatPoor = res?.seat_poor;
-        var gT = new List<int>(); var pT = new List<int>();
+        var goodTier = new List<int>(); var poorTier = new List<int>();
         // Pairs stop at the shorter list, so a length mismatch cannot index past either one.
         int nPair = Math.Min(seatFlat.Count, seatTiers.Count);
         for (int k = 0; k < nPair; k++)
-          (seatPoor != null && k < seatPoor.Count && seatPoor[k] ? pT : gT).Add(seatTiers[k]);
-        SetTree("Good Seat Rects", TierTree.Curves(goodFlat, gT, nTiers));
-        SetTree("Poor Seat Rects", TierTree.Curves(poorFlat, pT, nTiers));
-        SetTree("Vom Rects", TierTree.Curves(cFlat, cTier, nTiers));
+          (seatPoor != null && k < seatPoor.Count && seatPoor[k] ? poorTier : goodTier).Add(seatTiers[k]);
+        SetTree("Good Seat Rects", TierTree.Curves(goodFlat, goodTier, nTiers));
+        SetTree("Poor Seat Rects", TierTree.Curves(poorFlat, poorTier, nTiers));
+        SetTree("Vom Rects", TierTree.Curves(vomRects, vomTier, nTiers));
         SetTree("Aisles", TierTree.Curves(aisleFlat, aisleTier, nTiers));
-        SetTree("Wheelchair Platforms", TierTree.Curves(cWcPlat, aWcPlatT, nTiers));
-        SetTree("Wheelchair Units", TierTree.Curves(cWcUnits, aWcUnitsT, nTiers));
+        SetTree("Wheelchair Platforms", TierTree.Curves(wcPlatformRects, wcPlatformTier, nTiers));
+        SetTree("Wheelchair Units", TierTree.Curves(wcUnitRects, wcUnitTier, nTiers));
 
         // Copies the labels so the added logic note reaches the surfaced warnings without changing
-        // seatLbl.
-        var debLines = new List<string>(seatLbl);
+        // warnLines.
+        var debLines = new List<string>(warnLines);
         if (!string.IsNullOrEmpty(logicNote)) debLines.Add("[INFO] " + logicNote);
         dWarn = Diag.Surface(this, debLines);
-        Diag.DumpDbg(this, outInfo, logicNote);
+        Diag.DumpDbg(this, dbgLines, logicNote);
 
-        seat = seatFlat.Count.ToString() + (infoAnn.Length > 0 ? " | " + infoAnn : "");
+        seat = seatFlat.Count.ToString() + (offsetLine.Length > 0 ? " | " + offsetLine : "");
         // Converts timestamp ticks to milliseconds: 30000 ticks at a frequency of 10000000 gives 3
         // ms.
-        dPerf += " wrap=" + ((double)(Stopwatch.GetTimestamp() - t0) * 1000.0 / Stopwatch.Frequency).ToString("F0");
+        dPerf += " wrap=" + ((Stopwatch.GetTimestamp() - t0) * 1000.0 / Stopwatch.Frequency).ToString("F0");
       }
 
       int vDbg = PortIndex("Debug");
@@ -356,12 +352,12 @@ namespace Antlion.Shell
     {
       try
       {
-        int aisleSideMode = -1;
+        int aisleSideIdx = -1;
         for (int i = 0; i < Params.Input.Count; i++)
-          if (Params.Input[i].Name == "Aisle Side Mode") { aisleSideMode = i; break; }
+          if (Params.Input[i].Name == "Aisle Side Mode") { aisleSideIdx = i; break; }
         // The outcome is kept in _lastVlPopulate and reported on the Debug output.
-        if (aisleSideMode < 0) { _lastVlPopulate = "skip(no aisle_side port)"; return; }
-        int changed = PopulateOne(Params.Input[aisleSideMode], PortValueLists.SeatAisleSideLabels, PortValueLists.SeatAisleSideValues, scheduleExpire);
+        if (aisleSideIdx < 0) { _lastVlPopulate = "skip(no aisle_side port)"; return; }
+        int changed = PopulateOne(Params.Input[aisleSideIdx], PortValueLists.SeatAisleSideLabels, PortValueLists.SeatAisleSideValues, scheduleExpire);
         _lastVlPopulate = "OK(changed=" + changed + ")";
       }
       catch (Exception ex)
@@ -401,9 +397,9 @@ namespace Antlion.Shell
     {
       // The module version id changes with each build, so the first 8 hex digits show which build
       // of the logic assembly is loaded.
-      var ownAsm = typeof(Antlion.Logic.Seat002Logic).Assembly;
-      string asmHash = ownAsm.ManifestModule.ModuleVersionId.ToString("N").Substring(0, 8);
-      return "[" + Diag.CompId(this) + " (ANTLION-SEAT-002)] mode=static | contract=" + contractCount + " | logic=Seat002Logic | asm_mvid=" + asmHash
+      var logicAsm = typeof(Antlion.Logic.Seat002Logic).Assembly;
+      string logicMvid = logicAsm.ManifestModule.ModuleVersionId.ToString("N").Substring(0, 8);
+      return "[" + Diag.CompId(this) + " (ANTLION-SEAT-002)] mode=static | contract=" + contractCount + " | logic=Seat002Logic | asm_mvid=" + logicMvid
         + " | vl_populate=" + _lastVlPopulate;
     }
 

@@ -66,7 +66,7 @@ namespace Antlion.Shell
                           "Plus BRD output. The ports carry one merged preview mesh per tier so twenty thousand seats stay light; bake " +
                           "the component itself (right-click, Bake) to plant real block instances - one definition, one instance per seat" +
                           " - so the document stays light too. The spectator is a flat target whose eye mark sits exactly on the eye point " +
-                          "the C-value analysis measures from.", 78), "Antlion", "Bowl")
+                          "the C-value analysis measures from."), "Antlion", "Bowl")
         {
             // The component draws its own meshes in DrawViewportMeshes (merged, one
             // per tier). The output params stay for the downstream graph; their
@@ -197,13 +197,11 @@ namespace Antlion.Shell
             string contractAsm = typeof(Warning).Assembly.GetName().Name ?? "Contract";
             // More than one copy of the contract assembly shows up here as a count above 1 in the
             // debug line.
-            int deployedDll = AppDomain.CurrentDomain.GetAssemblies().Count(a => string.Equals(a.GetName().Name, contractAsm, StringComparison.Ordinal));
+            int contractCount = AppDomain.CurrentDomain.GetAssemblies().Count(a => string.Equals(a.GetName().Name, contractAsm, StringComparison.Ordinal));
 
-            string prov;
             // The trailing 0 and -1 are passed through to BowlIntake.Read unchanged. Its second
             // return value is discarded here.
-            var (plan, _, note) = BowlIntake.Read(this, DA, 0, -1);
-            prov = note;
+            var (buildResult, _, intakeInfo) = BowlIntake.Read(this, DA, 0, -1);
 
             bool chair = true;
             int chairIdx = InputIndex("Chair");
@@ -227,14 +225,13 @@ namespace Antlion.Shell
             int customHumanIdx = InputIndex("Custom Human Parts");
             if (customHumanIdx >= 0) DA.GetDataList(customHumanIdx, customHumans);
 
-            // The names are not units. gapMm receives the Side Gap input and gapIn receives the
-            // Depth Gap input, and both start from the same default as the registered inputs.
-            double gapMm = Units.Norm(60.0, 2.25),
-                   gapIn = Units.Norm(60.0, 2.25);
+            // Both gaps start from the same default as the registered inputs.
+            double sideGap = Units.Norm(60.0, 2.25),
+                   depthGap = Units.Norm(60.0, 2.25);
             int sideGapIdx = InputIndex("Side Gap");
-            if (sideGapIdx >= 0) DA.GetData(sideGapIdx, ref gapMm);
+            if (sideGapIdx >= 0) DA.GetData(sideGapIdx, ref sideGap);
             int depthGapIdx = InputIndex("Depth Gap");
-            if (depthGapIdx >= 0) DA.GetData(depthGapIdx, ref gapIn);
+            if (depthGapIdx >= 0) DA.GetData(depthGapIdx, ref depthGap);
 
             string prefix = "Antlion";
             int prefixIdx = InputIndex("Block Prefix");
@@ -279,17 +276,12 @@ namespace Antlion.Shell
                 // Empty custom lists and an empty tier list are passed as null, so the logic can
                 // tell "not given" apart from a list it must honour. For tiers, an empty list
                 // means every tier.
-                var (cOut, hOut, meshes, planOut, warns, warnTxt, perfOut) = Seat3dLogic.RunSeat3d(
-                    plan, chair, human,
+                (chairs, humans, var meshes, var planOut, warnings, warnsText, perfMs) = Seat3dLogic.RunSeat3d(
+                    buildResult, chair, human,
                     customChairs.Count > 0 ? customChairs : null,
                     customHumans.Count > 0 ? customHumans : null,
                     tierFlags.Count > 0 ? tierFlags : null,
-                    wantChairs, wantHumans, gapMm, gapIn, seatMap);
-                chairs  = cOut;
-                humans  = hOut;
-                warnings = warns;
-                warnsText = warnTxt;
-                perfMs = perfOut;
+                    wantChairs, wantHumans, sideGap, depthGap, seatMap);
                 tAfterCore = System.Diagnostics.Stopwatch.GetTimestamp();
                 _plan = planOut;
                 _previewMeshes.AddRange(meshes);
@@ -334,10 +326,9 @@ namespace Antlion.Shell
             int dbgIdx = OutputIndex("Debug");
             if (dbgIdx >= 0)
             {
-                string infra = BuildInfra(deployedDll);
                 string dbgLine =
-                      infra + " | "
-                    + prov    + " | "
+                      BuildInfra(contractCount) + " | "
+                    + intakeInfo + " | "
                     + warnsText + " | "
                     + "bake=" + bakeStatus + " | "
                     + "warnings=" + surfaceInfo + " | "

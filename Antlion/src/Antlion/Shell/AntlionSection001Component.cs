@@ -23,7 +23,7 @@ namespace Antlion.Shell
     public class AntlionSection001Component : AntlionComponent
     {
         /// <inheritdoc/>
-        public AntlionSection001Component() : base("Auto Section", "Auto Section", Desc.Wrap("Works out the risers for you. Give it the tread depths and the minimum C-value you want to hold, and it raises each step by the smallest Riser Step increment that still clears that C-value - the shallowest bowl that meets the target. The front row starts on the base line - the start line as the axes facet it - so wire the same field, focal point and Base Line that Section takes. Bake tread_lines if you want to fine-tune the steps by hand in Section afterwards.", 78), "Antlion", "Bowl") { }
+        public AntlionSection001Component() : base("Auto Section", "Auto Section", Desc.Wrap("Works out the risers for you. Give it the tread depths and the minimum C-value you want to hold, and it raises each step by the smallest Riser Step increment that still clears that C-value - the shallowest bowl that meets the target. The front row starts on the base line - the start line as the axes facet it - so wire the same field, focal point and Base Line that Section takes. Bake tread_lines if you want to fine-tune the steps by hand in Section afterwards."), "Antlion", "Bowl") { }
 
         /// <inheritdoc/>
         public override GH_Exposure Exposure => GH_Exposure.secondary;
@@ -48,7 +48,7 @@ namespace Antlion.Shell
             pManager.AddNumberParameter("Start Distance", "Start D", "How far the first step sits in front of the focal point. Used only when Base Line is unwired", GH_ParamAccess.item);
             pManager.AddNumberParameter("Slab Thickness", "Slab T", $"Thickness of the stand slab. Set it once here - everything downstream reads it (default {Units.NormText(150, 6)})", GH_ParamAccess.item, Units.Norm(150, 6));
             pManager.AddNumberParameter("Riser Step", "Rise Stp", $"Risers round up to a whole multiple of this, so they set out on site (default {Units.NormText(10, 0.5)})", GH_ParamAccess.item, Units.Norm(10, 0.5));
-            pManager.AddBooleanParameter("Flip X", "Flip X", Desc.Wrap("Fold the section onto the other side of its own line in plan. It lies on the base line facing away from the focal point either way - true just puts it clear of whatever it overlaps (default false)", 78), GH_ParamAccess.item, false);
+            pManager.AddBooleanParameter("Flip X", "Flip X", Desc.Wrap("Fold the section onto the other side of its own line in plan. It lies on the base line facing away from the focal point either way - true just puts it clear of whatever it overlaps (default false)"), GH_ParamAccess.item, false);
             // These Optional flags index inputs by position, so they must follow the registration
             // order above. Indices 9 to 12 and 15 to 17 carry defaults, so they need no flag.
             for (int i = 13; i <= 14; i++) pManager[i].Optional = true;
@@ -90,7 +90,6 @@ namespace Antlion.Shell
             // bundle. An input wired directly still wins over it.
             DA = Antlion.Shell.Panel.PanelIntake.Wrap(this, DA, "Panel Values");
 
-            var sw = Stopwatch.StartNew();
             FieldInfo? field = null; Point3d? focalPoint = null; Curve? baseLine = null;
             var front = new List<double>(); var other = new List<double>();
             var rows = new List<int>(); var stepBack = new List<double>(); var stepUp = new List<double>(); var minC = new List<double>();
@@ -98,7 +97,7 @@ namespace Antlion.Shell
             // missing. Keep both sets of values equal.
             double minRise = Units.Norm(150, 6), maxRise = Units.Norm(540, 21), eyeH = Units.Norm(150, 6), eyeV = Units.Norm(1200, 48), slab = Units.Norm(150, 6);
             double? firstH = null, startD = null;
-            bool flipX = false; double riserStep = Units.Norm(10, 0.5);
+            bool flipX = false; double riserStep = Section001Logic.RiserStepDefault;
             // Field Info arrives as goo. Anything that does not unwrap to a FieldInfo leaves field
             // null rather than throwing.
             int i0 = Ii("Field Info"); if (i0 >= 0) { IGH_Goo? g = null; if (DA.GetData(i0, ref g)) field = Unwrap(g) as FieldInfo; }
@@ -134,7 +133,7 @@ namespace Antlion.Shell
             List<Curve> tierLines = new(), profiles = new();
             List<Point3d> eyes = new();
             List<string> infos = new();
-            var logic = new List<Warning>();
+            var warnings = new List<Warning>();
             double computeMs = 0.0;
             string perfString = "perf_ms: n/a";
             var compute = Stopwatch.StartNew();
@@ -142,7 +141,7 @@ namespace Antlion.Shell
             // still set, just empty, so downstream components get no stale data.
             try
             {
-                (sections, raw, tierLines, profiles, eyes, infos, logic, perfString) = Section001Logic.RunSection001(
+                (sections, raw, tierLines, profiles, eyes, infos, warnings, perfString) = Section001Logic.RunSection001(
                     field, focalPoint, baseLine, front, other, rows, stepBack, stepUp, minC,
                     minRise, maxRise, eyeH, eyeV, firstH, startD, slab, flipX, riserStep);
             }
@@ -156,11 +155,11 @@ namespace Antlion.Shell
             // This times only the output wrapping after compute, so the "wrap=" figure excludes
             // the solver time reported in perf.
             long wrapStart = Stopwatch.GetTimestamp();
-            var all = new List<object>(logic);
+            var all = new List<object>(warnings);
             foreach (string n in infos) all.Add($"[INFO] {n}");
             // Warnings are surfaced only after a clean run. After an exception, the error message
             // stands on its own.
-            string bakeSite = exc == "none" ? Diag.SurfaceInfo(this, all) : "SKIP(exception)";
+            string warningsInfo = exc == "none" ? Diag.SurfaceInfo(this, all) : "SKIP(exception)";
             int oi;
             if ((oi = O("Stand Sections")) >= 0) DA.SetDataList(oi, Wrap(sections));
             if ((oi = O("Eye Points")) >= 0) DA.SetDataList(oi, eyes);
@@ -182,26 +181,24 @@ namespace Antlion.Shell
             }
             if ((oi = O("Tread Lines")) >= 0) DA.SetDataTree(oi, TierTree.Curves(treadLines, treadTier, nTiers));
             if ((oi = O("Riser Heights")) >= 0) DA.SetDataTree(oi, TierTree.Numbers(riserH, riserTier, nTiers));
-            sw.Stop();
-            string s = perfString;
-            s += " wrap=";
+            perfString += " wrap=";
             double wrapMs = (Stopwatch.GetTimestamp() - wrapStart) * 1000.0 / Stopwatch.Frequency;
-            s += wrapMs.ToString("F0");
+            perfString += wrapMs.ToString("F0");
 
             // Logic-assembly MVID, not our own plugin's.
-            string asmMvid3 = typeof(Section001Logic).Assembly.ManifestModule.ModuleVersionId.ToString("N")[..8];
+            string logicMvid = typeof(Section001Logic).Assembly.ManifestModule.ModuleVersionId.ToString("N")[..8];
 
             string dbg = Diag.CheckUnits(this)
                 + " | [" + Diag.CompId(this) + " (ANTLION-SECTION-001)]"
-                + $" mode=static | logic=Section001Logic+Section002Logic | asm_mvid={asmMvid3}"
+                + $" mode=static | logic=Section001Logic+Section002Logic | asm_mvid={logicMvid}"
                 + $" | focal={Section001Logic.FocalSource(field, focalPoint)}"
                 + $" | sections={sections.Count}"
                 + $" | risers={riserH.Count}"
                 + $" | clamped={raw.Sum(x => x.clamped_min)}/{raw.Sum(x => x.clamped_max)}"
                 + $" | short_c={raw.Sum(x => x.below_min_c)}"
-                + $" | warnings={bakeSite}"
+                + $" | warnings={warningsInfo}"
                 + $" | compute_ms={computeMs:F1}"
-                + $" | {s}"
+                + $" | {perfString}"
                 + $" | exception={exc}";
 
             if ((oi = O("Debug")) >= 0) Diag.SetDebug(DA, oi, dbg);

@@ -30,7 +30,7 @@ namespace Antlion.Shell
                 "Check, C-value Map and Seat Map so every sheet component lays out the same way from a " +
                 "single setup. Leave SHD unwired and each of them uses the defaults this component starts " +
                 "with. Where the sheets start is not part of it - each sheet component keeps its own Origin, " +
-                "so their sheets do not land on top of each other.", 78),
+                "so their sheets do not land on top of each other."),
                 "Antlion",
                 "Util")
         {

@@ -33,7 +33,7 @@ namespace Antlion.Shell
                 + "Zoom in to see the small + and - buttons: the ones beside the sliders add or remove rows, "
                 + "the ones on the right add or remove outputs. Double-click a row label to set the range all "
                 + "rows share, or double-click a value to type it. Saves wiring a dozen separate sliders "
-                + "into per-tier inputs.", 78),
+                + "into per-tier inputs."),
                 "Antlion",
                 "Util")
         {

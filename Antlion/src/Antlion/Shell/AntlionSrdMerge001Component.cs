@@ -41,7 +41,7 @@ namespace Antlion.Shell
         /// </summary>
         public AntlionSrdMerge001Component()
             : base("Assemble Bowl", "Assemble Bowl",
-                Contract.Desc.Wrap("Assembles the final bowl plan before Stand 3D Plus: merges parallel seat layouts (tiers renumbered) with their stand solids, and previews the finished plan. Cut ends are pulled where they are cut - Cut, Opening Cut and Seat each carry their own offset.", 78), "Antlion", "Bowl") { }
+                Contract.Desc.Wrap("Assembles the final bowl plan before Stand 3D Plus: merges parallel seat layouts (tiers renumbered) with their stand solids, and previews the finished plan. Cut ends are pulled where they are cut - Cut, Opening Cut and Seat each carry their own offset."), "Antlion", "Bowl") { }
 
         protected override void RegisterInputParams(GH_InputParamManager pManager)
         {
@@ -83,70 +83,70 @@ namespace Antlion.Shell
             int contractCount = AppDomain.CurrentDomain.GetAssemblies().Count(a => string.Equals(a.GetName().Name, contractAsm, StringComparison.Ordinal));
 
             var stands = new List<StandResult>();
-            var sGooList = new List<IGH_Goo>();
+            var standGoos = new List<IGH_Goo>();
             // Items that are null or not a StandResult are added as null rather than dropped, so
             // each stand keeps its position against the layouts.
-            if (DA.GetDataList(0, sGooList)) foreach (var g in sGooList) stands.Add(g?.ScriptVariable() as StandResult);
+            if (DA.GetDataList(0, standGoos)) foreach (var g in standGoos) stands.Add(g?.ScriptVariable() as StandResult);
 
             var layouts = new List<SeatResult>();
             var rGooList = new List<IGH_Goo>();
             if (DA.GetDataList(1, rGooList)) foreach (var g in rGooList) layouts.Add(g?.ScriptVariable() as SeatResult);
 
             // Seat rects are only generated when the Seat Rects output is wired or visibly previewed.
-            var drOut = IndexOfParam("Seat Rects");
+            var seatRectsIdx = OutputIndex("Seat Rects");
             // When the output is neither wired nor visibly previewed, seat rect generation is
             // skipped to save time.
-            bool drawThese = drOut >= 0 &&
-                             (Params.Output[drOut].Recipients.Count > 0 ||
-                              (Params.Output[drOut] is IGH_PreviewObject drop && !drop.Hidden));
+            bool wantSeatRects = seatRectsIdx >= 0 &&
+                             (Params.Output[seatRectsIdx].Recipients.Count > 0 ||
+                              (Params.Output[seatRectsIdx] is IGH_PreviewObject drop && !drop.Hidden));
 
             SeatResult mergedSeat = null; StandResult mergedStand = null;
             var warnings = new List<string>();
-            var fp = new List<string>();
+            var infoLines = new List<string>();
             var seatRings = new List<Curve>();
             var seatRects = new List<Curve>();
             var seatTier = new List<int>();
             string dbgSrd = "";
             string perfLine = "perf_ms: n/a";
             // Keeps this value when the merge throws, because Diag.Surface only runs on success.
-            string compStatus = "warnings=SKIP(exception)";
+            string warningsInfo = "warnings=SKIP(exception)";
             bool computeOk = false;
-            string excType = "none";
+            string exceptionSummary = "none";
             var sw = Stopwatch.StartNew();
             try
             {
-                (mergedSeat, mergedStand, warnings, dbgSrd, fp, seatRings, seatTier, (seatRects, perfLine)) = SrdMergeLogic.RunSrdMerge(layouts, stands, drawThese);
+                (mergedSeat, mergedStand, warnings, dbgSrd, infoLines, seatRings, seatTier, (seatRects, perfLine)) = SrdMergeLogic.RunSrdMerge(layouts, stands, wantSeatRects);
                 computeOk = true;
             }
             catch (Exception ex)
             {
-                excType = ex.GetType().Name + ": " + ex.Message;
-                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, Diag.Wrap("Compute exception: " + excType));
+                exceptionSummary = ex.GetType().Name + ": " + ex.Message;
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, Diag.Wrap("Compute exception: " + exceptionSummary));
             }
             sw.Stop();
             // Timestamp taken after the compute stopwatch stops, so the wrap time measures only
             // the output writing below.
-            long wrapSw = Stopwatch.GetTimestamp();
+            long wrapStart = Stopwatch.GetTimestamp();
 
             if (computeOk)
             {
                 // Outputs are looked up by name, not index, so reordering outputs does not
                 // misroute data.
-                if (mergedSeat != null) { int idx = IndexOfParam("Seat Result"); if (idx >= 0) DA.SetData(idx, new GH_ObjectWrapper(mergedSeat)); }
-                if (mergedStand != null) { int idx = IndexOfParam("Stand Body"); if (idx >= 0) DA.SetData(idx, new GH_ObjectWrapper(mergedStand)); }
+                if (mergedSeat != null) { int idx = OutputIndex("Seat Result"); if (idx >= 0) DA.SetData(idx, new GH_ObjectWrapper(mergedSeat)); }
+                if (mergedStand != null) { int idx = OutputIndex("Stand Body"); if (idx >= 0) DA.SetData(idx, new GH_ObjectWrapper(mergedStand)); }
 
                 // Surface warnings as runtime messages automatically.
-                compStatus = Diag.Surface(this, warnings);
+                warningsInfo = Diag.Surface(this, warnings);
 
                 // The final plan, one branch per tier. Root order is the merge order, so it
                 // is the count taken from the merge itself.
-                int tierRoots = mergedSeat?.stand2d?.tiers?.Count ?? mergedSeat?.sections?.Count ?? 0;
-                SetTree("Tread Rings", TierTree.Curves(seatRings, seatTier, tierRoots));
+                int tierCount = mergedSeat?.stand2d?.tiers?.Count ?? mergedSeat?.sections?.Count ?? 0;
+                SetTree("Tread Rings", TierTree.Curves(seatRings, seatTier, tierCount));
                 // Seat rects are grouped by the merged seat's own tier list, not seatTier, which
                 // belongs to the rings.
-                SetTree("Seat Rects", TierTree.Curves(seatRects, mergedSeat?.seat_tier, tierRoots));
-                SetTree("Vom Rects", TierTree.Curves(mergedSeat?.vom_rects, mergedSeat?.vom_tier, tierRoots));
-                SetTree("Aisles", TierTree.Curves(mergedSeat?.aisle_steps, mergedSeat?.aisle_step_tier, tierRoots));
+                SetTree("Seat Rects", TierTree.Curves(seatRects, mergedSeat?.seat_tier, tierCount));
+                SetTree("Vom Rects", TierTree.Curves(mergedSeat?.vom_rects, mergedSeat?.vom_tier, tierCount));
+                SetTree("Aisles", TierTree.Curves(mergedSeat?.aisle_steps, mergedSeat?.aisle_step_tier, tierCount));
             }
             else
             {
@@ -155,13 +155,13 @@ namespace Antlion.Shell
             }
             // Ticks are converted to milliseconds; for example 25,000 ticks at a frequency of
             // 10,000,000 gives 2.5, printed as "3" with F0.
-            perfLine += " wrap=" + ((Stopwatch.GetTimestamp() - wrapSw) * 1000.0 / Stopwatch.Frequency).ToString("F0");
+            perfLine += " wrap=" + ((Stopwatch.GetTimestamp() - wrapStart) * 1000.0 / Stopwatch.Frequency).ToString("F0");
 
-            int dbgIdx = IndexOfParam("Debug");
-            if (dbgIdx >= 0) Diag.SetDebug(DA, dbgIdx, "[" + Diag.CompId(this) + " (ANTLION-UTIL-004)]" + " mode=static" + " | contract=" + contractCount + " | logic=SrdMergeLogic" + " | asm_mvid=" + LogicMvid + " | vl_populate=" + _lastVlPopulate + " | " + dbgSrd + " | " + compStatus + " | compute_ms=" + sw.Elapsed.TotalMilliseconds.ToString("F1") + " | " + perfLine + (fp.Count > 0 ? " | " + string.Join(" | ", fp) : "") + " | exception=" + excType);
+            int dbgIdx = OutputIndex("Debug");
+            if (dbgIdx >= 0) Diag.SetDebug(DA, dbgIdx, "[" + Diag.CompId(this) + " (ANTLION-UTIL-004)]" + " mode=static" + " | contract=" + contractCount + " | logic=SrdMergeLogic" + " | asm_mvid=" + LogicMvid + " | vl_populate=" + _lastVlPopulate + " | " + dbgSrd + " | " + warningsInfo + " | compute_ms=" + sw.Elapsed.TotalMilliseconds.ToString("F1") + " | " + perfLine + (infoLines.Count > 0 ? " | " + string.Join(" | ", infoLines) : "") + " | exception=" + exceptionSummary);
 
             // Returns -1 when no output has that name, and callers then skip writing.
-            int IndexOfParam(string nm)
+            int OutputIndex(string nm)
             {
                 for (int i = 0; i < Params.Output.Count; i++)
                     if (Params.Output[i].Name == nm) return i;
@@ -170,7 +170,7 @@ namespace Antlion.Shell
 
             void SetTree(string nm, IGH_Structure tree)
             {
-                int idx = IndexOfParam(nm);
+                int idx = OutputIndex(nm);
                 if (idx >= 0) DA.SetDataTree(idx, tree);
             }
         }

@@ -31,7 +31,7 @@ namespace Antlion.Shell
         /// </summary>
         public AntlionStand001Component()
           : base("\u200A\u200A\u200AStand 3D", "Stand 3D",
-              Contract.Desc.Wrap("Sweeps the closed section profile around the axis planes into the solid tier bodies. This is the raw stand — cuts and openings are applied later by Stand 3D Plus.", 78), "Antlion", "Bowl")
+              Contract.Desc.Wrap("Sweeps the closed section profile around the axis planes into the solid tier bodies. This is the raw stand — cuts and openings are applied later by Stand 3D Plus."), "Antlion", "Bowl")
         {
         }
 
@@ -71,37 +71,37 @@ namespace Antlion.Shell
             int contractCount = AppDomain.CurrentDomain.GetAssemblies().Count(a => string.Equals(a.GetName().Name, contractAsm, StringComparison.Ordinal));
 
             // Barrier section curves (Handrail Sections).
-            var railGooList = new List<Curve>();
+            var handrailSections = new List<Curve>();
             // Its return value is ignored; when nothing is wired the list stays empty.
-            DA.GetDataList(0, railGooList);
+            DA.GetDataList(0, handrailSections);
 
             var stands = new List<StandSection>();
-            var sGooList = new List<IGH_Goo>();
-            if (DA.GetDataList(1, sGooList))
-                foreach (var g in sGooList)
+            var sectionGoos = new List<IGH_Goo>();
+            if (DA.GetDataList(1, sectionGoos))
+                foreach (var g in sectionGoos)
                 {
-                    var sr = g?.ScriptVariable() as StandSection;
+                    var section = g?.ScriptVariable() as StandSection;
                     // Unlike the merge component, non-sections are dropped, so the tier indices
                     // shift; the warning below reports this.
-                    if (sr != null) stands.Add(sr);
+                    if (section != null) stands.Add(section);
                 }
-            int skippedStand = sGooList.Count - stands.Count;
+            int skippedStand = sectionGoos.Count - stands.Count;
             if (skippedStand > 0)
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, Diag.Wrap(
-                    $"{skippedStand} of {sGooList.Count} items on Stand Sections are not tier sections and were ignored" +
+                    $"{skippedStand} of {sectionGoos.Count} items on Stand Sections are not tier sections and were ignored" +
                     $" - the remaining tiers are renumbered, so barrier sections can pair with the wrong tier." +
                     $" Wire Stand Sections from {"Stand 2D"} or {"Section Plus"}."));
 
             Axis axis = null;
-            IGH_Goo woAxis = null;
-            if (DA.GetData(2, ref woAxis) && woAxis != null)
-                axis = woAxis.ScriptVariable() as Axis;
+            IGH_Goo axisGoo = null;
+            if (DA.GetData(2, ref axisGoo) && axisGoo != null)
+                axis = axisGoo.ScriptVariable() as Axis;
 
-            bool mesh = true;
+            bool generateBrep = true;
             // Read by name with the declared default kept when the input is missing, so an absent
             // parameter means the default.
             int brepIdx = IndexOfInput("Generate Brep");
-            if (brepIdx >= 0) DA.GetData(brepIdx, ref mesh);
+            if (brepIdx >= 0) DA.GetData(brepIdx, ref generateBrep);
             bool sweepRails = false;
             int railIdx = IndexOfInput("Generate Handrail");
             if (railIdx >= 0) DA.GetData(railIdx, ref sweepRails);
@@ -113,25 +113,25 @@ namespace Antlion.Shell
             bool computeOk = false;
             var errors = new List<Warning>();
 
-            string excType = "none";
+            string exceptionSummary = "none";
             string perfLine = "perf_ms: n/a";
             string wrapRollup = "";
-            string compStatus = "warnings=SKIP(exception)";
+            string warningsInfo = "warnings=SKIP(exception)";
             var sw = Stopwatch.StartNew();
             try
             {
-                (breps, barrierBody, profiles, wrapRollup, errors, stand, perfLine) = StandLogic.RunStand001(stands, axis, mesh, railGooList, sweepRails);
+                (breps, barrierBody, profiles, wrapRollup, errors, stand, perfLine) = StandLogic.RunStand001(stands, axis, generateBrep, handrailSections, sweepRails);
                 computeOk = true;
             }
             catch (Exception ex)
             {
-                excType = ex.GetType().Name + ": " + ex.Message;
-                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, Diag.Wrap("Compute exception: " + excType));
+                exceptionSummary = ex.GetType().Name + ": " + ex.Message;
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, Diag.Wrap("Compute exception: " + exceptionSummary));
             }
             sw.Stop();
             double computeMs = sw.Elapsed.TotalMilliseconds;
-            long wrapSw = Stopwatch.GetTimestamp();
-            string vStrParts;
+            long wrapStart = Stopwatch.GetTimestamp();
+            string brepsInfo;
             if (computeOk)
             {
                 // Outputs are written by fixed index, so they depend on the registration order
@@ -140,22 +140,22 @@ namespace Antlion.Shell
                 DA.SetDataList(1, breps);
                 DA.SetDataList(2, barrierBody);
                 DA.SetDataList(3, profiles);
-                vStrParts = breps.Count.ToString();
+                brepsInfo = breps.Count.ToString();
 
-                compStatus = Diag.Surface(this, errors);
+                warningsInfo = Diag.Surface(this, errors);
                 // The rollup is split into lines for the debug dump.
                 Diag.DumpDbg(this, wrapRollup.Split('\n'), perfLine);
             }
             else
             {
                 // On exception the breps count is reported as "0", whatever was built.
-                vStrParts = "0";
-                compStatus = "warnings=SKIP(exception)";
+                brepsInfo = "0";
+                warningsInfo = "warnings=SKIP(exception)";
             }
-            perfLine += " wrap=" + ((Stopwatch.GetTimestamp() - wrapSw) * 1000.0 / Stopwatch.Frequency).ToString("F0");
+            perfLine += " wrap=" + ((Stopwatch.GetTimestamp() - wrapStart) * 1000.0 / Stopwatch.Frequency).ToString("F0");
 
             // Index 4 is Debug; it is written on both success and failure.
-            Diag.SetDebug(DA, 4, BuildInfra(contractCount) + " | breps=" + vStrParts + " | " + compStatus + " | compute_ms=" + computeMs.ToString("F1") + " | " + perfLine + " | exception=" + excType);
+            Diag.SetDebug(DA, 4, BuildInfra(contractCount) + " | breps=" + brepsInfo + " | " + warningsInfo + " | compute_ms=" + computeMs.ToString("F1") + " | " + perfLine + " | exception=" + exceptionSummary);
 
             int IndexOfInput(string nm)
             {

@@ -27,7 +27,7 @@ namespace Antlion.Shell
 
         public AntlionStand2d002Component()
           : base("\u200A\u200A\u200AStand 2D", "Stand 2D",
-              Contract.Desc.Wrap("Sweeps each tier section around the axis planes and flattens it into tread rings in plan. Everything downstream — seats, vomitories, cuts — works on these rings.", 78), "Antlion", "Bowl")
+              Contract.Desc.Wrap("Sweeps each tier section around the axis planes and flattens it into tread rings in plan. Everything downstream — seats, vomitories, cuts — works on these rings."), "Antlion", "Bowl")
         {
         }
 
@@ -61,81 +61,81 @@ namespace Antlion.Shell
             int contractCount = AppDomain.CurrentDomain.GetAssemblies().Count(a => string.Equals(a.GetName().Name, contractAsm, StringComparison.Ordinal));
 
             var sections = new List<StandSection>();
-            var sGooList = new List<IGH_Goo>();
+            var sectionGoos = new List<IGH_Goo>();
             // Non-section items are dropped, so later tiers are renumbered; the warning below
             // counts them.
-            if (DA.GetDataList(0, sGooList)) foreach (var g in sGooList) { var sr = g?.ScriptVariable() as StandSection; if (sr != null) sections.Add(sr); }
-            int skippedStand = sGooList.Count - sections.Count;
+            if (DA.GetDataList(0, sectionGoos)) foreach (var g in sectionGoos) { var section = g?.ScriptVariable() as StandSection; if (section != null) sections.Add(section); }
+            int skippedStand = sectionGoos.Count - sections.Count;
             if (skippedStand > 0)
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, Diag.Wrap(
-                    $"{skippedStand} of {sGooList.Count} items on Stand Sections are not tier sections and were ignored" +
+                    $"{skippedStand} of {sectionGoos.Count} items on Stand Sections are not tier sections and were ignored" +
                     $" - the remaining tiers are renumbered, so per-tier lists downstream ({"Vomitory"}, {"Seat"}) pair with the wrong tier." +
                     $" Wire Stand Sections from a Section component or {"Section Plus"}."));
 
             Axis axis = null;
-            IGH_Goo woAxis = null;
-            if (DA.GetData(1, ref woAxis) && woAxis != null)
-                axis = woAxis.ScriptVariable() as Axis;
+            IGH_Goo axisGoo = null;
+            if (DA.GetData(1, ref axisGoo) && axisGoo != null)
+                axis = axisGoo.ScriptVariable() as Axis;
 
             // Pass-through: stand chain is axis-passing -
             // downstream Vomitory / Seat need the same axis to read placement planes.
-            DA.SetDataList(0, sGooList);
+            DA.SetDataList(0, sectionGoos);
             // The axis is forwarded even when it does not unwrap to an Axis.
-            if (woAxis != null) DA.SetData(1, woAxis);
+            if (axisGoo != null) DA.SetData(1, axisGoo);
 
             Stand2DResult stand = null;
             var rings = new List<Curve>();
             var warnings = new List<string>();
-            var fp = new List<string>();
+            var infoLines = new List<string>();
             bool computeOk = false;
 
-            string excType = "none";
+            string exceptionSummary = "none";
             string perfLine = "perf_ms: n/a";
-            string compStatus = "warnings=SKIP(exception)";
+            string warningsInfo = "warnings=SKIP(exception)";
             var sw = Stopwatch.StartNew();
             try
             {
-                (stand, rings, fp, warnings, perfLine) = Stand2d002Logic.RunStand2d002(sections, axis);
+                (stand, rings, infoLines, warnings, perfLine) = Stand2d002Logic.RunStand2d002(sections, axis);
                 computeOk = true;
             }
             catch (Exception ex)
             {
-                excType = ex.GetType().Name + ": " + ex.Message;
-                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, Diag.Wrap("Compute exception: " + excType));
+                exceptionSummary = ex.GetType().Name + ": " + ex.Message;
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, Diag.Wrap("Compute exception: " + exceptionSummary));
             }
             sw.Stop();
             double computeMs = sw.Elapsed.TotalMilliseconds;
-            long wrapSw = Stopwatch.GetTimestamp();
-            string vStrParts;
+            long wrapStart = Stopwatch.GetTimestamp();
+            string tiersInfo;
             if (computeOk)
             {
                 if (stand != null) DA.SetData(2, new GH_ObjectWrapper(stand));
                 DA.SetDataList(3, rings);
                 // Shows "?" when the logic returns no stand, and the ring count is added only when
                 // it does.
-                vStrParts = (stand?.tier_count.ToString() ?? "?");
-                if (stand != null) vStrParts += " rings=" + rings.Count;
+                tiersInfo = (stand?.tier_count.ToString() ?? "?");
+                if (stand != null) tiersInfo += " rings=" + rings.Count;
                 // Warnings plus the info lines, tagged, surfaced as one set.
                 var allMessages = new List<string>(warnings);
                 // Info lines go through the same surfacing as warnings; the "[INFO] " prefix is
                 // what marks them apart.
-                foreach (var info in fp) allMessages.Add("[INFO] " + info);
-                compStatus = Diag.Surface(this, allMessages);
+                foreach (var info in infoLines) allMessages.Add("[INFO] " + info);
+                warningsInfo = Diag.Surface(this, allMessages);
                 Diag.DumpDbg(this, allMessages, perfLine);
             }
             else
             {
-                vStrParts = "SKIP(exception)";
-                compStatus = "warnings=SKIP(exception)";
+                tiersInfo = "SKIP(exception)";
+                warningsInfo = "warnings=SKIP(exception)";
             }
-            perfLine += " wrap=" + ((Stopwatch.GetTimestamp() - wrapSw) * 1000.0 / Stopwatch.Frequency).ToString("F0");
+            perfLine += " wrap=" + ((Stopwatch.GetTimestamp() - wrapStart) * 1000.0 / Stopwatch.Frequency).ToString("F0");
 
             Diag.SetDebug(DA, 4, BuildInfra(contractCount) +
-                " | tiers=" + vStrParts +
-                " | " + compStatus +
+                " | tiers=" + tiersInfo +
+                " | " + warningsInfo +
                 " | compute_ms=" + computeMs.ToString("F1") +
                 " | " + perfLine +
-                " | exception=" + excType);
+                " | exception=" + exceptionSummary);
         }
 
         private string BuildInfra(int contractCount)

@@ -29,7 +29,7 @@ namespace Antlion.Shell
             : base(
                 "\u200A\u200AStartline Oval",
                 "Startline Oval",
-                Desc.Wrap("Start line as an oval around the field — four tangent arcs, or a true ellipse. Use when the bowl has no straight sides.", 78),
+                Desc.Wrap("Start line as an oval around the field — four tangent arcs, or a true ellipse. Use when the bowl has no straight sides."),
                 "Antlion", "Bowl")
         {
         }
@@ -126,47 +126,47 @@ namespace Antlion.Shell
                 .Count(a => string.Equals(a.GetName().Name, contractAsm, StringComparison.Ordinal));
 
             FieldInfo? fieldInfo = null;
-            IGH_Goo? fieldField = null;
+            IGH_Goo? fieldGoo = null;
             // A port that is missing or renamed returns -1 and leaves the value at its default. A
             // rename therefore fails silently instead of throwing.
-            int fieldFieldInfoIdx = IndexOfInput("Field Info");
-            if (fieldFieldInfoIdx >= 0 && DA.GetData(fieldFieldInfoIdx, ref fieldField) && fieldField is not null)
+            int fieldInfoIdx = IndexOfInput("Field Info");
+            if (fieldInfoIdx >= 0 && DA.GetData(fieldInfoIdx, ref fieldGoo) && fieldGoo is not null)
             {
                 // Anything that is not a FieldInfo becomes null here. The original goo is kept in
-                // fieldField so the warning below can name the type received.
-                fieldInfo = fieldField.ScriptVariable() as FieldInfo;
+                // fieldGoo so the warning below can name the type received.
+                fieldInfo = fieldGoo.ScriptVariable() as FieldInfo;
             }
 
             Curve? sourceOutline = null;
-            int fsourceOutlineIdx = IndexOfInput("Source Outline");
-            if (fsourceOutlineIdx >= 0) { DA.GetData(fsourceOutlineIdx, ref sourceOutline); }
+            int sourceOutlineIdx = IndexOfInput("Source Outline");
+            if (sourceOutlineIdx >= 0) { DA.GetData(sourceOutlineIdx, ref sourceOutline); }
 
             double addLong = StartlineConstants.DefaultAddLong;
-            int faddLongIdx = IndexOfInput("Add Long");
-            if (faddLongIdx >= 0) { DA.GetData(faddLongIdx, ref addLong); }
+            int addLongIdx = IndexOfInput("Add Long");
+            if (addLongIdx >= 0) { DA.GetData(addLongIdx, ref addLong); }
 
             double addShort = StartlineConstants.DefaultAddShort;
-            int faddShortIdx = IndexOfInput("Add Short");
-            if (faddShortIdx >= 0) { DA.GetData(faddShortIdx, ref addShort); }
+            int addShortIdx = IndexOfInput("Add Short");
+            if (addShortIdx >= 0) { DA.GetData(addShortIdx, ref addShort); }
 
             string ovalMode = "ARC_4CENTER";
-            int fovalModeIdx = IndexOfInput("Oval Mode");
-            if (fovalModeIdx >= 0) { DA.GetData(fovalModeIdx, ref ovalMode); }
+            int ovalModeIdx = IndexOfInput("Oval Mode");
+            if (ovalModeIdx >= 0) { DA.GetData(ovalModeIdx, ref ovalMode); }
             // The mode is canonicalised after reading, so a value from a panel or typed text
             // reaches the logic as one of OvalModeValues.
             ovalMode = PortValueLists.Canon(ovalMode, StartlineConstants.OvalModes, StartlineConstants.OvalModeValues);
 
             bool snapRadii = false;
-            int fsnapRadiiIdx = IndexOfInput("Radius Snap");
-            if (fsnapRadiiIdx >= 0) { DA.GetData(fsnapRadiiIdx, ref snapRadii); }
+            int snapRadiiIdx = IndexOfInput("Radius Snap");
+            if (snapRadiiIdx >= 0) { DA.GetData(snapRadiiIdx, ref snapRadii); }
 
             double snapUnit = StartlineConstants.DefaultSnapUnit;
-            int fsnapUnitIdx = IndexOfInput("Snap Unit");
-            if (fsnapUnitIdx >= 0) { DA.GetData(fsnapUnitIdx, ref snapUnit); }
+            int snapUnitIdx = IndexOfInput("Snap Unit");
+            if (snapUnitIdx >= 0) { DA.GetData(snapUnitIdx, ref snapUnit); }
 
             string exceptionLine = "none";
             string curveResult = "FAIL(null)";
-            string countDescription = "0";
+            string arcCount = "0";
             string warningsLine = "SKIP(exception)";
             // The timer starts after input reading, so compute_ms covers only the logic call and
             // the writing of outputs.
@@ -179,11 +179,11 @@ namespace Antlion.Shell
 
                 // Field Info was wired but held something else. The generic SL201 text is replaced
                 // with one naming the received type.
-                if (fieldField is not null && fieldInfo is null)
+                if (fieldGoo is not null && fieldInfo is null)
                 {
                     foreach (var w in warnings)
                     {
-                        if (w.code == "SL201") { w.message = $"Field Info received {fieldField.TypeName} - wire the Field Info output of Field (or a Source Outline)."; }
+                        if (w.code == "SL201") { w.message = $"Field Info received {fieldGoo.TypeName} - wire the Field Info output of Field (or a Source Outline)."; }
                     }
                 }
 
@@ -198,7 +198,7 @@ namespace Antlion.Shell
                 WriteOutputList("Arc Centers", arcCenters);
                 WriteOutputList("Arc Radii", arcRadii);
                 curveResult = startLineCrv is not null ? $"OK(span={startLineCrv.SpanCount})" : "FAIL(null)";
-                countDescription = arcCenters.Count.ToString();
+                arcCount = arcCenters.Count.ToString();
 
                 // This stays "SKIP(exception)" if anything above throws, so the Debug line shows
                 // that warnings were never surfaced.
@@ -216,7 +216,7 @@ namespace Antlion.Shell
             // Debug is written after the try block so it still appears, with the exception text,
             // when the compute fails.
             WriteOutput("Debug", BuildInfra(contractCount) +
-                $" | mode={ovalMode} | curve={curveResult} | arcs={countDescription} | warnings={warningsLine}" +
+                $" | mode={ovalMode} | curve={curveResult} | arcs={arcCount} | warnings={warningsLine}" +
                 $" | compute_ms={computeMs:F1} | exception={exceptionLine}");
 
             int IndexOfInput(string name)

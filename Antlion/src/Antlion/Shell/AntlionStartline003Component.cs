@@ -23,7 +23,7 @@ namespace Antlion.Shell
             : base(
                 "\u200A\u200A\u200AStartline Capsule",
                 "Startline Capsule",
-                Desc.Wrap("Start line as a capsule - two equal semicircles joined by straight sides. The classic athletics track outline.", 78),
+                Desc.Wrap("Start line as a capsule - two equal semicircles joined by straight sides. The classic athletics track outline."),
                 "Antlion", "Bowl")
         {
         }
@@ -104,31 +104,31 @@ namespace Antlion.Shell
                 .Count(a => string.Equals(a.GetName().Name, contractAsm, StringComparison.Ordinal));
 
             FieldInfo? fieldInfo = null;
-            IGH_Goo? fieldField = null;
-            int fieldFieldInfoIdx = IndexOfInput("Field Info");
-            if (fieldFieldInfoIdx >= 0 && DA.GetData(fieldFieldInfoIdx, ref fieldField) && fieldField is not null)
+            IGH_Goo? fieldGoo = null;
+            int fieldInfoIdx = IndexOfInput("Field Info");
+            if (fieldInfoIdx >= 0 && DA.GetData(fieldInfoIdx, ref fieldGoo) && fieldGoo is not null)
             {
-                // A wrong input type becomes null here. fieldField is kept so SL301 can be
+                // A wrong input type becomes null here. fieldGoo is kept so SL301 can be
                 // rewritten with the received type name.
-                fieldInfo = fieldField.ScriptVariable() as FieldInfo;
+                fieldInfo = fieldGoo.ScriptVariable() as FieldInfo;
             }
 
             Curve? sourceOutline = null;
-            int fsourceOutlineIdx = IndexOfInput("Source Outline");
-            if (fsourceOutlineIdx >= 0) { DA.GetData(fsourceOutlineIdx, ref sourceOutline); }
+            int sourceOutlineIdx = IndexOfInput("Source Outline");
+            if (sourceOutlineIdx >= 0) { DA.GetData(sourceOutlineIdx, ref sourceOutline); }
 
             double arcShift = StartlineConstants.DefaultArcShift;
-            int farcShiftIdx = IndexOfInput("Arc Shift");
+            int arcShiftIdx = IndexOfInput("Arc Shift");
             // If the port is missing or renamed, the default is used without error.
-            if (farcShiftIdx >= 0) { DA.GetData(farcShiftIdx, ref arcShift); }
+            if (arcShiftIdx >= 0) { DA.GetData(arcShiftIdx, ref arcShift); }
 
             double arcRadius = StartlineConstants.DefaultArcRadius;
-            int farcRadiusIdx = IndexOfInput("Arc Radius");
-            if (farcRadiusIdx >= 0) { DA.GetData(farcRadiusIdx, ref arcRadius); }
+            int arcRadiusIdx = IndexOfInput("Arc Radius");
+            if (arcRadiusIdx >= 0) { DA.GetData(arcRadiusIdx, ref arcRadius); }
 
             string exceptionLine = "none";
             string curveResult = "FAIL(null)";
-            string countDescription = "0";
+            string arcCount = "0";
             string warningsLine = "SKIP(exception)";
             var sw = System.Diagnostics.Stopwatch.StartNew();
 
@@ -139,11 +139,11 @@ namespace Antlion.Shell
 
                 // SL301 is reworded only when something was wired to Field Info but was not a
                 // FieldInfo.
-                if (fieldField is not null && fieldInfo is null)
+                if (fieldGoo is not null && fieldInfo is null)
                 {
                     foreach (var w in warnings)
                     {
-                        if (w.code == "SL301") { w.message = $"Field Info received {fieldField.TypeName} - wire the Field Info output of Field (or a Source Outline)."; }
+                        if (w.code == "SL301") { w.message = $"Field Info received {fieldGoo.TypeName} - wire the Field Info output of Field (or a Source Outline)."; }
                     }
                 }
 
@@ -158,7 +158,7 @@ namespace Antlion.Shell
                 WriteOutputList("Arc Centers", arcCenters);
                 WriteOutputList("Arc Radii", arcRadii);
                 curveResult = startLineCrv is not null ? $"OK(span={startLineCrv.SpanCount})" : "FAIL(null)";
-                countDescription = arcCenters.Count.ToString();
+                arcCount = arcCenters.Count.ToString();
 
                 warningsLine = Diag.SurfaceInfo(this, warnings);
             }
@@ -174,7 +174,7 @@ namespace Antlion.Shell
             // Debug is written outside the try block so a failure still reports its exception
             // text.
             WriteOutput("Debug", BuildInfra(contractCount) +
-                $" | curve={curveResult} | arcs={countDescription} | warnings={warningsLine}" +
+                $" | curve={curveResult} | arcs={arcCount} | warnings={warningsLine}" +
                 $" | compute_ms={computeMs:F1} | exception={exceptionLine}");
 
             int IndexOfInput(string name)

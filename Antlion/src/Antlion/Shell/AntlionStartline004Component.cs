@@ -24,7 +24,7 @@ namespace Antlion.Shell
             : base(
                 "\u200ACustom Startline",
                 "Custom Startline",
-                Desc.Wrap("Start line taken from a curve you draw - aligned to the field frame for a preset field, used as drawn for a custom field. Use when no preset shape fits. An open curve gives a stand with two free ends.", 78),
+                Desc.Wrap("Start line taken from a curve you draw - aligned to the field frame for a preset field, used as drawn for a custom field. Use when no preset shape fits. An open curve gives a stand with two free ends."),
                 "Antlion", "Bowl")
         {
         }
@@ -88,23 +88,23 @@ namespace Antlion.Shell
                 .Count(a => string.Equals(a.GetName().Name, contractAsm, StringComparison.Ordinal));
 
             FieldInfo? fieldInfo = null;
-            IGH_Goo? fieldField = null;
-            int fieldFieldInfoIdx = IndexOfInput("Field Info");
-            if (fieldFieldInfoIdx >= 0 && DA.GetData(fieldFieldInfoIdx, ref fieldField) && fieldField is not null)
+            IGH_Goo? fieldGoo = null;
+            int fieldInfoIdx = IndexOfInput("Field Info");
+            if (fieldInfoIdx >= 0 && DA.GetData(fieldInfoIdx, ref fieldGoo) && fieldGoo is not null)
             {
                 // Unlike the other two components, a wrong type here gets no reworded warning. The
                 // logic's own text is shown.
-                fieldInfo = fieldField.ScriptVariable() as FieldInfo;
+                fieldInfo = fieldGoo.ScriptVariable() as FieldInfo;
             }
 
             Curve? customCurve = null;
-            int fcustomCurveIdx = IndexOfInput("Custom Curve");
+            int customCurveIdx = IndexOfInput("Custom Curve");
             // A renamed port leaves customCurve null, with no error raised here.
-            if (fcustomCurveIdx >= 0) { DA.GetData(fcustomCurveIdx, ref customCurve); }
+            if (customCurveIdx >= 0) { DA.GetData(customCurveIdx, ref customCurve); }
 
             string exceptionLine = "none";
             string curveResult = "FAIL(null)";
-            string countDescription = "0";
+            string arcCount = "0";
             string warningsLine = "SKIP(exception)";
             var sw = System.Diagnostics.Stopwatch.StartNew();
 
@@ -124,7 +124,7 @@ namespace Antlion.Shell
                 WriteOutputList("Arc Centers", arcCenters);
                 WriteOutputList("Arc Radii", arcRadii);
                 curveResult = startLineCrv is not null ? $"OK(span={startLineCrv.SpanCount})" : "FAIL(null)";
-                countDescription = arcCenters.Count.ToString();
+                arcCount = arcCenters.Count.ToString();
 
                 warningsLine = Diag.SurfaceInfo(this, warnings);
             }
@@ -140,7 +140,7 @@ namespace Antlion.Shell
             // This is written after the try block so the Debug line appears even when the logic
             // throws.
             WriteOutput("Debug", BuildInfra(contractCount) +
-                $" | curve={curveResult} | arcs={countDescription} | warnings={warningsLine}" +
+                $" | curve={curveResult} | arcs={arcCount} | warnings={warningsLine}" +
                 $" | compute_ms={computeMs:F1} | exception={exceptionLine}");
 
             int IndexOfInput(string name)

@@ -30,7 +30,7 @@ namespace Antlion.Shell
         public AntlionStartlineComponent()
             : base("\u200A\u200A\u200A\u200AStartline Rect",
                    "Startline Rect",
-                   Desc.Wrap("Start line for the front row, offset outward from the field edge by a long-side and a short-side distance. Optional rounded or chamfered corners.", 78),
+                   Desc.Wrap("Start line for the front row, offset outward from the field edge by a long-side and a short-side distance. Optional rounded or chamfered corners."),
                    "Antlion", "Bowl")
         { }
 
@@ -126,7 +126,7 @@ namespace Antlion.Shell
 
             // These placeholders describe the failure case and are overwritten only when the
             // compute finishes without an exception.
-            string computeStatus = "none";
+            string exceptionSummary = "none";
             string curveInfo = "FAIL(null)";
             string arcsInfo = "0";
             string surfInfo = "SKIP(exception)";
@@ -156,11 +156,11 @@ namespace Antlion.Shell
             }
             catch (Exception ex)
             {
-                computeStatus = $"{ex.GetType().Name}: {ex.Message}";
+                exceptionSummary = $"{ex.GetType().Name}: {ex.Message}";
                 // Exceptions are turned into an error message so the Debug output below is always
                 // set, even when the compute fails.
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, Diag.Wrap(
-                    $"Compute exception: {computeStatus}"));
+                    $"Compute exception: {exceptionSummary}"));
             }
 
             computeTimer.Stop();
@@ -168,7 +168,7 @@ namespace Antlion.Shell
 
             SetData("Debug", BuildInfra(contractCount) +
                 " | curve=" + curveInfo + " | arcs=" + arcsInfo + " | warnings=" + surfInfo +
-                " | compute_ms=" + computeMs.ToString("F1") + " | exception=" + computeStatus);
+                " | compute_ms=" + computeMs.ToString("F1") + " | exception=" + exceptionSummary);
         }
 
         private string BuildInfra(int contractCount)

@@ -27,7 +27,7 @@ namespace Antlion.Shell;
 public class AntlionTableInComponent : AntlionComponent
 {
     public AntlionTableInComponent()
-        : base("Table In", "Table In", Desc.Wrap("Reads the workbook's input pages and gives you the values to build from. Wire the workbook reference and press run. Values are looked up by column and key name, so inserting rows or reordering columns in the spreadsheet is safe. What was read is stored with the Grasshopper file, so the canvas keeps working without pressing run again.", 78), "Antlion", "Table") { }
+        : base("Table In", "Table In", Desc.Wrap("Reads the workbook's input pages and gives you the values to build from. Wire the workbook reference and press run. Values are looked up by column and key name, so inserting rows or reordering columns in the spreadsheet is safe. What was read is stored with the Grasshopper file, so the canvas keeps working without pressing run again."), "Antlion", "Table") { }
 
     protected override System.Drawing.Bitmap Icon => IconLoader.Load("table-table-in");
     public override Guid ComponentGuid => new Guid("6b2da051-8c34-4f99-a027-4d1e9b3f7c52");
@@ -105,12 +105,12 @@ public class AntlionTableInComponent : AntlionComponent
         var effective = _book ?? FromCache(book);
         // The cached key is "backend|id". It is built the same way from a live read, so the two
         // can be compared with the wired book's key.
-        var cachedMatch = _book != null
+        var cachedKey = _book != null
             ? _book.source?.backend + "|" + _book.source?.id
             : _cachedBook;
         // A key of "|" (length 1) comes from a read whose source was null. The length test keeps
         // that key, and an empty key, from raising the mismatch hint.
-        if (effective != null && book != null && cachedMatch.Length > 1 && cachedMatch != book.backend + "|" + book.id)
+        if (effective != null && book != null && cachedKey.Length > 1 && cachedKey != book.backend + "|" + book.id)
         {
             warnings.Add(Warn("HINT", "TI007",
                 "The values below were read from a different workbook than the one wired now. Press Run to read this one."));
@@ -193,7 +193,7 @@ public class AntlionTableInComponent : AntlionComponent
                 _wallMs = wall.ElapsedMilliseconds;
                 _busy = false;
                 // Solve again on the UI thread so the outputs pick up what was read.
-                Rhino.RhinoApp.InvokeOnUiThread((Action)(() => { try { ExpireSolution(true); } catch { } }));
+                Rhino.RhinoApp.InvokeOnUiThread(() => { try { ExpireSolution(true); } catch { } });
             }
         });
     }
@@ -331,8 +331,8 @@ public class AntlionTableInComponent : AntlionComponent
 
         // Version stamp: the module version id of the logic assembly identifies which build a
         // given file is actually running.
-        string asmVer = typeof(GoogleSheetsBackend).Assembly.ManifestModule.ModuleVersionId.ToString("N").Substring(0, 8);
-        string tdDebug = "[" + Diag.CompId(this) + " (ANTLION-IO-005)] mode=static | logic=SheetsBackend+SheetReader | asm_mvid=" + asmVer +
+        string logicMvid = typeof(GoogleSheetsBackend).Assembly.ManifestModule.ModuleVersionId.ToString("N").Substring(0, 8);
+        string tdDebug = "[" + Diag.CompId(this) + " (ANTLION-IO-005)] mode=static | logic=SheetsBackend+SheetReader | asm_mvid=" + logicMvid +
             " | phase=" + _phase +
             " | source=" + (_book != null ? "live" : (_cachedSection.Length > 0 ? "cache" : "none")) +
             " | " + inputs.summary +

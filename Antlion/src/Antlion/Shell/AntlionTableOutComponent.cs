@@ -70,7 +70,7 @@ namespace Antlion.Shell {
                            + "pages and rewrites them whenever the results change - the same "
                            + "results are not sent twice to the same workbook unless you "
                            + "right-click and choose Send again. Copy rows into the input "
-                           + "pages if you want to keep and edit them.", 78),
+                           + "pages if you want to keep and edit them."),
                    "Antlion", "Table") { }
 
         public override GH_Exposure Exposure => GH_Exposure.primary;
@@ -243,9 +243,9 @@ namespace Antlion.Shell {
                     wall.Stop(); _wallMs = wall.ElapsedMilliseconds; _busy = false;
                     // The expire call is wrapped so an exception from it does not escape
                     // this background continuation.
-                    RhinoApp.InvokeOnUiThread(new Action(() => {
+                    RhinoApp.InvokeOnUiThread(() => {
                         try { ExpireSolution(true); } catch { }
-                    }));
+                    });
                 }
             });
         }

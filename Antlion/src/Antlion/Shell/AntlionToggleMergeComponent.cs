@@ -27,7 +27,7 @@ namespace Antlion.Shell
                 "A stack of toggles in one component — each row Dk drives output Rk. Click a row to flip "
                 + "it. Zoom in to see the small + and - buttons: the ones beside the toggles add or "
                 + "remove rows, the ones on the right add or remove outputs. Saves wiring a dozen "
-                + "separate toggles into per-tier inputs.", 78),
+                + "separate toggles into per-tier inputs."),
                 "Antlion",
                 "Util")
         {

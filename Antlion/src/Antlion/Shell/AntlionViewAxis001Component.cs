@@ -25,7 +25,7 @@ namespace Antlion.Shell {
                            + "each axis point into a circle holding the axis name (A0, A1, ...). "
                            + "The numbers are the same ones Cut and Opening Cut expect in Axis "
                            + "From / Opening From, so you can read them here and leave those "
-                           + "heavy previews off.", 78),
+                           + "heavy previews off."),
                    "Antlion", "Bowl Analysis") { }
 
         public override GH_Exposure Exposure => GH_Exposure.quarternary;
@@ -105,19 +105,19 @@ namespace Antlion.Shell {
             List<GeometryBase> labels = new List<GeometryBase>();
             List<string> names = new List<string>();
             List<Warning> warnings = new List<Warning>();
-            string staticInfo = ""; bool okFlow = false; string exceptionType = "none";
+            string staticInfo = ""; bool okFlow = false; string exceptionSummary = "none";
             var preSw = System.Diagnostics.Stopwatch.StartNew();
             try {
                 (guides, circles, labels, names, warnings, staticInfo) = ViewAxis001Logic.RunViewAxis001(
                     axis, guideLen, textH, circleR);
                 okFlow = true;
             } catch (Exception ex) {
-                exceptionType = ex.GetType().Name + ": " + ex.Message; AddRuntimeMessage(GH_RuntimeMessageLevel.Error, Diag.Wrap("Compute exception: " + exceptionType));
+                exceptionSummary = ex.GetType().Name + ": " + ex.Message; AddRuntimeMessage(GH_RuntimeMessageLevel.Error, Diag.Wrap("Compute exception: " + exceptionSummary));
             }
             preSw.Stop();
             double computeMs = preSw.Elapsed.TotalMilliseconds;
 
-            string warnings2 = "SKIP(exception)";
+            string warningsInfo = "SKIP(exception)";
             // On an exception no outputs are set, so all the lists stay empty instead of holding
             // partial geometry. The warnings are not surfaced either.
             if (okFlow) {
@@ -125,14 +125,14 @@ namespace Antlion.Shell {
                 SetList(DA, "Circles", circles);
                 SetList(DA, "Labels", labels);
                 SetList(DA, "Label Names", names);
-                warnings2 = Diag.SurfaceInfo(this, warnings);
+                warningsInfo = Diag.SurfaceInfo(this, warnings);
             } else staticInfo = "FAILED (exception)";
 
             int iDebug = IndexOfOutput("Debug");
             // The Debug output is written on success and on failure alike, so the exception text
             // can always be copied from it.
             if (iDebug >= 0) Diag.SetDebug(DA, iDebug, BuildInfra(contractCount) + " | " + staticInfo
-                + " | warnings=" + warnings2 + " | compute_ms=" + computeMs.ToString("F1") + " | exception=" + exceptionType);
+                + " | warnings=" + warningsInfo + " | compute_ms=" + computeMs.ToString("F1") + " | exception=" + exceptionSummary);
         }
 
         private static object Unwrap(object o) {

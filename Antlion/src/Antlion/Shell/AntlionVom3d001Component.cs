@@ -26,7 +26,7 @@ public class AntlionVom3d001Component : AntlionComponent
 
     public AntlionVom3d001Component()
         : base("\u200A\u200A\u200AVom 3D", "Vom 3D",
-               Desc.Wrap("Builds the vomitories as solids — the side and end walls, the portal opening punched through, and the stair or ramp down to the concourse.", 78),
+               Desc.Wrap("Builds the vomitories as solids — the side and end walls, the portal opening punched through, and the stair or ramp down to the concourse."),
                "Antlion", "Bowl") { }
 
     public override GH_Exposure Exposure => GH_Exposure.quarternary;
@@ -45,7 +45,7 @@ public class AntlionVom3d001Component : AntlionComponent
         pManager.AddNumberParameter("Stair Width", "Stair W", "Width of each stair strip, inside the side wall. Type 2 only (default " + Units.NormText(1200, 48) + ")", GH_ParamAccess.item, Units.Norm(1200, 48));
         pManager.AddTextParameter("Stair Side Mode", "▾ Stair", "Which side the stairs run down: NONE, LEFT, RIGHT or BOTH - one per tier. Type 2 only (default BOTH)", GH_ParamAccess.list);
         pManager[6].Optional = true;
-        pManager.AddIntegerParameter("Band Opening Mode", "▾ Band", Desc.Wrap("Which end of each vomitory band bent along the rings (drawn in Custom Voms of Custom Seat) keeps its door: BOTH, LEFT or RIGHT - one per band, numbered in Custom Voms order from tier 1 (the Custom Seat message lists the numbers); the last value fills the rest. LEFT is the end towards higher axis numbers - the left end seen from the field on a closed bowl. With several sections, give each section's Vom 3D the same value for a band they share - Assemble Bowl points out a band left open at an end another section closes (default BOTH)", 78), GH_ParamAccess.list);
+        pManager.AddIntegerParameter("Band Opening Mode", "▾ Band", Desc.Wrap("Which end of each vomitory band bent along the rings (drawn in Custom Voms of Custom Seat) keeps its door: BOTH, LEFT or RIGHT - one per band, numbered in Custom Voms order from tier 1 (the Custom Seat message lists the numbers); the last value fills the rest. LEFT is the end towards higher axis numbers - the left end seen from the field on a closed bowl. With several sections, give each section's Vom 3D the same value for a band they share - Assemble Bowl points out a band left open at an end another section closes (default BOTH)"), GH_ParamAccess.list);
         pManager[7].Optional = true;
         pManager.AddGenericParameter("Panel Values", "Panel", "Every value from Input Panel, as one bundle. Anything you wire in yourself wins over it", GH_ParamAccess.item);
         pManager[8].Optional = true;
@@ -80,13 +80,13 @@ public class AntlionVom3d001Component : AntlionComponent
         int contractCount = AppDomain.CurrentDomain.GetAssemblies()
             .Count(a => string.Equals(a.GetName().Name, contractAsm, StringComparison.Ordinal));
 
-        SeatResult seatRD = null;
+        SeatResult seatResult = null;
         IGH_Goo seatGoo = null;
         if (DA.GetData(0, ref seatGoo) && seatGoo != null)
         {
             // A layout of any other type falls through as null rather than failing, and the logic
             // is run with a null layout.
-            seatRD = seatGoo.ScriptVariable() as SeatResult;
+            seatResult = seatGoo.ScriptVariable() as SeatResult;
         }
 
         // Each default here mirrors the port default, so a port that has been removed from this
@@ -147,19 +147,19 @@ public class AntlionVom3d001Component : AntlionComponent
         try
         {
             (
-                Vom3DResult vomResult,
-                List<Brep> outBreps,
-                List<int> outBrepTiers,
                 _,
-                List<Curve> outCurves,
-                List<int> outSectionPath,
-                SeatResult outSeatResult,
-                (List<string> w,
-                string vomitoryInterpDbgOut,
-                List<string> dbgOut,
-                string stageDbgOut)
+                breps,
+                brepTiers,
+                _,
+                curves,
+                sectionPath,
+                outSeatRD,
+                (warnings,
+                vomitoryInterpDbg,
+                dbg,
+                stageDbg)
             ) = Vom3d001Logic.RunVom3d001(
-                seatRD,
+                seatResult,
                 wallThickness,
                 wallRise,
                 openingWidths,
@@ -167,15 +167,6 @@ public class AntlionVom3d001Component : AntlionComponent
                 stairSideModes,
                 stairWidth,
                 bandOpeningModes);
-            breps = outBreps;
-            brepTiers = outBrepTiers;
-            sectionPath = outSectionPath;
-            curves = outCurves;
-            outSeatRD = outSeatResult;
-            warnings = w;
-            vomitoryInterpDbg = vomitoryInterpDbgOut;
-            dbg = dbgOut;
-            stageDbg = stageDbgOut;
             ok = true;
         }
         catch (Exception ex)
@@ -191,12 +182,12 @@ public class AntlionVom3d001Component : AntlionComponent
         if (ok)
         {
             // One branch per section; fall back to the input layout when no result layout came back.
-            SeatResult tiers = outSeatRD ?? seatRD;
+            SeatResult layout = outSeatRD ?? seatResult;
             // Branch count follows the section count of whichever layout is available; with none
             // it is zero.
-            int ringCount = tiers?.sections?.Count ?? 0;
-            SetTree("Vom Breps", TierTree.Breps(breps, brepTiers, ringCount));
-            SetTree("Vom Curves", TierTree.Curves(curves, sectionPath, ringCount));
+            int sectionCount = layout?.sections?.Count ?? 0;
+            SetTree("Vom Breps", TierTree.Breps(breps, brepTiers, sectionCount));
+            SetTree("Vom Curves", TierTree.Curves(curves, sectionPath, sectionCount));
 
             // Only override "Seat Result" output when we have a successful result.
             if (outSeatRD != null)

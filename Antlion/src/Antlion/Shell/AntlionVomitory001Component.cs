@@ -20,12 +20,12 @@ namespace Antlion.Shell;
 [LicenseGated("antlion.core")]
 public class AntlionVomitory001Component : AntlionComponent
 {
-    // DIAG: outcome of the last PopulateValueLists run
+    // Outcome of the last PopulateValueLists run
     private string _lastVlPopulate = "n/a";
 
     public AntlionVomitory001Component()
         : base("\u200A\u200A\u200A" + "Vomitory", "Vomitory",
-               Desc.Wrap("Places the vomitories — the tunnels spectators enter the bowl through — in the tread rings, and sets how each one gets down to the concourse: flat, stepped, stair or ramp.", 78),
+               Desc.Wrap("Places the vomitories — the tunnels spectators enter the bowl through — in the tread rings, and sets how each one gets down to the concourse: flat, stepped, stair or ramp."),
                "Antlion", "Bowl")
     { }
 
@@ -65,7 +65,7 @@ public class AntlionVomitory001Component : AntlionComponent
         pManager.AddTextParameter("Debug", "Debug", "Developer diagnostic output for tracking down bugs. Copy this when reporting a problem", GH_ParamAccess.item);
     }
 
-    // DIAG: re-populate the value lists when the component lands on the canvas
+    // Re-populate the value lists when the component lands on the canvas
     public override void AddedToDocument(GH_Document document)
     {
         // The base runs first so the component is attached to the document before its sources are
@@ -85,9 +85,9 @@ public class AntlionVomitory001Component : AntlionComponent
 
         // Running on every solve catches value lists wired after the component was placed; the
         // expire is scheduled because expiring a source mid-solve would recurse into this solve.
-        PopulateValueLists(scheduleExpire: true); // DIAG: self-heal every solve
+        PopulateValueLists(scheduleExpire: true);
 
-        // ---- transition marker: which Contract build Grasshopper actually loaded ----
+        // ---- which Contract build Grasshopper actually loaded ----
         string contractAsm = typeof(Warning).Assembly.GetName().Name ?? "Contract";
         // More than one loaded assembly with the Contract name means two builds coexist, and types
         // cast between them will fail; the count is reported in the debug line.
@@ -112,7 +112,7 @@ public class AntlionVomitory001Component : AntlionComponent
         if (stand2DGoo != null) DA.SetData(1, stand2DGoo); // pass-through
         // Every wired section goo is echoed, including items that didn't unwrap to StandSection
         // and were left out of ssd.
-        DA.SetDataList(2, (IEnumerable)goos); // pass-through
+        DA.SetDataList(2, goos); // pass-through
         if (axisGoo != null) DA.SetData(3, axisGoo); // pass-through
 
         // Each optional input is fetched by port name rather than a fixed index, so a missing or
@@ -163,7 +163,6 @@ public class AntlionVomitory001Component : AntlionComponent
             AddRuntimeMessage(GH_RuntimeMessageLevel.Error, Diag.Wrap("Compute exception: " + exception));
         }
         sw.Stop();
-        // measured, not assumed.
         double computeMs = sw.Elapsed.TotalMilliseconds;
 
         // ---- outputs ----
@@ -271,13 +270,13 @@ public class AntlionVomitory001Component : AntlionComponent
     {
         // The first 8 hex digits of the logic module's version id change on every build, showing
         // whether a stale DLL is loaded.
-        string logicAsm = typeof(VomitoryLogic).Assembly.ManifestModule.ModuleVersionId
+        string logicMvid = typeof(VomitoryLogic).Assembly.ManifestModule.ModuleVersionId
                               .ToString("N").Substring(0, 8);
         return "[" + Diag.CompId(this) + " (ANTLION-VOMITORY-001)]"
             + " mode=static"
             + " | contract=" + contractCount
             + " | logic=VomitoryLogic"
-            + " | asm_mvid=" + logicAsm                   // stale-DLL detector
+            + " | asm_mvid=" + logicMvid
             + " | vl_populate=" + _lastVlPopulate;
     }
 

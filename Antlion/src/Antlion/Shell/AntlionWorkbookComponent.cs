@@ -36,7 +36,7 @@ public class AntlionWorkbookComponent : AntlionComponent
     private string? _armedAction;
 
     /// Whether Run was true on the previous solve - the rising edge is the press itself.
-    private bool _lastCreate;
+    private bool _lastRun;
 
     /// True while work runs on a worker thread; the next solve picks up the result.
     private bool _busy;
@@ -56,7 +56,7 @@ public class AntlionWorkbookComponent : AntlionComponent
 
     public AntlionWorkbookComponent()
         : base("Google Workbook", "Google Workbook",
-            Desc.Wrap("Creates a spreadsheet you can fill in by hand, with the input pages already laid out, and hands the reference to Table In and Table Out. Press Run once - the reference is saved with the Grasshopper file, so reopening it stays connected to the same workbook. After that you only edit the sheet and press Run on Table In; you do not need this component again. The 10-series pages are yours and are written only at creation; the 80-series pages belong to the plugin.", 78),
+            Desc.Wrap("Creates a spreadsheet you can fill in by hand, with the input pages already laid out, and hands the reference to Table In and Table Out. Press Run once - the reference is saved with the Grasshopper file, so reopening it stays connected to the same workbook. After that you only edit the sheet and press Run on Table In; you do not need this component again. The 10-series pages are yours and are written only at creation; the 80-series pages belong to the plugin."),
             "Antlion", "Table")
     {
     }
@@ -103,7 +103,7 @@ public class AntlionWorkbookComponent : AntlionComponent
 
         var run = false;
         var action = ActionConnect;
-        var location = "";
+        var workbookName = "";
         var attachTo = "";
 
         FieldInfo? field = null;
@@ -127,7 +127,7 @@ public class AntlionWorkbookComponent : AntlionComponent
         }
         {
             var k = Ii("Workbook Name");
-            if (k >= 0 && DA.GetData(k, ref location)) location = (location ?? "").Trim();
+            if (k >= 0 && DA.GetData(k, ref workbookName)) workbookName = (workbookName ?? "").Trim();
         }
         {
             var k = Ii("Workbook URL");
@@ -154,19 +154,19 @@ public class AntlionWorkbookComponent : AntlionComponent
         }
 
         // Rising edge of Run, not the raw level.
-        var run_pressed = run && !_lastCreate;
+        var runPressed = run && !_lastRun;
         // Stored on every solve, including presses that are refused. A Run held true therefore
         // acts once, and a new press needs a false solve in between.
-        _lastCreate = run;
+        _lastRun = run;
 
         // Arm-and-confirm applies to creating a new workbook only. Any change to what Run does
         // disarms it.
         if (!string.Equals(action, _armedAction, StringComparison.Ordinal)) _armedAction = null;
 
         // Only a fresh press acts - never a solve, never a busy instance.
-        if (run_pressed && !_busy)
+        if (runPressed && !_busy)
         {
-            StartCreate(action, location, attachTo, field, focal, outline);
+            StartCreate(action, workbookName, attachTo, field, focal, outline);
         }
 
         Emit(DA, sw.ElapsedMilliseconds);
@@ -185,7 +185,7 @@ public class AntlionWorkbookComponent : AntlionComponent
     }
 
     /// Starts the background attempt for the mode asked for. Never a network call on the solve thread.
-    private void StartCreate(string action, string location, string attachTo, FieldInfo? field, Point3d? focal, Curve? outline)
+    private void StartCreate(string action, string workbookName, string attachTo, FieldInfo? field, Point3d? focal, Curve? outline)
     {
         // Each press starts from an empty warning list, so the output only shows messages from
         // this attempt.
@@ -276,7 +276,7 @@ public class AntlionWorkbookComponent : AntlionComponent
         // CONNECT with a held book and no new address only re-opens that book. CONNECT with no
         // book held and no address falls through to the creation branch.
         var connectOnly = action == ActionSignIn || (action == ActionConnect && _book is not null && !attaching);
-        var title = string.IsNullOrWhiteSpace(location) ? "Antlion Workbook" : location;
+        var title = string.IsNullOrWhiteSpace(workbookName) ? "Antlion Workbook" : workbookName;
         // The first 12 hex characters of a "N"-format GUID, which has 32. It is used for a new
         // book, or as the seed project when a held book has none.
         var projectId = Guid.NewGuid().ToString("N")[..12];
@@ -513,7 +513,7 @@ public class AntlionWorkbookComponent : AntlionComponent
 
                 // Guarded because ExpireSolution needs the component alive on the canvas - the
                 // work must not turn into an exception.
-                RhinoApp.InvokeOnUiThread(new Action(() => { try { ExpireSolution(true); } catch { } }));
+                RhinoApp.InvokeOnUiThread(() => { try { ExpireSolution(true); } catch { } });
             }
         });
     }
@@ -624,7 +624,7 @@ public class AntlionWorkbookComponent : AntlionComponent
             finally
             {
                 _busy = false;
-                RhinoApp.InvokeOnUiThread(new Action(() => { try { ExpireSolution(true); } catch { } }));
+                RhinoApp.InvokeOnUiThread(() => { try { ExpireSolution(true); } catch { } });
             }
         });
     }
@@ -647,8 +647,8 @@ public class AntlionWorkbookComponent : AntlionComponent
         if (urlOut >= 0) DA.SetData(urlOut, _book?.url ?? "");
         // The first 8 hex characters of the backend assembly's module id. It tells apart builds
         // loaded in the same session.
-        var asmShort = typeof(GoogleSheetsBackend).Assembly.ManifestModule.ModuleVersionId.ToString("N")[..8];
-        var diag = $"[{Diag.CompId(this)} (ANTLION-IO-004)] mode=static | logic=SheetsBackend | asm_mvid={asmShort} | vl_populate={_lastVlPopulate} | "
+        var logicMvid = typeof(GoogleSheetsBackend).Assembly.ManifestModule.ModuleVersionId.ToString("N")[..8];
+        var diag = $"[{Diag.CompId(this)} (ANTLION-IO-004)] mode=static | logic=SheetsBackend | asm_mvid={logicMvid} | vl_populate={_lastVlPopulate} | "
             + $"phase={_phase} | signed_in={(GoogleAuth.HasStoredToken ? "yes" : "no")} | "
             + $"backend={_book?.backend ?? "none"} | book={(string.IsNullOrEmpty(_book?.id) ? "none" : _book!.id[..Math.Min(8, _book!.id.Length)])} | "
             + $"project={_book?.project_id ?? "none"} | schema={_book?.schema_version ?? "-"} | geo={_geoState} | net_ms={_wallMs} | "

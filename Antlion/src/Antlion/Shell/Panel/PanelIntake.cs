@@ -119,7 +119,7 @@ namespace Antlion.Shell.Panel
             bool panel = da is PanelIntake pi && pi.Supplies(index);
 
             // A panel or wire value always counts as given.
-            bool oldAmbiguous = !(owner is AntlionComponent a) || a.BornBefore(1);
+            bool oldAmbiguous = !(owner is AntlionComponent a) || a.BornBefore(AntlionComponent.GenMinCNoDefault);
             // The 1e-9 tolerance absorbs rounding in the stored default; for example, 3.5000000001
             // against 3.5 still counts as not given.
             if (!wired && !panel && oldAmbiguous && Math.Abs(v - legacyDefault) < 1e-9) return false;
