@@ -103,9 +103,9 @@ public static class BandDoorLogic
                 // tier_index is also -1.
                 if ((i < res.vom_tier.Count ? res.vom_tier[i] : -1) != b.tier_index) continue;
                 var k = res.vom_edge_kind[i];
-                // Only rects that still have a four-edge kind list containing a kind 3 edge are
+                // Only rects that still have a four-edge kind list containing an Opening edge are
                 // candidates, which makes a second pass over the same result close nothing more.
-                if (k.Count != 4 || !k.Contains(3)) continue;
+                if (k.Count != 4 || !k.Contains(VomEdge.Opening)) continue;
                 if (!BandEndInfo.Centroid(res.vom_rects[i], out double cx, out double cy)) continue;
                 bool inEnd = b.InEnd(shutEnd, cx, cy, epsU);
                 // no end quads: compare with the end's point
@@ -114,10 +114,10 @@ public static class BandDoorLogic
                     && Math.Abs(b.ends[2 * shutEnd + 1] - cy) <= epsU)
                     inEnd = true;
                 if (!inEnd) continue;
-                // Every kind 3 edge of a matched rect becomes kind 2, not just the edge facing the
-                // shut end.
+                // Every Opening edge of a matched rect becomes a Wall edge, not just the edge facing
+                // the shut end.
                 for (int e = 0; e < 4; e++)
-                    if (k[e] == 3) k[e] = 2;
+                    if (k[e] == VomEdge.Opening) k[e] = VomEdge.Wall;
                 rectsHere++;
                 rectsClosed++;
                 dbg.Add($"BANDDOOR tier={b.tier_index} band=#{b.band} "

@@ -36,7 +36,7 @@ public partial class Cut001Logic
 			seatD = MetaD(sr.metadata, "seat_depth", SeatLogic.SeatDepthDefault, warnings);
 			aisleW = MetaD(sr.metadata, "aisle_width", SeatLogic.AisleWidthDefault, warnings);
 			// seat_min is read as a double and truncated, so a stored 4.9 becomes 4.
-			seatMin = (int)MetaD(sr.metadata, "seat_min", 4, warnings);
+			seatMin = (int)MetaD(sr.metadata, "seat_min", SeatLogic.MinDefault, warnings);
 
 			// ---- bowl rings per tier — seat_curves = [front row .. top row (last)] ----
 			if (sr.stand2d?.tiers != null)

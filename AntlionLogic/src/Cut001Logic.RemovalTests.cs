@@ -284,10 +284,10 @@ namespace Antlion.Logic
                     var tag = new List<int>();
                     for (int i = 0; i < pl.Count; i++)
                     {
-                        // Edge kinds: 5 means an edge created by the clip. An edge whose two ends
-                        // lie within 2·ClipTol of rectangle side e inherits kinds0[e], or -1 when
-                        // kinds0 does not hold exactly four kinds.
-                        var a = pl[i]; var b = pl[(i + 1) % pl.Count]; int k = 5; // 기본 = 내부 변
+                        // Edge kinds: VomEdge.Cut means an edge created by the clip. An edge whose
+                        // two ends lie within 2·ClipTol of rectangle side e inherits kinds0[e], or
+                        // -1 when kinds0 does not hold exactly four kinds.
+                        var a = pl[i]; var b = pl[(i + 1) % pl.Count]; int k = VomEdge.Cut; // 기본 = 내부 변
                         for (int e = 0; e < 4; e++)
                             if (DistToSeg2d(a, rect[e], rect[(e + 1) % 4]) <= 2 * ClipTol
                                 && DistToSeg2d(b, rect[e], rect[(e + 1) % 4]) <= 2 * ClipTol) { k = fullKinds ? kinds0[e] : -1; break; }
@@ -375,7 +375,7 @@ namespace Antlion.Logic
                     // The ray extends the incoming edge forward, unless the incoming edge is not a
                     // clip edge and the outgoing edge is. In that case it extends the outgoing
                     // edge backward, so the cut follows the clip edge.
-                    if (kinds[ip] == 5 || kinds[i] != 5) { dx = ox / lo; dy = oy / lo; }
+                    if (kinds[ip] == VomEdge.Cut || kinds[i] != VomEdge.Cut) { dx = ox / lo; dy = oy / lo; }
                     else { dx = -cx2 / lc; dy = -cy2 / lc; }
                     int bestE = -1; double bestT = double.MaxValue; Point3d bestHit = Point3d.Unset;
                     for (int e = 0; e < n; e++)
@@ -393,11 +393,11 @@ namespace Antlion.Logic
                     var loopA = new List<Point3d>(); var kA = new List<int>();
                     int x = i;
                     while (true) { loopA.Add(pts[x]); kA.Add(kinds[x]); if (x == bestE) break; x = (x + 1) % n; }
-                    // The new cut edge is given kind 0 on both sides.
-                    loopA.Add(bestHit); kA.Add(0);
+                    // The new cut edge is given kind VomEdge.Inner on both sides.
+                    loopA.Add(bestHit); kA.Add(VomEdge.Inner);
                     var loopB = new List<Point3d> { bestHit }; var kB = new List<int> { kinds[bestE] };
                     x = (bestE + 1) % n;
-                    while (true) { loopB.Add(pts[x]); kB.Add(x == i ? 0 : kinds[x]); if (x == i) break; x = (x + 1) % n; }
+                    while (true) { loopB.Add(pts[x]); kB.Add(x == i ? VomEdge.Inner : kinds[x]); if (x == i) break; x = (x + 1) % n; }
                     (List<Point3d> pts, List<int> kinds) ra = CleanPoly(loopA, kA);
                     (List<Point3d> pts, List<int> kinds) rb = CleanPoly(loopB, kB);
                     var pA = ra.pts; var kA2 = ra.kinds;

@@ -43,7 +43,7 @@ public partial class Cut001Logic
                     };
                     // A tier with no direction entry counts as same-direction.
                     bool sameDir = !sameDirOf.TryGetValue(t.tier_index, out bool sd) || sd;
-                    // v011: 비활성 티어 = 패스스루(컷팅 경로 전체 생략, hot-path 부하 0).
+                    // 비활성 티어 = 패스스루(컷팅 경로 전체 생략, hot-path 부하 0).
                     bool tierOn = TierOn(t.tier_index);
                     if (!tierOn && mode != "none")
                         dbg.Add($"CLIP tier={t.tier_index} disabled(tier_enabled) — passthrough");
@@ -57,12 +57,12 @@ public partial class Cut001Logic
                     {
                         var crv = t.seat_curves[ri];
                         bool mode1 = mode != "none" && tierOn;     // mode none / 비활성 티어 = 전부 무변경 패스스루
-                        // 행의 조각(다중 곡선 피스) — v001C: 구멍·다중도형 행도 유지, 피스별로 클립
+                        // 행의 조각(다중 곡선 피스) — 구멍·다중도형 행도 유지, 피스별로 클립
                         var pieces = new List<List<Point3d>>();
                         bool isMulti = false;
                         // Rows already marked removed keep their curve and get a null piece entry,
                         // so they stay removed and skip all clipping.
-                        if (t.RowRemoved(ri))       // v012 — 명시 행 제거(제거 구간·베이크): 무변경 유지
+                        if (t.RowRemoved(ri))       // 명시 행 제거(제거 구간·베이크): 무변경 유지
                         {
                             nt.seat_curves.Add(crv?.DuplicateCurve());
                             newPieces.Add(null);
@@ -111,7 +111,7 @@ public partial class Cut001Logic
                                     var (a0, a1, n0, n1) = specGeo[k];
                                     var pre = n0.HasValue ? LineRingHit(pl, cum, a0.Item1, a0.Item2, n0.Value.Item1, n0.Value.Item2, lineExt) : null;
                                     var nxt = n1.HasValue ? LineRingHit(pl, cum, a1.Item1, a1.Item2, n1.Value.Item1, n1.Value.Item2, lineExt) : null;
-                                    // 열린 조각: 음의 방향으로 닿는 히트는 버린다(v013.2b)
+                                    // 열린 조각: 음의 방향으로 닿는 히트는 버린다
                                     if (!closed)
                                     {
                                         // On an open piece, a hit with a negative third value is
@@ -212,7 +212,7 @@ public partial class Cut001Logic
                                 }
                                 else if (spans.Count == 0 && keepSpan)
                                 {
-                                    // v013.3: 스팬 밖 열린 조각 — 어느 라인에도 속하지 않는다 → 드롭
+                                    // 스팬 밖 열린 조각 — 어느 라인에도 속하지 않는다 → 드롭
                                     rowClipped = true; nFragOut++;
                                     tOMin = Math.Min(tOMin, ri); tOMax = Math.Max(tOMax, ri);
                                     dbg.Add($"AXIS t{t.tier_index}r{ri}: open piece wholly outside every span — dropped");
@@ -266,12 +266,12 @@ public partial class Cut001Logic
                                 {
                                     nCurveRingHit++;
                                     curveCutTiers.Add(t.tier_index);
-                                    if (cl.nPiecesDropped > 0)  // v001D B안: 제거측 조각이 있던 다중행 — 유지측 조각 '전부' 유지
+                                    if (cl.nPiecesDropped > 0)  // 제거측 조각이 있던 다중행 — 유지측 조각 '전부' 유지
                                     {
                                         nCurveMultiKept++;
                                         dbg.Add($"CLIP t{t.tier_index}r{ri}: kept pieces={cl.keptAll.Count} — 전부 유지(B안, 인접 병합 뒤)");
                                     }
-                                    // v012(2) — 유지 조각 길이가 행 깊이 미만이면 제거(소수행 방지)
+                                    // 유지 조각 길이가 행 깊이 미만이면 제거(소수행 방지)
                                     double rowDepth = RowDepth(sr, t.tier_index, ri);
                                     int kept = 0;
                                     foreach (var kp in cl.keptAll)
@@ -301,7 +301,7 @@ public partial class Cut001Logic
                                 {
                                     nCurveRingMiss++;
                                     if (cl.nHits > 0) nMissCrossed++;    // 링과 교차했으나 원 넘김 못 잡음
-                                    if (dropPiece)              // v001D A안: 제거측 조각·행 소멸(모델 규정)
+                                    if (dropPiece)              // 제거측 조각·행 소멸(모델 규정)
                                     {
                                         nMissRemovedSide++;
                                         missRemovedWhere.Add($"t{t.tier_index}r{ri}");
@@ -369,7 +369,7 @@ public partial class Cut001Logic
         }
 
         // ==================================================================
-        // v027: 그릇 본체 2D bbox(지연·캐시) — 모든 티어 좌석 곡선 bbox 의 XY 합집합.
+        // 그릇 본체 2D bbox(지연·캐시) — 모든 티어 좌석 곡선 bbox 의 XY 합집합.
         // ==================================================================
         private BoundingBox BowlBoxXy()
         {
@@ -394,7 +394,7 @@ public partial class Cut001Logic
             return bowlBb;
         }
 
-        // v027: 헬퍼 — 그릇 본체 XY bbox 로 폴라인(행)을 잘라냄. Liang–Barsky clip + 길이차.
+        // 헬퍼 — 그릇 본체 XY bbox 로 폴라인(행)을 잘라냄. Liang–Barsky clip + 길이차.
         //   반환 = 잘라진 폴라인, trimmed = 잘려 나간 길이. bbox 가 무효(=IsValid 실패)면 원본 반환(가드비활성).
         //   박스에 걸친 첫 선분부터 마지막 선분까지를 한 조각으로 남긴다.
         private static List<Point3d> ClipPtsToBox(List<Point3d> pts, BoundingBox bb, out double trimmed)

@@ -43,9 +43,9 @@ namespace Antlion.Logic {
           var pl = sr.seat_planes[i];
           // The seat's center, half a width along XAxis and half a depth along YAxis from the
           // origin, is projected, not the corner origin.
-          double ox = pl.Origin.X + pl.XAxis.X * SeatLogic.SeatW(sr, i, seatW) * 0.5 + pl.YAxis.X * SeatLogic.SeatD(sr, i, seatD) * 0.5;
-          double oy = pl.Origin.Y + pl.XAxis.Y * SeatLogic.SeatW(sr, i, seatW) * 0.5 + pl.YAxis.Y * SeatLogic.SeatD(sr, i, seatD) * 0.5;
-          seatArc[i] = ArcPosTree(fr.pts, fr.cum, sTree, ox, oy).Arc;
+          double cx = pl.Origin.X + pl.XAxis.X * SeatLogic.SeatW(sr, i, seatW) * 0.5 + pl.YAxis.X * SeatLogic.SeatD(sr, i, seatD) * 0.5;
+          double cy = pl.Origin.Y + pl.XAxis.Y * SeatLogic.SeatW(sr, i, seatW) * 0.5 + pl.YAxis.Y * SeatLogic.SeatD(sr, i, seatD) * 0.5;
+          seatArc[i] = ArcPosTree(fr.pts, fr.cum, sTree, cx, cy).Arc;
         }
         var order = kv.Value.OrderBy(i => seatArc[i]).ToList();
         var groups = new List<(List<int> group, bool enclosed)>(); var cur = new List<int>(); bool curEnc = false; int removedSeen = -1;

@@ -66,7 +66,7 @@ public partial class Seat002Logic
             barStRowT = new List<int>(); barEndRowT = new List<int>(); aisleQuadsT = new List<List<(double x, double y)>>();
             entryCoreT = new List<List<(double, double)>>(); entryBandsT = new List<((double, double), (double, double), double, double, double, double, double, int)>();
             bandSideT = new List<(List<(double, double)>, int, int)>(); vomRectGroup = new List<int>();
-            var parsed = new List<(Curve yms, List<(double X, double Y)> q, int j, double xth, List<int> ent, bool[] body)>();
+            var parsed = new List<(Curve rect, List<(double X, double Y)> q, int seg, double dist, List<int> ent, bool[] body)>();
             var rows = new List<(int st, int end, int shape)>();
             var bandOf = new List<int>();
             int nBandT = 0;
@@ -105,7 +105,7 @@ public partial class Seat002Logic
             for (int k = 0; k < parsed.Count; k++)
             {
                 var (c, q, seg, _, _, _) = parsed[k];
-                if (rows[k].shape == 0 || rows[k].shape == 1 && Array.IndexOf(kinds[k], 3) >= 0)
+                if (rows[k].shape == 0 || rows[k].shape == 1 && Array.IndexOf(kinds[k], VomEdge.Opening) >= 0)
                 {
                     vomRects.Add(c); segIndices.Add(seg); vomQuadsT.Add(q); vomKindT.Add(kinds[k]); vomRectGroup.Add(gid[k]);
                     stRowsT.Add(rows[k].st); endRowsT.Add(rows[k].end);

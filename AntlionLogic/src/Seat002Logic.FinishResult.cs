@@ -223,8 +223,8 @@ namespace Antlion.Logic
                         int enR = i < vomEndRowOut.Count ? vomEndRowOut[i] : -1;
                         var kind = i < vomKindOut.Count ? vomKindOut[i] : new List<int>();
                         // An end cap is assumed unless the kind list has exactly four entries and
-                        // none of them is 3. So an empty kind list counts as capped.
-                        bool hasEndCap = kind.Count != 4 || kind.Contains(3);
+                        // none of them is VomEdge.Opening. So an empty kind list counts as capped.
+                        bool hasEndCap = kind.Count != 4 || kind.Contains(VomEdge.Opening);
                         var md = VomitoryLogic.CustomDescentMeta(sections, t, stR, enR, hasEndCap, incoming,
                                                                  out var ddDbg, out int need);
                         vomMeta.Add(md);

@@ -412,21 +412,20 @@ namespace Antlion.Logic
             shape = 0;
             var fp = CleanCorners(OutlinePts(rc), CollinearDeg);
             if (fp == null) return null;
-            var rp = fp;
             // A four-corner outline becomes one quad with every side closed and shape 0.
-            if (rp.Count == 4)
+            if (fp.Count == 4)
             {
                 var single = new List<(Curve c, bool[] exp)>();
-                single.Add((RectCurve(rp[0], rp[1], rp[2], rp[3]), new[] { false, false, false, false }));
+                single.Add((RectCurve(fp[0], fp[1], fp[2], fp[3]), new[] { false, false, false, false }));
                 return single;
             }
-            var rects = SplitBentStrip(rp, along);
+            var rects = SplitBentStrip(fp, along);
             // shape is 2 for a bent strip and 1 for a U outline. It stays 1 when both splits fail
             // and null is returned.
             shape = 2;
             if (rects == null)
             {
-                rects = SplitUOutline(rp, along);
+                rects = SplitUOutline(fp, along);
                 shape = 1;
             }
             if (rects == null) return null;

@@ -207,27 +207,27 @@ namespace Antlion.Logic
                     var autoAxes = new List<SeatLogic.AisleAxis>();
                     foreach (var R in finalRegions)
                     {
-                        int rA = R.Item1, rB = R.Item2, jF2 = R.Item7, jT2 = R.Item8; var fA = R.Item3; var gB = R.Item4;
-                        bool cRA = R.Item5, cRB = R.Item6; var pAx2 = R.Item9; var sAx2 = R.Item10;
-                        var regRing = jT2 >= 0 && jT2 < ringsAll.Count ? ringsAll[jT2] : null;
-                        int regJb = jT2;
+                        int rA = R.Item1, rB = R.Item2, jFrom = R.Item7, jTo = R.Item8; var fA = R.Item3; var gB = R.Item4;
+                        bool cRA = R.Item5, cRB = R.Item6; var startAxis = R.Item9; var endAxis = R.Item10;
+                        var regRing = jTo >= 0 && jTo < ringsAll.Count ? ringsAll[jTo] : null;
+                        int regJb = jTo;
                         // Uses the region's top-tread ring; if it is missing or its point count
                         // differs from nRef, falls back to ringDec/jDec, and axis waypoints are
                         // then not used.
                         if (regRing == null || regRing.Count != nRef) { regRing = ringDec; regJb = jDec; }
-                        var wA = (fA == null || regJb != jT2) ? null : SeatLogic.AxWpAt(pAx2, regJb);
-                        var wB = (gB == null || regJb != jT2) ? null : SeatLogic.AxWpAt(sAx2, regJb);
-                        var segs5 = SeatLogic.RegionSegs(regRing, rA, rB, nSeg, vomW, vomPts, aisleW, aisleS, IsVomJ(regJb), cRA, cRB,
+                        var wA = (fA == null || regJb != jTo) ? null : SeatLogic.AxWpAt(startAxis, regJb);
+                        var wB = (gB == null || regJb != jTo) ? null : SeatLogic.AxWpAt(endAxis, regJb);
+                        var regSegs = SeatLogic.RegionSegs(regRing, rA, rB, nSeg, vomW, vomPts, aisleW, aisleS, IsVomJ(regJb), cRA, cRB,
                             wA != null ? wA.Value.Item1 : fA, wB != null ? wB.Value.Item1 : gB, false, false, wA != null && wA.Value.Item2, wB != null && wB.Value.Item2);
-                        var segs5reg = segs5.Item1; double totDec = segs5.Item2;
-                        var pieces = SeatLogic.StraightPieces(segs5reg, ring1, tmap, nSeg);
+                        var regSegList = regSegs.Item1; double totDec = regSegs.Item2;
+                        var pieces = SeatLogic.StraightPieces(regSegList, ring1, tmap, nSeg);
                         int nDec = SeatLogic.SeatsBetween(pieces, 0, totDec, seatW);
                         // Regions within maxBoth seats are copied unchanged.
-                        if (nDec <= maxBoth) { newRegions.Add((rA, rB, fA, gB, cRA, cRB, jF2, jT2, pAx2, sAx2)); continue; }
-                        var segs5at = SeatLogic.RegionSegs(ring1, rA, rB, nSeg, vomW, vomPts, aisleW, aisleS, !hasNonVom, cRA, cRB, fA, gB, false, false, false, false);
+                        if (nDec <= maxBoth) { newRegions.Add((rA, rB, fA, gB, cRA, cRB, jFrom, jTo, startAxis, endAxis)); continue; }
+                        var ringSegs = SeatLogic.RegionSegs(ring1, rA, rB, nSeg, vomW, vomPts, aisleW, aisleS, !hasNonVom, cRA, cRB, fA, gB, false, false, false, false);
                         // The last lambda marks segments that already carry a user axis over this
                         // band, passed to the split picker.
-                        var res = SeatLogic.StrideSplitPicks(segs5reg, totDec, segs5at.Item1, seatW, aisleW, maxBoth, (sA, sB) => SeatLogic.SeatsBetween(pieces, sA, sB, seatW), f => userAxes.Any(Ax => Ax.jFrom <= jT2 && Ax.jTo >= jF2 && Ax.SegAtJ(jF2) == f));
+                        var res = SeatLogic.StrideSplitPicks(regSegList, totDec, ringSegs.Item1, seatW, aisleW, maxBoth, (sA, sB) => SeatLogic.SeatsBetween(pieces, sA, sB, seatW), f => userAxes.Any(Ax => Ax.jFrom <= jTo && Ax.jTo >= jFrom && Ax.SegAtJ(jFrom) == f));
                         // Zero in the second result means no split was found; the region is kept
                         // whole and its index recorded in splitFailRegs.
                         if (res.Item2 == 0)
@@ -235,38 +235,38 @@ namespace Antlion.Logic
                             splitFailRegs.Add(newRegions.Count);
                             if (dbgOn)
                             {
-                                var r1Segs = new HashSet<int>(segs5at.Item1.Select(q => q.Item5));
-                                seatDebug.Add("ASPLFAIL tier=" + ti + " reg=" + newRegions.Count + " region=(" + rA + "," + rB + ") clip=(" + (cRA ? 1 : 0) + "," + (cRB ? 1 : 0) + ") j=" + jF2 + ".." + jT2 + " jBand=" + regJb + " nDec=" + nDec + " tot=" + F(totDec, "0") + " segs=[" + string.Join(" ", segs5reg.Select(p => p.Item5 + (r1Segs.Contains(p.Item5) ? "" : "*") + ":" + F(p.Item6, "0") + "-" + F(p.Item7, "0"))) + "]");
+                                var r1Segs = new HashSet<int>(ringSegs.Item1.Select(q => q.Item5));
+                                seatDebug.Add("ASPLFAIL tier=" + ti + " reg=" + newRegions.Count + " region=(" + rA + "," + rB + ") clip=(" + (cRA ? 1 : 0) + "," + (cRB ? 1 : 0) + ") j=" + jFrom + ".." + jTo + " jBand=" + regJb + " nDec=" + nDec + " tot=" + F(totDec, "0") + " segs=[" + string.Join(" ", regSegList.Select(p => p.Item5 + (r1Segs.Contains(p.Item5) ? "" : "*") + ":" + F(p.Item6, "0") + "-" + F(p.Item7, "0"))) + "]");
                             }
-                            newRegions.Add((rA, rB, fA, gB, cRA, cRB, jF2, jT2, pAx2, sAx2));
+                            newRegions.Add((rA, rB, fA, gB, cRA, cRB, jFrom, jTo, startAxis, endAxis));
                             continue;
                         }
                         // Each pick closes the current sub-region at the new axis and opens the
                         // next one clipped at it; the last sub-region runs to the original right
                         // boundary.
-                        int start3 = newRegions.Count;
+                        int firstNew = newRegions.Count;
                         int rPrev = rA;
                         var fPrev = fA;
                         bool cLPrev = cRA;
-                        var aPrev = pAx2;
+                        var aPrev = startAxis;
                         foreach (var pr in res.Item1)
                         {
-                            int mS3 = pr.Item1; var ax = pr.Item2;
+                            int splitSeg = pr.Item1; var ax = pr.Item2;
                             // The new axis spans only this region's treads.
-                            var newAx = new SeatLogic.AisleAxis { ax = ax.Item1, ay = ax.Item2, segI = mS3, jFrom = jF2, jTo = jT2, cont = false };
-                            newRegions.Add((rPrev, mS3, fPrev, ax, cLPrev, true, jF2, jT2, aPrev, newAx));
+                            var newAx = new SeatLogic.AisleAxis { ax = ax.Item1, ay = ax.Item2, segI = splitSeg, jFrom = jFrom, jTo = jTo, cont = false };
+                            newRegions.Add((rPrev, splitSeg, fPrev, ax, cLPrev, true, jFrom, jTo, aPrev, newAx));
                             autoAxes.Add(newAx);
-                            seatDebug.Add("ASPL tier=" + ti + " region=(" + rA + "," + rB + ") segM=" + mS3 + " nDec=" + nDec + " j=" + jF2 + ".." + jT2 + " stride=" + res.Item3 + "/" + res.Item2);
-                            rPrev = mS3;
+                            seatDebug.Add("ASPL tier=" + ti + " region=(" + rA + "," + rB + ") segM=" + splitSeg + " nDec=" + nDec + " j=" + jFrom + ".." + jTo + " stride=" + res.Item3 + "/" + res.Item2);
+                            rPrev = splitSeg;
                             fPrev = ax;
                             cLPrev = true;
                             aPrev = newAx;
                         }
-                        newRegions.Add((rPrev, rB, fPrev, gB, cLPrev, cRB, jF2, jT2, aPrev, sAx2));
+                        newRegions.Add((rPrev, rB, fPrev, gB, cLPrev, cRB, jFrom, jTo, aPrev, endAxis));
                         // When the fourth result is false, every sub-region of this split goes
                         // into splitShortRegs.
                         if (!res.Item4)
-                            for (int ri = start3; ri < newRegions.Count; ri++) splitShortRegs.Add(ri);
+                            for (int ri = firstNew; ri < newRegions.Count; ri++) splitShortRegs.Add(ri);
                     }
                     finalRegions = newRegions;
                     // Auto axes join userAxes only after every region is processed, so the splits

@@ -269,13 +269,13 @@ public partial class Seat002Logic
             seatD = seatDepth > 0 ? seatDepth : SeatLogic.SeatDepthDefault;
             // A non-positive seat count per row side falls back to 28, while seatMin keeps 0 and
             // only negatives fall back to 4.
-            maxBoth = seatMaxBoth > 0 ? seatMaxBoth : 28;
-            sMin = seatMin >= 0 ? seatMin : 4;
+            maxBoth = seatMaxBoth > 0 ? seatMaxBoth : SeatLogic.MaxBothDefault;
+            sMin = seatMin >= 0 ? seatMin : SeatLogic.MinDefault;
             // A non-positive aisle width becomes 0 instead of a default.
             aisleW = aisleWidth > 0 ? aisleWidth : 0;
             // A null or empty side list becomes a single entry 0, so later lookups always find at
             // least one value.
-            aisleSideList = aisleSide == null || aisleSide.Count <= 0 ? new List<int> { 0 } : aisleSide;
+            aisleSideList = aisleSide == null || aisleSide.Count <= 0 ? new List<int> { SeatLogic.AisleBoth } : aisleSide;
             judgedPlanes = new List<Plane>();
             judgedRects = new List<Curve>(); judgedGood = new List<Curve>(); judgedPoor = new List<Curve>();
             judgedTier = new List<int>();

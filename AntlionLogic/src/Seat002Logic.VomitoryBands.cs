@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Antlion.Contract;
 using Rhino.Geometry;
 using SL = Antlion.Logic.SeatLogic;
 
@@ -209,10 +210,10 @@ namespace Antlion.Logic {
                 return quads;
             }
 
-            // Returns kinds[vom][4] with 0=body edge, 1=cap, 2=flank, 3=deep,
-            // 4=open — and rings[vom][4] (ring per edge, -2 = NOT_VOM_BODY).
+            // Returns kinds[vom][4] as VomEdge codes (Inner=body edge, Open=cap, Wall=flank,
+            // Opening=deep, Raker=edge on no ring) — and rings[vom][4] (ring per edge, -2 = NOT_VOM_BODY).
             (List<int[]> kinds, List<int[]> rings, Dictionary<int, int> outGid, Dictionary<int, int> deepRing, int nDrop, double dropMax) LabelVomEdges(
-                List<(Curve yms, List<(double X, double Y)> q, int j, double xth, List<int> ent, bool[] body)> parsed, int[] gid,
+                List<(Curve rect, List<(double X, double Y)> q, int seg, double dist, List<int> ent, bool[] body)> parsed, int[] gid,
                 List<int> bandOf, List<(int root, int mode)> bandSides)
             {
                 var rings = new List<int[]>();
@@ -256,10 +257,10 @@ namespace Antlion.Logic {
                     for (int e = 0; e < 4; e++)
                     {
                         int r = rings[k][e];
-                        // The order of the tests sets precedence. A body edge wins, then open,
-                        // then deep, then cap, so an edge whose ring is both the deepest and the
-                        // cap ring is labelled deep (3), not cap.
-                        kk[e] = r == -2 ? 0 : r < 0 ? 4 : r == dEnt ? 3 : r == re ? 1 : 2;   // bodyOnly:0 open:4 deep:3 cap:1 flank:2
+                        // The order of the tests sets precedence. A body edge wins, then an edge on
+                        // no ring, then deep, then cap, so an edge whose ring is both the deepest and
+                        // the cap ring is labelled deep (Opening), not cap.
+                        kk[e] = r == -2 ? VomEdge.Inner : r < 0 ? VomEdge.Raker : r == dEnt ? VomEdge.Opening : r == re ? VomEdge.Open : VomEdge.Wall;
                     }
                     kinds.Add(kk);
                 }
@@ -281,16 +282,16 @@ namespace Antlion.Logic {
                     // Otherwise the deep labels stay as they are.
                     if (deep < 0 || deep == ent || !members.All(k2 => parsed[k2].ent.Contains(deep))) continue;
                     // A run whose members all enter the deepest ring: members with no
-                    // open edge turn their deep edges into flank edges.
+                    // Raker edge turn their deep edges into flank edges.
                     foreach (int k2 in members)
-                        if (Array.IndexOf(kinds[k2], 4) < 0)
-                            for (int e = 0; e < 4; e++) if (kinds[k2][e] == 3) kinds[k2][e] = 2;
+                        if (Array.IndexOf(kinds[k2], VomEdge.Raker) < 0)
+                            for (int e = 0; e < 4; e++) if (kinds[k2][e] == VomEdge.Opening) kinds[k2][e] = VomEdge.Wall;
                     // record the BAND-side pairing for the run's band.
                     int bndI = -1;
                     foreach (int m2 in members) if (bandOf[m2] >= 0) { bndI = bandOf[m2]; break; }
                     if (bndI >= 0)
                     {
-                        var isect = members.Where(w => Array.IndexOf(kinds[w], 2) >= 0).ToList();
+                        var isect = members.Where(w => Array.IndexOf(kinds[w], VomEdge.Wall) >= 0).ToList();
                         // The band is recorded with mode 0 whether or not its ends can be sided
                         // below.
                         bandSides.Add((bndI, 0));   // always open: no push

@@ -26,7 +26,7 @@ namespace Antlion.Logic
             // J columns whose custom aisle cell has no usable riser height.
             var riserMissJ = new HashSet<int>();
             var tierAutoWarn = new List<string>(); // per-cell auto-width warnings for THIS tier only
-            var ringGeo = new Dictionary<int, (double[] arcs, double rad, double rs)>(); // deferred arcs per row
+            var ringGeo = new Dictionary<int, (double[] arcs, double cx, double cy)>(); // deferred arcs per row
             var userIv = new Dictionary<int, List<(double, double)>>(); // user cell intervals per row
 
             var rb = new RowBuildState { nTreadsAll = nTreadsAll, rows = rows, maxRiserStep = maxRiserStep, front = front, ringsAll = ringsAll, nRef = nRef, nSeg = nSeg, tierAisleAxes = tierAisleAxes, isClosed = isClosed };
@@ -47,7 +47,7 @@ namespace Antlion.Logic
                         var ring = TierRingAt(jj, ref rb);
                         var ag = TierRingGeoAt(jj, ref rb, ref rs);
                         if (ring == null || ag == null) continue;
-                        var arcsC = ag.Value.arcs; double radC = ag.Value.rad, rsC = ag.Value.rs;
+                        var arcsC = ag.Value.arcs; double cxC = ag.Value.cx, cyC = ag.Value.cy;
                         (double ux, double uy, double nx, double ny, double L)? sg = SegGeom(ring, si); if (sg == null) continue;
                         double topZ = ring[si].Z;
                         int depthRow = Math.Min(jj, nTreadsAll - 1);
@@ -119,7 +119,7 @@ namespace Antlion.Logic
                                         // TierRingAt(jj + 1) may return null; SameVerts decides
                                         // whether the next ring can be used when the point is
                                         // resolved.
-                                        var cp = RingPointAt(ring, arcsC, nSeg, isClosed, radC, rsC, entryS, SameVerts(TierRingAt(jj + 1, ref rb), nRef));
+                                        var cp = RingPointAt(ring, arcsC, nSeg, isClosed, cxC, cyC, entryS, SameVerts(TierRingAt(jj + 1, ref rb), nRef));
                                         if (cp != null) c.autoOffWhere.Add($"row {jj + 1} @ ({F(cp.Value.px, "0")}, {F(cp.Value.py, "0")})");
                                     }
                                     continue;
@@ -135,7 +135,7 @@ namespace Antlion.Logic
                                 bool occupied = UserIntervals(jj, ref rb, ref rs).Any(iv => Math.Min(hi0, iv.hi) - Math.Max(lo0, iv.lo) > Units.L(1));
                                 if (occupied) { autosYielded++; continue; }
                             }
-                            var p = RingPointAt(ring, arcsC, nSeg, isClosed, radC, rsC, entryS, SameVerts(TierRingAt(jj + 1, ref rb), nRef));
+                            var p = RingPointAt(ring, arcsC, nSeg, isClosed, cxC, cyC, entryS, SameVerts(TierRingAt(jj + 1, ref rb), nRef));
                             if (p == null) continue;
                             // Depth: reach out along the normal to the next ring, unless that
                             // distance is degenerate or more than three tread depths.

@@ -350,7 +350,7 @@ namespace Antlion.Logic
 
             public List<List<Point3d>> ringsAll;
 
-            public Dictionary<int, (double[] cum, double L, double fullTurn)> ringGeo;
+            public Dictionary<int, (double[] cum, double cx, double cy)> ringGeo;
 
             public int nRef;
 
@@ -397,7 +397,7 @@ namespace Antlion.Logic
 
             public int capped;
 
-            public Dictionary<int, (double[] cum, double L, double fullTurn)> ringGeo;
+            public Dictionary<int, (double[] cum, double cx, double cy)> ringGeo;
 
             public Dictionary<int, List<(double lo, double hi)>> userIv;
         }

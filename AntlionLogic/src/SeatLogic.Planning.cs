@@ -363,7 +363,7 @@ public partial class SeatLogic {
 		return (tierPlans, shifted);
 	}
 
-	private static (double, double, double, double) MergeWp(System.ValueTuple<double, double> a, System.ValueTuple<double, double> b) => (a.Item1, a.Item2, b.Item1, b.Item2);
+	private static (double, double, double, double) MergeWp((double, double) a, (double, double) b) => (a.Item1, a.Item2, b.Item1, b.Item2);
 
 	// Point on a ring at an arc position (wrapped on a closed ring, clamped on an open one): position, tangent and the
 	// negated field-side direction. Null for a degenerate ring or segment.
@@ -387,7 +387,7 @@ public partial class SeatLogic {
 	}
 
 	// Rect bounds of an aisle axis at row j. Off a mapped span the axis has a single position, returned as a zero-width span.
-	internal static System.Nullable<((double, double, double, double), bool)> AxWpAt(AisleAxis u, int j) {
+	internal static ((double, double, double, double), bool)? AxWpAt(AisleAxis u, int j) {
 		if (u == null)
 			return null;
 		var b = u.BoundsAt(j);

@@ -29,8 +29,8 @@ namespace Antlion.Logic
             double vomHalf = vomW * 0.5;
             // aisleSide 0 puts aisle width on both sides, 1 only at the start, 2 only at the end;
             // any other value adds none.
-            double yMainC = aisleSide == 0 || aisleSide == 1 ? aisleWidth : 0;
-            double yMainT = (aisleSide == 0 || aisleSide == 2) ? aisleWidth : 0;
+            double yMainC = aisleSide == AisleBoth || aisleSide == AisleLeft ? aisleWidth : 0;
+            double yMainT = (aisleSide == AisleBoth || aisleSide == AisleRight) ? aisleWidth : 0;
             // With iA == iB and both ends clipped, the walk may need to go the whole way round the
             // ring instead of stopping at once.
             List<int> js = CyclicJs(iA, iB, nSeg, WrapsWhole(ringPts, iA, iB, clipStart, clipEnd, aisleWpStart, aisleWpEnd, vomPts));
@@ -167,7 +167,6 @@ namespace Antlion.Logic
             return null;
         }
 
-        // ADR-1
         private static (double, double) FieldSide(double nx, double ny, double px, double py,
             List<Point3d>? refRing, int segI, bool ahead, double ccx, double ccy)
         {
@@ -276,7 +275,7 @@ namespace Antlion.Logic
             if (n < seatMin) ++cnt[1];       // strict failure breach
         }
 
-        // ADR-1 direct per-seat fit; returns (rects, anchors, nSeats); nSeats<1 → skip.
+        // Direct per-seat fit; returns (rects, anchors, nSeats); nSeats<1 → skip.
         private static (List<(double, double, double, double, double, double, double)>,
                         List<(double, double, int, double, double)>, int)
             PlaceRegionDirect(List<Point3d> ring, bool isClosed, int iA, int iB, int nSeg,
@@ -327,7 +326,7 @@ namespace Antlion.Logic
                 // A seat crossing its sub-segment end is kept only when FilterPass allows the
                 // overhang at that end; otherwise it is dropped, not shortened.
                 if (subOff - halfW < -Tol || subOff + halfW > subLen + Tol)
-                {  // ADR-4: family seat hang → declutter, not trim
+                {  // family seat hang → declutter, not trim
                     bool sideS = subOff - halfW < -Tol;
                     if (!FilterPass(ring, nSeg, isClosed, ji, sideS, iA, iB, clipStart, clipEnd, 1.0))
                     {
@@ -369,7 +368,7 @@ namespace Antlion.Logic
             return (a.X + ux * t, a.Y + uy * t, ux, uy, t, L);
         }
 
-        // Step 4: inherit base anchor tangency by exact arc position.
+        // Inherit base anchor tangency by exact arc position.
         private static List<(double, double, double, double, double, double, double)>
             InheritRegion(List<Point3d> ring, bool isClosed,
             List<(double, double, int, double, double)> baseAnchors,
@@ -433,7 +432,7 @@ namespace Antlion.Logic
                 }
                 var (lo, hi) = clip;
                 if (pAlong - halfW < lo - Tol || pAlong + halfW > hi + Tol)
-                {  // ADR-4
+                {
                     bool sideS = pAlong - halfW < lo - Tol;
                     if (!FilterPass(ring, nSeg, isClosed, srcSeg, sideS, iA, iB, clipStart, clipEnd, 1.0))
                     {

@@ -345,7 +345,7 @@ public partial class SeatLogic
         return s.ringsAll[k - 1];
     }
 
-    private static (double[] arcs, double rad, double rs)? TierRingGeoAt(int k, ref RowBuildState s, ref RiserState st)
+    private static (double[] arcs, double cx, double cy)? TierRingGeoAt(int k, ref RowBuildState s, ref RiserState st)
     {
         if (st.ringGeo.TryGetValue(k, out var cached))
         {

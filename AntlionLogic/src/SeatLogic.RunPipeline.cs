@@ -75,12 +75,12 @@ namespace Antlion.Logic
             var seatDepthArg = seatDepth > 0 ? seatDepth : SeatDepthDefault;
             var maxBoth = seatMaxBoth > 0 ? seatMaxBoth : MaxBothDefault;
             // Zero is kept as a valid minimum run; only a negative value falls back to 4.
-            var seatMinV = seatMin >= 0 ? seatMin : 4;
+            var seatMinV = seatMin >= 0 ? seatMin : MinDefault;
             // A non-positive aisle width becomes 0, which turns off aisle axes, aisle splitting
             // and aisle cells further down.
             var aisleW = aisleWidth > 0 ? aisleWidth : 0.0;
             var aisleSideList = (aisleSide == null || aisleSide.Count == 0)
-                ? new List<int> { 0 } : aisleSide;
+                ? new List<int> { AisleBoth } : aisleSide;
             // The tier index is clamped into the list, so tiers past its end reuse the last entry.
             // With a list of {1, 0}, tier 5 gets 0 and tier -1 gets 1.
             Func<int, int> aisleSideOf = ti => aisleSideList[Math.Min(Math.Max(ti, 0), aisleSideList.Count - 1)];

@@ -137,14 +137,14 @@ namespace Antlion.Logic
             var result = new Dictionary<int, List<(Curve, int, int)>>();
             if (isClosed || aisleW <= 0 || nTreadsAll <= 0 || nSeg < 1)
                 return result;
-            var ringGeo = new Dictionary<int, (double[] cum, double prod, double prodN)>();
+            var ringGeo = new Dictionary<int, (double[] cum, double cx, double cy)>();
             var rs = new RingGeoState { front = front, ringsAll = ringsAll, ringGeo = ringGeo, nRef = nRef, nSeg = nSeg };
             for (int i = 0; i < nTreadsAll; i++)
             {
                 var ring = RingAt(i, ref rs);
                 var geo = RingGeoAt(i, ref rs);
                 if (ring == null || geo == null) continue;
-                var (cum, prod, prodN) = geo.Value;
+                var (cum, cx, cy) = geo.Value;
                 var arcLen = cum[nSeg];
                 // A ring shorter than two aisle widths cannot hold a cell at each end without the
                 // two overlapping; it is counted in shortCnt[0] and skipped.
@@ -157,7 +157,7 @@ namespace Antlion.Logic
                 // edge meets the ring end.
                 foreach (var arc in new[] { aisleW * 0.5, arcLen - aisleW * 0.5 })
                 {
-                    var pt = RingPointAt(ring, cum, nSeg, isClosed, prod, prodN, arc,
+                    var pt = RingPointAt(ring, cum, nSeg, isClosed, cx, cy, arc,
                         SameVerts(RingAt(i + 1, ref rs), nRef));
                     if (pt == null) continue;
                     var (xA, yA, fx, fy, nx, ny) = pt.Value;
@@ -364,9 +364,9 @@ namespace Antlion.Logic
             if (rings == null || c.aisleStepRow.Count != c.aisleStepRects.Count)
                 return;
             var rc = new RingCache { rc = new(), rings = rings, c = c, hw = seatW * 0.5 };
-            (List<Point3d>, double[], double prod)? Cum(int row) => rc.GetRing(row);
+            (List<Point3d>, double[], double len)? RingOf(int row) => rc.GetRing(row);
             // footprint arc spans per (step row, lower tread) of every aisle cell not removed by another rule
-            var campaigns = new Dictionary<(int stepRow, int tread), List<(double L, double R)>>();
+            var cellSpans = new Dictionary<(int stepRow, int tread), List<(double L, double R)>>();
             for (int n = cell0; n < c.aisleStepRects.Count; n++)
             {
                 if (c.jogCellGone != null && c.jogCellGone(c.aisleStepRects[n]))
@@ -378,10 +378,10 @@ namespace Antlion.Logic
                 // measured on the cell's own row ring and on the one below
                 foreach (var t in new[] { row, row - 1 })
                 {
-                    var seg = Cum(t);
+                    var seg = RingOf(t);
                     if (seg == null)
                         continue;
-                    var prodAll = seg.Value.prod;
+                    var ringLen = seg.Value.len;
                     double minArc = double.MaxValue, maxArc = double.MinValue;
                     foreach (var v in poly)
                     {
@@ -392,37 +392,36 @@ namespace Antlion.Logic
                     // On a closed ring a cell spanning the seam shows arcs near 0 and near the
                     // full length; arcs in the first half are shifted up by one length, and if the
                     // span is still over half a length the cell is skipped.
-                    if (c.isClosed && maxArc - minArc > prodAll * 0.5) // straddles the seam: shift the early half by one length
+                    if (c.isClosed && maxArc - minArc > ringLen * 0.5) // straddles the seam: shift the early half by one length
                     {
-                        var pa = prodAll;
                         minArc = double.MaxValue; maxArc = double.MinValue;
                         foreach (var v in poly)
                         {
                             var a = ArcParamAt(seg.Value, v.X, v.Y);
-                            if (a < pa * 0.5) a += pa;
+                            if (a < ringLen * 0.5) a += ringLen;
                             if (a < minArc) minArc = a;
                             if (a > maxArc) maxArc = a;
                         }
-                        if (maxArc - minArc > pa * 0.5)
+                        if (maxArc - minArc > ringLen * 0.5)
                             continue;
                     }
-                    if (!campaigns.TryGetValue((row, t), out var list))
-                        campaigns[(row, t)] = list = new List<(double L, double R)>();
+                    if (!cellSpans.TryGetValue((row, t), out var list))
+                        cellSpans[(row, t)] = list = new List<(double L, double R)>();
                     list.Add((minArc, maxArc));
                 }
             }
-            var har = new Dictionary<int, List<(double lo, double hi, double edge, int side)>>(); // step row -> jog holes
+            var jogHoles = new Dictionary<int, List<(double lo, double hi, double edge, int side)>>(); // step row -> jog holes
             int holeCount = 0;
-            foreach (var kv in campaigns)
+            foreach (var kv in cellSpans)
             {
                 var (row, t) = kv.Key;
                 // Row r's cells measured on ring r are compared with row r + 1's cells measured on
                 // the same ring, so both spans share one arc parameter.
-                if (t != row || !campaigns.TryGetValue((row + 1, row), out var cs))
+                if (t != row || !cellSpans.TryGetValue((row + 1, row), out var cs))
                     continue; // cells of a row on its own ring, paired with the next row's cells on the same ring
                 var A = MergeIntervals(kv.Value);
                 var B = MergeIntervals(cs);
-                var totJ = Cum(row)?.prod ?? 0.0;
+                var ringLen = RingOf(row)?.len ?? 0.0;
                 foreach (var h in A)
                 {
                     var lMid = 0.5 * (h.Item1 + h.Item2);
@@ -431,7 +430,7 @@ namespace Antlion.Logic
                         var m = 0.5 * (p.Item1 + p.Item2);
                         // Each upper span is moved by whole ring lengths to lie nearest the lower
                         // cell, so the seam does not hide an overlap.
-                        var s = NearArc(m, lMid, totJ, c.isClosed) - m;
+                        var s = NearArc(m, lMid, ringLen, c.isClosed) - m;
                         return (p.Item1 + s, p.Item2 + s);
                     }).ToList();
                     if (near.Any(p => p.Item1 < h.Item2 && p.Item2 > h.Item1))
@@ -454,13 +453,13 @@ namespace Antlion.Logic
                         continue;
                     // Holes are keyed by row + 1 because the seats standing in them belong to the
                     // row above.
-                    if (!har.TryGetValue(row + 1, out var lst))
-                        har[row + 1] = lst = new List<(double lo, double hi, double edge, int side)>();
+                    if (!jogHoles.TryGetValue(row + 1, out var lst))
+                        jogHoles[row + 1] = lst = new List<(double lo, double hi, double edge, int side)>();
                     lst.Add(hole.Value);
                     holeCount++;
                 }
             }
-            if (har.Count == 0)
+            if (jogHoles.Count == 0)
                 return;
             int dropped = 0;
             var hw = seatW * 0.5;
@@ -468,23 +467,23 @@ namespace Antlion.Logic
             for (int r = c.pendingRects.Count - 1; r >= seat0; r--)
             {
                 var stepRow = c.seatRow[r];
-                if (!har.TryGetValue(stepRow, out var holes))
+                if (!jogHoles.TryGetValue(stepRow, out var holes))
                     continue;
-                var below = Cum(stepRow - 1);
+                var below = RingOf(stepRow - 1);
                 if (below == null)
                     continue;
                 var rect = c.pendingRects[r];
                 var a0 = ArcParamAt(below.Value, rect.Item1, rect.Item2);
                 var hi = holes.FindIndex(q =>
                 {
-                    var x = NearArc(a0, 0.5 * (q.lo + q.hi), below.Value.prod, c.isClosed);
+                    var x = NearArc(a0, 0.5 * (q.lo + q.hi), below.Value.len, c.isClosed);
                     // A seat is in a hole when its width span, centred at its arc on the ring
                     // below, overlaps the hole's span.
                     return x + hw > q.lo && x - hw < q.hi;
                 });
                 if (hi < 0)
                     continue;
-                var arc = NearArc(a0, 0.5 * (holes[hi].lo + holes[hi].hi), below.Value.prod, c.isClosed);
+                var arc = NearArc(a0, 0.5 * (holes[hi].lo + holes[hi].hi), below.Value.len, c.isClosed);
                 c.seatDebug.Add(DropLine("jog", c.ti, stepRow, rect, seatW, c.seatD));
                 c.pendingRects.RemoveAt(r);
                 c.seatTier.RemoveAt(r);
@@ -495,7 +494,7 @@ namespace Antlion.Logic
                 moved.Add((stepRow, hi, arc));
                 dropped++;
             }
-            var aligned = AlignJogRuns(c, seat0, seatW, har, moved, Cum, ArcParamAt);
+            var aligned = AlignJogRuns(c, seat0, seatW, jogHoles, moved, RingOf, ArcParamAt);
             if (c.jogClearCnt != null)
             {
                 c.jogClearCnt[0] += dropped;

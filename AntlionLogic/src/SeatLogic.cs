@@ -33,12 +33,12 @@ namespace Antlion.Logic
         private const int ModeAuto = 1;
 
         // ── 사용자 조정 선택지 (SeatLogic, N:18) ──
-        // AisleStepCap(§1.4.6): 옆통로가 검은 탑승구간[a,b]에 갇혀 끊길 때 반응 깊이 2단.
-        // ·TierDepthCap 초과 → 완충계단(대략 깊이 AisleStepDepth)을 본체에서 분리
-        // ·그 위 검은 구간이 다시 TierDepthCap 넘으면 아래로 한 겹 더 분리
+        // AisleStepCap: 옆통로가 검은 탑승구간[a,b]에 갇혀 끊길 때 반응 깊이 2단.
+        // ·깊이 상한 초과 → 완충계단(대략 깊이 AisleStepDepth)을 본체에서 분리
+        // ·그 위 검은 구간이 다시 깊이 상한 넘으면 아래로 한 겹 더 분리
         // ·AisleStepCap개를 넘어서는 새 완충 생성 금지 → 남는 돌출은 일반 스냅
-        // 의도: 작은/중형 경기장에서 과도 분리로 일반좌석 탑(TierDepthCap 실패) 방지.
-        // I-2는 옆통로가 붙은 '끝' 구간만(MangledSide → side step).
+        // 의도: 작은/중형 경기장에서 과도 분리로 일반좌석 탑(깊이 상한 실패) 방지.
+        // 옆통로가 붙은 '끝' 구간만 해당(→ side step).
         private const int AisleStepCap = 2;
 
         private static readonly string TrFile;
@@ -54,24 +54,23 @@ namespace Antlion.Logic
         internal static double SeatWidthDefault => Units.Norm(500d, 20d);
         /// <summary>표준좌석 front-fill공간 깊이 기본값 (500 mm). *각 Tier*의 camera-front 후보 공간.
         /// 폭·깊이 통합 max_both의 공급원. 현재 계단식: 보는 거리 최단 =
-        /// level 경계(·tread끝). Appendix B. PoorLegacy는
-        /// legacy. 옆통로 별개.</summary>
+        /// level 경계(·tread끝). 옆통로 별개.</summary>
         internal static double SeatDepthDefault => Units.Norm(500d, 20d);
         /// <summary>
-        /// 옆통로 폭 기본값 (1000 mm). "지정주면 모양맞음(R6)": 저장소 *완성품 전부*의
+        /// 옆통로 폭 기본값 (1000 mm). "지정주면 모양맞음": 저장소 *완성품 전부*의
         /// aisle_width 스캔 분포 800/1000/1200/1400/1800 → 중앙값 *1000*. 예전 "500"은
         /// 완성품에 한 건도 없었음(데드 기본값). side 기본(1/2)은 유지.
         /// </summary>
         internal static double AisleWidthDefault => Units.Norm(1000d, 48d);
         /// <summary>
-        /// 폭·깊이 기준(1200×800 mm) — *폭·깊이 기본(R5/R6 공용 — 같은 수 "지정주면
+        /// 폭·깊이 기준(1200×800 mm) — *폭·깊이 기본(같은 수 "지정주면
         /// 모양맞음"): 폭*=저장소 완성품 *좌석* 폭 스캔 표준군 500(20호선/3_1_3 계단
         /// 0.5000·2_13_bID 0.4952) → 1200(=500×max_both2.4). *깊이*=데드(스캔 전무) →
         /// 800(=500×1.6), 폭과 동일 계수(표준좌석 폭:깊이=5:3).
         /// </summary>
         internal static double WidthDefault => Units.Norm(1200d, 48d);
         internal static double DepthDefault => Units.Norm(800d, 32d);
-        /// <summary>절대 수치 허용오차 — L()의 런타임 배율(규약 C1). 상대판정은 내부 상수(EPS 등).</summary>
+        /// <summary>절대 수치 허용오차 — L()의 런타임 배율. 상대판정은 내부 상수(EPS 등).</summary>
         internal static double Tol => Units.Tol;
 
         /// <summary>Mode B 세그먼트 이동량 상한 = 0.5 m (가로·세로 공통 — front 이동이 곧 시야각).
@@ -86,10 +85,10 @@ namespace Antlion.Logic
         internal static double MaxRiserStepDefault => Units.Norm(180d, 7d);
 
         /// <summary>
-        /// 측면 맞닿음 판정 거리 — §쌍불변식4 ③(Mode A ≥ AisleSentinel−Touch)의 거울.
-        /// mf.rhino "주요: 좌석 측면이 서로 맞닿는 것":
+        /// 측면 맞닿음 판정 거리.
+        /// "주요: 좌석 측면이 서로 맞닿는 것":
         /// Mode A(측면 1)는 sentinel=욱여넣기가 벙크폭 합으로 폭을 맞추기에 도달하지 않음.
-        /// 유일 도달자는 Mode B(측면 2 하한)의 콜사이드 보상(= Sentinel−Touch 진입 슬라이드)이다.
+        /// 유일 도달자는 Mode B(측면 2 하한)의 콜사이드 보상이다.
         /// 판정 = SAT 겹침이 이 값보다 얕으면 "맞닿음". 폭의 ±1mm = 0.1 % — 폭·깊이 ×0.2%보다
         /// 작고 세계 정밀도(1e-6/1e-9)보다 크다. (L: 1mm)
         /// </summary>
@@ -99,7 +98,7 @@ namespace Antlion.Logic
         /// 완충 연단 깊이 기준(280 mm): "180mm" *높이 기준*의 *대응 깊이 기준*(R : 같은 층
         /// center-line이 *다른 편으로 건너가며*(앞뒤로 흔들리는 형태가 아니라 '넘기는' 형태) 생기는
         /// *좁은 연단*(본체→옆통로/반대편 등 새 영역으로 건너감) — "완충은 대략 *이 폭*으로 만들고, 남는
-        /// 김이는 본체로 흡수". *본체는 깊이 상한(TierDepthCap)*까지 키움 → 본체에 딸린
+        /// 김이는 본체로 흡수". *본체는 깊이 상한*까지 키움 → 본체에 딸린
         /// '옆통로를 가로막는 구간'도 상한 안에서 *포함* → 남는 벽(이 폭보다 짧음)을 본체로 흡수
         /// (완충 형태 회피 — "*이 폭*으로 만든 계단이 옆통로를 조각(b == a+1)*" 완전 해소).
         /// </summary>
@@ -741,12 +740,12 @@ namespace Antlion.Logic
 
         /// <summary>
         /// True when the rectangle has no valid four-entry kinds, or when any of its edges has kind
-        /// 3.
+        /// VomEdge.Opening.
         /// </summary>
         internal static bool VomIsArm(SeatResult sr, int i)
         {
             List<int> kinds = VomEdgeKinds(sr, i);
-            return kinds.Count != 4 || kinds.Contains(3);
+            return kinds.Count != 4 || kinds.Contains(VomEdge.Opening);
         }
 
         /// <summary>

@@ -110,7 +110,7 @@ namespace Antlion.Logic {
           int nv = pl.IsClosed ? pl.Count - 1 : pl.Count;
           Point3d c = Point3d.Origin;
           for (int i = 0; i < nv; i++) c += pl[i];
-          c /= (double)nv;
+          c /= nv;
           Point3d s = ring0.ClosestPoint(c);
           Point3d t = ring1.ClosestPoint(c);
           // The along direction runs from the nearest point on this row's ring to the nearest

@@ -206,8 +206,8 @@ namespace Antlion.Logic
                 int[] lm = layerOf;
 
                 var order = new List<int>();                          // zones in final display order
-                foreach (var lg in System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.GroupBy(System.Linq.Enumerable.Range(0, zones.Count),
-                    (int zi) => CmapCommon.LayerOfTier(lm, zones[zi].tier_index)), lg => lg.Key))
+                foreach (var lg in Enumerable.Range(0, zones.Count)
+                    .GroupBy(zi => CmapCommon.LayerOfTier(lm, zones[zi].tier_index)).OrderBy(lg => lg.Key))
                 {
                     var zis = lg.ToList();
                     var tiers = lg.SelectMany(zi => zoneRuns[zi].Select(r => r.tier)).Distinct().OrderBy(x => x).ToList();

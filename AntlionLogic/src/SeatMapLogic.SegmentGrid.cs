@@ -20,8 +20,8 @@ namespace Antlion.Logic
                 List<(int slot, Point3d o, Vector3d lat, Vector3d nrm, double lat_lo, double lat_hi, double dep_lo, double dep_hi)> cells,
                 double tol)
             {
-                List<int> list;
-                if (!byRow.TryGetValue(row, out list))
+                List<int> rowCells;
+                if (!byRow.TryGetValue(row, out rowCells))
                 {
                     return false;
                 }
@@ -29,16 +29,16 @@ namespace Antlion.Logic
                 var c = cells[k];
                 // The depth tolerance is 2.5 times the cell depth, never less than 2.5 ×
                 // Units.L(500.0). This keeps thin cells from slipping past neighbours.
-                double num = 2.5 * Math.Max(c.dep_hi - c.dep_lo, Units.L(500.0));
-                foreach (int item in list)
+                double depTol = 2.5 * Math.Max(c.dep_hi - c.dep_lo, Units.L(500.0));
+                foreach (int other in rowCells)
                 {
-                    var valueTuple = cells[item];
+                    var oc = cells[other];
                     // The other cell's lateral ends are projected onto c's lateral axis. Its axis
                     // may point the other way, so the next test orders them with min and max.
-                    double num2 = (valueTuple.o + valueTuple.lat * valueTuple.lat_lo - c.o) * c.lat;
-                    double num3 = (valueTuple.o + valueTuple.lat * valueTuple.lat_hi - c.o) * c.lat;
-                    if (Math.Min(Math.Max(num2, num3), c.lat_hi)
-                        - Math.Max(Math.Min(num2, num3), c.lat_lo) > tol && Math.Abs((valueTuple.o - c.o) * c.nrm) < num)
+                    double lo = (oc.o + oc.lat * oc.lat_lo - c.o) * c.lat;
+                    double hi = (oc.o + oc.lat * oc.lat_hi - c.o) * c.lat;
+                    if (Math.Min(Math.Max(lo, hi), c.lat_hi)
+                        - Math.Max(Math.Min(lo, hi), c.lat_lo) > tol && Math.Abs((oc.o - c.o) * c.nrm) < depTol)
                     {
                         return true;
                     }
@@ -82,57 +82,55 @@ namespace Antlion.Logic
             public static SegGrid Build(Curve c)
             {
                 Polyline pl;
-                // At least 3 points are needed, so num is the segment count (Count - 1).
+                // At least 3 points are needed; segCount is the segment count (Count - 1).
                 if (c == null || !c.TryGetPolyline(out pl) || pl.Count < 3)
                 {
                     return null;
                 }
-                int num = pl.Count - 1;
+                int segCount = pl.Count - 1;
                 BoundingBox boundingBox = pl.BoundingBox;
                 // grid side ~ sqrt of the segment count, clamped to [8, 256]
-                int num2 = (int)Math.Sqrt(num);
-                if (num2 < 8)
+                int side = (int)Math.Sqrt(segCount);
+                if (side < 8)
                 {
-                    num2 = 8;
+                    side = 8;
                 }
-                if (num2 > 256)
+                if (side > 256)
                 {
-                    num2 = 256;
+                    side = 256;
                 }
                 // The 1e-9 floor keeps Cw and Ch non-zero when the outline is flat in X or Y.
-                double num3 = Math.Max(boundingBox.Max.X - boundingBox.Min.X, 1E-09);
-                double num4 = Math.Max(boundingBox.Max.Y - boundingBox.Min.Y, 1E-09);
+                double width = Math.Max(boundingBox.Max.X - boundingBox.Min.X, 1E-09);
+                double height = Math.Max(boundingBox.Max.Y - boundingBox.Min.Y, 1E-09);
                 SegGrid segGrid = new SegGrid
                 {
                     Pl = pl,
                     Ox = boundingBox.Min.X,
                     Oy = boundingBox.Min.Y,
-                    Nx = num2,
-                    Ny = num2,
-                    Cw = num3 / num2,
-                    Ch = num4 / num2,
-                    Cells = new List<int>[num2 * num2]
+                    Nx = side,
+                    Ny = side,
+                    Cw = width / side,
+                    Ch = height / side,
+                    Cells = new List<int>[side * side]
                 };
                 // Each segment goes into every cell its bounding box touches. Cells stay null
                 // until first used. For example, 100 segments give a 10×10 grid, while 30 segments
                 // clamp up to 8×8.
-                for (int i = 0; i < num; i++)
+                for (int i = 0; i < segCount; i++)
                 {
-                    Point3d point3d = pl[i];
-                    Point3d point3d2 = pl[i + 1];
-                    int xmin;
-                    int num5;
-                    int num6;
-                    int num7;
-                    segGrid.Range(Math.Min(point3d.X, point3d2.X), Math.Max(point3d.X, point3d2.X), Math.Min(point3d.Y, point3d2.Y), Math.Max(point3d.Y, point3d2.Y), out xmin, out num5, out num6, out num7);
-                    for (int j = num6; j <= num7; j++)
+                    Point3d a = pl[i];
+                    Point3d b = pl[i + 1];
+                    int x0;
+                    int x1;
+                    int y0;
+                    int y1;
+                    segGrid.Range(Math.Min(a.X, b.X), Math.Max(a.X, b.X), Math.Min(a.Y, b.Y), Math.Max(a.Y, b.Y), out x0, out x1, out y0, out y1);
+                    for (int j = y0; j <= y1; j++)
                     {
-                        for (int k = xmin; k <= num5; k++)
+                        for (int k = x0; k <= x1; k++)
                         {
-                            int num8 = j * segGrid.Nx + k;
-                            List<int>[] cells = segGrid.Cells;
-                            int num9 = num8;
-                            (cells[num9] ?? (cells[num9] = new List<int>())).Add(i);
+                            int cell = j * segGrid.Nx + k;
+                            (segGrid.Cells[cell] ??= new List<int>()).Add(i);
                         }
                     }
                 }

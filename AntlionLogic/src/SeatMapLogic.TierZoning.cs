@@ -37,7 +37,7 @@ public partial class SeatMapLogic
                 long tk = Stopwatch.GetTimestamp();
                 var allRuns = new List<Run>();
                 var cornersByRow = new Dictionary<int, Polyline>();
-                // tier-uniform frame (reviewer Step 5): one ring, one u tie
+                // tier-uniform frame: one ring, one u tie
                 // tolerance, one gap threshold per tier - never per row.
                 double tierClosedU = 0; bool tierClosed = false;
                 _idxNote.Add(
@@ -66,8 +66,8 @@ public partial class SeatMapLogic
                             o = new Point3d(o.X, o.Y, 0);
                             double u = ClosestU(ring, o, out int j);
                             // Between-corner points tie at the dedup value;
-                            // tie with the nearer ORIGIN endpoint (reviewer
-                            // blocker #2). Ties sort after u.
+                            // tie with the nearer ORIGIN endpoint. Ties sort
+                            // after u.
                             ties.Add(j >= 0 && j < ring.Count ? CornerOrder(ring, j, o) : 0);
                             keyed.Add((seat, u));
                         }
@@ -94,12 +94,12 @@ public partial class SeatMapLogic
                     // canonical corner-relative travel origin - shared by
                     // all seats on one corner chord so they stay contiguous
                     // in origin-nearest-first order within geometry tol;
-                    // reviewer Step 5: a pure row-centroid radial reintroduces
+                    // a pure row-centroid radial reintroduces
                     // the wrong order on wide rows).
                     var tieOf = new Dictionary<int, double>();
                     for (int q = 0; q < keyed.Count && q < ties.Count; q++)
                         tieOf[keyed[q].seat] = ties[q];
-                    double uTie = 1e-9; // tier-uniform tolerance (reviewer)
+                    double uTie = 1e-9; // tier-uniform tolerance
                     keyed.Sort((a, b) =>
                     {
                         // Seats whose u values differ by no more than uTie count as tied, and the
@@ -154,14 +154,14 @@ public partial class SeatMapLogic
                             // plan (Z=0) plane-origin gap to prev
                             var po = brd.seat_planes3d[cur.seats[cur.seats.Count - 1]].Origin; po.Z = 0;
                             var pc = brd.seat_planes3d[keyed[i].seat].Origin; pc.Z = 0;
-                            // tier-uniform threshold (reviewer Step 5)
+                            // tier-uniform threshold
                             brk = po.DistanceTo(pc) > gapThreshold;
                         }
                         if (brk) { cur = new Run { tier = t, row = row }; rowRuns.Add(cur); }
                         cur.seats.Add(keyed[i].seat); cur.us.Add(keyed[i].u);
                     }
                     // one-shot dump: the measured GAP spectrum of a sample row,
-                    // so bimodality is observed, never assumed (reviewer order)
+                    // so bimodality is observed, never assumed
                     if (SeatDumpOn && _gapNote.Count < 3 && rowRuns.Count > 3)
                     {
                         var gs = new List<double>();
@@ -179,8 +179,8 @@ public partial class SeatMapLogic
                             $"t{t}r{row}: runs={rowRuns.Count} gaps={gs.Count} [{string.Join(",", gs.Take(6).Select(g => g.ToString("F0")))}" +
                             (gs.Count > 6 ? $"…max={gs[gs.Count - 1]:F0}]" : "]"));
                     }
-                    // circular wrap only on the row's ring-closed flag
-                    // (reviewer blocker #4): half-open rows must not fuse
+                    // circular wrap only on the row's ring-closed flag:
+                    // half-open rows must not fuse
                     if (rowClosed && rowRuns.Count >= 2)
                     {
                         var lastRun = rowRuns[rowRuns.Count - 1];
@@ -232,7 +232,7 @@ public partial class SeatMapLogic
                 tierRings[t] = cornersByRow.Values.Where(x => x != null).Select(x => x).ToList();
                 if (cornersByRow.Values.Any(x => x == null)) tierAngleRows.Add(t);
                 _tkU += Stopwatch.GetTimestamp() - tk;
-                // tier-uniform SCALED threshold (reviewer Step 5) - depends
+                // tier-uniform SCALED threshold - depends
                 // only on the tier ring + seat_w (seat_d excluded ->
                 // dimensionally consistent, 0.05 fallback), never on which
                 // run reaches assignment first.
@@ -252,8 +252,8 @@ public partial class SeatMapLogic
                 tierFrame[t] = (tierClosedU, tierClosed, sMed);
                 long tr = Stopwatch.GetTimestamp();
                 // zone interiors: one closed foreground curve per WHEELCHAIR
-                // platform unit (left|right are SEPARATE sides of the stand,
-                // reviewer Step 5 - one-side tier 00 must stay one side) that
+                // platform unit (left|right are SEPARATE sides of the stand;
+                // one-side tier 00 must stay one side) that
                 // has >= 1 seat; the whole tier when it has no wc units. No
                 // stand2d / unmatched unit -> single-run fallback downstream.
                 // cache regions per (build, tier): each tier's regions are
@@ -366,7 +366,7 @@ public partial class SeatMapLogic
                     // per-row run index: union-find fusion touches ONLY
                     // adjacent-row pairs (cost ~N, not N^2 - the old all-pairs
                     // fusion was 7.4M predicates/tier and dominated the
-                    // derive, review Step 5); ordering, contiguity and
+                    // derive); ordering, contiguity and
                     // CircularOverlap's period semantics are unchanged.
                     var runsByRow = new Dictionary<int, List<(Run run, int idx)>>();
                     // Find uses path halving, so repeated lookups flatten the trees as the loops
@@ -395,8 +395,8 @@ public partial class SeatMapLogic
                             foreach (var pb in rbr)
                             {
                                 // tier-uniform eps/P/closed on EVERY path
-                                // (reviewer round-3 blocker #2: the last
-                                // per-row call site was the fallback's)
+                                // (the last per-row call site was the
+                                // fallback's)
                                 if (CircularOverlap(pa.run, pb.run, tierClosedU, tierClosed, sMed)) UnionRuns(pa.idx, pb.idx);
                             }
                     }
@@ -549,7 +549,7 @@ public partial class SeatMapLogic
                     int local = 0;
                     // each row's seats ordered EXPLICITLY left-to-right here:
                     // a zone's runs are contiguous in u, so this is a stable
-                    // re-sort (reviewer round-3 blocker #1) and the S-numbers
+                    // re-sort and the S-numbers
                     // never depend on zoneRuns list order
                     var byRow3 = new SortedDictionary<int, List<Run>>();
                     foreach (var rr in grps)

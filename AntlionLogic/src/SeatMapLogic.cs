@@ -197,10 +197,10 @@ namespace Antlion.Logic {
                 yield break;
             }
             if (r.wraps && closed) {
-                yield return ((double)r.uMin - eps, P);
-                yield return (0, (double)r.uMax + eps);
+                yield return (r.uMin - eps, P);
+                yield return (0, r.uMax + eps);
             } else {
-                yield return ((double)r.uMin - eps, (double)r.uMax + eps);
+                yield return (r.uMin - eps, r.uMax + eps);
             }
         }
 

@@ -149,10 +149,10 @@ public static class SheetReader
             {
                 // A blank unit cell is taken as the document unit. The range check runs only when
                 // the unit matched, so one value is never warned about twice.
-                var said = LookupCol(page, key, "unit");
-                if (said.Length > 0 && !string.Equals(said, k.Unit, StringComparison.OrdinalIgnoreCase))
+                var unitCell = LookupCol(page, key, "unit");
+                if (unitCell.Length > 0 && !string.Equals(unitCell, k.Unit, StringComparison.OrdinalIgnoreCase))
                     warnings.Add(W("WARNING", "TR020",
-                        $"{key} is written in {said} but this document is in {k.Unit} - the value {raw} was used as {k.Unit}. " +
+                        $"{key} is written in {unitCell} but this document is in {k.Unit} - the value {raw} was used as {k.Unit}. " +
                         $"Convert it or use a workbook made in this document."));
                 else if ((Num(k.Min, out var lo) && v < lo) || (Num(k.Max, out var hi) && v > hi))
                     warnings.Add(W("WARNING", "TR021",

@@ -872,7 +872,7 @@ public static class SrdMergeLogic
             var l = new List<(double x, double y, bool closed)>();
             for (int i = 0; i < s.vom_rects.Count; i++)
                 if (BandEndInfo.Centroid(s.vom_rects[i], out var cx, out var cy))
-                    l.Add((cx, cy, i < ck.Count && ck[i] != null && ck[i].Contains(3)));
+                    l.Add((cx, cy, i < ck.Count && ck[i] != null && ck[i].Contains(VomEdge.Opening)));
             return l;
         }).ToList();
         string ModeName(BandEndInfo i) => i.given ? i.mode switch
