@@ -15,7 +15,7 @@ namespace Antlion.Contract
             // Only the shorter of the two arrays is scanned, so an unpaired label never matches.
             if (labels != null && values != null) for (int i = 0; i < labels.Length && i < values.Length; i++) if (Canon(labels[i]) == wanted) return values[i];
             // No match returns the canonical input itself, not an empty string.
-            return Canon(s);
+            return wanted;
         }
 
         public static string Canon(string s)

@@ -20,18 +20,18 @@ namespace Antlion.Logic
     /// </summary>
     public class Analysis004Logic
     {
-        private static double LatTolMm => Units.L(1.0);
-        private static double EffCurveDedupMm => Units.L(50.0);
+        private static double LatTol => Units.L(1.0);
+        private static double EffCurveDedup => Units.L(50.0);
 
         private static readonly bool VerifyFront =
             System.Environment.GetEnvironmentVariable("ANTLION_CVS_VERIFY") == "1";
 
         // At vertex: < 1.0mm proximity to any source vertex.
         private static readonly ConditionalWeakTable<List<Point3d>, Dictionary<(long, long), List<int>>> _vtxGrid = new();
-        private static double VertexHitMm => Units.L(1.0);
+        private static double VertexHit => Units.L(1.0);
 
         // Same loop-real row match tolerance as BDI (1 mm).
-        private static double ZRowTolMm => Units.L(1.0);
+        private static double ZRowTol => Units.L(1.0);
 
         private static double Ms(long ticks) => ticks * 1000.0 / Stopwatch.Frequency;
 
@@ -192,16 +192,16 @@ namespace Antlion.Logic
 
         private static bool AtVertex(List<Point3d> verts, Point3d f)
         {
-            double tol2 = VertexHitMm * VertexHitMm;
+            double tol2 = VertexHit * VertexHit;
             // Lists with fewer than 64 vertices are scanned directly. Larger lists use a grid with
             // cells one tolerance wide, so a hit can only lie in the 3x3 block around f.
-            if (verts.Count >= 64 && VertexHitMm > 0)
+            if (verts.Count >= 64 && VertexHit > 0)
             {
                 // The grid is cached per list instance and built on first use. The vertex list
                 // must not change after that, or lookups read a stale grid.
                 var grid = _vtxGrid.GetValue(verts, BuildVtxGrid);
-                long cx = (long)Math.Floor(f.X / VertexHitMm);
-                long cy = (long)Math.Floor(f.Y / VertexHitMm);
+                long cx = (long)Math.Floor(f.X / VertexHit);
+                long cy = (long)Math.Floor(f.Y / VertexHit);
                 for (long gx = cx - 1; gx <= cx + 1; gx++)
                     for (long gy = cy - 1; gy <= cy + 1; gy++)
                     {
@@ -227,7 +227,7 @@ namespace Antlion.Logic
             var grid = new Dictionary<(long, long), List<int>>();
             for (int i = 0; i < verts.Count; i++)
             {
-                var key = ((long)Math.Floor(verts[i].X / VertexHitMm), (long)Math.Floor(verts[i].Y / VertexHitMm));
+                var key = ((long)Math.Floor(verts[i].X / VertexHit), (long)Math.Floor(verts[i].Y / VertexHit));
                 if (!grid.TryGetValue(key, out var lst)) grid[key] = lst = new List<int>();
                 lst.Add(i);
             }
@@ -237,9 +237,9 @@ namespace Antlion.Logic
         private static int NearestZRow(List<double> zs, double z)
         {
             int best = -1;
-            // Only a row strictly closer than ZRowTolMm is returned, otherwise -1. On equal
+            // Only a row strictly closer than ZRowTol is returned, otherwise -1. On equal
             // distances the lower row index is kept.
-            double bd = ZRowTolMm;
+            double bd = ZRowTol;
             for (int i = 0; i < zs.Count; i++)
             {
                 double d = Math.Abs(zs[i] - z);
@@ -484,8 +484,8 @@ namespace Antlion.Logic
                 seatW = Cut001Logic.MetaD(sr.metadata, "seat_width", SeatLogic.SeatWidthDefault, null);
                 seatD = Cut001Logic.MetaD(sr.metadata, "seat_depth", SeatLogic.SeatDepthDefault, null);
                 // latTol is the lateral window used for both front seats and rails: half the seat
-                // width plus LatTolMm.
-                latTol = seatW * 0.5 + LatTolMm;
+                // width plus LatTol.
+                latTol = seatW * 0.5 + LatTol;
                 return true;
             }
 
@@ -586,7 +586,7 @@ namespace Antlion.Logic
                     else
                     {
                         // A missing chain row is recovered only if the seat origin Z lies within
-                        // ZRowTolMm of a tread. Otherwise the row stays -1 and the seat ends N/A.
+                        // ZRowTol of a tread. Otherwise the row stays -1 and the seat ends N/A.
                         r = Analysis004Logic.NearestZRow(c.zs, p.Origin.Z);
                         if (r >= 0) nRowFallback++; else nRowUnknown++;
                     }
@@ -921,7 +921,7 @@ namespace Antlion.Logic
                         }
 
                         // The front seat counts only when its eye lies within latTol of the
-                        // sightline, i.e. half a seat width plus LatTolMm. For a 500 wide seat
+                        // sightline, i.e. half a seat width plus LatTol. For a 500 wide seat
                         // that is 251 if Units.L passes millimetres through.
                         if (frontSeat >= 0 && frontLat <= latTol)
                         {
@@ -1241,7 +1241,7 @@ namespace Antlion.Logic
                     {
                         var p = effFocal[i];
                         // focal dupes within 50mm merge
-                        if (pts.Count > 0 && pts[^1].DistanceTo(p) < EffCurveDedupMm) continue;
+                        if (pts.Count > 0 && pts[^1].DistanceTo(p) < EffCurveDedup) continue;
                         pts.Add(p);
                     }
                     if (pts.Count < 3) continue;
@@ -1363,10 +1363,10 @@ namespace Antlion.Logic
         {
             private readonly List<(BrepFace face, BoundingBox bb, double z, Plane pln)> _tops = new();
             private const double UpDotMin = 0.985;
-            private static double FlatTolMm => Units.L(1.0);
+            private static double FlatTol => Units.L(1.0);
 
             internal static double ZTol => Units.L(50.0);
-            private static double PadMm => Units.L(100.0);
+            private static double Pad => Units.L(100.0);
             private static double OnFaceTol => Units.L(1.0);
 
             public int Count => _tops.Count;
@@ -1390,7 +1390,7 @@ namespace Antlion.Logic
                 z = 0; pln = Plane.Unset;
                 try
                 {
-                    if (!face.TryGetPlane(out pln, FlatTolMm)) return false;
+                    if (!face.TryGetPlane(out pln, FlatTol)) return false;
                     var n = pln.Normal;
                     if (face.OrientationIsReversed) n.Reverse();
                     // A face counts as a tread top only if its oriented normal is within about 10
@@ -1406,10 +1406,10 @@ namespace Antlion.Logic
             /// <summary>Does p, lifted onto the face's plane, lie on the face.</summary>
             private static bool OnFace((BrepFace face, BoundingBox bb, double z, Plane pln) t, Point3d p)
             {
-                // This is a plan bbox prefilter padded by PadMm, so the costly closest-point call
+                // This is a plan bbox prefilter padded by Pad, so the costly closest-point call
                 // runs only for nearby faces.
-                if (p.X < t.bb.Min.X - PadMm || p.X > t.bb.Max.X + PadMm ||
-                    p.Y < t.bb.Min.Y - PadMm || p.Y > t.bb.Max.Y + PadMm) return false;
+                if (p.X < t.bb.Min.X - Pad || p.X > t.bb.Max.X + Pad ||
+                    p.Y < t.bb.Min.Y - Pad || p.Y > t.bb.Max.Y + Pad) return false;
                 try
                 {
                     var n = t.pln.Normal;
@@ -1455,8 +1455,8 @@ namespace Antlion.Logic
                 foreach (var t in _tops)
                 {
                     if (t.z < zLo || t.z > zHi) continue;
-                    if (p.X < t.bb.Min.X - PadMm || p.X > t.bb.Max.X + PadMm) continue;
-                    if (p.Y < t.bb.Min.Y - PadMm || p.Y > t.bb.Max.Y + PadMm) continue;
+                    if (p.X < t.bb.Min.X - Pad || p.X > t.bb.Max.X + Pad) continue;
+                    if (p.Y < t.bb.Min.Y - Pad || p.Y > t.bb.Max.Y + Pad) continue;
                     try
                     {
                         // The diagnostic probes at the face's stored origin Z, not on its plane.
@@ -1514,7 +1514,7 @@ namespace Antlion.Logic
             private int _stampId;
 
             private static double Cell => Units.L(3000.0);
-            private static double OverheadTolMm => Units.L(1.0);
+            private static double OverheadTol => Units.L(1.0);
 
             public string Source { get; private set; } = "none";
             public string DimInfo { get; private set; } = "";
@@ -1726,7 +1726,7 @@ namespace Antlion.Logic
                 foreach (var c in ctx.Values)
                 {
                     if (!c.hasBarrierDims || c.zs.Count == 0) continue;
-                    if (c.zs[0] > z + Analysis004Logic.ZRowTolMm) continue;
+                    if (c.zs[0] > z + Analysis004Logic.ZRowTol) continue;
                     if (c.zs[0] > bestD) { bestD = c.zs[0]; thick = c.barrierW; }
                 }
                 return thick;
@@ -1885,9 +1885,9 @@ namespace Antlion.Logic
                 // 40000 gives frac 0.25, i.e. focal height + 0.25·R.
                 double fTop = new Vector3d(focal) * up + s.R * frac;         // sightline height at the segment
                 // The segment is skipped only when its tier's lowest tread is more than
-                // OverheadTolMm above the sightline there. Such a rail belongs to a deck the view
+                // OverheadTol above the sightline there. Such a rail belongs to a deck the view
                 // passes under.
-                return fz > fTop + OverheadTolMm;
+                return fz > fTop + OverheadTol;
             }
 
             /// <summary>Any segment of the curve inside the sight window.</summary>

@@ -33,19 +33,19 @@ namespace Antlion.Logic
         const double SectionHitSlack = 1e-06;
 
         // Treads are found by the height of their faces, matched against the tread_z table.
-        static double FlatTolMm => Units.L(1.0);
-        static double ZMatchTolMm => Units.L(1.0);
+        static double FlatTol => Units.L(1.0);
+        static double ZMatchTol => Units.L(1.0);
         // Smaller eye shifts toward the real seat back are ignored.
-        static double EyeShiftTolMm => Units.L(1.0);
+        static double EyeShiftTol => Units.L(1.0);
         // Focal points closer than this along the effective focal line are merged.
-        static double EffCurveDedupMm => Units.L(50);
+        static double EffCurveDedup => Units.L(50);
 
         // Boolean tolerance.
-        static double BoolTolMm => Units.Tol;
+        static double BoolTol => Units.Tol;
         // How far the band cutter is taken past the band's first and last rows.
-        static double CutMarginMm => Units.L(5000);
+        static double CutMargin => Units.L(5000);
         // Slivers below this area are dropped before anything downstream sees them.
-        static double CellAreaMinMm2 => Units.A(100);
+        static double CellAreaMin => Units.A(100);
 
         // The split result is cached per BuildResult instance, so a second run on the
         // same chain (e.g. a changed minimum C-value) does not split the faces again.
@@ -388,8 +388,8 @@ namespace Antlion.Logic
             fp.I(row);
             fp.D(z);
             fp.V(up);
-            fp.D(BoolTolMm);
-            fp.D(CellAreaMinMm2);
+            fp.D(BoolTol);
+            fp.D(CellAreaMin);
             // cells must already hold this run's cells, so MeasureBands has to run before the
             // split.
             foreach (int band in tb.bandCut.Keys) fp.I(cells.ContainsKey(Key(t, row, band)) ? 1 : 0);
@@ -472,7 +472,7 @@ namespace Antlion.Logic
         }
 
         /// <summary>
-        /// A face counts as a tread top only when it is planar within FlatTolMm and its outward
+        /// A face counts as a tread top only when it is planar within FlatTol and its outward
         /// normal, flipped for reversed faces, passes UpDotMin. z is the height of the fitted
         /// plane's origin. An exception counts in nExc and rejects the face.
         /// </summary>
@@ -481,7 +481,7 @@ namespace Antlion.Logic
             z = 0;
             try
             {
-                if (!face.TryGetPlane(out Plane pl, FlatTolMm)) return false;
+                if (!face.TryGetPlane(out Plane pl, FlatTol)) return false;
                 var n = pl.Normal;
                 if (face.OrientationIsReversed) n.Reverse();
                 if (!n.Unitize() || n * up < UpDotMin) return false;
@@ -497,7 +497,7 @@ namespace Antlion.Logic
 
         /// <summary>
         /// Picks the tread row whose tread_z height is nearest to z, over all tiers or only
-        /// onlyTier. best starts at ZMatchTolMm and the test is strict, so a gap of exactly the
+        /// onlyTier. best starts at ZMatchTol and the test is strict, so a gap of exactly the
         /// tolerance does not match. On equal gaps, the first tier and row seen win. Rows past
         /// rowCount or past the tread_z list are not tried.
         /// </summary>
@@ -507,7 +507,7 @@ namespace Antlion.Logic
             tier = -1;
             row = -1;
             if (treadZ == null) return false;
-            double best = ZMatchTolMm;
+            double best = ZMatchTol;
             foreach (var kv in tiers)
             {
                 int t = kv.Key;
@@ -591,7 +591,7 @@ namespace Antlion.Logic
         }
 
         /// <summary>
-        /// True when the box corners lie on both sides of the plane or within BoolTolMm of it.
+        /// True when the box corners lie on both sides of the plane or within BoolTol of it.
         /// </summary>
         static bool PlaneCrossesBox(Plane pln, BoundingBox bb)
         {
@@ -603,7 +603,7 @@ namespace Antlion.Logic
                 lo = Math.Min(lo, d);
                 hi = Math.Max(hi, d);
             }
-            return lo <= BoolTolMm && hi >= -BoolTolMm;
+            return lo <= BoolTol && hi >= -BoolTol;
         }
 
         /// <summary>
@@ -932,14 +932,14 @@ namespace Antlion.Logic
                             // height, so the riser between them belongs to the hidden run.
                             // Likewise, a hit row's riser stays out of its run when the next row
                             // is hidden.
-                            if (!on && r > 0 && hit[r - 1] && Math.Abs(z[r] - z[r - 1]) > BoolTolMm)
+                            if (!on && r > 0 && hit[r - 1] && Math.Abs(z[r] - z[r - 1]) > BoolTol)
                                 run.Add(bg.sec[r] + up * z[r - 1]);
                             run.Add(bg.sec[r] + up * z[r]);
                         }
                         // Every row adds its tread's back edge at its own height, so each run ends
                         // up with at least two points.
                         run.Add(bg.sec[r + 1] + up * z[r]);
-                        if (r + 1 < n && Math.Abs(z[r + 1] - z[r]) > BoolTolMm)
+                        if (r + 1 < n && Math.Abs(z[r + 1] - z[r]) > BoolTol)
                         {
                             if (!on || hit[r + 1]) run.Add(bg.sec[r + 1] + up * z[r + 1]);
                         }
@@ -1021,7 +1021,7 @@ namespace Antlion.Logic
                 {
                     // When joining gives nothing, the first tier profile is used as the whole
                     // profile.
-                    var joined = Curve.JoinCurves(cs.profile_tier, BoolTolMm);
+                    var joined = Curve.JoinCurves(cs.profile_tier, BoolTol);
                     cs.profile = joined != null && joined.Length != 0 ? joined[0] : cs.profile_tier[0];
                 }
 
@@ -1059,7 +1059,7 @@ namespace Antlion.Logic
                     Curve[] cut;
                     try
                     {
-                        if (!Intersection.BrepPlane(solid.Body, frame, BoolTolMm, out cut, out Point3d[] _)) cut = null;
+                        if (!Intersection.BrepPlane(solid.Body, frame, BoolTol, out cut, out Point3d[] _)) cut = null;
                     }
                     catch
                     {
@@ -1206,7 +1206,7 @@ namespace Antlion.Logic
                 // The line reaches 1e7 each way from p0 along u, and crossings anywhere on it
                 // count.
                 var line = new Line(p0 - u * 1e7, p0 + u * 1e7);
-                var xs = Intersection.CurveLine(fp, line, BoolTolMm, BoolTolMm);
+                var xs = Intersection.CurveLine(fp, line, BoolTol, BoolTol);
                 if (xs == null || xs.Count == 0) return false;
                 bool any = false;
                 foreach (IntersectionEvent ev in xs)
@@ -1309,11 +1309,11 @@ namespace Antlion.Logic
                 {
                     try
                     {
-                        if (pc.Outer.Contains(p, Plane.WorldXY, BoolTolMm) != PointContainment.Inside) continue;
+                        if (pc.Outer.Contains(p, Plane.WorldXY, BoolTol) != PointContainment.Inside) continue;
                         bool inHole = false;
                         foreach (var h in pc.Inners)
                         {
-                            if (h.Contains(p, Plane.WorldXY, BoolTolMm) == PointContainment.Inside)
+                            if (h.Contains(p, Plane.WorldXY, BoolTol) == PointContainment.Inside)
                             {
                                 inHole = true;
                                 break;
@@ -1409,7 +1409,7 @@ namespace Antlion.Logic
         /// Cuts one tread face into per-band pieces for its tier and row. A band is tried only when
         /// its cutter box overlaps the face in plan and a cell exists for the key. Each try
         /// intersects the face boundary with the cutter at face height, then subtracts the face's
-        /// holes. Pieces under CellAreaMinMm2 are dropped. Open or failed results count as fails,
+        /// holes. Pieces under CellAreaMin are dropped. Open or failed results count as fails,
         /// and an empty intersection counts in nEmpty. Returns the face's net area and the net area
         /// kept.
         /// </summary>
@@ -1443,7 +1443,7 @@ namespace Antlion.Logic
                 if (!cells.ContainsKey(key)) continue;
                 boolRun++;
                 var cutter = CutterAt(kv.Value, z);
-                var res = SplitBool(outer, cutter, null, BoolTolMm, true, st);
+                var res = SplitBool(outer, cutter, null, BoolTol, true, st);
                 if (res == null || res.Length == 0)
                 {
                     st.nEmpty++;
@@ -1462,7 +1462,7 @@ namespace Antlion.Logic
                     {
                         // With holes, every inner loop is subtracted from each piece. A piece
                         // whose difference fails is dropped entirely.
-                        var diff = SplitBool(piece, piece, inners, BoolTolMm, false, st);
+                        var diff = SplitBool(piece, piece, inners, BoolTol, false, st);
                         if (diff == null || diff.Length == 0)
                         {
                             fails++;
@@ -1477,7 +1477,7 @@ namespace Antlion.Logic
                         catch { Interlocked.Increment(ref st.nExc); }
                         // Only the outer's area is checked against the sliver limit. The holes are
                         // subtracted afterwards for the kept-area total.
-                        if (amp == null || Math.Abs(amp.Area) < CellAreaMinMm2) continue;
+                        if (amp == null || Math.Abs(amp.Area) < CellAreaMin) continue;
                         holes += cellHoles.Count;
                         cellArea += Math.Abs(amp.Area);
                         foreach (var h in cellHoles) cellArea -= AreaOf(h);
@@ -1513,7 +1513,7 @@ namespace Antlion.Logic
                 foreach (var o in cs)
                 {
                     if (!ReferenceEquals(c, o) && o != null && o.IsClosed
-                        && Curve.PlanarClosedCurveRelationship(c, o, pln, BoolTolMm) == RegionContainment.AInsideB)
+                        && Curve.PlanarClosedCurveRelationship(c, o, pln, BoolTol) == RegionContainment.AInsideB)
                     {
                         isHole = true;
                         break;
@@ -1522,7 +1522,7 @@ namespace Antlion.Logic
                 (isHole ? inner : outers).Add(c);
             }
             foreach (var o in outers)
-                res.Add((o, inner.Where(h => Curve.PlanarClosedCurveRelationship(h, o, pln, BoolTolMm) == RegionContainment.AInsideB).ToList()));
+                res.Add((o, inner.Where(h => Curve.PlanarClosedCurveRelationship(h, o, pln, BoolTol) == RegionContainment.AInsideB).ToList()));
             return res;
         }
 
@@ -1905,11 +1905,11 @@ namespace Antlion.Logic
                         tb.startAngle.Add(Math.Atan2(pts[0][i].Y - cy, pts[0][i].X - cx));
                         tb.bandOf.Add(band);
 
-                        var cut = CellCutter(pts, nv, closed, i, span, centre, CutMarginMm, out bool innerFlush);
+                        var cut = CellCutter(pts, nv, closed, i, span, centre, CutMargin, out bool innerFlush);
                         if (cut != null && innerFlush) nCutInnerFlush++;
                         if (cut != null)
                         {
-                            var selfX = Intersection.CurveSelf(new PolylineCurve(cut), BoolTolMm);
+                            var selfX = Intersection.CurveSelf(new PolylineCurve(cut), BoolTol);
                             if (selfX != null && selfX.Count > 0) nCutSelfX++;
                             tb.bandCut[band] = cut;
                             var cutBox = BoundingBox.Empty;
@@ -1950,9 +1950,9 @@ namespace Antlion.Logic
                                 offs.Sort();
                                 // Upper median of the seat-back offsets. With lengths in mm,
                                 // offsets -3, 2, 4, 40 give 4, which is applied because it is not
-                                // below EyeShiftTolMm.
+                                // below EyeShiftTol.
                                 double med = offs[offs.Count / 2];
-                                if (Math.Abs(med) >= EyeShiftTolMm)
+                                if (Math.Abs(med) >= EyeShiftTol)
                                 {
                                     eyeShift[r] = med;
                                     nEyeShift++;
@@ -2260,7 +2260,7 @@ namespace Antlion.Logic
                                 continue;
                             }
                             // faces outside the tread height range are ledges, not treads
-                            if (zRange && (fz < zMin - ZMatchTolMm || fz > zMax + ZMatchTolMm))
+                            if (zRange && (fz < zMin - ZMatchTol || fz > zMax + ZMatchTol))
                             {
                                 nLedgeFaces++;
                                 continue;
@@ -2590,10 +2590,10 @@ namespace Antlion.Logic
                     foreach (int band in tb.sortedBand)
                     {
                         if (!tb.bandFocal.TryGetValue(band, out var fp)) continue;
-                        // Focal points closer than EffCurveDedupMm to the last kept one are
+                        // Focal points closer than EffCurveDedup to the last kept one are
                         // skipped. Fewer than three points give no line, and the line is closed
                         // only when the focal curve is.
-                        if (line.Count > 0 && line[line.Count - 1].DistanceTo(fp) < EffCurveDedupMm) continue;
+                        if (line.Count > 0 && line[line.Count - 1].DistanceTo(fp) < EffCurveDedup) continue;
                         line.Add(fp);
                     }
                     if (line.Count < 3) continue;

@@ -15,7 +15,7 @@ public class Analysis006Logic
 {
     // Sheet paper sizes and the title text height come from CmapCommon.
     private static Dictionary<string, (double, double)> Sheets => CmapCommon.SheetSizes;
-    private static double TitleHeightMm => CmapCommon.SheetTitleHeightMm;
+    private static double TitleHeight => CmapCommon.SheetTitleHeight;
     private const double LineSpacing = 1.6; // title band only: height x this between lines
 
     public static (List<Curve> sheets, List<Curve> tread, List<Curve> treadHidden, List<Curve> sight,
@@ -51,7 +51,7 @@ public class Analysis006Logic
         double mg_L = Units.L(mg), gp_L = Units.L(gp);                  // gaps are paper mm up here
         double tx = textHeight > 0 ? textHeight : Units.Norm(50.0, 2.0), ox = textOffset > 0 ? textOffset : Units.Norm(100.0, 4.0);
         string mode = (labelMode ?? "C_ONLY").ToUpperInvariant();
-        double titleH = TitleHeightMm;
+        double titleH = TitleHeight;
 
         var bb = csd.bbox_max;
         if (!bb.IsValid)

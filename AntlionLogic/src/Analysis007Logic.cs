@@ -181,9 +181,9 @@ namespace Antlion.Logic
             Vector3d up = Vector3d.ZAxis;
             Point3d commonC = bbox.Center;
             double zSheet = origin.Z;
-            // The title height is in mm but applied verbatim as a model-space cap height
-            // (per PARAMETER-MATRIX / MODEL-UNITS). The user owns the unit.
-            double titleTh = CmapCommon.SheetTitleHeightMm;
+            // The title height is in mm but applied verbatim as a model-space cap height.
+            // The user owns the unit.
+            double titleTh = CmapCommon.SheetTitleHeight;
             int nHatchFail = 0, nLabelFail = 0;
 
             // ----------------------------------- one sheet per map (tier label) ----

@@ -108,7 +108,7 @@ namespace Antlion.Logic
 					if (n < 1) { System.Threading.Interlocked.Increment(ref nStepFail); return; } // 빈 단
 					var rows = tier < sr.sections.Count ? sr.sections[tier]?.rows : null;
 					int FC = frontCutOf.TryGetValue(tier, out var fcv) ? fcv : 0;
-					int k, n_, rel;
+					int k, nSteps, rel;
 					if (hasStepMeta)
 					{ // ① 스텝 자신의 기록(행·서브 인덱스·스텝 수)
 						k = Surv(frontCutOf, tier, sr.aisle_step_row[i]);
@@ -119,7 +119,7 @@ namespace Antlion.Logic
 						// happens at bk below.
 						if (k > n - 1) System.Threading.Interlocked.Increment(ref nStepRowClamp);
 						rel = Math.Max(0, sr.aisle_step_sub[i]);
-						n_ = Math.Max(sr.aisle_step_n[i], rel + 1);
+						nSteps = Math.Max(sr.aisle_step_n[i], rel + 1);
 					}
 					else
 					{ // ② 구 SRD 폴백 — 링 기하로 행·서브 인덱스 역산
@@ -160,7 +160,7 @@ namespace Antlion.Logic
 						// Step count comes from the riser: ceil(dz / max_riser_step) - 1, clamped
 						// to 1..2 and never below rel + 1. For example, dz = 450 and max 180 gives
 						// ceil(2.5) - 1 = 2.
-						n_ = Math.Max(Math.Max(Math.Min(dz > 0.0 ? (int)Math.Ceiling(dz / max_riser_step) - 1 : 0, 2), 1), rel + 1);
+						nSteps = Math.Max(Math.Max(Math.Min(dz > 0.0 ? (int)Math.Ceiling(dz / max_riser_step) - 1 : 0, 2), 1), rel + 1);
 					}
 					int bk = Math.Max(0, Math.Min(k, n - 1));
 					double gx = zs[bk];
@@ -175,8 +175,8 @@ namespace Antlion.Logic
 						gy = gapZ;
 					}
 					// Step height is a share of the tier gap that shrinks with the sub index. For
-					// example, n_ = 3 and rel = 0 gives 3/4 of gy, while rel = 2 gives 1/4.
-					double gHUp = (double)(n_ - rel) / (double)(n_ + 1);
+					// example, nSteps = 3 and rel = 0 gives 3/4 of gy, while rel = 2 gives 1/4.
+					double gHUp = (double)(nSteps - rel) / (nSteps + 1);
 					double gHeight = gy > Tol ? gHUp * gy : 0.0;
 					var clipped = pts;
 					if (clipOf.TryGetValue(tier, out var clipInfo))

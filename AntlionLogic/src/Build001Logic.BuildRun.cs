@@ -174,9 +174,9 @@ public partial class Build001Logic
             br.seat_result = sr;
             br.metadata["spec_version"] = "v0.3.0";
             br.metadata["producer_component"] = "STD-BUILD-001";
-            // tier sections get a slab offset (honest readload: true level band after rebuild); 0 = exact sections (legacy)
+            // tier sections get a slab offset (reloaded: the true level band after rebuild); 0 = exact sections (legacy)
             slab = SectionBehavior.SlabOf(sr.sections, slab);
-            br.metadata["slab_offset"] = (double)slab;
+            br.metadata["slab_offset"] = slab;
             hasCuts = sr.metadata != null && sr.metadata.ContainsKey("cut_records");
             br.metadata["has_openings"] = hasCuts;
             // An empty stand or empty sections return before the stopwatch and stats are created,

@@ -125,7 +125,7 @@ public partial class Build001Logic
         foreach (var g in body) { var gbb = g.GetBoundingBox(false); bodyRun = Math.Max(bodyRun, gbb.Diagonal.Length); bodyBB.Union(gbb); }
         double ext = Math.Max(bodyRun, ChainWallExt);
         double wallExt = ChainWallExt;
-        string ok;
+        string wallSrc;
         // No end of the cut ring is open (a cut reaching the build's own side), but a
         // build footprint line still crossed nothing: this is the plugin keeping exactly
         // what the build produced, and the cut cannot be in it. At that altitude the
@@ -161,7 +161,7 @@ public partial class Build001Logic
                 var w = ChainWall(poly, z0, z1, closed ? 0 : ext, closed ? 0 : ext, tol, planned);
                 if (w != null) walls.Add(w);
             }
-            ok = $"curve x{curveWallCuts.Count}";
+            wallSrc = $"curve x{curveWallCuts.Count}";
             // the generic termination-chain path below is skipped (this branch replaces it)
         }
         else
@@ -199,9 +199,9 @@ public partial class Build001Logic
             var chainD = deadA ? endsB : endsA; // the live chain: the real cut, or the product natural end
             var wd = ChainWall(chainD, z0, z1, wallExt, ext, tol, planned);
             if (wd != null) walls.Add(wd);
-            ok = $"chain(open-end {(deadA ? "A" : "B")} skipped) n={chainD.Count}";
+            wallSrc = $"chain(open-end {(deadA ? "A" : "B")} skipped) n={chainD.Count}";
             if (walls.Count == 0)
-                return (new List<Brep>(), false, "chain-split wall=null " + ok);
+                return (new List<Brep>(), false, "chain-split wall=null " + wallSrc);
         }
         else
         {
@@ -218,21 +218,21 @@ public partial class Build001Logic
                 var wB = ChainWall(endsB, z0, z1, wallExt, ext, tol, planned);
                 if (wB != null) walls.Add(wB);
             }
-            ok = $"chain{(collinear ? "(A=B)" : "")} nA={endsA.Count} nB={endsB.Count}";
+            wallSrc = $"chain{(collinear ? "(A=B)" : "")} nA={endsA.Count} nB={endsB.Count}";
         }
         }
         if (walls.Count == 0)
-            return (new List<Brep>(), false, "chain-split wall=null " + ok);
+            return (new List<Brep>(), false, "chain-split wall=null " + wallSrc);
         var outList = new List<Brep>();
         var wallPieces = new List<string>(); // lumps with no target side: which detector left this build open
-        int body_ = 0, kp = 0, dr = 0, nSplitFail = 0, nOpen = 0, px = 0, capped = 0, joined = 0, slivers = 0;
+        int nParts = 0, kp = 0, dr = 0, nSplitFail = 0, nOpen = 0, px = 0, capped = 0, joined = 0, slivers = 0;
         string scoredBy = "";
         foreach (var pc in body)
         {
             Brep[] pieces = null;
             try { pieces = pc.Split(walls, tol); } catch { }
             if (pieces == null || pieces.Length == 0) { nSplitFail++; continue; }
-            body_ += pieces.Length;
+            nParts += pieces.Length;
             var votes = new (int keep, int tot)[pieces.Length];
             var pKeep = new bool[pieces.Length]; var keepP = new bool[pieces.Length];
             for (int pi2 = 0; pi2 < pieces.Length; pi2++)
@@ -255,20 +255,20 @@ public partial class Build001Logic
                 // is exactly the sloping-footprint speckle this pass exists to clean. Those pieces lose
                 // on whichever side winds them south; take the one with the majority KEPT footprint
                 // area inside a kept task band. Only taken when exactly one piece qualifies.
-                int plrl = -1; double plrlScore = 0;
+                int bestPiece = -1; double bestScore = 0;
                 for (int q = 0; q < pieces.Length; q++)
                 {
                     var v = votes[q];
                     if (pKeep[q] || v.tot == 0 || v.keep == 0) continue;
                     double score = (double)v.keep / v.tot;
-                    if (score <= plrlScore) continue;
-                    plrlScore = score; plrl = q;
+                    if (score <= bestScore) continue;
+                    bestScore = score; bestPiece = q;
                 }
-                if (plrl >= 0)
+                if (bestPiece >= 0)
                 {
-                    keepP[plrl] = true;
+                    keepP[bestPiece] = true;
                     px++;
-                    scoredBy = $" plural={votes[plrl].keep}/{votes[plrl].tot}";
+                    scoredBy = $" plural={votes[bestPiece].keep}/{votes[bestPiece].tot}";
                 }
                 else
                 {
@@ -425,15 +425,15 @@ public partial class Build001Logic
                 kp++;
             }
         }
-        string log = $"chain-split walls={walls.Count} src={ok} parts={body_} keep={kp} drop={dr} " +
+        string log = $"chain-split walls={walls.Count} src={wallSrc} parts={nParts} keep={kp} drop={dr} " +
                      $"capped={capped} joined={joined} open={nOpen} splitfail={nSplitFail}" +
                      (slivers > 0 ? $" sliver={slivers}" : "") +
                      (px > 0 ? $" plural={px}{scoredBy}" : "") +
                      (wallPieces.Count > 0 ? " " + string.Join(" ", wallPieces) : "");
-        bool ok_ = nSplitFail == 0 && nOpen == 0 && kp > 0;
+        bool allClean = nSplitFail == 0 && nOpen == 0 && kp > 0;
         // Diagnostic: dump the kept lumps with their validity for parity checks.
-        var dumpDir2 = System.Environment.GetEnvironmentVariable("ANTLION_KEEPPRISM_DUMP");
-        if (ok_ && !string.IsNullOrEmpty(dumpDir2))
+        var dumpDir = System.Environment.GetEnvironmentVariable("ANTLION_KEEPPRISM_DUMP");
+        if (allClean && !string.IsNullOrEmpty(dumpDir))
         {
             try
             {
@@ -442,18 +442,18 @@ public partial class Build001Logic
                 foreach (var part in outList) 
                 { 
                     df.Objects.AddBrep(part);
-                    bool qv = ((Rhino.Runtime.CommonObject)part).IsValidWithLog(out string qlog);
+                    bool qv = part.IsValidWithLog(out string qlog);
                     qlog = (qlog ?? "").Replace("\r", " ").Replace("\n", " ");
                     log += $" q{qi}[f={part.Faces.Count} e={part.Edges.Count} loops={part.Loops.Count} trims={part.Trims.Count} valid={qv}{(qv ? "" : " log=" + (qlog.Length > 200 ? qlog.Substring(0, 200) : qlog))}]";
                     qi++; 
                 }
-                string path = System.IO.Path.Combine(dumpDir2, $"chainkeep_{outList.Count}_{body_}.3dm");
+                string path = System.IO.Path.Combine(dumpDir, $"chainkeep_{outList.Count}_{nParts}.3dm");
                 df.Write(path, 8); 
                 log += " dump=" + path; 
             }
             catch (Exception dex) { log += " q-ex " + dex.GetType().Name; }
         }
-        return (ok_ ? outList : new List<Brep>(), ok_, log);
+        return (allClean ? outList : new List<Brep>(), allClean, log);
     }
 
     internal static int OpenChainSide(List<Point3d> chain, double qx, double qy)

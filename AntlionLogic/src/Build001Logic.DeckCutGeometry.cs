@@ -254,9 +254,9 @@ namespace Antlion.Logic
             var surfs = new List<Brep>();
             double dz = z1 - z0;
             if (Math.Abs(dz) < Tol) return surfs;
-            foreach (var pServp in pieces) {
-                if (pServp.Count < 2) continue;
-                var pl = PolyCurveAt(pServp, z0);
+            foreach (var piece in pieces) {
+                if (piece.Count < 2) continue;
+                var pl = PolyCurveAt(piece, z0);
                 // Pieces shorter than Degen are skipped silently and are not counted in extFail.
                 if (pl.GetLength() <= Degen) continue;
                 var ps = Surface.CreateExtrusion(pl, new Vector3d(0, 0, dz));

@@ -30,7 +30,7 @@ namespace Antlion.Logic
 					// so the sum can be partial.
 					if (Build001Logic.VolDiag) foreach (var o in cur) { try { _volBefore += o.GetVolume(); } catch { } }
 					Interlocked.Add(ref Build001Logic.S._tkVol, swGash.ElapsedTicks);
-					// P0260: 이 티어의 GRACE strip(BTM 그레이스)을 로컬로 모은다.
+					// 이 티어의 GRACE strip(BTM 그레이스)을 로컬로 모은다.
 					if (sr.metadata != null && sr.metadata.TryGetValue("grace_strips", out var gsObj) && gsObj is List<GraceStrip> gsAll)
 						foreach (var g in gsAll) if (g != null && g.tier_index == ti) graceStrips.Add(g);
 					// prismOnly is true when inter-span or inter-curve prisms exist, or when the

@@ -20,7 +20,7 @@ namespace Antlion.Logic {
                     if (graceStrips.Count > 0) {
                         var graceSw = Stopwatch.StartNew();
                         string graceModeFb = "EXTEND";
-                        // R1-01: the modes the strips were authored with (FOLLOW vs EXTEND), for the log.
+                        // The modes the strips were authored with (FOLLOW vs EXTEND), for the log.
                         string gmodes = string.Join("/", graceStrips.Select(g3 => string.IsNullOrEmpty(g3.mode) ? graceModeFb : g3.mode).Distinct());
                         // The cache key covers the input body geometry and every strip field that
                         // affects the result, so a hit means the same inputs; any change in body
@@ -73,7 +73,7 @@ namespace Antlion.Logic {
                             // classify every top face along the line so a miss is diagnosable.
                             int sCand = 0, n_none = 0, n_normal = 0, n_band = 0, n_plane = 0;
                             double b_dotnz = 0, b_dist = double.MaxValue; int n_behind = 0;
-                            string gMode = string.IsNullOrEmpty(gs.mode) ? graceModeFb : gs.mode; // R1-01: per-strip mode
+                            string gMode = string.IsNullOrEmpty(gs.mode) ? graceModeFb : gs.mode; // per-strip mode
                             BoundingBox fU = BoundingBox.Empty; // FOLLOW: union of found top-face bbox on the plane frame
                             // The plane frame's X axis is flipped to point to the same side as the
                             // line direction, so FOLLOW bounding boxes in this frame are measured

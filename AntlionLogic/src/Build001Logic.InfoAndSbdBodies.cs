@@ -15,22 +15,16 @@ namespace Antlion.Logic
         {
             private string ComposeInfo()
             {
-                string prod;
-                object _pv;
-                prod = sr.metadata != null && sr.metadata.TryGetValue("producer_component", out _pv)
-                    ? (_pv as string ?? "?") : "?";
-                string graceIn;
-                object _iv;
+                string prod = sr.metadata != null && sr.metadata.TryGetValue("producer_component", out var pv)
+                    ? (pv as string ?? "?") : "?";
                 // The open end offset is printed with at most one decimal, for example 150.25
                 // prints as end150.3; if the key is missing the value is "off".
-                graceIn = sr.metadata != null && sr.metadata.TryGetValue("open_end_offset", out _iv)
-                    ? $"end{_iv:0.#}" : "off";
-                int nGrace;
-                object _gv;
+                string graceIn = sr.metadata != null && sr.metadata.TryGetValue("open_end_offset", out var iv)
+                    ? $"end{iv:0.#}" : "off";
                 // The grace strip count is read only when the stored value is a List<GraceStrip>;
                 // any other type counts as 0.
-                nGrace = (sr.metadata != null && sr.metadata.TryGetValue("grace_strips", out _gv)
-                    && _gv is List<GraceStrip>) ? ((List<GraceStrip>)_gv).Count : 0;
+                int nGrace = (sr.metadata != null && sr.metadata.TryGetValue("grace_strips", out var gv)
+                    && gv is List<GraceStrip> gs) ? gs.Count : 0;
                 var _tSum = System.Diagnostics.Stopwatch.StartNew();
                 // ProbeVomHoles runs only when probing is on and probes exist, and its cost is
                 // added to msProbe instead of replacing it.
@@ -47,8 +41,8 @@ namespace Antlion.Logic
                         // in XY only; a quad with fewer than two points adds nothing.
                         for (int i = 0; i < 2 && i + 1 < r.Count; i++)
                         {
-                            double a = r[i + 1].X - r[i].X, c = r[i + 1].Y - r[i].Y;
-                            double e = Math.Sqrt(a * a + c * c);
+                            double dx = r[i + 1].X - r[i].X, dy = r[i + 1].Y - r[i].Y;
+                            double e = Math.Sqrt(dx * dx + dy * dy);
                             emin = Math.Min(emin, e); emax = Math.Max(emax, e);
                         }
                     }
@@ -192,13 +186,11 @@ namespace Antlion.Logic
             private void BuildSbdBodies()
             {
                 Antlion.Contract.StandResult sbd = standBody;
-                object _tzv;
-                List<double> _tzl;
                 // tier_front_z is optional; when it is absent or not a List<double>, null is
                 // passed to every SbdTier.
                 List<double> tierFrontZ =
-                    (sbd.metadata != null && sbd.metadata.TryGetValue("tier_front_z", out _tzv)
-                     && (_tzl = _tzv as List<double>) != null) ? _tzl : null;
+                    sbd.metadata != null && sbd.metadata.TryGetValue("tier_front_z", out var tzv)
+                        ? tzv as List<double> : null;
                 // Only the first index of each brep is recorded; a brep repeated in stand_breps
                 // maps back to its earliest position. Nulls are skipped here and also dropped from
                 // breps below, so positions in breps can differ from positions in stand_breps.
@@ -244,24 +236,24 @@ namespace Antlion.Logic
                         + $"check the Stand 3D warnings for a tier that failed to build.");
                     dbg.Add($"SBD-PAIR mode=rank(fallback) tiers={tiersByZ.Count} breps={brepsSorted.Count} paired={n}");
                 }
-                int nBefore_ = pairs.Count;
-                foreach (var _bp in pairs)
+                int nPairs = pairs.Count;
+                foreach (var pair in pairs)
                 {
-                    int ti = _bp.ti;
-                    Rhino.Geometry.Brep bi_ = _bp.brep;
-                    var bb0 = bi_.GetBoundingBox(ExactDiagBox);
-                    bodyNotes.Add($"t{ti} sbd_in z={bb0.Min.Z:F0}..{bb0.Max.Z:F0} f={bi_.Faces.Count} solid={bi_.IsSolid}");
+                    int ti = pair.ti;
+                    Rhino.Geometry.Brep brep = pair.brep;
+                    var bb0 = brep.GetBoundingBox(ExactDiagBox);
+                    bodyNotes.Add($"t{ti} sbd_in z={bb0.Min.Z:F0}..{bb0.Max.Z:F0} f={brep.Faces.Count} solid={brep.IsSolid}");
                 }
                 int nFacesAdd = 0;
-                var sbdRes = new List<(int ti, Rhino.Geometry.Brep brep)>[nBefore_];
+                var sbdRes = new List<(int ti, Rhino.Geometry.Brep brep)>[nPairs];
                 // _parItems is set to the pair count before the run, so the call/item and each=
                 // ratios in ComposeInfo divide by pairs, not by output breps.
-                Build001Logic.S._parItems = nBefore_;
+                Build001Logic.S._parItems = nPairs;
                 var _swPar = System.Diagnostics.Stopwatch.StartNew();
                 // Each pair index writes only its own slot of sbdRes, so the parallel workers
                 // never share an output list; results are then merged in pair order below, keeping
                 // output order independent of thread scheduling.
-                System.Threading.Tasks.Parallel.For(0, nBefore_, pi => new SbdTier(this, pi, pairs, brepSrcIdx, tierFrontZ, sbdRes).Run());
+                System.Threading.Tasks.Parallel.For(0, nPairs, pi => new SbdTier(this, pi, pairs, brepSrcIdx, tierFrontZ, sbdRes).Run());
                 _swPar.Stop();
                 Build001Logic.S._tkParWall = _swPar.ElapsedTicks;
                 // A null slot means that pair produced nothing; it is skipped, so outBreps,

@@ -277,7 +277,7 @@ namespace Antlion.Logic
             return null;
         }
 
-        internal static double FocalStubLenMm => Units.L(10.0);
+        internal static double FocalStubLen => Units.L(10.0);
 
         internal static readonly Dictionary<string, (double W, double H)> SheetSizes = new()
         {
@@ -454,7 +454,7 @@ namespace Antlion.Logic
             var ctx = new TierCtx
             {
                 tier = t, focal = flat, focalOverridden = ovr,
-                focalIsStub = focalLen < FocalStubLenMm,
+                focalIsStub = focalLen < FocalStubLen,
                 focalZ = focalZ,
                 designMinC = sec.min_c_value,
             };
@@ -536,7 +536,7 @@ namespace Antlion.Logic
                               (int)Math.Round(a.G + (b.G - a.G) * u),
                               (int)Math.Round(a.B + (b.B - a.B) * u));
 
-        internal static double SheetTitleHeightMm => Units.L(1000.0);
+        internal static double SheetTitleHeight => Units.L(1000.0);
 
         internal static Curve SheetRect(Point3d lo, double w, double h) => new PolylineCurve(new[]
         {

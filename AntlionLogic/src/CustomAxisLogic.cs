@@ -60,23 +60,21 @@ public class CustomAxisLogic
             (tx * tx) + (ty * ty));
         // The tangent is flattened to plan before use; a tangent whose horizontal part is shorter
         // than 1e-9 gives no usable heading.
-        if (tanLen < 0.000000001)
+        if (tanLen < 1e-9)
         {
             // Vertical tangent: no horizontal direction. Radial fallback.
             tx = pt.X - a.ox;
             ty = pt.Y - a.oy;
             tanLen = Math.Sqrt(
                 (tx * tx) + (ty * ty));
-            if (tanLen < 0.000000001)
+            if (tanLen < 1e-9)
             {
                 // Point on the center axis: nothing to aim at. Skipped
                 // (not silently dropped); counted and reported.
-                a.nDegenerate
-                    ++;
+                a.nDegenerate++;
                 return false;
             }
-            a.nRadialFb
-                ++;
+            a.nRadialFb++;
         }
         // Normalizing here keeps dir a unit vector, so guideLength below is the guide line's true
         // plan length.
@@ -90,16 +88,15 @@ public class CustomAxisLogic
         // Orient AWAY from the field center. At the center itself or
         // when the curve runs sideways to it, keep the drawn direction
         // and count the plane as undecided.
-        if (rLen < 0.000000001 || Math.Abs(proj) < 0.001 * rLen)
+        if (rLen < 1e-9 || Math.Abs(proj) < 0.001 * rLen)
         {
-            a.nUndecided
-                ++;
+            a.nUndecided++;
         }
         else
         {
             // Negative projection means the tangent points toward the center; flipping both
             // components turns it outward without changing its horizontal line.
-            if (proj < 0.0f)
+            if (proj < 0.0)
             {
                 tx = -tx;
                 ty = -ty;
@@ -107,11 +104,11 @@ public class CustomAxisLogic
         }
         // Direction is horizontal by construction; the plane's Y axis is world Z, so every axis
         // plane stands upright whatever the curve's slope.
-        Vector3d dir = new(tx, ty, 0.0f);
+        Vector3d dir = new(tx, ty, 0.0);
         Plane pl = new(
             pt,
             dir,
-            new Vector3d(0.0f, 0.0f, 1.0f));
+            new Vector3d(0.0, 0.0, 1.0));
         // The guide end keeps the crossing's height, so the guide line is level.
         Point3d pg = new(
             pt.X + (dir.X * a.guideLength),
@@ -127,10 +124,10 @@ public class CustomAxisLogic
                 tOut,
                 pt,
                 pl,
-                (Curve)new LineCurve(
+                new LineCurve(
                     new Line(pt, pg)),
-                (ang < 0.0f)
-                    ? (ang + 360.0f)
+                (ang < 0.0)
+                    ? (ang + 360.0)
                     : ang,
                 far
             ));
@@ -158,7 +155,7 @@ public class CustomAxisLogic
             CurveEnd.Both,
             a.extLen,
             CurveExtensionStyle.Line) 
-                ?? (Curve)c;
+                ?? c;
         CurveIntersections xs = Intersection.CurveCurve(
             far,
             a.outlinePlan,
@@ -182,18 +179,15 @@ public class CustomAxisLogic
         {
             // Crosses the start line in plan but is drawn at another
             // height.
-            a.nNoAimHeight
-                ++;
+            a.nNoAimHeight++;
         }
         else if (!(a.outline.IsClosed || ac.IsClosed))
         {
-            a.nBeyondEnd
-                ++;
+            a.nBeyondEnd++;
         }
         else
         {
-            a.nNoAim
-                ++;
+            a.nNoAim++;
         }
     }
 
@@ -212,9 +206,9 @@ public class CustomAxisLogic
     {
         RunState a = default;
         a.outline = startLineCurve;
-        List<Curve> astCrv = axisCurvesIn ?? new List<Curve>();
+        List<Curve> axisCurves = axisCurvesIn ?? new List<Curve>();
         // A non-positive guide length falls back to a unit-scaled default.
-        a.guideLength = (guideLengthIn > 0.0f) ? guideLengthIn : Units.Norm(5000.0f, 200.0f);
+        a.guideLength = (guideLengthIn > 0.0) ? guideLengthIn : Units.Norm(5000.0, 200.0);
         // A wired start line takes precedence over the loose start line curve.
         if (startline != null && startline.curve != null)
         {
@@ -253,7 +247,7 @@ public class CustomAxisLogic
             AddWarning("ERROR", "AC01", "No start line - wire Start Line (or Start Line Curve).", ref a);
             return (axis, axPoints, axPlanes, axCurves, axMethods, a.warnings, path);
         }
-        if (astCrv.Count == 0)
+        if (axisCurves.Count == 0)
         {
             AddWarning(
                 "ERROR",
@@ -267,24 +261,24 @@ public class CustomAxisLogic
         // base plane origin when valid, else the start line's centroid.
 
         // Centroid of the start line, sampled along it.
-        double ocx = 0.0f;
-        double ocy = 0.0f;
+        double ocx = 0.0;
+        double ocy = 0.0;
         // DivideByCount with ends included on a closed curve samples the seam point twice, giving
         // it a double weight in the centroid.
-        double[] ssts = a.outline.DivideByCount(
+        double[] sampleTs = a.outline.DivideByCount(
             CentroidSamples,
             includeEnds: true);
-        if (ssts != null
-            && ssts.Length > 0)
+        if (sampleTs != null
+            && sampleTs.Length > 0)
         {
-            foreach (double st in ssts)
+            foreach (double st in sampleTs)
             {
                 Point3d sp = a.outline.PointAt(st);
                 ocx += sp.X;
                 ocy += sp.Y;
             }
-            ocx /= (double)ssts.Length;
-            ocy /= (double)ssts.Length;
+            ocx /= sampleTs.Length;
+            ocy /= sampleTs.Length;
         }
         else
         {
@@ -302,33 +296,33 @@ public class CustomAxisLogic
                 ? Axis002Logic.NormalizeStartFrame(
                     startline.base_plane)
                 : new Plane(
-                    new Point3d(ocx, ocy, 0.0f),
+                    new Point3d(ocx, ocy, 0.0),
                     Vector3d.ZAxis);
         a.ox = ocx;
         a.oy = ocy;
         // A valid base plane means the field is known; this flag also decides whether undecided
         // planes are a hint or a warning.
-        bool sltc =
+        bool hasField =
             startline != null
             && startline.base_plane.IsValid;
-        if (sltc)
+        if (hasField)
         {
             a.ox = basePl.Origin.X;
             a.oy = basePl.Origin.Y;
         }
         a.nUndecided = 0;
         int nReported = 0;
-        int nBox = 0;
+        int nNull = 0;
         a.nNoAim = 0;
         a.nNoAimHeight = 0;
         a.nBeyondEnd = 0;
         a.nDegenerate = 0;
-        int nZeroUnit = 0;
+        int nZeroLength = 0;
         int nAhead = 0;
         int nSnap = 0;
-        double snapMax = 0.0f;
-        int nManyU = 0;
-        int nManyUExtra = 0;
+        double snapMax = 0.0;
+        int nMultiCross = 0;
+        int nMultiCrossAxes = 0;
         a.nRadialFb = 0;
         int nDup = 0;
         // The extension length is the start line's bounding-box diagonal, the longest span any
@@ -343,27 +337,23 @@ public class CustomAxisLogic
         a.outlinePlan.Transform(
             a.toPlan);
         for (int k = 0;
-            k < astCrv.Count;
+            k < axisCurves.Count;
             k++)
         {
             // Null entries are counted and reported but never stop the loop.
-            Curve c0 = astCrv[index: k];
+            Curve c0 = axisCurves[k];
             if (c0 == null)
             {
-                nBox
-                    ++;
-                nReported
-                    ++;
+                nNull++;
+                nReported++;
                 continue;
             }
             // Zero-length drawing (a point, not a curve): no direction to
             // use. Skip it.
             if (c0.GetLength() < DupTol)
             {
-                nZeroUnit
-                    ++;
-                nReported
-                    ++;
+                nZeroLength++;
+                nReported++;
                 continue;
             }
             CurveIntersections xs = Intersection.CurveCurve(
@@ -380,33 +370,29 @@ public class CustomAxisLogic
                 for (int xi = 0; xi < xs.Count; xi++)
                 {
                     if (AddAxis(
-                            xs[index: xi].PointA,
-                            xs[index: xi].ParameterB,
+                            xs[xi].PointA,
+                            xs[xi].ParameterB,
                             c0.TangentAt(
-                                xs[index: xi].ParameterA),
+                                xs[xi].ParameterA),
                             false,
                             ref a))
                     {
-                        nAccepted
-                            ++;
+                        nAccepted++;
                     }
                 }
                 // If every crossing gave a degenerate direction the curve counts as skipped once,
                 // not once per crossing.
                 if (nAccepted == 0)
                 {
-                    nReported
-                        ++;
+                    nReported++;
                     continue;
                 }
-                // nManyUExtra adds all crossings of the curve, so two curves crossing three times
+                // nMultiCrossAxes adds all crossings of the curve, so two curves crossing three times
                 // each report 6 axes.
                 if (xs.Count > 1)
                 {
-                    nManyU
-                        ++;
-                    nManyUExtra
-                        += xs.Count;
+                    nMultiCross++;
+                    nMultiCrossAxes += xs.Count;
                 }
                 continue;
             }
@@ -427,8 +413,7 @@ public class CustomAxisLogic
             if (far == null || xs2 == null || xs2.Count == 0)
             {
                 CountMiss(c0, ref a);
-                nReported
-                    ++;
+                nReported++;
                 continue;
             }
             // Among crossings of the extended curve, the one closest to the drawn part wins, so
@@ -438,23 +423,22 @@ public class CustomAxisLogic
             for (int xi = 0; xi < xs2.Count; xi++)
             {
                 if (c0.ClosestPoint(
-                        xs2[index: xi].PointA,
+                        xs2[xi].PointA,
                         out double xt))
                 {
                     Point3d xp = c0.PointAt(xt);
-                    double d = xp.DistanceTo(xs2[index: xi].PointA);
+                    double d = xp.DistanceTo(xs2[xi].PointA);
                     if (d < bestd)
                     {
                         bestd = d;
-                        best = xs2[index: xi];
+                        best = xs2[xi];
                     }
                 }
             }
             if (best == null)
             {
                 CountMiss(c0, ref a);
-                nReported
-                    ++;
+                nReported++;
                 continue;
             }
             // The tangent comes from the extended curve, since past the drawn end only the
@@ -466,12 +450,10 @@ public class CustomAxisLogic
                     bestd > SnapWarnTol,
                     ref a))
             {
-                nSnap
-                    ++;
+                nSnap++;
                 if (bestd > SnapWarnTol)
                 {
-                    nAhead
-                        ++;
+                    nAhead++;
                     if (bestd > snapMax)
                     {
                         snapMax = bestd;
@@ -480,8 +462,7 @@ public class CustomAxisLogic
             }
             else
             {
-                nReported
-                    ++;
+                nReported++;
             }
         }
 
@@ -502,11 +483,11 @@ public class CustomAxisLogic
             double lbest = double.MaxValue;
             for (int i = 0; i < a.recs.Count; i++)
             {
-                double lx = a.recs[index: i].Pt.X
+                double lx = a.recs[i].Pt.X
                     - ao.X;
-                double ly = a.recs[index: i].Pt.Y
+                double ly = a.recs[i].Pt.Y
                     - ao.Y;
-                double lz = a.recs[index: i].Pt.Z
+                double lz = a.recs[i].Pt.Z
                     - ao.Z;
                 double lu = (lx * ax.X)
                     + (ly * ax.Y)
@@ -550,17 +531,14 @@ public class CustomAxisLogic
                     + "sits nearest that direction.",
                 ref a);
         }
-        List<int> spPLeft = new();
-        foreach ((double u, Point3d pt, Plane pl, Curve cv, double uang, bool far) x in a.recs)
+        List<int> shortAxes = new();
+        foreach (var (_, pt, pl, cv, _, far) in a.recs)
         {
-            Point3d pt = x.pt;
-            Plane pl = x.pl;
-            Curve cv = x.cv;
-            if (x.far)
+            if (far)
             {
                 // The stored value is the index the point will have in axPoints, which is what the
                 // AC06 warning lists.
-                spPLeft.Add(axPoints.Count);
+                shortAxes.Add(axPoints.Count);
             }
             // Points within DupTol of an earlier one are counted as
             // duplicates and kept.
@@ -568,8 +546,7 @@ public class CustomAxisLogic
             {
                 if (dpt.DistanceTo(pt) < DupTol)
                 {
-                    nDup
-                        ++;
+                    nDup++;
                     break;
                 }
             }
@@ -589,9 +566,9 @@ public class CustomAxisLogic
             int lN = axPoints.Count;
             int nClampEdge = 0;
             int nClampRigid = 0;
-            double nClampMaxDeg = 0.0;
-            double nClampRigidMaxDeg = 0.0;
-            List<int> nClampEdgeIdx = new();
+            double bendMaxDeg = 0.0;
+            double rigidMaxDeg = 0.0;
+            List<int> bendIdx = new();
             for (int i = 0;
                 i < lN;
                 i++)
@@ -599,16 +576,16 @@ public class CustomAxisLogic
                 // The turn is judged from neighboring axis points, not from the start line itself,
                 // so it depends on how densely the axes are drawn.
                 double? tr = Axis002Logic.ChordTurnDeg(axPoints, i, lN, lClosed, a.ox, a.oy);
-                System.Nullable<Vector3d> an = null;
-                bool nOnEdge = false;
+                Vector3d? an = null;
+                bool onBend = false;
                 if (tr.HasValue && tr.Value > StraightTurnDeg)
                 {
                     an = Axis002Logic.ChordMiterXaxis(axPoints, i, lN, lClosed, a.ox, a.oy);
-                    nOnEdge = true;
+                    onBend = true;
                 }
                 else
                 {
-                    System.ValueTuple<System.Nullable<Vector3d>, System.Nullable<Vector3d>> chN =
+                    var (chA, chB) =
                         Axis002Logic.ChordNormalsAt(
                             axPoints,
                             i,
@@ -616,11 +593,9 @@ public class CustomAxisLogic
                             lClosed,
                             a.ox,
                             a.oy);
-                    System.Nullable<Vector3d> chA = chN.Item1;
-                    System.Nullable<Vector3d> chB = chN.Item2;
                     // With only one neighbor chord (an end of an open line) that chord's normal is
                     // used; with two, their miter.
-                    System.Nullable<Vector3d> cand =
+                    Vector3d? cand =
                         (!chA.HasValue
                             || !chB.HasValue)
                             ? (chA ?? chB)
@@ -633,7 +608,7 @@ public class CustomAxisLogic
                                 a.oy);
                     if (cand.HasValue)
                     {
-                        Vector3d dt = axPlanes[index: i]
+                        Vector3d dt = axPlanes[i]
                             .XAxis;
                         double a1 = dt.X * cand.Value.X;
                         double a2 = dt.Y * cand.Value.Y;
@@ -650,25 +625,25 @@ public class CustomAxisLogic
                 {
                     continue;
                 }
-                Vector3d xa = axPlanes[index: i].XAxis;
-                double wrg = Vector3d.VectorAngle(
+                Vector3d xa = axPlanes[i].XAxis;
+                double turnDeg = Vector3d.VectorAngle(
                     new Vector3d(xa.X, xa.Y, 0.0),
                     an.Value) * 180.0 / Math.PI;
                 // On a bend any deviation beyond 0.001 deg is corrected; elsewhere turns of 1 deg
                 // or less are left as drawn.
-                if (wrg <= (nOnEdge ? 0.001 : 1.0))
+                if (turnDeg <= (onBend ? 0.001 : 1.0))
                 {
                     continue;
                 }
-                Point3d ap = axPoints[index: i];
+                Point3d ap = axPoints[i];
                 // Only plane and guide curve are replaced; the point and the record order stay, so
                 // numbering does not change.
-                axPlanes[index: i] =
+                axPlanes[i] =
                     new Plane(
                         ap,
                         an.Value,
                         new Vector3d(0.0, 0.0, 1.0));
-                axCurves[index: i] =
+                axCurves[i] =
                     new LineCurve(
                         new Line(
                             ap,
@@ -676,23 +651,21 @@ public class CustomAxisLogic
                                 ap.X + (an.Value.X * a.guideLength),
                                 ap.Y + (an.Value.Y * a.guideLength),
                                 ap.Z)));
-                if (nOnEdge)
+                if (onBend)
                 {
-                    nClampEdge
-                        ++;
-                    nClampEdgeIdx.Add(i);
-                    if (wrg > nClampMaxDeg)
+                    nClampEdge++;
+                    bendIdx.Add(i);
+                    if (turnDeg > bendMaxDeg)
                     {
-                        nClampMaxDeg = wrg;
+                        bendMaxDeg = turnDeg;
                     }
                 }
                 else
                 {
-                    nClampRigid
-                        ++;
-                    if (wrg > nClampRigidMaxDeg)
+                    nClampRigid++;
+                    if (turnDeg > rigidMaxDeg)
                     {
-                        nClampRigidMaxDeg = wrg;
+                        rigidMaxDeg = turnDeg;
                     }
                 }
             }
@@ -702,9 +675,9 @@ public class CustomAxisLogic
                     "HINT",
                     "AC16",
                     $"{nClampEdge} of {lN} axis curves were turned from the "
-                        + $"direction you drew, by up to {nClampMaxDeg:F2} deg "
-                        + $"(axis {string.Join(", ", nClampEdgeIdx.Take(12))}"
-                        + $"{((nClampEdgeIdx.Count > 12) ? ", …" : string.Empty)}). "
+                        + $"direction you drew, by up to {bendMaxDeg:F2} deg "
+                        + $"(axis {string.Join(", ", bendIdx.Take(12))}"
+                        + $"{((bendIdx.Count > 12) ? ", …" : string.Empty)}). "
                         + "Those sit where the start line bends, and there the "
                         + "only direction that keeps your tread depth on both "
                         + "sides is the bend's miter - a drawn direction cannot "
@@ -725,7 +698,7 @@ public class CustomAxisLogic
                     "AC17",
                     $"{nClampRigid}/{lN} axis curves run almost along the "
                         + "start line (over 60 deg from its normal, max "
-                        + $"{nClampRigidMaxDeg:F1} deg) - depth axis set to "
+                        + $"{rigidMaxDeg:F1} deg) - depth axis set to "
                         + "the start-line normal there. Redraw those "
                         + "axis curves closer to square if the slant was "
                         + "intended.",
@@ -735,13 +708,13 @@ public class CustomAxisLogic
         if (a.nUndecided > 0)
         {
             AddWarning(
-                sltc
+                hasField
                     ? "HINT"
                     : "WARNING",
                 "AC18",
                 $"{a.nUndecided}/{axPoints.Count} axis planes "
                     + "kept the direction you drew - "
-                    + (sltc
+                    + (hasField
                         ? "their curves run sideways to the field center (square "
                         + "to the line from the center), so there is no "
                         + "outward side to pick. Check "
@@ -753,30 +726,30 @@ public class CustomAxisLogic
                 ref a);
         }
         List<string> spr = new List<string>();
-        if (nBox > 0)
+        if (nNull > 0)
         {
             spr.Add(
-                (string)$"null={nBox}");
+                $"null={nNull}");
         }
         if (a.nNoAim > 0)
         {
             spr.Add(
-                (string)$"does not point at the start line={a.nNoAim}");
+                $"does not point at the start line={a.nNoAim}");
         }
         if (a.nNoAimHeight > 0)
         {
             spr.Add(
-                (string)$"crosses the start line only in plan - drawn at a different height={a.nNoAimHeight}");
+                $"crosses the start line only in plan - drawn at a different height={a.nNoAimHeight}");
         }
         if (a.nDegenerate > 0)
         {
             spr.Add(
-                (string)$"degenerate direction={a.nDegenerate}");
+                $"degenerate direction={a.nDegenerate}");
         }
-        if (nZeroUnit > 0)
+        if (nZeroLength > 0)
         {
             spr.Add(
-                (string)$"zero-length curve={nZeroUnit}");
+                $"zero-length curve={nZeroLength}");
         }
         string why =
             spr.Count > 0
@@ -798,7 +771,7 @@ public class CustomAxisLogic
             AddWarning(
                 "ERROR",
                 "AC10",
-                $"No valid axis points - all {astCrv.Count} axis curves "
+                $"No valid axis points - all {axisCurves.Count} axis curves "
                     + $"skipped ({whyEmpty}).",
                 ref a);
             return (
@@ -866,7 +839,7 @@ public class CustomAxisLogic
             AddWarning(
                 "WARNING",
                 "AC12",
-                $"{nSkip}/{astCrv.Count} axis "
+                $"{nSkip}/{axisCurves.Count} axis "
                     + $"curves skipped ({why}).",
                 ref a);
         }
@@ -875,7 +848,7 @@ public class CustomAxisLogic
             AddWarning(
                 "HINT",
                 "AC20",
-                $"{a.nBeyondEnd}/{astCrv.Count} axis "
+                $"{a.nBeyondEnd}/{axisCurves.Count} axis "
                     + "curves lie beyond the ends of the start line and were left out. "
                     + "Fine if this stand is meant to be shorter; "
                     + "extend the start line to include them.",
@@ -883,23 +856,23 @@ public class CustomAxisLogic
         }
         if (nAhead > 0)
         {
-            string sj =
+            string shortList =
                 string.Join(
                     ", ",
-                    spPLeft.Take(
+                    shortAxes.Take(
                         8));
-            if (spPLeft.Count > 8)
+            if (shortAxes.Count > 8)
             {
-                sj += $", +{spPLeft.Count - 8} more";
+                shortList += $", +{shortAxes.Count - 8} more";
             }
             AddWarning(
                 "WARNING",
                 "AC06",
-                $"{nAhead}/{astCrv.Count} axis "
+                $"{nAhead}/{axisCurves.Count} axis "
                     + "curves stop short of the start line - "
                     + "extended along their own direction to meet it "
                     + $"(max gap {Units.Fmt(snapMax)}, "
-                    + $"axes [{sj}]).",
+                    + $"axes [{shortList}]).",
                 ref a);
         }
         if (nDup > 0)
@@ -917,18 +890,18 @@ public class CustomAxisLogic
             AddWarning(
                 "INFO",
                 "AC11",
-                $"extended {nSnap}/{astCrv.Count} "
+                $"extended {nSnap}/{axisCurves.Count} "
                     + "curves to meet the start line (no direct crossing).",
                 ref a);
         }
-        if (nManyU > 0)
+        if (nMultiCross > 0)
         {
             AddWarning(
                 "INFO",
                 "AC04",
-                $"{nManyU} curves cross the "
+                $"{nMultiCross} curves cross the "
                     + $"start line more than once - one axis per crossing "
-                    + $"({nManyUExtra} axes from them).",
+                    + $"({nMultiCrossAxes} axes from them).",
                 ref a);
         }
         if (a.nRadialFb > 0)
@@ -941,13 +914,13 @@ public class CustomAxisLogic
                 ref a);
         }
         List<Point3d> polyPts = new(
-            collection: axPoints);
+            axPoints);
         // On a closed start line the first point is repeated at the end so the polyline closes the
         // ring.
         if (a.outline.IsClosed && (polyPts.Count > 0))
         {
             polyPts.Add(
-                polyPts[index: 0]);
+                polyPts[0]);
         }
         // The path is only built from two or more points; with fewer it stays null.
         path = (polyPts.Count >= 2)

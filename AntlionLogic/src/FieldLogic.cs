@@ -26,8 +26,8 @@ namespace Antlion.Logic
             };
 
         // Geometry measurement defaults.
-        const double GetangleSweepDeg        = 90.0;
-        const double GetangleStepDeg         = 0.5;
+        const double ObbSweepDeg             = 90.0;
+        const double ObbStepDeg              = 0.5;
 
         // Type strings.
         const string FieldPresetSoccer    = "SOCCER";
@@ -727,7 +727,7 @@ namespace Antlion.Logic
         }
 
         (Vector3d? majorAxis, Point3d? centroid, double obbLength, double obbWidth) MeasureCurveObb
-            (Curve curve, double sweepDeg = GetangleSweepDeg, double stepDeg = GetangleStepDeg)
+            (Curve curve, double sweepDeg = ObbSweepDeg, double stepDeg = ObbStepDeg)
         {
             // AreaMassProperties returns null for curves it cannot treat as closed and planar.
             // That ends in error F003.

@@ -58,7 +58,7 @@ public partial class Rail001Logic
                     VoteSeen(sum, nSeen, $"cvedge/t{ti}/cv{ci}");
                     // A positive vote means the knot directions mostly turn left of the curve, so
                     // the band offset side flips to -1; a tie or no votes gives +1.
-                    double o_ = sum > 0 ? -1 : 1;
+                    double sideSign = sum > 0 ? -1 : 1;
                     // Closed curve: walk starting at knot 0's param so the parameters are continuous across the
                     // wrap and the wrap segment itself gets a band entry.
                     if (closed)
@@ -173,14 +173,14 @@ public partial class Rail001Logic
                                     zLo[j - rs] = d - dmSide; zHi[j - rs] = d + hSide;
                                 }
                             }
-                            var pt = MakeBandZ(rpts, thAll, o_, zLo, zHi, kind, ti, ref nConcave);
+                            var pt = MakeBandZ(rpts, thAll, sideSign, zLo, zHi, kind, ti, ref nConcave);
                             if (pt != null) { tierPaths.Add(pt); if (kind == "REAR") { nCvBandRear++; rearL++; } else { nCvBandSide++; concL++; } }
                             else if (kind == "REAR") nRearNoPath++; else nSideNoPath++;
                             rs = re + 1;
                         }
                         // The summary string stops growing once it reaches 300 characters.
                         if (cvBandWhere.Length < 300) cvBandWhere += $" t{ti}/cv{ci}:{n}p[r{p[0].ring}→r{p[n - 1].ring}]side{concL}/rear{rearL}";
-                        dbg.Add($"CVEDGE t{ti}/cv{ci}: path {n}p ring[{p[0].ring}→{p[n - 1].ring}] runs side={concL} rear={rearL} sg={o_:+0;-0}");
+                        dbg.Add($"CVEDGE t{ti}/cv{ci}: path {n}p ring[{p[0].ring}→{p[n - 1].ring}] runs side={concL} rear={rearL} sg={sideSign:+0;-0}");
                     }
                 }
             }

@@ -26,7 +26,7 @@ public static partial class Rail001Logic
             var ends = knots.Where(k => k.Item3 == 0).OrderBy(k => k.Item5).ToList();
             if (ends.Count != 2)
             {
-                dbg.Add((string)$"OPEN t{ti}: footprint boundary — ring0 knots={ends.Count} (need 2), fallback");
+                dbg.Add($"OPEN t{ti}: footprint boundary — ring0 knots={ends.Count} (need 2), fallback");
                 return null;
             }
             double standD = TierMinSeatDepth(ti, MetaD(sr.metadata, "seat_depth", SeatLogic.SeatDepthDefault));
@@ -117,7 +117,7 @@ public static partial class Rail001Logic
             {
                 nZAsym++;
                 zAsymMax = Math.Max(zAsymMax, worst);
-                dbg.Add((string)$"ZSYM {where}: top z differs by {worst:F1} when the path is walked backwards");
+                dbg.Add($"ZSYM {where}: top z differs by {worst:F1} when the path is walked backwards");
             }
         }
 

@@ -20,7 +20,7 @@ public partial class Rail001Logic
             double hOpen0 = Bv(oH, pti, -1);
             // A negative opening height means the opening continues the front, so the barrier
             // height above it applies instead; with no such barrier the height falls back to 0.
-            bool openSameFront = hOpen0 < 0;    // OPEN_H.md "前面に連なった場合" — deck surface top
+            bool openSameFront = hOpen0 < 0;    // 前面に連なった場合 — deck surface top
             double hOpen = openSameFront ? hrH ?? 0 : hOpen0;
             bool hOpenInferred = openSameFront && hrH is null;  // OPENING_EDGE seen, no barrier above
             // Ring of a point, capped to K, and the rail top over level z of ring r (a ring-0 end
@@ -84,7 +84,7 @@ public partial class Rail001Logic
                 // drop the rail.
                 if (Math.Min(topE - botE, topF - botF) < Tol) { skZeroH++; dbg.Add($"OPEN rail[{i}]: zero height — skipped"); continue; }
                 var (lcx, lcy) = SeatLogic.Centroid(hit.Value.fp);
-                var lctrl = new Point3d(lcx, lcy, 0);
+                var openingCtr = new Point3d(lcx, lcy, 0);
                 // The polyline is made to run from the lower ring to the higher one. The ring
                 // indexes and the tops are swapped with it so they stay paired with their ends.
                 if (i0 > i1)
@@ -104,13 +104,13 @@ public partial class Rail001Logic
                 {
                     // rake: ends on the opening's ring, flat from the hit to the rear ring
                     var rp = new List<Point3d> { ep[0], hP, ep[1] };
-                    built = MakeOpeningRailZ(rp, thAll, lctrl,
+                    built = MakeOpeningRailZ(rp, thAll, openingCtr,
                         new[] { botE, botE, botF }, new[] { topE, topF, topF }, ti, ref nConcave);
                     nRakeEnd++;
                     dbg.Add($"OPEN t{ti}/rail[{i}]: rake ends at ring{K} hit t={hT:F2}, flat to rear");
                 }
                 else
-                    built = MakeOpeningRail(ep, thAll, lctrl, botE, botF, topE, topF, ti, ref nConcave);
+                    built = MakeOpeningRail(ep, thAll, openingCtr, botE, botF, topE, topF, ti, ref nConcave);
                 if (built is not null) { tierPaths.Add(built); dbg.Add($"OPEN t{ti}/rail[{i}]: {ep.Count}p K={K} ring[{i0}→{i1}] top[{topE:F0}→{topF:F0}] bot[{botE:F0}→{botF:F0}] h={(openSameFront ? "front" : hOpen.ToString("F0"))}"); }
                 else { nWallNoPath++; dbg.Add($"OPEN rail[{i}] t{ti}: band build failed"); }
             }

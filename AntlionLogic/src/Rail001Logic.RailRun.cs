@@ -147,21 +147,21 @@ namespace Antlion.Logic
         // 区間 s の上端・下端の高さが eps 以内で変わらないか
         static bool SegFlatZ(int s, ref PathState a) { return Math.Abs(a.rp.zt[s + 1] - a.rp.zt[s]) <= a.eps && Math.Abs(a.rp.zb[s + 1] - a.rp.zb[s]) <= a.eps; }
         // 区間sの方向値
-        static (double ax, double ay, double seg) SegDir(int s, ref PathState a)
+        static (double dx, double dy, double len) SegDir(int s, ref PathState a)
         {
             double ax = a.rp.path[s + 1].X - a.rp.path[s].X, ay = a.rp.path[s + 1].Y - a.rp.path[s].Y; double seg = Math.Sqrt(ax * ax + ay * ay);
-            // Below Degen the direction is returned as (0,0,0), so callers must check seg before
-            // using ax or ay.
+            // Below Degen the direction is returned as (0,0,0), so callers must check len before
+            // using dx or dy.
             return seg < Degen ? (0,0,0) : (ax / seg, ay / seg, seg);
         }
         // 行 at の外側方向の値: 区間方向に直交させて外向きに向ける
-        static (double vx, double vy) SegOutward(int s, (double ax, double ay, double seg) d, int at, ref PathState a)
+        static (double vx, double vy) SegOutward(int s, (double dx, double dy, double len) d, int at, ref PathState a)
         {
             double ox = a.rp.off[at].X - a.rp.path[at].X, oy = a.rp.off[at].Y - a.rp.path[at].Y;
             // The sign of the cross product of the segment direction with the row's offset vector
             // picks the normal on the offset side; exactly zero counts as the positive side.
-            double side = (-d.ay * ox + d.ax * oy) >= 0 ? 1 : -1;
-            return (-d.ay * side, d.ax * side);
+            double side = (-d.dy * ox + d.dx * oy) >= 0 ? 1 : -1;
+            return (-d.dy * side, d.dx * side);
         }
         // 点・外側点・下端/上端の高さを新しい列に積む
         static void AddNode(Rhino.Geometry.Point3d p, Rhino.Geometry.Point3d o, double b, double t, ref PathState a)

@@ -87,7 +87,7 @@ namespace Antlion.Logic{public partial class Rail001Logic{
         }
         void SplitSideChains() {
             sideChains = new(); openChains = new();
-            // §3.6 Q13: chains along a through opening get the stepped rail instead of the
+            // Chains along a through opening get the stepped rail instead of the
             // plain open rail.
             throughFp = new(System.Collections.Generic.ReferenceEqualityComparer.Instance);
             rearTails = new();
@@ -95,7 +95,7 @@ namespace Antlion.Logic{public partial class Rail001Logic{
             bool hasThrOpen = fpOf.TryGetValue(ti, out var tfps) && tfps.Count > 0;
 
             System.Collections.Generic.List<(System.Collections.Generic.List<Point3d> pts, System.Collections.Generic.List<Point3d> kept)> raw = BuildChains(rings, dbg, ti);
-            // §3.6 Q14: snapshot before the pull-back.
+            // Snapshot before the pull-back.
             chains0All = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(raw, c => (new System.Collections.Generic.List<Point3d>(c.pts), new System.Collections.Generic.List<Point3d>(c.kept))));
             // Must run before the opening and seam tests so they see the pulled-back ends.
             PullChainEndsToCurve(raw);
@@ -118,7 +118,7 @@ namespace Antlion.Logic{public partial class Rail001Logic{
                         dbg.Add($"SIDE t{ti}: chain {pts.Count}p = through opening side → stepped rail (Q13)");
                     }
                 }
-                // §3.6 Q12: a chain running along the seam with a tier of another merged
+                // A chain running along the seam with a tier of another merged
                 // source (its row ends meet this chain from the other side) is not a side
                 // line: no side rail at the seam.
                 if (IsSeamChain(pts, kept, out int oTier)) {
@@ -136,7 +136,7 @@ namespace Antlion.Logic{public partial class Rail001Logic{
                     if (dev > rowDevMax) { rowDevMax = dev; rowDevWhere = $"t{ti}/c{sideChains.Count}/s{k}"; }
                     if (dev > RowDevLimit) nRowOff++;
                 }
-                // §3.6 Q3: segments past the trim point go to the rear rail; when this tier
+                // Segments past the trim point go to the rear rail; when this tier
                 // has no rear rail they stay on the side rail, so no row is left without one.
                 int trim = SideTrimEnd(pts, kept);
                 // trim below the last index means segments would go to the rear rail; without a
@@ -150,7 +150,7 @@ namespace Antlion.Logic{public partial class Rail001Logic{
                     trim = pts.Count - 1;
                 }
 
-                // §3.6 item 13: a crossing-curve boundary arrives as a tiny end segment —
+                // A crossing-curve boundary arrives as a tiny end segment —
                 // move the split onto the curve along the previous segment.
                 Point3d? hit = null;
                 // Needs trim >= 2 so the ray from pts[trim-2] through pts[trim-1] exists, and a
@@ -166,7 +166,7 @@ namespace Antlion.Logic{public partial class Rail001Logic{
                     sideChains.Add((pts, kept, pts.Count, pts[pts.Count - 1]));
                 }
                 else {
-                    // §4.1 (c13b): the side chain ends at the curve corner: extend the kept end
+                    // The side chain ends at the curve corner: extend the kept end
                     // out to where the row meets the curve and start the rear tail there.
                     // Degenerate or skewed cases keep the plain cut.
                     var spts = pts.GetRange(0, trim + 1);
@@ -280,7 +280,7 @@ namespace Antlion.Logic{public partial class Rail001Logic{
                         // The nearest qualifying exit wins; exits within Degen of v are no move at
                         // all.
                         if (d <= Degen || d >= bestD) continue;
-                        // §9 #9: an overlap whose own midpoint still lies ON the neighbour
+                        // An overlap whose own midpoint still lies ON the neighbour
                         //  ring is shared with that ring, not a cut boundary; the pullback
                         //  would bounce the end between the two rings. Only an overlap that
                         //  leaves both rings behind is a real cut boundary.
@@ -315,7 +315,7 @@ namespace Antlion.Logic{public partial class Rail001Logic{
         void MakeFrontRails() {
             if (!hrH.HasValue) { frontNoBarrier.Add(ti); dbg.Add($"FRONT t{ti}: no barrier height in section — skipped"); return; }
             double zFrontHi = hrH.Value;
-            // §9 #9: a tier with its own opening footprints splits its outer ring here, so
+            // A tier with its own opening footprints splits its outer ring here, so
             // the parts do not read as a doubled line.
             var frSrc = hasVom ? Cut002Logic.SplitByFootprint(rings[0], InsideVom, false) : rings[0];
             foreach (var ringF in frSrc) {

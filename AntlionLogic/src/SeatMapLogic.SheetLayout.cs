@@ -108,7 +108,7 @@ namespace Antlion.Logic
             // step, even for tiny content.
             n = Math.Max(sStep, Math.Ceiling(Math.Max(0, rawN) / sStep) * sStep);
             var center = all.Center;
-            double th = CmapCommon.SheetTitleHeightMm;
+            double th = CmapCommon.SheetTitleHeight;
             var zAxis = Vector3d.ZAxis; int nHatchFail = 0, nLblFail = 0;
 
             // One sheet per layout group. Consecutive groups flow left to right, wrapping after `cols`.

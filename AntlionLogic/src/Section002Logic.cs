@@ -653,7 +653,6 @@ namespace Antlion.Logic
                     });
             }
 
-            var sortUpA = _upAxis;
             int flatRows = 0, flatWorstRow = -1;
             double flatWorstRiser = double.PositiveInfinity;
             for (int i = 0; i < nosingPts.Count - 1; i++)
@@ -661,7 +660,7 @@ namespace Antlion.Logic
                 var d = new Vector3d(nosingPts[i + 1].X - nosingPts[i].X,
                                      nosingPts[i + 1].Y - nosingPts[i].Y,
                                      nosingPts[i + 1].Z - nosingPts[i].Z);
-                double rs = d.X * sortUpA.X + d.Y * sortUpA.Y + d.Z * sortUpA.Z;
+                double rs = d.X * _upAxis.X + d.Y * _upAxis.Y + d.Z * _upAxis.Z;
                 // A step that does not rise (riser ≤ 0) is only warned about. The tier is still
                 // built, with zero or negative riser values.
                 if (rs <= 0) { flatRows++; if (rs < flatWorstRiser) { flatWorstRiser = rs; flatWorstRow = i; } }
@@ -699,12 +698,11 @@ namespace Antlion.Logic
             var treadDepths = tierLines.Select(crv => crv.GetLength()).ToList();
 
             // Riser heights uses _upAxis (sort axis)
-            var sortAx = _upAxis;
             var riserHeights = new List<double?>();
             for (int i = 0; i < nosingPts.Count - 1; i++)
             {
                 var diff = new Vector3d(nosingPts[i+1].X - nosingPts[i].X, nosingPts[i+1].Y - nosingPts[i].Y, nosingPts[i+1].Z - nosingPts[i].Z);
-                riserHeights.Add(diff.X*sortAx.X + diff.Y*sortAx.Y + diff.Z*sortAx.Z);
+                riserHeights.Add(diff.X*_upAxis.X + diff.Y*_upAxis.Y + diff.Z*_upAxis.Z);
             }
             // The last row has no step above it, so its riser is null rather than 0.
             riserHeights.Add(null);
@@ -747,8 +745,7 @@ namespace Antlion.Logic
         private Vector3d? ComputeStartlineTAlign(List<RhinoCurve> tier0Lines, Point3d focalPoint,
             RhinoCurve outlinePolyline, List<string> info, List<Warning> warnings, Vector3d? majorAxis)
         {
-            var crv = outlinePolyline;
-            if (crv == null)
+            if (outlinePolyline == null)
             {
                 info.Add("Outline: Base Line missing - alignment skipped (focal fixed).");
                 return null;
@@ -766,7 +763,7 @@ namespace Antlion.Logic
             // toward the base line.
             var rayDir = new Vector3d(-travelDir.X, -travelDir.Y, -travelDir.Z);
 
-            var rayHit = RayCurveFirstHit(crv, focusPt, rayDir);
+            var rayHit = RayCurveFirstHit(outlinePolyline, focusPt, rayDir);
             Point3d outlinePt;
             if (rayHit == null)
             {
@@ -779,7 +776,7 @@ namespace Antlion.Logic
                     message = "Startline alignment ray missed Base Line; the nearest point is used instead, so the whole tier may be shifted sideways. Check that Base Line surrounds the tread lines."
                 });
                 // If ClosestPoint also fails, the outline start point is used.
-                outlinePt = crv.ClosestPoint(focusPt, out double t) ? crv.PointAt(t) : crv.PointAtStart;
+                outlinePt = outlinePolyline.ClosestPoint(focusPt, out double t) ? outlinePolyline.PointAt(t) : outlinePolyline.PointAtStart;
             }
             else
             {

@@ -28,7 +28,7 @@ public static class Section003Logic
         var empty = (
             new List<StandSection>(), new List<Curve>(), new List<Curve>(), new List<Curve>(),
             new List<Point3d>(), new List<GeometryBase>(), new List<Curve>(),
-            ((List<string>)log, (List<Warning>)warnings)
+            (log, warnings)
         );
 
         var inputs = SheetReader.Read(book, warnings);
@@ -49,7 +49,7 @@ public static class Section003Logic
             var o = new List<Curve>(src.Count);
             foreach (var ci in src)
             {
-                var c = (Curve)ci.DuplicateCurve();
+                var c = ci.DuplicateCurve();
                 c.Transform(flat);
                 o.Add(c);
             }
@@ -253,7 +253,7 @@ public static class Section003Logic
         log.Add("display=folded_on_axis (Stand Sections stay 3D)");
 
         return (allSections, railCurves, allB, allC, allPoints, solids, extraCurves,
-                ((List<string>)log, (List<Warning>)warnings));
+                (log, warnings));
     }
 
     // Group consecutive rows that share a tier_label (blank label = one unnamed tier).

@@ -32,11 +32,11 @@ public static class SectionBehavior
         // can pass 0 to get it.
         if (tolerance <= 0) tolerance = Units.L(0.1);
 
-        // Focal stubs under FocalStubLenMm behave as a Point - return start.
-        if (fc.curve.GetLength() < CmapCommon.FocalStubLenMm)
+        // Focal stubs under FocalStubLen behave as a Point - return start.
+        if (fc.curve.GetLength() < CmapCommon.FocalStubLen)
             return fc.curve.PointAtStart;
 
-        // Stub check comes first, so a planar curve shorter than FocalStubLenMm still returns its
+        // Stub check comes first, so a planar curve shorter than FocalStubLen still returns its
         // start point rather than a closest point.
         if (fc.curve.IsPlanar())
         {
@@ -262,9 +262,8 @@ public static class SectionBehavior
             context = new() { ["tier_id"] = tierId },
         });
 
-        // Despite its name this is the section plane's X axis; treads are measured horizontally
-        // along the section.
-        var yAxis = sectionPlane.XAxis;
+        // Treads are measured horizontally along the section plane's X axis.
+        var xAxis = sectionPlane.XAxis;
         // The first nose starts the line with no tread front before it, which is why the warning
         // says the first tread may be short.
         pts.Add(new Point3d(rows[0].nosing_point));
@@ -273,20 +272,20 @@ public static class SectionBehavior
             var lhs = rows[i].nosing_point;
             var rhs = rows[i + 1].nosing_point;
             // Project (rhs - lhs) onto the section X axis.
-            double projLen = Vector3d.Multiply(rhs - lhs, yAxis);
+            double projLen = Vector3d.Multiply(rhs - lhs, xAxis);
             // With lhs at x=0 and rhs at x=800 along the axis, the tread front is at x=800 at lhs
             // height, giving a flat tread and then a vertical riser up to rhs.
-            var treadFront = lhs + yAxis * projLen;
+            var treadFront = lhs + xAxis * projLen;
             pts.Add(treadFront);
             pts.Add(new Point3d(rhs));
         }
-        // Last tread: extend the last nose forward by tread_depth along yAxis.
+        // Last tread: extend the last nose forward by tread_depth along xAxis.
         var treadDepth = rows[rows.Count - 1].tread_depth;
         // A missing or non-positive tread_depth leaves the polyline ending at the last nose.
         if (treadDepth.HasValue && treadDepth.Value > 0)
         {
             var lastNose = rows[rows.Count - 1].nosing_point;
-            pts.Add(lastNose + yAxis * treadDepth.Value);
+            pts.Add(lastNose + xAxis * treadDepth.Value);
         }
         return pts;
     }

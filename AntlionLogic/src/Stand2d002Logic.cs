@@ -8,7 +8,6 @@ using Rhino.Geometry;
 
 namespace Antlion.Logic
 {
-    // SPEC: specs/grandstand/2d-002-stand.md
     public class Stand2d002Logic
     {
         const string SpecVersion = "0.1.0";
@@ -104,7 +103,7 @@ namespace Antlion.Logic
             // Thickness is applied only when this section's first row has a barrier and a
             // reference value is given. The value comes from refBarrier, not from the row.
             double thickness = (rows.Count > 0 && rows[0].front_barrier_thickness != null && refBarrier != null)
-                ? (double)refBarrier.Value : 0.0;
+                ? refBarrier.Value : 0.0;
             double sign = -1.0;
             Point3d? focalPoint = null;
             var focal = section.focal_curve;

@@ -531,8 +531,8 @@ public partial class StandCleanLogic
         swSpan.Restart();
         foreach (var body in oneBrep)
         {
-            var seaed = body.CapPlanarHoles(tol);
-            list2.Add(seaed ?? body);
+            var capped = body.CapPlanarHoles(tol);
+            list2.Add(capped ?? body);
         }
         Add(ref _sCap, swSpan.ElapsedTicks);
         Brep[]? j2 = null;

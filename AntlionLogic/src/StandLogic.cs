@@ -8,7 +8,7 @@ using Antlion.Contract;
 namespace Antlion.Logic
 {
     /// <summary>
-    /// STD-STAND-001 Stand 3D Generator — stage 2c.
+    /// STD-STAND-001 Stand 3D Generator.
     /// Lofts solids per tier, caps + joins, runs the [TREAD_CHK] verdict.
     /// </summary>
     public class StandLogic
@@ -228,7 +228,7 @@ namespace Antlion.Logic
         {
             bool hasOffset = rows.Count > 0 && rows[0].front_barrier_thickness.HasValue;
             // The retreat sign is measured along the section plane's X axis.
-            var yAxis = sectionPlane.XAxis;
+            var xAxis = sectionPlane.XAxis;
 
             Point3d? focalOrigin = null;
             if (focalCurve != null)
@@ -241,9 +241,9 @@ namespace Antlion.Logic
             if (!focalOrigin.HasValue) return (-1.0, hasOffset);
 
             var fo = focalOrigin.Value;
-            double dotF = (fo.X - firstFront.X) * yAxis.X
-                        + (fo.Y - firstFront.Y) * yAxis.Y
-                        + (fo.Z - firstFront.Z) * yAxis.Z;
+            double dotF = (fo.X - firstFront.X) * xAxis.X
+                        + (fo.Y - firstFront.Y) * xAxis.Y
+                        + (fo.Z - firstFront.Z) * xAxis.Z;
             // A focal point exactly level with the front point (dot equal to zero) counts as
             // ahead, giving +1.
             return (dotF >= 0.0 ? 1.0 : -1.0, hasOffset);

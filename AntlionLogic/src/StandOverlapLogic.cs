@@ -16,7 +16,7 @@ namespace Antlion.Logic
     /// </summary>
     public static class StandOverlapLogic
     {
-        private static double EpsMm => Units.L(1.0);
+        private static double Eps => Units.L(1.0);
         private const int Bins = 720; // full 360° at 0.5°
         private const int MinBins = 3;
 
@@ -99,7 +99,7 @@ namespace Antlion.Logic
                         double zOvHi = Math.Min(zA, zB), zOvLo = Math.Max(alo, blo);
                         // Strips that only touch or barely meet in height, within eps, are
                         // skipped; strip j covers [zs[j] - slab, zs[j]].
-                        if (zOvHi - zOvLo <= EpsMm) continue;
+                        if (zOvHi - zOvLo <= Eps) continue;
                         SweepBins(A, ja, B, jb, zOvLo, zOvHi, hit);
                     }
                 }
@@ -112,7 +112,7 @@ namespace Antlion.Logic
                 dbg.Add($"OVERLAP t{A.tier}×t{B.tier} bins={hit.bins.Count} strips={hit.stripPairs.Count} " +
                         $"maxRadial={hit.maxRadial:F0} maxZ={hit.maxZ:F0}");
             }
-            if (warns.Count == 0) dbg.Add($"OVERLAP none (tiers={tcov.Count}, bins={Bins}, eps={EpsMm}{Units.Label})");
+            if (warns.Count == 0) dbg.Add($"OVERLAP none (tiers={tcov.Count}, bins={Bins}, eps={Eps}{Units.Label})");
             return warns;
         }
 
@@ -328,7 +328,7 @@ namespace Antlion.Logic
                 double alo = Math.Min(aLo[b], aLo2[b]), ahi = Math.Max(aHi[b], aHi2[b]);
                 double blo = Math.Min(bLo[b], bLo2[b]), bhi = Math.Max(bHi[b], bHi2[b]);
                 double ovl = Math.Min(ahi, bhi) - Math.Max(alo, blo);
-                if (ovl <= EpsMm) continue;
+                if (ovl <= Eps) continue;
                 any = true;
                 hit.bins.Add(b);
                 if (ovl > hit.maxRadial) hit.maxRadial = ovl;

@@ -75,37 +75,35 @@ public class Startline003Logic
             return (null!, null, new List<Point3d>(), new List<double>(), warnings);
         }
 
-        var arcR = arcRadius;
-        var shift = arcShift;
-        if (arcR <= 0)
+        if (arcRadius <= 0)
         {
-            warnings.Add(new Warning { level = "ERROR", code = "SL302", message = $"Arc Radius must be > 0 (got {Units.Fmt(arcR)})." });
+            warnings.Add(new Warning { level = "ERROR", code = "SL302", message = $"Arc Radius must be > 0 (got {Units.Fmt(arcRadius)})." });
             return (null!, null, new List<Point3d>(), new List<double>(), warnings);
         }
-        if (shift < 0)
+        if (arcShift < 0)
         {
             warnings.Add(new Warning { level = "ERROR", code = "SL304",
-                message = $"Arc Shift must be 0 or more (got {Units.Fmt(shift)}). 0 gives a circle." });
+                message = $"Arc Shift must be 0 or more (got {Units.Fmt(arcShift)}). 0 gives a circle." });
             return (null!, null, new List<Point3d>(), new List<double>(), warnings);
         }
         // Same tolerance MakeStadium uses to drop the side lines, so this notice matches the
         // circle it builds.
-        if (shift <= Units.TolFor(1e-3)) // 0 millimeters
+        if (arcShift <= Units.TolFor(1e-3)) // 0 millimeters
         {
             warnings.Add(new Warning { level = "INFO", code = "SL303",
-                message = $"Arc Shift is 0, so the start line is a circle of radius {Units.Fmt(arcR)}." });
+                message = $"Arc Shift is 0, so the start line is a circle of radius {Units.Fmt(arcRadius)}." });
         }
 
-        var curve = MakeStadium(plane, lx, ly, shift, arcR);
+        var curve = MakeStadium(plane, lx, ly, arcShift, arcRadius);
 
         // Centers and radii are returned even for a circle, where both centers coincide.
         var centers = new List<Point3d>
         {
             // right cap, left cap
-            StartlineGeom.Pt(plane, lx + shift, ly),
-            StartlineGeom.Pt(plane, lx - shift, ly),
+            StartlineGeom.Pt(plane, lx + arcShift, ly),
+            StartlineGeom.Pt(plane, lx - arcShift, ly),
         };
-        var radii = new List<double> { arcR, arcR };
+        var radii = new List<double> { arcRadius, arcRadius };
 
         StartlineGeom.WarnFieldIntrusion(warnings, "SL305", curve, fieldInfo?.outline ?? sourceOutline, plane,
             "Increase Arc Radius or Arc Shift.");

@@ -59,7 +59,7 @@ public static class StartlineGeom
     /// with that sample's world position and the number of curve intersections.
     /// Returns 0 when either curve is missing or the start line is open.
     /// </summary>
-    public static (double DepthMeters, Point3d AtWorld, int Crossings) FieldIntrusion(
+    public static (double Depth, Point3d AtWorld, int Crossings) FieldIntrusion(
         Curve startline, Curve outline, Plane plane)
     {
         if (startline is null || outline is null || !startline.IsClosed)

@@ -486,7 +486,7 @@ namespace Antlion.Logic
             }
             // A curve that does not close gives no meaningful area or containment, so it is
             // treated like an empty intersection.
-            return pc.IsClosed ? (Curve)pc : null;
+            return pc.IsClosed ? pc : null;
         }
 
         private static Curve BuildCornerEnvelopeBoolean(Point3d[] corners, double radius, Plane frame, int[] cnt)

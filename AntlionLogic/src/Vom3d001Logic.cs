@@ -86,19 +86,19 @@ namespace Antlion.Logic
             double d0 = D(0), d1 = D(1), d2 = D(2), d3 = D(3);
 
             int nearE, farE;
-            double a01 = Math.Abs(d1 - d3), ab = Math.Abs(d0 - d2);
+            double diff13 = Math.Abs(d1 - d3), diff02 = Math.Abs(d0 - d2);
             // Decides which pair of opposite edges runs across the vomitory. If edges 1 and 3 sit
             // at about the same distance from the reference while edges 0 and 2 differ a lot, then
-            // 0 and 2 are the near/far pair. For example, d0=2, d2=10, d1=d3=6 gives a01=0 <
-            // ab/2=4, so edge 0 is near and edge 2 is far.
-            if (a01 + Units.L(1) < ab * 0.5) { nearE = (d0 <= d2) ? 0 : 2; farE = (nearE + 2) % 4; }
+            // 0 and 2 are the near/far pair. For example, d0=2, d2=10, d1=d3=6 gives diff13=0 <
+            // diff02/2=4, so edge 0 is near and edge 2 is far.
+            if (diff13 + Units.L(1) < diff02 * 0.5) { nearE = (d0 <= d2) ? 0 : 2; farE = (nearE + 2) % 4; }
             else { nearE = (d3 <= d1) ? 3 : 1; farE = (nearE + 2) % 4; }
 
             // 변 종류 2(없으면 3)인 변이 있으면 그쪽이 원변.
             if (kinds != null && kinds.Count == 4)
             {
-                int ff = kinds.IndexOf(2);
-                if (ff < 0) ff = kinds.IndexOf(3);
+                int ff = kinds.IndexOf(VomEdge.Wall);
+                if (ff < 0) ff = kinds.IndexOf(VomEdge.Opening);
                 // Drawn edge kinds take priority over distance: an edge of kind 2 (or 3 if there
                 // is no 2) is always the far edge, and its opposite edge is near.
                 if (ff >= 0) { farE = ff; nearE = (farE + 2) % 4; }
@@ -595,17 +595,17 @@ namespace Antlion.Logic
                 zSideFront = zs[Math.Max(0, Math.Min(st + 1, nz - 1))] + rise;
 
                 type = (int)Math.Round(MetaR("vom_type", 1));
-                if (type < 1 || type > 4)
+                if (type < VomitoryDescent.Type1 || type > VomitoryDescent.Type4)
                 {
                     if (typeWarned.Add(ti))
                         warnings.Add($"tier {ti + 1} vomitory type {type} is not supported - built as type 1 (BASIC). Check Vom Type Mode on Vomitory.");
-                    type = 1;
+                    type = VomitoryDescent.Type1;
                 }
                 // Only arm rectangles can have a drop; all other rectangles are always built as
                 // type 1.
-                if (!isArm) type = 1;
+                if (!isArm) type = VomitoryDescent.Type1;
                 hasDrop = VomitoryDescent.HasDrop(type);
-                fullWidth = type == 3 || type == 4;
+                fullWidth = type == VomitoryDescent.Type3 || type == VomitoryDescent.Type4;
                 side = (At(stairSideIn, ti, "BOTH") ?? "BOTH").Trim().ToUpperInvariant();
                 if (side != "LEFT" && side != "RIGHT" && side != "BOTH" && side != "NONE")
                 {
@@ -623,7 +623,7 @@ namespace Antlion.Logic
                     if (delta <= Units.L(1))
                     {
                         warnings.Add($"tier {ti + 1} Vomitory marked type {type} but carries no drop" + " - built as type 1 (BASIC). Recompute Vomitory with the current build.");
-                        type = 1;
+                        type = VomitoryDescent.Type1;
                         hasDrop = false;
                         fullWidth = false;
                         delta = 0;
@@ -634,7 +634,7 @@ namespace Antlion.Logic
                         dropTiers.Add(ti);
                         if (rMeta != null) dropRects.Add(i);
                         d1 = MetaR("first_tread_depth", 0);
-                        bool removeFirst = MetaR("remove_first_tread", type == 2 ? 1 : 0) > 0.5;
+                        bool removeFirst = MetaR("remove_first_tread", type == VomitoryDescent.Type2 ? 1 : 0) > 0.5;
                         if (removeFirst && d1 <= Units.L(1))
                         {
                             var sec = sr.sections != null && ti < sr.sections.Count ? sr.sections[ti] : null;
@@ -669,7 +669,7 @@ namespace Antlion.Logic
 
                 zLow = zBot - delta;
                 double opH = AtD(opHIn, ti, Units.Norm(2400, 96));
-                if (type == 2 && side == "NONE" && noneInfoed.Add(ti))
+                if (type == VomitoryDescent.Type2 && side == "NONE" && noneInfoed.Add(ti))
                     warnings.Add($"[INFO] tier {ti + 1} type 2 with Stair Side Mode NONE - no stairs, railing rule only.");
 
                 var quad = rp.Take(4).ToArray();
@@ -684,7 +684,7 @@ namespace Antlion.Logic
                 double opW = opWWired || edgeKinds.Count != 4 ? AtD(opWIn, ti, Units.Norm(2700, 108)) : farLen;
                 // Clamping applies only when the far edge is a drawn opening (kind 3); the wired
                 // width never exceeds the drawn edge.
-                if (opWWired && edgeKinds.Count == 4 && farKind == 3 && opW > farLen)
+                if (opWWired && edgeKinds.Count == 4 && farKind == VomEdge.Opening && opW > farLen)
                 {
                     opW = farLen;
                     opWDrawn = true;
@@ -727,7 +727,7 @@ namespace Antlion.Logic
                 zRailTop = zBot + rise;
                 leftV = Unit3(Perp90(fwd));
                 // Stair sides are counted only for type 2: 0 for NONE, 2 for BOTH, otherwise 1.
-                int stairSides = type != 2 || side == "NONE" ? 0 : side == "BOTH" ? 2 : 1;
+                int stairSides = type != VomitoryDescent.Type2 || side == "NONE" ? 0 : side == "BOTH" ? 2 : 1;
                 double width = cls.nearA.DistanceTo(cls.nearB);
                 double run = plan?.run ?? 0;
 
@@ -753,10 +753,10 @@ namespace Antlion.Logic
                         else
                         {
                             hRailOf[ti] = rise;
-                            if (type == 2)
+                            if (type == VomitoryDescent.Type2)
                                 warnings.Add($"[HINT] tier {ti + 1} carries no front barrier height - Wall Rise" +
                                              $" ({Units.Fmt(rise)}) was used as the stair railing height. Wire Section Plus into the chain to use the real value.");
-                            dbg.Add($"RAIL-H t{ti}: front_barrier_height 없음 → wall_rise {rise:F0}{Units.Label} 폴백{(type == 2 ? "" : " (Type 3/4 — 미사용)")}");
+                            dbg.Add($"RAIL-H t{ti}: front_barrier_height 없음 → wall_rise {rise:F0}{Units.Label} 폴백{(type == VomitoryDescent.Type2 ? "" : " (Type 3/4 — 미사용)")}");
                         }
                     }
                     dbg.Add($"VOM[{i}] t{ti}: zLow={zLow:F0} zBot={zBot:F0} | {plan.Describe()} | 상부계단참={landTop:F0}(첫트레드 {d1:F0}) side={side} 폭={width:F0} 깊이={lenHave:F0}{Units.Label}");
@@ -827,7 +827,7 @@ namespace Antlion.Logic
                     {
                         // Only raker (kind 4) sides that are not handed to a neighbouring
                         // rectangle get a side wall here.
-                        if (kind == 4 && join != JoinSkip)
+                        if (kind == VomEdge.Raker && join != JoinSkip)
                         {
                             Side(nearP, farP, tag, tag == "A" ? sideWallA : sideWallB);
                             own++;
@@ -859,7 +859,7 @@ namespace Antlion.Logic
                 farSpans = FarSpans(cls, farLen);
                 // With a far-edge kind of 2, the wall counts as trimmed unless one span covers the
                 // whole edge.
-                farTrimmed = edgeKinds.Count == 4 && farKind == 2 &&
+                farTrimmed = edgeKinds.Count == 4 && farKind == VomEdge.Wall &&
                              (farSpans.Count != 1 || farSpans[0].Item1 > Units.L(1) || farSpans[0].Item2 < farLen - Units.L(1));
                 sideNearA = cls.sideA0;
                 sideNearB = cls.sideB0;
@@ -867,13 +867,13 @@ namespace Antlion.Logic
                 {
                     sideKindA = edgeKinds[(cls.nearE + 1) % 4];
                     sideKindB = edgeKinds[(cls.nearE + 3) % 4];
-                    if (sideKindA == 4) (sideJoinA, sideNearA) = RailJoin(cls.sideA0, cls.sideA1);
-                    if (sideKindB == 4) (sideJoinB, sideNearB) = RailJoin(cls.sideB0, cls.sideB1);
-                    if (sideKindA == 4 && sideJoinA != JoinSkip)
+                    if (sideKindA == VomEdge.Raker) (sideJoinA, sideNearA) = RailJoin(cls.sideA0, cls.sideA1);
+                    if (sideKindB == VomEdge.Raker) (sideJoinB, sideNearB) = RailJoin(cls.sideB0, cls.sideB1);
+                    if (sideKindA == VomEdge.Raker && sideJoinA != JoinSkip)
                         (sideTopA, sideWallA, sideFarTopA) = SideRail(cls, farLen, sideNearA, cls.sideA1);
-                    if (sideKindB == 4 && sideJoinB != JoinSkip)
+                    if (sideKindB == VomEdge.Raker && sideJoinB != JoinSkip)
                         (sideTopB, sideWallB, sideFarTopB) = SideRail(cls, farLen, sideNearB, cls.sideB1);
-                    if (farKind == 2 || farKind == 3)
+                    if (farKind == VomEdge.Wall || farKind == VomEdge.Opening)
                     {
                         Vector3d perp = PerpToward(cls.farA, cls.farB, fc);
                         miterA = MiterShift(cls, farLen, perp, fc, true);
@@ -882,8 +882,8 @@ namespace Antlion.Logic
                 }
                 // Without edge kinds, arms get an opening; with them, only a drawn opening edge
                 // (kind 3) does.
-                cutOpening = farKind < 0 ? isArm : farKind == 3;
-                noWall = farKind == 1 || farKind == 0 || farKind == 5;
+                cutOpening = farKind < 0 ? isArm : farKind == VomEdge.Opening;
+                noWall = farKind == VomEdge.Open || farKind == VomEdge.Inner || farKind == VomEdge.Cut;
                 if (noWall) nNoWall++;
                 else if (!cutOpening)
                 {
@@ -895,7 +895,7 @@ namespace Antlion.Logic
                     nRailJoin += (sideJoinA == JoinOwn ? 1 : 0) + (sideJoinB == JoinOwn ? 1 : 0);
                     nMiter += (!double.IsNaN(miterA) ? 1 : 0) + (!double.IsNaN(miterB) ? 1 : 0);
                     if (!isArm)
-                        nBarSide += (sideKindA == 4 && sideJoinA != JoinSkip ? 1 : 0) + (sideKindB == 4 && sideJoinB != JoinSkip ? 1 : 0);
+                        nBarSide += (sideKindA == VomEdge.Raker && sideJoinA != JoinSkip ? 1 : 0) + (sideKindB == VomEdge.Raker && sideJoinB != JoinSkip ? 1 : 0);
                 }
                 dbg.Add($"VOM[{i}] t{ti}: st={st} end={end} zBot={zBot:F0} zFar={zFarTop:F0} zSideF={zSideFront:F0} | far_kind={farKind} arm={(isArm ? 1 : 0)} opW={opW:F0}{(opWDrawn ? "(drawn)" : "")} far_len={farLen:F0}" +
                         (edgeKinds.Count != 4 ? "" :
@@ -923,7 +923,7 @@ namespace Antlion.Logic
                 Point3d fB = cls.farB - fwd * back;
                 Point3d gA = fA + farPerp * n;
                 Point3d gB = fB + farPerp * n;
-                if (edgeKinds.Count == 4 && farKind == 3)
+                if (edgeKinds.Count == 4 && farKind == VomEdge.Opening)
                 {
                     Vector3d u = Unit3(fB - fA);
                     // Mitered corners move the inner face of the wall so it meets the neighbouring
@@ -947,11 +947,11 @@ namespace Antlion.Logic
                 zFloor = zb;
                 if (noWall)
                 {
-                    dbg.Add($"VOM far{i}: far edge is {(farKind == 1 ? "OPEN (entry level)" : farKind == 5 ? "CUT (cut face)" : "INNER (split seam)")} — no wall, no railing line");
+                    dbg.Add($"VOM far{i}: far edge is {(farKind == VomEdge.Open ? "OPEN (entry level)" : farKind == VomEdge.Cut ? "CUT (cut face)" : "INNER (split seam)")} — no wall, no railing line");
                 }
                 else
                 {
-                    bool trimmed = !cutOpening && edgeKinds.Count == 4 && farKind == 2;
+                    bool trimmed = !cutOpening && edgeKinds.Count == 4 && farKind == VomEdge.Wall;
                     Vector3d uW = Unit3(fB - fA);
                     Point3d[] SpanQuad(double s0, double s1)
                     {
@@ -971,7 +971,7 @@ namespace Antlion.Logic
                     if (trimmed || solid != null)
                     {
                         double h = zFarTop - zb;
-                        if ((farKind < 0 ? isArm : farKind == 3) && opH > h - Units.L(1) && farWarned.Add(ti))
+                        if ((farKind < 0 ? isArm : farKind == VomEdge.Opening) && opH > h - Units.L(1) && farWarned.Add(ti))
                             warnings.Add($"tier {ti + 1} opening height ({Units.FmtPair(opH, h).Item1}) >= end-wall height ({Units.FmtPair(opH, h).Item2})" +
                                          " - the wall splits into two side pieces at the top. Lower Opening Heights," +
                                          " or raise Wall Rise / the opening's end tread.");
@@ -992,17 +992,17 @@ namespace Antlion.Logic
                         }
                         else if (!cutOpening)
                         {
-                            dbg.Add($"VOM far{i}: {(farKind == 4 ? "RAKER (geometry pending)" : "WALL")} — solid barrier wall (no opening), h={h:F0}{Units.Label}");
+                            dbg.Add($"VOM far{i}: {(farKind == VomEdge.Raker ? "RAKER (geometry pending)" : "WALL")} — solid barrier wall (no opening), h={h:F0}{Units.Label}");
                             parts.Add(solid);
                         }
                         else
                         {
                             Point3d? door = null;
-                            if (edgeKinds.Count == 4 && (sideKindA == 4) != (sideKindB == 4))
+                            if (edgeKinds.Count == 4 && (sideKindA == VomEdge.Raker) != (sideKindB == VomEdge.Raker))
                             {
-                                if (sideKindA == 0 || sideKindB == 0)
+                                if (sideKindA == VomEdge.Inner || sideKindB == VomEdge.Inner)
                                 {
-                                    Point3d rail = sideKindA == 4 ? cls.sideA1 : cls.sideB1;
+                                    Point3d rail = sideKindA == VomEdge.Raker ? cls.sideA1 : cls.sideB1;
                                     bool atA = rail.DistanceTo(cls.farA) < rail.DistanceTo(cls.farB);
                                     // Door centre for a band end: n+opW/2 from the raker corner,
                                     // clamped to the edge. For example, n=300, opW=2700,
@@ -1078,11 +1078,11 @@ namespace Antlion.Logic
                 Point3d mid = Mid(nearP, farP);
                 bool left = (mid.X - ctr.X) * leftV.X + (mid.Y - ctr.Y) * leftV.Y > 0;
                 string part = left ? "SIDE_WALL_L" : "SIDE_WALL_R";
-                bool hasStair = type == 2 && (side == "BOTH" || (left && side == "LEFT") || (!left && side == "RIGHT"));
-                double tBase = type == 2 ? landTop : 0;
+                bool hasStair = type == VomitoryDescent.Type2 && (side == "BOTH" || (left && side == "LEFT") || (!left && side == "RIGHT"));
+                double tBase = type == VomitoryDescent.Type2 ? landTop : 0;
                 // Beside a stair, the wall starts min(d1, landTop) in, matching the landing
                 // cut-out below.
-                double tStart = type == 2 && hasStair ? Math.Min(d1, landTop) : tBase;
+                double tStart = type == VomitoryDescent.Type2 && hasStair ? Math.Min(d1, landTop) : tBase;
                 Point3d p0 = nearP + fwd * tStart;
                 double zTopNear = zSideFront;
                 double railTop = tag == "A" ? sideTopA : sideTopB;
@@ -1159,7 +1159,7 @@ namespace Antlion.Logic
                 }
 
                 // Landings, stairs and rails exist only for type 2 with a plan.
-                if (type != 2 || plan == null) return;
+                if (type != VomitoryDescent.Type2 || plan == null) return;
                 double hRail = hRailOf.TryGetValue(ti, out var hr) ? hr : rise;
                 if (!hasStair)
                 {
@@ -1651,9 +1651,9 @@ namespace Antlion.Logic
             {
                 var whole = new List<(double, double)> { (0, L) };
                 if (edgeKinds.Count != 4) return whole;
-                if (farKind == 1 || farKind == 0 || farKind == 5) return new List<(double, double)>();
+                if (farKind == VomEdge.Open || farKind == VomEdge.Inner || farKind == VomEdge.Cut) return new List<(double, double)>();
                 int grp = SeatLogic.VomGroup(sr, i);
-                if (farKind != 2 || grp < 0 || L < Units.L(1)) return whole;
+                if (farKind != VomEdge.Wall || grp < 0 || L < Units.L(1)) return whole;
                 double ux = (cls.farB.X - cls.farA.X) / L;
                 double uy = (cls.farB.Y - cls.farA.Y) / L;
                 double reach = Math.Max(n, Units.L(1));
@@ -1662,7 +1662,7 @@ namespace Antlion.Logic
                 {
                     if (k == i || SeatLogic.VomGroup(sr, k) != grp) continue;
                     if ((k < sr.vom_tier.Count ? sr.vom_tier[k] : -1) != ti || !SeatLogic.VomIsArm(sr, k)) continue;
-                    int e = SeatLogic.VomEdgeKinds(sr, k).IndexOf(0);
+                    int e = SeatLogic.VomEdgeKinds(sr, k).IndexOf(VomEdge.Inner);
                     var pts = e < 0 ? null : SeatLogic.PolylinePts(sr.vom_rects[k]);
                     if (pts == null || pts.Count < 4) continue;
                     Point3d a = pts[e], b = pts[(e + 1) % 4];
@@ -1767,8 +1767,8 @@ namespace Antlion.Logic
                     if (k == i || SeatLogic.VomGroup(sr, k) != grp) continue;
                     if ((k < sr.vom_tier.Count ? sr.vom_tier[k] : -1) != ti) continue;
                     var kinds = SeatLogic.VomEdgeKinds(sr, k);
-                    int e = kinds.Count == 4 ? kinds.IndexOf(2) : -1;
-                    if (e < 0 && kinds.Count == 4) e = kinds.IndexOf(3);
+                    int e = kinds.Count == 4 ? kinds.IndexOf(VomEdge.Wall) : -1;
+                    if (e < 0 && kinds.Count == 4) e = kinds.IndexOf(VomEdge.Opening);
                     var pts = e < 0 ? null : SeatLogic.PolylinePts(sr.vom_rects[k]);
                     if (pts == null || pts.Count < 4) continue;
                     Point3d a = pts[e], b = pts[(e + 1) % 4];
