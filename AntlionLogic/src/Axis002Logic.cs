@@ -684,8 +684,8 @@ public class Axis002Logic
             list.AddRange(Enumerable.Range(0, eI + 1));
             return list;
         }
-        // Seam-merged runs (span differs from n_pts) are read as n_pts consecutive indices from
-        // sI, wrapping at nT.
+        // Runs whose span differs from n_pts are read as n_pts consecutive indices from sI,
+        // wrapping at nT.
         return Enumerable.Range(0, n).Select(i => (sI + i) % nT).ToList();
     }
 
@@ -709,11 +709,10 @@ public class Axis002Logic
         int sI = seg.start_idx, eI = seg.end_idx, nT = pts3d.Count, n = seg.n_pts;
         int span = eI >= sI ? eI - sI + 1 : nT - sI + eI + 1;
         int endPt, midPt;
-        // A run ending on the last sample is also read as n_pts indices from sI, like a
-        // seam-merged run.
+        // A run ending on the last sample is also read as n_pts indices from sI.
         if (span != n || eI == nT - 1)
         {
-            // wrap-split arc: use the stored points (idx range is a lie across the seam)
+            // wrap-split arc: use the stored points
             var full = Enumerable.Range(0, n).Select(i => (sI + i) % nT).ToList();
             endPt = full[full.Count - 1];
             midPt = full[full.Count / 2];
@@ -1374,7 +1373,7 @@ public class Axis002Logic
                     {
                         int seStart = seg.start_idx, seEnd = seg.end_idx, sn = seg.n_pts;
                         int probeStart, probeEnd, probeMid;
-                        // When n_pts does not equal the index span (a seam-merged or wrapped run),
+                        // When n_pts does not equal the index span (a wrapped run),
                         // the start and end indices do not bound the samples. The three probes are
                         // then taken a third of n_pts apart from the start. The circumcentre does
                         // not depend on their order.
