@@ -905,7 +905,7 @@ namespace Antlion.Logic
                 // keys and congruent quads produce identical solids.
                 string key = side + (FrameFlipped(cls) ? "|L" : "|R") + $"|t{st},{end}";
                 if (edgeKinds.Count == 4)
-                    key += $"|k{edgeKinds[cls.nearE]}{sideKindA}{edgeKinds[cls.farE]}{sideKindB}|r{st},{end}|w{Spans(";")}|z{sideTopA:F0},{(sideWallA ? "w" : $"{sideFarTopA:F0}")},{sideTopB:F0},{(sideWallB ? "w" : $"{sideFarTopB:F0}")}|j{JoinTag(sideJoinA, sideNearA, cls.sideA0)},{JoinTag(sideJoinB, sideNearB, cls.sideB0)}|m{miterA:F1},{miterB:F1}";
+                    key += $"|k{edgeKinds[cls.nearE]}{sideKindA}{edgeKinds[cls.farE]}{sideKindB}|w{Spans(";")}|z{sideTopA:F0},{(sideWallA ? "w" : $"{sideFarTopA:F0}")},{sideTopB:F0},{(sideWallB ? "w" : $"{sideFarTopB:F0}")}|j{JoinTag(sideJoinA, sideNearA, cls.sideA0)},{JoinTag(sideJoinB, sideNearB, cls.sideB0)}|m{miterA:F1},{miterB:F1}";
                 return key;
             }
 
