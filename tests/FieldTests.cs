@@ -51,6 +51,10 @@ namespace Antlion.Tests
             Assert.Equal(400000 - 8000, focalCurve.GetLength(), 6);
             Assert.Equal(1000, Gap(outline, focal.Value), 6);
             Assert.Equal(0, Gap(focalCurve, focal.Value), 6);
+            // On the track the east point is the far point of the bend, so the inset point lies on the axis.
+            var track = new FieldLogic().RunField001("TRACK_400M", null, Plane.WorldXY, 1000, false, "HALF_E", null, "HORIZONTAL");
+            Assert.Equal(new Point3d(42195 + 36800, 0, 0), track.Item6);
+            Assert.Equal(0, track.Item3.Value.DistanceTo(new Point3d(42195 + 35800, 0, 0)), 6);
         }
 
         [Fact]

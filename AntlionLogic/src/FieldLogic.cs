@@ -610,15 +610,14 @@ namespace Antlion.Logic
         {
             if (fieldType == FieldPresetTrack)
             {
-                // On the track, east and west sit at the end of a straight, where it meets the
-                // bend, and not at the far point of the bend. North and south are the middles of
-                // the straights.
+                // On the track, east and west sit at the far point of the bend, on the outline.
+                // North and south are the middles of the straights.
                 double halfStraight = dims[DimStraight] / 2.0;
                 double outerRadius  = dims[DimRadius];
                 switch (focalPosition)
                 {
-                    case FocalPositionHalfEast:  return (halfStraight, 0);
-                    case FocalPositionHalfWest:   return (-halfStraight, 0);
+                    case FocalPositionHalfEast:  return (halfStraight + outerRadius, 0);
+                    case FocalPositionHalfWest:   return (-(halfStraight + outerRadius), 0);
                     case FocalPositionHalfNorth:  return (0, outerRadius);
                     case FocalPositionHalfSouth:   return (0, -outerRadius);
                     default: throw new KeyNotFoundException(focalPosition);

@@ -224,7 +224,7 @@ internal static class XlsxComWriter
       try { ((dynamic)range).Value2 = data; }
       finally { Marshal.ReleaseComObject(range); Marshal.ReleaseComObject(br); Marshal.ReleaseComObject(tl); }
 
-      return 0;
+      return rows;
     }
     finally
     {
